@@ -1,0 +1,15 @@
+using nCrunch.Common.EventPiping;
+
+namespace nCrunch.VSAddIn
+{
+	public class FirstUseNotificationEvent : RoutedEvent
+	{
+		/// <summary>
+		/// No summary text; this event carries no data.
+		/// </summary>
+		protected override string GetEventSummary()
+		{
+			return null;
+		}
+	}
+}

@@ -1,0 +1,38 @@
+using System;
+using System.ComponentModel.Design;
+using nCrunch.Client;
+using nCrunch.Common;
+
+namespace nCrunch.VSAddIn.UI.MenuOptions.MainMenu
+{
+    /// <summary>
+    /// Main menu command that shows the status indicator tool window.
+    /// </summary>
+    public class StatusIndicatorWindowMenuOption : IMainMenuOption
+    {
+        private IVsWindowFrameWrapper _toolWindowFrame;
+
+        public void OnOptionSelected(object sender, System.EventArgs e)
+        {
+            _toolWindowFrame.Show();
+        }
+
+        /// <summary>
+        /// Must run before OnOptionSelected, which uses the frame without a null check.
+        /// </summary>
+        public void OnMainMenuCreated()
+        {
+            _toolWindowFrame = ServiceLocator.Get<IPackageServiceProvider>().CreateStatusIndicatorToolWindow();
+        }
+
+        public int GetMainMenuId
+        {
+            get { return 528; }
+        }
+
+        public CommandID CommandID { get; set; }
+
+        public bool IsVisibleByDefault => true;
+        public bool IsEnabledByDefault => true;
+    }
+}

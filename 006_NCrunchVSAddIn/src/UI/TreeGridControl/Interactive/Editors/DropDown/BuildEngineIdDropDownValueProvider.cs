@@ -1,0 +1,35 @@
+using System;
+using System.Collections.Generic;
+using nCrunch.Compiler;
+using nCrunch.Common;
+using System.Linq;
+
+namespace nCrunch.VSAddIn.UI.TreeGridControl.Interactive.Editors.DropDown
+{
+    public class BuildEngineIdDropDownValueProvider : IDropDownValueProvider
+    {
+        public string[] GetAvailableValues(Type valueType)
+        {
+            // SDK versions come first, newest first, followed by IDE versions in reverse
+            // declaration order.
+            var values = new List<string>(20);
+
+            foreach (var sdkVersion in DotNetCoreSdkDirectory.GetInstalledSdkDirectories().OrderByDescending(s => s.Version).Select(s => s.Version.ToString()))
+                values.Add(sdkVersion);
+
+            foreach (var visualStudioVersion in Enum.GetNames(typeof(IDEVersion)).Reverse())
+            {
+                // Only enum names beginning with "VS" are offered; other IDEVersion members are
+                // skipped.
+                if (visualStudioVersion.StartsWith("VS"))
+                    values.Add(visualStudioVersion.ToString());
+            }
+            return values.ToArray();
+        }
+
+        public object ParseValue(Type valueType, string value)
+        {
+            return BuildEngineId.FromString(value);
+        }
+    }
+}

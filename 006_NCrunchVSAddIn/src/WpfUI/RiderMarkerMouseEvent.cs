@@ -1,0 +1,51 @@
+using System;
+using System.Windows;
+using nCrunch.Common;
+using nCrunch.Common.EventPiping;
+using nCrunch.Common.IO;
+
+namespace nCrunch.VSAddIn.WpfUI
+{
+    /// <summary>
+    /// Mouse event from the second editor host carrying raw screen and marker coordinates and a
+    /// button code.
+    /// </summary>
+    public class RiderMarkerMouseEvent : RiderSharedEvent
+    {
+        public FilePath DocumentFilePath { get; }
+        public int Line { get; }
+        public IntPtr Handle { get; }
+        public int XOnScreen { get; }
+        public int YOnScreen { get; }
+        public int XOnMarker { get;  }
+        public int YOnMarker { get; }
+        public int Button { get; }
+
+        public RiderMarkerMouseEvent(FilePath documentFilePath, int line, IntPtr handle, int xOnScreen, int yOnScreen, int xOnMarker, int yOnMarker, int button)
+        {
+            Line = line;
+            Handle = handle;
+            XOnScreen = xOnScreen;
+            YOnScreen = yOnScreen;
+            XOnMarker = xOnMarker;
+            YOnMarker = yOnMarker;
+            Button = button;
+            DocumentFilePath = documentFilePath;
+        }
+
+        protected override string GetEventSummary()
+        {
+            return DocumentFilePath.ToStringWithNullTolerance();
+        }
+
+        public override object Key => DocumentFilePath;
+
+        /// <summary>
+        /// Button code 1 maps to left and 3 to right; any other code maps to middle as the changed
+        /// button, with no button pressed.
+        /// </summary>
+        public IMouseButtonEventAbstraction MouseButtonEvent =>
+            new RiderMouseButtonEventAbstraction((Button == 3 ? MouseButtonStateAbstraction.Pressed : MouseButtonStateAbstraction.Released), MouseButtonStateAbstraction.Released, (Button == 1 ? MouseButtonStateAbstraction.Pressed : MouseButtonStateAbstraction.Released),
+                (Button == 1 ? MouseButtonAbstraction.Left : (Button == 3 ? MouseButtonAbstraction.Right : MouseButtonAbstraction.Middle)), new Point(XOnMarker, YOnMarker), new Point(XOnScreen, YOnScreen), Handle);
+    }
+}

@@ -1,0 +1,11 @@
+using nCrunch.Common;
+
+namespace nCrunch.TestExecution
+{
+    /// <summary>
+    /// Has no members yet; nothing here terminates a process.
+    /// </summary>
+    internal class ProcessTerminatingTestTimeoutEnforcer
+    {
+    }
+}

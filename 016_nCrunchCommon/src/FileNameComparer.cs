@@ -1,0 +1,21 @@
+using System;
+using System.Collections.Generic;
+using nCrunch.Common.IO;
+
+#pragma warning disable CS1591 // Missing XML comment for publicly visible type or member 
+
+namespace nCrunch.Common
+{
+    public class FileNameComparer : IEqualityComparer<FilePath>
+    {
+        public bool Equals(FilePath x, FilePath y)
+        {
+            return x.GetFileName().Equals(y.GetFileName(), StringComparison.InvariantCultureIgnoreCase);
+        }
+
+        public int GetHashCode(FilePath obj)
+        {
+            return StringComparer.InvariantCultureIgnoreCase.GetHashCode(obj.GetFileName());
+        }
+    }
+}

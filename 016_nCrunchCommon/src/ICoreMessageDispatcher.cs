@@ -1,0 +1,14 @@
+using System;
+
+namespace nCrunch.Common
+{
+    public interface ICoreMessageDispatcher : IMessageDispatcher
+    {
+        void BlockUntilQueueIsEmpty();
+        /// <summary>
+        /// A null filter means any queued message counts.
+        /// </summary>
+        bool CheckMessagesExist(Func<RoutedEvent, bool> filter = null);
+        bool DispatcherIsActive { get; }
+    }
+}

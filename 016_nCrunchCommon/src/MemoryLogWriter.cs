@@ -1,0 +1,26 @@
+using System.Text;
+
+namespace nCrunch.Common {
+   /// <summary>
+   /// Every call appends whatever the verbosity, and the lock lets several threads write while
+   /// another reads.
+   /// </summary>
+   public class MemoryLogWriter : ILogWriter {
+      private readonly object loggingLock = new object();
+      private readonly StringBuilder logWriter = new StringBuilder();
+
+      public void WriteLine(string line, LogVerbosity verbosity) {
+         lock (loggingLock)
+            logWriter.AppendLine(line);
+      }
+
+      public string LoggedText {
+         get {
+            lock (loggingLock) {
+               var result = logWriter.ToString();
+               return result;
+            }
+         }
+      }
+   }
+}

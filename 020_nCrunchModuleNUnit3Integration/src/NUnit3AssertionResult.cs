@@ -1,0 +1,24 @@
+namespace nCrunch.Module.NUnit3.Integration
+{
+    /// <summary>
+    /// Immutable record of one assertion outcome: all values are fixed by the constructor.
+    /// </summary>
+    public class NUnit3AssertionResult
+    {
+        public NUnit3AssertionResult(string resultType, string message, string stackTrace, string exceptionMessage)
+        {
+            ResultType = resultType;
+            Message = message;
+            StackTrace = stackTrace;
+            ExceptionMessage = exceptionMessage;
+        }
+
+        public string ResultType { get; private set; }
+
+        public string Message { get; private set; }
+
+        public string StackTrace { get; private set; }
+
+        public string ExceptionMessage { get; private set; }
+    }
+}

@@ -1,0 +1,26 @@
+namespace nCrunch.Compiler.Cil.CodedIndexes
+{
+    public struct CilMethodDefOrRefCodedIndex
+    {
+
+        public readonly uint CodedIndex;
+
+        public CilMethodDefOrRefCodedIndex(uint codedIndex)
+        {
+            CodedIndex = codedIndex;
+        }
+
+        public CilMethodDefOrRefCodedIndex(CilMemberRefParentType parentType, uint tableIndex)
+        {
+            // Only bit 0 is kept for the tag when reading back. The tag passed here is a
+            // member-ref parent value, so anything above 1 overlaps the row bits.
+            CodedIndex = (uint)parentType | (tableIndex <<= 1);
+        }
+
+
+        public uint TableIndex => CodedIndex >> 1;
+
+        public CilMethodDefOrRefType ParentType => (CilMethodDefOrRefType)(CodedIndex & 0x01);
+
+    }
+}

@@ -1,0 +1,17 @@
+namespace nCrunch.Compiler.StaticManipulation.Symbols
+{
+    /// <summary>
+    /// Fixed PDB stream slot numbers; readers expect each stream at these indexes, so values must
+    /// not change.
+    /// </summary>
+    public static class StreamIndexes
+    {
+        public const ushort UnknownStream_BCA31 = 0;
+        public const ushort NameIndexStream = 1;
+        public const ushort UnknownStream_BCA31FF = 2;
+        public const ushort DBIStream = 3;
+        public const ushort HeaderInfoStream = 4;
+        public const ushort NamesStream = 5;
+        public const ushort HeaderBlockStream = 6;
+    }
+}

@@ -1,0 +1,14 @@
+using nCrunch.Common.EventPiping;
+using nCrunch.Common.Logging;
+
+namespace nCrunch.Client
+{
+    public class EventPublishingLogWriter: ILogWriter
+    {
+        public void WriteLine(string line, LogVerbosity verbosity)
+        {
+            // Each line becomes one published event, and nothing is written locally here.
+            EventRouter.Publish(new EngineLogLineWrittenEvent(line, verbosity));
+        }
+    }
+}

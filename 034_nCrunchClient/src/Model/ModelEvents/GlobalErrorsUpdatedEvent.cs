@@ -1,0 +1,15 @@
+using nCrunch.Common.EventPiping;
+
+namespace nCrunch.Client.Model.ModelEvents
+{
+    public class GlobalErrorsUpdatedEvent : SharedEvent
+    {
+        /// <summary>
+        /// No summary text is given for this event.
+        /// </summary>
+        protected override string GetEventSummary()
+        {
+            return null;
+        }
+    }
+}

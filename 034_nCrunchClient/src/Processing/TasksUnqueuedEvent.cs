@@ -1,0 +1,16 @@
+using nCrunch.Common;
+
+namespace nCrunch.Client.Processing
+{
+    /// <summary>
+    /// Carries the tasks that were taken off the queue. Its summary is null.
+    /// </summary>
+    public class TasksUnqueuedEvent : RoutedEvent
+    {
+        public TaskInfo[] TasksUnqueued { get; private set; }
+        protected override string GetEventSummary()
+        {
+            return null;
+        }
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace nCrunch.Core.Configuration
+{
+    public class StoredManuallyAttribute : Attribute
+    {
+    }
+}

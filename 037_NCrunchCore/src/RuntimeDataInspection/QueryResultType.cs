@@ -1,0 +1,9 @@
+namespace nCrunch.Core.RuntimeDataInspection
+{
+    public enum QueryResultType
+    {
+        Successful,
+        Error,
+        Cancelled
+    }
+}

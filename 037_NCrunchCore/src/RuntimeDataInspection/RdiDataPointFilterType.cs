@@ -1,0 +1,8 @@
+namespace nCrunch.Core.RuntimeDataInspection
+{
+    public enum RdiDataPointFilterType
+    {
+        ExactMatch,
+        Contains
+    }
+}

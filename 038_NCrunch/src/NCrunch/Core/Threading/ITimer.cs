@@ -1,0 +1,15 @@
+using System;
+
+namespace nCrunch.Core.Threading
+{
+	public interface ITimer
+	{
+		void Start();
+		void Stop();
+
+		/// <summary>
+		/// Settable callback, so the action can be swapped after the timer exists.
+		/// </summary>
+		Action Action { get; set; }
+	}
+}

@@ -1,0 +1,39 @@
+using System.Collections.Generic;
+using nCrunch.Common;
+using nCrunch.VSAddIn.UI.TreeGridControl;
+using NCrunch.VSAddIn.UI.ProcessingQueue;
+
+namespace nCrunch.VSAddIn.UI.ProcessingQueue
+{
+  /// <summary>
+  /// Carries every task row in the tree together with the expanded rows, so listeners can redraw
+  /// the whole grid from one event.
+  /// </summary>
+  public class ProcessingQueueGridUpdatedEvent : RoutedEvent
+  {
+    private IList<QueueTaskRow> allTreeRows;
+    private ExpandedRowCollection expandedRows;
+
+    /// <summary>
+    /// Includes collapsed rows too; check ExpandedRows for which ones are expanded.
+    /// </summary>
+    public IList<QueueTaskRow> AllTreeRows
+    {
+      get { return allTreeRows; }
+
+      private set { allTreeRows = value; }
+    }
+
+    public ExpandedRowCollection ExpandedRows
+    {
+      get { return expandedRows; }
+
+      private set { expandedRows = value; }
+    }
+
+    protected override string GetEventSummary()
+    {
+      return null;
+    }
+  }
+}

@@ -1,0 +1,15 @@
+using nCrunch.Common;
+
+namespace nCrunch.VSAddIn.UI
+{
+    /// <summary>
+    /// No summary text is given for this event.
+    /// </summary>
+    public class UIColorConfigurationChangedEvent : RoutedEvent
+    {
+        protected override string GetEventSummary()
+        {
+            return null;
+        }
+    }
+}

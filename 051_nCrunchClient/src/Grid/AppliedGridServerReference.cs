@@ -1,0 +1,20 @@
+using System;
+using nCrunch.Core.Configuration;
+using nCrunch.Core.Grid;
+
+namespace nCrunch.Client.Grid
+{
+	/// <summary>
+	/// A grid server reference that also records what it applies to.
+	/// </summary>
+	[Serializable]
+	public class AppliedGridServerReference : GridServerReference
+	{
+		public AppliedGridServerReference(GridAddress address, string passwordHash, GridServerAppliesTo appliesTo) : base(address, passwordHash)
+		{
+			AppliesTo = appliesTo;
+		}
+
+		public GridServerAppliesTo AppliesTo { get; private set; }
+	}
+}

@@ -1,0 +1,10 @@
+namespace nCrunch.Client
+{
+    public interface IEditorWindowLineTrackerFactory
+    {
+        /// <summary>
+        /// Each call returns a new tracker.
+        /// </summary>
+        EditorWindowLineTracker Create();
+    }
+}

@@ -1,0 +1,10 @@
+namespace nCrunch.Client
+{
+    public interface IVsWindowFrameWrapper
+    {
+        /// <summary>
+        /// Shows the wrapped IDE window frame.
+        /// </summary>
+        void Show();
+    }
+}

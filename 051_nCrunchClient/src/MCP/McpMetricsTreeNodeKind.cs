@@ -1,0 +1,12 @@
+namespace nCrunch.Client.MCP
+{
+    public enum McpMetricsTreeNodeKind
+    {
+        /// <summary>
+        /// Gives the level of a node in the metrics tree.
+        /// </summary>
+        Solution,
+        Project,
+        File
+    }
+}

@@ -1,0 +1,12 @@
+namespace nCrunch.Client.Model.CodeCoverage.UI
+{
+    public enum PerformanceAggregationType
+    {
+        /// <summary>
+        /// Sets how performance figures from several tests are combined.
+        /// </summary>
+        Average,
+        Sum,
+        Max,
+    }
+}

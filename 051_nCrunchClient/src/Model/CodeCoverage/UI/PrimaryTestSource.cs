@@ -1,0 +1,13 @@
+namespace nCrunch.Client.Model.CodeCoverage.UI
+{
+    public enum PrimaryTestSource
+    {
+        /// <summary>
+        /// Gives the source from which the primary test was chosen.
+        /// </summary>
+        NoTestsAvailable,
+        SelectedInTestsWindow,
+        FirstFailingTest,
+        FirstAvailableTest
+    }
+}

@@ -1,0 +1,23 @@
+using nCrunch.Common.EventPiping;
+using nCrunch.Common.IO;
+
+namespace nCrunch.Client.Model.ModelEvents
+{
+    /// <summary>
+    /// Sent when an editor window for a document is opened.
+    /// </summary>
+    public class DteEditorWindowOpenedEvent : SharedEvent
+    {
+        public DteEditorWindowOpenedEvent(FilePath documentFilePath)
+        {
+            DocumentFilePath = documentFilePath;
+        }
+
+        public FilePath DocumentFilePath { get; private set; }
+
+        protected override string GetEventSummary()
+        {
+            return DocumentFilePath.ToString();
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace nCrunch.Client.Reports.HtmlReport.DataCollector.Model
+{
+	/// <summary>
+	/// Terminal outcomes only; there is no running or pending value here.
+	/// </summary>
+	public enum AggregateTaskState
+	{ 
+		Aborted,
+		Done,
+		Failed,
+	}
+}

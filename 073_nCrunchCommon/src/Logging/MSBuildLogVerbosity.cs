@@ -1,0 +1,11 @@
+namespace nCrunch.Common.Logging
+{
+    public enum MSBuildLogVerbosity
+    {
+        Quiet,
+        Minimal,
+        Normal,
+        Detailed,
+        Diagnostic
+    }
+}

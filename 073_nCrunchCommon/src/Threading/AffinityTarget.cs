@@ -1,0 +1,9 @@
+namespace nCrunch.Common.Threading
+{
+    public enum AffinityTarget
+    {
+        Engine,
+        Task,
+        Ide
+    }
+}

@@ -1,0 +1,8 @@
+namespace nCrunch.Common.Threading
+{
+    public enum ThreadType
+    {
+        System,
+        Task
+    }
+}

@@ -1,0 +1,20 @@
+using System;
+
+namespace nCrunch.Common.Settings
+{
+	[Serializable]
+	public class ComponentTaskSetting<TValueType> : ComponentSetting<TValueType>
+	{
+		/// <summary>
+		/// Task settings never take a change handler; kind must hold both Component and Task flags.
+		/// </summary>
+		public ComponentTaskSetting(string id, string name, string category, SettingKind kind, SettingKind primaryKind, TValueType defaultValue, string description) :
+			base(id, name, category, null, kind, primaryKind, defaultValue, description)
+		{
+			if ((kind & SettingKind.Component) == 0)
+				throw new Exception("Project setting must be of SettingKind.Project");
+			if ((kind & SettingKind.Task) == 0)
+				throw new Exception("Project task setting must be of SettingKind.Task");
+		}
+	}
+}

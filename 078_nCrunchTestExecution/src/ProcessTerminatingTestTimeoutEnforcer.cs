@@ -1,0 +1,8 @@
+using nCrunch.Common.Logging;
+
+namespace nCrunch.TestExecution
+{
+    class ProcessTerminatingTestTimeoutEnforcer
+    {
+    }
+}

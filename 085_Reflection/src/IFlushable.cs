@@ -1,0 +1,7 @@
+internal interface IFlushable
+{
+    /// <summary>
+    /// Flushes pending state.
+    /// </summary>
+    void Flush();
+}

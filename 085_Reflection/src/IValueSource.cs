@@ -1,0 +1,9 @@
+internal interface IValueSource
+{
+    /// <summary>
+    /// Tells whether a value can be read yet.
+    /// </summary>
+    bool IsReady();
+    object GetValue();
+    void Reset();
+}

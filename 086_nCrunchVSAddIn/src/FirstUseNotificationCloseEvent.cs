@@ -1,0 +1,13 @@
+namespace nCrunch.VSAddIn
+{
+	using Common.EventPiping;
+
+	public class FirstUseNotificationCloseEvent : RoutedEvent
+	{
+		protected override string GetEventSummary()
+		{
+			// Returns no summary for this event.
+			return null;
+		}
+	}
+}

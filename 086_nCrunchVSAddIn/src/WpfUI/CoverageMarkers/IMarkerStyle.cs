@@ -1,0 +1,12 @@
+using nCrunch.Client.Model.CodeCoverage.UI;
+
+namespace nCrunch.VSAddIn.WpfUI.CoverageMarkers
+{
+    public interface IMarkerStyle
+    {
+        /// <summary>
+        /// Each style produces its own drawing for a specification.
+        /// </summary>
+        MarkerDrawing GetDrawing(MarkerDrawingSpecification specification);
+    }
+}

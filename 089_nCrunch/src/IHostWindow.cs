@@ -1,0 +1,9 @@
+internal interface IHostWindow
+{
+    /// <summary>
+    /// Visibility check plus state snapshot and a way to show.
+    /// </summary>
+    bool IsVisible();
+    object GetState();
+    void Show();
+}

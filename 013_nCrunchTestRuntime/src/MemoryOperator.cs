@@ -7,7 +7,7 @@ namespace nCrunch.TestRuntime
     /// Raw pointer access to a buffer at _bufferBase. Only the array writers that check against
     /// _bufferSizeInBytes are bounds-checked; all other reads and writes trust the offset.
     /// </summary>
-    public abstract unsafe class MemoryOperator
+    public abstract unsafe partial class MemoryOperator
     {
         protected byte* _bufferBase;
         protected int _bufferSizeInBytes;

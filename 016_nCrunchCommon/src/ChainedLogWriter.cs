@@ -1,3 +1,4 @@
+using nCrunch.Common.Logging;
 namespace nCrunch.Common
 {
 	/// <summary>

@@ -1,9 +1,10 @@
 using System;
 using System.Threading;
+using nCrunch.Common.Logging;
 
 namespace nCrunch.Common
 {
-	public class CommonLogger : ILogger
+	public partial class CommonLogger : ILogger
 	{
 		/// <summary>
 		/// Once set to 1 by GoDeaf nothing resets it, so logging stays off for this instance's
@@ -29,7 +30,7 @@ namespace nCrunch.Common
 			set { meLogVerbosity = value; }
 		}
 
-		public void LogLine( LogVerbosity verbosity, string line )
+		public virtual void LogLine( LogVerbosity verbosity, string line )
 		{
 			var t = DateTime.Now;
 

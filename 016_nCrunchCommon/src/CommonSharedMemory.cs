@@ -1,6 +1,6 @@
 using System;
 using nCrunch.Common.Buffering;
-using nCrunch.TestRuntime;
+using nCrunch.TestRuntime.DotNetCore;
 
 namespace nCrunch.Common
 {

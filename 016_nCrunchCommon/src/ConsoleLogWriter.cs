@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using nCrunch.Common.Logging;
 
 namespace nCrunch.Common
 {

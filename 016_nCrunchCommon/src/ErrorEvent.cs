@@ -1,3 +1,5 @@
+using nCrunch.Common.EventPiping;
+
 namespace nCrunch.Common
 {
 	public class ErrorEvent : SharedEvent

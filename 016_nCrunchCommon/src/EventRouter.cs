@@ -1,12 +1,13 @@
-namespace nCrunch.Common
+namespace nCrunch.Common.EventPiping
 {
     using System;
     using System.Collections.Generic;
     using System.Text;
     using System.Linq;
     using System.Threading;
+    using nCrunch.Common.Logging;
 
-    public class EventRouter
+    public partial class EventRouter
     {
         public static Dictionary<Type, uint> LoggedEventPublishedCountsByType;
 
@@ -182,7 +183,7 @@ namespace nCrunch.Common
             {
                 foreach (var subscriber in GetAllSubscribers(routedEvent.GetType(), routedEvent.Key))
                 {
-                    if (routedEvent.LogDispatchMessages)
+                    if (routedEvent.LogDispatchMessages && subscriber.LogDispatchMessages)
                     {
                         if (logger.Reference != null)
                         {
@@ -235,7 +236,7 @@ namespace nCrunch.Common
                     return coreThreadMessageDispatcher.Reference;
 
                 default:
-                    throw new ApplicationException("Unknown EventSubscriptionThread " + eventSubscriptionThread);
+                    return getMessageDispatcherForOtherThread(eventSubscriptionThread);
             }
         }
 
@@ -244,6 +245,7 @@ namespace nCrunch.Common
             public Delegate EventHandler;
             public EventSubscriptionThread Thread;
             public int Priority;
+            public bool LogDispatchMessages = true;
         }
     }
 }

@@ -1,11 +1,46 @@
-namespace nCrunch.Common
+namespace nCrunch.Common.EventPiping
 {
     /// <summary>
-    /// Chooses whether a routed event handler runs on the core thread or the UI thread.
+    /// Chooses the thread a routed event handler runs on. The names callers use for the same
+    /// thread are aliases of one value.
     /// </summary>
     public enum EventSubscriptionThread
     {
         CoreThread = 0,
         UIThread = 1,
+        /// <summary>
+        /// Runs the handler on the publishing thread, before Publish returns.
+        /// </summary>
+        Current = 2,
+        ThreadPool = 3,
+        /// <summary>
+        /// The express dispatcher, which is not held up by work queued on the core thread.
+        /// </summary>
+        ExpressWorker = 4,
+
+        Core = CoreThread,
+        Background = CoreThread,
+        ClientEngine = CoreThread,
+
+        UI = UIThread,
+        Main = UIThread,
+        MainThread = UIThread,
+        VSMain = UIThread,
+        Window = UIThread,
+        Foreground = UIThread,
+        UIAsSoonAsPossible = UIThread,
+
+        CurrentThread = Current,
+        Calling = Current,
+        MyThread = Current,
+        Self = Current,
+        Any = Current,
+        AnyThread = Current,
+        None = Current,
+        Global = Current,
+        EventPipingWorkerThread = Current,
+        SharedEventWorker = Current,
+        PostedEventWorker = Current,
+        RoutedEventThread = Current
     }
 }

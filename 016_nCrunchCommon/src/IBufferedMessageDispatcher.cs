@@ -1,4 +1,5 @@
 using System;
+using nCrunch.Common.EventPiping;
 
 namespace nCrunch.Common
 {

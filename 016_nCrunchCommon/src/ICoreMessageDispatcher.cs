@@ -1,4 +1,5 @@
 using System;
+using nCrunch.Common.EventPiping;
 
 namespace nCrunch.Common
 {
@@ -10,5 +11,6 @@ namespace nCrunch.Common
         /// </summary>
         bool CheckMessagesExist(Func<RoutedEvent, bool> filter = null);
         bool DispatcherIsActive { get; }
+        IDispatcherLoadTracker LoadTracker { get; }
     }
 }

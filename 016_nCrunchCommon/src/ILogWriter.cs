@@ -1,3 +1,5 @@
+using nCrunch.Common.Logging;
+
 namespace nCrunch.Common
 {
     public interface ILogWriter

@@ -1,4 +1,4 @@
-namespace nCrunch.Common
+namespace nCrunch.Common.Logging
 {
     public interface ILogger
     {

@@ -1,4 +1,4 @@
-namespace nCrunch.Common
+namespace nCrunch.Common.Logging
 {
     public enum LogVerbosity
     {
@@ -8,6 +8,38 @@ namespace nCrunch.Common
         /// Values rise with importance, from Detailed at zero to Summary at three.
         /// </summary>
         High = 2,
-        Summary = 3
+        Summary = 3,
+        /// <summary>
+        /// As a configured verbosity, lets no line through.
+        /// </summary>
+        None = 4,
+
+        // Other names callers use for the same levels.
+        Trace = Detailed,
+        Debug = Detailed,
+        Diagnostic = Detailed,
+        Diagnostics = Detailed,
+        Verbose = Detailed,
+        Low = Detailed,
+        TestLocationTracking = Detailed,
+        Everything = Detailed,
+        Spam = Detailed,
+        Traffic = Detailed,
+        Advanced = Detailed,
+        Base = Detailed,
+        Normal = Medium,
+        Info = Medium,
+        Information = Medium,
+        Standard = Medium,
+        Common = Medium,
+        Minimal = Medium,
+        Warning = High,
+        Error = High,
+        Errors = High,
+        WarningVerbose = High,
+        DetailedError = High,
+        Quiet = Summary,
+        Public = Summary,
+        Silent = None
     }
 }

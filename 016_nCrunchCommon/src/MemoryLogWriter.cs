@@ -1,4 +1,5 @@
 using System.Text;
+using nCrunch.Common.Logging;
 
 namespace nCrunch.Common {
    /// <summary>

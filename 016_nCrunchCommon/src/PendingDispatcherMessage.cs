@@ -1,6 +1,6 @@
 using System;
 
-namespace nCrunch.Common {
+namespace nCrunch.Common.EventPiping {
    /// <summary>
    /// Holds a delegate and its event so it can be invoked later with the event as its only
    /// argument.

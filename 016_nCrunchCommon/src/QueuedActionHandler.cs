@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using nCrunch.Common.EventPiping;
 
 namespace nCrunch.Common {
    public class QueuedActionHandler {

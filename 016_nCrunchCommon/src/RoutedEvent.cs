@@ -1,7 +1,7 @@
 using System;
 
-namespace nCrunch.Common {
-   public abstract class RoutedEvent {
+namespace nCrunch.Common.EventPiping {
+   public abstract partial class RoutedEvent {
       /// <summary>
       /// Set to true by the initializer only; deserialization skips initializers, so a deserialized
       /// event has false here.

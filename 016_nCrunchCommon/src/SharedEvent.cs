@@ -1,6 +1,6 @@
 using System;
 
-namespace nCrunch.Common {
+namespace nCrunch.Common.EventPiping {
    public abstract class SharedEvent : RoutedEvent {
       [NonSerialized]
       private bool isRepublished;

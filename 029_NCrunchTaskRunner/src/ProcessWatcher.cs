@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using nCrunch.Common;
 
-namespace NCrunch.TaskRunner
+namespace nCrunch.Common
 {
     public class ProcessWatcher : IDisposable
     {

@@ -16,7 +16,33 @@ namespace nCrunch.Common
 		VS2022 = 17,
         VS2026 = 18,
         RIDER = 100,
-		NotApplicable = 9999
+		NotApplicable = 9999,
+
+		// Other names callers use for the same versions.
+		VisualStudio_2010 = VS2010,
+		VisualStudio_2011 = VS2012,
+		VisualStudio_2012 = VS2012,
+		Visual_Studio_2012 = VS2012,
+		VisualStudio2012 = VS2012,
+		Visual_Studio_2013 = VS2013,
+		VisualStudio_2014 = VS2015,
+		Visual_Studio_2015 = VS2015,
+		VisualStudio_2017 = VS2017,
+		Visual_Studio_2017 = VS2017,
+		IDE2017_3 = VS2017,
+		VisualStudio_2019 = VS2019,
+		Visual_Studio_2019 = VS2019,
+		VisualStudio2019 = VS2019,
+		VisualStudio_2022 = VS2022,
+		Visual_Studio_2022 = VS2022,
+		VisualStudio2022 = VS2022,
+		VisualStudio_2026 = VS2026,
+		VisualStudio2026_Preview = VS2026,
+		VSEarliest = VS2010,
+		VSLatest = VS2026,
+		Rider = RIDER,
+		Rider20181 = RIDER,
+		Unknown = NotApplicable
 #pragma warning restore 1591
 	}
 }

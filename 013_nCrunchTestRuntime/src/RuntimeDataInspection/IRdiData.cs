@@ -1,6 +1,6 @@
 namespace nCrunch.TestRuntime.RuntimeDataInspection
 {
-  public struct RdiFilePointer
+  public partial struct RdiFilePointer
   {
     public uint ContainerFileNumber;
     public uint IndexInFile;

@@ -13,7 +13,7 @@ namespace nCrunch.TestRuntime.RuntimeDataInspection
         /// A UTF-8 encoding of one UTF-16 char is never more than 3 bytes, so Length * 3 always
         /// fits. The buffer is per thread, so no locking is needed.
         /// </summary>
-        public static void addStringToHashAsUTF8(ref FNV64 hash, string str)
+        internal static void addStringToHashAsUTF8(ref FNV64 hash, string str)
         {
             if (str == null || str.Length == 0)
                 return;

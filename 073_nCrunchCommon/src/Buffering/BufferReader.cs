@@ -7,7 +7,7 @@ namespace nCrunch.Common.Buffering
 	/// Reads values in the exact layout BufferWriter produces: native byte order, strings as an
 	/// Int32 char count followed by UTF-16 chars.
 	/// </summary>
-	public class BufferReader : IDisposable
+	public partial class BufferReader : IDisposable
 	{
 		public BufferReader(IBufferStream stream)
 		{

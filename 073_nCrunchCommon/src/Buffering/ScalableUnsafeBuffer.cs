@@ -49,7 +49,7 @@ namespace nCrunch.Common.Buffering
 	/// <summary>
 	/// This handles writing and reading data to and from the unmanaged memory buffer
 	/// </summary>
-	public struct UnsafeBufferHandler
+	public partial struct UnsafeBufferHandler
 	{
 		public unsafe UnsafeBufferHandler(byte* buffer, int bufferSizeInBytes)
 		{

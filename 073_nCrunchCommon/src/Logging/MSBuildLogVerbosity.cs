@@ -6,6 +6,7 @@ namespace nCrunch.Common.Logging
         Minimal,
         Normal,
         Detailed,
-        Diagnostic
+        Diagnostic,
+        Off
     }
 }

@@ -1,5 +1,4 @@
 using System.Text;
-using nCrunch.Common.Utility;
 
 namespace nCrunch.Common.Logging
 {

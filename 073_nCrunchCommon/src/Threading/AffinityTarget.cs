@@ -4,6 +4,7 @@ namespace nCrunch.Common.Threading
     {
         Engine,
         Task,
-        Ide
+        Ide,
+        Secondary
     }
 }

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace nCrunch.Common.Threading
 {
-    public class SystemWideSpinLock
+    public partial class SystemWideSpinLock
     {
         private nint _lockMemoryAddress;
         private nint _contentionCounterAddress;

@@ -149,7 +149,7 @@ namespace nCrunch.Common.Serialization
         ///
         /// If no CacheTableFirstId is set, the cacheInstance parameter has no meaning.
         /// </summary>
-        public void SerializeKnownType<T>(SerializationContext context, object instance, bool cacheInstance = false, bool cacheCollectionContents = false)
+        public void SerializeKnownType<T>(SerializationContext context, T instance, bool cacheInstance = false, bool cacheCollectionContents = false)
         {
             Serialize(context, instance, typeof(T), cacheInstance, cacheCollectionContents);
         }

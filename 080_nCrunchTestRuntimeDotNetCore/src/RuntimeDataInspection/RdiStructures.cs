@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
+using nCrunch.TestRuntime.DotNetCore.RuntimeDataInspection.Records;
 // ReSharper disable InconsistentNaming
 
 namespace nCrunch.TestRuntime.DotNetCore.RuntimeDataInspection

@@ -11,7 +11,7 @@ namespace nCrunch.TestRuntime.DotNetCore.RuntimeDataInspection
 		[ThreadStatic]
 		private static byte[] _utfConversionBuffer;
 
-		public static void addStringToHashAsUTF8(ref FNV64 hash, string str)
+		internal static void addStringToHashAsUTF8(ref FNV64 hash, string str)
 		{
 			if (string.IsNullOrEmpty(str))
 			{

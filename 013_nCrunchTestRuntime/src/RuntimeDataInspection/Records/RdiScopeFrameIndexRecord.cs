@@ -54,14 +54,14 @@ namespace nCrunch.TestRuntime.RuntimeDataInspection.Records
         public uint GetRecordSize(RdiFieldLimits fieldLimits)
         {
             // The literal 1 counts the has-parent flag bit.
-            return RdiRecordHelper.BitsToBytes(
+            return RdiRecordHelper.BitsToBytes((uint) (
                 RdiRecordHelper.GetInterprocessThreadIdBitSize(InterprocessThreadId)
                 + UnsafeBitPacker.GetCompressedUIntBitSize(ScopeFrameIndex)
                 + 1
                 + (ParentScopeFrameIndex.HasValue
                        ? UnsafeBitPacker.GetCompressedUIntBitSize(ParentScopeFrameIndex.Value)
                          + RdiFilePointer.GetRecordBitSizeWithoutCompression(fieldLimits)*2
-                       : RdiFilePointer.GetRecordBitSizeWithoutCompression(fieldLimits)*3)
+                       : RdiFilePointer.GetRecordBitSizeWithoutCompression(fieldLimits)*3))
                 );
         }
 

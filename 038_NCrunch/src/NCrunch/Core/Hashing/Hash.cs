@@ -4,14 +4,14 @@ using System.Security.Cryptography;
 using nCrunch.Common.IO;
 using nCrunch.Common.Serialization;
 
-namespace nCrunch.Core.Hashing
+namespace nCrunch.Common
 {
 	/// <summary>
 	/// Equality and ordering compare the digest bytes, so two hashes of identical contents are
 	/// equal and share a hash code whatever object they came from.
 	/// </summary>
 	[Serializable]
-	public class Hash : IComparable<Hash>, ISelfSerializable
+	public partial class Hash : IComparable<Hash>
 	{
 		private readonly byte[] _hash;
 

@@ -1,6 +1,6 @@
 using nCrunch.Common.IO;
 
-namespace nCrunch.Core.Settings
+namespace nCrunch.Common.Settings
 {
     public interface ISettingChangeHandler
     {

@@ -1,6 +1,6 @@
 using System;
 
-namespace nCrunch.Core.Threading
+namespace nCrunch.Common
 {
 	public interface ITimer
 	{

@@ -10,7 +10,7 @@ namespace nCrunch.TaskRunner.Ipc.Fast
     /// never closes a null handle.
     /// </summary>
     [SecurityCritical(SecurityCriticalScope.Everything)]
-    public class MappedFileHandle : SafeHandleZeroOrMinusOneIsInvalid
+    internal class MappedFileHandle : SafeHandleZeroOrMinusOneIsInvalid
     {
         [SecurityPermission(SecurityAction.LinkDemand, UnmanagedCode = true)]
         public MappedFileHandle() : base(true) { }

@@ -4,7 +4,7 @@ using nCrunch.TestRuntime;
 namespace nCrunch.TaskRunner.Ipc.Fast
 {
     [SecurityCritical(SecurityCriticalScope.Everything)]
-    public class MappedFileViewHandle : MappedFileHandle
+    internal class MappedFileViewHandle : MappedFileHandle
     {
         /// <summary>
         /// A view must be unmapped, not closed, so this replaces the base release.

@@ -1,0 +1,44 @@
+using System.Text;
+using nCrunch.Common;
+using nCrunch.Common.IO;
+using nCrunch.Common.PerformanceTracking;
+using nCrunch.Common.Serialization;
+using Xunit;
+
+namespace nCrunch.Tests.Common
+{
+    public class SerializationTests
+    {
+        private static T RoundTrip<T>(T value)
+        {
+            var serializer = new BinarySerializer(typeof(T));
+            return serializer.Deserialize<T>(serializer.GetSerializedData(value));
+        }
+
+        [Fact]
+        public void SelfSerializingIdentitiesSurviveARoundTrip()
+        {
+            var testName = new TestName.Factory(new ComponentUniqueName(@"P\P.csproj")).CreateTestName("Ns.F", "T", null, "x64");
+
+            Assert.Equal(testName, RoundTrip(testName));
+            Assert.Equal(FilePath.FromAbsolutePath(@"C:\a\b.cs"), RoundTrip(FilePath.FromAbsolutePath(@"C:\a\b.cs")));
+            Assert.Equal(DirectoryPath.FromAbsolutePath(@"C:\a"), RoundTrip(DirectoryPath.FromAbsolutePath(@"C:\a")));
+            Assert.Equal(new Hash("content", Encoding.UTF8), RoundTrip(new Hash("content", Encoding.UTF8)));
+        }
+
+        [Fact]
+        public void PerfTrackerKeepsItsActivityTree()
+        {
+            var tracker = new PerfTracker();
+            tracker.TrackActivity("Build", () => tracker.TrackActivity("Compile", () => { }));
+            tracker.StartTrackingActivity("Run tests");
+            tracker.StopTrackingActivity("Run tests");
+
+            var copy = RoundTrip(tracker).RootActivity;
+
+            Assert.Equal(new[] { "Build", "Run tests" }, copy.Children.ConvertAll(a => a.Name));
+            Assert.Equal("Compile", copy.Children[0].Children[0].Name);
+            Assert.Same(copy, copy.Children[0].Parent);
+        }
+    }
+}

@@ -2,12 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using nCrunch.Common.Containers;
+using nCrunch.Common.IO;
 
 namespace nCrunch.Common
 {
     /// <summary>
     /// The folder prefixes are read once from environment variables; framework and system folders
-    /// get exactly one trailing backslash so prefix matches stop at a folder boundary.
+    /// get exactly one trailing separator so prefix matches stop at a folder boundary.
     /// </summary>
     public static class PathHelper
     {
@@ -24,11 +25,11 @@ namespace nCrunch.Common
                 throw new Exception("The NCRUNCH_NDK environment variable must be set in order to build this assembly");
             var dotNetFrameworkPath = Environment.GetEnvironmentVariable("NCRUNCH_DOTNET_FRAMEWORK");
             if (!dotNetFrameworkPath.IsEmptyOrNull())
-                dotNetFrameworkLocation = dotNetFrameworkPath.TrimEnd('\\') + @"\";
+                dotNetFrameworkLocation = DiskPath.Combine(dotNetFrameworkPath, string.Empty);
 
             var systemDirectoryPath = Environment.GetEnvironmentVariable("NCRUNCH_SYSTEM_DIRECTORY");
             if (!systemDirectoryPath.IsEmptyOrNull())
-                systemDirectoryLocation = systemDirectoryPath.TrimEnd('\\') + @"\";
+                systemDirectoryLocation = DiskPath.Combine(systemDirectoryPath, string.Empty);
         }
 
         public static bool IsSDKReference(string filePath)
@@ -48,14 +49,15 @@ namespace nCrunch.Common
         }
 
         /// <summary>
-        /// Paths are split on backslashes only. With no common first element, such as another
+        /// Paths are split on either separator. With no common first element, such as another
         /// drive, the input comes back unchanged. Example: C:\a\b\f.txt relative to C:\a\c gives
         /// ..\b\f.txt.
         /// </summary>
         public static string MakeAbsolutePathRelative(string absolutePathToMakeRelative, string relativeToAbsoluteDir)
         {
-            var absolutePathElements = absolutePathToMakeRelative.Split('\\');
-            var relativeToAbsolutePathElements = relativeToAbsoluteDir.Split('\\');
+            var separator = DiskPath.GetSeparator(absolutePathToMakeRelative);
+            var absolutePathElements = absolutePathToMakeRelative.Split('\\', '/');
+            var relativeToAbsolutePathElements = relativeToAbsoluteDir.Split('\\', '/');
             var indexOfRelativeRoot = FindIndexOfFirstDifferentElement(absolutePathElements, relativeToAbsolutePathElements);
             if (indexOfRelativeRoot < 0)
                 return absolutePathToMakeRelative;
@@ -63,13 +65,13 @@ namespace nCrunch.Common
             var relativePath = new StringBuilder();
             // One ".." for each base element after the last shared one.
             for (int i = indexOfRelativeRoot + 1; i < relativeToAbsolutePathElements.Length; i++)
-                relativePath.Append(@"..\");
+                relativePath.Append("..").Append(separator);
 
             for (int i = indexOfRelativeRoot+1; i < absolutePathElements.Length; i++)
             {
                 relativePath.Append(absolutePathElements[i]);
                 if (i < absolutePathElements.Length - 1)
-                    relativePath.Append('\\');
+                    relativePath.Append(separator);
             }
 
             return relativePath.ToString();
@@ -100,8 +102,8 @@ namespace nCrunch.Common
         /// </summary>
         public static string MakeRelativePathAbsolute(string relativePath, string relativeToAbsoluteDir)
         {
-            var segments = relativePath.Split('\\');
-            var expandedPathSegments = new List<string>(relativeToAbsoluteDir.Split('\\'));
+            var segments = relativePath.Split('\\', '/');
+            var expandedPathSegments = new List<string>(relativeToAbsoluteDir.Split('\\', '/'));
             for (int i = 0; i < segments.Length; i++)
             {
                 string segment = segments[i];
@@ -111,7 +113,7 @@ namespace nCrunch.Common
                     expandedPathSegments.Add(segment);
             }
 
-            return expandedPathSegments.JoinAsStrings(@"\");
+            return expandedPathSegments.JoinAsStrings(DiskPath.GetSeparator(relativeToAbsoluteDir).ToString());
         }
     }
 }

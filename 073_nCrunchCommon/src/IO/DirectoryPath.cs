@@ -79,7 +79,7 @@ namespace nCrunch.Common.IO
 
         public static DirectoryPath FromDirectory(DirectoryPath parentDirectory, string directoryName)
         {
-            return new DirectoryPath(parentDirectory.AbsolutePath + "\\" + directoryName);
+            return new DirectoryPath(Combine(parentDirectory.AbsolutePath, directoryName));
         }
 
         /// <summary>
@@ -93,7 +93,7 @@ namespace nCrunch.Common.IO
         public static bool IsValidAbsolutePath(string path)
         {
             return path != null && ((path.Length >= 2 && path[1] == ':' && char.IsLetter(path[0]) && (path.Length == 2 || path[2] == '\\' || path[2] == '/')) ||
-                                    path.StartsWith("\\\\") || path.StartsWith("//"));
+                                    path.StartsWith("\\\\") || path.StartsWith("/"));
         }
 
         /// <summary>
@@ -151,7 +151,7 @@ namespace nCrunch.Common.IO
                 if (segments.Length <= 1)
                     return null;
 
-                var separatorIndex = _path.LastIndexOfAny(new[] { '\\', '/' });
+                var separatorIndex = Math.Max(_path.LastIndexOfAny(_separators), 1);
                 return new DirectoryPath(_path.Substring(0, separatorIndex), true);
             }
         }
@@ -287,10 +287,10 @@ namespace nCrunch.Common.IO
                 return FromAbsolutePath(absoluteExpression).GetAllFiles();
             }
 
-            var fixedPartEnd = absoluteExpression.LastIndexOf('\\', wildcardIndex);
+            var fixedPartEnd = absoluteExpression.LastIndexOfAny(_separators, wildcardIndex);
             var searchRoot = FromAbsolutePath(absoluteExpression.Substring(0, fixedPartEnd));
-            var searchesSubdirectories = absoluteExpression.IndexOf('\\', wildcardIndex) >= 0 || absoluteExpression.Contains("**");
-            var regex = createExpressionRegex(absoluteExpression);
+            var searchesSubdirectories = absoluteExpression.IndexOfAny(_separators, wildcardIndex) >= 0 || absoluteExpression.Contains("**");
+            var regex = createExpressionRegex(expression);
 
             return searchRoot.GetFiles("*", searchesSubdirectories ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly)
                 .Where(f => regex.IsMatch(f.AbsolutePath.Replace('/', '\\')))
@@ -300,7 +300,7 @@ namespace nCrunch.Common.IO
         private System.Text.RegularExpressions.Regex createExpressionRegex(string expression)
         {
             var absoluteExpression = CombineAndNormalise(_path, replaceEnvironmentVariables(expression));
-            var pattern = System.Text.RegularExpressions.Regex.Escape(absoluteExpression)
+            var pattern = System.Text.RegularExpressions.Regex.Escape(absoluteExpression.Replace('/', '\\'))
                 .Replace("\\*\\*", "\u0001")
                 .Replace("\\*", "[^\\\\]*")
                 .Replace("\\?", "[^\\\\]")

@@ -29,9 +29,9 @@ namespace nCrunch.Common.IO
 	    public DirectoryTreeWatcher(DirectoryPath pathToWatch)
 	    {
 	        _pathToWatch = pathToWatch;
-            // Depth is the count of backslashes, used only to order children on dispose so
+            // Depth is the count of separators, used only to order children on dispose so
             // shallower paths get a watcher first and cover deeper ones.
-            _depth = pathToWatch.AbsolutePath.Count(c => c == '\\');
+            _depth = pathToWatch.AbsolutePath.Count(c => c == '\\' || c == '/');
 	    }
 
         public void Dispose()

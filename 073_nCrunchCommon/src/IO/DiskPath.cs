@@ -15,7 +15,7 @@ namespace nCrunch.Common.IO
     [Serializable]
     public abstract partial class DiskPath : IDisposable, IComparable<DiskPath>, IComparable
     {
-        private static readonly char[] _separators = { '\\', '/' };
+        protected static readonly char[] _separators = { '\\', '/' };
 
         protected string _path;
 
@@ -80,7 +80,7 @@ namespace nCrunch.Common.IO
             var common = countCommonSegments(segments, directorySegments);
 
             var relativeSegments = Enumerable.Repeat("..", directorySegments.Length - common).Concat(segments.Skip(common));
-            return string.Join("\\", relativeSegments.ToArray());
+            return string.Join(GetSeparator(_path).ToString(), relativeSegments.ToArray());
         }
 
         /// <summary>
@@ -176,8 +176,29 @@ namespace nCrunch.Common.IO
         }
 
         /// <summary>
-        /// Splits a path into its segments; a UNC path's server and share form its first segment so
-        /// that every path starts with its root.
+        /// '/' for a path from the Unix root, so native paths stay native; '\\' otherwise.
+        /// </summary>
+        internal static char GetSeparator(string path)
+        {
+            return isUnixRooted(path) ? '/' : '\\';
+        }
+
+        /// <summary>
+        /// Appends a name to a directory path with the separator that path uses.
+        /// </summary>
+        internal static string Combine(string directoryPath, string name)
+        {
+            return directoryPath.TrimEnd(_separators) + GetSeparator(directoryPath) + name;
+        }
+
+        private static bool isUnixRooted(string path)
+        {
+            return path.StartsWith("/") && !path.StartsWith("//");
+        }
+
+        /// <summary>
+        /// Splits a path into its segments; a UNC path's server and share form its first segment, a
+        /// Unix path's root "/", so that every path starts with its root.
         /// </summary>
         internal static string[] GetSegments(string path)
         {
@@ -185,6 +206,9 @@ namespace nCrunch.Common.IO
 
             if ((path.StartsWith("\\\\") || path.StartsWith("//")) && segments.Length >= 2)
                 return new[] { "\\\\" + segments[0] + "\\" + segments[1] }.Concat(segments.Skip(2)).ToArray();
+
+            if (isUnixRooted(path))
+                return new[] { "/" }.Concat(segments).ToArray();
 
             return segments;
         }
@@ -212,11 +236,10 @@ namespace nCrunch.Common.IO
                     result.Add(segment);
             }
 
-            var joined = string.Join("\\", result.ToArray());
-            if (absolutePath.StartsWith("/") && !absolutePath.StartsWith("//"))
-                return "/" + joined.Replace('\\', '/');
+            if (isUnixRooted(absolutePath))
+                return "/" + string.Join("/", result.Skip(1).ToArray());
 
-            return joined;
+            return string.Join("\\", result.ToArray());
         }
 
         private static int countCommonSegments(string[] segments, string[] otherSegments)

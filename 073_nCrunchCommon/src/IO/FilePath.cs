@@ -12,7 +12,7 @@ namespace nCrunch.Common.IO
 {
     /// <summary>
     /// Wraps an absolute path that the constructor has checked to be either a drive path such as
-    /// C:\X or a UNC path starting with two slashes.
+    /// C:\X, a UNC path starting with two slashes or a path from the Unix root such as /x.
     /// </summary>
     [Serializable]
     public class FilePath : DiskPath, ISelfSerializable
@@ -91,9 +91,9 @@ namespace nCrunch.Common.IO
 
         public static FilePath FromDirectory(DirectoryPath directory, string fullFileName)
         {
-            // The name is joined with a backslash and nothing checks it, so a name that already
+            // The name is joined with a separator and nothing checks it, so a name that already
             // contains separators ends up in the path unchanged.
-            return new FilePath(directory.AbsolutePath + "\\" + fullFileName);
+            return new FilePath(Combine(directory.AbsolutePath, fullFileName));
         }
 
         private FilePath(string absoluteFilePath, bool isAbsoluteFilePathChecked = false) : base(absoluteFilePath, isAbsoluteFilePathChecked)
@@ -115,7 +115,7 @@ namespace nCrunch.Common.IO
         private static bool isValidLocalDrivePath(string absoluteFilePath)
         {
             // Minimum drive path length is C:\X 
-            return absoluteFilePath.Length >= 4 && absoluteFilePath[1] == ':' && (absoluteFilePath[2] == '\\' || absoluteFilePath[2] == '/');
+            return (absoluteFilePath.Length >= 4 && absoluteFilePath[1] == ':' && (absoluteFilePath[2] == '\\' || absoluteFilePath[2] == '/')) || absoluteFilePath.StartsWith("/");
         }
 
         private static bool isValidUNCDrivePath(string absoluteFilePath)
@@ -134,9 +134,8 @@ namespace nCrunch.Common.IO
         {
             get
             {
-                // Only '\\' counts as a separator here, so a path written with '/' separators and
-                // no backslash gives -1 and Substring throws.
-                var separatorIndex = _path.LastIndexOf('\\');
+                // Either separator counts; a file at the Unix root keeps "/" as its directory.
+                var separatorIndex = Math.Max(_path.LastIndexOfAny(_separators), 1);
                 return DirectoryPath.FromAbsolutePath(_path.Substring(0, separatorIndex));
             }
         }
@@ -199,22 +198,22 @@ namespace nCrunch.Common.IO
 
         private int getExtensionPeriodIndex()
         {
-            var separatorIndex = _path.LastIndexOf('\\');
-            // The search runs backwards and stops at the last backslash, so a period in a folder
+            var separatorIndex = _path.LastIndexOfAny(_separators);
+            // The search runs backwards and stops at the last separator, so a period in a folder
             // name is ignored: C:\a.b\c gives -1.
             return _path.LastIndexOf('.', _path.Length - 1, _path.Length - separatorIndex);
         }
 
         public string GetFileName()
         {
-            var separatorIndex = _path.LastIndexOf('\\');
+            var separatorIndex = _path.LastIndexOfAny(_separators);
             return _path.Substring(separatorIndex + 1, _path.Length - separatorIndex - 1);
         }
 
         public string GetExtensionlessFileName()
         {
             var withoutExtension = RemoveExtension().AbsolutePath;
-            var separatorIndex = withoutExtension.LastIndexOf('\\');
+            var separatorIndex = withoutExtension.LastIndexOfAny(_separators);
             return withoutExtension.Substring(separatorIndex + 1, withoutExtension.Length - separatorIndex - 1);
         }
 
@@ -247,7 +246,7 @@ namespace nCrunch.Common.IO
 
         public FilePath ChangeDirectory(DirectoryPath newDirectory)
         {
-            return FromAbsolutePath(newDirectory.AbsolutePath + "\\" + GetFileName());
+            return FromAbsolutePath(Combine(newDirectory.AbsolutePath, GetFileName()));
         }
 
         public FilePath CopyTo(FilePath destinationPath, bool waitForLock = false)

@@ -10,6 +10,9 @@ namespace nCrunch.Tests.Common
         [InlineData(@"C:\sln\proj\a.csproj", @"C:\sln", @"proj\a.csproj")]
         [InlineData(@"C:\sln\proj\a.csproj", @"c:\SLN\other", @"..\proj\a.csproj")]
         [InlineData(@"C:\sln\proj\a.csproj", @"D:\sln", @"C:\sln\proj\a.csproj")]
+        [InlineData("/a/b/c.txt", "/a", "b/c.txt")]
+        [InlineData(@"/a/b\c.txt", "/A/x/", "../b/c.txt")]
+        [InlineData("/a/b/c.txt", @"C:\a", "/a/b/c.txt")]
         public void MakeRelativeToClimbsAndFallsBackToAbsoluteOnAnotherRoot(string file, string directory, string expected)
         {
             Assert.Equal(expected, FilePath.FromAbsolutePath(file).MakeRelativeTo(DirectoryPath.FromAbsolutePath(directory)));
@@ -19,6 +22,8 @@ namespace nCrunch.Tests.Common
         [InlineData(@"C:\a\b\c.txt", @"C:\A", true)]
         [InlineData(@"C:\ab\c.txt", @"C:\a", false)]
         [InlineData(@"D:\a\c.txt", @"C:\a", false)]
+        [InlineData("/a/b/c.txt", "/", true)]
+        [InlineData("/ab/c.txt", "/a", false)]
         public void FileIsContainedOnlyBelowTheDirectory(string file, string directory, bool expected)
         {
             Assert.Equal(expected, FilePath.FromAbsolutePath(file).IsContainedInDirectory(DirectoryPath.FromAbsolutePath(directory)));
@@ -36,23 +41,32 @@ namespace nCrunch.Tests.Common
             Assert.Equal(@"C:\", FilePath.FromAbsolutePath(@"c:\x\y.cs").Root);
         }
 
-        [Fact]
-        public void RelativePathsAreResolvedAgainstTheirBase()
+        [Theory]
+        [InlineData(@"C:\x\a", @"C:\x\b", @"C:\x\a\lib\z.dll", @"C:\")]
+        [InlineData("/x/a", "/x/b", "/x/a/lib/z.dll", "/")]
+        public void RelativePathsAreResolvedAgainstTheirBase(string directory, string expectedSibling, string expectedFile, string root)
         {
-            var baseDirectory = DirectoryPath.FromAbsolutePath(@"C:\x\a");
+            var baseDirectory = DirectoryPath.FromAbsolutePath(directory);
+            var file = baseDirectory.GetFile(@".\lib\z.dll");
 
-            Assert.Equal(@"C:\x\b", DirectoryPath.FromRelativePath(@"..\b", baseDirectory).AbsolutePath);
-            Assert.Equal(@"C:\x\a\lib\z.dll", baseDirectory.GetFile(@".\lib\z.dll").AbsolutePath);
-            Assert.Equal(@"C:\x\a", FilePath.FromAbsolutePath(@"C:\x\a\f.txt").Directory.AbsolutePath);
-            Assert.Null(DirectoryPath.FromAbsolutePath(@"C:\").Directory);
+            Assert.Equal(expectedSibling, DirectoryPath.FromRelativePath(@"..\b", baseDirectory).AbsolutePath);
+            Assert.Equal(expectedFile, file.AbsolutePath);
+            Assert.Equal(expectedFile, FilePath.FromDirectory(file.Directory, file.GetFileName()).AbsolutePath);
+            Assert.Equal(directory, FilePath.FromAbsolutePath(directory + @"\f.txt").Directory.AbsolutePath);
+            Assert.Equal(root, file.Root);
+            Assert.Equal(root.TrimEnd('\\'), DirectoryPath.FromAbsolutePath(root + "x").Directory.AbsolutePath);
+            Assert.Null(DirectoryPath.FromAbsolutePath(root).Directory);
         }
 
-        [Fact]
-        public void RebaseKeepsThePositionBelowTheBase()
+        [Theory]
+        [InlineData(@"C:\src\p\a.cs", @"C:\src", @"D:\ws", @"D:\ws\p\a.cs")]
+        [InlineData("/a/b/c.txt", "/a", "/w", "/w/b/c.txt")]
+        public void RebaseKeepsThePositionBelowTheBase(string file, string originalBase, string newBase, string expected)
         {
-            var rebased = FilePath.FromAbsolutePath(@"C:\src\p\a.cs").Rebase(DirectoryPath.FromAbsolutePath(@"C:\src"), DirectoryPath.FromAbsolutePath(@"D:\ws"));
+            var rebased = FilePath.FromAbsolutePath(file).Rebase(DirectoryPath.FromAbsolutePath(originalBase), DirectoryPath.FromAbsolutePath(newBase));
 
-            Assert.Equal(@"D:\ws\p\a.cs", rebased.AbsolutePath);
+            Assert.Equal(expected, rebased.AbsolutePath);
+            Assert.Equal(file, rebased.Rebase(DirectoryPath.FromAbsolutePath(newBase), DirectoryPath.FromAbsolutePath(originalBase)).AbsolutePath);
         }
 
         [Fact]

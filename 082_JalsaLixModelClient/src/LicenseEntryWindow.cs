@@ -1,7 +1,6 @@
 namespace JalsaLix.Model.Client;
 
 using nCrunch.Common;
-using nCrunch.Core;
 using JalsaLix.Model.Client.Properties;
 using JalsaLix.Model.Client.RegistrationStorageSystems;
 

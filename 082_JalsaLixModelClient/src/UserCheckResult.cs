@@ -8,7 +8,7 @@ namespace JalsaLix.Model.Client
     /// </summary>
     public class UserCheckResult
     {
-        public UserCheckResult(bool isValid, bool isImportantMessage, string message, DateTime? licenseIssueDate)
+        public UserCheckResult(bool isValid, bool isImportantMessage, string message, DateTime? licenseIssueDate = null)
         {
             IsValid = isValid;
             Message = message;

@@ -6,7 +6,6 @@ namespace JalsaLix.Model.Client
 	using nCrunch.Common;
 	using nCrunch.Common.EventPiping;
 	using nCrunch.Common.IO;
-	using nCrunch.Core.Threading;
 	using JalsaLix.Model.Client.RegistrationStorageSystems;
 
   [Obfuscation(Feature = "virtualization", Exclude = false)]
@@ -294,7 +293,7 @@ namespace JalsaLix.Model.Client
 						EventRouter.Publish(new LicenseTokenRevokedEvent("The license you have been using has been removed from the license server"));
 					}
 				}
-			}, false, false);
+			}, false);
 		}
 
 		private void updateLicenseTokenExpiryDate(DateTime newTokenExpiryDate)

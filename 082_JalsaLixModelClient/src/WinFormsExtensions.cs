@@ -3,7 +3,7 @@ namespace JalsaLix.Model.Client;
 using System;
 using System.Windows.Forms;
 
-using nCrunch.Core.Threading;
+using nCrunch.Common;
 
 public static class WinformsExtensions
 {

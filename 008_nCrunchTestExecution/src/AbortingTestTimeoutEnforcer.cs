@@ -6,7 +6,7 @@ namespace nCrunch.TestExecution
 {
     public class AbortingTestTimeoutEnforcer : ITestTimeoutEnforcer
     {
-        public void EnforceTimeout(Thread testExecutionThread, ExecutingTest test)
+        public void EnforceTimeout(Thread testExecutionThread, ExecutingTest test, TestTaskOutput output, TestExecutionMonitor executionMonitor)
         {
             // Log before aborting, so the thread id is recorded while the thread is still running.
             ServiceLocator.Get<ILogger>().LogLine("!!! Test timeout terminating thread!!! Thread ID: " + testExecutionThread.ManagedThreadId);

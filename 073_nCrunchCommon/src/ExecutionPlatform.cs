@@ -77,14 +77,14 @@ namespace nCrunch.Common
 			return type.IsGenericParameter ? type.DeclaringMethod : null;
 		}
 
-		public static object[] GetCustomAttributes(MemberInfo member, bool inherit = true)
+		public static Attribute[] GetCustomAttributes(MemberInfo member, bool inherit = true)
 		{
-			return member.GetCustomAttributes(inherit);
+			return Attribute.GetCustomAttributes(member, inherit);
 		}
 
-		public static object[] GetCustomAttributes(Assembly assembly, bool inherit = true)
+		public static Attribute[] GetCustomAttributes(Assembly assembly, bool inherit = true)
 		{
-			return assembly.GetCustomAttributes(inherit);
+			return Attribute.GetCustomAttributes(assembly, inherit);
 		}
 
 		public static MethodInfo GetMethod(Delegate d)

@@ -19,7 +19,7 @@ namespace nCrunch.TestExecution
 	public class ClassMethodDescription
 	{
 		public ClassMethodDescription(MemberId snapshotComponentMemberId, int lineNumber, ulong methodImpactHash, ulong declaringClassId, TransientClassMethodIdentifier methodIdentifier,
-			bool isVirtualMethodRepresentingClass, bool isInherited, bool hasGeneratedName, bool isOverridingMethod, bool isConstructor)
+			bool isVirtualMethodRepresentingClass = false, bool isInherited = false, bool hasGeneratedName = false, bool isOverridingMethod = false, bool isConstructor = false)
 		{
 			ClassMethodHash = methodImpactHash;
 			FirstLineOfMethod = new MemberLine(snapshotComponentMemberId, lineNumber);

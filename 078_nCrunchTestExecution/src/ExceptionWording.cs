@@ -23,16 +23,16 @@ namespace nCrunch.TestExecution
         public void Serialize(SerializationContext context)
         {
             context.Writer.Write(_atString);
-            context.Serializer.SerializeKnownType<string>(context, _inString, allowNull: true);
-            context.Serializer.SerializeKnownType<string>(context, _lineString, allowNull: true);
+            context.Serializer.SerializeKnownType<string>(context, _inString);
+            context.Serializer.SerializeKnownType<string>(context, _lineString);
             context.Writer.Write(_lineSuffix);
         }
 
         public void Deserialize(DeserializationContext context)
         {
             _atString = context.Reader.ReadString();
-            _inString = context.Serializer.DeserializeKnownType<string>(context, allowNull: true);
-            _lineString = context.Serializer.DeserializeKnownType<string>(context, allowNull: true);
+            _inString = context.Serializer.DeserializeKnownType<string>(context);
+            _lineString = context.Serializer.DeserializeKnownType<string>(context);
             _lineSuffix = context.Reader.ReadString();
         }
 

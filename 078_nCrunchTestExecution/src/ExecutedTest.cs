@@ -21,7 +21,18 @@ namespace nCrunch.TestExecution
             NotRun = 0,
             Pass = 1,
             Fail = 2,
-            Aborted = 3
+            Aborted = 3,
+            Inconclusive = 4,
+
+            // The names other parts use for the same results. A test keeps NotRun (Unknown) until
+            // its framework reports on it, and is run again by a restarted runner while it does.
+            Unknown = NotRun,
+            NotPerformed = NotRun,
+            Ignored = NotRun,
+            Passed = Pass,
+            Failed = Fail,
+            TestFailed = Fail,
+            Abort = Aborted
         }
 
         public ExecutionResult Result { get; set; }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using nCrunch.Common.Serialization;
-using nCrunch.TestExecution.RuntimeAccess;
 using nCrunch.TestRuntime.DotNetCore.RuntimeDataInspection;
 
 namespace nCrunch.TestExecution

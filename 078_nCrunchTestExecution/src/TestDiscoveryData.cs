@@ -230,7 +230,10 @@ namespace nCrunch.TestExecution
         {
             Identical,
             CriticalDataDifferent,
-            FrameworkMetadataDifferent
+            FrameworkMetadataDifferent,
+
+            NoChanges = Identical,
+            DataChangedCritically = CriticalDataDifferent
         }
     }
 }

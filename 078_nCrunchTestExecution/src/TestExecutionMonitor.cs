@@ -7,7 +7,6 @@ using System.Threading;
 using nCrunch.Common;
 using nCrunch.Common.Ipc;
 using nCrunch.Common.Logging;
-using nCrunch.TestExecution.FileDependencies;
 using nCrunch.TestExecution.TimeoutEnforcement;
 using nCrunch.TestRuntime.DotNetCore.RuntimeDataInspection;
 
@@ -35,7 +34,7 @@ namespace nCrunch.TestExecution
 
         public Func<TestName, int> DefaultTimeoutResolutionFunc { get; }
 
-        public TestExecutionMonitor(TestEnvironmentConfig environmentConfig, IList<PendingTest> testsToRun, TestTaskOutput output, ITestTimeoutResolver timeoutResolver, IAbortTimeoutEnforcementAction customTimeoutEnforcementAction, IIpcMessageProcessor ipcMessageProcessor, Func<TestName, int> defaultTimeoutResolutionFunc)
+        public TestExecutionMonitor(TestEnvironmentConfig environmentConfig, IList<PendingTest> testsToRun, TestTaskOutput output, ITestTimeoutResolver timeoutResolver, IAbortTimeoutEnforcementAction abortTimeoutEnforcementAction, IIpcMessageProcessor ipcMessageProcessor, Func<TestName, int> defaultTimeoutResolutionFunc)
         {
             if (environmentConfig == null)
                 throw new ArgumentNullException(nameof(environmentConfig));
@@ -47,7 +46,7 @@ namespace nCrunch.TestExecution
             TestsToRun = testsToRun;
             TimeoutResolver = timeoutResolver;
 
-            _timeoutEnforcer = new TerminatingTimeoutEnforcer(this, ipcMessageProcessor, forceEvenIfForkedExecution: false);
+            _timeoutEnforcer = new TerminatingTimeoutEnforcer(this, ipcMessageProcessor, usePassiveLock: false);
         }
 
         public HashSet<ExecutingTest> TestsUnderExecution { get; } = new HashSet<ExecutingTest>();

@@ -13,7 +13,7 @@ namespace nCrunch.TestExecution
         {
         }
 
-        public TestFrameworkAssemblyName(string name, Version startVersionInclusive, Version endVersionExclusive)
+        public TestFrameworkAssemblyName(string name, Version startVersionInclusive = null, Version endVersionExclusive = null)
         {
             Name = name;
             StartVersionInclusive = startVersionInclusive;

@@ -1,4 +1,4 @@
-using nCrunch.Reflection;
+using nCrunch.TestExecution.Reflection;
 
 namespace nCrunch.TestExecution.Frameworks
 {

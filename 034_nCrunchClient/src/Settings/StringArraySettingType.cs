@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Linq;
 
-namespace nCrunch.Client.Settings
+namespace nCrunch.Common
 {
     /// <summary>
     /// Wraps a setting that holds a list of strings, turning each element into text on
@@ -10,17 +10,21 @@ namespace nCrunch.Client.Settings
     /// </summary>
     public abstract class StringArraySettingType : IEnumerable
     {
-        private readonly string[] _Values;
+        protected string[] _values;
+
+        protected StringArraySettingType()
+        {
+        }
 
         public StringArraySettingType(object[] values)
         {
             // A null array or any null element throws here.
-            _Values = values.Select(x => x.ToString()).ToArray();
+            _values = values.Select(x => x.ToString()).ToArray();
         }
 
         public string[] Values
         {
-            get { return _Values; }
+            get { return _values; }
         }
 
         /// <summary>

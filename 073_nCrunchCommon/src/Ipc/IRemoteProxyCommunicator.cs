@@ -5,6 +5,6 @@ namespace nCrunch.Common.Ipc
         /// <summary>
         /// Calls go by method name with boxed arguments; callers cast the returned object.
         /// </summary>
-        object Invoke(string methodName, object[] args);
+        object Invoke(string methodName, params object[] args);
     }
 }

@@ -12,7 +12,7 @@ namespace nCrunch.TestExecution.Reflection
     [RequiresTypeForSerialization(typeof(MethodSignature))]
     public class ClassMethodSignature : ISelfSerializable
     {
-        [CacheForSerialization(true)]
+        [CacheForSerialization]
         private string _classNameWithNamespace;
 
         [NonSerialized]

@@ -17,9 +17,9 @@ namespace nCrunch.TestExecution.Reflection
     [RequiresTypeForSerialization(typeof(String[]))]
     public class MethodSignature : ISelfSerializable
     {
-        [CacheForSerialization(true)]
+        [CacheForSerialization]
         private string _memberName;
-        [CacheForSerialization(true)]
+        [CacheForSerialization]
         private string[] _parameterTypeNames;
 
         [NonSerialized]

@@ -41,7 +41,7 @@ namespace nCrunch.TestExecution.TimeoutEnforcement
                 Logger.LogLine("Enforcing timeout of " + interval + " with " + GetType().Name);
                 // The test itself is the timer state, so the callback can tell a stale expiry from
                 // one for the current test.
-                _timer = new Timer(testTimedOut, currentlyExecutingTest, interval, Timeout.Infinite);
+                _timer = new Timer(testTimedOut, currentlyExecutingTest, interval, System.Threading.Timeout.Infinite);
             }
         }
 

@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using _Mono.Cecil;
+using Mono.Cecil;
 using nCrunch.Common;
 namespace nCrunch.Reflection
 {

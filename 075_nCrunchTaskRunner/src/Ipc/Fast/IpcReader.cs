@@ -16,10 +16,10 @@ namespace nCrunch.TaskRunner.Ipc.Fast
 
         private IntPtr _file;
         private IntPtr _view;
-        private EventWaitHandle _dataAvailableSyncEvent;
-        private EventWaitHandle _allDataReadSyncEvent;
-        private EventWaitHandle _readerInitWaitHandle;
-        private EventWaitHandle _connectionClosedEvent;
+        private IpcEvent _dataAvailableSyncEvent;
+        private IpcEvent _allDataReadSyncEvent;
+        private IpcEvent _readerInitWaitHandle;
+        private IpcEvent _connectionClosedEvent;
         private WaitHandle[] _waitHandles;
         /// <summary>
         /// Tracks how much of the current block is still unread. It carries over between Read
@@ -60,7 +60,7 @@ namespace nCrunch.TaskRunner.Ipc.Fast
             if (timeoutInMilliseconds < -1)
                 throw new ArgumentOutOfRangeException("timeoutInMilliseconds");
 
-            var waitResult = WaitHandle.WaitAny(cancellationWaitHandle == null ?
+            var waitResult = IpcEvent.WaitAny(cancellationWaitHandle == null ?
                 new[] { _readerInitWaitHandle } :
                 new[] { cancellationWaitHandle, _readerInitWaitHandle }, timeoutInMilliseconds);
 
@@ -96,6 +96,7 @@ namespace nCrunch.TaskRunner.Ipc.Fast
                 // The data handle comes before the closed handle. When both are signalled, WaitAny
                 // returns the lower index, so data already available is still read.
                 _waitHandles = new WaitHandle[] { _dataAvailableSyncEvent, _connectionClosedEvent };
+                Win32.DeleteSharedFiles(_mapName);
             }
         }
 
@@ -138,7 +139,7 @@ namespace nCrunch.TaskRunner.Ipc.Fast
 
                     try
                     {
-                        resultIndex = WaitHandle.WaitAny(_waitHandles);
+                        resultIndex = IpcEvent.WaitAny(_waitHandles);
                     }
                     catch(ObjectDisposedException)
                     {

@@ -9,35 +9,32 @@ namespace nCrunch.TaskRunner.Ipc.Fast
     /// </summary>
     class IpcSynchronisation
     {
-        public static EventWaitHandle GetReaderInitWaitHandle(string mapName)
+        public static IpcEvent GetReaderInitWaitHandle(string mapName)
         {
             return openOrCreateEventWaitHandle("Global\\FileOpen_" + mapName, false, EventResetMode.ManualReset);
         }
 
-        public static EventWaitHandle GetDataAvailableWaitHandle(string mapName)
+        public static IpcEvent GetDataAvailableWaitHandle(string mapName)
         {
             return openOrCreateEventWaitHandle("Global\\DataAvailable_" + mapName, false, EventResetMode.ManualReset);
         }
 
-        public static EventWaitHandle GetAllDataReadWaitHandle(string mapName)
+        public static IpcEvent GetAllDataReadWaitHandle(string mapName)
         {
             // This event starts signalled, so the first write does not wait for a reader.
             return openOrCreateEventWaitHandle("Global\\AllDataRead_" + mapName, true, EventResetMode.ManualReset);
         }
 
-        public static EventWaitHandle GetConnectionClosedWaitHandle(string mapName)
+        public static IpcEvent GetConnectionClosedWaitHandle(string mapName)
         {
             return openOrCreateEventWaitHandle("Global\\ConnectionClosed_" + mapName, false, EventResetMode.ManualReset);
         }
 
-        private static EventWaitHandle openOrCreateEventWaitHandle(string name, bool initialState, EventResetMode mode)
+        private static IpcEvent openOrCreateEventWaitHandle(string name, bool initialState, EventResetMode mode)
         {
-            bool result;
-            // The created-or-opened result is ignored. When the event already exists, the initial
-            // state passed here has no effect.
-            var eventWaitHandle = new EventWaitHandle(initialState, mode, name, out result);
-
-            return eventWaitHandle;
+            // When the event already exists, the initial state passed here has no effect. Named
+            // kernel events are not shared between processes on Mono/Linux: see IpcEvent.
+            return new IpcEvent(name, initialState);
         }
     }
 }

@@ -9,10 +9,10 @@ namespace nCrunch.TaskRunner.Ipc.Fast
     {
         private IntPtr _file;
         private IntPtr _view;
-        private EventWaitHandle _dataAvailableSyncEvent;
-        private EventWaitHandle _allDataReadSyncEvent;
-        private EventWaitHandle _initWaitHandle;
-        private EventWaitHandle _connectionClosedEvent;
+        private IpcEvent _dataAvailableSyncEvent;
+        private IpcEvent _allDataReadSyncEvent;
+        private IpcEvent _initWaitHandle;
+        private IpcEvent _connectionClosedEvent;
         private WaitHandle[] _waitHandles;
         private volatile bool _writerIsActive;
         private volatile bool _isDisposed;
@@ -93,7 +93,7 @@ namespace nCrunch.TaskRunner.Ipc.Fast
                     int resultIndex;
                     try
                     {
-                        resultIndex = WaitHandle.WaitAny(_waitHandles);
+                        resultIndex = IpcEvent.WaitAny(_waitHandles);
                     }
                     catch (ObjectDisposedException)
                     {

@@ -1,7 +1,6 @@
 using System;
 using System.Reflection;
 using nCrunch.Common.Buffering;
-using nCrunch.Common.Hosting;
 using nCrunch.Common.Ipc;
 using nCrunch.Common.IO;
 using nCrunch.Common.Serialization;

@@ -23,10 +23,10 @@ namespace nCrunch.TaskRunner.Ipc.Fast
 		private System.IntPtr _file;
 		private System.IntPtr _view;
 
-		private System.Threading.EventWaitHandle _dataAvailableSyncEvent;
-		private System.Threading.EventWaitHandle _allDataReadSyncEvent;
-		private System.Threading.EventWaitHandle _readerInitWaitHandle;
-		private System.Threading.EventWaitHandle _connectionClosedEvent;
+		private IpcEvent _dataAvailableSyncEvent;
+		private IpcEvent _allDataReadSyncEvent;
+		private IpcEvent _readerInitWaitHandle;
+		private IpcEvent _connectionClosedEvent;
 
 		private System.Threading.WaitHandle[] _waitHandles;
 
@@ -94,7 +94,7 @@ namespace nCrunch.TaskRunner.Ipc.Fast
 			}
 
 			// When a cancellation handle is given, it is index 0.
-			var waitResult = System.Threading.WaitHandle.WaitAny(cancellationWaitHandle == null ? new System.Threading.WaitHandle[] { _readerInitWaitHandle } : new System.Threading.WaitHandle[] { cancellationWaitHandle, _readerInitWaitHandle }, timeoutInMilliseconds);
+			var waitResult = IpcEvent.WaitAny(cancellationWaitHandle == null ? new System.Threading.WaitHandle[] { _readerInitWaitHandle } : new System.Threading.WaitHandle[] { cancellationWaitHandle, _readerInitWaitHandle }, timeoutInMilliseconds);
 			if (waitResult == System.Threading.WaitHandle.WaitTimeout)
 			{
 				throw new System.TimeoutException("Timed out waiting for IPC endpoint " + _mapName);
@@ -134,6 +134,7 @@ namespace nCrunch.TaskRunner.Ipc.Fast
 				_allDataReadSyncEvent = IpcSynchronisation.GetAllDataReadWaitHandle(_mapName);
 
 				_waitHandles = new System.Threading.WaitHandle[] { _dataAvailableSyncEvent, _connectionClosedEvent };
+				Win32.DeleteSharedFiles(_mapName);
 			}
 			finally
 			{
@@ -204,7 +205,7 @@ namespace nCrunch.TaskRunner.Ipc.Fast
 				{
 					// Runs on every pass. Data-available is reset only when a block is used up, so
 					// leftover bytes are read on the next pass.
-					var waitResult = System.Threading.WaitHandle.WaitAny(_waitHandles);
+					var waitResult = IpcEvent.WaitAny(_waitHandles);
 					if (_waitHandles[waitResult] == _connectionClosedEvent)
 					{
 						throw new IpcConnectionClosedException();

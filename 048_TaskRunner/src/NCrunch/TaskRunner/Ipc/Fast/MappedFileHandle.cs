@@ -18,7 +18,7 @@ namespace nCrunch.TaskRunner.Ipc.Fast
 
         protected override bool ReleaseHandle()
         {
-            return NativeMapping.CloseHandle(handle);
+            return Win32.CloseHandle(handle);
         }
     }
 }

@@ -17,7 +17,7 @@ namespace nCrunch.TaskRunner.Ipc.Fast
 
         protected override bool ReleaseHandle()
         {
-            if (NativeMapping.UnmapViewOfFile(handle))
+            if (Win32.UnmapViewOfFile(handle))
             {
                 handle = IntPtr.Zero;
                 return true;

@@ -41,14 +41,31 @@ namespace nCrunch.Common.EventPiping
             coreThreadMessageDispatcher.Reset();
         }
 
-        public static void SubscribeTo<T>(Action<T> eventHandler, EventSubscriptionThread thread = EventSubscriptionThread.CoreThread, object key = null, int bufferTime = 0) where T : RoutedEvent
+        /// <summary>
+        /// Subscribers of one key run in ascending priority order. targetSettingId, subscriberKey,
+        /// filterKey and requestedForActivityId are other callers' names for the key, and the three
+        /// delays other names for the buffering time.
+        /// </summary>
+        public static void SubscribeTo<T>(Action<T> eventHandler, EventSubscriptionThread thread = EventSubscriptionThread.CoreThread, object key = null, int bufferTime = 0,
+            int priority = 0, object targetSettingId = null, object subscriberKey = null, object filterKey = null, object requestedForActivityId = null,
+            int delayMilliseconds = 0, int throttleDelayInMilliseconds = 0, int queuedEventDelayInMilliseconds = 0) where T : RoutedEvent
         {
-            instance.SubscribeToImpl(eventHandler, thread, key, bufferTime);
+            key = key ?? targetSettingId ?? subscriberKey ?? filterKey ?? requestedForActivityId;
+            bufferTime = Math.Max(Math.Max(bufferTime, delayMilliseconds), Math.Max(throttleDelayInMilliseconds, queuedEventDelayInMilliseconds));
+            instance.SubscribeToImpl(eventHandler, thread, key, bufferTime, priority);
         }
 
-        public static void UnsubscribeFrom<T>(Action<T> eventHandler, object key = null) where T : RoutedEvent
+        /// <summary>
+        /// Subscribes on the core thread to the events carrying the given key.
+        /// </summary>
+        public static void SubscribeTo<T>(Action<T> eventHandler, object key) where T : RoutedEvent
         {
-            instance.UnsubscribeFromImpl(eventHandler, key);
+            instance.SubscribeToImpl(eventHandler, EventSubscriptionThread.CoreThread, key, 0, 0);
+        }
+
+        public static void UnsubscribeFrom<T>(Action<T> eventHandler, object key = null, object targetSettingId = null) where T : RoutedEvent
+        {
+            instance.UnsubscribeFromImpl(eventHandler, key ?? targetSettingId);
         }
 
         public static void SubscribeToAll(Action<RoutedEvent> eventHandler, EventSubscriptionThread thread = EventSubscriptionThread.CoreThread)
@@ -87,7 +104,7 @@ namespace nCrunch.Common.EventPiping
             globalSubscribers.RemoveAll(subscriber => subscriber.EventHandler == eventHandler);
         }
 
-        private void SubscribeToImpl<T>(Action<T> eventHandler, EventSubscriptionThread thread, object key, int bufferTime) where T : RoutedEvent
+        private void SubscribeToImpl<T>(Action<T> eventHandler, EventSubscriptionThread thread, object key, int bufferTime, int priority) where T : RoutedEvent
         {
             if (bufferTime > 0)
             {
@@ -104,11 +121,11 @@ namespace nCrunch.Common.EventPiping
                         subscribers.Add(subscriberKey, subscriberList);
                     }
 
-                    subscriberList.Add(new Subscriber
+                    subscriberList.Insert(subscriberList.FindLastIndex(s => s.Priority <= priority) + 1, new Subscriber
                     {
                         EventHandler = eventHandler,
                         Thread = thread,
-                        Priority = bufferTime
+                        Priority = priority
                     });
                 }
             }
@@ -139,7 +156,7 @@ namespace nCrunch.Common.EventPiping
                     buffer.AppendLine(subscriberGroup.Key + " => ");
                     foreach (var subscriber in subscriberGroup.Value)
                     {
-                        buffer.AppendLine(string.Format("  {0}@{1} on {2} with delay {3}",
+                        buffer.AppendLine(string.Format("  {0}@{1} on {2} with priority {3}",
                             subscriber.EventHandler.Target == null ? "<static>" : subscriber.EventHandler.Target.GetType().FullName,
                             subscriber.EventHandler.Method.Name,
                             subscriber.Thread,

@@ -23,6 +23,7 @@ namespace nCrunch.Common.EventPiping
         ClientEngine = CoreThread,
 
         UI = UIThread,
+        UiThread = UIThread,
         Main = UIThread,
         MainThread = UIThread,
         VSMain = UIThread,

@@ -31,6 +31,7 @@ namespace nCrunch.Common.Logging
         Info = Medium,
         Information = Medium,
         Standard = Medium,
+        AllExcludingTracing = Medium,
         Common = Medium,
         Minimal = Medium,
         Warning = High,

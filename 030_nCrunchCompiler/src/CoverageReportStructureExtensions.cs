@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Text;
 using JetBrains.Annotations;
+using nCrunch.Common;
 using nCrunch.Common.Containers;
 using nCrunch.Common.IO;
 

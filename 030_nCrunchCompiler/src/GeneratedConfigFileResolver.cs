@@ -11,12 +11,12 @@ namespace nCrunch.Compiler
     {
         private static FilePath configFilePath;
 
-        public GeneratedConfigFileResolver(String configFileContent, VisualStudioVersion vsVersion)
+        public GeneratedConfigFileResolver(String configFileContent, IDEVersion vsVersion)
         {
             // The path is static, so only the first instance writes the file; later instances
             // reuse it even if they pass different content or another IDE version.
             if (configFilePath != null) return;
-            var dir = VsInstallationFinder.GetVSInstallPath(vsVersion);
+            var dir = new VsInstallationFinder().GetVSInstallPath(vsVersion);
             configFileContent = configFileContent.Replace("{MSBuildExtensions}", dir.AbsolutePath);
             // One file per IDE version, e.g. BuildServiceOverrideConfig_ followed by the version
             // name.

@@ -1,6 +1,6 @@
 using nCrunch.Common.Serialization;
 
-namespace nCrunch.Compiler
+namespace nCrunch.Compiler.CapacityAllocation
 {
     /// <summary>
     /// Describes an object which is capable of receiving some tasks to process in background.

@@ -64,6 +64,18 @@ namespace nCrunch.Compiler
         }
 
         /// <summary>
+        /// A copy made from content already read (the engine's copy, handed to the build process).
+        /// </summary>
+        public ProjectAssetsJson(string content, bool isMissing, FilePath filePathOnClient)
+        {
+            this.content = content;
+            this.isMissing = isMissing;
+            this.filePathOnClient = filePathOnClient;
+            if (!isMissing)
+                _nugetPackageDirectories = ((JObject) this.Json["packageFolders"]).Properties().Select(p => p.Name).ToList();
+        }
+
+        /// <summary>
         /// True if this project.assets.json file is missing, i.e., this nCrunch project is missing an external
         /// requirement (typically, the nuget packages have not been restored).
         /// </summary>

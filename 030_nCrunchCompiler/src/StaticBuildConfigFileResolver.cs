@@ -17,7 +17,7 @@ namespace nCrunch.Compiler
         {
             // The file is looked up beside this assembly on disk, so it must ship in the same
             // directory.
-            return AppDomainHelper.GetLocationOnDisk(GetType().Assembly, true).Directory.GetFile(buildFileName, false);
+            return GetType().Assembly.GetLocationOnDisk(true).Directory.GetFile(buildFileName, false);
         }
     }
 }

@@ -5,21 +5,20 @@ using System.Runtime.InteropServices.ComTypes;
 using nCrunch.Common;
 using nCrunch.Common.IO;
 using nCrunch.TestExecution;
-using Error = nCrunch.Common.Error;
 using FILETIME = System.Runtime.InteropServices.ComTypes.FILETIME;
 
 namespace nCrunch.Compiler
 {
   public interface IVsInstallationFinder
   {
-    DirectoryPath GetVSInstallPath(VisualStudioVersion vsVersion);
+    DirectoryPath GetVSInstallPath(IDEVersion vsVersion);
   }
 
   public partial class VsInstallationFinder : IVsInstallationFinder
   {
     private List<InstanceInfo> possibleInstances;
 
-    public DirectoryPath GetVSInstallPath(VisualStudioVersion vsVersion)
+    public DirectoryPath GetVSInstallPath(IDEVersion vsVersion)
     {
       var cachedValue = Environment.GetEnvironmentVariable("VSINSTALLDIR");
       // An empty or null setting is treated as unset. A path cached by an earlier call wins over
@@ -38,7 +37,7 @@ namespace nCrunch.Compiler
       return null;
     }
 
-    private DirectoryPath TryFindVsInstallation(VisualStudioVersion vsVersion)
+    private DirectoryPath TryFindVsInstallation(IDEVersion vsVersion)
     {
       DirectoryPath thisProcessDirectory = typeof(VsInstallationFinder).Assembly.GetLocationOnDisk(true).Directory;
       // A path more than six directories deep means the tool may sit inside an IDE install; the

@@ -1,5 +1,4 @@
 using nCrunch.Common;
-using nCrunch.Common.Eventing.Interfaces;
 using nCrunch.Common.Logging;
 using System;
 using System.Reflection;

@@ -1,6 +1,5 @@
 using nCrunch.Common;
 using nCrunch.Common.EventPiping;
-using nCrunch.Common.EventPiping.Attributes;
 using nCrunch.Common.IO;
 using nCrunch.Common.Threading;
 using System.Collections.Generic;

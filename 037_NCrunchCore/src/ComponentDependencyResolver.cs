@@ -2,7 +2,6 @@ using nCrunch.Common;
 using nCrunch.Common.Containers;
 using nCrunch.Common.IO;
 using nCrunch.Common.Logging;
-using nCrunch.Common.Test;
 using nCrunch.Core.ProjectItems;
 using System;
 using System.Collections.Generic;

@@ -17,6 +17,7 @@ using nCrunch.Core.ProjectItems;
 using nCrunch.Core.Settings;
 using nCrunch.TestExecution;
 using nCrunch.TestExecution.Frameworks;
+using ProjectAssetsJson = nCrunch.Core.BuildManagement.ProjectAssetsJson;
 
 namespace nCrunch.Core;
 

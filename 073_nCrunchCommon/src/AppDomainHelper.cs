@@ -5,7 +5,7 @@ using System.Reflection;
 
 namespace nCrunch.Common
 {
-    public static class AppDomainHelper
+    public static partial class AppDomainHelper
     {
         /// <summary>
         /// The assembly loaded in the domain whose file name is the given one, with or without its

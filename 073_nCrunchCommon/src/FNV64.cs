@@ -101,6 +101,11 @@ namespace nCrunch.Common
 				AddToHash(bytes[i]);
 		}
 
+		public void AddToHash(Hash value)
+		{
+			value.AddToHash(ref this);
+		}
+
 		public unsafe void HashMemory(byte* memory, int size)
 		{
 			for (var i = 0; i < size; i++)

@@ -26,6 +26,11 @@ namespace nCrunch.Common
 			writer.Write(_hash);
 		}
 
+		internal void AddToHash(ref FNV64 hash)
+		{
+			hash.AddToHash(_hash);
+		}
+
 		public static Hash Read(BufferReader reader)
 		{
 			return new Hash(reader, reader.ReadInt16());

@@ -18,6 +18,11 @@ namespace nCrunch.Common
         RIDER = 100,
 		NotApplicable = 9999,
 
+		// Placeholders resolved to an installed version before a build engine is chosen (BuildEngineId
+		// refuses them); they sit above 100, outside the version range.
+		VSLatest = 1000,
+		Default = 1001,
+
 		// Other names callers use for the same versions.
 		VisualStudio_2010 = VS2010,
 		VisualStudio_2011 = VS2012,
@@ -39,7 +44,7 @@ namespace nCrunch.Common
 		VisualStudio_2026 = VS2026,
 		VisualStudio2026_Preview = VS2026,
 		VSEarliest = VS2010,
-		VSLatest = VS2026,
+		CurrentVersion = VSLatest,
 		Rider = RIDER,
 		Rider20181 = RIDER,
 		Unknown = NotApplicable

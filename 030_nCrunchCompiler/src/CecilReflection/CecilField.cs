@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using nCrunch.TestExecution;
 using nCrunch.TestExecution.Reflection;
-using _Mono.Cecil;
+using Mono.Cecil;
 
 namespace nCrunch.Compiler.CecilReflection
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using _Mono.Cecil;
+using Mono.Cecil;
 using nCrunch.TestExecution.Reflection;
 using System.Linq;
 

@@ -40,7 +40,7 @@ namespace nCrunch.Compiler.Cil
 
             // Built outside the lock so slow loading does not block other callers; two callers may
             // both load the same path, and the later store wins.
-            assemblyCache = new CachedCilAssembly(assemblyFilePath, this);
+            assemblyCache = new CachedCilAssembly(assemblyFilePath, this, false);
             lock (_cachedAssemblies)
                 _cachedAssemblies[assemblyFilePath] = assemblyCache;
 

@@ -21,8 +21,8 @@ namespace nCrunch.Compiler.Cil
         /// Each path is rooted at the expanded WINDIR folder: the first holds the .NET 4 GAC, the
         /// second the older one.
         /// </summary>
-        private static readonly DirectoryPath _netAssemblyDir = DirectoryPath.FromAbsolutePath("%WINDIR%\\Microsoft.NET\\assembly");
-        private static readonly DirectoryPath _assemblyDir = DirectoryPath.FromAbsolutePath("%WINDIR%\\assembly");
+        private static readonly DirectoryPath _netAssemblyDir = getWindowsDirectory("Microsoft.NET\\assembly");
+        private static readonly DirectoryPath _assemblyDir = getWindowsDirectory("assembly");
 
         public readonly ListDictionary<string, FilePath> KnownAssemblyFilePathsByShortName;
         public readonly CilContext Context;
@@ -30,6 +30,10 @@ namespace nCrunch.Compiler.Cil
 
         [ThreadStatic]
         public static CilSession Current;
+
+        public CilSession(CilContext context) : this(context, new FilePath[0])
+        {
+        }
 
         public CilSession(CilContext context, IList<FilePath> knownAssemblyFilePaths)
         {
@@ -202,6 +206,9 @@ namespace nCrunch.Compiler.Cil
         /// </summary>
         private CilAssembly tryResolveGacAssemblyFromAssemblyDirectory(DirectoryPath assembliesDirectory, string name)
         {
+            if (assembliesDirectory == null)
+                return null;
+
             var filePath = assembliesDirectory.GetFile("GAC_MSIL\\" + name);
             if (filePath.Exists())
                 return LoadAssembly(filePath);
@@ -215,6 +222,15 @@ namespace nCrunch.Compiler.Cil
                 return LoadAssembly(filePath);
 
             return null;
+        }
+
+        /// <summary>
+        /// Null where there is no Windows folder (Mono on Linux), which leaves that GAC unsearched.
+        /// </summary>
+        private static DirectoryPath getWindowsDirectory(string relativePath)
+        {
+            var windowsDirectory = Environment.GetEnvironmentVariable("WINDIR");
+            return string.IsNullOrEmpty(windowsDirectory) ? null : DirectoryPath.FromAbsolutePath(windowsDirectory).GetDirectory(relativePath);
         }
 
         private CilAssembly resolveMsCorlib(ushort majorVersion, string fullName)

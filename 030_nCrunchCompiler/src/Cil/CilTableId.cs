@@ -52,6 +52,15 @@ namespace nCrunch.Compiler.Cil
         NestedClass = 41,
         GenericParam = 42,
         MethodSpec = 43,
-        GenericParamConstraint = 44
+        GenericParamConstraint = 44,
+
+        Document = 48,
+        MethodDebugInformation = 49,
+        LocalScope = 50,
+        LocalVariable = 51,
+        LocalConstant = 52,
+        ImportScope = 53,
+        StateMachineMethod = 54,
+        CustomDebugInformation = 55
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using nCrunch.Compiler.Cil.Tables;
+using nCrunch.Compiler.Cil.Tables.ColumnTypes;
 using nCrunch.Compiler.Cil.Utility;
 using nCrunch.Common;
 

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using nCrunch.Compiler.Cil;
 using nCrunch.TestExecution;
 
-namespace nCrunch.Compiler.NewStaticManipulation
+namespace nCrunch.Compiler.StaticManipulation
 {
     public interface IClassMethodDescriptionFinder
     {

@@ -5,8 +5,8 @@ using System.Linq;
 using nCrunch.Common.IO;
 using nCrunch.Common.Logging;
 using nCrunch.TestExecution.Reflection;
-using _Mono.Cecil;
-using _Mono.Cecil.Cil;
+using Mono.Cecil;
+using Mono.Cecil.Cil;
 
 namespace nCrunch.Compiler.OldStaticManipulation
 {

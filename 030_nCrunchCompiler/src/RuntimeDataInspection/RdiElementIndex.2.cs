@@ -12,7 +12,6 @@ namespace nCrunch.Compiler.RuntimeDataInspection
     /// for faster lookup as it's possible to limit the search to just the occurence of a reference at a particular
     /// point in an assembly's code.
     /// </summary>
-    [Serializable]
     public partial class RdiElementIndex<TElementType> where TElementType : struct
     {
         /// <summary>

@@ -10,7 +10,7 @@ namespace nCrunch.Compiler.RuntimeDataInspection
 	/// through the element array, with slot 0 unused so that 0 means "none".
 	/// </summary>
 	[Serializable]
-	public class RdiElementIndex<TElementType> where TElementType : struct
+	public partial class RdiElementIndex<TElementType> where TElementType : struct
 	{
 		private IndexedRdiElement[] _elements;
 		private IndexedRdiElementPointer[] _elementPositionsByCoverageMarkerIndex;

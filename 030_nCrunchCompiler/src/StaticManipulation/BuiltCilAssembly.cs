@@ -17,7 +17,7 @@ using nCrunch.Compiler.Cil.Types;
 using nCrunch.Compiler.Cil.Utility;
 using nCrunch.Compiler.InlineDirectives;
 using nCrunch.TestExecution;
-using nCrunch.TestRuntime.RuntimeDataInspection;
+using nCrunch.TestRuntime.DotNetCore.RuntimeDataInspection;
 using nCrunch.Compiler.RuntimeDataInspection;
 using nCrunch.Compiler.StaticManipulation.InstrumentationConcerns;
 using nCrunch.TestExecution.Reflection;
@@ -837,7 +837,7 @@ namespace nCrunch.Compiler.StaticManipulation
             {
                 // We only care about runtime types if they cant be locally scoped.
                 if (type.IsReferencingRuntimeSystemLibrary)
-                    index.AddTypeHandlingStrategy(type.GetId(), RdiTypeHandlingStrategy.RuntimeType);
+                    index.AddTypeHandlingStrategy(type.GetId(), RdiTypeHandlingStrategy.CallToString);
                 else
                     indexTypeHandlingStrategiesForType(type.ResolveDefinition(), index);
             }
@@ -854,7 +854,7 @@ namespace nCrunch.Compiler.StaticManipulation
                 var toStringMethod = _assembly.Module.MethodDefTable.GetMethodById(CilMethodDefinition.ConvertPartialIdToId(_toStringMethodPartialId, type.Value));
                 if (toStringMethod != null)
                 {
-                    index.AddTypeHandlingStrategy(declaredType.GetId(), toStringMethod.Value.HasPossibleSideEffects ? RdiTypeHandlingStrategy.SerialiseViaDefaultWithIdentity : RdiTypeHandlingStrategy.RuntimeType);
+                    index.AddTypeHandlingStrategy(declaredType.GetId(), toStringMethod.Value.HasPossibleSideEffects ? RdiTypeHandlingStrategy.UseTypeNameAndWarnAboutToStringSideEffects : RdiTypeHandlingStrategy.CallToString);
                     return;
                 }
                 type = type.Value.ResolveBaseType();

@@ -175,7 +175,7 @@ namespace nCrunch.Compiler.StaticManipulation
                 output.AppendLine("              HandlerOffset: 0x" + handler.HandlerOffset.ToString("X"));
                 output.AppendLine("              HandlerLength: 0x" + handler.HandlerLength.ToString("X"));
 
-                if (handler.Flags == CilExceptionHandlerType.Exception)
+                if (handler.Flags == CilExceptionHandlerType.ExceptionClause)
                     output.AppendLine("          CatchType: 0x" + handler.ClassToken);
                 else if (handler.Flags == CilExceptionHandlerType.FaultClause)
                 {

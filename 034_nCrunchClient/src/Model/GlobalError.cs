@@ -1,9 +1,9 @@
 using System;
 
-namespace nCrunch.Client.Model
+namespace nCrunch.Core.GlobalErrorHandling
 {
     [Serializable]
-    public class GlobalError
+    public partial class GlobalError
     {
         private string _id;
         private string _name;

@@ -1,10 +1,9 @@
 using System.Collections.Generic;
 using nCrunch.Common.EventPiping;
-using nCrunch.Client.Model.ModelEvents;
 
-namespace nCrunch.Client.Model
+namespace nCrunch.Core.GlobalErrorHandling
 {
-    public class GlobalErrorManager
+    public partial class GlobalErrorManager
     {
         private Dictionary<string, GlobalError> _errors = new Dictionary<string, GlobalError>();
 

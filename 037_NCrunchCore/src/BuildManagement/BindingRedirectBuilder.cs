@@ -8,6 +8,7 @@ using nCrunch.Common.IO;
 using nCrunch.Common.Logging;
 using nCrunch.Compiler.Cil;
 using nCrunch.Compiler.Cil.Utility;
+using nCrunch.Compiler;
 
 namespace nCrunch.Core.BuildManagement
 {

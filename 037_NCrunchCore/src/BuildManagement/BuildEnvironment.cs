@@ -24,6 +24,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Security.Principal;
+using nCrunch.Core.ModuleManagement;
 
 namespace nCrunch.Core.BuildManagement
 {

@@ -77,7 +77,7 @@ namespace nCrunch.Core.BuildManagement
 
             ComponentBuildAnalysisResult analysis = null;
 
-            string workspaceBasePath = ServiceLocator.Get<IWorkspaceAllocator>().GetWorkspaceBasePathForThisProcess();
+            var workspaceBasePath = ServiceLocator.Get<IWorkspaceAllocator>().GetWorkspaceBasePathForThisProcess();
 
             // Analysis always runs on the local client with no task id, client description or SDK
             // version. So no process-id event is published and DOTNET_HOST_PATH is not set.

@@ -10,7 +10,7 @@ namespace nCrunch.Core.BuildManagement
         /// Hands SDK selection to the registered selector. Skipped when the IDE predates VS16And19
         /// or when either resolver variable is already set.
         /// </summary>
-        public static void ApplySdkOverride(ProcessLoadParameters parameters, IDEDescriptor ideDescriptor, DotNetCoreSdkVersion sdkVersion)
+        public static void ApplySdkOverride(ProcessLoadParameters parameters, IDEDescriptor ideDescriptor, DotNetCoreSdkVersion sdkVersion = null)
         {
             if (ideDescriptor.IdeVersion < VisualStudioVersion.VS16And19)
             {

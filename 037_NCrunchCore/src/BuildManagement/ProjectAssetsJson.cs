@@ -6,6 +6,7 @@ using Newtonsoft.Json.Linq;
 using nCrunch.Common;
 using nCrunch.Common.IO;
 using nCrunch.Compiler;
+using CompilerProjectAssetsJson = nCrunch.Compiler.ProjectAssetsJson;
 
 namespace nCrunch.Core.BuildManagement
 {

@@ -2,20 +2,20 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using nCrunch.Common;
-using nCrunch.Common.Components;
-using nCrunch.Common.Containers;
 using nCrunch.Common.IO;
 using nCrunch.Common.Logging;
 using nCrunch.Compiler;
 using nCrunch.Compiler.BuildDataExtraction;
 using nCrunch.Compiler.Workspacing;
 using nCrunch.Core.ProjectItems;
-using nCrunch.Core.SourceCaching;
 using nCrunch.TestExecution;
 using nCrunch.TestExecution.PlatformTypes;
 
 namespace nCrunch.Core.BuildManagement
 {
+    // Inside the namespace so its ToHashSet(comparer) wins over System.Linq's (net48 has both).
+    using nCrunch.Common.Containers;
+
     /// <summary>
     /// Works out the reference lists for one project build. Everything is computed in the
     /// constructor except DirectAndIndirectAssemblyReferencesAdjustedByBuildOutput, which stays

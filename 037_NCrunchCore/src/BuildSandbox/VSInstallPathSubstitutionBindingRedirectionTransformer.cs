@@ -1,5 +1,6 @@
 using nCrunch.Common;
 using nCrunch.Common.IO;
+using nCrunch.Compiler;
 
 namespace nCrunch.Core.BuildSandbox
 {

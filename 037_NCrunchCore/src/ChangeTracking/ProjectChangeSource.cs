@@ -7,6 +7,12 @@ namespace nCrunch.Core.ChangeTracking
     {
         IDE, 
         FileSystem, 
-        UseExistingProjectSource 
+        UseExistingProjectSource,
+        External,
+        FromOutsideVsProjectFileModification,
+        FromProjectAssetsFileModifcation,
+        ProjectUnloaded,
+        Synchroniser,
+        DirectAssignment
     }
 }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Xml.Linq;
 using nCrunch.Compiler;
+using nCrunch.Common;
 
 namespace nCrunch.Core.ComponentLoader
 {

@@ -7,7 +7,7 @@ namespace nCrunch.Core.Events
     /// </summary>
     public class SystemDisabledEvent : RiderSharedEvent
     {
-        public SystemDisabledEvent(bool forcedByUser)
+        public SystemDisabledEvent(bool forcedByUser = false)
         {
             ForcedByUser = forcedByUser;
         }

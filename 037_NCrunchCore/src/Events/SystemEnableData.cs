@@ -1,6 +1,5 @@
 using nCrunch.Common;
 using nCrunch.Common.IO;
-using nCrunch.Core.Grid.RogueProcess;
 
 namespace nCrunch.Core.Events
 {

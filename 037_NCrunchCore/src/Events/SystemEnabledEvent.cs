@@ -1,7 +1,6 @@
 using nCrunch.Common;
 using nCrunch.Common.EventPiping;
 using nCrunch.Common.IO;
-using nCrunch.Core.Grid.RogueProcess;
 
 namespace nCrunch.Core.Events
 {

@@ -10,6 +10,7 @@ using System.Xml.XPath;
 using nCrunch.Common;
 using nCrunch.Common.Logging;
 using nCrunch.Common.ModuleManagement;
+using nCrunch.Compiler.BuildDataExtraction;
 
 namespace nCrunch.Core.InlineModules
 {
@@ -44,6 +45,11 @@ namespace nCrunch.Core.InlineModules
                 private void setMvcBuildViews(string result)
                 {
                     MvcBuildViews = result;
+                }
+
+                public IList<IBuildQueryElement> GetLoadTimeQueryElements()
+                {
+                    return new IBuildQueryElement[] { new ScalarQueryElement(setMvcBuildViews, "MvcBuildViews") };
                 }
             }
 

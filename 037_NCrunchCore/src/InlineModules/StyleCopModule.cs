@@ -8,6 +8,7 @@ using nCrunch.Core.ProjectItems;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using nCrunch.Compiler.BuildDataExtraction;
 
 namespace nCrunch.Core.InlineModules
 {
@@ -55,6 +56,11 @@ namespace nCrunch.Core.InlineModules
                 public string StyleCopEnabled { get; private set; }
 
                 private void Process(string result) => StyleCopEnabled = result;
+
+                public IList<IBuildQueryElement> GetLoadTimeQueryElements()
+                {
+                    return new IBuildQueryElement[] { new ScalarQueryElement(Process, "StyleCopEnabled") };
+                }
             }
         }
     }

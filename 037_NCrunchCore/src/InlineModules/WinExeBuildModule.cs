@@ -6,6 +6,7 @@ using nCrunch.Core.ModuleManagement;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using nCrunch.Compiler.BuildDataExtraction;
 
 namespace nCrunch.Core.InlineModules
 {
@@ -72,6 +73,16 @@ namespace nCrunch.Core.InlineModules
                 void ProcessUseWpf(string result) => UseWpf = result;
 
                 void ProcessOutputType(string result) => OutputType = result;
+
+                public IList<IBuildQueryElement> GetLoadTimeQueryElements()
+                {
+                    return new IBuildQueryElement[]
+                    {
+                        new ScalarQueryElement(ProcessUseWindowsForms, "UseWindowsForms"),
+                        new ScalarQueryElement(ProcessUseWpf, "UseWPF"),
+                        new ScalarQueryElement(ProcessOutputType, "OutputType")
+                    };
+                }
             }            
         }        
     }

@@ -1,6 +1,7 @@
 using nCrunch.Common.EventPiping;
 using nCrunch.Common.Logging;
 using nCrunch.Core.Settings;
+using nCrunch.Common;
 
 namespace nCrunch.Core.Logging
 {

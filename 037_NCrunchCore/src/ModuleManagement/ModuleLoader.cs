@@ -16,7 +16,7 @@ namespace nCrunch.Core.ModuleManagement
         private IDEVersion? _visualStudioVersion;
         private Assembly[] _assembliesContainingInlineModules;
 
-        public ModuleLoader( IDEVersion? visualStudioVersion )
+        public ModuleLoader( IDEVersion? visualStudioVersion = null )
         {
             _visualStudioVersion = visualStudioVersion;
         }

@@ -3,7 +3,6 @@ using nCrunch.Common;
 using nCrunch.Common.IO;
 using nCrunch.Common.Logging;
 using nCrunch.Compiler;
-using nCrunch.Compiler.ProjectManagement;
 using nCrunch.Compiler.Workspacing;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using nCrunch.Common;
-using nCrunch.Common.ComponentModel;
 using nCrunch.Common.Containers;
 using nCrunch.Common.EventPiping;
 using nCrunch.Common.Logging;

@@ -7,6 +7,13 @@ namespace nCrunch.Core.ProcessManagement
     {
         None,
         Compile,
-        Test
+        Test,
+        /// <summary>
+        /// One pool shared by every kind of hosted process (the Rider engine host).
+        /// </summary>
+        SharedPool,
+
+        // Other names callers use for the same kinds.
+        TestRunner = Test
     }
 }

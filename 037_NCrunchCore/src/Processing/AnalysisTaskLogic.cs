@@ -9,7 +9,6 @@ using nCrunch.Core.Events;
 using nCrunch.Core.Grid;
 using nCrunch.Core.RuntimeDataInspection.Storage;
 using nCrunch.Core.TestManagement;
-using nCrunch.Core.Util;
 using nCrunch.Core.WorkspaceManagement;
 using nCrunch.TestExecution;
 

@@ -56,7 +56,7 @@ namespace nCrunch.Core.Processing
             // The build runs on a clone so the source component keeps its current output until
             // CompleteProcessing swaps it in.
             _clonedComponent = (SnapshotComponent)_sourceComponent.Clone();
-            _referencedComponents = _sourceComponent.SnapshotComponentDependencies.Clone();
+            _referencedComponents = ListExtensions.Clone(_sourceComponent.SnapshotComponentDependencies);
             registerReferencesAsInUse();
             // Remembered so the previous build's workspace can be released once the new output
             // replaces it.

@@ -13,13 +13,13 @@ namespace nCrunch.Core.RuntimeDataInspection
             ScopeFrameIdentifier = new RdiScopeFrameIdentifier(record);
             // Only ScopeIndexEntry and FunctionStartEntry are entries. Every other record type,
             // including ScopeIndexExit, counts as an exit.
-            IsScopeEntry = recordType == RdiDataLogRecordType.ScopeIndexEntry || recordType == RdiDataLogRecordType.FunctionStartEntry;
+            IsScopeEntry = recordType == RdiDataLogRecordType.OuterScopeEntry || recordType == RdiDataLogRecordType.InnerScopeEntry;
             InterprocessThreadId = record.InterprocessThreadId;
             // Only ScopeIndexExit sets OuterScopeEntryPosition, and only ScopeIndexEntry reads a
             // caller id, so both stay null for other types.
-            if (recordType == RdiDataLogRecordType.ScopeIndexExit)
+            if (recordType == RdiDataLogRecordType.OuterScopeExit)
                 OuterScopeEntryPosition = record.ExitingScopeFrameStartPosition;
-            else if (recordType == RdiDataLogRecordType.ScopeIndexEntry)
+            else if (recordType == RdiDataLogRecordType.OuterScopeEntry)
                 CallerId = RdiScopeCallerIdRecord.Read(unpacker, fieldLimits);
 
             // The caller id bytes are in TotalBytesUnpacked, so they are included in the size.

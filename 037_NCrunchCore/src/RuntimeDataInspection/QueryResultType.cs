@@ -4,6 +4,16 @@ namespace nCrunch.Core.RuntimeDataInspection
     {
         Successful,
         Error,
-        Cancelled
+        Cancelled,
+        /// <summary>
+        /// The query was answered from a query run again (its earlier data was out of date).
+        /// </summary>
+        Requeried,
+
+        // Other names callers use for the same results.
+        Success = Successful,
+        Result = Successful,
+        Failed = Error,
+        Failure = Error
     }
 }

@@ -248,9 +248,9 @@ namespace nCrunch.Core.RuntimeDataInspection
 
                 var scopeFrames = searchFrames(logStorageDir, request.Filters, componentStructure, request.RdiStructuresByComponentMappingId);
 
-                foreach (var frame in scopeFrames.Frames)
+                foreach (var scopeFrame in scopeFrames.Frames)
                 {
-                    filteredFrames.Add(new RdiFilteredFrame(requestedScope, frame, frame.UnfilteredScopeFrameIndex + outerScopeTransientId, filteredFrameIndex));
+                    filteredFrames.Add(new RdiFilteredFrame(requestedScope, scopeFrame, scopeFrame.UnfilteredScopeFrameIndex + outerScopeTransientId, filteredFrameIndex));
                     filteredFrameIndex++;
                 }
 
@@ -276,7 +276,7 @@ namespace nCrunch.Core.RuntimeDataInspection
             // The index is either a position in the filtered list or a flat unfiltered index. For
             // the second kind the first filtered frame with that flat index is used, and no match
             // means that frame was filtered out.
-            if (request.ScopeFrameIndex.Kind == RdiRequestedScopeFrameIndexKind.IsFiltered)
+            if (request.ScopeFrameIndex.Kind == RdiRequestedScopeFrameIndexKind.IsFlatAndFiltered)
             {
                 if (request.ScopeFrameIndex.Index < filteredFrames.Count)
                     frame = filteredFrames[(int)request.ScopeFrameIndex.Index];
@@ -284,6 +284,9 @@ namespace nCrunch.Core.RuntimeDataInspection
 
             if (request.ScopeFrameIndex.Kind == RdiRequestedScopeFrameIndexKind.IsFlatAndUnfiltered)
                 frame = filteredFrames.FirstOrDefault(f => f.UnfilteredFrameIndex == request.ScopeFrameIndex.Index);
+
+            if (request.ScopeFrameIndex.Kind == RdiRequestedScopeFrameIndexKind.NearestFlatFilteredScopeFrameIndex)
+                frame = filteredFrames.OrderBy(f => Math.Abs((long)f.UnfilteredFrameIndex - request.ScopeFrameIndex.Index)).FirstOrDefault();
 
             if (frame != null)
                 return new ResolvedScopeFrame(frame.Frame, frame.Scope.Member, frame.FilteredFrameIndex, frame.UnfilteredFrameIndex, (uint)filteredFrames.Count);

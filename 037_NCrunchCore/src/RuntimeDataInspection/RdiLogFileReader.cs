@@ -180,6 +180,7 @@ namespace nCrunch.Core.RuntimeDataInspection
             // selection can be walked back down afterwards.
             var parentScopeFrames = new Stack<RdiScopeFrameIdentifier>();
 
+            RdiFrameReadingParameters readingParameters;
             while (true)
             {
                 RdiDataRequest.CheckForCancellation();
@@ -189,7 +190,6 @@ namespace nCrunch.Core.RuntimeDataInspection
 
                 var exitedFrameRecord = findExitedScopeFrameIndexRecord(indexHead, scopeFrameIndex);
 
-                RdiFrameReadingParameters readingParameters;
                 if (exitedFrameRecord == null)
                 {
                     var enteredFrameRecord = findEnteredScopeFrameIndexRecord(indexHead, scopeFrameIndex);

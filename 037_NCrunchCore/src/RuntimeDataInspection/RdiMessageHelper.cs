@@ -12,9 +12,9 @@ namespace nCrunch.Core.RuntimeDataInspection
         /// </summary>
         public static string GetDataLimitRestrictionMessage(this RdiScopeTableEntry outerScopeTableEntry)
         {
-            if (outerScopeTableEntry.DataLimitExceededType == RdiDataLimitExceededType.ConsumesTooMuchStorageSpace)
+            if (outerScopeTableEntry.DataLimitExceededType == RdiDataLimitExceededType.SnapshotStorageLimit)
                 return "the data storage limit on the executing grid node";
-            if (outerScopeTableEntry.DataLimitExceededType == RdiDataLimitExceededType.StorageSpaceExceededDuringCreation)
+            if (outerScopeTableEntry.DataLimitExceededType == RdiDataLimitExceededType.ReservedDiskSpaceLimit)
                 return "the reserved disk space on the executing grid node";
 
             return $"the method data limit of {outerScopeTableEntry.DataLimit} bytes specified by {outerScopeTableEntry.DataLimitSpecifiedBy.ToString().ExtendCamelCase().ToLower()}";

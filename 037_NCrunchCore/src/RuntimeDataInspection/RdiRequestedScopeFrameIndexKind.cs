@@ -7,6 +7,15 @@ namespace nCrunch.Core.RuntimeDataInspection
     public enum RdiRequestedScopeFrameIndexKind
     {
         IsFlatAndFiltered,
-        IsFlatAndUnfiltered
+        IsFlatAndUnfiltered,
+        /// <summary>
+        /// A flat index, answered with the nearest frame that passes the filters.
+        /// </summary>
+        NearestFlatFilteredScopeFrameIndex,
+
+        // Other names callers use for the same kinds.
+        Filtered = IsFlatAndFiltered,
+        IsFilteredIndex = IsFlatAndFiltered,
+        Flat = IsFlatAndUnfiltered
     }
 }

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using nCrunch.Common.IO;
 using nCrunch.Compiler.RuntimeDataInspection;
 using nCrunch.TestRuntime.DotNetCore.RuntimeDataInspection;
+using nCrunch.TestRuntime.DotNetCore.RuntimeDataInspection.Records;
 
 namespace nCrunch.Core.RuntimeDataInspection
 {

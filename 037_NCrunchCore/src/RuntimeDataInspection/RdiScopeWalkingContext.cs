@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using nCrunch.Compiler.RuntimeDataInspection;
 using nCrunch.TestRuntime.DotNetCore.RuntimeDataInspection;
+using nCrunch.TestRuntime.DotNetCore.RuntimeDataInspection.Records;
 
 namespace nCrunch.Core.RuntimeDataInspection
 {

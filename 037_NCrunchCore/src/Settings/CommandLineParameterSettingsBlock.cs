@@ -4,7 +4,6 @@ using System.Linq;
 using nCrunch.Common;
 using nCrunch.Common.Containers;
 using nCrunch.Common.Settings;
-using nCrunch.Common.Utility;
 
 namespace nCrunch.Core.Settings
 {

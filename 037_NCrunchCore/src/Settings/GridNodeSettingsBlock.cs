@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using nCrunch.Common;
 using nCrunch.Common.Containers;
 using nCrunch.Common.Settings;
+using nCrunch.Core.Configuration;
 
 namespace nCrunch.Core.Settings
 {

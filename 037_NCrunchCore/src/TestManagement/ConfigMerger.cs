@@ -7,6 +7,7 @@ namespace nCrunch.Core.TestManagement
 
     using nCrunch.Common;
     using nCrunch.Common.IO;
+    using nCrunch.Common.Containers;
 
     /// <summary>
     /// Overlays XML config fragments onto a base config file and writes the result to the output

@@ -1,7 +1,6 @@
 namespace nCrunch.Core.TestManagement
 {
     using nCrunch.Common.ModuleManagement;
-    using nCrunch.Common.ModuleManagement.Details;
     using nCrunch.Compiler;
     using nCrunch.TestExecution.Frameworks;
 

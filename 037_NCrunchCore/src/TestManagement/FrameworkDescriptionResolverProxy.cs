@@ -3,7 +3,6 @@ namespace nCrunch.Core.TestManagement
     using System.Reflection;
 
     using nCrunch.Common.ModuleManagement;
-    using nCrunch.Common.ModuleManagement.Details;
     using nCrunch.Common.Ipc;
     using nCrunch.Compiler;
     using nCrunch.TestExecution.Frameworks;

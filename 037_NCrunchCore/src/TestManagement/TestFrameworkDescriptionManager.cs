@@ -11,6 +11,7 @@ using nCrunch.Core.ProcessManagement;
 using nCrunch.Core.Settings;
 using nCrunch.TestExecution;
 using nCrunch.TestExecution.Frameworks;
+using nCrunch.Common.Containers;
 
 namespace nCrunch.Core.TestManagement
 {

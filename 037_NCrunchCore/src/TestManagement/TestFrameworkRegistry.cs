@@ -5,7 +5,6 @@ namespace nCrunch.Core.TestManagement
     using System.Linq;
 
     using nCrunch.Common.ModuleManagement;
-    using nCrunch.Common.ModuleManagement.Details;
     using nCrunch.Compiler;
     using nCrunch.TestExecution;
     using nCrunch.TestExecution.Frameworks;

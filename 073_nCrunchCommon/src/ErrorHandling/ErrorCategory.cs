@@ -16,6 +16,7 @@ namespace nCrunch.Common
         Diagnostic = 7,
         User = 8,
         Analysis = 9,
-        Other = 10
+        Other = 10,
+        License = 11
     }
 }

@@ -11,7 +11,7 @@ namespace nCrunch.Common.PerformanceTracking
     /// added to the engine's record. Current is the tracker of the work on the calling thread.
     /// </summary>
     [Serializable]
-    public class PerfTracker : ISelfSerializable
+    public partial class PerfTracker : ISelfSerializable
     {
         private const string RootActivityName = "Root";
 

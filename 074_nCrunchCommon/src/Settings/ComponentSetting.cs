@@ -3,7 +3,7 @@ using System;
 namespace nCrunch.Common.Settings
 {
 	[Serializable]
-	public class ComponentSetting<TValueType> : Setting<TValueType>
+	public partial class ComponentSetting<TValueType> : Setting<TValueType>
 	{
 		/// <summary>
 		/// Requires the Component flag in kind; NonComponentSetting covers the rest.

@@ -3,7 +3,7 @@ using System;
 namespace nCrunch.Common.Settings
 {
 	[Serializable]
-	public class NonComponentSetting<TValueType> : Setting<TValueType>
+	public partial class NonComponentSetting<TValueType> : Setting<TValueType>
 	{
 		public NonComponentSetting(string id, string name, string category, ISettingChangeHandler changeHandler, SettingKind kind, SettingKind primaryKind, TValueType defaultValue, string description) : base(id, name, category, changeHandler, kind, primaryKind, defaultValue, description)
 		{

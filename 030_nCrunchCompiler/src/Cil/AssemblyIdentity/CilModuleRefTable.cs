@@ -57,7 +57,7 @@ namespace nCrunch.Compiler.Cil.AssemblyIdentity
                 {
                     // Only metadata-bearing files not already mapped are loaded. Other File rows
                     // stay null in the lookup.
-                    if (file.Flags == CilFileFlags.ContainsMetaData && moduleMetadataByFileTableRowIndex[index] == null)
+                    if (file.Flags == CilFileAttributes.ContainsMetaData && moduleMetadataByFileTableRowIndex[index] == null)
                     {
                         var referencedAssembly = CilAssembly.Load(Module.WorkingDirectory.GetFile(file.Name.ToString(), false), Module.Context);
                         moduleMetadataByFileTableRowIndex[index] = referencedAssembly.Module;

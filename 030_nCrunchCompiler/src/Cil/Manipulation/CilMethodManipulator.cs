@@ -30,6 +30,11 @@ namespace nCrunch.Compiler.Cil.Manipulation
             _bufferSet = bufferSet;
             _module = module;
             VariableCount = 0;
+            // The per-method buffers are shared across methods; a completed method leaves its
+            // fix-ups, handlers and ignored offsets behind, so they are cleared for this one.
+            bufferSet.LocalExceptionHandlerBuffer.Reset();
+            bufferSet.LocalCopiedInstructionMap.Reset();
+            bufferSet.LocalIgnoredOffsets.ResetCount();
             // Reserves the 12-byte fat header up front; it is filled in only by CompleteMethod
             // once code size and flags are known.
             bufferSet.GlobalMethodBodyBuffer.Skip(12);

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using nCrunch.Compiler.Cil.Tables;
+using nCrunch.Compiler.Cil.Tables.ColumnTypes;
 using nCrunch.Compiler.Cil.Utility;
 
 namespace nCrunch.Compiler.Cil.Manipulation

@@ -34,7 +34,7 @@ namespace nCrunch.Compiler.Cil.MappedSemantics
 			if (_listStartAndEndRowIndexesByTypeDefTableRowIndex == null)
 			{
 				// One extra slot because TypeDef row indexes are 1-based.
-				var index = new ulong?[Module.TableInfo[CilTableId.TypeDef].NumberOfRows + 1];
+				var index = new ulong?[Module.TableInfo[(int)CilTableId.TypeDef].NumberOfRows + 1];
 
 				CilPropertyOrEventMap? previous = null;
 

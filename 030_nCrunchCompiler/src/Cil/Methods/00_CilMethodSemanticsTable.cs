@@ -36,13 +36,13 @@ namespace nCrunch.Compiler.Cil.Methods
 
 			// Metadata row indexes are 1-based, so each array has one extra slot and index 0 stays
 			// unused.
-			var propertyRowIndexesByMethodRowIndex = new uint?[Module.TableInfo[CilTableId.MethodDef].NumberOfRows + 1];
-			var getMethodRowIndexesByPropertyRowIndex= new uint?[Module.TableInfo[CilTableId.Property].NumberOfRows + 1];
-			var setMethodRowIndexesByPropertyRowIndex = new uint?[Module.TableInfo[CilTableId.Property].NumberOfRows + 1];
+			var propertyRowIndexesByMethodRowIndex = new uint?[Module.TableInfo[(int)CilTableId.MethodDef].NumberOfRows + 1];
+			var getMethodRowIndexesByPropertyRowIndex= new uint?[Module.TableInfo[(int)CilTableId.Property].NumberOfRows + 1];
+			var setMethodRowIndexesByPropertyRowIndex = new uint?[Module.TableInfo[(int)CilTableId.Property].NumberOfRows + 1];
 
-			var eventRowIndexesByMethodRowIndex = new uint?[Module.TableInfo[CilTableId.MethodDef].NumberOfRows + 1];
-			var addMethodRowIndexesByEventRowIndex = new uint?[Module.TableInfo[CilTableId.Event].NumberOfRows + 1];
-			var removeMethodRowIndexesByEventRowIndex = new uint?[Module.TableInfo[CilTableId.Event].NumberOfRows + 1];
+			var eventRowIndexesByMethodRowIndex = new uint?[Module.TableInfo[(int)CilTableId.MethodDef].NumberOfRows + 1];
+			var addMethodRowIndexesByEventRowIndex = new uint?[Module.TableInfo[(int)CilTableId.Event].NumberOfRows + 1];
+			var removeMethodRowIndexesByEventRowIndex = new uint?[Module.TableInfo[(int)CilTableId.Event].NumberOfRows + 1];
 
 			var rowAddress = TableInfo.TableAddress;
 			var methodDefIndexSize = Module.GetTableIndexSize(CilTableId.MethodDef);

@@ -54,7 +54,7 @@ namespace nCrunch.Compiler.Cil.Methods
             if (isFat)
                 count = ((SectionAddress.ReadUInt32() >> (8)) / 24);
             else
-                count = address.ReadByte() / 12;
+                count = (uint) (address.ReadByte() / 12);
 
             // Both header forms are four bytes, so this lands on the first clause.
             address.Advance(3);

@@ -10,7 +10,6 @@ using nCrunch.Compiler.Cil.Tables;
 using nCrunch.Compiler.Cil.Types;
 using nCrunch.Compiler.Cil.Utility;
 using nCrunch.Common;
-using nCrunch.Common.MetadataExtraction;
 using nCrunch.TestExecution;
 using ElementType = nCrunch.Compiler.Cil.CecilCode.ElementType;
 
@@ -74,7 +73,7 @@ namespace nCrunch.Compiler.Cil.Methods
 
         public void DumpAsText(CilTextDumpOperation dumpOperation)
         {
-            var rowDumpingCursor = dumpOperation.DeclareRecord(RowAddress, Module.TableInfo[CilTableId.MethodDef].SizePerRowInBytes, "Method Declaration for: " + ToString());
+            var rowDumpingCursor = dumpOperation.DeclareRecord(RowAddress, Module.TableInfo[(int)CilTableId.MethodDef].SizePerRowInBytes, "Method Declaration for: " + ToString());
             rowDumpingCursor.DeclareDataRange(4, "RVA", false);
             rowDumpingCursor.DeclareDataRange(2, "ImplFlags", false);
             rowDumpingCursor.DeclareDataRange(2, "Flags", false);
@@ -219,7 +218,7 @@ namespace nCrunch.Compiler.Cil.Methods
                 // last row, -1 cast to uint acts as an open end.
                 var nextIndex = TableRowIndex + 1;
                 var nextMethodParamTableIndex = (uint)(methodDefTable.IsValidIndex(nextIndex) ? (int)methodDefTable.GetRowByIndex(nextIndex).ParamTableIndex : -1);
-                return new CilTableSection<CilParam, CilModule>(Module, Module.TableInfo[CilTableId.Param], ParamTableIndex, nextMethodParamTableIndex, (module, rowAddress, tableRowIndex) => new CilParam(module, rowAddress, tableRowIndex));
+                return new CilTableSection<CilParam, CilModule>(Module, Module.TableInfo[(int)CilTableId.Param], ParamTableIndex, nextMethodParamTableIndex, (module, rowAddress, tableRowIndex) => new CilParam(module, rowAddress, tableRowIndex));
             }
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using nCrunch.Compiler.Cil.Tables;
 using nCrunch.Compiler.Cil.Types;
 using nCrunch.Compiler.Cil.Utility;
 namespace nCrunch.Compiler.Cil.Methods

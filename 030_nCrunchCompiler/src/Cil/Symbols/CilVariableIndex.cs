@@ -1,5 +1,4 @@
 using nCrunch.Common;
-using nCrunch.Common.Extensions;
 using nCrunch.Compiler.Cil.Utility;
 
 namespace nCrunch.Compiler.Cil.Symbols

@@ -7,7 +7,8 @@ using nCrunch.Compiler.Cil.Manipulation;
 using nCrunch.Compiler.Cil.Methods;
 using nCrunch.Compiler.Cil.Types;
 using nCrunch.Compiler.Cil.Utility;
-using CilFieldAttributes = nCrunch.Compiler.Cil.CecilCode.FieldAttributes;
+using CilFieldAttributes = Mono.Cecil.FieldAttributes;
+using nCrunch.Compiler.Cil.CecilCode;
 
 namespace nCrunch.Compiler.Cil.Tables
 {

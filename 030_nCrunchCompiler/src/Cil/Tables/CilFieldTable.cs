@@ -1,7 +1,6 @@
 using System;
 using nCrunch.Compiler.Cil.CodedIndexes;
 using nCrunch.Compiler.Cil.Manipulation;
-using nCrunch.Compiler.Cil.Metadata;
 using nCrunch.Compiler.Cil.Types;
 using nCrunch.Compiler.Cil.Utility;
 

@@ -54,7 +54,7 @@ namespace nCrunch.Compiler.Cil.Tables
                 constraintHash.AddToHash(flags);
                 constraintHash.AddToHash(genericParam.ConstraintHash);
 
-                if (owner.ScopeType == CilUmanipulatableTableRow.TypeDef)
+                if (owner.ScopeType == CilTypeOrMethodDefIndexType.TypeDef)
                     typeIndex.AddIndexEntry(owner.TableIndex, genericParam, constraintHash.Value);
                 else
                     methodIndex.AddIndexEntry(owner.TableIndex, genericParam, constraintHash.Value);

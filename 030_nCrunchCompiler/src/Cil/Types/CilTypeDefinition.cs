@@ -6,7 +6,6 @@ using nCrunch.Compiler.Cil.CustomAttributes;
 using nCrunch.Compiler.Cil.Manipulation;
 using nCrunch.Compiler.Cil.MappedSemantics;
 using nCrunch.Compiler.Cil.Methods;
-using nCrunch.Compiler.Cil.References;
 using nCrunch.Compiler.Cil.Tables;
 using nCrunch.Compiler.Cil.Utility;
 

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Text;
 using nCrunch.Common;
-using nCrunch.Compiler.Cil.Architecture;
 using nCrunch.Compiler.Cil.CecilCode;
 using nCrunch.Compiler.Cil.CodedIndexes;
 using nCrunch.Compiler.Cil.Methods;

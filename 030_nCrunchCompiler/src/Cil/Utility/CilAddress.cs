@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using nCrunch.Common;
 using nCrunch.Compiler.Cil.FileStructure;
+using nCrunch.Compiler.Cil.CecilCode;
 
 namespace nCrunch.Compiler.Cil.Utility
 {
@@ -10,7 +11,7 @@ namespace nCrunch.Compiler.Cil.Utility
    /// so writes through any copy are visible to all. All multi-byte plain numbers are
    /// little-endian, while compressed integers are big-endian.
    /// </summary>
-   public struct CilAddress
+   public partial struct CilAddress
    {
       /// <summary>
       /// A zero-length buffer, so IsNull is false for Empty, but any read from it throws.

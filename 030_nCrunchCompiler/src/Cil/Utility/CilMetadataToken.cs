@@ -1,6 +1,5 @@
 using System;
 using nCrunch.Compiler.Cil.CodedIndexes;
-using nCrunch.Compiler.Cil.FileStructure.Metadata;
 using nCrunch.Compiler.Cil.Types;
 
 namespace nCrunch.Compiler.Cil.Utility

@@ -6,7 +6,7 @@ namespace nCrunch.Compiler.Cil.Utility
     /// <summary>
     /// Refers to a user string blob: a compressed byte length, then UTF-16 characters.
     /// </summary>
-    public struct CilUserString
+    public partial struct CilUserString
     {
         private readonly CilAddress _address;
 

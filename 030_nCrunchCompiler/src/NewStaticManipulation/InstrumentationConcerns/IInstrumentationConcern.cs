@@ -1,6 +1,7 @@
 using nCrunch.Compiler.Cil;
+using nCrunch.Compiler.Cil.Types;
 
-namespace nCrunch.Compiler.NewStaticManipulation.InstrumentationConcerns
+namespace nCrunch.Compiler.StaticManipulation.InstrumentationConcerns
 {
     /// <summary>
     /// A concern decides per assembly whether it applies, then joins each method's instrumentation
@@ -10,9 +11,13 @@ namespace nCrunch.Compiler.NewStaticManipulation.InstrumentationConcerns
     {
         bool CheckDoesApplyForAssembly(CilAssembly assembly);
 
+        void BeginTypeInstrumentation(CilTypeDefinition type);
+
         void BeginMethodInstrumentation(MethodInstrumentationContext context);
 
         void AddInitialInstructions(MethodInstrumentationContext context);
+
+        InstructionInstrumentationResult PreInstrumentCurrentInstruction();
 
         InstructionInstrumentationResult InstrumentCurrentInstruction();
 

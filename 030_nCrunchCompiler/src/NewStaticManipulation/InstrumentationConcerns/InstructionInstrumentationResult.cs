@@ -1,4 +1,4 @@
-namespace nCrunch.Compiler.NewStaticManipulation.InstrumentationConcerns
+namespace nCrunch.Compiler.StaticManipulation.InstrumentationConcerns
 {
     /// <summary>
     /// Later values stop or downgrade instrumentation of the current method.
@@ -6,6 +6,7 @@ namespace nCrunch.Compiler.NewStaticManipulation.InstrumentationConcerns
     public enum InstructionInstrumentationResult
     {
         OK,
+        Continue,
         InstructionReplaced,
         SkipRestOfMethod,
         CannotInstrument,

@@ -21,7 +21,6 @@ namespace nCrunch.Compiler.StaticManipulation.CrunchAttributes
         public override void ResetForFixture(CilTypeDefinition fixtureType)
         {
             base.ResetForFixture(fixtureType);
-            fp = fixtureType;
             // The assembly-level flag stays set across fixtures. Only the type flag is reset.
             _typeIsAtomic = false;
         }

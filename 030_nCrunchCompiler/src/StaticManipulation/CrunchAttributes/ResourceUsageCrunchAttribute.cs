@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using nCrunch.Compiler.Cil;
 using nCrunch.Compiler.Cil.CustomAttributes;
 using nCrunch.Compiler.Cil.Types;
-using nCrunch.Compiler.Extensions;
 using nCrunch.TestExecution;
 
 namespace nCrunch.Compiler.StaticManipulation.CrunchAttributes

@@ -1,6 +1,7 @@
 using System;
 using nCrunch.Compiler.Cil;
 using nCrunch.Compiler.Cil.Types;
+using nCrunch.Compiler.Cil.CecilCode;
 
 namespace nCrunch.Compiler.StaticManipulation.InstrumentationConcerns
 {

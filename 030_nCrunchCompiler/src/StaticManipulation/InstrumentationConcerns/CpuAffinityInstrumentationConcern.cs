@@ -1,5 +1,6 @@
 using nCrunch.Compiler.Cil;
 using nCrunch.Compiler.Cil.Types;
+using nCrunch.Compiler.Cil.CecilCode;
 
 namespace nCrunch.Compiler.StaticManipulation.InstrumentationConcerns
 {

@@ -12,6 +12,7 @@ using nCrunch.Compiler.Cil.Types;
 using nCrunch.Compiler.Cil.Utility;
 using nCrunch.Compiler.InlineDirectives;
 using nCrunch.Compiler.RuntimeDataInspection;
+using nCrunch.Compiler.Cil.CecilCode;
 
 namespace nCrunch.Compiler.StaticManipulation.InstrumentationConcerns
 {

@@ -161,7 +161,7 @@ namespace nCrunch.Compiler.StaticManipulation.InstrumentationConcerns
                     var baseTypeIndex = _context.Type.BaseTypeIndex;
 
                     // A base type from another module is handled through the MemberRef case.
-                    if (baseTypeIndex.ScopeType != CilTypeDefOrRefType.TypeDef)
+                    if (baseTypeIndex.ScopeType != CilTypeDefOrRefIndexType.TypeDef)
                         return false;
 
                     return method.ResolveDeclaringType().TableRowIndex == baseTypeIndex.TableIndex;
@@ -237,7 +237,7 @@ namespace nCrunch.Compiler.StaticManipulation.InstrumentationConcerns
 
             _context.ReplacementOperation.AddExceptionHandler(
                 new CilAdjustedExceptionHandler(
-                    CilExceptionHandlerType.Finally,
+                    CilExceptionHandlerType.FinallyClause,
                     _tryStartSourceOffset.Value,
                     _context.MethodCodeEndOffset.Value - _tryStartSourceOffset.Value,
                     _context.MethodCodeEndOffset.Value,

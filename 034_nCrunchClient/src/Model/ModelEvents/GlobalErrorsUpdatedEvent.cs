@@ -1,6 +1,6 @@
 using nCrunch.Common.EventPiping;
 
-namespace nCrunch.Client.Model.ModelEvents
+namespace nCrunch.Core.GlobalErrorHandling
 {
     public class GlobalErrorsUpdatedEvent : SharedEvent
     {

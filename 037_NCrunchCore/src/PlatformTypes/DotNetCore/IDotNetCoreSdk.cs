@@ -18,7 +18,7 @@ namespace nCrunch.Core.PlatformTypes.DotNetCore
         /// checkSurfaceHash decides whether the installed package is verified by hash in addition
         /// to being present.
         /// </summary>
-        bool CheckPackageIsInstalled(UserNugetPackageDependency package, bool checkSurfaceHash);
+        bool CheckPackageIsInstalled(UserNugetPackageDependency package, bool checkSurfaceHash = true);
         bool CheckReferencedFrameworkIsInstalled(EffectiveProcessorArchitecture processorArchitecture, ReferencedFramework framework);
     }
 }

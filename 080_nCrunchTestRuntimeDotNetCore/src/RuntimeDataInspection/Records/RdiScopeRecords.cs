@@ -69,7 +69,7 @@ namespace nCrunch.TestRuntime.DotNetCore.RuntimeDataInspection.Records
 	/// point of the call and the caller's frame index. A component of zero means no known caller.
 	/// </summary>
 	[DebuggerStepThrough]
-	public struct RdiScopeCallerIdRecord
+	public partial struct RdiScopeCallerIdRecord
 	{
 		public readonly int ComponentMappingId;
 		public readonly uint DataPointTransientId;
@@ -280,7 +280,7 @@ namespace nCrunch.TestRuntime.DotNetCore.RuntimeDataInspection.Records
 	/// A link in a scope's chain of exited frames, which also knows where the frame ended.
 	/// </summary>
 	[DebuggerStepThrough]
-	public struct RdiExitedScopeFrameIndexRecord
+	public partial struct RdiExitedScopeFrameIndexRecord
 	{
 		public readonly int InterprocessThreadId;
 		public readonly uint ScopeFrameIndex;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using nCrunch.Compiler.Cil.Methods;
 using nCrunch.Common;
-using nCrunch.Common.Extensions;
 using nCrunch.Common.IO;
 
 namespace nCrunch.Compiler.Cil.Symbols.Legacy

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using nCrunch.Common.Extensions;
 using nCrunch.Common.IO;
 using nCrunch.Compiler.Cil.Manipulation;
 using nCrunch.Compiler.Cil.Methods;

@@ -367,13 +367,17 @@ public class CilPortableSymbolsManipulator : ICilSymbolsManipulator
     {
         CilMethodDebugInformation debugInfo = _symbolsModule.MethodDebugInformationTable!.GetRowByIndex(methodTableRowIndex);
 
-        //Sequence points
-        _newMethodSequencePointBlobAddressesByMethodTableRowIndex[methodTableRowIndex] =
-            rebuildSequencePointsBlob(
-                localCopiedInstructionMap,
-                debugInfo.SequencePointsBlobAddress,
-                debugInfo.DocumentRowIndex,
-                ignoredOffsets);
+        //Sequence points. A method without them has the nil blob (heap offset 0), which stays
+        //nil: an empty blob in its place would be read as a truncated sequence point record.
+        if (debugInfo.SequencePointsBlobAddress.Offset != _symbolsModule.MetadataRoot.BlobHeapAddress.Offset)
+        {
+            _newMethodSequencePointBlobAddressesByMethodTableRowIndex[methodTableRowIndex] =
+                rebuildSequencePointsBlob(
+                    localCopiedInstructionMap,
+                    debugInfo.SequencePointsBlobAddress,
+                    debugInfo.DocumentRowIndex,
+                    ignoredOffsets);
+        }
 
         //Hoisted method scopes, if required
         if (_newMethodHoistedScopeBlobAddressesByMethodTableRowIndex != null)

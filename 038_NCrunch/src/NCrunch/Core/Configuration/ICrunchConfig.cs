@@ -1,4 +1,5 @@
 using nCrunch.Common;
+using nCrunch.Common.Logging;
 
 namespace nCrunch.Core.Configuration
 {

@@ -1,6 +1,6 @@
 namespace nCrunch.Core.Configuration
 {
-	public interface IRegistryWrapper
+	public partial interface IRegistryWrapper
 	{
 		/// <summary>
 		/// Works under the local machine hive, so writes may need elevated rights.

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using nCrunch.Common.Logging;
-using nCrunch.Common.VersioningContract;
 
 namespace nCrunch.Core.Configuration
 {

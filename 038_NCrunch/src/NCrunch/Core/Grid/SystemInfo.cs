@@ -5,7 +5,6 @@ using Microsoft.VisualBasic.Devices;
 using nCrunch.Common;
 using nCrunch.Common.Logging;
 using System.Management;
-using nCrunch.Core.Grid.Configuration;
 
 #endregion
 

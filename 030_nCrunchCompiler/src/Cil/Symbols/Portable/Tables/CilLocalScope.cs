@@ -1,6 +1,6 @@
 using nCrunch.Compiler.Cil.Utility;
 using nCrunch.Compiler.Cil.Tables;
-using static nCrunch.Compiler.Cil.Tables.CilTableId;
+using static nCrunch.Compiler.Cil.CilTableId;
 
 namespace nCrunch.Compiler.Cil.Symbols.Portable.Tables
 {
@@ -75,7 +75,7 @@ namespace nCrunch.Compiler.Cil.Symbols.Portable.Tables
 
                 return new CilTableSection<CilLocalVariable, CilPortableSymbolsModule>(
                     Module,
-                    Module.TableInfo[CilTableId.LocalVariable],
+                    Module.TableInfo[(int)CilTableId.LocalVariable],
                     VariableListRowIndex, 
                     nextVariableListRowIndex, // Local variables are sorted in order of local scope and when the next local scope has no locals (ListRowIndex == 0xFFFFFFFF), everything left will be dropped
                     (module, rowAddress, tableRowIndex) => new CilLocalVariable(module, rowAddress));

@@ -19,7 +19,7 @@ namespace nCrunch.Compiler.Cil.Symbols.Portable.Tables
             {
                 // Sized by MethodDebugInformation rows because that table has one row per method.
                 // A MethodDefRowIndex above that count would index past the end.
-                _firstLocalScopeTableRowIndexByMethodTableRowIndex = new uint[Module.TableInfo[CilTableId.MethodDebugInformation].NumberOfRows + 1]; // Index 0 will be unused, rows are 1-based.
+                _firstLocalScopeTableRowIndexByMethodTableRowIndex = new uint[Module.TableInfo[(int)CilTableId.MethodDebugInformation].NumberOfRows + 1]; // Index 0 will be unused, rows are 1-based.
                 uint index = 1;
 
                 foreach (var localScope in this)

@@ -168,13 +168,12 @@ namespace nCrunch.TestRuntime.DotNetCore.RuntimeDataInspection
             var recordType = (RdiDataLogRecordType)unpacker.UnpackBits(_fieldLimits.RecordTypeBitCount);
             switch (recordType)
             {
-                case RdiDataLogRecordType.EndOfBuffer:
+                case RdiDataLogRecordType.Empty:
                     return null;
 
-                case RdiDataLogRecordType.TestExecutionStarted:
-                case RdiDataLogRecordType.TestExecutionEnded:
-                case RdiDataLogRecordType.DebugScopeStarted:
-                case RdiDataLogRecordType.DebugScopeEnded:
+                case RdiDataLogRecordType.OuterScopeEntry:
+                case RdiDataLogRecordType.InnerScopeEntry:
+                case RdiDataLogRecordType.OuterScopeExit:
                     return new BufferedRdiScopeRecord(RdiScopeLogDataRecord.Read(unpacker, _fieldLimits, recordType), recordType, unpacker, _fieldLimits);
 
                 case RdiDataLogRecordType.DataPoint:
@@ -186,13 +185,13 @@ namespace nCrunch.TestRuntime.DotNetCore.RuntimeDataInspection
                 case RdiDataLogRecordType.ControlFlowLine:
                     return new BufferedRdiControlFlowLineRecord(RdiControlFlowLineRecord.Read(unpacker, _fieldLimits), unpacker, _dataFileSize);
 
-                case RdiDataLogRecordType.StateMachinePausedRecord:
+                case RdiDataLogRecordType.StateMachinePaused:
                     return new BufferedRdiStateMachinePausedRecord(RdiStateMachinePausedRecord.Read(unpacker, _fieldLimits), unpacker);
 
-                case RdiDataLogRecordType.StateMachineResumedRecord:
+                case RdiDataLogRecordType.StateMachineResumed:
                     return new BufferedRdiStateMachineResumedRecord(RdiStateMachineResumedRecord.Read(unpacker, _fieldLimits), unpacker);
 
-                case RdiDataLogRecordType.DiagnosticRecord:
+                case RdiDataLogRecordType.Diagnostic:
                     return new BufferedRdiDiagnosticRecord(RdiDiagnosticRecord.Read(unpacker, _fieldLimits), unpacker);
 
                 default:

@@ -1,0 +1,7 @@
+namespace nCrunch.Compiler.CapacityAllocation
+{
+    public interface ICoreCapacityDeallocator
+    {
+        void ReleaseCores(int[] cores);
+    }
+}

@@ -1,0 +1,230 @@
+using System;
+using System.CodeDom.Compiler;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Microsoft.CSharp;
+using Mono.Cecil;
+using Mono.Cecil.Cil;
+using Mono.Cecil.Mdb;
+using nCrunch.Common;
+using nCrunch.Common.IO;
+using nCrunch.Common.PerformanceTracking;
+using nCrunch.Compiler;
+using nCrunch.Compiler.Cil;
+using nCrunch.Compiler.Cil.Methods;
+using nCrunch.Compiler.Cil.Types;
+using nCrunch.Compiler.InlineDirectives;
+using nCrunch.Compiler.PlatformTypes;
+using nCrunch.Compiler.StaticManipulation;
+using nCrunch.TestExecution;
+using nCrunch.TestRuntime;
+using nCrunch.TestRuntime.RuntimeDataInspection;
+using Xunit;
+
+namespace nCrunch.Tests.Compiler
+{
+    /// <summary>
+    /// The build step reads each built assembly, rewrites method bodies in it and writes it back,
+    /// and hashes its methods to tell which ones changed.
+    /// </summary>
+    public class CilRewritingTests
+    {
+        private const string SampleSource = @"
+public static class Sample
+{
+    public static int Compute(int n)
+    {
+        int total = 0;
+        for (int i = 0; i < n; i++)
+        {
+            if (i % 2 == 0)
+                total += i;
+        }
+        return total;
+    }
+
+    public static string Describe(object value)
+    {
+        try { return value.ToString(); }
+        catch (System.NullReferenceException) { return ""none""; }
+    }
+}";
+
+        private readonly DirectoryPath _directory = DirectoryPath.FromAbsolutePath(Path.Combine(Path.GetTempPath(), "nCrunchCilTests", Guid.NewGuid().ToString("N")));
+
+        private FilePath compile(string assemblyName, string source, DirectoryPath directory = null)
+        {
+            directory = directory ?? _directory;
+            directory.EnsureExists();
+            var outputFile = directory.GetFile(assemblyName + ".dll");
+            var parameters = new CompilerParameters {OutputAssembly = outputFile.AbsolutePath, GenerateExecutable = false, IncludeDebugInformation = false};
+            using (var provider = new CSharpCodeProvider())
+            {
+                var results = provider.CompileAssemblyFromSource(parameters, source);
+                Assert.False(results.Errors.HasErrors, string.Join(Environment.NewLine, results.Output.Cast<string>()));
+            }
+
+            return outputFile;
+        }
+
+        private static CilMethodDefinition findMethod(CilAssembly assembly, string typeName, string methodName)
+        {
+            foreach (var type in assembly.Types)
+            {
+                if (type.Name == typeName)
+                {
+                    foreach (var method in type.Methods)
+                    {
+                        if (method.Name == methodName)
+                            return method;
+                    }
+                }
+            }
+
+            throw new InvalidOperationException(typeName + "." + methodName + " not found");
+        }
+
+        private static object invoke(FilePath assemblyFile, string typeName, string methodName, params object[] arguments)
+        {
+            return Assembly.LoadFrom(assemblyFile.AbsolutePath).GetType(typeName).GetMethod(methodName).Invoke(null, arguments);
+        }
+
+        [Fact]
+        public void AnAssemblyWrittenBackUnchangedBehavesAsBefore()
+        {
+            var sourceFile = compile("RoundTrip" + Guid.NewGuid().ToString("N"), SampleSource);
+            var targetFile = _directory.GetDirectory("out").GetFile(sourceFile.GetFileName());
+            targetFile.Directory.EnsureExists();
+
+            CilAssembly.Load(sourceFile, new CilContext()).BeginManipulation(targetFile).WriteToFile();
+
+            // The rewritten file reads back through the Cil library as well as through the runtime.
+            Assert.Equal(sourceFile.GetExtensionlessFileName(), CilAssembly.Load(targetFile, new CilContext()).Name.Name.ToString());
+            Assert.Equal(20, invoke(targetFile, "Sample", "Compute", 9));
+            Assert.Equal("none", invoke(targetFile, "Sample", "Describe", new object[] {null}));
+        }
+
+        [Fact]
+        public void AnInstrumentedAssemblyStillComputesAndReportsTheLinesItRuns()
+        {
+            // The build step's path: a built assembly and its portable PDB, instrumented for
+            // coverage as a whole, then run with a recorder standing in for the engine's.
+            var codeFile = _directory.GetFile("Sample.cs");
+            codeFile.Directory.EnsureExists();
+            File.WriteAllText(codeFile.AbsolutePath, SampleSource);
+            var assemblyFile = compileWithPortablePdb("Instrumented" + Guid.NewGuid().ToString("N"), codeFile);
+
+            var codeFileId = new MemberId(codeFile.AbsolutePath);
+            var lineMap = new ComponentSourceLineMap();
+            lineMap.AddCodeFileToMap(codeFileId, SampleSource.Split('\n').Length);
+            var parameters = new ComponentInstrumentationParameters
+            {
+                InstrumentAssembly = true,
+                PlatformType = new ClassicListenerPlatform(),
+                ComponentUniqueName = new ComponentUniqueName("Sample"),
+                ComponentMappingId = 7,
+                ReferenceAssemblyHashContainer = new StaticReferenceAssemblyHashContainer(new Dictionary<string, Hash>()),
+                CodeFileIdsByFilePath = new Dictionary<FilePath, MemberId> {{codeFile, codeFileId}},
+                CodeFilePathsByWorkspaceFilePath = new Dictionary<FilePath, FilePath> {{codeFile, codeFile}},
+                InstrumentationDirectivesByCodeFileId = new Dictionary<MemberId, ParsedInlineDirectives>(),
+                SourceLineMap = lineMap,
+                WorkspaceBasePath = _directory,
+                LoadOutput = new LoadOutput {Language = ProgrammingLanguage.CSharp},
+                RdiDataTypeHandlers = new RegisteredRdiDataTypeHandler[0]
+            };
+            var builtAssembly = new BuiltCilAssembly(assemblyFile, new List<FilePath>(), false, parameters, assemblyFile);
+            var output = builtAssembly.Instrument(new IInstrumentationFilter[0], new PerfTracker());
+            builtAssembly.CleanUp();
+
+            var recorder = new LineRecorder();
+            TestCoverageEventListener.Reset();
+            TestCoverageEventListener.ExecutionDataRecorder = recorder;
+            try
+            {
+                Assert.Equal(20, invoke(assemblyFile, "Sample", "Compute", 9));
+            }
+            finally
+            {
+                TestCoverageEventListener.Reset();
+            }
+
+            // Marker index = line - 1 for the only file. "total += i;" ran; the catch block of
+            // Describe was instrumented but never ran.
+            var lines = SampleSource.Split('\n').ToList();
+            var addLine = lines.FindIndex(l => l.Contains("total += i;"));
+            var catchLine = lines.FindIndex(l => l.Contains("return \"none\";"));
+            Assert.True(output.SourceLines[addLine] && output.SourceLines[catchLine]);
+            Assert.Contains(addLine, recorder.Lines);
+            Assert.DoesNotContain(catchLine, recorder.Lines);
+            Assert.All(recorder.Lines, line => Assert.True(output.SourceLines[line]));
+        }
+
+        private FilePath compileWithPortablePdb(string assemblyName, FilePath codeFile)
+        {
+            // The C# compiler here writes Mono symbols; Cecil turns them into a portable PDB as
+            // Roslyn would have written.
+            var monoSymbolsFile = _directory.GetDirectory("mdb").GetFile(assemblyName + ".dll");
+            monoSymbolsFile.Directory.EnsureExists();
+            var compilerParameters = new CompilerParameters {OutputAssembly = monoSymbolsFile.AbsolutePath, IncludeDebugInformation = true};
+            using (var provider = new CSharpCodeProvider())
+                Assert.False(provider.CompileAssemblyFromFile(compilerParameters, codeFile.AbsolutePath).Errors.HasErrors);
+
+            var assemblyFile = _directory.GetFile(assemblyName + ".dll");
+            using (var module = ModuleDefinition.ReadModule(monoSymbolsFile.AbsolutePath, new ReaderParameters {ReadSymbols = true, SymbolReaderProvider = new MdbReaderProvider()}))
+                module.Write(assemblyFile.AbsolutePath, new WriterParameters {WriteSymbols = true, SymbolWriterProvider = new PortablePdbWriterProvider()});
+            return assemblyFile;
+        }
+
+        private class ClassicListenerPlatform : IBuildPlatformType
+        {
+            public PlatformType PlatformType => PlatformType.DotNetClassic;
+            public bool UsesMSTestDeploymentDirectories => false;
+            public FilePath GetRuntimeAssemblyPath(FilePath assemblyPath) => assemblyPath;
+            public FilePath[] GetAssemblyReferenceFilePathsForInstrumentation(DirectoryPath[] targetFrameworkDirectories, FilePath[] references) => references;
+            public IBuildTargetRemover GetBuildTargetRemover(BuildXml buildXml, Dictionary<string, string> globalProperties, ComponentBuildParameters parameters, BuildImportInjectionPoint injectionPoint) => new DefaultBuildTargetRemover(buildXml);
+            public void ProcessBuildAnalysisResult(LoadTimeQuery query, ComponentBuildAnalysisResult result, ComponentLoadParameters parameters, string[] importedTargetFiles) { }
+
+            public EventListenerTypes GetEventListenerTypesForInstrumentation(CilContext context)
+            {
+                var listenerAssembly = CilAssembly.Load(FilePath.FromAbsolutePath(typeof(TestCoverageEventListener).Assembly.Location), context);
+                return new EventListenerTypes(listenerAssembly.GetTypeById(CilTypeIdGenerator.GenerateTypeId(typeof(TestCoverageEventListener).Namespace, nameof(TestCoverageEventListener))),
+                    listenerAssembly.GetTypeById(CilTypeIdGenerator.GenerateTypeId(typeof(RdiEventListener).Namespace, nameof(RdiEventListener))));
+            }
+        }
+
+        private class LineRecorder : IExecutionDataRecorder
+        {
+            public readonly HashSet<int> Lines = new HashSet<int>();
+            public void MarkExecutionOfLine(int componentMappingId, int lineMarkerIndex) => Lines.Add(lineMarkerIndex);
+            public void MarkTestLineExecutionTime(int componentMappingId, int lineMarkerIndex, uint tickCount) => Lines.Add(lineMarkerIndex);
+            public void MarkCoverageOfClass(int componentMappingId, int classIndex) { }
+            public TestExecutionMap[] PullExecutionMaps() => new TestExecutionMap[0];
+            public void SetExecutionMaps(TestExecutionMap[] maps) { }
+            public void Dispose() { }
+        }
+
+        [Theory]
+        [InlineData("return x + 1;", "return x + 1; // same IL, other text", true)]
+        [InlineData("return x + 1;", "return x + 2;", false)]
+        [InlineData("return x + 1;", "return 1 + x;", false)]
+        public void AMethodHashChangesWhenItsILChanges(string firstBody, string secondBody, bool hashesAreEqual)
+        {
+            Assert.Equal(hashesAreEqual, hashMethod(firstBody) == hashMethod(secondBody));
+        }
+
+        private ulong hashMethod(string methodBody)
+        {
+            // Same assembly and type names each time, so only the method body differs.
+            var assemblyFile = compile("Hashed", "public static class Hashed { public static int M(int x) {\n" + methodBody + "\n} }", _directory.GetDirectory(Guid.NewGuid().ToString("N")));
+            var context = new CilContext();
+            using (context.CreateSession())
+            {
+                var assembly = CilAssembly.Load(assemblyFile, context);
+                var hashGenerator = new CilMethodHashGenerator(assembly, new StaticReferenceAssemblyHashContainer(new Dictionary<string, Hash>()), _directory, ProgrammingLanguage.CSharp, false);
+                return hashGenerator.HashMethod(findMethod(assembly, "Hashed", "M"), new HashGenerationContext {CodeFilePathHashesInWorkspace = new HashSet<ulong>()});
+            }
+        }
+    }
+}

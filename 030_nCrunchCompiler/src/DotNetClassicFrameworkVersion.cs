@@ -28,17 +28,10 @@ namespace nCrunch.Compiler
 
         None = Unknown,
         Auto = Unknown,
-        DotNetVersion20 = Framework_2_0,
-        DotNetVersion40 = Framework_4_0,
-        DotNetFramework_40 = Framework_4_0,
         Framework40 = Framework_4_0,
-        DotNetFramework_45 = Framework_4_5,
         Framework45 = Framework_4_5,
         Framework451 = Framework_4_5_1,
-        Dotnet4_6 = Framework_4_6,
         Framework46 = Framework_4_6,
-        Dotnet4_6_1 = Framework_4_6_1,
-        Dotnet4_6_2 = Framework_4_6_2,
         Framework471 = Framework_4_7_1,
         Framework472 = Framework_4_7_2
     }

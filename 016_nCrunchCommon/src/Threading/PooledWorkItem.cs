@@ -63,18 +63,17 @@ namespace nCrunch.Common.Threading
 
 		public void Start()
 		{
-			// A pseudo handle for the current thread; it needs no closing.
-			var currentThread = GetCurrentThread();
-			var currentPriority = GetThreadPriority(currentThread);
+			// Through the managed priority, which is kernel32's on Windows and works under Mono too.
+			var currentPriority = Thread.CurrentThread.Priority;
 			try
 			{
-				SetThreadPriority(currentThread, ThreadPriority.THREAD_PRIORITY_LOWEST);
+				Thread.CurrentThread.Priority = System.Threading.ThreadPriority.Lowest;
 				LoggingHelper.CustomThreadName = Name;
 				_action();
 			}
 			finally
 			{
-				SetThreadPriority(currentThread, currentPriority);
+				Thread.CurrentThread.Priority = currentPriority;
 				LoggingHelper.CustomThreadName = null;
 				_completionHandle.Set();
 			}

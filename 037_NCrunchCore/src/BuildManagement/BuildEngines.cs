@@ -57,7 +57,7 @@ public static class BuildEngines
                 new GacReferencedBuildEngine(
                     new BuildSystemParameters(
                         new BuildEngineId(IDEVersion.VisualStudio_2010),
-                        new StaticBuildProcessFrameworkResolver(DotNetClassicFrameworkVersion.DotNetFramework_40),
+                        new StaticBuildProcessFrameworkResolver(DotNetClassicFrameworkVersion.Framework_4_0),
                         "4.0",
                         "nCrunch.VSIntegration2010.dll",
                         "nCrunch.VSIntegration2010.MSBuildIntegration.BuildableProject2010",
@@ -68,7 +68,7 @@ public static class BuildEngines
                 new GacReferencedBuildEngine(
                     new BuildSystemParameters(
                         new BuildEngineId(IDEVersion.VisualStudio_2011),
-                        new StaticBuildProcessFrameworkResolver(DotNetClassicFrameworkVersion.DotNetFramework_40),
+                        new StaticBuildProcessFrameworkResolver(DotNetClassicFrameworkVersion.Framework_4_0),
                         "4.0",
                         "nCrunch.VSIntegration2010.dll",
                         "nCrunch.VSIntegration2010.MSBuildIntegration.BuildableProject2010",
@@ -79,7 +79,7 @@ public static class BuildEngines
                 new GacReferencedBuildEngine(
                     new BuildSystemParameters(
                         new BuildEngineId(IDEVersion.VisualStudio_2012),
-                        new StaticBuildProcessFrameworkResolver(DotNetClassicFrameworkVersion.DotNetFramework_45),
+                        new StaticBuildProcessFrameworkResolver(DotNetClassicFrameworkVersion.Framework_4_5),
                         "12.0",
                         "nCrunch.VSIntegration2013.dll",
                         "nCrunch.VSIntegration2010.MSBuildIntegration.BuildableProject2010",

@@ -20,12 +20,12 @@ namespace nCrunch.Core.BuildManagement
                 return _buildProcessFrameworkVersion.Value;
 
             FrameworkVersionResolver frameworkResolver = new FrameworkVersionResolver();
-            if (frameworkResolver.CheckFrameworkIsInstalled(DotNetClassicFrameworkVersion.Dotnet4_6_2))
-                _buildProcessFrameworkVersion = DotNetClassicFrameworkVersion.Dotnet4_6_2;
-            else if (frameworkResolver.CheckFrameworkIsInstalled(DotNetClassicFrameworkVersion.Dotnet4_6_1))
-                _buildProcessFrameworkVersion = DotNetClassicFrameworkVersion.Dotnet4_6_1;
+            if (frameworkResolver.CheckFrameworkIsInstalled(DotNetClassicFrameworkVersion.Framework_4_6_2))
+                _buildProcessFrameworkVersion = DotNetClassicFrameworkVersion.Framework_4_6_2;
+            else if (frameworkResolver.CheckFrameworkIsInstalled(DotNetClassicFrameworkVersion.Framework_4_6_1))
+                _buildProcessFrameworkVersion = DotNetClassicFrameworkVersion.Framework_4_6_1;
             else
-                _buildProcessFrameworkVersion = DotNetClassicFrameworkVersion.Dotnet4_6;
+                _buildProcessFrameworkVersion = DotNetClassicFrameworkVersion.Framework_4_6;
 
             return _buildProcessFrameworkVersion.Value;
         }

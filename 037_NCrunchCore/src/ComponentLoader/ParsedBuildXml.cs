@@ -135,15 +135,15 @@ namespace nCrunch.Core.ComponentLoader
 
             // A missing or unknown ToolsVersion is treated as 2.0; only 4.0 and 12.0 map to 4.0.
             if (toolsVersionAttribute == null)
-                return DotNetClassicFrameworkVersion.DotNetVersion20;
+                return DotNetClassicFrameworkVersion.Framework_2_0;
 
             if ( toolsVersionAttribute.Value == "3.5" )
-                return DotNetClassicFrameworkVersion.DotNetVersion20;
+                return DotNetClassicFrameworkVersion.Framework_2_0;
 
             if ( toolsVersionAttribute.Value == "4.0" || toolsVersionAttribute.Value == "12.0" )
-                return DotNetClassicFrameworkVersion.DotNetVersion40;
+                return DotNetClassicFrameworkVersion.Framework_4_0;
 
-            return DotNetClassicFrameworkVersion.DotNetVersion20;
+            return DotNetClassicFrameworkVersion.Framework_2_0;
         }
 
         /// <summary>

@@ -12,13 +12,16 @@ using nCrunch.Common;
 using nCrunch.Common.IO;
 using nCrunch.Common.PerformanceTracking;
 using nCrunch.Compiler;
+using nCrunch.Compiler.CapacityAllocation;
 using nCrunch.Compiler.Cil;
 using nCrunch.Compiler.Cil.Methods;
 using nCrunch.Compiler.Cil.Types;
 using nCrunch.Compiler.InlineDirectives;
 using nCrunch.Compiler.PlatformTypes;
 using nCrunch.Compiler.StaticManipulation;
+using nCrunch.Common.Threading;
 using nCrunch.TestExecution;
+using nCrunch.TestExecution.Frameworks;
 using nCrunch.TestRuntime;
 using nCrunch.TestRuntime.RuntimeDataInspection;
 using Xunit;
@@ -29,6 +32,7 @@ namespace nCrunch.Tests.Compiler
     /// The build step reads each built assembly, rewrites method bodies in it and writes it back,
     /// and hashes its methods to tell which ones changed.
     /// </summary>
+    [Collection("ServiceLocator")]
     public class CilRewritingTests
     {
         private const string SampleSource = @"
@@ -134,9 +138,14 @@ public static class Sample
                 LoadOutput = new LoadOutput {Language = ProgrammingLanguage.CSharp},
                 RdiDataTypeHandlers = new RegisteredRdiDataTypeHandler[0]
             };
-            var builtAssembly = new BuiltCilAssembly(assemblyFile, new List<FilePath>(), false, parameters, assemblyFile);
-            var output = builtAssembly.Instrument(new IInstrumentationFilter[0], new PerfTracker());
-            builtAssembly.CleanUp();
+            parameters.TestFrameworkSelection = new TestFrameworkSelection(new TestFrameworkDescription[0], new TestFrameworkDescription[0]);
+            var buildOutput = new BuildOutput {CompiledAssemblyFilePath = assemblyFile};
+            ServiceLocator.Instance.AddInstance<IThreadFactory>(new ThreadFactory());
+            // As the engine does it: the post-build tasks on this thread and two more.
+            new RemoteBuildRunner().PerformPostProcessingOfBuiltAssembly(parameters, buildOutput, new TwoSpareThreads());
+            var output = buildOutput.InstrumentationOutput;
+            Assert.NotNull(buildOutput.AssemblySurfaceHash);
+            Assert.NotNull(buildOutput.ClassMethodData);
 
             var recorder = new LineRecorder();
             TestCoverageEventListener.Reset();
@@ -192,6 +201,12 @@ public static class Sample
                 return new EventListenerTypes(listenerAssembly.GetTypeById(CilTypeIdGenerator.GenerateTypeId(typeof(TestCoverageEventListener).Namespace, nameof(TestCoverageEventListener))),
                     listenerAssembly.GetTypeById(CilTypeIdGenerator.GenerateTypeId(typeof(RdiEventListener).Namespace, nameof(RdiEventListener))));
             }
+        }
+
+        private class TwoSpareThreads : IBackgroundTaskProcessor
+        {
+            public int TryReserveCapacity(int requestedCapacity) => Math.Min(requestedCapacity, 2);
+            public void ReleaseCapacity(int capacity) { }
         }
 
         private class LineRecorder : IExecutionDataRecorder

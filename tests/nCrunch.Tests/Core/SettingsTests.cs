@@ -6,6 +6,7 @@ using Xunit;
 
 namespace nCrunch.Tests.Core
 {
+    [Collection("ServiceLocator")]
     public class SettingsTests : IDisposable
     {
         private readonly SettingsEngine _engine = new SettingsEngine();

@@ -1,0 +1,24 @@
+using nCrunch.Compiler;
+using nCrunch.Core.PlatformTypes.DotNetClassic;
+using Xunit;
+
+namespace nCrunch.Tests.Core
+{
+    /// <summary>
+    /// Referenced projects are matched by target framework, which a classic project gives by its
+    /// framework version's name.
+    /// </summary>
+    public class PlatformTypeTests
+    {
+        [Theory]
+        [InlineData(DotNetClassicFrameworkVersion.Framework_2_0, "net.2.0.0")]
+        [InlineData(DotNetClassicFrameworkVersion.Framework_4_0, "net.4.0.0")]
+        [InlineData(DotNetClassicFrameworkVersion.Framework_4_5_1, "net.4.5.1")]
+        [InlineData(DotNetClassicFrameworkVersion.Framework_4_7_2, "net.4.7.2")]
+        [InlineData(DotNetClassicFrameworkVersion.DotNetCore, ".0.0.0")]
+        public void AClassicProjectComparesByItsFrameworkMoniker(DotNetClassicFrameworkVersion frameworkVersion, string comparable)
+        {
+            Assert.Equal(comparable, new DotNetClassicPlatformType { FrameworkVersion = frameworkVersion }.GetComparableTargetFramework().ToString());
+        }
+    }
+}

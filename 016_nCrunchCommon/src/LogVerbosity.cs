@@ -16,6 +16,7 @@ namespace nCrunch.Common.Logging
 
         // Other names callers use for the same levels.
         Trace = Detailed,
+        Highest = Detailed,
         Debug = Detailed,
         Diagnostic = Detailed,
         Diagnostics = Detailed,
@@ -33,6 +34,7 @@ namespace nCrunch.Common.Logging
         Standard = Medium,
         AllExcludingTracing = Medium,
         Common = Medium,
+        Default = Medium,
         Minimal = Medium,
         Warning = High,
         Error = High,

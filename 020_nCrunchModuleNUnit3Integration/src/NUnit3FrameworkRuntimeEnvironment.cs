@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using nCrunch.Common;
-using nCrunch.Common.Reflection;
 using nCrunch.TestExecution;
 using nCrunch.TestExecution.Frameworks;
 using nCrunch.TestExecution.Reflection;

@@ -113,6 +113,7 @@ namespace nCrunch.Compiler
         }
 
         private static DirectoryPath _dotNetExeDirectory = null;
-        private static readonly DirectoryPath _fallbackDotNetInstallPath = DirectoryPath.FromSpecialFolder(System.Environment.SpecialFolder.ProgramFiles).GetDirectory("dotnet");
+        // Unix has no Program Files folder; dotnet is installed under /usr/share there.
+        private static readonly DirectoryPath _fallbackDotNetInstallPath = (DirectoryPath.FromSpecialFolder(System.Environment.SpecialFolder.ProgramFiles) ?? DirectoryPath.FromAbsolutePath("/usr/share")).GetDirectory("dotnet");
     }
 }

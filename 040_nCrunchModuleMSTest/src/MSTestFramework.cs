@@ -7,8 +7,6 @@ using nCrunch.TestExecution.Reflection;
 using nCrunch.Common.IO;
 using nCrunch.TestExecution.PlatformTypes;
 using nCrunch.Compiler;
-using nCrunch.TestExecution.Serialisation;
-using nCrunch.TestExecution.Serialisation.Hessian;
 using nCrunch.Module.MSTest.Integration;
 using nCrunch.Compiler.PlatformTypes;
 using nCrunch.Compiler.Cil.Types;

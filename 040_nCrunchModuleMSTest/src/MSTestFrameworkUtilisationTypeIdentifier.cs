@@ -1,3 +1,4 @@
+using nCrunch.Common;
 using nCrunch.Common.ModuleManagement;
 using nCrunch.Common.Settings;
 using nCrunch.Core.Settings;

@@ -11,7 +11,7 @@ using nCrunch.Core;
 using nCrunch.Core.ComponentLoader;
 using nCrunch.Core.ModuleManagement;
 using nCrunch.Core.ProjectItems;
-using nCrunch.TestExecution.Warnings;
+using static nCrunch.TestExecution.Warnings;
 
 namespace nCrunch.Module.MSTest
 {

@@ -59,7 +59,7 @@ namespace nCrunch.Module.MSTest.Integration
 						if (getDataMethod == null)
 							throw new UserException("Cannot find GetData method when resolving test case parameters");
 
-						var testData = (IEnumerable<object[]>) getDataMethod.UnderlyingMethod.Invoke(attribute.AttributeObject, new object[] {method.UnderlyingMethod});
+						var testData = (IEnumerable<object[]>) ((MethodBase) getDataMethod.UnderlyingMethod).Invoke(attribute.AttributeObject, new object[] {method.UnderlyingMethod});
 
 						// GetDisplayName is optional; when absent, each case gets a null display
 						// name.
@@ -67,7 +67,7 @@ namespace nCrunch.Module.MSTest.Integration
 
 						foreach (object[] parameters in testData)
 						{
-							string displayName = (string) getDisplayNameMethod?.UnderlyingMethod.Invoke(attribute.AttributeObject, new object[] {method.UnderlyingMethod, parameters});
+							string displayName = (string) ((MethodBase) getDisplayNameMethod?.UnderlyingMethod)?.Invoke(attribute.AttributeObject, new object[] {method.UnderlyingMethod, parameters});
 							result.Add(new MSTestTestCase(parameters, displayName));
 						}
 					}

@@ -286,8 +286,8 @@ namespace nCrunch.Module.MSTest.Integration
                 {
                     // Null is accepted only where the parameter type can hold it, so a value-type
                     // parameter given null fails here and not at invoke time.
-                    if (methodParameterType.IsNullableType() || methodParameterType.IsArray || methodParameterType == typeof (string) || methodParameterType == typeof (object) || methodParameterType.IsClass() ||
-                        methodParameterType.IsInterface())
+                    if (methodParameterType.IsNullableType() || methodParameterType.IsArray || methodParameterType == typeof (string) || methodParameterType == typeof (object) || methodParameterType.IsClass ||
+                        methodParameterType.IsInterface)
                     {
                         continue;
                     }
@@ -319,7 +319,7 @@ namespace nCrunch.Module.MSTest.Integration
                 if (methodParameterType.IsNullableType())
                     methodParameterType = methodParameterType.GetGenericArguments().First();
 
-                if (!methodParameterType.IsEnum())
+                if (!methodParameterType.IsEnum)
                     continue;
 
                 if (!canConvert(parameter.GetType(), methodParameterType))
@@ -410,7 +410,7 @@ namespace nCrunch.Module.MSTest.Integration
             }
 
             // Support enums by budling a typed array.
-            if (arrayElementType.IsEnum())
+            if (arrayElementType.IsEnum)
             {
                 // The array is built with the enum's own element type, because an object[] would
                 // not bind to an enum params parameter.
@@ -440,35 +440,35 @@ namespace nCrunch.Module.MSTest.Integration
             // become enums, which convertEnums relies on.
             if (parameterType == typeof (byte))
                 return methodParameterType == typeof (byte) || methodParameterType == typeof (short) || methodParameterType == typeof (int) || methodParameterType == typeof (long) || methodParameterType == typeof (float) ||
-                       methodParameterType == typeof (decimal) || methodParameterType == typeof (double) || methodParameterType.IsEnum();
+                       methodParameterType == typeof (decimal) || methodParameterType == typeof (double) || methodParameterType.IsEnum;
 
             if (parameterType == typeof (short))
                 return methodParameterType == typeof (short) || methodParameterType == typeof (int) || methodParameterType == typeof (long) || methodParameterType == typeof (float) ||
-                       methodParameterType == typeof (decimal) || methodParameterType == typeof (double) || methodParameterType.IsEnum();
+                       methodParameterType == typeof (decimal) || methodParameterType == typeof (double) || methodParameterType.IsEnum;
 
             if (parameterType == typeof (int))
                 return methodParameterType == typeof (int) || methodParameterType == typeof (long) || methodParameterType == typeof (float) || methodParameterType == typeof (decimal) || methodParameterType == typeof (double) ||
-                       methodParameterType.IsEnum();
+                       methodParameterType.IsEnum;
 
             if (parameterType == typeof (long))
                 return methodParameterType == typeof (long) || methodParameterType == typeof (float) || methodParameterType == typeof (decimal) || methodParameterType == typeof (double) ||
-                       methodParameterType.IsEnum();
+                       methodParameterType.IsEnum;
 
             if (parameterType == typeof(sbyte))
                 return methodParameterType == typeof(sbyte) || methodParameterType == typeof(ushort) || methodParameterType == typeof(uint) || methodParameterType == typeof(ulong) || methodParameterType == typeof(float) || methodParameterType == typeof(decimal) || methodParameterType == typeof(double) ||
-                       methodParameterType.IsEnum();
+                       methodParameterType.IsEnum;
 
             if (parameterType == typeof(ushort))
                 return methodParameterType == typeof(ushort) || methodParameterType == typeof(uint) || methodParameterType == typeof(ulong) || methodParameterType == typeof(float) || methodParameterType == typeof(decimal) || methodParameterType == typeof(double) ||
-                       methodParameterType.IsEnum();
+                       methodParameterType.IsEnum;
 
             if (parameterType == typeof(uint))
                 return methodParameterType == typeof(uint) || methodParameterType == typeof(ulong) || methodParameterType == typeof(float) || methodParameterType == typeof(decimal) || methodParameterType == typeof(double) ||
-                       methodParameterType.IsEnum();
+                       methodParameterType.IsEnum;
 
             if (parameterType == typeof(ulong))
                 return methodParameterType == typeof(ulong) || methodParameterType == typeof(float) || methodParameterType == typeof(decimal) || methodParameterType == typeof(double) ||
-                       methodParameterType.IsEnum();
+                       methodParameterType.IsEnum;
 
             // Floating-point sources never convert to integer types or enums.
             if (parameterType == typeof(float))
@@ -477,12 +477,12 @@ namespace nCrunch.Module.MSTest.Integration
             if (parameterType == typeof(double))
                 return methodParameterType == typeof(decimal) || methodParameterType == typeof(double);
 
-            if (parameterType.IsClass() && methodParameterType.IsAssignableFrom(parameterType))
+            if (parameterType.IsClass && methodParameterType.IsAssignableFrom(parameterType))
                 return true;
 
             // An enum is accepted for a parameter of its underlying integral type, e.g. an
             // int-backed enum for an int parameter.
-            if (parameterType.IsEnum() && Enum.GetUnderlyingType(parameterType) == methodParameterType)
+            if (parameterType.IsEnum && Enum.GetUnderlyingType(parameterType) == methodParameterType)
                 return true;
 
             if (parameterType == methodParameterType)

@@ -10,6 +10,7 @@ using nCrunch.TestExecution.TimeoutEnforcement;
 using System;
 using System.Threading;
 using System.Collections.ObjectModel;
+using ApartmentState = nCrunch.TestExecution.ApartmentState;
 
 namespace nCrunch.Module.XUnit3;
 

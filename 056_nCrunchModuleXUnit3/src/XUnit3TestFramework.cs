@@ -1,3 +1,4 @@
+using nCrunch.Common;
 using nCrunch.Common.IO;
 using nCrunch.Common.ModuleManagement;
 using nCrunch.Compiler;

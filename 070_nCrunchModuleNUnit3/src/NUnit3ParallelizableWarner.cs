@@ -2,7 +2,7 @@ using nCrunch.Common.ModuleManagement;
 using nCrunch.Compiler;
 using nCrunch.Compiler.Cil;
 using nCrunch.Compiler.Cil.Types;
-using nCrunch.TestExecution.Warnings;
+using static nCrunch.TestExecution.Warnings;
 
 namespace nCrunch.Module.NUnit3
 {

@@ -40,12 +40,12 @@ namespace nCrunch.Module.NUnit3
 				                           TestFrameworkRuntimeEnvironmentReference.CreateForDotNetClassic<NUnit3FrameworkRuntimeEnvironment>(),
 				                           TestFrameworkRuntimeEnvironmentReference.CreateForDotNetCore<NUnit3FrameworkRuntimeEnvironment>()
 			                           };
-            // Tests are discovered by static analysis on classic .NET and on .NET Core, the same
-            // two platforms as the runtime environments above.
+            // Tests are discovered by exploring the loaded assembly with NUnit in the task runner
+            // (dynamic analysis) on classic .NET and on .NET Core, as the runtime environments above.
             description.Discoverers = new[]
                                       {
-	                                      TestFrameworkDiscovererReference.CreateForDotNetClassic<NUnit3FrameworkRuntimeEnvironment>(TestDiscoveryMode.StaticAnalysis),
-	                                      TestFrameworkDiscovererReference.CreateForDotNetCore<NUnit3FrameworkRuntimeEnvironment>(TestDiscoveryMode.StaticAnalysis)
+	                                      TestFrameworkDiscovererReference.CreateForDotNetClassic<NUnit3FrameworkRuntimeEnvironment>(TestDiscoveryMode.DynamicAnalysis),
+	                                      TestFrameworkDiscovererReference.CreateForDotNetCore<NUnit3FrameworkRuntimeEnvironment>(TestDiscoveryMode.DynamicAnalysis)
                                       };
             return description;
 		}

@@ -21,6 +21,13 @@ namespace nCrunch.Common
 		{
 			// Summed across every active processor group, because counts from a single group miss
 			// processors beyond it on machines with more than one group.
+			// Mono on Unix has no kernel32, and its own count covers every processor.
+			if (System.Type.GetType("Mono.Runtime") != null)
+			{
+				LogicalProcessorCount = System.Environment.ProcessorCount;
+				return;
+			}
+
 			uint actualProcessorCount = 0;
 			var processorGroupCount = Win32.GetActiveProcessorGroupCount();
 

@@ -106,6 +106,11 @@ namespace nCrunch.Common
 			value.AddToHash(ref this);
 		}
 
+		public void AddToHash(object value)
+		{
+			AddObjectToHash(value);
+		}
+
 		public unsafe void HashMemory(byte* memory, int size)
 		{
 			for (var i = 0; i < size; i++)

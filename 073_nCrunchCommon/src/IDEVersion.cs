@@ -26,7 +26,8 @@ namespace nCrunch.Common
 		// Other names callers use for the same versions.
 		VisualStudio_2010 = VS2010,
 		VisualStudio_2011 = VS2012,
-		VisualStudio_2012 = VS2012,
+		// The old numbering: the 2011 and 2012 builds are VS 11 and 12 (BuildEngines loads MSBuild 12.0 for it).
+		VisualStudio_2012 = VS2013,
 		Visual_Studio_2012 = VS2012,
 		VisualStudio2012 = VS2012,
 		Visual_Studio_2013 = VS2013,

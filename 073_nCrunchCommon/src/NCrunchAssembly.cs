@@ -19,5 +19,10 @@ namespace nCrunch.Common
 		{
 			return Assembly.Load(assemblyName);
 		}
+
+		public static Assembly Load(string assemblyName)
+		{
+			return Load(new AssemblyName(assemblyName));
+		}
 	}
 }

@@ -36,5 +36,13 @@ namespace nCrunch.Common
 		{
 			return ExecutionPlatform.GetAssembly(type);
 		}
+
+		/// <summary>
+		/// True for a closed Nullable&lt;T&gt;, such as int?.
+		/// </summary>
+		public static bool IsNullableType(this Type type)
+		{
+			return type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Nullable<>);
+		}
 	}
 }

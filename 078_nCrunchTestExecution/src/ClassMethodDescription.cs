@@ -16,6 +16,7 @@ namespace nCrunch.TestExecution
 	/// Describes one method for coverage purposes, anchored at its first line within a snapshot
 	/// member.
 	/// </summary>
+	[System.Serializable]
 	public class ClassMethodDescription
 	{
 		public ClassMethodDescription(MemberId snapshotComponentMemberId, int lineNumber, ulong methodImpactHash, ulong declaringClassId, TransientClassMethodIdentifier methodIdentifier,

@@ -78,10 +78,10 @@ namespace nCrunch.TestExecution
 					string href = codeBaseElement.Attribute("href").Value;
 					if (href.StartsWith("file:///"))
 					{
-						href = href.Substring("file:///".Length, href.Length - "file:///".Length);
+						href = new Uri(href).LocalPath;
 					}
 
-					href = href.Replace('/', '\\');
+					href = href.Replace('/', System.IO.Path.DirectorySeparatorChar);
 
 					// Uses the bindingRedirect whose newVersion equals this codeBase version; with
 					// none the reference covers all versions, and with two or more SingleOrDefault

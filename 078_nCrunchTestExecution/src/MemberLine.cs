@@ -4,6 +4,7 @@ namespace nCrunch.TestExecution
     /// Pairs a member with a line number. The hash is computed once, since both fields are
     /// readonly.
     /// </summary>
+    [System.Serializable]
     public struct MemberLine
     {
         private readonly int _hashCode;

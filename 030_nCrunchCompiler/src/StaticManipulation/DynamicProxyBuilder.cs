@@ -50,7 +50,10 @@ namespace nCrunch.Compiler.StaticManipulation
         public static DynamicProxy PrepareForType(DirectoryPath workingDirectory, DirectoryPath storageDirectory, DynamicProxyInfo info)
         {
             var proxiedAssembly = AssemblyDefinition.ReadAssembly(info.ProxiedAssemblyFilePath.AbsolutePath);
-            var typeToProxy = proxiedAssembly.MainModule.GetType(info.ProxiedTypeNamespace + "." + info.ProxiedTypeShortName);
+            var typeFullName = info.ProxiedTypeNamespace + "." + info.ProxiedTypeShortName;
+            // A type the assembly only references, such as the System.Web interface that NUnit's
+            // .NET Framework build calls back through, is resolved from the assembly holding it.
+            var typeToProxy = proxiedAssembly.MainModule.GetType(typeFullName) ?? proxiedAssembly.MainModule.GetTypeReferences().FirstOrDefault(t => t.FullName == typeFullName)?.Resolve();
             if (typeToProxy == null)
             {
                 Logger.LogLine("Could not create proxy for type '{0}.{1}'", info.ProxiedTypeNamespace, info.ProxiedTypeShortName);

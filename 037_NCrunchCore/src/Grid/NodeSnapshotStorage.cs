@@ -1,4 +1,6 @@
 using System;
+using nCrunch.Common;
+using nCrunch.Common.IO;
 
 namespace nCrunch.Core.Grid
 {
@@ -9,6 +11,16 @@ namespace nCrunch.Core.Grid
     [Serializable]
     public class StorableSnapshot
     {
+        public StorableSnapshot(DirectoryPath directory)
+        {
+            Directory = directory;
+        }
+
+        /// <summary>
+        /// Where the snapshot's files lie, each under its path on the client (see
+        /// SnapshotRebaseMappingInfo).
+        /// </summary>
+        public DirectoryPath Directory { get; private set; }
     }
 
     /// <summary>
@@ -17,6 +29,15 @@ namespace nCrunch.Core.Grid
     [Serializable]
     public class FileInSnapshot
     {
+        public FileInSnapshot(FilePath filePathOnClient, Hash hash)
+        {
+            FilePathOnClient = filePathOnClient;
+            Hash = hash;
+        }
+
+        public FilePath FilePathOnClient { get; private set; }
+
+        public Hash Hash { get; private set; }
     }
 
     /// <summary>
@@ -26,5 +47,24 @@ namespace nCrunch.Core.Grid
     [Serializable]
     public class SnapshotRebaseMappingInfo
     {
+        public SnapshotRebaseMappingInfo(StorableSnapshot storedSnapshot)
+        {
+            StoredSnapshot = storedSnapshot;
+        }
+
+        public StorableSnapshot StoredSnapshot { get; private set; }
+
+        /// <summary>
+        /// A client path lies in the stored snapshot's directory under its root's name and the
+        /// rest of its path: C:\src\a.cs under C\src\a.cs, /home/me/a.cs under home/me/a.cs.
+        /// Relative relations between the client's files hold on the node too.
+        /// </summary>
+        public FilePath GetPathOnNode(FilePath filePathOnClient)
+        {
+            var root = filePathOnClient.Root;
+            var rootName = root.TrimEnd('\\', '/').Replace(":", "").TrimStart('\\', '/');
+            var rest = filePathOnClient.AbsolutePath.Substring(root.Length);
+            return StoredSnapshot.Directory.GetFile(rootName.Length == 0 ? rest : rootName + "\\" + rest);
+        }
     }
 }

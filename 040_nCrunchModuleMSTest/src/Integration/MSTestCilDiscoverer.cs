@@ -15,6 +15,7 @@ using nCrunch.Compiler.StaticManipulation;
 using nCrunch.TestExecution;
 using nCrunch.TestExecution.Frameworks;
 using nCrunch.TestExecution.Reflection;
+using CecilCode = nCrunch.Compiler.Cil.CecilCode;
 
 namespace nCrunch.Module.MSTest.Integration
 {

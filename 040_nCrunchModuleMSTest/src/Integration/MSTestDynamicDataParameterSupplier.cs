@@ -106,7 +106,7 @@ namespace nCrunch.Module.MSTest.Integration
                 return testCases.ToArray();
             }
 
-            return enumerable.Select(a => new MSTestTestCase(a)).ToArray();
+            return enumerable.Select(a => new MSTestTestCase(a, null)).ToArray();
         }
 
         /// <summary>
@@ -146,14 +146,14 @@ namespace nCrunch.Module.MSTest.Integration
 
             // An open generic can't be invoked, so the closed type is taken from the fixture's
             // inheritance by comparing names with the generic argument list removed.
-            if(type.IsGenericTypeDefinition())
+            if(type.IsGenericTypeDefinition)
             {
                 // We need to locate the concrete type if it exists in the inheritance tree of this fixture or in any interfaces its implementing
                 bool found = false;
                 foreach(var fixtureInheritanceType in fixtureType.GetInheritance())
                 {
                     var fixtureInheritanceUnderlyingType = (Type)fixtureInheritanceType.UnderlyingType;
-                    if(fixtureInheritanceUnderlyingType.IsGenericType() && fixtureInheritanceType.FullName.GetAllTextBeforeSubstring("[") == type.FullName)
+                    if(fixtureInheritanceUnderlyingType.IsGenericType && fixtureInheritanceType.FullName.GetAllTextBeforeSubstring("[") == type.FullName)
                     {
                         type = fixtureInheritanceUnderlyingType;
 

@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
+using nCrunch.Common;
 using nCrunch.Common.Logging;
 using nCrunch.Common.PerformanceTracking;
 using nCrunch.Module.MSTest.Shared.Integration;

@@ -319,7 +319,7 @@ public class TestAssemblyConfiguration
     const string _typeName = "Xunit.Runner.Common.TestAssemblyConfiguration";
 
     public TestAssemblyConfiguration() =>
-        Instance = Xunit3Reflector.InvokeConstructor(Xunit3Assemblies.RunnerCommon, _typeName);
+        Instance = Xunit3Reflector.InvokeConstructor(Xunit3Assemblies.RunnerCommon, _typeName, null);
 
     public object Instance { get; }
 

@@ -140,6 +140,14 @@ namespace nCrunch.Common.IO
             }
         }
 
+        /// <summary>
+        /// The directories holding this file, from the root down to the file's own directory.
+        /// </summary>
+        public IList<DirectoryPath> GetAllParentDirectories()
+        {
+            return Directory.EnumerateParentDirectories().Reverse().Concat(new[] { Directory }).ToList();
+        }
+
         public override bool Exists()
         {
             var attributes = new DiskPathAttributeData((DiskPath)this);
@@ -249,12 +257,12 @@ namespace nCrunch.Common.IO
             return FromAbsolutePath(Combine(newDirectory.AbsolutePath, GetFileName()));
         }
 
-        public FilePath CopyTo(FilePath destinationPath, bool waitForLock = false)
+        public FilePath CopyTo(FilePath destinationPath, bool waitForLock = false, bool isOverwritingExistingFile = true)
         {
             if (!waitForLock)
             {
                 destinationPath.EnsureIsNotReadOnly();
-                File.Copy(_path, destinationPath.AbsolutePath, true);
+                File.Copy(_path, destinationPath.AbsolutePath, isOverwritingExistingFile);
                 return destinationPath;
             }
 
@@ -263,7 +271,7 @@ namespace nCrunch.Common.IO
             performActionWithLockWait(() =>
             {
                 destinationPath.EnsureIsNotReadOnly();
-                File.Copy(_path, destinationPath.AbsolutePath, true);
+                File.Copy(_path, destinationPath.AbsolutePath, isOverwritingExistingFile);
             }, "copy file " + AbsolutePath + " to " + destinationPath, -1);
 
             return destinationPath;

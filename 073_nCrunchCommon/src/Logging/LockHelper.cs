@@ -5,8 +5,9 @@ using System.Threading;
 namespace nCrunch.Common.Logging
 {
 	/// <summary>
-	/// Every extern here binds to kernel32.dll, so these calls only load on Windows; pointer
-	/// arguments must address pinned or unmanaged memory that stays valid for the call.
+	/// Atomic operations on shared memory; pointer arguments must address pinned or unmanaged
+	/// memory that stays valid for the call. They use the managed Interlocked API, which Mono
+	/// implements too (kernel32 exists only on Windows).
 	/// </summary>
 	public static class LockHelper
 	{
@@ -14,43 +15,37 @@ namespace nCrunch.Common.Logging
 		/// Use InterlockedAdd instead of the CLR provided Interlocked implementation 
 		/// until the MONO CLR implementation properly wraps this method of Kernel32.
 		/// </summary>
-		[DllImport("kernel32.dll", EntryPoint = "InterlockedAdd")]
-		public static extern unsafe int InterlockedAdd(int* variable, int value);
+		public static unsafe int InterlockedAdd(int* variable, int value) => Interlocked.Add(ref *variable, value);
 
 		/// <summary>
 		/// Use InterlockedIncrement instead of the CLR provided Interlocked implementation 
 		/// until the MONO CLR implementation properly wraps this method of Kernel32.
 		/// </summary>
-		[DllImport("kernel32.dll", EntryPoint = "InterlockedIncrement")]
-		public static extern unsafe int InterlockedIncrement(int* variable);
+		public static unsafe int InterlockedIncrement(int* variable) => Interlocked.Increment(ref *variable);
 
 		/// <summary>
 		/// Use InterlockedExchange64 instead of the CLR provided Interlocked implementation 
 		/// until the MONO CLR implementation properly wraps this method of Kernel32.
 		/// </summary>
-		[DllImport("kernel32.dll", EntryPoint = "InterlockedExchange64")]
-		public static extern unsafe long InterlockedExchange64(long* variable, long value);
+		public static unsafe long InterlockedExchange64(long* variable, long value) => Interlocked.Exchange(ref *variable, value);
 
 		/// <summary>
 		/// Use InterlockedExchange instead of the CLR provided Interlocked implementation 
 		/// until the MONO CLR implementation properly wraps this method of Kernel32.
 		/// </summary>
-		[DllImport("kernel32.dll", EntryPoint = "InterlockedExchange")]
-		public static extern unsafe int InterlockedExchange(int* variable, int value);
+		public static unsafe int InterlockedExchange(int* variable, int value) => Interlocked.Exchange(ref *variable, value);
 
 		/// <summary>
 		/// Use InterlockedCompareExchange instead of the CLR provided Interlocked implementation 
 		/// until the MONO CLR implementation properly wraps this method of Kernel32.
 		/// </summary>
-		[DllImport("kernel32.dll", EntryPoint = "InterlockedCompareExchange")]
-		public static extern unsafe int InterlockedCompareExchange(int* destination, int exChange, int comperand);
+		public static unsafe int InterlockedCompareExchange(int* destination, int exChange, int comperand) => Interlocked.CompareExchange(ref *destination, exChange, comperand);
 
 		/// <summary>
 		/// Use InterlockedCompareExchange64 instead of the CLR provided Interlocked implementation 
 		/// until the MONO CLR implementation properly wraps this method of Kernel32.
 		/// </summary>
-		[DllImport("kernel32.dll", EntryPoint = "InterlockedCompareExchange64")]
-		public static extern unsafe long InterlockedCompareExchange64(long* destination, long exChange, long comperand);
+		public static unsafe long InterlockedCompareExchange64(long* destination, long exChange, long comperand) => Interlocked.CompareExchange(ref *destination, exChange, comperand);
 
 		/// <summary>
 		/// Callers get a full fence through the managed Interlocked API, since this one has no

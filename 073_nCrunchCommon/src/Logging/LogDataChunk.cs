@@ -17,6 +17,7 @@ namespace nCrunch.Common.Logging
         private static readonly DateTime _timeSystemWasStarted;
         private readonly byte* _chunkStart;
         private static bool _useShortTickCount;
+        private static readonly bool _isMono = Type.GetType("Mono.Runtime") != null;
 
         [DllImport("kernel32.dll")]
         static extern ulong GetTickCount64();
@@ -228,6 +229,10 @@ namespace nCrunch.Common.Logging
             // _useShortTickCount is only ever false here, so GetTickCount64 is always used.
             if (_useShortTickCount)
                 return GetTickCount();
+
+            // Mono on Unix has no kernel32; its tick count also runs from boot.
+            if (_isMono)
+                return (uint)Environment.TickCount;
 
             return (long)GetTickCount64();
         }

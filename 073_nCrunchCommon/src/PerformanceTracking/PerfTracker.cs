@@ -246,6 +246,11 @@ namespace nCrunch.Common.PerformanceTracking
         {
             _rootActivity = readActivity(context, null);
             _currentActivity = _rootActivity;
+
+            // Activities still open when sent stay open, so the receiving side can stop the one
+            // the sender started around the call (such as the IPC send).
+            for (var open = _rootActivity.Children.LastOrDefault(); open != null && open.Stop < open.Start; open = open.Children.LastOrDefault())
+                _currentActivity = open;
         }
 
         private static void writeActivity(SerializationContext context, PerfActivity activity)

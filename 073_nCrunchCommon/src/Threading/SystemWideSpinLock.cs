@@ -10,7 +10,7 @@ namespace nCrunch.Common.Threading
 
         private volatile int _ownerThreadId;        
 
-        private static readonly int _currentProcessId = GetCurrentProcessId();
+        private static readonly int _currentProcessId = System.Diagnostics.Process.GetCurrentProcess().Id;
 
         /// <summary>
         /// Two 4-byte ints: the lock word at offset 0 and the contention counter at offset 4.

@@ -38,7 +38,7 @@ namespace nCrunch.TestExecution.Reflection
             return ExecutionPlatform.LoadAssembly(ProxyAssemblyFile)
                 .GetType(_generatedProxyTypeName)
                 .GetConstructor(new Type[] { typeof(object) })
-                .Invoke(new object[] { callbackHandler });
+                .Invoke(new object[] { callbackHandler.GetType().GetMethod("HandleMethodCall") != null ? callbackHandler : new ProxyCallHandler(callbackHandler) });
         }
 
         public void Dispose()

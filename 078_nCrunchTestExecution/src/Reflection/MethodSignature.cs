@@ -47,6 +47,13 @@ namespace nCrunch.TestExecution.Reflection
             _memberName = memberName;
         }
 
+        /// <summary>
+        /// A member without parameters, such as a field.
+        /// </summary>
+        public MethodSignature(string memberName) : this(memberName, new string[0])
+        {
+        }
+
         public MethodSignature(MethodBase method)
         {
             _memberName = method.Name;

@@ -7,6 +7,10 @@ namespace nCrunch.Compiler.Cil.CodedIndexes
     {
         TypeDef = 0,
         TypeRef = 1,
-        TypeSpec = 2
+        TypeSpec = 2,
+
+        // The names other callers use.
+        Reference = TypeRef,
+        TypeReference = TypeRef
     }
 }

@@ -35,6 +35,12 @@ namespace nCrunch.TestExecution.Reflection.Clr
             return invoke(instance, parameters, true);
         }
 
+        [DebuggerStepThrough]
+        public Exception InvokeWithUnwrappedTaskException(object instance)
+        {
+            return invoke(instance, new object[0], true);
+        }
+
         /// <summary>
         /// Returns the exception the test raised, or null on success; test failures are never
         /// thrown out of this method.

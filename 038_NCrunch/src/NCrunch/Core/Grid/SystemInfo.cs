@@ -13,7 +13,7 @@ namespace nCrunch.Core.Grid
     /// <summary>
     /// Values are read once, in the constructor, and never refreshed.
     /// </summary>
-    public class SystemInfo : ISystemInfo
+    public partial class SystemInfo : ISystemInfo
     {
         public SystemInfo()
         {
@@ -27,6 +27,10 @@ namespace nCrunch.Core.Grid
             LogicalCPUCores = 0;
             PhysicalCPUCores = 0;
             PhysicalMemory = 0;
+
+            // WMI exists only on Windows; under Mono on Linux the figures come from /proc.
+            if (Type.GetType("Mono.Runtime") != null && detectSystemRelatedFieldsFromProc())
+                return;
 
             var searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT Name, NumberOfLogicalProcessors, NumberOfCores FROM Win32_Processor");
 

@@ -44,6 +44,27 @@ namespace nCrunch.Common.Settings
         RequiresComponentReload = 1 << 26,
         // Console configuration file sections.
         SpecialSection = 1 << 27,
-        TextFileSection = 1 << 28
+        TextFileSection = 1 << 28,
+        // The names the framework modules give the kinds of their settings: each is a component
+        // setting, one read inside the test process a task setting too; the values are stored
+        // where the core's component settings are.
+        Visible = Component,
+        Shared = Component,
+        ConfigurationScope = Component,
+        ImpactsTestStates = Component,
+        AffectsEngine = Component | Engine,
+        FactoryExposed = AnalysisTask,
+        UserEditable = Solution | Project,
+        Agent = Solution | Project,
+        Internal = Solution | Project,
+        // The xUnit v2 module's names: a component setting read in the engine, stored with the solution.
+        LightweightExecution = Component,
+        StudioSpecific = Component,
+        BackwardsCompatible = Solution | Project,
+        // The NUnit v2 and MSpec modules' names: component settings, stored with the solution or for the user.
+        Advanced = Component,
+        SolutionSetting = Solution | Project,
+        RuntimeIntermediateData = Component,
+        UserPrivate = User | Project
     }
 }

@@ -9,7 +9,7 @@ namespace nCrunch.GridNode
     /// Keeps a random 32-byte access secret as a persisted custom property on the machine-wide CNG
     /// key named by the caller, so it lives and is deleted with that key.
     /// </summary>
-    public class GridNodeAccessKey
+    public partial class GridNodeAccessKey
     {
         private const string _propertyName = "NCrunch Grid Client Access Key";
         
@@ -45,6 +45,9 @@ namespace nCrunch.GridNode
 
                     if (!gotLock)
                         throw new TimeoutException("Timed out while opening the grid node access key.");
+
+                    if (IsKeptInFile)
+                        return loadOrResetFile(identityKeyName, reset);
                     
                     // Open throws if the key does not exist yet, so the identity key must be
                     // created before the access key is read.

@@ -1,7 +1,6 @@
 using System;
 using nCrunch.Common;
 using nCrunch.Common.EventPiping;
-using nCrunch.Common.Exceptions;
 using nCrunch.Common.IO;
 using nCrunch.Common.Logging;
 using nCrunch.Common.Settings;
@@ -25,6 +24,9 @@ using nCrunch.Core.WorkspaceManagement;
 using nCrunch.TestRuntime;
 using nCrunch.Threading;
 using Environment = System.Environment;
+using nCrunch.Compiler;
+using CpuAffinityController = nCrunch.TestRuntime.DotNetCore.CpuAffinityController;
+using QueuedActionHandler = nCrunch.Core.Threading.QueuedActionHandler;
 
 namespace nCrunch.GridNode
 {

@@ -110,7 +110,7 @@ namespace nCrunch.GridNode
         void EnsureSnapshotDataLimitIsEnforced();
     }
 
-    public interface INodeTaskProcessor
+    public interface INodeTaskProcessor : nCrunch.Compiler.CapacityAllocation.IBackgroundTaskProcessor
     {
         /// <summary>
         /// The lane id selects which worker lane runs the task. The task id is what KillTask and

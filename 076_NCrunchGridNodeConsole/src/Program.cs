@@ -56,7 +56,7 @@ namespace NCrunch.GridNode.Console
         {
             // The handler is registered before the server exists, so it must tolerate a null
             // _server.
-            SetConsoleCtrlHandler(terminationHandler, add: true);
+            System.Console.CancelKeyPress += (sender, e) => terminationHandler(e.SpecialKey == ConsoleSpecialKey.ControlBreak ? ControlType.CtrlBreak : ControlType.CtrlC);
             
             // Publishes this process id through the environment so processes started from here
             // inherit it.

@@ -22,7 +22,7 @@ namespace nCrunch.GridNode.Recycler
 
             var process = new Process
             {
-                StartInfo = new ProcessStartInfo("\"" + typeof(GridNodeServiceRecycler).Assembly.Location + "\"")
+                StartInfo = new ProcessStartInfo(typeof(GridNodeServiceRecycler).Assembly.Location)
                 {
                     WorkingDirectory = Path.GetDirectoryName(GetType().Assembly.Location),
                     WindowStyle = ProcessWindowStyle.Normal,

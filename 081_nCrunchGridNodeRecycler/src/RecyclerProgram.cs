@@ -92,7 +92,7 @@ namespace nCrunch.GridNode.Recycler
             Console.WriteLine( "Restarting NCrunch console process: " + consoleAppPath );
             var process = new Process
             {
-                StartInfo = new ProcessStartInfo("\"" + consoleAppPath + "\"")
+                StartInfo = new ProcessStartInfo(consoleAppPath)
                 {
                     WorkingDirectory = Path.GetDirectoryName(consoleAppPath),
                     UseShellExecute = true,
@@ -110,11 +110,17 @@ namespace nCrunch.GridNode.Recycler
         private static void cleanUpNodeProcess( int nodeProcessId )
         {
             Console.WriteLine( "Initialising process tree cleanup" );
-            var waitHandle = new RecyclingProcessWaitHandle( nodeProcessId );
+            // kernel32 exists only on Windows, and Mono can wait only for its own children: there
+            // the node is gone once /proc no longer lists it.
+            var waitHandle = Type.GetType( "Mono.Runtime" ) == null ? new RecyclingProcessWaitHandle( nodeProcessId ) : null;
             Console.WriteLine( "Waiting for NCrunch Grid Node process to terminate" );
             // Waits with no timeout, so a node process that never exits blocks the recycler
             // forever.
-            waitHandle.WaitOne();
+            if ( waitHandle != null )
+                waitHandle.WaitOne();
+            else
+                while ( Directory.Exists( "/proc/" + nodeProcessId ) )
+                    Thread.Sleep( 100 );
 
             foreach ( var childProcess in GetAllProcessesFromNCrunchTree( nodeProcessId ) )
                 try

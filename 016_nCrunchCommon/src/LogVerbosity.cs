@@ -28,6 +28,7 @@ namespace nCrunch.Common.Logging
         Traffic = Detailed,
         Advanced = Detailed,
         Base = Detailed,
+        Details = Detailed,
         Normal = Medium,
         Info = Medium,
         Information = Medium,

@@ -24,8 +24,8 @@ public class XUnit2Settings : ISettingsProvider, IModuleExtension
         "XUnit v2 Enabled",
         "Test Frameworks",
         new ComponentReloadingChangeHandler(),
-        requiredExecutionMode: SettingKind.LightweightExecution | SettingKind.StudioSpecific,
-        defaultSettingKind: SettingKind.BackwardsCompatible | SettingKind.LightweightExecution,
-        defaultValueForBackwardsCompatibility: true,
-        helpText: "Set to TRUE if NCrunch is to detect and execute XUnit v2 tests");
+        SettingKind.LightweightExecution | SettingKind.StudioSpecific,
+        SettingKind.BackwardsCompatible | SettingKind.LightweightExecution,
+        true,
+        "Set to TRUE if NCrunch is to detect and execute XUnit v2 tests");
 }

@@ -30,14 +30,16 @@ namespace nCrunch.Compiler
                 return DirectoryPath.FromAbsolutePath(dotNetSdkDirPathFromEnvironment);
 
             // Malformed PATH entries are ignored through the empty catch.
-            foreach (var item in System.Environment.GetEnvironmentVariable("PATH").Split(';'))
+            foreach (var item in System.Environment.GetEnvironmentVariable("PATH").Split(System.IO.Path.PathSeparator))
             {
                 try
                 {
                     if (FilePath.IsValidAbsolutePath(item))
                     {
                         var dirPath = DirectoryPath.FromAbsolutePath(item);
-                        if (dirPath.GetFile("dotnet.exe").Exists())
+                        // On Unix the dotnet on the path is mostly a link into the installation
+                        // folder, which is the one holding the SDKs.
+                        if (dirPath.GetFile(DotNetExeFileName).Exists() && (DotNetExeFileName == "dotnet.exe" || dirPath.GetDirectory("sdk").Exists()))
                         {
                             _dotNetExeDirectory = dirPath;
                             return dirPath;
@@ -46,11 +48,16 @@ namespace nCrunch.Compiler
                 } catch {}
             }
 
-            if (_fallbackDotNetInstallPath.Exists() && _fallbackDotNetInstallPath.GetFile("dotnet.exe").Exists())
+            if (_fallbackDotNetInstallPath.Exists() && _fallbackDotNetInstallPath.GetFile(DotNetExeFileName).Exists())
                 return _fallbackDotNetInstallPath;
 
             return null;
         }
+
+        /// <summary>
+        /// The dotnet host's file name: dotnet.exe on Windows, dotnet elsewhere.
+        /// </summary>
+        public static string DotNetExeFileName => System.IO.Path.DirectorySeparatorChar == '/' ? "dotnet" : "dotnet.exe";
 
         [NotNull]
         public static DirectoryPath GetDotNetSdksDirectory()

@@ -74,7 +74,9 @@ namespace nCrunch.Common
 				// A known file matches by its name with or without the extension, so a request
 				// made with a file name ("Foo.dll") finds it too.
 				assemblyFile = _knownAssemblyFilePaths.FirstOrDefault(f => f.HasSameExtensionlessFileName(shortName) || string.Equals(f.GetFileName(), shortName, StringComparison.OrdinalIgnoreCase))
-				               ?? _knownAssemblyDirectories.SelectMany(d => new[] { d.GetFile(shortName + ".dll"), d.GetFile(shortName + ".exe") }).FirstOrDefault(f => f.Exists());
+				               ?? _knownAssemblyDirectories.SelectMany(d => new[] { d.GetFile(shortName + ".dll"), d.GetFile(shortName + ".exe") }).FirstOrDefault(f => f.Exists())
+				               // The .NET task runner has no application domain to probe its base directory, so it is probed here.
+				               ?? (ExecutionPlatform.AppDomainBaseDirectory == null ? null : new[] { ExecutionPlatform.AppDomainBaseDirectory.GetFile(shortName + ".dll") }.FirstOrDefault(f => f.Exists()));
 			}
 
 			return assemblyFile == null ? null : ExecutionPlatform.LoadAssembly(assemblyFile);

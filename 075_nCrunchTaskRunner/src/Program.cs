@@ -71,13 +71,13 @@ public class Program
         if (!assemblyName.EndsWith(".dll", StringComparison.OrdinalIgnoreCase))
             assemblyName += ".dll";
 
-        var assemblyFile = _workingDir + "\\" + assemblyName;
+        var assemblyFile = Path.Combine(_workingDir, assemblyName);
         if (File.Exists(assemblyFile))
             return context.LoadFromAssemblyPath(assemblyFile);
 
         // If the variable is unset, this concatenation gives "\name.dll", which is a root-relative
         // path.
-        assemblyFile = Environment.GetEnvironmentVariable(NCrunchInstallPathEnvironmentVariableName) + "\\" + assemblyName;
+        assemblyFile = Path.Combine(Environment.GetEnvironmentVariable(NCrunchInstallPathEnvironmentVariableName) ?? "\\", assemblyName);
         if (File.Exists(assemblyFile))
             return context.LoadFromAssemblyPath(assemblyFile);
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using nCrunch.Common;
 using nCrunch.Common.Containers;
-using nCrunch.Common.Execution;
 using nCrunch.Common.IO;
 using nCrunch.Common.PerformanceTracking;
 using nCrunch.TestExecution;

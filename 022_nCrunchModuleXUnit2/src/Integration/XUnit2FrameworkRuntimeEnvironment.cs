@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading;
 using nCrunch.Common;
 using nCrunch.Common.Containers;
-using nCrunch.Common.Execution;
 using nCrunch.Common.IO;
 using nCrunch.Common.Ipc;
 using nCrunch.Common.PerformanceTracking;
@@ -16,6 +15,7 @@ using nCrunch.TestExecution.TimeoutEnforcement;
 using Xunit;
 using Xunit.Abstractions;
 using Xunit.Sdk;
+using ApartmentState = nCrunch.TestExecution.ApartmentState;
 
 namespace nCrunch.Module.XUnit2.Integration;
 

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using nCrunch.Common;
-using nCrunch.Common.Execution;
 using nCrunch.TestExecution;
 using nCrunch.TestExecution.Reflection;
 using nCrunch.TestExecution.Reflection.Clr;

@@ -9,7 +9,10 @@ namespace nCrunch.Compiler.BuildDataExtraction
     /// </summary>
     internal static class BuildQueryMessage
     {
-        private const string MarkerPrefix = "nCrunchQuery[";
+        /// <summary>
+        /// The build integration's loggers keep only the messages that start with '#'.
+        /// </summary>
+        private const string MarkerPrefix = "#nCrunchQuery[";
 
         /// <summary>
         /// A Message task printing the evaluated value text under the query name.

@@ -207,7 +207,7 @@ namespace nCrunch.Core.BuildManagement
             // analysis, skips it.
             if (dotNetCoreSdkVersion != null && dotNetCoreSdkVersion.GetMajorVersion() >= 6)
             {
-                result.WithEnvironmentVariable("DOTNET_HOST_PATH", DotNetCoreSdkDirectory.GetDotNetExeDirectory().GetFile("dotnet.exe").AbsolutePath);
+                result.WithEnvironmentVariable("DOTNET_HOST_PATH", DotNetCoreSdkDirectory.GetDotNetExeDirectory().GetFile(DotNetCoreSdkDirectory.DotNetExeFileName).AbsolutePath);
             }
 
             // Must run last, because it checks the variables already present to decide whether to

@@ -18,7 +18,8 @@ namespace nCrunch.Common.Buffering
 			// Above 2048 bytes the native memmove call is worth its overhead; memmove also
 			// tolerates overlapping ranges, unlike the loop below.
 			if (count > 2048)
-				MemMove(dest, source, (UInt32)count);
+				// The runtime's own memmove: msvcrt.dll stands only on Windows (and under Mono's map).
+				Buffer.MemoryCopy(source, dest, count, count);
 			else
 			{
 				/* In a 32-bit process copy in 4-byte chunks, in a 64-bit process copy in 8-byte chunks */

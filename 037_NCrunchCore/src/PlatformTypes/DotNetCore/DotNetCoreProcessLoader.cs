@@ -113,7 +113,7 @@ namespace nCrunch.Core.PlatformTypes.DotNetCore
             // Appends the framework folder to PATH only once, and only when PATH exists in this
             // process.
             if (path != null && !path.ContainsCaseInsensitive(requiredFrameworkDirectory.AbsolutePath))
-                parameters.WithEnvironmentVariable("PATH", $"{path};{requiredFrameworkDirectory.AbsolutePath}");
+                parameters.WithEnvironmentVariable("PATH", $"{path}{System.IO.Path.PathSeparator}{requiredFrameworkDirectory.AbsolutePath}");
         }
     }
 }

@@ -19,7 +19,7 @@ namespace nCrunch.Core.PlatformTypes.DotNetCore
         /// Indexed by the integer value of EffectiveProcessorArchitecture, so that enum must have
         /// exactly two values, 0 and 1, or the indexing throws.
         /// </summary>
-        private static readonly FilePath[] _toolPath = new FilePath[2];
+        private static readonly FilePath[] _toolPath = new FilePath[3];
         private static readonly object _lockHandle = new object();
 
         /// <summary>
@@ -55,7 +55,7 @@ namespace nCrunch.Core.PlatformTypes.DotNetCore
             if (_toolPath[(int)processorArchitecture] != null)
                 return;
 
-            var dotNetCorePath = this.getDotnetDirectory(processorArchitecture).GetFile("dotnet.exe");
+            var dotNetCorePath = this.getDotnetDirectory(processorArchitecture).GetFile(DotNetCoreSdkDirectory.DotNetExeFileName);
             if (!dotNetCorePath.Exists())
                 throw new Exception("dotnet.exe was not found at '" + dotNetCorePath + "'");
 
@@ -64,6 +64,11 @@ namespace nCrunch.Core.PlatformTypes.DotNetCore
 
         private DirectoryPath getDotnetDirectory(EffectiveProcessorArchitecture processorArchitecture)
         {
+            // Unix has no Program Files folders: one dotnet, found on the path or at its usual
+            // place, serves every architecture.
+            if (System.IO.Path.DirectorySeparatorChar == '/')
+                return DotNetCoreSdkDirectory.GetDotNetExeDirectory() ?? throw new Exception("Unable to find an installation of .NET Core on the path or in /usr/share/dotnet");
+
             var dotNetCoreFolder = DirectoryPath.FromAbsolutePath(getProgramFilesPath(processorArchitecture)).GetDirectory("dotnet");
             if (!dotNetCoreFolder.Exists())
                 throw new Exception("Unable to find an installation of .NET Core at the expected install path of '" + dotNetCoreFolder + "'");

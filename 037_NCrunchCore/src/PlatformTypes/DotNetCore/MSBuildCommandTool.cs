@@ -45,7 +45,7 @@ namespace nCrunch.Core.PlatformTypes.DotNetCore
             {
                 // Three levels above the MSBuild dll is taken as the dotnet root holding
                 // dotnet.exe.
-                _msbuildPath = buildEngine.DotNetMSBuildDllPath.Directory.Directory.Directory.GetFile("dotnet.exe");
+                _msbuildPath = buildEngine.DotNetMSBuildDllPath.Directory.Directory.Directory.GetFile(DotNetCoreSdkDirectory.DotNetExeFileName);
 
                 if (!_msbuildPath.Exists())
                     return;

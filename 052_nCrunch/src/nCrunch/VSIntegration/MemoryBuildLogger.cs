@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Microsoft.Build.Framework;
 using nCrunch.Common.IO;
 using DiskPath = nCrunch.Common.IO.DiskPath;
+using ILogger = Microsoft.Build.Framework.ILogger;
 using nCrunch.Common.Logging;
 using nCrunch.Compiler;
 

@@ -9,7 +9,7 @@ using Xunit.Abstractions;
 
 namespace nCrunch.Module.XUnit2.Integration
 {
-    public class XUnitDiscoveryMessageSink : XUnitMessageSink
+    public partial class XUnitDiscoveryMessageSink : XUnitMessageSink
     {
         private TestName.Factory _testNameFactory;
         private ITestFrameworkDiscoverer _discoverer;

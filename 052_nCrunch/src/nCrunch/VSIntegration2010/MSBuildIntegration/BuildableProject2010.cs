@@ -11,6 +11,7 @@ using nCrunch.Common;
 using nCrunch.Common.Containers;
 using nCrunch.Common.IO;
 using DiskPath = nCrunch.Common.IO.DiskPath;
+using ILogger = Microsoft.Build.Framework.ILogger;
 using nCrunch.Common.Logging;
 using nCrunch.Compiler;
 using nCrunch.Compiler.BuildDataExtraction;
@@ -231,7 +232,7 @@ namespace nCrunch.VSIntegration2010.MSBuildIntegration
             // only.
             _logger = new MessageCapturingLogger
                       {
-                          Verbosity = logLevel
+                          Verbosity = (LoggerVerbosity)logLevel
                       };
 
             _project.Build(targetName, new ILogger[] { _logger });
@@ -266,7 +267,7 @@ namespace nCrunch.VSIntegration2010.MSBuildIntegration
         {
             _logger = new MemoryBuildLogger(_projectFilePath, errors, warnings)
                       {
-                          Verbosity = logLevel
+                          Verbosity = (LoggerVerbosity)logLevel
                       };
 
             _project.Build(_logger);

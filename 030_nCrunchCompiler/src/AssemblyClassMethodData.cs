@@ -14,6 +14,9 @@ namespace nCrunch.Compiler
         [NonSerialized]
         private Dictionary<MemberLine, List<ulong>> _classMethodIdsByFirstLine;
 
+        [NonSerialized]
+        private Dictionary<TransientClassMethodIdentifier, ClassMethodDescription> _descriptionsByTransientIdentifier;
+
         public AssemblyClassMethodData(Dictionary<ulong, ClassMethodDescription> descriptionsByClassMethodId, ulong totalHashOfAllIL)
         {
             DescriptionsByClassMethodId = descriptionsByClassMethodId;
@@ -31,6 +34,27 @@ namespace nCrunch.Compiler
         {
             ClassMethodDescription description;
             return DescriptionsByClassMethodId.TryGetValue(classMethodId, out description) ? description : null;
+        }
+
+        /// <summary>
+        /// Finds a method by its identity in the loaded assembly (as test discovery reports it).
+        /// Entries standing for a class or an inherited method share a declared method's
+        /// identifier, so only declared methods are looked up. Null when there is none.
+        /// </summary>
+        public ClassMethodDescription GetClassMethodDescriptionUsingTransientMethodIdentifier(TransientClassMethodIdentifier methodIdentifier)
+        {
+            if (_descriptionsByTransientIdentifier == null)
+            {
+                var index = new Dictionary<TransientClassMethodIdentifier, ClassMethodDescription>();
+                foreach (var description in DescriptionsByClassMethodId.Values)
+                    if (description.IsPhysicallyExistingInStaticCode)
+                        index[description.MethodIdentifier] = description;
+
+                _descriptionsByTransientIdentifier = index;
+            }
+
+            ClassMethodDescription result;
+            return _descriptionsByTransientIdentifier.TryGetValue(methodIdentifier, out result) ? result : null;
         }
 
         /// <summary>

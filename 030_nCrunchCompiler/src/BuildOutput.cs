@@ -15,15 +15,13 @@ namespace nCrunch.Compiler
     /// the engine.
     /// </summary>
     [Serializable]
-    public class BuildOutput
+    public class BuildOutput : TaskOutput
     {
         public BuildOutput()
         {
             BuildErrors = new List<ProjectBuildMessage>();
             BuildWarnings = new List<ProjectBuildMessage>();
             MissingFiles = new List<FilePath>();
-            Warnings = new List<WarningWithHintText>();
-            RemovedWarnings = new List<WarningId>();
             CopiedContentFilesByTargetFilePath = new Dictionary<FilePath, CopiedContentFile>();
             PerfTracker = new PerfTracker();
             WorkspaceErrors = new List<WorkspaceError>();
@@ -42,12 +40,6 @@ namespace nCrunch.Compiler
         public List<ProjectBuildMessage> BuildErrors { get; private set; }
         public List<ProjectBuildMessage> BuildWarnings { get; private set; }
         public List<FilePath> MissingFiles { get; private set; }
-        public List<WarningWithHintText> Warnings { get; private set; }
-
-        /// <summary>
-        /// Warnings earlier builds may have raised that no longer apply.
-        /// </summary>
-        public List<WarningId> RemovedWarnings { get; private set; }
 
         /// <summary>
         /// The workspace the component was built in, and what went wrong while setting it up.
@@ -98,12 +90,12 @@ namespace nCrunch.Compiler
         /// </summary>
         public bool CanPerformPostProcessing => !CompileHasFailed && CompiledAssemblyFilePath != null && CompiledAssemblyFilePath.Exists();
 
-        public void AddWarning(WarningId warning)
+        public new void AddWarning(WarningId warning)
         {
             AddWarningWithHintText(new WarningWithHintText(warning, null));
         }
 
-        public void AddWarningWithHintText(WarningWithHintText warning)
+        public new void AddWarningWithHintText(WarningWithHintText warning)
         {
             Warnings.Add(warning);
             RemovedWarnings.Remove(warning.Warning);
@@ -113,7 +105,7 @@ namespace nCrunch.Compiler
         /// A warning whose condition does not hold is marked as removed, so a warning raised by an
         /// earlier build goes away.
         /// </summary>
-        public void AddWarningConditionally(Warning warning, bool condition)
+        public new void AddWarningConditionally(Warning warning, bool condition)
         {
             if (condition)
                 AddWarning(warning.Id);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using nCrunch.Common.IO;
 using nCrunch.Common.Logging;
+using nCrunch.Common.ModuleManagement;
 using nCrunch.Compiler.PlatformTypes;
 
 namespace nCrunch.Compiler
@@ -31,6 +32,11 @@ namespace nCrunch.Compiler
         /// Tried in order; the first that applies gives the component's platform type.
         /// </summary>
         public IPlatformTypeFactory[] PlatformTypeFactories { get; set; }
-        public ILoadTimeQueryDeclaration[] LoadTimeQueryDeclarations { get; set; }
+
+        /// <summary>
+        /// The modules' load-time query types; the build process creates one of each and hands
+        /// them back filled in the analysis result.
+        /// </summary>
+        public ModuleTypeReference[] LoadTimeQueryDeclarations { get; set; }
     }
 }

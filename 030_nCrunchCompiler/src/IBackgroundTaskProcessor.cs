@@ -15,12 +15,12 @@ namespace nCrunch.Compiler.CapacityAllocation
         /// Requests the task takers to process additional backlog.
         /// </summary>
         /// <param name="requestedCapacity">The capacity the caller would like to allocate for invoking its time-consuming code.</param>
-        /// <returns>The amount of free capacity given to the requesting side.</returns>
+        /// <returns>The free capacity given to the requesting side; releasing it hands it back.</returns>
         /// <remarks>
         /// <para>Caller is responsible for checking the returned capacity.
         /// If it's less than the requested one, the remains should be invoked inline.</para>
         /// </remarks>
-        int TryReserveCapacity(int requestedCapacity);
+        IReservedCapacity TryReserveCapacity(int requestedCapacity);
 
         /// <summary>
         /// Releases the allocated capacity.

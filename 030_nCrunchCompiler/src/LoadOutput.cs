@@ -16,6 +16,7 @@ namespace nCrunch.Compiler
             NugetPackageDirectories = new DirectoryPath[0];
             ReferencedFrameworks = new List<ReferencedFramework>();
             ExplicitlyAddedFrameworkReferences = new string[0];
+            DotNetCliToolReferences = new DotNetCliToolReference[0];
         }
 
         public ProgrammingLanguage Language { get; set; }
@@ -31,6 +32,12 @@ namespace nCrunch.Compiler
         public string PrepareForBuildDependsOn { get; set; }
         public string AfterMicrosoftNETSdkTargets { get; set; }
         public string CustomAfterMicrosoftCommonTargets { get; set; }
+        public DotNetCliToolReference[] DotNetCliToolReferences { get; set; }
+
+        /// <summary>
+        /// Null for a project that does not take its items from the SDK's default globs.
+        /// </summary>
+        public ExcludedDefaultItems ExcludedDefaultItems { get; set; }
 
         /// <summary>
         /// The server project this project is linked to, if any; the build finds it among the

@@ -132,13 +132,15 @@ namespace nCrunch.Compiler
                 new ScalarQueryElement(v => loadTimeQuery.IntermediateOutputPath = v, "IntermediateOutputPath"),
                 new ScalarQueryElement(v => loadTimeQuery.TargetFrameworkVersion = v, "TargetFrameworkVersion")
             };
-            queryElements.AddRange(new[] { "TargetFramework", "AssemblyName", "OutDir", "OutputPath", "SignAssembly", "AssemblyOriginatorKeyFile", "PlatformTarget", "Prefer32Bit", "NETCoreSdkVersion", "PrepareForBuildDependsOn", "AfterMicrosoftNETSdkTargets", "CustomAfterMicrosoftCommonTargets", "PreBuildEvent", "PostBuildEvent", "ProjectAssetsFile", "MSBuildProjectExtensionsPath" }
+            queryElements.AddRange(new[] { "TargetFramework", "AssemblyName", "OutDir", "OutputPath", "SignAssembly", "AssemblyOriginatorKeyFile", "PlatformTarget", "Prefer32Bit", "NETCoreSdkVersion", "PrepareForBuildDependsOn", "AfterMicrosoftNETSdkTargets", "CustomAfterMicrosoftCommonTargets", "PreBuildEvent", "PostBuildEvent", "ProjectAssetsFile", "MSBuildProjectExtensionsPath", "EnableDefaultItems" }
                 .Select(name => new ScalarQueryElement(v => values[name] = string.IsNullOrEmpty(v) ? null : v, name)));
-            queryElements.AddRange(new[] { "Compile", "Content", "None", "EmbeddedResource", "ReferencePath", "ProjectReference", "$TargetFrameworkDirectory", "$NuGetPackageFolders" }
+            queryElements.AddRange(new[] { "Compile", "Content", "None", "EmbeddedResource", "ReferencePath", "ProjectReference", "$TargetFrameworkDirectory", "$NuGetPackageFolders", "$DefaultItemExcludes", "$DefaultExcludesInProjectFolder" }
                 .Select(name => new MultiQueryElement(v => items[name] = v, name)));
+            string cliToolReferences = null;
+            queryElements.Add(new ExpressionQueryElement(v => cliToolReferences = v, "@(DotNetCliToolReference->'%(Identity)|%(Version)')"));
             queryElements.AddRange((parameters.ImportExpressionsToEvaluate ?? new List<string>()).Select(expression => new ExpressionQueryElement(v => addImport(result, v, projectDirectory), expression)));
             queryElements.AddRange(parameters.PlatformTypeFactories.SelectMany(f => f.GetLoadTimeQueryElements()));
-            var declarations = parameters.LoadTimeQueryDeclarations ?? new ILoadTimeQueryDeclaration[0];
+            var declarations = (parameters.LoadTimeQueryDeclarations ?? new Common.ModuleManagement.ModuleTypeReference[0]).Select(r => (ILoadTimeQueryDeclaration)Activator.CreateInstance(r.ResolvedType, true)).ToArray();
             queryElements.AddRange(declarations.SelectMany(d => d.GetLoadTimeQueryElements()));
 
             var buildQuery = new BuildQuery(queryElements.ToArray());
@@ -193,6 +195,13 @@ namespace nCrunch.Compiler
             loadOutput.MSBuildProcessorArchitecture = getProcessorArchitecture(values["PlatformTarget"], values["Prefer32Bit"]);
             loadOutput.DotNetCoreSdkVersion = values["NETCoreSdkVersion"] == null ? null : new DotNetCoreSdkVersion(values["NETCoreSdkVersion"]);
             loadOutput.NugetPackageDirectories = (items.TryGetValue("$NuGetPackageFolders", out var packageFolders) ? packageFolders : new string[0]).Select(DirectoryPath.FromAbsolutePath).ToArray();
+            loadOutput.DotNetCliToolReferences = (cliToolReferences ?? string.Empty).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(r => r.Split('|')).Select(r => new DotNetCliToolReference(r[0].Trim(), r.Length > 1 ? r[1].Trim() : string.Empty)).ToArray();
+            // Only projects that take their items from the SDK's default globs (CPS projects) say
+            // which files those globs leave out.
+            loadOutput.ExcludedDefaultItems = string.Equals(values["EnableDefaultItems"], "true", StringComparison.OrdinalIgnoreCase)
+                ? new ExcludedDefaultItems(new[] { "$DefaultItemExcludes", "$DefaultExcludesInProjectFolder" }.SelectMany(name => items.TryGetValue(name, out var patterns) ? patterns : new string[0]).ToArray())
+                : null;
             loadOutput.PrepareForBuildDependsOn = values["PrepareForBuildDependsOn"];
             loadOutput.AfterMicrosoftNETSdkTargets = values["AfterMicrosoftNETSdkTargets"];
             loadOutput.CustomAfterMicrosoftCommonTargets = values["CustomAfterMicrosoftCommonTargets"];
@@ -224,7 +233,7 @@ namespace nCrunch.Compiler
                 if (rdiTypeHandlingTask != null)
                     tasks.Add(rdiTypeHandlingTask);
 
-                var reservedCapacity = new ReservedQueueCapacity(backgroundTaskProcessor.TryReserveCapacity(tasks.Count - 1), backgroundTaskProcessor);
+                var reservedCapacity = backgroundTaskProcessor.TryReserveCapacity(tasks.Count - 1);
                 try
                 {
                     new ConcurrentCilTaskProcessor(tasks, builtAssembly, instrumentationParameters, output).ProcessTasks(reservedCapacity);

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using nCrunch.Common.IO;
 
 namespace nCrunch.Compiler
@@ -11,6 +13,8 @@ namespace nCrunch.Compiler
     [Serializable]
     public class UserNugetPackageDependency
     {
+        private static readonly HashSet<DirectoryPath> _knownPackageCacheDirectories = new HashSet<DirectoryPath>();
+
         public UserNugetPackageDependency(string packageName, string packageVersion)
         {
             PackageName = packageName;
@@ -48,6 +52,22 @@ namespace nCrunch.Compiler
                 dependency.Exists = getPackageDirectory(dotNetDirectory.GetDirectory("sdk").GetDirectory("NuGetFallbackFolder"), packageName, packageVersion).Exists();
 
             return dependency;
+        }
+
+        /// <summary>
+        /// Remembers a package folder a project's build restores into, so grid nodes can be told
+        /// where the client's packages lie.
+        /// </summary>
+        public static void EnsureNugetPackageDirectoryIsRegistered(DirectoryPath packageDirectory)
+        {
+            lock (_knownPackageCacheDirectories)
+                _knownPackageCacheDirectories.Add(packageDirectory);
+        }
+
+        public static DirectoryPath[] GetKnownPackageCacheDirectories()
+        {
+            lock (_knownPackageCacheDirectories)
+                return _knownPackageCacheDirectories.ToArray();
         }
 
         private static DirectoryPath getPackageDirectory(DirectoryPath packagesDirectory, string packageName, string packageVersion)

@@ -1,6 +1,7 @@
 using System;
 using nCrunch.Common;
 using nCrunch.Compiler;
+using nCrunch.TestExecution;
 
 namespace nCrunch.Client
 {
@@ -10,19 +11,33 @@ namespace nCrunch.Client
     /// </summary>
     public static class FrameworkVersionResolver
     {
+        /// <summary>
+        /// IDEs from Visual Studio 2015 on (and Rider) take the newest framework installed, as
+        /// Visual Studio 2015 and 2017 do.
+        /// </summary>
+        public static DotNetClassicFrameworkVersion GetDefaultFrameworkVersionForIDE(IDEVersion ideVersion)
+        {
+            switch (ideVersion)
+            {
+                case IDEVersion.VS2010: return GetDefaultFrameworkVersionForVisualStudio(VisualStudioVersion.VS2010);
+                case IDEVersion.VS2012: return GetDefaultFrameworkVersionForVisualStudio(VisualStudioVersion.VS2012);
+                case IDEVersion.VS2013: return GetDefaultFrameworkVersionForVisualStudio(VisualStudioVersion.VS2013);
+                default: return GetDefaultFrameworkVersionForVisualStudio(VisualStudioVersion.VS2017);
+            }
+        }
+
         public static DotNetClassicFrameworkVersion GetDefaultFrameworkVersionForVisualStudio(VisualStudioVersion vsVersion)
         {
             switch (vsVersion)
             {
                 // This release has no default, so callers get Unknown rather than an exception.
-                case VisualStudioVersion.VS_2008: return DotNetClassicFrameworkVersion.Unknown;
-                case VisualStudioVersion.VS_2010: return DotNetClassicFrameworkVersion.Framework40;
-                case VisualStudioVersion.VS_2012: return DotNetClassicFrameworkVersion.Framework45;
-                case VisualStudioVersion.VS_2013: return DotNetClassicFrameworkVersion.Framework451;
+                case VisualStudioVersion.VS2008: return DotNetClassicFrameworkVersion.Unknown;
+                case VisualStudioVersion.VS2010: return DotNetClassicFrameworkVersion.Framework40;
+                case VisualStudioVersion.VS2012: return DotNetClassicFrameworkVersion.Framework45;
+                case VisualStudioVersion.VS2013: return DotNetClassicFrameworkVersion.Framework451;
 
-                case VisualStudioVersion.VS_2015:
-                case VisualStudioVersion.VS_2017:
-                case VisualStudioVersion.VS_2019:
+                case VisualStudioVersion.VS2015:
+                case VisualStudioVersion.VS2017:
                 {
                     var resolver = new nCrunch.Core.FrameworkVersionResolver();
 

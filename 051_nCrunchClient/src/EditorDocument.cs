@@ -6,6 +6,7 @@ using nCrunch.Client.Synchronisation;
 using nCrunch.Core.ChangeTracking;
 using nCrunch.Common.EventPiping;
 using nCrunch.Common.Logging;
+using SynchronisationEvents = nCrunch.Client.Synchronisation.SynchronisationEvents;
 
 namespace nCrunch.Client
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using nCrunch.Common.EventPiping;
-using nCrunch.Common.ExceptionHandling.RemoteExceptions;
 using nCrunch.Core.Threading;
 
 namespace nCrunch.Client

@@ -56,6 +56,7 @@ using nCrunch.Core.TestManagement;
 using nCrunch.Core.Threading;
 using nCrunch.Core.WorkspaceManagement;
 using nCrunch.TestRuntime.DotNetCore;
+using nCrunch.Compiler;
 
 namespace nCrunch.Client
 {
@@ -270,7 +271,7 @@ namespace nCrunch.Client
             ServiceLocator.Instance.AddInstance(new PerformanceTreeSynchroniser());
             ServiceLocator.Instance.AddInstance(new HotSpotsTestTreeSynchroniser());
             ServiceLocator.Instance.AddInstance(new TestExecutionTaskStateRetainer());
-            ServiceLocator.Instance.AddInstance<IInitialisationQueue>(new InitialisationQueue(isServerInstance: true));
+            ServiceLocator.Instance.AddInstance<IInitialisationQueue>(new InitialisationQueue(bufferProgressEvents: true));
             ServiceLocator.Instance.AddInstance(new EngineCoreUtilisationMonitor());
             // Exposes the singleton IProcessingQueue as IBackgroundTaskProcessor, so both
             // interfaces resolve to the same queue. This requires the singleton registration of
@@ -319,7 +320,7 @@ namespace nCrunch.Client
         /// Only the working directory is searched. Distinct protects against repeats if more
         /// directories are added. This method requires IWorkingDirectory to be registered already.
         /// </summary>
-        public static void loadModules(IDEVersion? visualStudioVersion)
+        public static void loadModules(IDEVersion? visualStudioVersion = null)
         {
             var moduleLoader = new ModuleLoader(visualStudioVersion);
             var directoryPaths = new List<DirectoryPath>

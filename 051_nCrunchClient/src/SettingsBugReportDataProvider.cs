@@ -44,7 +44,7 @@ namespace nCrunch.Client
             {
                 reportWriter.AppendLine();
                 reportWriter.AppendLine("Dumping settings for: " + component.UniqueName);
-                dumpSettingsForTarget(settingsEngine, new ComponentSettingsTarget(component.UniqueName), reportWriter);
+                dumpSettingsForTarget(settingsEngine, new ComponentSettingsTarget(component.UniqueName, false), reportWriter);
 
                 reportWriter.AppendLine();
                 reportWriter.AppendLine("Dumping shared settings for: " + component.UniqueName);

@@ -32,6 +32,11 @@ namespace nCrunch.Compiler.RuntimeDataInspection
 		/// </summary>
 		public Boolean IsOuterScope => ParentScopeTransientId == 0;
 
+		/// <summary>
+		/// The enclosing scope lies in the same method; the outer scope has none (Empty).
+		/// </summary>
+		public RdiScopeDurableId ParentScopeId => IsOuterScope ? RdiScopeDurableId.Empty : new RdiScopeDurableId(DurableId.MethodId, ParentScopeInternalId);
+
 		public override String ToString()
 		{
 			return "[Scope " + TransientId + " " + DurableId + " in " + ParentScopeTransientId + "]";

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using nCrunch.Common.Serialization;
 
 #pragma warning disable 660,661
 
@@ -23,6 +24,20 @@ namespace nCrunch.Compiler.RuntimeDataInspection
 		{
 			MethodId = methodId;
 			InternalId = internalId;
+		}
+
+		public Boolean IsNull => this == Empty;
+
+		public void Serialize(SerializationContext context)
+		{
+			context.Writer.Write(MethodId);
+			context.Writer.Write(InternalId);
+		}
+
+		public void Deserialize(DeserializationContext context)
+		{
+			MethodId = context.Reader.ReadUInt64();
+			InternalId = context.Reader.ReadUInt16();
 		}
 
 		public override Boolean Equals(Object obj)

@@ -17,6 +17,18 @@ namespace nCrunch.Compiler.Workspacing
         public DirectoryPath Path { get; set; }
         public DirectoryPath ReferencedAssemblyStorageDirectory { get; set; }
         public DirectoryPath ProjectBaseDirectory { get; set; }
+
+        /// <summary>
+        /// Where the project base can be browsed to from the client: the project base itself unless
+        /// the workspace lies on another machine that sets its network path.
+        /// </summary>
+        public DirectoryPath NetworkAccessibleProjectBaseDirectory
+        {
+            get { return _networkAccessibleProjectBaseDirectory ?? ProjectBaseDirectory; }
+            set { _networkAccessibleProjectBaseDirectory = value; }
+        }
+        private DirectoryPath _networkAccessibleProjectBaseDirectory;
+
         public DirectoryPath SourceProjectBasePath { get; set; }
         public DirectoryPath SolutionDirectory { get; set; }
         public ComponentUniqueName ComponentUniqueName { get; set; }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using nCrunch.Core;
 
 namespace nCrunch.Client.EngineModes
 {
@@ -11,6 +12,17 @@ namespace nCrunch.Client.EngineModes
         public const string RunTestsManually = "Run all tests manually";
         public const string RunImpactedTestsAutomatically = "Run impacted tests automatically, others manually";
         public const string RunPinnedTestsAutomatically = "Run pinned tests automatically, others manually";
+
+        /// <summary>
+        /// The colour each built-in mode shows in its icon unless the mode sets its own.
+        /// </summary>
+        public static readonly Dictionary<string, LightweightColor> ColorsPerEngineMode = new Dictionary<string, LightweightColor>
+        {
+            { RunTestsAutomatically, LightweightColor.Colors.Green },
+            { RunTestsManually, LightweightColor.Colors.Gray },
+            { RunImpactedTestsAutomatically, LightweightColor.Colors.Orange },
+            { RunPinnedTestsAutomatically, LightweightColor.Colors.Blue }
+        };
     }
 
     public interface IEngineModeController

@@ -44,7 +44,7 @@ namespace nCrunch.Client.MCP
         /// </summary>
         public static bool IsCallMarker(RdiDataPointValue value)
         {
-            return value.DataType == RdiDataReferenceDataType.RuntimeCallMarker || value.DataPoint.Reference.Type == RdiDataReferenceType.CallSite;
+            return value.DataType == RdiDataReferenceDataType.CallingMethodScopeFrameIndex || value.DataPoint.Reference.Type == RdiDataReferenceType.BrowsableMethodCall;
         }
 
         /// <summary>
@@ -81,7 +81,7 @@ namespace nCrunch.Client.MCP
                 mapped.TotalFrameCount = (uint)siblings.Length;
                 mapped.SelectedFrameIndex = (uint)Array.IndexOf(siblings, selected);
             }
-            mapped.UnexecutedDataPoints = selected.DataValues.Where(v => v.DataType == RdiDataReferenceDataType.DataPoint).Select(v => new McpRdiDataPoint
+            mapped.UnexecutedDataPoints = selected.DataValues.Where(v => v.DataType == RdiDataReferenceDataType.NotSet).Select(v => new McpRdiDataPoint
             {
                 DataPointId = McpRdiIdentifier.Encode(v.DataPoint.DurableId),
                 Name = v.Name,
@@ -105,7 +105,7 @@ namespace nCrunch.Client.MCP
                     DataPointValues = new McpRdiDataPointValue[0]
                 });
             }
-            var values = selected.DataValues.Where(v => v.DataType != RdiDataReferenceDataType.DataPoint).ToArray();
+            var values = selected.DataValues.Where(v => v.DataType != RdiDataReferenceDataType.NotSet).ToArray();
             var callMarkersByValue = new Dictionary<RdiDataPointValue, RdiDataPointValue>();
             // Each call marker is keyed by its return value when one exists, so the call's value
             // and navigation target end up on one entry. Unmatched markers key themselves. A later
@@ -151,7 +151,7 @@ namespace nCrunch.Client.MCP
         /// </summary>
         private static RdiDataPointValue findReturnValue(IEnumerable<RdiDataPointValue> values, RdiDataPointValue marker)
         {
-            return values.FirstOrDefault(value => !IsCallMarker(value) && value.DataPoint.Reference.Type == RdiDataReferenceType.DataPoint && value.DataPoint.DurableId.ScopeId == marker.DataPoint.DurableId.ScopeId && value.DataPoint.ILOffset == marker.DataPoint.ILOffset);
+            return values.FirstOrDefault(value => !IsCallMarker(value) && value.DataPoint.Reference.Type == RdiDataReferenceType.MethodReturnResult && value.DataPoint.DurableId.ScopeId == marker.DataPoint.DurableId.ScopeId && value.DataPoint.ILOffset == marker.DataPoint.ILOffset);
         }
 
         /// <summary>

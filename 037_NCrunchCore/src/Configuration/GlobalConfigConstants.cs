@@ -7,7 +7,8 @@ namespace nCrunch.Core.Configuration
         Circle,
         SmallCircle,
         VerticalLine,
-        Rectangle
+        Rectangle,
+        HorizontalLineMarkersWithSavesFromStart
     }
 
     /// <summary>

@@ -10,7 +10,7 @@ using nCrunch.Common.Logging;
 using nCrunch.Core;
 using nCrunch.Core.ComponentLoader;
 using nCrunch.Core.Settings;
-using nCrunch.TestExecution.Warnings;
+using static nCrunch.TestExecution.Warnings;
 
 namespace nCrunch.Client.ComponentLoader
 {

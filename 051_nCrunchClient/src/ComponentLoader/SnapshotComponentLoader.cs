@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using nCrunch.Client.ComponentLoading;
 using nCrunch.Client.Model.ImpactDetection;
 using nCrunch.Client.Settings;
 using nCrunch.Client.Processing;
@@ -26,6 +25,8 @@ using nCrunch.Core.Settings;
 using nCrunch.Compiler;
 using nCrunch.Compiler.BuildDataExtraction;
 using nCrunch.TestExecution;
+using ProjectAssetsJson = nCrunch.Core.BuildManagement.ProjectAssetsJson;
+using nCrunch.Compiler.PlatformTypes;
 
 namespace nCrunch.Client.ComponentLoader
 {

@@ -8,5 +8,10 @@ namespace nCrunch.Client.EngineHosting
         HostInsideIDE = 0,
         x86SatelliteProcess = 1,
         x64SatelliteProcess = 2,
+
+        /// <summary>
+        /// The console tool's name for hosting the engine in the calling process.
+        /// </summary>
+        SharedProcess = HostInsideIDE,
     }
 }

@@ -1,8 +1,6 @@
 using nCrunch.Common.EventPiping;
 using nCrunch.Core.Events;
 using nCrunch.Core.Threading;
-using nCrunch.Client.Commands;
-using nCrunch.Client.Console;
 using nCrunch.Client.Model.ModelEvents;
 
 namespace nCrunch.Client.EngineHosting

@@ -2,27 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using nCrunch.Client.GlobalErrorHandling;
 using nCrunch.Client.Model;
-using nCrunch.Client.Model.Reporters;
-using nCrunch.Client.TestRunner.TestRunnerEvents;
-using nCrunch.Client.TestRunner.TestRunnerEvents.TestAdaptation;
 using nCrunch.Client.UI.EngineState;
 using nCrunch.Common;
 using nCrunch.Common.EventPiping;
-using nCrunch.Client.Commands;
 using nCrunch.Common.Serialization;
 using nCrunch.Core;
 using nCrunch.Core.Events;
-using nCrunch.Core.Events.EventReporter.EventExecution;
-using nCrunch.Core.Events.ProcessMetrics;
 using nCrunch.Core.GlobalErrorHandling;
-using nCrunch.Core.IO;
-using nCrunch.Core.Snapshots;
-using nCrunch.Core.Snapshots.Events.EventReporter.EventExecution;
-using nCrunch.Core.TestHarness.Library.Events;
 using nCrunch.Client.TestHarness;
-using nCrunch.Client.UI.EngineState.Events;
 
 namespace nCrunch.Client.EngineHosting
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Threading;
-using nCrunch.Client.Commands;
 using nCrunch.Common;
 using nCrunch.Common.Buffering;
 using nCrunch.Common.EventPiping;

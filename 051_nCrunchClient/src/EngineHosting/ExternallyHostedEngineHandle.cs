@@ -1,10 +1,9 @@
 using nCrunch.Client.Model;
-using nCrunch.Client.Commands;
 using nCrunch.Client.Model.Notifier;
-using nCrunch.Client.Notifier;
 using nCrunch.Client.UI.EngineState;
 using nCrunch.Core.Events;
 using nCrunch.Common;
+using nCrunch.Common.EventPiping;
 
 namespace nCrunch.Client.EngineHosting
 {

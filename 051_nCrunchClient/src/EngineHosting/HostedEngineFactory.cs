@@ -19,7 +19,7 @@ namespace nCrunch.Client.EngineHosting
             // starts a satellite process.
             var hostingStrategy = SettingExtensions.Get(ServiceLocator.Get<ClientSettings>().EngineHostingStrategy);
 
-            if (hostingStrategy == EngineHostingStrategy.CurrentAppDomain)
+            if (hostingStrategy == EngineHostingStrategy.HostInsideIDE)
                 return new HostedEngineHandle(new HostedEngine());
 
             return createSatelliteEngine(hostingStrategy, ideVersion);

@@ -1,10 +1,7 @@
 using System.Reflection;
-using nCrunch.Client.Commands;
 using nCrunch.Client.UI;
 using nCrunch.Common;
 using nCrunch.Common.Ipc;
-using nCrunch.Core.EventPiping;
-using nCrunch.Core.Workspace;
 using nCrunch.Common.IO;
 
 namespace nCrunch.Client.EngineHosting

@@ -2,8 +2,6 @@ using nCrunch.Common.Buffering;
 using nCrunch.Common.EventPiping;
 using nCrunch.Common.Serialization;
 using nCrunch.Core.Events;
-using nCrunch.Core.PlatformTypes.Csharp;
-using nCrunch.Core.PlatformTypes.VisualBasic;
 
 namespace nCrunch.Client.EngineHosting
 {

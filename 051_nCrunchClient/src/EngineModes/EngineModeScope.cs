@@ -8,6 +8,11 @@ namespace nCrunch.Client.EngineModes
         SnapshotShared,
         SnapshotUser,
         Global,
-        Undetermined
+        Undetermined,
+
+        /// <summary>
+        /// The console tool's name for a user's own modes.
+        /// </summary>
+        Personal = SnapshotUser
     }
 }

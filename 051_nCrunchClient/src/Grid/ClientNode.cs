@@ -62,7 +62,8 @@ namespace nCrunch.Client.Grid
 			_serverReference = serverReference;
 			_address = serverReference.Address;
 			_client = ServiceLocator.Get<INetworkClient>();
-			_client.SetPassword(serverReference.PasswordHash);
+			_client.SetAccessKey(serverReference.AccessKey);
+			_client.SetSecurity(serverReference.UseEncryption, serverReference.PublicKeyHash);
 
 			Activities = new List<ClientNodeActivity>();
 			Errors = new List<CapturedError>();

@@ -261,7 +261,7 @@ namespace nCrunch.Client.Grid
 
                 // Clearing the connecting flag is queued on the core action queue so it runs after
                 // work already queued for this node.
-                QueuedActionHandler.QueueCoreAction(() => node.IsConnecting = false, autoEnqueue: false);
+                QueuedActionHandler.QueueCoreAction(() => node.IsConnecting = false);
             }
             else if (node.Description != null && e.Message is NodeMessage msg2)
                 node.ProcessMessage(msg2);
@@ -335,7 +335,7 @@ namespace nCrunch.Client.Grid
                                 return;
 
                             nodeToConnect.Connect();
-                        }, autoEnqueue:false), repeating: false);
+                        }), repeat: false);
             }
         }
 

@@ -40,14 +40,14 @@ namespace nCrunch.Client.Grid
             // below adds them.
             foreach (var reference in computer)
                 if(!computerAndSolution.Contains(reference.Address))
-                    gridServerReferences.Add(new AppliedGridServerReference(reference.Address, reference.PasswordHash, GridServerAppliesTo.ThisComputer));
+                    gridServerReferences.Add(new AppliedGridServerReference(reference.Address, reference.AccessKey, GridServerAppliesTo.ThisComputer));
 
             foreach (var reference in solution)
             {
                 if (computerAndSolution.Contains(reference.Address))
-                    gridServerReferences.Add(new AppliedGridServerReference(reference.Address, reference.PasswordHash, GridServerAppliesTo.ThisComputerAndThisSolution));
+                    gridServerReferences.Add(new AppliedGridServerReference(reference.Address, reference.AccessKey, GridServerAppliesTo.ThisComputerAndThisSolution));
                 else
-                    gridServerReferences.Add(new AppliedGridServerReference(reference.Address, reference.PasswordHash, GridServerAppliesTo.ThisSolution));
+                    gridServerReferences.Add(new AppliedGridServerReference(reference.Address, reference.AccessKey, GridServerAppliesTo.ThisSolution));
             }
 
             return gridServerReferences;

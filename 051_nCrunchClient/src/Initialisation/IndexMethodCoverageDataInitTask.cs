@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using nCrunch.Client.Model;
 using nCrunch.Client.ProgressReporting;
-using nCrunch.Client.ProgressReporting.Reporters;
 using nCrunch.Core;
 
 namespace nCrunch.Client.Initialisation

@@ -1,12 +1,9 @@
 using System;
 using Newtonsoft.Json;
 using nCrunch.Client.Model;
-using nCrunch.Client.Platform;
 using nCrunch.Common.IO;
 using nCrunch.Compiler;
 using nCrunch.Core;
-using nCrunch.Core.Session.Events;
-using nCrunch.Core.Session.Messages;
 using nCrunch.TaskRunner;
  
 namespace nCrunch.Client.MCP

@@ -170,7 +170,7 @@ namespace nCrunch.Client.MCP
                         if(line == null) throw new UserException("Select a method using absoluteFilePath and lineNumber first.");
                     }
                     generation = _rdiGeneration;
-                    requestOutputs = requestTests.ToDictionary(t => t.TestName, t => t.ExecutionOutput);
+                    requestOutputs = requestTests.ToDictionary(t => t.TestName, t => (object)t.ExecutionOutput);
                     // Aggregation applies only to source-location requests; a frame ID always
                     // resolves against one test.
                     isAggregation = identifier.IsNull() && tests.Length > 1;
@@ -265,7 +265,7 @@ namespace nCrunch.Client.MCP
                     generation = _rdiGeneration;
                     _pendingRdiRequest = request;
                     _pendingRdiTests = new HashSet<TestName>(tests.Select(t => t.TestName));
-                    searchOutputs = tests.ToDictionary(t => t.TestName, t => t.ExecutionOutput);
+                    searchOutputs = tests.ToDictionary(t => t.TestName, t => (object)t.ExecutionOutput);
                     requested = true;
                     EventRouter.Publish(new RdiDataPointSearchRequestedEvent(tests.Select(t => t.TestName).ToArray(), new[] { filter }, request.RequestId, deduplicate));
                     });

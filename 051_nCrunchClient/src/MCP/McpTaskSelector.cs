@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Newtonsoft.Json;
 using nCrunch.Client.Processing;
-using nCrunch.Client.Processing.Queries;
 using nCrunch.Common;
 using nCrunch.Core.Grid;
 

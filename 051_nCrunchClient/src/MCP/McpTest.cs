@@ -2,7 +2,6 @@ using System;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using nCrunch.Client.Model;
-using nCrunch.Client.RemoteControl;
 using nCrunch.Common;
 
 namespace nCrunch.Client.MCP;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using nCrunch.Client.Configuration.ChurnModes;
 using nCrunch.Client.Model.CodeCoverage;
 using nCrunch.Client.Model.ModelEvents;
 using nCrunch.Client.Model.Persistence;
@@ -18,7 +17,7 @@ using nCrunch.Core;
 using nCrunch.Core.Events;
 using nCrunch.Core.Settings;
 using nCrunch.TestExecution;
-using nCrunch.TestExecution.Warnings;
+using static nCrunch.TestExecution.Warnings;
 
 namespace nCrunch.Client.Model
 {

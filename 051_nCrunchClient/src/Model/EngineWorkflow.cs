@@ -11,7 +11,6 @@ using nCrunch.Common.Annotations;
 using nCrunch.Common.Containers;
 using nCrunch.Common.EventPiping;
 using nCrunch.Core;
-using nCrunch.Core.Diagnostics;
 using nCrunch.Core.Events;
 using nCrunch.Core.Grid;
 using nCrunch.Core.Settings;
@@ -106,7 +105,7 @@ namespace nCrunch.Client.Model
             // The queue runs only once both all projects are added and the client model is
             // aligned, in either order.
             if (_allProjectsAdded && _clientModelAligned)
-                ServiceLocator.Get<IProcessingQueue>().Activate();
+                ServiceLocator.Get<IProcessingQueue>().Activate(true);
         }
 
         private void allProjectsAdded(AllProjectsAddedEvent e)

@@ -12,6 +12,7 @@ using nCrunch.Common.Threading;
 using nCrunch.Core;
 using nCrunch.Core.Settings;
 using nCrunch.TestExecution;
+using nCrunch.Core.Configuration;
 
 namespace nCrunch.Client.Model
 {

@@ -30,7 +30,7 @@ namespace nCrunch.Client.Model
         /// includeFixtures adds fixture-level tests. resolveExplicitTests also resolves tests that
         /// are marked explicit.
         /// </summary>
-        IList<ModelTest> ResolveFlattenedTestsFromObjects(IList<object> objects, bool includeFixtures, bool resolveExplicitTests);
+        IList<ModelTest> ResolveFlattenedTestsFromObjects(IList<object> objects, bool includeFixtures = false, bool resolveExplicitTests = false);
         ICollection<ModelTest> AllTests { get; }
         IList<ModelTest> GetAllTestsForFixture(TestName testFixtureName);
         IList<ModelTest> GetAllTestsForComponent(ModelComponent component);

@@ -8,7 +8,6 @@ namespace nCrunch.Client.Model
 	using nCrunch.Common.Containers;
 	using nCrunch.Common.EventPiping;
 	using nCrunch.Common.IO;
-	using nCrunch.Common.Services;
 	using nCrunch.Core;
 	using nCrunch.TestExecution;
 

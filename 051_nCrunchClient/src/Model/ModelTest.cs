@@ -1,4 +1,3 @@
-using nCrunch.Client.Execution;
 using nCrunch.Client.Model.ImpactDetection;
 using nCrunch.Client.Settings;
 using nCrunch.Common;

@@ -1,7 +1,7 @@
 using System;
 using nCrunch.Common.IO;
 
-namespace nCrunch.Client.Model
+namespace nCrunch.Client.Model.CodeCoverage.UI
 {
 	/// <summary>
 	/// Equality and hashing use the file path and 1-based line number together.

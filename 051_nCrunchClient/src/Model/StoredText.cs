@@ -6,6 +6,7 @@ using nCrunch.TestExecution;
 using System;
 using System.IO;
 using System.Text;
+using nCrunch.Common;
 
 namespace nCrunch.Client.Model
 {

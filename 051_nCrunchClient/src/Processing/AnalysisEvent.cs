@@ -1,9 +1,6 @@
 using nCrunch.Common.EventPiping;
 using nCrunch.Core;
-using nCrunch.Core.AST;
-using nCrunch.Core.AST.Parsing;
 using nCrunch.Core.Grid;
-using nCrunch.Core.Mechanisms;
 using nCrunch.Core.Processing;
 
 namespace nCrunch.Client.Processing

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.ComponentModel.Design;
 using System.Text;
 using nCrunch.Common;
-using nCrunch.Common.Diagnostics;
 using nCrunch.Common.PerformanceTracking;
 using nCrunch.Common.Serialization;
 using nCrunch.Compiler;

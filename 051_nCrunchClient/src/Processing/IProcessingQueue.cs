@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using nCrunch.Common;
+using nCrunch.Compiler.CapacityAllocation;
 using nCrunch.Core.Grid;
 using nCrunch.Client.Model.TestSelectorExpressions;
 using nCrunch.Core.Processing;
@@ -8,7 +9,7 @@ using nCrunch.TestExecution;
 
 namespace nCrunch.Client.Processing
 {
-    public interface IProcessingQueue
+    public interface IProcessingQueue : IBackgroundTaskProcessor
     {
         /// <summary>
         /// Tasks can be queued, reprioritised and removed.

@@ -7,7 +7,6 @@ namespace nCrunch.Client.Processing
 	using Compiler;
 	using Core;
 	using Core.Grid;
-	using Core.Instrumentation;
 	using Core.Processing;
 	using Core.RuntimeDataInspection;
 	using Core.Settings;

@@ -17,11 +17,9 @@ using nCrunch.Common.Threading;
 using nCrunch.Compiler.CapacityAllocation;
 using nCrunch.Core.Events;
 using nCrunch.Core.Grid;
-using nCrunch.Core.History.Events;
 using nCrunch.Core.Processing;
 using nCrunch.Core.ProcessManagement;
 using nCrunch.Core.Settings;
-using nCrunch.Core.Tests;
 using nCrunch.Core.Threading;
 using nCrunch.TestExecution;
 
@@ -290,7 +288,7 @@ namespace nCrunch.Client.Processing
 		{
 		    // The comparer is reversed, so the list runs from highest to lowest priority and a
 		    // scan from index 0 meets the most urgent task first.
-		    var position = _tasksInPriorityOrder.FindInsertSlotInSortedList(task, new LambdaComparer<LocalProcessingTask>((x,y)=>y.Priority.CompareTo(x.Priority)));
+		    var position = _tasksInPriorityOrder.FindInsertSlotInSortedList(task, Comparer<LocalProcessingTask>.Create((x,y)=>y.Priority.CompareTo(x.Priority)));
 
 		    _tasksInPriorityOrder.Insert(position, task);
             

@@ -7,7 +7,7 @@ namespace nCrunch.Client.Processing
 	{
 		public static readonly TaskFetchResult Null = new TaskFetchResult( null, false );
 
-		public TaskFetchResult( LocalProcessingTask task, bool plannedExecutionOnly )
+		public TaskFetchResult( LocalProcessingTask task, bool plannedExecutionOnly = false )
 		{
 			Task = task;
 			PlannedExecutionOnly = plannedExecutionOnly;

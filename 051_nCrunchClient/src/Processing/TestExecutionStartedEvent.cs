@@ -9,6 +9,7 @@ using nCrunch.Core;
 using nCrunch.Core.Processing;
 using nCrunch.Core.Grid;
 using nCrunch.TestExecution;
+using nCrunch.Common.EventPiping;
 
 namespace nCrunch.Client.Processing
 {

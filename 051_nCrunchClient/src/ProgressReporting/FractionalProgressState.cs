@@ -1,4 +1,3 @@
-using nCrunch.Client.Daemon;
 
 namespace nCrunch.Client.ProgressReporting
 {

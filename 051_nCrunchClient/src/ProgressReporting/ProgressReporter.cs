@@ -8,8 +8,6 @@ using nCrunch.Common.Logging;
 using nCrunch.Core;
 using nCrunch.Core.Events;
 
-using Req = nCrunch.Common.Services.Required;
-using Rez = nCrunch.Common.Services.Resolvable;
 using nCrunch.Common.Threading;
 
 namespace nCrunch.Client.ProgressReporting
@@ -201,7 +199,7 @@ namespace nCrunch.Client.ProgressReporting
         /// <summary>
         /// Tasks default to a white spinner.
         /// </summary>
-        public ProgressTask BeginTask(string taskName, ProgressTaskReportingStyle reportingStyle, LightweightColor? spinnerColor = null)
+        public ProgressTask BeginTask(string taskName, ProgressTaskReportingStyle reportingStyle = ProgressTaskReportingStyle.Static, LightweightColor? spinnerColor = null)
         {
             var progressTask = new ProgressTask(this, taskName, reportingStyle, spinnerColor ?? LightweightColor.Colors.White);
 

@@ -1,11 +1,8 @@
 using System;
 using System.Threading;
-using nCrunch.Client.Daemon;
 using nCrunch.Common;
 using nCrunch.Core;
 
-using Req = nCrunch.Common.Services.Required;
-using Rez = nCrunch.Common.Services.Resolvable;
 
 namespace nCrunch.Client.ProgressReporting
 {
@@ -71,7 +68,7 @@ namespace nCrunch.Client.ProgressReporting
             get { return _reporter; }
         }
 
-        public void SetAllProgress(int currentProgress, int maxProgress, int threadCount)
+        public void SetAllProgress(int currentProgress, int maxProgress, int threadCount = 1)
         {
             _reporter.Lock();
             try
@@ -96,7 +93,7 @@ namespace nCrunch.Client.ProgressReporting
             }
         }
 
-        public void SetCurrentProgress(int currentProgress, int threadCount)
+        public void SetCurrentProgress(int currentProgress, int threadCount = 1)
         {
             _reporter.Lock();
             try

@@ -17,7 +17,7 @@ namespace nCrunch.Client.Reports
 
         public void WriteReport(DiskPath resultsOutputFile, bool includeTestProjects)
         {
-            var dispatcher = (CoreMessageDispatcher) ServiceLocator.Get<nCrunch.Common.EventPiping.ICoreMessageDispatcher>();
+            var dispatcher = (CoreMessageDispatcher) ServiceLocator.Get<nCrunch.Common.ICoreMessageDispatcher>();
             var monitor = (PerformanceTrackingCoreMessageMonitor) dispatcher.Monitor;
             var report = monitor.GetReport();
             ((FilePath) resultsOutputFile).WriteContent(report, null, false);                

@@ -1,6 +1,6 @@
 namespace nCrunch.Client.SelectorExpressions;
 
-using nCrunch.Client.Model.TestSelectorExpressions.Nodes;
+using static nCrunch.Client.Model.TestSelectorExpressions.Nodes;
 
 /// <summary>
 /// Pairs a structural node with its position index in a drawing layout.

@@ -1,6 +1,6 @@
 namespace nCrunch.Client.SelectorExpressions;
 
-using nCrunch.Client.Model.TestSelectorExpressions.Nodes;
+using static nCrunch.Client.Model.TestSelectorExpressions.Nodes;
 
 /// <summary>
 /// Pairs a structural node with the index of one of its operators.

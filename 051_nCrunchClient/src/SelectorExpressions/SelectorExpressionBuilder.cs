@@ -6,7 +6,7 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using nCrunch.Client.Model.TestSelectorExpressions;
-using nCrunch.Client.Model.TestSelectorExpressions.Nodes;
+using static nCrunch.Client.Model.TestSelectorExpressions.Nodes;
 
 namespace nCrunch.Client.SelectorExpressions
 {

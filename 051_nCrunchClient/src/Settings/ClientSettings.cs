@@ -510,7 +510,7 @@ namespace nCrunch.Client.Settings
         /// </summary>
         public readonly NonComponentSetting<TreeGridDataSortOrder> DistributedProcessingSortOrder = new("DistributedProcessingSortOrder", now: SettingKind.MultipleWithPerimeter, previously: SettingKind.MultipleWithPerimeter, defaultValue: new TreeGridDataSortOrder(new List<LayoutSortDirective>()
         {
-            new LayoutSortDirective { Name = nameof(GridNode.Name), SortOrder = SortOrder.Ascending }
+            new LayoutSortDirective { Name = nameof(UI.GridManagement.GridManagementRow.Name), SortOrder = SortOrder.Ascending }
         }));
         public readonly NonComponentSetting<SplitterDistance> StatusIndicatorSplitterDistance = new("StatusIndicatorSplitterDistance", now: SettingKind.MultipleWithPerimeter, previously: SettingKind.MultipleWithPerimeter, defaultValue: SplitterDistance.Default);
 
@@ -561,8 +561,8 @@ namespace nCrunch.Client.Settings
         public readonly NonComponentSetting<TreeGridDataSortOrder> TestsWindowExecutionStepsTreeSortOrder = new("TestsWindowExecutionStepsTreeSortOrder", now: SettingKind.Multiple, previously: SettingKind.MultipleWithPerimeter,
             defaultValue: new TreeGridDataSortOrder(new List<LayoutSortDirective>()
         {
-            new LayoutSortDirective { Name = nameof(ExecutionStep.StartedAt), SortOrder = SortOrder.Ascending },
-            new LayoutSortDirective { Name = nameof(ExecutionStep.StoppedAt), SortOrder = SortOrder.Ascending }
+            new LayoutSortDirective { Name = nameof(Model.PerformanceTracking.TestPerfDataRow.StartedAt), SortOrder = SortOrder.Ascending },
+            new LayoutSortDirective { Name = nameof(Model.PerformanceTracking.TestPerfDataRow.StoppedAt), SortOrder = SortOrder.Ascending }
         }));
         public readonly NonComponentSetting<SplitterDistance> TestsWindowSplitterDistance = new("TestsWindowSplitterDistance", now: SettingKind.MultipleWithPerimeter, previously: SettingKind.MultipleWithPerimeter, defaultValue: SplitterDistance.Default);
         /// <summary>

@@ -6,7 +6,7 @@ using nCrunch.Client.Settings.LegacySettingsHandling;
 using nCrunch.Client.Model;
 using nCrunch.Client.Model.ModelEvents;
 using nCrunch.Client.Model.Notifier;
-using nCrunch.Client.Model.TestSelectorExpressions.Nodes;
+using static nCrunch.Client.Model.TestSelectorExpressions.Nodes;
 using nCrunch.Client.Settings.ChangeHandlers;
 using nCrunch.Common;
 using nCrunch.Common.Containers;
@@ -17,7 +17,6 @@ using nCrunch.Common.Settings;
 using nCrunch.Core;
 using nCrunch.Core.Events;
 using nCrunch.Core.Settings;
-using nCrunch.VSAddIn.EngineModes;
 
 namespace nCrunch.Client.Settings
 {

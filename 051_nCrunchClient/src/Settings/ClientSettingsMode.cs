@@ -8,5 +8,15 @@ namespace nCrunch.Client.Settings
 		Primary,
 		Secondary,
 		ReadOnly,
+
+		// The names callers use for these modes: the IDE's block is the primary one, watching the
+		// settings files and telling the other blocks of changes; an engine hosting process follows
+		// it; the console tool and an engine told not to save settings only read the files.
+		Normal = Primary,
+		Regular = Primary,
+		VisualStudioExtension = Primary,
+		ExecutionHost = Secondary,
+		ExecutionHostNoConfigSave = ReadOnly,
+		ConsoleTool = ReadOnly
 	}
 }

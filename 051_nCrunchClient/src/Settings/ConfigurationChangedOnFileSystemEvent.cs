@@ -9,7 +9,7 @@ namespace nCrunch.Client.Settings
     /// </summary>
     public class ConfigurationChangedOnFileSystemEvent : SharedEvent
     {
-        public ConfigurationChangedOnFileSystemEvent(string sentByBlockId, SettingsTarget[] settingsTargets)
+        public ConfigurationChangedOnFileSystemEvent(string sentByBlockId, params SettingsTarget[] settingsTargets)
         {
             SentByBlockId = sentByBlockId;
             SettingsTargets = settingsTargets;

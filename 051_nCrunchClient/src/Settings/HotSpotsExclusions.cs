@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using nCrunch.Core.Reporting.HotSpots;
 using System.Xml.Linq;
 using Newtonsoft.Json;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
-using nCrunch.Core.Reporting.HotSpots;
 using Newtonsoft.Json;
 
 namespace nCrunch.Client.Settings

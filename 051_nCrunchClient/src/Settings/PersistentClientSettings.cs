@@ -16,7 +16,6 @@ using nCrunch.Core.Configuration;
 using nCrunch.Core.Configuration.IgnoredTestSelectors;
 using nCrunch.Core.GlobalErrorHandling;
 using nCrunch.Core.Settings;
-using nCrunch.VSAddIn.EngineModes;
 
 namespace nCrunch.Client.Settings
 {
@@ -337,7 +336,7 @@ namespace nCrunch.Client.Settings
                     "Setting '" + setting.Id + "' was not loaded from " + settingsFile.GetFileName(), 
                     "The setting '" + setting.Id + "' was not loaded from the NCrunch configuration file at '" + settingsFile + "' because this setting has been declared in a scope where it is not applicable.  " +
                     "Due to limitations in the engine, not all settings can be applied at all levels in the configuration system.  "+
-                    "If you are attempting to define this setting manually in XML, please inspect the configuration UI to see where it can be applied.", shouldBeReported: true));
+                    "If you are attempting to define this setting manually in XML, please inspect the configuration UI to see where it can be applied.", true));
         }
 
         /// <summary>

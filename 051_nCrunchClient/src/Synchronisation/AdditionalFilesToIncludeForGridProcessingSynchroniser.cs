@@ -12,7 +12,6 @@ using nCrunch.Common.IO;
 using nCrunch.Common.Logging;
 using nCrunch.Core;
 using nCrunch.Core.ChangeTracking;
-using nCrunch.Core.Diagnostics;
 using nCrunch.Core.Events;
 using nCrunch.Core.Settings;
 using nCrunch.Core.Threading;
@@ -72,7 +71,7 @@ namespace nCrunch.Client.Synchronisation
 					_bufferEntries.OfType<ChangedFileBufferEntry>().Select(f => f.ChangedFile).ToArray()));
 
 				_bufferEntries.Clear();
-			}, emitMetrics: false);
+			}, silentAction: true);
 		}
 
 		/// <summary>
@@ -118,7 +117,7 @@ namespace nCrunch.Client.Synchronisation
 		{
 			stopWatching();
 
-			_filesToIncludeForGridProcessing = new AdditionalFilesToIncludeForGridProcessing();
+			_filesToIncludeForGridProcessing = new AdditionalFilesToIncludeForGridProcessing(new string[0]);
 		}
 
 		private void stopWatching()

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using nCrunch.Common;
 using nCrunch.Common.EventPiping;
 using nCrunch.Core;
-using nCrunch.Core.Compiler;
 using nCrunch.Core.ProjectItems;
 
 namespace nCrunch.Client.Synchronisation

@@ -1,6 +1,7 @@
 using nCrunch.Common;
 using nCrunch.Core.ProjectItems;
 using nCrunch.Core;
+using nCrunch.Common.IO;
 
 namespace nCrunch.Client.Synchronisation;
 

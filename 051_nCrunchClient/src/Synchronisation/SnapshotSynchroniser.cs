@@ -8,7 +8,6 @@ using System.Text;
 using nCrunch.Client.EngineHosting;
 using nCrunch.Client.Grid;
 using nCrunch.Client.Initialisation;
-using nCrunch.Client.LocalEngine;
 using nCrunch.Client.Model;
 using nCrunch.Client.Model.DelayedBuild;
 using nCrunch.Client.Model.ModelEvents;
@@ -30,7 +29,7 @@ using nCrunch.Core.PlatformTypes;
 using nCrunch.Core.ProjectItems;
 using nCrunch.Core.Settings;
 using nCrunch.Core.Threading;
-using nCrunch.TestExecution.Warnings;
+using static nCrunch.TestExecution.Warnings;
 
 #endregion
 
@@ -284,7 +283,7 @@ namespace nCrunch.Client.Synchronisation
         {
             if (member.TextEncoding == null)
             {
-                member.TextEncoding = TextEncoding.Detect(member.FilePath);
+                member.TextEncoding = TextEncoding.Detect(member.FilePath.ReadContentAsBinary());
                 Logger.LogLine("Identified {0} as encoding for {1}", member.TextEncoding.ContentEncoding, member.FilePath);
             }
         }
@@ -769,7 +768,7 @@ namespace nCrunch.Client.Synchronisation
         /// </summary>
         private void checkForLostReferences(IList<SnapshotComponent> components)
         {
-            var componentAssemblyNames = components.Where(c => c.LoadOutput != null).Select(c => c.LoadOutput.AssemblyNameInBuildXml ?? c.ProjFilePath.GetExtensionlessFileName()).ToHashSet(StringComparer.InvariantCultureIgnoreCase);
+            var componentAssemblyNames = new HashSet<string>(components.Where(c => c.LoadOutput != null).Select(c => c.LoadOutput.AssemblyNameInBuildXml ?? c.ProjFilePath.GetExtensionlessFileName()), StringComparer.InvariantCultureIgnoreCase);
 
             foreach (var component in components)
             {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.Xml.Linq;
 using nCrunch.Common;
-using nCrunch.Common.Extensions;
 using nCrunch.Common.IO;
 
 namespace nCrunch.Client.Synchronisation

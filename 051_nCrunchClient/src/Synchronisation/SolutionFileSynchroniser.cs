@@ -201,7 +201,7 @@ namespace nCrunch.Client.Synchronisation
 					.Select(projectFilePath => new DteProject(
 						projectFilePath,
 						new BuildXml(projectFilePath.ReadContentAsString(Encoding.UTF8)),
-						complete: true))
+						isLoadedFromFile: true))
 					.ToArray();
 			}
 			catch (Exception ex)

@@ -4,7 +4,7 @@ using System.Linq;
 using nCrunch.Client.Grid;
 using nCrunch.Client.Model;
 using nCrunch.Client.Model.TestSelectorExpressions;
-using nCrunch.Client.Model.TestSelectorExpressions.Nodes;
+using static nCrunch.Client.Model.TestSelectorExpressions.Nodes;
 using nCrunch.Client.Processing;
 using nCrunch.Client.Settings;
 using nCrunch.Common;

@@ -168,7 +168,7 @@ public class TestPipelineBuilder
                 TestPipelineGroup testPipelineGroup = testPipelineGroups[i];
                 foreach (var task in _queue.Tasks)
                 {
-                    if (task is LocalTestExecutionTask localProcessingTask && localProcessingTask.State == LocalProcessingTaskState.Queued && localProcessingTask.TargetComponent == targetComponent && localProcessingTask.TryAddTests(testPipelineGroup))
+                    if (task is LocalTestExecutionTask localProcessingTask && localProcessingTask.State == TaskState.Unprocessed && localProcessingTask.TargetComponent == targetComponent && localProcessingTask.TryAddTests(testPipelineGroup, false))
                     {
                         foreach (ModelTest test in testPipelineGroup.Tests)
                         {
@@ -245,7 +245,7 @@ public class TestPipelineBuilder
                         }
 
                         testPipelineGroup.RecalculateAllDerivedData();
-                        item2.TryAddTests(testPipelineGroup, allowProcessedTask: true);
+                        item2.TryAddTests(testPipelineGroup, force: true);
                     }
 
                     i++;
@@ -319,7 +319,7 @@ public class TestPipelineBuilder
         Dictionary<TestName, int> dictionary = new Dictionary<TestName, int>();
         foreach (LocalTestExecutionTask item in _queue.Tasks.OfType<LocalTestExecutionTask>().Where((LocalTestExecutionTask t) => t.GridNodeToExecuteOn == gridNodeId))
         {
-            if (item.State != LocalProcessingTaskState.Queued)
+            if (item.State != TaskState.Unprocessed)
             {
                 continue;
             }
@@ -359,7 +359,7 @@ public class TestPipelineBuilder
             IBracket[] brackets = _brackets;
             foreach (IBracket bracket in brackets)
             {
-                if (bracket.TryAcceptTests(testGroup))
+                if (bracket.TryAcceptTests(testGroup, false))
                 {
                     break;
                 }
@@ -383,7 +383,7 @@ public class TestPipelineBuilder
                 TestPipelineGroup testGroup = testGroups[i];
                 // When the current set is full, it is emitted as a task and a new set is started.
                 // The same group is then tried again.
-                while (!pipelinedTestSet.TryAddTestGroup(testGroup))
+                while (!pipelinedTestSet.TryAddTestGroup(testGroup, false))
                 {
                     tasks.Add(createTestExecutionTask(pipelinedTestSet, component, newProcessTag));
                     pipelinedTestSet = new PipelinedTestSet(bracket, testsCanRunWithThemselves);
@@ -418,7 +418,7 @@ public class TestPipelineBuilder
     public void ClearPendingTestTasks(IList<SnapshotComponent> componentsToClearFor, Func<LocalTestExecutionTask, bool> filter)
     {
         HashSet<SnapshotComponent> components = componentsToClearFor.ToHashSet();
-        _queue.RemoveTasks((LocalProcessingTask t) => t is LocalTestExecutionTask && t.State == LocalProcessingTaskState.Queued && components.Contains(t.TargetComponent) && filter((LocalTestExecutionTask)t));
+        _queue.RemoveTasks((LocalProcessingTask t) => t is LocalTestExecutionTask && t.State == TaskState.Unprocessed && components.Contains(t.TargetComponent) && filter((LocalTestExecutionTask)t));
         EventRouter.Publish(new PendingTestsClearedEvent(componentsToClearFor.ToArray()));
     }
 }

@@ -201,7 +201,7 @@ namespace nCrunch.Client.TestPipeline
             {
                 // The queue is kept on deactivation, and realignment is deferred as a core action
                 // so it runs after deactivation has been handled.
-                EventRouter.Publish(new ChurnModeDeactivatedEvent(preserveCurrentQueue: true));
+                EventRouter.Publish(new ChurnModeDeactivatedEvent(deactivatedByUser: false));
                 QueuedActionHandler.QueueCoreAction(alignPipelineWithSettingsChanges, false, false);
             }
             else
@@ -221,7 +221,7 @@ namespace nCrunch.Client.TestPipeline
 
             // Tests already being processed are removed as well, since their run no longer matches
             // the settings.
-            _pipelineBuilder.RemoveTestsFromQueue(testsToRemove, force: false, (GridNodeId) null, includeTestsBeingProcessed: true);
+            _pipelineBuilder.RemoveTestsFromQueue(testsToRemove, considerGridNode: false, (GridNodeId) null, removeFromProcessedTasks: true);
             queueTestsForPassiveExecution(_modelDataStore.AllTests, CurrentDate.UtcNow);
         }
 
@@ -241,7 +241,7 @@ namespace nCrunch.Client.TestPipeline
         private void testDataUpdated(TestDataUpdatedEvent e)
         {
             if (e.RemovedTests.Count > 0)
-                _pipelineBuilder.RemoveTestsFromQueue(e.RemovedTests, force: false, nodeToRunOn: null, includeTestsBeingProcessed: false);
+                _pipelineBuilder.RemoveTestsFromQueue(e.RemovedTests, considerGridNode: false, gridNodeId: null, removeFromProcessedTasks: false);
 
             // While churning, new and updated tests are not queued passively, so churn mode keeps
             // control of the queue. Removed tests are still dropped above.
@@ -263,7 +263,7 @@ namespace nCrunch.Client.TestPipeline
                 
                 testsToRemove.RemoveWhere(t => isAtomicTestWithSiblingsAllowedInQueue(t, testsAllowedInQueue));
 
-                _pipelineBuilder.RemoveTestsFromQueue(testsToRemove, force: false, nodeToRunOn: null, includeTestsBeingProcessed: false);
+                _pipelineBuilder.RemoveTestsFromQueue(testsToRemove, considerGridNode: false, gridNodeId: null, removeFromProcessedTasks: false);
             }
         }
 
@@ -271,7 +271,7 @@ namespace nCrunch.Client.TestPipeline
         {
             // Critical discovery changes make queued and running tasks stale, so they are removed,
             // including running ones, before the tests are requeued.
-            _pipelineBuilder.RemoveTestsFromQueue(e.UpdatedTests.ToHashSet(), force: false, nodeToRunOn: null, includeTestsBeingProcessed: true);
+            _pipelineBuilder.RemoveTestsFromQueue(e.UpdatedTests.ToHashSet(), considerGridNode: false, gridNodeId: null, removeFromProcessedTasks: true);
             
             queueTestsForPassiveExecution(e.UpdatedTests, CurrentDate.UtcNow);
         }
@@ -300,7 +300,7 @@ namespace nCrunch.Client.TestPipeline
                         testsByComponent.ToList(),
                         useDebugger: false,
                         nodeToExecuteOn: null,
-                        executeActively: false,
+                        executeWithHighPriority: false,
                         new DefaultTaskGenerationModifier(null),
                         perfTracker);
             });
@@ -323,7 +323,7 @@ namespace nCrunch.Client.TestPipeline
 		        // Once no eligible test remains, churn mode ends itself and discards its queue.
 		        if (!tests.Any())
 		        {
-			        EventRouter.Publish(new ChurnModeDeactivatedEvent(preserveCurrentQueue: false));
+			        EventRouter.Publish(new ChurnModeDeactivatedEvent(deactivatedByUser: false));
 			        return;
 		        }
 
@@ -368,7 +368,7 @@ namespace nCrunch.Client.TestPipeline
 				        testsByComponent.ToList(),
 				        useDebugger: false,
 				        /*nodeToExecuteOn*/ null,
-				        executeActively: false,
+				        executeWithHighPriority: false,
 				        new ChurnModeTaskGenerationModifier(churnModeTestPriority),
 				        perfTracker);
 	        });
@@ -479,7 +479,7 @@ namespace nCrunch.Client.TestPipeline
             // tasks are cleared only outside churn mode.
             if (_churnModeActive)
             {
-                EventRouter.Publish(new ChurnModeDeactivatedEvent(preserveCurrentQueue: true));
+                EventRouter.Publish(new ChurnModeDeactivatedEvent(deactivatedByUser: false));
                 return;
             }
             

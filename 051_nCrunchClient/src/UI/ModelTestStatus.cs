@@ -15,6 +15,10 @@ namespace nCrunch.Client.UI
       Fail,
       FailAndOutOfDate,
       FailAndRunning,
-      BuildFailed = 11
+      BuildFailed = 11,
+      /// <summary>
+      /// The image after the error rows' (12).
+      /// </summary>
+      Warning = 13
   }
 }

@@ -37,7 +37,7 @@ namespace nCrunch.Client.UI
             {
                 if (_latestDistance != null)
                 {
-                    ServiceLocator.Get<IClientSettingsBlock>().SetSettingValue(new TargetedSetting(_splitterDistanceSetting, new SnapshotSettingsTarget()), _latestDistance);
+                    ServiceLocator.Get<IClientSettingsBlock>().SetSettingValue(new TargetedSetting(_splitterDistanceSetting, new SnapshotSettingsTarget(false)), _latestDistance);
                     _latestDistance = null;
                     _callTimer.Change(-1, -1);
                 }

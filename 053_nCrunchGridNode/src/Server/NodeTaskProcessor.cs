@@ -118,13 +118,13 @@ namespace nCrunch.GridNode
             EventRouter.Publish(new NodeTaskCompletedEvent(task, wasSuccessful, taskInProgress.Client));
         }
 
-        public int TryReserveCapacity(int requestedCapacity)
+        public IReservedCapacity TryReserveCapacity(int requestedCapacity)
         {
             lock (_lockHandle)
             {
                 var reserved = Math.Min(requestedCapacity, GetAvailableThreadsForLane(0));
                 _reservedCapacity += reserved;
-                return reserved;
+                return new ReservedQueueCapacity(reserved, this);
             }
         }
 

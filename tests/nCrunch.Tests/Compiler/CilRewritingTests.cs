@@ -205,7 +205,7 @@ public static class Sample
 
         private class TwoSpareThreads : IBackgroundTaskProcessor
         {
-            public int TryReserveCapacity(int requestedCapacity) => Math.Min(requestedCapacity, 2);
+            public IReservedCapacity TryReserveCapacity(int requestedCapacity) => new ReservedQueueCapacity(Math.Min(requestedCapacity, 2), this);
             public void ReleaseCapacity(int capacity) { }
         }
 

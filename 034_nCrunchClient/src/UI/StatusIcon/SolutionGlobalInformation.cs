@@ -3,7 +3,7 @@ using System.Linq;
 using nCrunch.Client.Model;
 using nCrunch.Common;
 
-namespace nCrunch.Client.UI.StatusIcon
+namespace nCrunch.Client.UI.EngineState
 {
     /// <summary>
     /// Snapshot of test counts taken once at construction; the values do not follow later changes

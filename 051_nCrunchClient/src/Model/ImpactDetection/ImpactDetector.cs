@@ -117,7 +117,7 @@ namespace nCrunch.Client.Model.ImpactDetection
         {
             // Method-level diffing is used only in WatchClasses mode. In other modes this event is
             // ignored here.
-            if (ServiceLocator.Get<ClientSettings>().ImpactDetectionMode.Get() != ImpactDetectionMode.WatchClasses)
+            if (ServiceLocator.Get<ClientSettings>().ImpactDetectionMode.Get() != ImpactDetectionMode.CompareIL)
                 return;
 
             var modelComponent = e.Component;

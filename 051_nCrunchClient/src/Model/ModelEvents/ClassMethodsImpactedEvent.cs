@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using nCrunch.Common.EventPiping;
-using nCrunch.Common.ValueTypes;
 
 namespace nCrunch.Client.Model.ModelEvents
 {

@@ -12,8 +12,6 @@ using nCrunch.Core.Events;
 using nCrunch.Core.Grid;
 using nCrunch.Core.Processing;
 using nCrunch.Core.Settings;
-using nCrunch.Core.Settings.Controls;
-using nCrunch.Core.Timing;
 using System;
 using System.Collections.Generic;
 
@@ -315,7 +313,7 @@ namespace nCrunch.Client.Model.Notifier
             // Trimmed again so the method also accepts names that still carry the '!' prefix.
             conflictingResourceName = conflictingResourceName.TrimStart('!');
 
-            return TestName.GetAllTextAfterLastPeriod(conflictingResourceName);
+            return TestName.GetTextAfterLastPeriodOutsideParameters(conflictingResourceName);
         }
 
         private string createHighPriorityQueuedMessage(int highPriorityTests)

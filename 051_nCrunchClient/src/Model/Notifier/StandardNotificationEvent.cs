@@ -7,7 +7,7 @@ namespace nCrunch.Client.Model.Notifier
     /// </summary>
     public class StandardNotificationEvent : SharedEvent
     {
-        public StandardNotificationEvent(string message, bool isStatic, int popupTimeInSeconds = 4)
+        public StandardNotificationEvent(string message, bool isStatic = false, int popupTimeInSeconds = 4)
         {
             Message = message;
             IsStatic = isStatic;

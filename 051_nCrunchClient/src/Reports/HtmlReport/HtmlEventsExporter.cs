@@ -4,7 +4,6 @@ using System.Text;
 using nCrunch.Client.Reports.HtmlReport.DataCollector;
 using nCrunch.Client.Reports.HtmlReport.DataCollector.CollectedEvents;
 using nCrunch.Client.Reports.HtmlReport.DataCollector.Model;
-using nCrunch.Client.Reports.HtmlReport.DataCollector.Model.Reporting;
 using nCrunch.Common;
 using nCrunch.Common.IO;
 
@@ -342,7 +341,7 @@ namespace nCrunch.Client.Reports.HtmlReport
                 writeField(html, taskName ?? "", "component"); }
             else if(task is AggregateTask)
             {
-                writeField(html, taskName + ": " + task.ComponentDteName, "component");
+                writeField(html, taskName + ": " + ((AggregateTask)task).ComponentDteName, "component");
             }
 
             if (task is AggregateTask aggregateTask)

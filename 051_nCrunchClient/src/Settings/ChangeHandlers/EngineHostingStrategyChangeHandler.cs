@@ -14,7 +14,7 @@ public class EngineHostingStrategyChangeHandler : ISettingChangeHandler
         // Leaving the separate-process strategy requires restarting the IDE. Any other transition
         // needs only a system reset. The cast throws if the old value is not an
         // EngineHostingStrategy.
-        if ((EngineHostingStrategy)oldValue == EngineHostingStrategy.ExecuteTestsInSeparateProcess)
+        if ((EngineHostingStrategy)oldValue == EngineHostingStrategy.HostInsideIDE)
             EventRouter.Publish(new IdeRestartRequiredEvent());
         else
             EventRouter.Publish(new SystemResetRequiredEvent());

@@ -11,6 +11,9 @@ using nCrunch.Core.Settings;
 using nCrunch.Compiler;
 using nCrunch.TestExecution;
 using nCrunch.Client.UI;
+using System;
+using System.Linq;
+using System.Collections.Generic;
 
 namespace nCrunch.Client.Settings.LegacySettingsHandling
 {

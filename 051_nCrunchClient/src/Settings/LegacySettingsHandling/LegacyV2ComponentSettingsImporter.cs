@@ -10,6 +10,9 @@ using nCrunch.Core.GlobalErrorHandling;
 using nCrunch.Core.InlineModules;
 using nCrunch.Core.Settings;
 using nCrunch.TestExecution;
+using System.Collections.Generic;
+using System;
+using System.Linq;
 
 namespace nCrunch.Client.Settings.LegacySettingsHandling
 {

@@ -3,6 +3,7 @@ using nCrunch.Common;
 using nCrunch.Common.IO;
 using nCrunch.Common.Settings;
 using nCrunch.Core.Settings;
+using System.Collections.Generic;
 
 namespace nCrunch.Client.Settings.LegacySettingsHandling
 {

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Xml.Linq;
 using nCrunch.Client.EngineModes;
 using nCrunch.Client.Model.TestSelectorExpressions;
-using nCrunch.Client.Model.TestSelectorExpressions.Nodes;
+using static nCrunch.Client.Model.TestSelectorExpressions.Nodes;
 using nCrunch.Common;
 using nCrunch.Common.Containers;
 using nCrunch.Common.IO;

@@ -1,6 +1,5 @@
 using nCrunch.Common.EventPiping;
 using nCrunch.Common.IO;
-using nCrunch.Common.Requests;
 
 namespace nCrunch.Client.Synchronisation.SynchronisationEvents
 {

@@ -32,7 +32,7 @@ namespace nCrunch.Client.Synchronisation.SynchronisationEvents
 		/// </summary>
 		public DteProjectsAddedWithBuildXmlEvent(FilePath projectFilePath, BuildXml projectXml, IDEDescriptor ideDescriptor, BuildEngineId buildEngineId)
 		{
-			_projects = new[] { new DteProject(projectFilePath, projectXml, complete: false) };
+			_projects = new[] { new DteProject(projectFilePath, projectXml, isLoadedFromFile: false) };
 			IdeDescriptor = ideDescriptor;
 			BuildEngineId = buildEngineId;
 		}

@@ -12,7 +12,6 @@ using nCrunch.Common;
 using nCrunch.Common.Containers;
 using nCrunch.Common.EventPiping;
 using nCrunch.Core;
-using nCrunch.Core.Builds;
 using nCrunch.Core.Events;
 using nCrunch.Core.Grid;
 using nCrunch.Core.Grid.Messages;
@@ -283,7 +282,7 @@ namespace nCrunch.Client.UI.EngineState
             for (var n = 0; n < colors.Length; n++)
                 colors[n] = BuildTaskSpinnerColor;
 
-            refreshEngineState(new EngineStateSummary("N", "NCrunch engine is initialising", StatusTestCounts.Empty, StatusTaskCounts.Empty, NormalTextColor, InnerCircleColor, InitialisingCircleColor, colors, 0, 0, 0, 0, 0));
+            refreshEngineState(new EngineStateSummary("N", "NCrunch engine is initialising", new StatusTestCounts(), StatusTaskCounts.Empty, NormalTextColor, InnerCircleColor, InitialisingCircleColor, colors, 0, 0, 0, 0, 0));
         }
 
         private void systemDisabled(SystemDisabledEvent e)

@@ -11,6 +11,7 @@ using nCrunch.Common;
 using nCrunch.Common.EventPiping;
 using nCrunch.Core.Events;
 using nCrunch.Core.Settings;
+using System;
 
 /// <summary>
 /// Keeps the hot spots window in step with the client model. Model and setting changes either

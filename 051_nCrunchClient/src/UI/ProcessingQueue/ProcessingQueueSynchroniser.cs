@@ -5,7 +5,6 @@ using nCrunch.Client.EngineHosting;
 using nCrunch.Client.Model;
 using nCrunch.Client.Processing;
 using nCrunch.Client.Settings;
-using nCrunch.Client.UI.Controls;
 using nCrunch.Client.UI.DataAwareSynchronisation;
 using nCrunch.Client.UI.TreeGridControl;
 using nCrunch.Common;
@@ -168,7 +167,7 @@ namespace nCrunch.Client.UI.ProcessingQueue
                         }
                     }
                 });
-            }, addToBackOfQueue:false);
+            }, isLowPriority: false);
         }
 
         private void taskQueued(TaskQueuedEvent e)

@@ -15,7 +15,7 @@ namespace nCrunch.Client.UI.ProcessingQueue
             /// <summary>
             /// Hides only the Pending state; tasks in any other state still pass this filter.
             /// </summary>
-            public override bool TaskIsIncluded(LocalProcessingTask task) => task.State != ProcessingTaskState.Pending;
+            public override bool TaskIsIncluded(LocalProcessingTask task) => task.State != TaskState.Unprocessed;
         }
 
         public class HideProcessingTasks : ProcessingQueueUIFilter

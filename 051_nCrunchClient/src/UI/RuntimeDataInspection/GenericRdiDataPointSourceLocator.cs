@@ -32,7 +32,7 @@ namespace nCrunch.Client.UI.RuntimeDataInspection
             if (dataPointName == null || dataPointName.Length == 0 || mappedLineIndex < 0 || mappedLineIndex >= _sourceLines.Length) 
                 return dataPointLocation;
 
-            if (dataPoint.Reference.Type == RdiDataReferenceType.Parameter)
+            if (dataPoint.Reference.Type == RdiDataReferenceType.SignatureParameter)
                 return locateParameterDataPoint(dataPoint, dataPointName, mappedLineIndex);
 
             var comparisonLine = _sourceLines[mappedLineIndex];
@@ -111,7 +111,7 @@ namespace nCrunch.Client.UI.RuntimeDataInspection
         private RdiDataPointLocation locateParameterDataPoint(RdiDataPoint dataPoint, string dataPointName, int mappedLineIndex)
         {
             var currentSearchIndex = mappedLineIndex;
-            var firstCharacterToSearch = dataPoint.SourceColumnStartIndex;
+            int firstCharacterToSearch = dataPoint.SourceColumnStartIndex;
 
             var dataPointLocation = new RdiDataPointLocation
             {

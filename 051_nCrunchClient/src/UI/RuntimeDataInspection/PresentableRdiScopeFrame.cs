@@ -6,7 +6,6 @@ using nCrunch.Client.Model.CodeCoverage.Indexes.Rdi;
 using nCrunch.Client.Model.CodeCoverage.UI;
 using nCrunch.Client.Settings;
 using nCrunch.Common;
-using nCrunch.Common.ComponentManagement;
 using nCrunch.Common.Containers;
 using nCrunch.Common.EventPiping;
 using nCrunch.Common.ModuleManagement;

@@ -5,14 +5,13 @@ using nCrunch.Client.Model;
 using nCrunch.Client.Model.CodeCoverage.Indexes.Rdi;
 using nCrunch.Client.Model.CodeCoverage.UI;
 using nCrunch.Common;
-using nCrunch.Common.ComponentManagement;
 using nCrunch.Common.EventPiping;
 using nCrunch.Common.ModuleManagement;
 using nCrunch.Compiler.RuntimeDataInspection;
 using nCrunch.Core;
-using nCrunch.Core.CodeCoverage.Indexing;
 using nCrunch.Core.ProjectItems;
 using nCrunch.Core.RuntimeDataInspection;
+using nCrunch.Common.Containers;
 
 namespace nCrunch.Client.UI.RuntimeDataInspection
 {

@@ -46,7 +46,7 @@ namespace nCrunch.Client.UI.RuntimeDataInspection
         {
             var context = new CommandContext();
 
-            context.AddObjects(new RdiDataPointContextualValues(dataPointId, nodes.Select(n => n.Value).ToArray(), filterContext, requestId));
+            context.WithObject(new RdiDataPointContextualValues(dataPointId, nodes.Select(n => n.Value).ToArray(), filterContext, requestId));
 
             return context;
         }

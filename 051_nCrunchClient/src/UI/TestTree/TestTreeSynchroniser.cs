@@ -11,17 +11,12 @@ using nCrunch.Client.UI.TestTree.GroupingStrategies;
 using nCrunch.Client.UI.TestTree.TreeRows;
 using nCrunch.Client.UI.TreeGridControl;
 using nCrunch.Common;
-using nCrunch.Common.Collections;
 using nCrunch.Common.Containers;
-using nCrunch.Common.EventHandling.ThreadDispatching;
 using nCrunch.Common.EventPiping;
 using nCrunch.Common.Logging;
 using nCrunch.Common.Settings;
 using nCrunch.Core.GlobalErrorHandling;
 using nCrunch.Core.Settings;
-using nCrunch.Core.Settings.Serialization;
-using nCrunch.Core.TestFiltering;
-using nCrunch.Core.UIState;
 using nCrunch.TestExecution;
 
 namespace nCrunch.Client.UI.TestTree
@@ -415,7 +410,7 @@ namespace nCrunch.Client.UI.TestTree
 
 			foreach (var warning in allWarnings)
 			{
-				UIWarning uiWarning = new UIWarning(ComponentUniqueName.Empty, warning.Id);
+				UIWarning uiWarning = new UIWarning(ComponentUniqueName.Empty, warning.Id, null);
 				WarningRow treeRow = new WarningRow(null, uiWarning);
 				// Dictionary.Add throws on a duplicate key, so two warnings that produce the same
 				// row id would fail the whole build.

@@ -29,7 +29,7 @@ namespace nCrunch.Client.UI.TreeGridControl
 
     public class DisplayAsStringAttribute : PrimaryTreeGridAttribute
     {
-        public DisplayAsStringAttribute( int relativeWidth, int sortOrder, string format ) : base( relativeWidth, sortOrder )
+        public DisplayAsStringAttribute( int width, int columnSlot = 0, string format = null ) : base( width, columnSlot )
         {
             Format = format;
         }

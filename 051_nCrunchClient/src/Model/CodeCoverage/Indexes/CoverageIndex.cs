@@ -7,7 +7,6 @@ using nCrunch.Common.Containers;
 using nCrunch.Core.ChangeTracking;
 using nCrunch.Client.Model.CodeCoverage.Indexes.Line;
 using nCrunch.Client.Model.Persistence;
-using nCrunch.Common.ObjectStorage;
 
 namespace nCrunch.Client.Model.CodeCoverage.Indexes
 {
@@ -65,14 +64,14 @@ namespace nCrunch.Client.Model.CodeCoverage.Indexes
 
             foreach (var test in testsToWrite)
             {
-                context.Serializer.SerializeKnownType(context, test, knownTypeIsExpected: true);
+                context.Serializer.SerializeKnownType(context, test, cacheInstance: true);
 
                 var dataByComponent = _coverageByTest[test];
                 context.Writer.Write(dataByComponent.Count);
 
                 foreach (var componentKey in dataByComponent.Keys)
                 {
-                    context.Serializer.SerializeKnownType(context, componentKey, knownTypeIsExpected: true);
+                    context.Serializer.SerializeKnownType(context, componentKey, cacheInstance: true);
                     WriteCoveragePointsForTest(context, new BitWriter(context.Writer), dataByComponent[componentKey], memberIndex);
                 }
             }
@@ -89,14 +88,14 @@ namespace nCrunch.Client.Model.CodeCoverage.Indexes
 
             while (testCount-- > 0)
             {
-                var test = context.Serializer.DeserializeKnownType<ModelTest>(context, knownTypeIsExpected: true);
+                var test = context.Serializer.DeserializeKnownType<ModelTest>(context, cacheInstance: true);
                 
                 var dataByComponentCount = context.Reader.ReadInt32();
                 var dataByComponent = new Dictionary<ComponentUniqueName, TestCoveragePointList<TPointType>>(dataByComponentCount);
 
                 while (dataByComponentCount-- > 0)
                 {
-                    var component = context.Serializer.DeserializeKnownType<ComponentUniqueName>(context, knownTypeIsExpected: true);
+                    var component = context.Serializer.DeserializeKnownType<ComponentUniqueName>(context, cacheInstance: true);
                     // Each list gets a fresh BitReader because the writer aligns and flushes at
                     // the end of every list.
                     dataByComponent[component] = ReadCoveragePointsForTest(context, new BitReader(context.Reader), memberIndex, test);
@@ -240,7 +239,7 @@ namespace nCrunch.Client.Model.CodeCoverage.Indexes
                     codeMember = memberIndex.GetItemByIndexId((int)numericalId);
                     if (codeMember == null)
                     {
-                        throw new Exception("Unable to identify code member with numerical ID " + numericalId);
+                        throw new System.Exception("Unable to identify code member with numerical ID " + numericalId);
                     }
                 }
                 else

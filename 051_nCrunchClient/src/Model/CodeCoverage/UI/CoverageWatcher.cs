@@ -1,29 +1,17 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using nCrunch.Client.Capabilities.TestRunner;
-using nCrunch.Client.Common;
 using nCrunch.Client.EngineHosting;
-using nCrunch.Client.Engines;
-using nCrunch.Client.Meta;
 using nCrunch.Client.Model;
 using nCrunch.Client.Model.ModelEvents;
-using nCrunch.Client.Persistence;
 using nCrunch.Client.Processing;
-using nCrunch.Client.Properties;
 using nCrunch.Client.Synchronisation.SynchronisationEvents;
-using nCrunch.Client.Utility.Formatting;
-using nCrunch.Client.Utility.IntegrationModel.Execution;
 using nCrunch.Client.Model.CodeCoverage.Indexes.Rdi;
 using nCrunch.Client.Model.CodeCoverage.Indexes.Line;
-using nCrunch.Client.Model.CodeCoverage.Markers;
-using nCrunch.Client.Model.CodeCoverage.Mutation;
-using nCrunch.Client.Model.CodeCoverage.Resources;
 using nCrunch.Client.Settings.ChangeHandlers;
 using nCrunch.Client.UI.RuntimeDataInspection;
 using nCrunch.Client.UI.RuntimeDataInspection.Aggregation;
 using nCrunch.Common;
-using nCrunch.Common.Console;
 using nCrunch.Common.Containers;
 using nCrunch.Common.EventPiping;
 using nCrunch.Common.IO;
@@ -31,13 +19,8 @@ using nCrunch.Compiler.RuntimeDataInspection;
 using nCrunch.Core;
 using nCrunch.Core.ChangeTracking;
 using nCrunch.Core.Events;
-using nCrunch.Core.IO.Filesystem;
-using nCrunch.Core.PlatformAPI;
 using nCrunch.Core.RuntimeDataInspection;
 using nCrunch.Core.Settings;
-using nCrunch.Core.Solution;
-using nCrunch.Core.Solution.Invalidation;
-using nCrunch.Core.TestService.Statistics;
 
 namespace nCrunch.Client.Model.CodeCoverage.UI
 {

@@ -5,7 +5,7 @@ using nCrunch.Client.Model.CodeCoverage.Indexes.Entry;
 using nCrunch.Client.Model.CodeCoverage.Indexes.Exception;
 using nCrunch.Client.Model.CodeCoverage.Indexes.Line;
 using nCrunch.Client.Model.TestSelectorExpressions;
-using nCrunch.Client.Model.TestSelectorExpressions.Nodes;
+using static nCrunch.Client.Model.TestSelectorExpressions.Nodes;
 using nCrunch.Client.Settings;
 using nCrunch.Common;
 using nCrunch.Compiler.RuntimeDataInspection;

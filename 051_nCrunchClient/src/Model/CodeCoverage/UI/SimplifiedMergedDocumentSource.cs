@@ -136,7 +136,7 @@ namespace nCrunch.Client.Model.CodeCoverage.UI
                     return scope;
                 }
             }
-            return RdiScope.Empty;
+            return default(RdiScope);
         }
 
         public RdiScope GetFirstScopeEndingOnLine(int lineIndex)
@@ -149,7 +149,7 @@ namespace nCrunch.Client.Model.CodeCoverage.UI
                     return scope;
                 }
             }
-            return RdiScope.Empty;
+            return default(RdiScope);
         }
 
         /// <summary>

@@ -43,7 +43,7 @@ namespace nCrunch.Client.UI.ContextualCommands.Commands
         {
             // Only the first selected value becomes a filter; any others are ignored.
             var obj = contextualObjects.OfType<RdiDataPointContextualValues>().First();
-            EventRouter.Publish(new RdiDataPointFilterAddedEvent(obj.RequestId, new RdiDataPointFilter(obj.DataPointId, obj.Value, RdiDataPointFilterType.Equals, obj.FilterContext)));
+            EventRouter.Publish(new RdiDataPointFilterAddedEvent(obj.RequestId, new RdiDataPointFilter(obj.DataPointId, obj.Value, RdiDataPointFilterType.ExactMatch, obj.FilterContext)));
         }
 
         public bool CanExecute(object[] contextualObjects)

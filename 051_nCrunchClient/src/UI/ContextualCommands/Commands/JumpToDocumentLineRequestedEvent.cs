@@ -9,7 +9,7 @@ namespace nCrunch.Client.UI.ContextualCommands.Commands
     /// </summary>
     public class JumpToDocumentLineRequestedEvent : RiderSharedEvent
     {
-        public JumpToDocumentLineRequestedEvent(FilePath documentFilePath, int lineNumber, int columnNumber)
+        public JumpToDocumentLineRequestedEvent(FilePath documentFilePath, int lineNumber, int columnNumber = 1)
         {
             DocumentFilePath = documentFilePath;
             LineNumber = lineNumber;

@@ -7,11 +7,8 @@ using nCrunch.Client.Model;
 using nCrunch.Common;
 using nCrunch.Common.EventPiping;
 using nCrunch.Core;
-using nCrunch.Core.FocusTracking;
-using nCrunch.Core.IO;
 using nCrunch.Core.Settings;
 using nCrunch.Common.IO;
-using nCrunch.Common.TimeTracking;
 
 namespace nCrunch.Client.UI.ContextualCommands.Commands
 {
@@ -54,8 +51,8 @@ namespace nCrunch.Client.UI.ContextualCommands.Commands
 
                 new ModelTestPinner().PinTests(ServiceLocator.Get<IModelDataStore>().ResolveFlattenedTestsFromObjects(
                     testCandidates.ToArray(),
-                    includeIgnoredTests: true,
-                    includeDisabledTests: true));
+                    includeFixtures: true,
+                    resolveExplicitTests: true));
             });
         }
 

@@ -46,7 +46,7 @@ namespace nCrunch.Client.UI.ContextualCommands.Commands
                 var testsToRun = ServiceLocator.Get<IModelDataStore>().ResolveFlattenedTestsFromObjects(contextualObjects);
                 var runner = new ModelTestExecutor();
 
-                runner.ExecuteTests(testsToRun, restartOnCompletion: true);
+                runner.ExecuteTests(testsToRun, runTestsInNewProcess: true);
             });
         }
 

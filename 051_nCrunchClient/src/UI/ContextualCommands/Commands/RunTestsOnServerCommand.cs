@@ -85,7 +85,7 @@ namespace nCrunch.Client.UI.ContextualCommands.Commands
 
                 if (!allExecuteableTestsSelected)
                 {
-                    EventRouter.Publish(new StandardNotificationEvent("Unable to run the test because of capability constraints or configured filters", false, StandardMessageType.Error));
+                    EventRouter.Publish(new StandardNotificationEvent("Unable to run the test because of capability constraints or configured filters", false));
                 }
 
                 if (validTests.Count > 0)
@@ -93,7 +93,7 @@ namespace nCrunch.Client.UI.ContextualCommands.Commands
                     var runner = new ModelTestExecutor();
                     // Impacted targets are left out, so only the checked tests are sent to the
                     // node.
-                    runner.ExecuteTests(validTests, restartOnCompletion: true, includeImpactedTargets: false, remoteNode: node);
+                    runner.ExecuteTests(validTests, runTestsInNewProcess: true, serverToExecuteOn: node);
                 }
 
 

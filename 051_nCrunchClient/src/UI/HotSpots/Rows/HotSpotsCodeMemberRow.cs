@@ -2,6 +2,7 @@ namespace nCrunch.Client.UI.HotSpots.Rows;
 
 using nCrunch.Common.IO;
 using nCrunch.TestExecution;
+using System;
 
 /// <summary>
 /// A leaf row for one code member, labelled with its file name.

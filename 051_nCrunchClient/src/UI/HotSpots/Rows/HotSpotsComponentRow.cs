@@ -7,6 +7,7 @@ using Common.Containers;
 using Common.IO;
 using nCrunch.Client.Model;
 using nCrunch.TestExecution;
+using System;
 
 /// <summary>
 /// A project row whose children form a folder tree built from its members' paths relative to the

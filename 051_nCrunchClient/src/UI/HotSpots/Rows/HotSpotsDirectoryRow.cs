@@ -3,6 +3,7 @@ namespace nCrunch.Client.UI.HotSpots.Rows;
 using System.Collections.Generic;
 using nCrunch.Client.Model;
 using nCrunch.Common.IO;
+using System;
 
 /// <summary>
 /// A folder row that creates a member row for each code member passed to it.

@@ -4,6 +4,7 @@ using nCrunch.Client.Settings;
 using nCrunch.Client.UI.TreeGridControl;
 using nCrunch.Common;
 using nCrunch.Core.Settings;
+using System;
 
 /// <summary>
 /// The base class for tree rows in the solution structure. Each row's exclusion flag is read from

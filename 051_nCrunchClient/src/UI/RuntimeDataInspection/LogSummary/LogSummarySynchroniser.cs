@@ -74,7 +74,7 @@ namespace nCrunch.Client.UI.RuntimeDataInspection.LogSummary
 			if (test == null)
 				return;
 
-		    test.ExecutionOutput.GetRdiDataProvider().RequestScopeTables(new RdiReadScopeTablesRequest(Guid.NewGuid(), test.ExecutionOutput.RdiStorageId, test.ExecutionOutput.RdiStructuresByComponent.Values.WhereNotNull().Select(s => s.ComponentMappingId).ToArray(), test.ExecutionOutput.ExecutedOnNode),
+		    test.ExecutionOutput.GetRdiDataProvider().RequestScopeTables(new RdiReadScopeTablesRequest(Guid.NewGuid(), test.ExecutionOutput.RdiStorageId, test.ExecutionOutput.RdiStructuresByComponent.Values.WhereNotNull().Select(s => s.ComponentMappingId).ToArray()), test.ExecutionOutput.ExecutedOnNode,
 		                                                             rdiReadScopeTablesResponse =>
 		                                                                 {
 		                                                                     // A missing or requeried response publishes a null

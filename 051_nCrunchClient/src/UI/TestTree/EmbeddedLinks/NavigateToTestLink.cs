@@ -33,7 +33,7 @@ namespace nCrunch.Client.UI.TestTree.EmbeddedLinks
 
                 var test = ServiceLocator.Get<IModelDataStore>().GetTest(testName);
                 if (test != null)
-                    pinner.PinTests(test);
+                    pinner.PinTests(new[] { test });
             });
         }
 

@@ -1,12 +1,8 @@
 using System;
 using nCrunch.Client.Model;
 using nCrunch.Client.UI.TreeGridControl;
-using nCrunch.Client.UI.Utility;
 using System.Linq;
 using nCrunch.Common;
-using nCrunch.Client.UI.TreeGridControl.Formatting;
-using nCrunch.Common.ResourceManagement;
-using nCrunch.Client.UI.ExpressionBuilding;
 using System.Windows.Forms;
 using nCrunch.Client.UI.TestTree.GroupingStrategies;
 using nCrunch.Client.EngineHosting;

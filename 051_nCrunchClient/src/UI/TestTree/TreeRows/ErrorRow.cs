@@ -1,6 +1,5 @@
 using System;
 using nCrunch.Core.GlobalErrorHandling;
-using nCrunch.Client.UI.GlobalErrorHandling;
 
 namespace nCrunch.Client.UI.TestTree.TreeRows
 {

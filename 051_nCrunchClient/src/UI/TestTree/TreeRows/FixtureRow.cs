@@ -3,8 +3,6 @@ using System.Linq;
 using nCrunch.Common;
 using nCrunch.Client.Model;
 using nCrunch.Core;
-using nCrunch.Core.Grid.Protocols;
-using nCrunch.Core.OperatingSystem;
 
 namespace nCrunch.Client.UI.TestTree.TreeRows
 {

@@ -5,7 +5,7 @@ using nCrunch.Common.Serialization;
 using nCrunch.Client.Model;
 using nCrunch.Client.UI.TreeGridControl;
 using nCrunch.Core;
-using nCrunch.Core.OperatingSystem;
+using nCrunch.Common.IO;
 
 namespace nCrunch.Client.UI.TestTree.TreeRows
 {

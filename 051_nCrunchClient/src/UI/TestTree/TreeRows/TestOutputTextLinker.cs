@@ -2,7 +2,6 @@ using nCrunch.Common;
 using nCrunch.Common.IO;
 using nCrunch.Client.UI.TestTree.EmbeddedLinks;
 using nCrunch.Core;
-using nCrunch.Core.OperatingSystem;
 using nCrunch.Core.WorkspaceManagement;
 using nCrunch.TestExecution;
 

@@ -2,8 +2,6 @@ using System;
 using nCrunch.Common.IO;
 using nCrunch.Client.ProgressReporting;
 using nCrunch.Common;
-using nCrunch.Common.RuntimeDataInspection;
-using nCrunch.Common.Service;
 using nCrunch.Core.Grid;
 using nCrunch.Core.RuntimeDataInspection.Storage;
 
@@ -24,7 +22,7 @@ namespace nCrunch.Core.RuntimeDataInspection
 		
 		void RequestScopeTables(RdiReadScopeTablesRequest request, GridNodeId node, Action<RdiQueryResult<RdiReadScopeTablesResponse>> responseHandler);
 
-		void RequestDataPointValues(RdiReadDataValuesRequest request, GridNodeId node, Action<RdiQueryResult<RdiReadDataValuesResponse>> responseHandler, ProgressReporter progressReporter);
+		void RequestDataPointValues(RdiReadDataValuesRequest request, GridNodeId node, Action<RdiQueryResult<RdiReadDataValuesResponse>> responseHandler, ProgressReporter progressReporter = null);
 	}
 
 	/// <summary>

@@ -2,8 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using nCrunch.Common;
+using nCrunch.Common.Containers;
 
-namespace nCrunch.VSAddIn.UI.ContextualCommands
+namespace nCrunch.Client.UI.ContextualCommands
 {
     public class CommandContext
     {
@@ -66,6 +67,11 @@ namespace nCrunch.VSAddIn.UI.ContextualCommands
             {
                 AddObjectsOfType(groupedObjects.Key, groupedObjects);
             }
+        }
+
+        public void RemoveObjectOfType(Type type)
+        {
+            objectsInContext.Remove(type);
         }
 
         public Type[] GetObjectTypesInContext()

@@ -1,6 +1,5 @@
 using nCrunch.Common;
 using nCrunch.Common.Serialization;
-using nCrunch.Client.Interfaces;
 
 namespace nCrunch.Client.Model.CodeCoverage.Indexes.Entry
 {

@@ -1,4 +1,3 @@
-using nCrunch.Client.Interfaces;
 using nCrunch.Common;
 using nCrunch.Common.Serialization;
 using nCrunch.TestExecution;

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using nCrunch.Client.Interfaces;
-using nCrunch.Client.Model.CodeCoverage.Utils;
 
 namespace nCrunch.Client.Model.CodeCoverage.Indexes.Entry
 {

@@ -1,7 +1,6 @@
 using System;
 using nCrunch.Common;
 using nCrunch.Common.Serialization;
-using nCrunch.Client.Interfaces;
 using nCrunch.TestExecution;
 
 namespace nCrunch.Client.Model.CodeCoverage.Indexes.Exception

@@ -1,6 +1,4 @@
 using System;
-using nCrunch.Client.Interfaces;
-using nCrunch.Client.Model.CodeCoverage.Utils;
 using nCrunch.Common;
 using nCrunch.Common.Serialization;
 using nCrunch.TestExecution;

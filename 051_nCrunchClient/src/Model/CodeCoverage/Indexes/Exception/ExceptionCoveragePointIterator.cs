@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using nCrunch.Client.Interfaces;
 
 namespace nCrunch.Client.Model.CodeCoverage.Indexes.Exception
 {

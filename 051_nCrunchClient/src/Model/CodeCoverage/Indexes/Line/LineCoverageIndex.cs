@@ -145,7 +145,7 @@ namespace nCrunch.Client.Model.CodeCoverage.Indexes.Line
             {
                 context.Writer.Write((int)stream.Length);
                 stream.Seek(0, SeekOrigin.Begin);
-                stream.WriteTo(context.Writer.UnderlyingStream);
+                stream.WriteTo((Stream)context.Writer.UnderlyingStream);
             }
         }
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using nCrunch.Client.Reports.HtmlReport.DataCollector.CollectedEvents;
-using nCrunch.Core.Execution;
 using nCrunch.Core.Grid;
 
 namespace nCrunch.Client.Reports.HtmlReport.DataCollector.Model

@@ -8,7 +8,7 @@ namespace nCrunch.Module.Rdi.Wpf
 	using System.Windows.Media.Imaging;
 	using System.Windows.Shapes;
 
-	using nCrunch.TestRuntime.RuntimeDataInspection;
+	using nCrunch.TestRuntime.DotNetCore.RuntimeDataInspection;
 
 	/// <summary>
 	/// Stored as the first byte of every record, so existing values must keep their numeric order.

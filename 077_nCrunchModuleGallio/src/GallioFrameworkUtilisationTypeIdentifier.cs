@@ -16,7 +16,7 @@ namespace nCrunch.Module.Gallio
         {
             // Dictionary.Add throws if the framework type is already present, so this must run at
             // most once per dictionary.
-            utilisationTypesByFramework.Add(typeof(GallioTestFramework), settingsEngine.GetSettingValue(GallioSettings.FrameworkUtilisationTypeForGallio, component));
+            utilisationTypesByFramework.Add(typeof(GallioTestFramework), (TestFrameworkUtilisationType)settingsEngine.GetSettingValue(GallioSettings.FrameworkUtilisationTypeForGallio, component));
         }
     }
 }

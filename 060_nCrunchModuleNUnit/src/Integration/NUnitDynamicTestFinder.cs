@@ -17,7 +17,7 @@ namespace nCrunch.Module.NUnit.Integration
     /// Finds tests using NUnit's own loaded tree. It keeps the runtime ids so that later runs can
     /// select tests by id.
     /// </summary>
-    public class NUnitDynamicTestFinder
+    public partial class NUnitDynamicTestFinder
     {
         private ListDictionary<TestName, NUnit2Test> _discoveredTestsByName = new ListDictionary<TestName, NUnit2Test>();
 

@@ -20,6 +20,7 @@ using nCrunch.TestExecution.Reflection;
 using nCrunch.TestExecution.TimeoutEnforcement;
 using Logger = nCrunch.Common.Logging.Logger;
 using TestName = nCrunch.Common.TestName;
+using ApartmentState = nCrunch.TestExecution.ApartmentState;
 
 namespace nCrunch.Module.NUnit.Integration
 {

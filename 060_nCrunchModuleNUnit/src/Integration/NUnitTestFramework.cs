@@ -1,4 +1,5 @@
 using System;
+using nCrunch.Common;
 using nCrunch.Common.ContractAttributes;
 using nCrunch.Common.IO;
 using nCrunch.Compiler;

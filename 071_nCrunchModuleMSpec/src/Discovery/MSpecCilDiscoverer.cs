@@ -16,7 +16,9 @@ using nCrunch.Compiler.StaticManipulation;
 using nCrunch.Module.MSpec.Integration;
 using nCrunch.TestExecution;
 using nCrunch.TestExecution.Frameworks;
+using nCrunch.TestExecution.Frameworks.MSpec;
 using nCrunch.TestExecution.Reflection;
+using ReflectionWrapper = nCrunch.Compiler.Cil.ReflectionWrapper;
 
 namespace nCrunch.Module.MSpec.Discovery
 {

@@ -11,6 +11,7 @@ using nCrunch.Compiler.Cil.Types;
 using nCrunch.Module.MSpec.Integration;
 using nCrunch.TestExecution;
 using nCrunch.TestExecution.Frameworks;
+using nCrunch.TestExecution.Frameworks.MSpec;
 using nCrunch.TestExecution.Reflection;
 
 namespace nCrunch.Module.MSpec.Discovery

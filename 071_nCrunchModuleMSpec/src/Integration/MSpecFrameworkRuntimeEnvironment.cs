@@ -11,6 +11,7 @@ using nCrunch.TestExecution;
 using nCrunch.TestExecution.Reflection;
 using nCrunch.TestExecution.Reflection.Clr;
 using nCrunch.TestExecution.TimeoutEnforcement;
+using ApartmentState = nCrunch.TestExecution.ApartmentState;
 
 namespace nCrunch.Module.MSpec.Integration
 {

@@ -1,6 +1,5 @@
 using nCrunch.Compiler;
 using nCrunch.Compiler.Cil;
-using nCrunch.Compiler.Cil.Instructions;
 using nCrunch.Compiler.Cil.Methods;
 using nCrunch.Compiler.Cil.Tables;
 using nCrunch.Compiler.Cil.Types;

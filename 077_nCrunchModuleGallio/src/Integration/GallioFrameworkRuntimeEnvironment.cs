@@ -8,6 +8,7 @@ using nCrunch.Common.Ipc;
 using nCrunch.TestExecution;
 using nCrunch.TestExecution.Frameworks;
 using nCrunch.TestExecution.Reflection;
+using ApartmentState = nCrunch.TestExecution.ApartmentState;
 
 namespace nCrunch.Module.Gallio.Integration
 {

@@ -3,6 +3,7 @@ using nCrunch.Common;
 using nCrunch.Common.Logging;
 using Gallio.Common.Diagnostics;
 using Gallio.Runtime.Logging;
+using ILogger = Gallio.Runtime.Logging.ILogger;
 
 namespace nCrunch.Module.Gallio.Integration
 {

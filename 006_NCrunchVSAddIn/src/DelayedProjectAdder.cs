@@ -1,5 +1,4 @@
 using nCrunch.Common;
-using nCrunch.Common.Extensions;
 using nCrunch.Common.IO;
 using nCrunch.Compiler;
 using nCrunch.Core.Threading;

@@ -176,7 +176,7 @@ public class NonScalingImageSourceBitmapConverter
             _memoryStream.SetLength(0);
             pngEncoder.Save(_memoryStream);
             result = _memoryStream.ToArray();
-        }, null);
+        });
 
         // If the error handler catches a failure, result stays null and an empty array is
         // returned.
@@ -236,7 +236,7 @@ public class NonScalingImageSourceBitmapConverter
             _bitmapByteArray.Height = RenderTargetBitmap.PixelHeight;
 
             RenderTargetBitmap.CopyPixels(_bitmapByteArray.Bytes, stride, 0);
-        }, null);
+        });
 
         // After a caught failure, this returns the shared buffer's earlier contents, or null if it
         // was never created.

@@ -5,7 +5,7 @@ using nCrunch.Common.EventPiping;
 using nCrunch.Common.IO;
 using nCrunch.Compiler;
 using nCrunch.VSAddIn.Synchronisation;
-using static nCrunch.Client.Synchronisation.SynchronisationEvents;
+using nCrunch.Client.Synchronisation.SynchronisationEvents;
 
 namespace nCrunch.VSAddIn;
 

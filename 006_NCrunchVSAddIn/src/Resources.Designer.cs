@@ -76,6 +76,13 @@ internal class Resources {
         }
     }
     
+    internal static global::System.Drawing.Bitmap crunchlogo {
+        get {
+            object obj = ResourceManager.GetObject("crunchlogo", resourceCulture);
+            return ((global::System.Drawing.Bitmap)(obj));
+        }
+    }
+    
     internal static global::System.Drawing.Bitmap gridSquare {
         get {
             object obj = ResourceManager.GetObject("gridSquare", resourceCulture);
@@ -86,6 +93,13 @@ internal class Resources {
     internal static global::System.Drawing.Bitmap gridSquare_dark {
         get {
             object obj = ResourceManager.GetObject("gridSquare_dark", resourceCulture);
+            return ((global::System.Drawing.Bitmap)(obj));
+        }
+    }
+    
+    internal static global::System.Drawing.Bitmap NCircle {
+        get {
+            object obj = ResourceManager.GetObject("NCircle", resourceCulture);
             return ((global::System.Drawing.Bitmap)(obj));
         }
     }
@@ -101,6 +115,12 @@ internal class Resources {
         get {
             object obj = ResourceManager.GetObject("RDIConfig", resourceCulture);
             return ((global::System.Drawing.Bitmap)(obj));
+        }
+    }
+    
+    internal static string TestList_Header {
+        get {
+            return ResourceManager.GetString("TestList_Header", resourceCulture);
         }
     }
     

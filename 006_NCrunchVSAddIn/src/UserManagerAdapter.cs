@@ -42,7 +42,7 @@ namespace nCrunch.VSAddIn
             // An invalid result only raises a disable event when the system is currently enabled,
             // so a disabled system is not disabled again.
             if (result.IsValid == false && ServiceLocator.Get<IAutomationIntegratorShared>().IsSystemEnabled)
-                new SystemDisabledEvent(suppressNotification: false).Publish();
+                EventRouter.Publish(new SystemDisabledEvent());
         }
 
         public void ForceEvaluationModeIfAvailable()
@@ -66,7 +66,7 @@ namespace nCrunch.VSAddIn
         {
             // Only messages flagged important and non-empty reach the user.
             if (checkResult.IsImportantMessage && !string.IsNullOrEmpty(checkResult.Message))
-                new StandardNotificationEvent(checkResult.Message).Publish();
+                EventRouter.Publish(new StandardNotificationEvent(checkResult.Message));
         }
     }
 }

@@ -42,6 +42,8 @@ namespace nCrunch.Compiler
             var stopwatch = Stopwatch.StartNew();
             var projectDirectory = parameters.ProjectFilePath.Directory;
             var output = new BuildOutput { ProjFilePath = parameters.ProjectFilePath, PerfTracker = parameters.PerfTracker ?? new Common.PerformanceTracking.PerfTracker(), DotNetCoreSdkVersion = parameters.DotNetCoreSdkVersion };
+            // The engine opens the first activity before the call and closes the second when the results arrive.
+            output.PerfTracker.StopTrackingActivity("Send instructions to host process over IPC", false);
             var buildXml = parameters.BuildXml;
 
             var globalProperties = createGlobalProperties(parameters.UseBuildConfiguration, parameters.UseBuildPlatform, parameters.SolutionDir, parameters.SolutionName, parameters.TargetFramework, parameters.CustomBuildProperties);
@@ -108,6 +110,7 @@ namespace nCrunch.Compiler
                 output.CopiedContentFilesByTargetFilePath[copiedFile.CopyTargetLocation] = copiedFile;
 
             output.BuildTime = stopwatch.Elapsed;
+            output.PerfTracker.StartTrackingActivity("Return results to engine over IPC");
             return output;
         }
 
@@ -138,6 +141,9 @@ namespace nCrunch.Compiler
                 .Select(name => new MultiQueryElement(v => items[name] = v, name)));
             string cliToolReferences = null;
             queryElements.Add(new ExpressionQueryElement(v => cliToolReferences = v, "@(DotNetCliToolReference->'%(Identity)|%(Version)')"));
+            string frameworkReferences = null, transitiveFrameworkReferences = null;
+            queryElements.Add(new ExpressionQueryElement(v => frameworkReferences = v, "@(FrameworkReference)"));
+            queryElements.Add(new ExpressionQueryElement(v => transitiveFrameworkReferences = v, "@(TransitiveFrameworkReference)"));
             queryElements.AddRange((parameters.ImportExpressionsToEvaluate ?? new List<string>()).Select(expression => new ExpressionQueryElement(v => addImport(result, v, projectDirectory), expression)));
             queryElements.AddRange(parameters.PlatformTypeFactories.SelectMany(f => f.GetLoadTimeQueryElements()));
             var declarations = (parameters.LoadTimeQueryDeclarations ?? new Common.ModuleManagement.ModuleTypeReference[0]).Select(r => (ILoadTimeQueryDeclaration)Activator.CreateInstance(r.ResolvedType, true)).ToArray();
@@ -147,11 +153,18 @@ namespace nCrunch.Compiler
             buildQuery.WriteQueryToBuildXml(parameters.BuildXml, "ResolveAssemblyReferences");
 
             string[] importedFiles;
+            // The query is written into a load-only copy beside the project (nCrunchTemp_<guid>.<ext>), never over the
+            // user's project file; ProjectLoadTempFileCleaner removes the copy and what MSBuild wrote under its name.
+            var temporaryProjectFilePath = projectDirectory.GetFile("nCrunchTemp_" + Guid.NewGuid().ToString("D") + "." + parameters.ProjectFilePath.GetExtension(), false);
+            // Referenced projects are only asked for their outputs, not built: the engine builds them itself, and a build
+            // here would inherit the copy's project-name overrides.
+            var globalProperties = createGlobalProperties(parameters.UseBuildConfiguration, parameters.UseBuildPlatform, parameters.SolutionDir, parameters.SolutionName, parameters.TargetFramework, parameters.CustomBuildProperties);
+            globalProperties["BuildProjectReferences"] = "false";
             var project = createBuildableProject();
-            project.Initialise(parameters.BuildXml, parameters.ProjectFilePath, parameters.ProjectFilePath, createGlobalProperties(parameters.UseBuildConfiguration, parameters.UseBuildPlatform, parameters.SolutionDir, parameters.SolutionName, parameters.TargetFramework, parameters.CustomBuildProperties), MSBuildDirectory);
+            project.Initialise(parameters.BuildXml, temporaryProjectFilePath, parameters.ProjectFilePath, globalProperties, MSBuildDirectory);
             try
             {
-                var queryOutput = project.GetOutputFromTarget(parameters.ProjectFilePath, BuildQuery.BuildQueryTargetName, parameters.BuildLogVerbosity);
+                var queryOutput = project.GetOutputFromTarget(temporaryProjectFilePath, BuildQuery.BuildQueryTargetName, parameters.BuildLogVerbosity);
                 foreach (var error in queryOutput.Errors ?? new string[0])
                     Logger.LogLine("Error while analysing " + parameters.ProjectFilePath + ": " + error);
                 buildQuery.ExtractQueryResultsFromBuildMessages(queryOutput.Messages ?? new string[0]);
@@ -160,6 +173,9 @@ namespace nCrunch.Compiler
             finally
             {
                 project.Unload();
+                var cleaner = new ProjectLoadTempFileCleaner();
+                cleaner.CleanProjectDirectory(projectDirectory);
+                cleaner.CleanIntermediateOutputDirectories(projectDirectory, cleaner.GetIntermediateOutputDirectories(projectDirectory, loadTimeQuery, null));
             }
 
             Func<string, FilePath[]> files = name => (items.TryGetValue(name, out var paths) ? paths : new string[0]).Select(p => FilePath.FromAbsoluteOrRelativePath(p, projectDirectory)).ToArray();
@@ -203,6 +219,8 @@ namespace nCrunch.Compiler
                 ? new ExcludedDefaultItems(new[] { "$DefaultItemExcludes", "$DefaultExcludesInProjectFolder" }.SelectMany(name => items.TryGetValue(name, out var patterns) ? patterns : new string[0]).ToArray())
                 : null;
             loadOutput.PrepareForBuildDependsOn = values["PrepareForBuildDependsOn"];
+            loadOutput.ExplicitlyAddedFrameworkReferences = (frameworkReferences ?? string.Empty).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+            result.TransitiveFrameworkReferences = (transitiveFrameworkReferences ?? string.Empty).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
             loadOutput.AfterMicrosoftNETSdkTargets = values["AfterMicrosoftNETSdkTargets"];
             loadOutput.CustomAfterMicrosoftCommonTargets = values["CustomAfterMicrosoftCommonTargets"];
 

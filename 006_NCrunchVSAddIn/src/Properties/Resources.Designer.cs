@@ -80,6 +80,16 @@ namespace nCrunch.VSAddIn.Properties {
         /// <summary>
         ///   Looks up a localized resource of type System.Drawing.Bitmap.
         /// </summary>
+        internal static System.Drawing.Bitmap RDIConfig {
+            get {
+                object obj = ResourceManager.GetObject("RDIConfig", resourceCulture);
+                return ((System.Drawing.Bitmap)(obj));
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized resource of type System.Drawing.Bitmap.
+        /// </summary>
         internal static System.Drawing.Bitmap RDIDemo {
             get {
                 object obj = ResourceManager.GetObject("RDIDemo", resourceCulture);

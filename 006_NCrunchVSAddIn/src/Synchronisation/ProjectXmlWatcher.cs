@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using nCrunch.Client.Synchronisation;
+using SynchronisationEvents = nCrunch.Client.Synchronisation.SynchronisationEvents;
 using nCrunch.Common;
 using nCrunch.Common.Containers;
 using nCrunch.Common.EventPiping;

@@ -14,6 +14,18 @@ namespace nCrunch.VSAddIn.UI
         readonly Color _backgroundColor;
         readonly Color _borderColor;
 
+        public ColorAlignedToolStripRenderer(Color foreColor, Color backgroundColor, Color borderColor, Color selectionColor)
+            : base(new Colors(backgroundColor, selectionColor, borderColor, borderColor))
+        {
+            _foreColor = foreColor;
+            _backgroundColor = backgroundColor;
+            _borderColor = borderColor;
+            // Arrows use the foreground tinted halfway towards the background, so they look softer
+            // than item text.
+            _midRangeColor = Color.FromArgb(new nCrunch.Core.LightweightColor(foreColor.ToArgb()).Tint(new nCrunch.Core.LightweightColor(backgroundColor.ToArgb()), 50).ToArgb());
+            RoundedEdges = false;
+        }
+
         protected override void OnRenderSeparator(ToolStripSeparatorRenderEventArgs e)
         {
             // For horizontal separators, the whole item area is filled with the background first,

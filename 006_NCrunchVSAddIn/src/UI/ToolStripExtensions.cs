@@ -12,7 +12,7 @@ namespace nCrunch.VSAddIn.UI
         public static void BindColors(this ToolStrip toolstrip, LightweightColor foregroundColor, LightweightColor backgroundColor)
         {
             // On IDE versions before VS2012, context menus keep their default colours.
-            if (toolstrip is ContextMenuStrip && ServiceLocator.Get<IPackageServiceProvider>().IdeVersion < VSVersion.VS2012)
+            if (toolstrip is ContextMenuStrip && ServiceLocator.Get<IPackageServiceProvider>().IdeVersion < IDEVersion.VS2012)
                 return;
 
             // Tint amounts rise from 10 for the strip, to 20 for button hover, to 25 for the

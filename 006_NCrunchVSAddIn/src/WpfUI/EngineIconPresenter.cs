@@ -26,7 +26,7 @@ namespace nCrunch.VSAddIn.WpfUI
         private volatile EngineStateSummary _currentState;
 
         public EngineIconPresenter(IStatusIconRenderer host)
-            : base(host, useAsSystemIcon: true)
+            : base(host, true)
         {
             // State updates arrive on the UI thread, so the popup and icon can be touched
             // directly.

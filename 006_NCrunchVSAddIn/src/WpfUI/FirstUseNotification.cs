@@ -11,14 +11,14 @@ namespace nCrunch.VSAddIn.WpfUI
         {
             // An existing flag file marks the notice as already shown, so it appears once per user
             // configuration.
-            var flagFile = ClientSettingsBlock.GetDefaultGlobalConfigFilePath().Directory.GetFile("firstusenotification", ensureDirectoryStructureCreated: false);
-            if (ServiceLocator.Get<IPackageServiceProvider>().IdeVersion.CompareTo(DTEVersionNumber.VS_2012) >= 0 && !flagFile.Exists())
+            var flagFile = ClientSettingsBlock.GetDefaultGlobalConfigFilePath().Directory.GetFile("firstusenotification");
+            if (ServiceLocator.Get<IPackageServiceProvider>().IdeVersion.CompareTo(IDEVersion.VS2012) >= 0 && !flagFile.Exists())
             {
                 // The flag file is written before publishing so a repeat call cannot show the
                 // notice twice.
                 flagFile.WriteContent(string.Empty);
 
-                new FirstUseNotificationEvent().Publish();
+                EventRouter.Publish(new FirstUseNotificationEvent());
             }
         }
     }

@@ -5,6 +5,7 @@ using nCrunch.Client.UI;
 using nCrunch.Common;
 using nCrunch.Common.Containers;
 using nCrunch.Core;
+using FormattedText = System.Windows.Media.FormattedText;
 
 namespace nCrunch.VSAddIn.WpfUI
 {
@@ -17,6 +18,30 @@ namespace nCrunch.VSAddIn.WpfUI
         private readonly Dictionary<TextCacheKey, GeometryDrawing> _textGeometryCache = new Dictionary<TextCacheKey, GeometryDrawing>();
 
         private double _lastDiameter = -1;
+
+        public DrawingImage CreateDrawing(StatusIconState iconState, double spinStep, double diameter)
+        {
+            // Cached text was built for one diameter, so a size change empties the cache.
+            if (System.Math.Abs(diameter - _lastDiameter) > double.Epsilon)
+            {
+                _textGeometryCache.Clear();
+                _lastDiameter = diameter;
+            }
+
+            // The inner circle leaves a 10% margin: diameter 20 gives margin 2 and core width 16.
+            var coreMargin = diameter * 0.1;
+            var coreWidth = diameter - (coreMargin * 2);
+
+            // Stacking order: outer circle, spinner lines, the inner circle over their inner ends,
+            // then the text or pause mark.
+            var drawingGroup = new DrawingGroup();
+            drawingGroup.Children.Add(getOuterCircleDrawing(diameter, iconState));
+            getSpinners(diameter, spinStep, iconState).Do(drawingGroup.Children.Add);
+            drawingGroup.Children.Add(getInnerCircleDrawing(coreMargin, coreWidth, iconState));
+            drawingGroup.Children.Add(getInnerDrawing(diameter, iconState));
+
+            return new DrawingImage(drawingGroup);
+        }
 
         private GeometryDrawing[] getSpinners(double rectangleWidth, double spinStep, StatusIconState iconState)
         {

@@ -66,7 +66,9 @@ namespace nCrunch.VSAddIn
             ServiceLocator.Instance.AddType<ISystemInfo, SystemInfo>(ServiceLocator.LifeStyleType.Singleton);
 
             ServiceLocator.Instance.AddInstance<IAssemblyResolver>(new AssemblyResolver() );
-            ServiceLocator.Instance.AddInstance(new QueuedActionHandler());
+            // Both handlers once: the engine's (Client and add-in code) and nCrunch.Common's (the licence client's).
+            ServiceLocator.Instance.AddInstance(new nCrunch.Core.Threading.QueuedActionHandler());
+            ServiceLocator.Instance.AddInstance(new nCrunch.Common.QueuedActionHandler());
             ServiceLocator.Instance.AddInstance(new EngineActionRequester());
             
             // Placed after the user manager and instance registrations above, which it may rely

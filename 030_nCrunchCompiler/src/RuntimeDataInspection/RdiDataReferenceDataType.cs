@@ -42,6 +42,7 @@ namespace nCrunch.Compiler.RuntimeDataInspection
 		UInt64 = ULong,
 		Single = Float,
 		CustomDataType = Custom,
-		Ref = CallingMethodScopeFrameIndex
+		Ref = CallingMethodScopeFrameIndex,
+		Unavailable = NotSet, Reference = Object
 	}
 }

@@ -13,6 +13,8 @@ namespace nCrunch.Compiler.RuntimeDataInspection
 		MethodReturnResult,
 		BrowsableMethodCall,
 
-		MethodCallTargetReference = BrowsableMethodCall
+		MethodCallTargetReference = BrowsableMethodCall,
+		MethodCall = BrowsableMethodCall, ForwardNavigation = BrowsableMethodCall, ParameterValue = MethodReturnResult,
+		LocalAddress = Variable, ParameterAddress = SignatureParameter, ParameterReference = InternalParameter, FieldAddress = Field
 	}
 }

@@ -24,7 +24,9 @@ namespace nCrunch.Core.Configuration
         Circle = 0,
         SmallCircle = 1,
         VerticalLine = 2,
-        Rectangle = 3
+        Rectangle = 3,
+
+        Full = Circle, Partial = SmallCircle, InlineTest = SmallCircleWithNib, InlineTestIgnored = CrossedCircle, InlineException = Cross
     }
 
     /// <summary>

@@ -18,7 +18,7 @@ namespace nCrunch.Core.Events
         /// </summary>
         public FilePath[] AssembliesResidentInIDE { get; private set; }
 
-        public SystemEnableData(IDEDescriptor? ideDescriptor, string engineInitialiserQualifiedTypeName, bool monitorExecution, bool readOnlyConfig, FilePath[] assembliesResidentInIDE)
+        public SystemEnableData(IDEDescriptor? ideDescriptor, string engineInitialiserQualifiedTypeName, bool monitorExecution, bool readOnlyConfig, FilePath[] assembliesResidentInIDE = null)
         {
             IdeDescriptor = ideDescriptor;
             EngineInitialiserQualifiedTypeName = engineInitialiserQualifiedTypeName;

@@ -27,12 +27,13 @@ namespace nCrunch.Core.ProcessManagement
         }
 
         /// <summary>
-        /// Registers an allocator for this process unless one is registered already.
+        /// Registers an allocator for this process unless one is registered already; true when it controls cores.
         /// </summary>
-        public static void TryRegisterForCoreControl()
+        public static bool TryRegisterForCoreControl()
         {
             if (!ServiceLocator.Instance.Contains<CpuCoreAllocator>())
                 ServiceLocator.Instance.AddInstance(new CpuCoreAllocator());
+            return ServiceLocator.Get<CpuCoreAllocator>().Lanes != null;
         }
 
         public static int[] CoresAllocatedToCurrentThread => _coresAllocatedToCurrentThread;

@@ -3,6 +3,8 @@ namespace nCrunch.Core.RuntimeDataInspection
     public enum RdiDataPointFilterType
     {
         ExactMatch,
-        Contains
+        Contains,
+
+        Include = Contains
     }
 }

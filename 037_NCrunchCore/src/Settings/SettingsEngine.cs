@@ -44,7 +44,7 @@ namespace nCrunch.Core.Settings
             return result;
         }
 
-        public void AddSettingsFromModules(IDEVersion? vsVersion)
+        public void AddSettingsFromModules(IDEVersion? vsVersion = null)
         {
             foreach (var setting in LoadSettingsFromModules(vsVersion, ServiceLocator.Get<IWorkingDirectory>().Value))
                 _settingsById[setting.Id] = setting;

@@ -55,8 +55,8 @@ namespace NCrunch.Core.Threading
 
         private IDictionary<DispatchTarget, ulong> _timeSpentByDispatchTarget = new Dictionary<DispatchTarget, ulong>();
 
-        [DllImport("kernel32.dll")]
-        private static extern uint GetTickCount();
+        // Mono on Unix has no kernel32; the managed tick count is the same counter.
+        private static uint GetTickCount() => (uint)Environment.TickCount;
 
         private uint _start;
 

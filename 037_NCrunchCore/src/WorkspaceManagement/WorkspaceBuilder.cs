@@ -76,7 +76,7 @@ namespace nCrunch.Core.WorkspaceManagement
             }
 
             // Assumes backslash separators, which makes this Windows-only.
-            var projectBasePathSegments = _workspace.SourceProjectBasePath.AbsolutePath.Split('\\');
+            var projectBasePathSegments = _workspace.SourceProjectBasePath.AbsolutePath.Split('\\', '/');
 
             var workspaceProjectBasePath = _workspace.Path.AbsolutePath;
 

@@ -13,6 +13,7 @@ namespace nCrunch.Client.EngineModes
         /// <summary>
         /// The console tool's name for a user's own modes.
         /// </summary>
-        Personal = SnapshotUser
+        Personal = SnapshotUser,
+        UI = Undetermined
     }
 }

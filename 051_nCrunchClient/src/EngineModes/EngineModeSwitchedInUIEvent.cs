@@ -9,7 +9,7 @@ namespace nCrunch.Client.EngineModes
     /// </summary>
     public class EngineModeSwitchedInUIEvent : RoutedEvent
     {
-        public EngineModeSwitchedInUIEvent(EngineModeId? engineModeId, bool notifyUser, Action completionAction = null)
+        public EngineModeSwitchedInUIEvent(EngineModeId? engineModeId, bool notifyUser = true, Action completionAction = null)
         {
             EngineModeId = engineModeId;
             NotifyUser = notifyUser;

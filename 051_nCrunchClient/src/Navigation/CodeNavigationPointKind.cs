@@ -8,6 +8,8 @@ namespace nCrunch.Client.Navigation
         TestEntryLocation,
         FailingTestEntryLocation,
         TestFailurePoint,
-        BuildFailure
+        BuildFailure,
+
+        Test = TestEntryLocation, FailingTest = FailingTestEntryLocation, BuildOrTestFailure = TestFailurePoint
     }
 }

@@ -31,7 +31,6 @@ namespace nCrunch.Client.Processing
 			State = TaskState.Unprocessed;
 			ThreadCount = 1;
 			LaneId = -1;
-			RequiredCapabilities = new CapabilitySet();
 			PerfTracker = new PerfTracker();
 			LoggedText = new StringBuilder();
 		}
@@ -60,7 +59,7 @@ namespace nCrunch.Client.Processing
 
 		public virtual TimeSpan ExpectedExecutionTime { get; set; }
 
-		public virtual CapabilitySet RequiredCapabilities { get; set; }
+		public virtual CapabilitySet RequiredCapabilities { get; set; } = new CapabilitySet();
 
 		public virtual GridNodeId GridNodeToExecuteOn { get; set; }
 

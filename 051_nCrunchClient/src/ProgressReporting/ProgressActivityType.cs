@@ -8,6 +8,8 @@ namespace nCrunch.Client.ProgressReporting
         Critical,
         TestsWindow,
         Inline,
-        RdiSearch
+        RdiSearch,
+
+        Building = Critical, Testing = TestsWindow, GetPostBuildRDIData = RdiSearch, DynamicScopeDataAnalysis = Inline
     }
 }

@@ -6,6 +6,8 @@ namespace nCrunch.Client.Reports
         /// Gives the kind of output path a report needs.
         /// </summary>
         File,
-        Directory
+        Directory,
+
+        LooseFiles = Directory
     }
 }

@@ -50,9 +50,9 @@ namespace nCrunch.VSAddIn.UI.ConfigTree
             // The window registers itself so other code can reach it through IConfigurationWindow.
             ServiceLocator.Instance.AddInstance<IConfigurationWindow>(this);
 
-            EventRouter.SubscribeTo<UIColorsChangedEvent>(e => bindToColors(), subscriptionThread: EventSubscriptionThread.MainThread);
-            EventRouter.SubscribeTo<SettingsTreeUpdatedEvent>(settingsTreeUpdated, subscriptionThread: EventSubscriptionThread.MainThread);
-            EventRouter.SubscribeTo<UiScalingChangedEvent>(scalingChanged, subscriptionThread: EventSubscriptionThread.MainThread);
+            EventRouter.SubscribeTo<UIColorsChangedEvent>(e => bindToColors(), thread: EventSubscriptionThread.MainThread);
+            EventRouter.SubscribeTo<SettingsTreeUpdatedEvent>(settingsTreeUpdated, thread: EventSubscriptionThread.MainThread);
+            EventRouter.SubscribeTo<UiScalingChangedEvent>(scalingChanged, thread: EventSubscriptionThread.MainThread);
 
             VisibleChanged += (sender, e) =>
             {
@@ -116,7 +116,7 @@ namespace nCrunch.VSAddIn.UI.ConfigTree
         {
             // Updates are throttled to 500 ms. This is subscribed in Initialise, unlike the
             // constructor subscriptions.
-            EventRouter.SubscribeTo<ComponentConfigTreeUpdatedEvent>(configTreeUpdated, subscriptionThread: EventSubscriptionThread.MainThread, throttle: 500);
+            EventRouter.SubscribeTo<ComponentConfigTreeUpdatedEvent>(configTreeUpdated, thread: EventSubscriptionThread.MainThread, bufferTime: 500);
             updateUseSimplifiedSettings();
             bindToColors();
             // The description box is enabled only when it has text.

@@ -213,14 +213,14 @@ namespace nCrunch.VSAddIn.UI.ConfigTree
             var renderOrder = new List<SettingsTarget>
             {
                 new GlobalSettingsTarget(),
-                new SnapshotSettingsTarget(highSpeed: true),
-                new SnapshotSettingsTarget(highSpeed: false)
+                new SnapshotSettingsTarget(true),
+                new SnapshotSettingsTarget(false)
             };
 
             if (component != null)
             {
-                renderOrder.Add(new ComponentSettingsTarget(component.Value, highSpeed: true));
-                renderOrder.Add(new ComponentSettingsTarget(component.Value, highSpeed: false));
+                renderOrder.Add(new ComponentSettingsTarget(component.Value, true));
+                renderOrder.Add(new ComponentSettingsTarget(component.Value, false));
             }
 
             return renderOrder;

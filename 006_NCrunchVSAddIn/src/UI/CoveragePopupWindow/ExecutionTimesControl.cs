@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using nCrunch.Core;
 using nCrunch.Common;
 using nCrunch.Client.Settings;
+using nCrunch.Core.Settings;
 using nCrunch.Client.UI;
 using System.Linq;
 using nCrunch.Client.Model.CodeCoverage.UI;

@@ -14,11 +14,11 @@ namespace nCrunch.VSAddIn.UI.EngineModeCustomisation
         /// Attributes drive the grid columns: name first at 200 wide, editable value second at 100
         /// wide.
         /// </summary>
-        [DisplayAsString(width: 200, positionIndex: 1)]
+        [DisplayAsString(200, 1)]
         [Title("Setting Name")]
         public string Name { get; protected set; }
 
-        [DisplayAsEditable(width: 100, positionIndex: 2)]
+        [DisplayAsEditable(100, 2)]
         [Title("Selected Value")]
         [EditableUsingTypeFrom("SettingValueType")]
         public object SelectedValue { get; set; }

@@ -14,8 +14,11 @@ namespace nCrunch.VSAddIn.UI.EngineModeCustomisation
         /// <summary>
         /// Rebuilds Rows from scratch on each call; existing rows are replaced, not updated.
         /// </summary>
+        private EngineMode _engineMode;
+
         public void BindToEngineMode(EngineMode engineMode)
         {
+            _engineMode = engineMode;
             var settingsEngine = ServiceLocator.Get<SettingsEngine>();
 
             var categoryRows = new List<TreeGridRow>();
@@ -70,5 +73,23 @@ namespace nCrunch.VSAddIn.UI.EngineModeCustomisation
         }
 
         public TreeGridRowCollection Rows { get; private set; }
+
+        /// <summary>
+        /// Stores a value the user entered as the bound engine mode's override of the setting; a
+        /// null value (the value was cleared) removes the override. The row shows the change.
+        /// </summary>
+        public void SetNewValue(EngineModeSettingRow row, object value)
+        {
+            if (value == null)
+                _engineMode.OverriddenSettingValuesBySettingId.Remove(row.Id);
+            else
+                _engineMode.OverriddenSettingValuesBySettingId[row.Id] = value;
+
+            row.SelectedValue = value;
+            row.IsBold = value != null;
+            row.PrimaryImageIndex = value == null ? -1 : 0;
+            if (row.Parent is EngineModeSettingCategoryRow categoryRow)
+                categoryRow.IsBold = categoryRow.ChildRows.OfType<EngineModeSettingRow>().Any(r => r.IsBold);
+        }
     }
 }

@@ -39,7 +39,7 @@ namespace nCrunch.VSAddIn.UI.HotSpots
             this.hotSpotsMenuToolStrip = new System.Windows.Forms.ToolStrip();
             this.Tree = new nCrunch.VSAddIn.UI.TreeGridControl.TreeGrid();
             this.NotificationLabel = new System.Windows.Forms.Label();
-            this.Graph = new nCrunch.VSAddIn.UI.HotSpots.HorizontalPieGraph();
+            this.Graph = new nCrunch.VSAddIn.UI.HorizontalPieGraph();
             this.SaveFileDialog = new System.Windows.Forms.SaveFileDialog();
             this.HotSpotsSplitContainer.Panel1.SuspendLayout();
             this.HotSpotsSplitContainer.Panel2.SuspendLayout();

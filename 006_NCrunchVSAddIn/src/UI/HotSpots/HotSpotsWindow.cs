@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows.Forms;
 using nCrunch.Client.EngineHosting;
 using nCrunch.Client.Model.CodeCoverage.UI;
-using nCrunch.Client.Model.Solution;
 using nCrunch.Client.ProgressReporting;
 using nCrunch.Client.Settings;
 using nCrunch.Client.UI;
@@ -22,9 +21,9 @@ using nCrunch.Common.IO;
 using nCrunch.Common.Settings;
 using nCrunch.Core;
 using nCrunch.Core.Settings;
-using nCrunch.Host;
 using nCrunch.VSAddIn.UI.MenuOptions.HotSpotsWindow;
 using nCrunch.VSAddIn.UI.TreeGridControl;
+using nCrunch.VSAddIn.UI.TreeGridControl.Columns;
 
 namespace nCrunch.VSAddIn.UI.HotSpots
 {

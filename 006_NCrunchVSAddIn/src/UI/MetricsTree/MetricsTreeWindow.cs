@@ -10,7 +10,6 @@ using nCrunch.Client.Reports;
 using nCrunch.Client.Reports.HtmlReport;
 using nCrunch.Client.Settings;
 using nCrunch.Client.Synchronisation;
-using nCrunch.Client.Themes.Xml;
 using nCrunch.Client.UI;
 using nCrunch.Client.UI.ContextualCommands;
 using nCrunch.Client.UI.ContextualCommands.Commands;
@@ -23,9 +22,8 @@ using nCrunch.Common.IO;
 using nCrunch.Common.Settings;
 using nCrunch.Core;
 using nCrunch.Core.Settings;
-using nCrunch.Product.Common.UI;
 using nCrunch.VSAddIn.UI.TreeGridControl.Columns;
-using Win32;
+using static nCrunch.VSAddIn.Win32;
 
 #nullable enable
 
@@ -69,7 +67,7 @@ namespace nCrunch.VSAddIn.UI.MetricsTree
 
             Tree.BindToRows(new TreeGridRowCollection(), typeof (MetricsTreeRow));
 
-            EventRouter.SubscribeTo<MetricsTreeUpdatedEvent>(metricsTreeDataUpdated, EventSubscriptionThread.MainThread, updatePeriodMS: 500);
+            EventRouter.SubscribeTo<MetricsTreeUpdatedEvent>(metricsTreeDataUpdated, EventSubscriptionThread.MainThread, bufferTime: 500);
 
             ServiceLocator.Get<LoadingJellybean>().Initialise(Tree, false, null, new ProgressActivityType[1]);
 

@@ -1,15 +1,11 @@
 using nCrunch.Client.UI.MetricsTree;
-using nCrunch.Client.UI.OverviewDisplay;
 using nCrunch.Common;
 using nCrunch.Common.Containers;
 using nCrunch.Common.Settings;
 using nCrunch.Core;
-using nCrunch.Core.Elements;
 using nCrunch.Core.Settings;
-using nCrunch.Core.UI.MetricsTree;
 using nCrunch.VSAddIn.UI.DataAwareSynchronisation;
 using nCrunch.VSAddIn.UI.MenuOptions;
-using nCrunch.VSAddIn.UI.NPanel;
 
 namespace nCrunch.VSAddIn.UI.MetricsTree
 {

@@ -36,7 +36,7 @@ using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 using KeyEventArgs = System.Windows.Forms.KeyEventArgs;
 using ToolTip = System.Windows.Forms.ToolTip;
 using Cursors = System.Windows.Forms.Cursors;
-using IUIScaling = nCrunch.VSAddIn.UI.EnvironmentSpecific.IUIScaling;
+using IUIScaling = nCrunch.VSAddIn.IUIScaling;
 using nCrunch.TestRuntime.DotNetCore.RuntimeDataInspection;
 
 #endregion

@@ -112,7 +112,7 @@ namespace nCrunch.VSAddIn.UI.RuntimeDataInspection
 
         private void StorageTree_FocusedRowChanged(object sender, System.EventArgs e)
         {
-            ErrorHandler.DoWithErrorHandling(() => updateButtonState(), null);
+            ErrorHandler.DoWithErrorHandling(() => updateButtonState());
         }
 
         private void updateButtonState()
@@ -146,12 +146,12 @@ namespace nCrunch.VSAddIn.UI.RuntimeDataInspection
             ErrorHandler.DoWithErrorHandling(() =>
             {
                 SetUserSetting(ServiceLocator.Get<ClientSettings>().RdiStorageInspectorTreeLayout, StorageTree.GetTreeLayoutData());
-            }, null);
+            });
         }
 
         private void StorageTree_SortOrderChanged(object sender, System.EventArgs e)
         {
-            ErrorHandler.DoWithErrorHandling(() => { SetUserSetting(ServiceLocator.Get<ClientSettings>().RdiStorageInspectorSortOrder, StorageTree.GetTreeSortOrder()); }, null);
+            ErrorHandler.DoWithErrorHandling(() => { SetUserSetting(ServiceLocator.Get<ClientSettings>().RdiStorageInspectorSortOrder, StorageTree.GetTreeSortOrder()); });
         }
 
         /// <summary>
@@ -162,7 +162,7 @@ namespace nCrunch.VSAddIn.UI.RuntimeDataInspection
 
         private void RefreshButton_Click(object sender, System.EventArgs e)
         {
-            ErrorHandler.DoWithErrorHandling(() => { requestRefresh(); }, null);
+            ErrorHandler.DoWithErrorHandling(() => { requestRefresh(); });
         }
 
         private void DeleteButton_Click(object sender, System.EventArgs e)
@@ -180,7 +180,7 @@ namespace nCrunch.VSAddIn.UI.RuntimeDataInspection
                 // selected rows.
                 if (StorageTree.FocusedRow != null && ((RdiStorageInspectionRow)StorageTree.FocusedRow).IsInUse == RdiStorageInspectionRowInUseStatus.UnusedAndEligibleForDelete)
                     EventRouter.Publish(new RdiStorageDeleteRequestedEvent(_gridAddress, ((RdiStorageInspectionRow)StorageTree.FocusedRow).Path));
-            }, null);
+            });
         }
 
         protected override void Dispose(bool disposing)

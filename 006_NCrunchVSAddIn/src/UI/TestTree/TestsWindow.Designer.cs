@@ -1,4 +1,3 @@
-using nCrunch.Client.View.HotSpots;
 using nCrunch.VSAddIn.UI.GridManagement;
 using nCrunch.VSAddIn.UI.TextDisplayControl;
 using nCrunch.VSAddIn.UI.TreeGridControl;
@@ -39,7 +38,7 @@ namespace nCrunch.VSAddIn.UI.TestTree
             this.ToolMenuImageList = new System.Windows.Forms.ImageList(this.components);
             this.TestResultsSplitContainer = new System.Windows.Forms.SplitContainer();
             this.NotificationLabel = new System.Windows.Forms.Label();
-            this.Graph = new nCrunch.VSAddIn.UI.TestTree.HorizontalPieGraph();
+            this.Graph = new nCrunch.VSAddIn.UI.HorizontalPieGraph();
             this.TestTree = new nCrunch.VSAddIn.UI.TreeGridControl.TreeGrid();
             this.SecondaryTreeImageList = new System.Windows.Forms.ImageList(this.components);
             this.TreeViewToolMenu = new System.Windows.Forms.ToolStrip();

@@ -11,9 +11,7 @@ using nCrunch.Client.UI.ContextualCommands;
 using nCrunch.Client.UI.ContextualCommands.Commands;
 using nCrunch.Client.UI.EngineState;
 using nCrunch.Client.UI.HotSpots.Events;
-using nCrunch.Client.UI.ResultExportation.HotSpots;
 using nCrunch.Client.UI.RuntimeDataInspection.LogSummary;
-using nCrunch.Client.UI.RuntimeDataInspection.Result;
 using nCrunch.Client.UI.TestTree;
 using nCrunch.Client.UI.TestTree.TreeRows;
 using nCrunch.Client.UI.TreeGridControl;
@@ -25,13 +23,9 @@ using nCrunch.Common.Settings;
 using nCrunch.Core;
 using nCrunch.Core.Settings;
 using nCrunch.Core.Threading;
-using nCrunch.Core.Utility;
-using nCrunch.VSAddIn.HotSpotTesting.Commands;
-using nCrunch.VSAddIn.UI.ContextualCommands;
 using nCrunch.VSAddIn.UI.GridManagement;
 using nCrunch.VSAddIn.UI.HotSpots;
 using nCrunch.VSAddIn.UI.MenuOptions.TestsWindow;
-using nCrunch.VSAddIn.UI.ResultExportation.Commands;
 using nCrunch.VSAddIn.UI.TextDisplayControl;
 using nCrunch.VSAddIn.UI.TreeGridControl;
 using nCrunch.VSAddIn.UI.TreeGridControl.Columns;
@@ -40,7 +34,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using IServiceProvider = nCrunch.Common.IServiceProvider;
 using SortOrder = System.Windows.Forms.SortOrder;
 
 namespace nCrunch.VSAddIn.UI.TestTree
@@ -127,7 +120,7 @@ namespace nCrunch.VSAddIn.UI.TestTree
 			EventRouter.SubscribeTo<LogSummaryProvidedEvent>(logSummaryProvided, EventSubscriptionThread.UIThread);
 			EventRouter.SubscribeTo<EngineEnabledEvent>(e => applyLayout(), EventSubscriptionThread.UIThread);
 			// Updates are delayed 200 ms before they reach the graph.
-			EventRouter.SubscribeTo<EngineStateUpdatedEvent>(engineStateUpdatedEvent, EventSubscriptionThread.UIThread, null, delay: 200);
+			EventRouter.SubscribeTo<EngineStateUpdatedEvent>(engineStateUpdatedEvent, EventSubscriptionThread.UIThread, null, bufferTime: 200);
 			EventRouter.SubscribeTo<SettingValueChangedEvent>(e => updateLowerPane(true),
 				EventSubscriptionThread.UIThread, ServiceLocator.Get<ClientSettings>().HotSpotsTreeShowExcludedComponents.Id);
 			EventRouter.SubscribeTo<SettingValueChangedEvent>(e => updateLowerPane(true),

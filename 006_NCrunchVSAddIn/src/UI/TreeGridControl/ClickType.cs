@@ -9,5 +9,13 @@ namespace nCrunch.VSAddIn.UI.TreeGridControl
     RightClick = 1,
     ShiftClick = 2,
     ControlClick = 3,
+    /// <summary>
+    /// A plain left click, the same value as LeftClick.
+    /// </summary>
+    Click = LeftClick,
+    /// <summary>
+    /// The press that starts a drag, given to the object being dragged.
+    /// </summary>
+    OnDown = 4,
   }
 }

@@ -1,4 +1,5 @@
 using nCrunch.Common.Containers;
+using nCrunch.Core.Configuration;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -37,9 +38,9 @@ namespace nCrunch.VSAddIn.WpfUI.CoverageMarkers
             if (cachedDrawing != null)
                 return cachedDrawing;
 
-            // Style lookup is by class name equal to the enum value's name; renaming a class or
-            // enum value without the other makes Single throw.
-            var style = _styles.Single(d => d.GetType().Name == specification.Style.ToString());
+            // Style lookup is by class name equal to a name of the enum value (compared as values, since
+            // one value can have several names); renaming a class or enum value without the other makes Single throw.
+            var style = _styles.Single(d => (CoverageMarkerStyle) Enum.Parse(typeof(CoverageMarkerStyle), d.GetType().Name) == specification.Style);
             var drawing = style.GetDrawing(specification);
 
             // The hit box goes in before caching so cached drawings always carry an Image.

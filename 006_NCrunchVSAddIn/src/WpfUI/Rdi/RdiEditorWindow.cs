@@ -354,7 +354,7 @@ namespace nCrunch.VSAddIn.WpfUI.Rdi
 
         public void AlignWithVisualLayout()
         {
-			CurrentRdiOverlay?.AlignWithVisualLayout();
+			CurrentRdiOverlay?.AlignWithVisualLayout(false);
 
 			_ideSpecificEditor.OnLayoutChanged();
         }

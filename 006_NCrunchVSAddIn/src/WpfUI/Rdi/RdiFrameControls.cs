@@ -9,7 +9,6 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using ColorExtensions = nCrunch.Core.ColorExtensions;
 
 namespace nCrunch.VSAddIn.WpfUI.Rdi
 {

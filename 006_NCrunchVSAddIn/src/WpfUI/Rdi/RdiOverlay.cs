@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using nCrunch.Client;
-using nCrunch.Client.Services;
 using nCrunch.Client.Settings;
 using nCrunch.Client.Synchronisation.SynchronisationEvents;
 using nCrunch.Client.UI.RuntimeDataInspection;

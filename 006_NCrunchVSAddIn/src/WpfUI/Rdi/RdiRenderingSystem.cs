@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using nCrunch.Client;
-using nCrunch.Client.Perspectives;
 using nCrunch.Client.Settings;
 using nCrunch.Client.UI.RuntimeDataInspection;
 using nCrunch.Common;

@@ -61,7 +61,7 @@ namespace nCrunch.VSAddIn.WpfUI.Rdi
                     ShowToolTip();
                 });
 
-            }, null);
+            });
         }
 
         private void ElementToDecorateWithAToolTip_MouseLeave(object sender, MouseEventArgs e)

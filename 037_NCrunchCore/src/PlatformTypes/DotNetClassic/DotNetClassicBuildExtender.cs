@@ -16,7 +16,8 @@ namespace nCrunch.Core.PlatformTypes.DotNetClassic
             // The DotNetCore test runtime assembly is copied next to each successful build output.
             var nCrunchTestRuntimeAssemblyPath = typeof(nCrunch.TestRuntime.DotNetCore.TestCoverageEventListener).Assembly.GetLocationOnDisk(throwIfNotExists: true);
             // Skipped when the assembly already lives under the Windows directory.
-            if (nCrunchTestRuntimeAssemblyPath.IsContainedInDirectory(DirectoryPath.FromAbsolutePath("%windir%")))
+            var windowsDirectory = System.Environment.GetEnvironmentVariable("windir");
+            if (windowsDirectory != null && nCrunchTestRuntimeAssemblyPath.IsContainedInDirectory(DirectoryPath.FromAbsolutePath(windowsDirectory)))
                 return;
 
             nCrunchTestRuntimeAssemblyPath.CopyTo(buildOutput.BuildOutputDirectory);

@@ -56,7 +56,7 @@ namespace nCrunch.Core.PlatformTypes.DotNetClassic
 
                 // Expects a layout of <packagesDir>\<name>\<version>\..., so the first two path
                 // segments give the package name and version; a shorter path would throw here.
-                var packagePathParts = reference.AbsolutePath.Substring( nugetPackagesDir.AbsolutePath.Length + 1 ).Split( '\\' );
+                var packagePathParts = reference.AbsolutePath.Substring( nugetPackagesDir.AbsolutePath.Length + 1 ).Split( '\\', '/' );
 
                 var packageName = packagePathParts[ 0 ];
                 var version = packagePathParts[ 1 ];

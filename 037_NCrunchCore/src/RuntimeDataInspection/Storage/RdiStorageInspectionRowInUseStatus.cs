@@ -7,6 +7,8 @@ namespace nCrunch.Core.RuntimeDataInspection.Storage
     {
         Unknown,
         Yes,
-        No
+        No,
+
+        UnusedAndEligibleForDelete = No
     }
 }

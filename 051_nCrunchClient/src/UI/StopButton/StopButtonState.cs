@@ -7,6 +7,8 @@ namespace nCrunch.Client.UI.StopButton
 	{
 		Disabled,
 		CanStop,
-		CanKill
+		CanKill,
+
+		Active = CanStop, Cancel = CanKill
 	}
 }

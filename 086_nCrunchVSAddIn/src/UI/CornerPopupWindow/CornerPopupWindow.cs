@@ -8,7 +8,6 @@ using nCrunch.Common;
 using nCrunch.Common.EventPiping;
 using nCrunch.Core;
 using nCrunch.VSAddIn.UI.TreeGridControl;
-using Win32 = NCrunch.VSAddIn.UI.Win32;
 
 namespace nCrunch.VSAddIn.UI.CornerPopupWindow
 {
@@ -25,7 +24,7 @@ namespace nCrunch.VSAddIn.UI.CornerPopupWindow
         /// <summary>
         /// The handle is cached once non-zero; a zero result is queried again on the next access.
         /// </summary>
-        public IntPtr MainWindowHandle => mainWindowHandle_field != IntPtr.Zero ? mainWindowHandle_field : mainWindowHandle_field = ServiceLocator.Get<IAutomationIntegrator>().GetMainWindowHandle();
+        public IntPtr MainWindowHandle => mainWindowHandle_field != IntPtr.Zero ? mainWindowHandle_field : mainWindowHandle_field = ServiceLocator.Get<IAutomationIntegratorShared>().GetMainWindowHandle();
 
         /// <summary>
         /// Pure green is the transparency key, so every pixel left this colour is see-through,
@@ -49,6 +48,12 @@ namespace nCrunch.VSAddIn.UI.CornerPopupWindow
         {
             Controls.Add(control);
         }
+
+        public void AddLinkLabel(LinkLabel linkLabel) => AddControl(linkLabel);
+
+        public void AddLabel(Label label) => AddControl(label);
+
+        public void RemoveControl(Control control) => Controls.Remove(control);
         
         public void ClearLinkLabels()
         {
@@ -67,7 +72,7 @@ namespace nCrunch.VSAddIn.UI.CornerPopupWindow
         private void ApplyPalette()
         {
             var colorEngine = ServiceLocator.Get<ColorCoordinator>();
-            var palette = new Palette(colorEngine.CurrentForegroundColor, colorEngine.CurrentBackgroundColor, 1f);
+            var palette = new Palette(colorEngine.CurrentForegroundColor, colorEngine.CurrentBackgroundColor);
       
             ApplyPalette(palette);
             ApplyPalette(palette, colorEngine);
@@ -149,7 +154,7 @@ namespace nCrunch.VSAddIn.UI.CornerPopupWindow
         public void ShowWindow(CornerPopupLayout layout)
         {
             var colorEngine = ServiceLocator.Get<ColorCoordinator>();
-            var palette = new Palette(colorEngine.CurrentForegroundColor, colorEngine.CurrentBackgroundColor, 1f);
+            var palette = new Palette(colorEngine.CurrentForegroundColor, colorEngine.CurrentBackgroundColor);
       
             ApplyPalette(palette);
             ApplyPalette(palette, colorEngine);

@@ -4,13 +4,11 @@ using System.Linq;
 using nCrunch.Client.Model;
 using nCrunch.Client.Model.ModelEvents;
 using nCrunch.Client.Model.Notifier;
-using nCrunch.Client.Model.Notifier.Model;
 using nCrunch.Common;
 using nCrunch.Common.Containers;
 using nCrunch.Common.EventPiping;
 using nCrunch.Core.Events;
 using nCrunch.Core.Threading;
-using nCrunch.VSAddIn.UI.CornerPopupWindow.PopupLayouts;
 
 namespace nCrunch.VSAddIn.UI.CornerPopupWindow
 {
@@ -222,8 +220,8 @@ namespace nCrunch.VSAddIn.UI.CornerPopupWindow
                 return;
             }
 
-            // Counts only real tests, excluding the filter configuration entry and its children.
-            numberOfTestsSelectedForCoverage = _.TestsToTarget.Count(t => !t.GetIsEqualToOrAChildOf(new TestName(ConsoleTestConstants.FilterConfiguration)));
+            // Test names no longer carry a filter configuration entry, so every targeted test counts.
+            numberOfTestsSelectedForCoverage = _.TestsToTarget.Count;
            
             popupWindowCache.ShowWindow(new CoverageFilterPopupLayout(numberOfTestsSelectedForCoverage));
             activeCoverageFilter = true;

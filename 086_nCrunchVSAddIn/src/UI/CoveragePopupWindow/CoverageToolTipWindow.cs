@@ -132,10 +132,7 @@ namespace nCrunch.VSAddIn.UI.CoveragePopupWindow
 
         #region Properties
 
-        public override MarkerToolTipSpecification.MarkerToolTipType ToolTipType()
-        {
-            return MarkerToolTipSpecification.MarkerToolTipType.TestCoverage;
-        }
+        public override MarkerToolTipType ToolTipType => MarkerToolTipType.CoverageLine;
 
         #endregion
 

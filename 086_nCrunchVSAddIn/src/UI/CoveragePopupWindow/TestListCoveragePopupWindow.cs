@@ -7,14 +7,12 @@ using System.Windows.Forms;
 using nCrunch.Client.Model;
 using nCrunch.Client.UI;
 using nCrunch.Client.UI.CoveragePopupWindow;
-using nCrunch.Client.Cache;
 using nCrunch.Client.Settings;
 using nCrunch.Common;
 using nCrunch.Client.Model.CodeCoverage.UI;
 using nCrunch.Client.UI.ContextualCommands;
 using nCrunch.Common.Settings;
 using nCrunch.Core;
-using nCrunch.Core.Extensions;
 using nCrunch.Core.Settings;
 using nCrunch.Core.Threading;
 using nCrunch.VSAddIn.UI.EnvironmentSpecific;
@@ -142,7 +140,7 @@ namespace nCrunch.VSAddIn.UI.CoveragePopupWindow
 
         private void ResizeTestListWindow(int totalTests, IntPtr parentWindow, Point position)
         {
-            var monitorScalingFactor = ServiceLocator.Get<IUIScaling>().GetSystemDpi();
+            var monitorScalingFactor = ServiceLocator.Get<IUIScaling>().GetSystemDPI();
             var currentWindowScalingFactor = UiScaling.GetScalingFactor(this);
             // Ratio of the window scaling to the system DPI; for example 1.5 / 1.0 gives a header
             // font of 8.25 × 1.5 = 12.375.
@@ -188,7 +186,7 @@ namespace nCrunch.VSAddIn.UI.CoveragePopupWindow
                     ContextMenuHelper.OpenContextMenu(new CommandContext()
                         .WithObject(_DocumentLine)
                         .WithObjects(GetSelectedTests())
-                        .WithAdjective(CommandControlName.BuiltIn_Coverage_Popup),
+                        .WithAdjective("selected"),
                         UiScaling.GetScalingFactor(this));
                 });
                 return true;
@@ -219,7 +217,7 @@ namespace nCrunch.VSAddIn.UI.CoveragePopupWindow
                 return;
 
             var selectedTest = (CoveragePopupTest)selectedRow;
-            var commandContext = new CommandContext().WithObject(selectedTest.Test).WithAdjective(CommandControlName.BuiltIn_Coverage_Popup);
+            var commandContext = new CommandContext().WithObject(selectedTest.Test).WithAdjective("selected");
             ServiceLocator.Get<IContextualCommandController>().ExecuteDefaultCommand(commandContext);
             // The popup closes only after the default command has been run on the focused test.
             _hostPopup.ClosePopup();

@@ -116,8 +116,8 @@ namespace nCrunch.VSAddIn.UI.EngineModeCustomisation
             switch (scope)
             {
                 case EngineModeScope.Global: return "Global";
-                case EngineModeScope.User: return "User";
-                case EngineModeScope.Solution: return "Solution";
+                case EngineModeScope.SnapshotUser: return "User";
+                case EngineModeScope.SnapshotShared: return "Solution";
             }
 
             // Any scope added to EngineModeScope needs a case here, or binding the list throws.
@@ -293,7 +293,7 @@ namespace nCrunch.VSAddIn.UI.EngineModeCustomisation
             // The same list is passed to the core thread; the window closes straight away, so it
             // is not changed afterwards.
             var modesToSave = engineModes;
-            QueuedActionHandler.QueueCoreAction(() => ServiceLocator.Get<IClientSettingsBlock>().EngineModes = modesToSave.ToArray());
+            QueuedActionHandler.QueueCoreAction(() => ServiceLocator.Get<IClientSettingsBlock>().SetEngineModes(modesToSave.ToArray()));
 
             Close();
         }
@@ -522,7 +522,7 @@ namespace nCrunch.VSAddIn.UI.EngineModeCustomisation
             engineModeScope.DropDownStyle = ComboBoxStyle.DropDownList;
             engineModeScope.Font = new Font("Microsoft Sans Serif", 8.25F, FontStyle.Regular, GraphicsUnit.Point, 0);
             engineModeScope.FormattingEnabled = true;
-            engineModeScope.Items.AddRange(new object[] { "Global", "User", "Solution" });
+            engineModeScope.Items.AddRange(new object[] { "Solution", "User", "Global" });
             engineModeScope.Location = new Point(57, 55);
             engineModeScope.Name = "engineModeScope";
             engineModeScope.Size = new Size(206, 21);

@@ -50,7 +50,7 @@ namespace nCrunch.VSAddIn.UI.GridManagement
 			}
 			else
 			{
-				comboBoxAppliesTo.Items.Add(StringExtensions.ExtendCamelCase(GridServerAppliesTo.Always.ToString()));
+				comboBoxAppliesTo.Items.Add(StringExtensions.ExtendCamelCase(GridServerAppliesTo.ThisComputer.ToString()));
 			}
 		}
 
@@ -150,11 +150,11 @@ namespace nCrunch.VSAddIn.UI.GridManagement
 			// is stored as an empty string rather than hashed.
 			if (passwordToUse == EditablePasswordFieldMask)
 			{
-				passwordToUse = referenceToEdit.PasswordHash;
+				passwordToUse = referenceToEdit.AccessKey;
 			}
 			else
 			{
-				passwordToUse = passwordToUse.IsEmptyOrNull() ? string.Empty : GridServerReference.HashPassword(passwordToUse);
+				passwordToUse = passwordToUse.IsEmptyOrNull() ? string.Empty : passwordToUse;
 			}
 
 			// ushort.Parse throws on text that is not a valid port; OKButton_Click checks the port
@@ -180,7 +180,7 @@ namespace nCrunch.VSAddIn.UI.GridManagement
 
 		public GridServerAppliesTo GetAppliesTo()
 		{
-			return GridServerAppliesTo.Always;
+			return GridServerAppliesTo.ThisComputer;
 		}
 
 		protected override void Dispose(bool disposing)

@@ -40,7 +40,7 @@ namespace nCrunch.VSAddIn.UI.GridManagement
 		{
 			// Painting errors go to the error handler so one failed paint does not escape the
 			// paint handler.
-			ErrorHandler.DoWithErrorHandling(() => PaintTabs(e.Graphics), null);
+			ErrorHandler.DoWithErrorHandling(() => PaintTabs(e.Graphics));
 
 			base.OnPaint(e);
 		}

@@ -3,8 +3,6 @@ using System.Linq;
 using System.Windows.Forms;
 using nCrunch.Common.IO;
 using nCrunch.Common;
-using nCrunch.Common.Collections;
-using nCrunch.Common.ConnectedServiceImplementation;
 
 namespace nCrunch.VSAddIn.UI.ConfigTree.CustomEditors
 {
@@ -50,7 +48,7 @@ namespace nCrunch.VSAddIn.UI.ConfigTree.CustomEditors
 					return false;
 				}
 
-				var absoluteExpression = nCrunch.Common.IO.PathHelper.MakeRelativePathAbsolute(expression, _directoryInContext.AbsolutePath);
+				var absoluteExpression = nCrunch.Common.PathHelper.MakeRelativePathAbsolute(expression, _directoryInContext.AbsolutePath);
 				var directoryName = System.IO.Path.GetDirectoryName(absoluteExpression);
 				// A wildcard part is not checked on disk. For "bin\*.dll" only the bin folder must
 				// exist, and for "src\a.cs" the file itself must exist.

@@ -19,7 +19,7 @@ namespace nCrunch.VSAddIn.UI.MenuOptions.MainMenu
         {
             // Read on the calling thread before queuing, so the engine action works from a copy
             // taken at click time.
-            var visibleTests = ServiceLocator.Get<TestsWindow>().GetVisibleTests().Cast<object>().ToArray();
+            var visibleTests = ServiceLocator.Get<TestTree.TestsWindow>().GetVisibleTests().Cast<object>().ToArray();
 
             EngineActionRequester.QueueCodeWithinEngine(() =>
             {

@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using nCrunch.VSAddIn.UI.TestsWindow;
 
 namespace nCrunch.VSAddIn.UI.MenuOptions.TestsWindow
 {

@@ -1,7 +1,6 @@
 using System;
 using nCrunch.Client.UI.ContextualCommands;
 using nCrunch.Client.UI.ContextualCommands.Commands;
-using nCrunch.VSAddIn.UI.TestsWindow;
 
 namespace nCrunch.VSAddIn.UI.MenuOptions.TestsWindow
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using nCrunch.Client.Engine.Integrations;
 using nCrunch.Client.EngineHosting;
 using nCrunch.Client.Model;
 using nCrunch.Client.Model.Notifier;

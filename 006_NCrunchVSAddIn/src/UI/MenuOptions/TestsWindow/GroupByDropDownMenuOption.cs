@@ -11,7 +11,6 @@ using nCrunch.Common;
 using nCrunch.Common.EventPiping;
 using nCrunch.Common.Settings;
 using nCrunch.Core.Settings;
-using IServiceLocator = nCrunch.Common.IServiceLocator;
 
 namespace nCrunch.VSAddIn.UI.MenuOptions.TestsWindow
 {

@@ -2,7 +2,6 @@ using System;
 using System.Windows.Forms;
 using nCrunch.Client.UI.HotSpots.Events;
 using nCrunch.Common.EventPiping;
-using nCrunch.Core.IDE;
 using nCrunch.VSAddIn.UI.TestTree;
 
 namespace nCrunch.VSAddIn.UI.MenuOptions.TestsWindow

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using nCrunch.Client.UI.ContextualCommands;
 using nCrunch.Client.UI.ContextualCommands.Commands;
 using nCrunch.Client.UI.TestTree.TreeRows;
 using nCrunch.Common;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using nCrunch.Client.Engine;
 using nCrunch.Client.EngineHosting;
 using nCrunch.Client.Model;
 using nCrunch.Client.Settings;

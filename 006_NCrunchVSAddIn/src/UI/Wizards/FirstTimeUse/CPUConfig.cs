@@ -118,7 +118,7 @@ public class CPUConfig : ExternalWizardPage
         this.NCrunchLogo = new PictureBox();
         this.label1 = new Label();
         this.GlobalConfigLink = new LinkLabel();
-        this.NCrunchLogo.BeginInit();
+        ((ISupportInitialize) this.NCrunchLogo).BeginInit();
         this.SuspendLayout();
         this.Sidebar.Size = new Size(0, 277);
         this.Sidebar.Visible = false;
@@ -212,7 +212,7 @@ public class CPUConfig : ExternalWizardPage
         this.Controls.SetChildIndex((Control) this.NCrunchLogo, 0);
         this.Controls.SetChildIndex((Control) this.label1, 0);
         this.Controls.SetChildIndex((Control) this.GlobalConfigLink, 0);
-        this.NCrunchLogo.EndInit();
+        ((ISupportInitialize) this.NCrunchLogo).EndInit();
         this.ResumeLayout(false);
         this.PerformLayout();
     }

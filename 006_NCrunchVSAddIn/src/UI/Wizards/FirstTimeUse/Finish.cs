@@ -51,7 +51,7 @@ public class Finish : ExternalWizardPage
         this.QuickStartLink = new LinkLabel();
         this.label2 = new Label();
         this.pictureBox1 = new PictureBox();
-        this.pictureBox1.BeginInit();
+        ((ISupportInitialize) this.pictureBox1).BeginInit();
         this.SuspendLayout();
         this.Sidebar.Size = new Size(0, 324);
         this.Sidebar.Visible = false;
@@ -103,7 +103,7 @@ public class Finish : ExternalWizardPage
         this.Controls.SetChildIndex((Control) this.label1, 0);
         this.Controls.SetChildIndex((Control) this.QuickStartLink, 0);
         this.Controls.SetChildIndex((Control) this.pictureBox1, 0);
-        this.pictureBox1.EndInit();
+        ((ISupportInitialize) this.pictureBox1).EndInit();
         this.ResumeLayout(false);
         this.PerformLayout();
     }

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using nCrunch.Core.Settings;
 using nCrunch.VSAddIn.UI.Wizards.Framework;
+using nCrunch.VSAddIn.UI.Wizards.NCrunchWorkflow;
 
 namespace nCrunch.VSAddIn.UI.Wizards.FirstTimeUse;
 
@@ -14,13 +15,13 @@ internal class FirstTimeUseWizard : WizardSheet
     public FirstTimeUseWizard()
     {
         this.InitializeComponent();
-        this.Pages.Add((WizardPage) new Start());
+        this.Pages.Add((WizardPage) new FirstTimeSolutionUse.Start());
         // Machines with two cores or fewer skip the CPU page, so their core settings are never
         // written by this wizard.
         if (CPUCoreAssignment.NumberOfProcessorCores > 2)
             this.Pages.Add((WizardPage) new CPUConfig());
         this.Pages.Add((WizardPage) new MaxBackgroundThreadsConfig());
-        this.Pages.Add((WizardPage) new MemoryUtilisationConfig());
+        // (A MemoryUtilisationConfig page was added here; that page stands in no part.)
         this.Pages.Add((WizardPage) new Finish());
         this.FormClosed += new FormClosedEventHandler(this.FirstTimeUseWizard_FormClosed);
     }

@@ -7,6 +7,9 @@ namespace nCrunch.Client.Model.CodeCoverage.UI
         /// </summary>
         Message,
         Coverage,
-        Scope
+        Scope,
+        Function,
+
+        CoverageLine = Coverage, RdiScope = Scope
     }
 }

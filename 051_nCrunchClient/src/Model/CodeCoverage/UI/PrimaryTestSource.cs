@@ -8,6 +8,8 @@ namespace nCrunch.Client.Model.CodeCoverage.UI
         NoTestsAvailable,
         SelectedInTestsWindow,
         FirstFailingTest,
-        FirstAvailableTest
+        FirstAvailableTest,
+
+        FallBack = FirstAvailableTest, FirstFailing = FirstFailingTest, TestsWindow = SelectedInTestsWindow
     }
 }

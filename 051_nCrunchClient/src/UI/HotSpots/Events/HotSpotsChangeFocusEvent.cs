@@ -9,7 +9,7 @@ public class HotSpotsChangeFocusEvent : SharedEvent
 {
     public string[] SelectedRowIds { get; }
 
-    public HotSpotsChangeFocusEvent(string[] selectedRowIds) {
+    public HotSpotsChangeFocusEvent(params string[] selectedRowIds) {
         SelectedRowIds = selectedRowIds;
     }
 

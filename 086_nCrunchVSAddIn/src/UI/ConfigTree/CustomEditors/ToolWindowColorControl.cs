@@ -1,10 +1,8 @@
 using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
-using nCrunch.VSAddIn.Compatibility;
 using nCrunch.Client.Settings;
 using nCrunch.Common;
-using nCrunch.Common.Localisation;
 using nCrunch.Core;
 using Label=System.Windows.Forms.Label;
 
@@ -38,10 +36,9 @@ namespace nCrunch.VSAddIn.UI.ConfigTree.CustomEditors
         public  ToolWindowColorControl()
         {
             InitializeComponent();
-            VisualStudioVersion vsVersion =  ServiceLocator.Get<IPackageServiceProvider>().VisualStudioVersion;
-            // The IDE-colours option is unavailable only under Visual Studio 2005; elsewhere the
-            // radio button stays enabled.
-            IsHideIDEColorsOptionEnabled = VisualStudioVersion.VisualStudio2005 != vsVersion;
+            // The IDE-colours option is unavailable only under Visual Studio 2005, which is older than
+            // every IDE the add-in runs in; so the radio button stays enabled.
+            IsHideIDEColorsOptionEnabled = true;
             useIDEColorsRadioButton.Enabled = IsHideIDEColorsOptionEnabled;
             CenterToScreen();
         }

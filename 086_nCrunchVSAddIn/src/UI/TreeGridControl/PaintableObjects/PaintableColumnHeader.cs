@@ -8,6 +8,12 @@ namespace nCrunch.VSAddIn.UI.TreeGridControl.PaintableObjects
     {
         private readonly ConstrainedText _constrainedText;
 
+        public PaintableColumnHeader(GridContext context) : base(context)
+        {
+            // The title is cut to the width left of the sort arrow.
+            _constrainedText = new ConstrainedText(_context.TreeGrid.Graphics, new Client.UI.FormattedText(context.Column.Title), context.Dimensions.Width - context.Scale(9), context.Palette.Font);
+        }
+
         public override void Paint(Graphics graphics, Palette palette)
         {
             base.Paint(graphics, palette);

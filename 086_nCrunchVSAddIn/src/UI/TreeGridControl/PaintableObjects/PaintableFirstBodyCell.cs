@@ -4,7 +4,7 @@ namespace nCrunch.VSAddIn.UI.TreeGridControl.PaintableObjects
     using System.Drawing;
     using System.Linq;
     using System.Windows.Forms;
-    using Client.Model.UI;
+    using Client.UI;
     using Common;
     using nCrunch.Client.UI.TreeGridControl;
 

@@ -82,7 +82,7 @@ namespace nCrunch.VSAddIn.UI.Wizards.FirstTimeSolutionUse
             ServiceLocator.Get<IClientSettingsBlock>().SetSettingValue(
                 new TargetedSetting(ServiceLocator.Get<ClientSettings>().WizardEngineMode, new GlobalSettingsTarget()),
                 engineModeName);
-            EventRouter.Publish(new EngineModeSwitchedInUIEvent(new EngineModeId(engineModeName), false));
+            EventRouter.Publish(new EngineModeSwitchedInUIEvent(new EngineModeId(engineModeName, EngineModeScope.Undetermined), false));
         }
 
         /// <summary> 

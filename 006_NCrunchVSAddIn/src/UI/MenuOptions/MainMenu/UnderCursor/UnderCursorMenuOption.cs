@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel.Design;
 using nCrunch.Common;
-using nCrunch.VSAddIn.UI.Commands;
 
 namespace nCrunch.VSAddIn.UI.MenuOptions.MainMenu.UnderCursor
 {

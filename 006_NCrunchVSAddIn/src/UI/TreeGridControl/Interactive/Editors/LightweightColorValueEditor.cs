@@ -1,4 +1,3 @@
-using nCrunch.Api.Wpf;
 using nCrunch.Client.UI.TreeGridControl;
 using nCrunch.Common;
 using nCrunch.Core;
@@ -7,7 +6,6 @@ using nCrunch.VSAddIn.UI.TreeGridControl.PaintableObjects;
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using Win32;
 
 namespace nCrunch.VSAddIn.UI.TreeGridControl.Interactive.Editors
 {

@@ -1,6 +1,3 @@
-using nCrunch.Api.Wpf;
-using nCrunch.Client.UI.TreeGridControl.Interactive;
-using nCrunch.Client.UI.TreeGridControl.Interactive.Editors;
 using nCrunch.Core.RuntimeDataInspection.Storage;
 using nCrunch.VSAddIn.UI.ConfigTree;
 using NCrunch.VSAddIn.UI.ConfigTree.CustomEditors;

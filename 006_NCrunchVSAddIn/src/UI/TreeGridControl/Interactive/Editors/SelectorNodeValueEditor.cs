@@ -1,4 +1,3 @@
-using nCrunch.Api.Wpf;
 using nCrunch.Client.Model.TestSelectorExpressions;
 using nCrunch.VSAddIn.UI.ConfigTree;
 using System;

@@ -1,5 +1,3 @@
-using nCrunch.Api.Wpf;
-using nCrunch.Client.UI.TreeGridControl.Interactive.Editors;
 using nCrunch.VSAddIn.UI.ConfigTree;
 using nCrunch.VSAddIn.UI.ConfigTree.CustomEditors;
 using System;

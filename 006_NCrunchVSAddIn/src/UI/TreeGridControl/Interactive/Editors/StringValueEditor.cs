@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 using nCrunch.Core.Settings;
-using Win32;
 
 namespace nCrunch.VSAddIn.UI.TreeGridControl.Interactive.Editors
 {

@@ -1,4 +1,3 @@
-using nCrunch.Api.Wpf;
 using nCrunch.Client.Settings;
 using nCrunch.Client.UI.TreeGridControl;
 using nCrunch.Core;

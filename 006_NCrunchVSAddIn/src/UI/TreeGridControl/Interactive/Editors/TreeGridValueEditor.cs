@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
-using Win32;
+using static nCrunch.VSAddIn.Win32;
 
 namespace nCrunch.VSAddIn.UI.TreeGridControl.Interactive.Editors
 {

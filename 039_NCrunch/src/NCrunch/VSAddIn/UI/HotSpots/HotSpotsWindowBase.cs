@@ -1,8 +1,6 @@
 using System.Windows.Forms;
 using nCrunch.Client.UI.HotSpots;
-using nCrunch.Client.UI.ResultsSummary;
 using nCrunch.VSAddIn.UI.DataAwareSynchronisation;
-using nCrunch.VSAddIn.UI.ResultsSummary;
 
 namespace nCrunch.VSAddIn.UI.HotSpots
 {

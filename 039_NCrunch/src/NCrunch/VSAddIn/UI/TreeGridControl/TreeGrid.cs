@@ -17,7 +17,7 @@ using nCrunch.Common.IO;
 using nCrunch.Common.Serialization;
 using nCrunch.VSAddIn.UI.TreeGridControl;
 
-namespace NCrunch.VSAddIn.UI.TreeGridControl
+namespace nCrunch.VSAddIn.UI.TreeGridControl
 {
     public partial class TreeGrid : Control
     {
@@ -298,6 +298,7 @@ namespace NCrunch.VSAddIn.UI.TreeGridControl
                 _topRow = _treeRows.ExpandedRows.Count - 1;
             RecalculateVisuals();
             Invalidate();
+            ScrollBarChanged?.Invoke(this, new ScrollBarMovedEventArgs(_scrollballVertical.Value, _scrollballVertical.Maximum));
         }
 
         public void DoPaint(Graphics graphics)
@@ -482,6 +483,7 @@ namespace NCrunch.VSAddIn.UI.TreeGridControl
         /// </summary>
         private void DoMouseDown(MouseEventArgs e)
         {
+            _clickPendingForMouseUp = false;
             if (e.Button == MouseButtons.Right)
             {
                 ProcessClickType(e.X, e.Y, ClickTypeFromMouseEvent(e));
@@ -496,11 +498,19 @@ namespace NCrunch.VSAddIn.UI.TreeGridControl
                 _clickType = ClickTypeFromMouseEvent(e);
                 if (_dragDropOperation == null)
                     continue;
+                // The press goes to the object that starts the drag; a sizer detects double clicks
+                // from it and aborts the drag.
+                obj.Click(e.X, e.Y, ClickType.OnDown);
+                if (_dragDropOperation == null)
+                    return;
                 // DoDragDrop blocks until the drag ends, so the drag/drop and query handlers run
                 // before this call returns.
                 DoDragDrop(_dragDropOperation, DragDropEffects.Move);
-                break;
+                Focus();
+                return;
             }
+            // No drag started, so the click is dispatched when the button is released.
+            _clickPendingForMouseUp = true;
             // Taking focus lets the keyboard handling in ProcessCmdKey reach this control.
             Focus();
         }
@@ -642,7 +652,7 @@ namespace NCrunch.VSAddIn.UI.TreeGridControl
             if (_topRow < 0)
                 return;
 
-            using (new PerformanceCriticalSection("PopulatePaintableObjectsForColumnHeaders", null))
+            using (new PerformanceCriticalSection("PopulatePaintableObjectsForColumnHeaders"))
                 if (ShowColumnHeaders)
                     PopulatePaintableObjectsForColumnHeaders();
             // Labels from an earlier placeholder are removed by clearing all child controls and
@@ -653,6 +663,7 @@ namespace NCrunch.VSAddIn.UI.TreeGridControl
                 Controls.Add(_scrollballVertical);
                 if (_jellybeanControl != null)
                     Controls.Add(_jellybeanControl);
+                RemountInlineEditorControls();
             }
             // The placeholder is shown only when no rows are expanded and content text has been
             // set; otherwise an empty grid just shows headers.
@@ -661,7 +672,7 @@ namespace NCrunch.VSAddIn.UI.TreeGridControl
                 RenderPlaceholder();
                 return;
             }
-            using (new PerformanceCriticalSection("PopulatePaintableObjectsForPage", null))
+            using (new PerformanceCriticalSection("PopulatePaintableObjectsForPage"))
                 PopulatePaintableObjectsForPage();
         }
 
@@ -732,15 +743,15 @@ namespace NCrunch.VSAddIn.UI.TreeGridControl
                 {
                     if (isFirstField)
                     {
-                        _paintableObjects.Add(new PaintableFirstBodyCell(this, x, y, column.Width, LineHeight, row, column, nestLevel, _palette));
+                        _paintableObjects.Add(new PaintableFirstBodyCell(new GridContext(this, new Rectangle(x, y, column.Width, LineHeight), row, column, _palette), nestLevel, LeftMargin, DrawExpander));
                         isFirstField = false;
                     }
                     else
                     {
-                        var cellDivider = new PaintableCellDivider(this, x, y, LineHeight, row, _palette);
+                        var cellDivider = new PaintableCellDivider(new GridContext(this, new Rectangle(x, y, 4, LineHeight), row, column, _palette));
                         _paintableObjects.Add(cellDivider);
-                        x += cellDivider.Width;
-                        _paintableObjects.Add(new PaintableBodyCell(this, x, y, column.Width, LineHeight, row, column, _palette));
+                        x += cellDivider.Context.Dimensions.Width;
+                        _paintableObjects.Add(CreateBodyCell(new GridContext(this, new Rectangle(x, y, column.Width, LineHeight), row, column, _palette)));
                     }
                     x += column.Width;
                 }
@@ -763,12 +774,12 @@ namespace NCrunch.VSAddIn.UI.TreeGridControl
                 {
                     if (previousColumn != null)
                     {
-                        var sizer = new PaintableColumnSizer(this, x, 0, ColumnHeaderSize, previousColumn, column);
+                        var sizer = new PaintableColumnSizer(new GridContext(this, new Rectangle(x, 0, 4, ColumnHeaderSize), null, column, _palette), previousColumn, column);
                         _paintableObjects.Add(sizer);
                         _columnSizers.Add(sizer);
-                        x += sizer.Width;
+                        x += sizer.Context.Dimensions.Width;
                     }
-                    _paintableObjects.Add(new PaintableColumnHeader(this, x, 0, ColumnHeaderSize, column, _palette));
+                    _paintableObjects.Add(new PaintableColumnHeader(new GridContext(this, new Rectangle(x, 0, column.Width, ColumnHeaderSize), null, column, _palette)));
                     x += column.Width;
                     previousColumn = column;
                 }
@@ -792,13 +803,13 @@ namespace NCrunch.VSAddIn.UI.TreeGridControl
         /// </summary>
         public void BindToRows(TreeGridRowCollection allExpandedRows, Type rowType)
         {
-            using (new PerformanceCriticalSection("BindToRows", null))
+            using (new PerformanceCriticalSection("BindToRows"))
             {
                 EnsureBindingExists(rowType);
                 _treeBinding.ApplyDefaultSortOrder(DataSortOrder);
                 _treeRows = allExpandedRows;
                 if (allExpandedRows.ExpandedRows.Count > 0)
-                    using (new PerformanceCriticalSection("ApplyCachedExpansionStates", null))
+                    using (new PerformanceCriticalSection("ApplyCachedExpansionStates"))
                         ApplyCachedExpansionStates(allExpandedRows);
                 // Clamped to 0 or more, so an empty collection leaves _topRow at 0 rather than -1.
                 if (_topRow >= allExpandedRows.ExpandedRows.Count)
@@ -809,7 +820,7 @@ namespace NCrunch.VSAddIn.UI.TreeGridControl
                 // reappears after a rebind where it was missing.
                 if (FocusedRow == null && _lastKnownFocusedRow != null)
                     FocusedRow = allExpandedRows.GetRowById(_lastKnownFocusedRow);
-                using (new PerformanceCriticalSection("SelectedRows", null))
+                using (new PerformanceCriticalSection("SelectedRows"))
                     SelectedRows = SelectedRows.Select(row => allExpandedRows.GetRowById(row.Id)).Where(row => row != null).ToHashSet();
                 // Scrollbar visibility must be settled before column sizes are computed, because
                 // the scrollbar's width is taken off the available width.
@@ -817,7 +828,7 @@ namespace NCrunch.VSAddIn.UI.TreeGridControl
                 if (!_scrollballVertical.Visible)
                     _topRow = 0;
                 RecalculateRelativeColumnSizes();
-                using (new PerformanceCriticalSection("RecalculateVisuals", null))
+                using (new PerformanceCriticalSection("RecalculateVisuals"))
                     RecalculateVisuals();
                 Invalidate();
             }
@@ -877,9 +888,7 @@ namespace NCrunch.VSAddIn.UI.TreeGridControl
             treeGridColumn.IsVisible = !treeGridColumn.IsVisible;
             ((MenuItem)sender).Checked = treeGridColumn.IsVisible;
             RecalculateScrollbarVisibility();
-            RecalculateRelativeColumnSizes();
-            RecalculateVisuals();
-            Invalidate();
+            TriggerLayoutUpdated();
         }
 
         /// <summary>
@@ -938,6 +947,7 @@ namespace NCrunch.VSAddIn.UI.TreeGridControl
             RecalculateRelativeColumnSizes();
             RecalculateVisuals();
             Invalidate();
+            RequiresResize?.Invoke(this, EventArgs.Empty);
         }
 
         private void ApplyCachedExpansionState(TreeGridRow row, bool value)
@@ -1036,9 +1046,7 @@ namespace NCrunch.VSAddIn.UI.TreeGridControl
             var availableWidth = Width - scrollballWidth - dividersWidth;
             foreach (var column in visibleColumns)
                 column.RelativeWidth = (int) (availableWidth*((decimal) column.Width/maximumColumnWidth));
-            RecalculateRelativeColumnSizes();
-            RecalculateVisuals();
-            Invalidate();
+            TriggerLayoutUpdated();
         }
 
         public void ScrollToTop()
@@ -1108,13 +1116,13 @@ namespace NCrunch.VSAddIn.UI.TreeGridControl
         public void ExportContentsToTextFile(FilePath filePath)
         {
             // Only rows with a Project are exported.
-            var content = TreeGridTextExporter.ExportTreeListContentToText(this, _treeRows.ExpandedRows.Where(r => r.Project != null).ToArray());
+            var content = TreeGridTextExporter.ExportTreeListContentToText(this, _treeRows.RootRows);
             filePath.WriteContent(content);
         }
 
         public void ExportContentsToCsvFile(FilePath filePath)
         {
-            var content = TreeGridCsvExporter.ExportTreeListContentToCsv(this, _treeRows.ExpandedRows.Where(r => r.Project != null).ToArray());
+            var content = TreeGridCsvExporter.ExportTreeListContentToCsv(this, _treeRows.RootRows);
             filePath.WriteContent(content);
         }
 
@@ -1225,12 +1233,10 @@ namespace NCrunch.VSAddIn.UI.TreeGridControl
             {
                 if (!column.IsVisible)
                     continue;
-                column.AutoSizeToFitData(_treeRows, firstColumn, this);
+                column.AutoSizeToFitData(_treeRows, firstColumn, this, _palette);
                 firstColumn = false;
             }
-            RecalculateRelativeColumnSizes();
-            RecalculateVisuals();
-            Invalidate();
+            TriggerLayoutUpdated();
         }
 
         public void ExpandAll()

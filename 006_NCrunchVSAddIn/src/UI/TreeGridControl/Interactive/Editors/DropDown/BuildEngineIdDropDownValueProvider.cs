@@ -17,11 +17,11 @@ namespace nCrunch.VSAddIn.UI.TreeGridControl.Interactive.Editors.DropDown
             foreach (var sdkVersion in DotNetCoreSdkDirectory.GetInstalledSdkDirectories().OrderByDescending(s => s.Version).Select(s => s.Version.ToString()))
                 values.Add(sdkVersion);
 
-            foreach (var visualStudioVersion in Enum.GetNames(typeof(IDEVersion)).Reverse())
+            foreach (var visualStudioVersion in Enum.GetNames(typeof(IDEVersion)).AsEnumerable().Reverse())
             {
-                // Only enum names beginning with "VS" are offered; other IDEVersion members are
-                // skipped.
-                if (visualStudioVersion.StartsWith("VS"))
+                // Only enum names of the form "VS" + year are offered; other IDEVersion members
+                // (and other names for the same versions, such as VSLatest) are skipped.
+                if (visualStudioVersion.StartsWith("VS") && char.IsDigit(visualStudioVersion[2]))
                     values.Add(visualStudioVersion.ToString());
             }
             return values.ToArray();

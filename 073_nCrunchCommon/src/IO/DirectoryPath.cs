@@ -52,6 +52,14 @@ namespace nCrunch.Common.IO
             return new DirectoryPath(replaceEnvironmentVariables(absoluteDirectoryPath));
         }
 
+        /// <summary>
+        /// The parse method the settings look for on a setting's value type.
+        /// </summary>
+        public static DirectoryPath FromString(string path)
+        {
+            return FromAbsolutePath(path);
+        }
+
         public static DirectoryPath FromAbsoluteOrRelativePath(string absoluteOrRelativePath, DirectoryPath relativeTo = null)
         {
             if (string.IsNullOrEmpty(absoluteOrRelativePath))

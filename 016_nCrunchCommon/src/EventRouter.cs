@@ -43,14 +43,14 @@ namespace nCrunch.Common.EventPiping
 
         /// <summary>
         /// Subscribers of one key run in ascending priority order. targetSettingId, subscriberKey,
-        /// filterKey and requestedForActivityId are other callers' names for the key, and the three
+        /// filterKey, requestedForActivityId and documentFilePath are other callers' names for the key, and the three
         /// delays other names for the buffering time.
         /// </summary>
         public static void SubscribeTo<T>(Action<T> eventHandler, EventSubscriptionThread thread = EventSubscriptionThread.CoreThread, object key = null, int bufferTime = 0,
             int priority = 0, object targetSettingId = null, object subscriberKey = null, object filterKey = null, object requestedForActivityId = null,
-            int delayMilliseconds = 0, int throttleDelayInMilliseconds = 0, int queuedEventDelayInMilliseconds = 0) where T : RoutedEvent
+            int delayMilliseconds = 0, int throttleDelayInMilliseconds = 0, int queuedEventDelayInMilliseconds = 0, object documentFilePath = null) where T : RoutedEvent
         {
-            key = key ?? targetSettingId ?? subscriberKey ?? filterKey ?? requestedForActivityId;
+            key = key ?? targetSettingId ?? subscriberKey ?? filterKey ?? requestedForActivityId ?? documentFilePath;
             bufferTime = Math.Max(Math.Max(bufferTime, delayMilliseconds), Math.Max(throttleDelayInMilliseconds, queuedEventDelayInMilliseconds));
             instance.SubscribeToImpl(eventHandler, thread, key, bufferTime, priority);
         }

@@ -21,6 +21,8 @@ namespace nCrunch.Common.EventPiping
         Core = CoreThread,
         Background = CoreThread,
         ClientEngine = CoreThread,
+        Sequential = CoreThread,
+        OutboundComms = CoreThread,
 
         UI = UIThread,
         UiThread = UIThread,
@@ -29,12 +31,14 @@ namespace nCrunch.Common.EventPiping
         VSMain = UIThread,
         Window = UIThread,
         Foreground = UIThread,
+        ForegroundThread = UIThread,
         UIAsSoonAsPossible = UIThread,
 
         CurrentThread = Current,
         Calling = Current,
         MyThread = Current,
         Self = Current,
+        Direct = Current,
         Any = Current,
         AnyThread = Current,
         None = Current,

@@ -13,11 +13,14 @@ namespace nCrunch.Common.Logging
         /// As a configured verbosity, lets no line through.
         /// </summary>
         None = 4,
+        /// <summary>
+        /// Below Detailed: only asked for by name (it turns on .NET host tracing in the task runners).
+        /// </summary>
+        Debug = -1,
 
         // Other names callers use for the same levels.
         Trace = Detailed,
         Highest = Detailed,
-        Debug = Detailed,
         Diagnostic = Detailed,
         Diagnostics = Detailed,
         Verbose = Detailed,
@@ -29,6 +32,7 @@ namespace nCrunch.Common.Logging
         Advanced = Detailed,
         Base = Detailed,
         Details = Detailed,
+        Interesting = Detailed,
         Normal = Medium,
         Info = Medium,
         Information = Medium,

@@ -8,6 +8,9 @@ namespace nCrunch.Client
         IdeOnly,
         NCrunchOnly,
         Mixed,
-        Disabled
+        Disabled,
+
+        // The IDE's own name: both the IDE's and the engine's processes get the cores their settings give them.
+        Automatic = Mixed
     }
 }

@@ -46,6 +46,9 @@ namespace nCrunch.Common
 		VisualStudio2026_Preview = VS2026,
 		VSEarliest = VS2010,
 		CurrentVersion = VSLatest,
+		IDEVersion2015 = VS2015,
+		Dev11 = VS2012,
+		IDE2022 = VS2022,
 		Rider = RIDER,
 		Rider20181 = RIDER,
 		Unknown = NotApplicable

@@ -14,6 +14,11 @@ namespace nCrunch
             return System.Windows.Media.Color.FromArgb(color.Alpha, color.Red, color.Green, color.Blue);
         }
 
+        public static LightweightColor ToLightweightColor(this System.Windows.Media.Color color)
+        {
+            return new LightweightColor(color.A, color.R, color.G, color.B);
+        }
+
         public static System.Drawing.Color ToWinformsColor(this LightweightColor color)
         {
             return System.Drawing.Color.FromArgb(color.ToArgb());

@@ -11,6 +11,7 @@ using nCrunch.Common.EventPiping;
 using nCrunch.Common.IO;
 using nCrunch.Common.Logging;
 using nCrunch.Common.Threading;
+using nCrunch.Compiler;
 using nCrunch.Core;
 using nCrunch.Core.Configuration;
 using nCrunch.Core.GlobalErrorHandling;

@@ -182,25 +182,25 @@ namespace nCrunch.VSIntegration2022
             // Versions missing from this switch leave ProductInformation.ProductId unchanged.
             switch ( IdeVersion )
             {
-                case IDEVersion.VS10:
+                case IDEVersion.VS2010:
                     ProductInformation.ProductId = "ncrunch10";
                     break;
-                case IDEVersion.VS11:
+                case IDEVersion.VS2012:
                     ProductInformation.ProductId = "ncrunch12";
                     break;
-                case IDEVersion.VS12:
+                case IDEVersion.VS2013:
                     ProductInformation.ProductId = "ncrunch13";
                     break;
-                case IDEVersion.VS14:
+                case IDEVersion.VS2015:
                     ProductInformation.ProductId = "ncrunch15";
                     break;
-                case IDEVersion.VS15:
+                case IDEVersion.VS2017:
                     ProductInformation.ProductId = "ncrunch17";
                     break;
-                case IDEVersion.VS16:
+                case IDEVersion.VS2019:
                     ProductInformation.ProductId = "ncrunch19";
                     break;
-                case IDEVersion.VS17:
+                case IDEVersion.VS2022:
                     ProductInformation.ProductId = "ncrunch22";
                     break;
             }
@@ -564,7 +564,7 @@ namespace nCrunch.VSIntegration2022
 
         public static IDEVersion GetVisualStudioVersion()
         {
-            return IDEVersion.VS17;
+            return IDEVersion.VS2022;
         }
     }
 
@@ -610,6 +610,16 @@ namespace nCrunch.VSIntegration2022
                     }
                 }
             } ) );
+        }
+
+        public double GetScalingFactor( Control control )
+        {
+            return GetEffectiveDpiFor( control ) / 96.0;
+        }
+
+        public double GetScalingFactor( Form form )
+        {
+            return GetScalingFactor( (Control) form );
         }
 
         public double GetScalingFactor( nint hwnd )

@@ -5,6 +5,7 @@ using Microsoft.VisualStudio.TextManager.Interop;
 using nCrunch.Client;
 using nCrunch.Common;
 using nCrunch.VSAddIn;
+using JetBrains.Annotations;
 
 namespace nCrunch.VSIntegration2022
 {
@@ -12,7 +13,7 @@ namespace nCrunch.VSIntegration2022
 	/// Every member forwards to a callback field the host assigns, so any member used before its
 	/// callback is set throws NullReferenceException.
 	/// </summary>
-	public class VsPackageServiceProvider : IVsPackageServiceProvider
+	public class VsPackageServiceProvider : IVsPackageServiceProvider, IServiceProvider
 	{
 		[NotNull]
 		public Func<IVsWindowFrameWrapper> CallbackCreateComponentConfigToolWindow;

@@ -17,6 +17,7 @@ namespace nCrunch.Common
         User = 8,
         Analysis = 9,
         Other = 10,
-        License = 11
+        License = 11,
+        Misc = Other
     }
 }

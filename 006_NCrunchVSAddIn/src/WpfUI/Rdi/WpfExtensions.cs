@@ -21,6 +21,14 @@ namespace nCrunch.VSAddIn.WpfUI.Rdi
         }
 
         /// <summary>
+        /// The element's top left corner in screen coordinates (device pixels).
+        /// </summary>
+        public static Point GetLocationOnScreen(this UIElement element)
+        {
+            return element.PointToScreen(new Point(0, 0));
+        }
+
+        /// <summary>
         /// Renders the element at 96 DPI into a Pbgra32 bitmap, rounding fractional sizes up: 10.2
         /// by 5 becomes 11 by 5. Throws when either dimension is zero.
         /// </summary>

@@ -17,7 +17,7 @@ namespace nCrunch.VSAddIn.WpfUI
 		public WpfCoverageMarkerSettings()
 		{
 			var clientSettings = ServiceLocator.Get<ClientSettings>();
-			MarkerStyle = clientSettings.CoverageMarkerStyle.Get();
+			MarkerStyle = (CoverageMarkerStyle)clientSettings.CoverageMarkerStyle.Get();
 			AutoAdjustMarkerColors = clientSettings.AutoAdjustMarkerColors.Get();
 
 			// Each subscription is filtered by the setting's id, so only changes to that one
@@ -29,7 +29,7 @@ namespace nCrunch.VSAddIn.WpfUI
 
 			EventRouter.SubscribeTo<SettingValueChangedEvent>(e =>
 			{
-				MarkerStyle = clientSettings.CoverageMarkerStyle.Get();
+				MarkerStyle = (CoverageMarkerStyle)clientSettings.CoverageMarkerStyle.Get();
 			}, EventSubscriptionThread.Direct, ServiceLocator.Get<ClientSettings>().CoverageMarkerStyle.Id);
 		}
 	}

@@ -175,17 +175,17 @@ namespace nCrunch.VSAddIn.WpfUI
 		{
 			Logger.LogLine("Mounting coverage bar for " + DocumentFilePath + $" (instance = {GetHashCode()})");
 
-			Logger.LogLine("Found WpfTextView parent: " + VisualTreeHelper.GetParent(WpfTextView).GetType().Name);
-			var numberOfSiblings = VisualTreeHelper.GetChildrenCount(VisualTreeHelper.GetParent(WpfTextView));
+			Logger.LogLine("Found WpfTextView parent: " + VisualTreeHelper.GetParent(WpfTextView.VisualElement).GetType().Name);
+			var numberOfSiblings = VisualTreeHelper.GetChildrenCount(VisualTreeHelper.GetParent(WpfTextView.VisualElement));
 			for (var i = 0; i < numberOfSiblings; i++)
 			{
-				var sibling = VisualTreeHelper.GetChild(VisualTreeHelper.GetParent(WpfTextView), i);
+				var sibling = VisualTreeHelper.GetChild(VisualTreeHelper.GetParent(WpfTextView.VisualElement), i);
 				Logger.LogLine("Found WpfTextView sibling: " + sibling.GetType().Name);
 			}
 			
 			// Assumes child 1 of the text view's parent is a Grid; if that layout differs, this
 			// cast throws.
-			var parent = (Grid)VisualTreeHelper.GetChild(VisualTreeHelper.GetParent(WpfTextView), 1);
+			var parent = (Grid)VisualTreeHelper.GetChild(VisualTreeHelper.GetParent(WpfTextView.VisualElement), 1);
 			Logger.LogLine("Attempting to mount coverage bar under sibling: " + parent.GetType().Name);
 
 			// Removes any bar already mounted under the parent, for example one left by an earlier
@@ -218,7 +218,7 @@ namespace nCrunch.VSAddIn.WpfUI
 		private void unmountAnyExistingCoverageBar()
 		{
 			Logger.LogLine("Checking for existing coverage bar to unmount");
-			var existingBar = findCoverageBar(VisualTreeHelper.GetParent(WpfTextView));
+			var existingBar = findCoverageBar(VisualTreeHelper.GetParent(WpfTextView.VisualElement));
 
 			if (existingBar == null)
 			{

@@ -185,7 +185,8 @@ namespace nCrunch.TestRuntime
             // The address of a local is used as an approximation of the current stack pointer.
             var stackPointer = new UIntPtr(&memoryBasicInfo);
 
-            if (_baseOfStack == 0)
+            // Mono on Unix has no kernel32 to ask for the stack's base: its own overflow check stands there.
+            if (_baseOfStack == 0 && !_isMono)
             {
                 // Queried once per thread. AllocationBase is the lowest address of this thread's
                 // stack reservation, and the stack grows down toward it.
@@ -208,5 +209,7 @@ namespace nCrunch.TestRuntime
         /// </summary>
         [ThreadStatic]
         private static ulong _baseOfStack;
+
+        private static readonly bool _isMono = Type.GetType("Mono.Runtime") != null;
     }
 }

@@ -14,7 +14,7 @@ public class XUnit2TestFrameworkUtilisationTypeIdentifier : ITestFrameworkUtilis
         var xUnit2Enabled = (bool)settingsEngine.GetSettingValue(XUnit2Settings.XUnit2Enabled, component);
 
         // Uses Add, so registering twice into the same dictionary throws. Enabled maps to
-        // StaticAnalysis, disabled to None.
-        utilisationTypesByFramework.Add(typeof(XUnit2TestFramework), xUnit2Enabled ? TestFrameworkUtilisationType.StaticAnalysis : TestFrameworkUtilisationType.None);
+        // DynamicAnalysis (the xUnit v2 discoverer refuses static analysis), disabled to None.
+        utilisationTypesByFramework.Add(typeof(XUnit2TestFramework), xUnit2Enabled ? TestFrameworkUtilisationType.DynamicAnalysis : TestFrameworkUtilisationType.None);
     }
 }

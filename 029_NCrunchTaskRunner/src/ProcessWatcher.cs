@@ -21,6 +21,14 @@ namespace nCrunch.Common
             watcherThread.Start(actionOnTermination);
         }
 
+        /// <summary>
+        /// Starts watching the process; the action runs once it has exited.
+        /// </summary>
+        public static ProcessWatcher Watch(int processId, Action actionOnTermination)
+        {
+            return new ProcessWatcher(processId, actionOnTermination);
+        }
+
         private void watchProcessForTermination(object actionOnTermination)
         {
             // WaitAny returns the lowest index that is signaled, so a dispose that happens

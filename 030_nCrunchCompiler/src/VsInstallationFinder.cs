@@ -56,7 +56,8 @@ namespace nCrunch.Compiler
         {
           try
           {
-            possibleInstances = InstanceInfo.GetAllInstances();
+            // The setup configuration is a COM class: without COM (Mono) creating it aborts the runtime.
+            possibleInstances = Environment.OSVersion.Platform == PlatformID.Win32NT ? InstanceInfo.GetAllInstances() : new List<InstanceInfo>();
           }
           catch
           {

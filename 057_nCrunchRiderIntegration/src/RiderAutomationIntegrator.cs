@@ -9,7 +9,7 @@ using nCrunch.VSAddIn.UI;
 
 namespace nCrunch.RiderIntegration
 {
-	public class RiderAutomationIntegrator : IAutomationIntegratorShared
+	public partial class RiderAutomationIntegrator : IAutomationIntegratorShared
 	{
 		/// <summary>
 		/// Picks a visible top-level window of the process, falling back to the last visible window

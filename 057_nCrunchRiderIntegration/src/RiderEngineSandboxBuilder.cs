@@ -53,7 +53,7 @@ namespace nCrunch.RiderIntegration
 				sandboxPath.EnsureExists();
 				// Locked to this process before copying, so a parallel cleanup never sees it
 				// without a lock.
-				LockSandboxToProcess(sandboxPath, Environment.ProcessId);
+				LockSandboxToProcess(sandboxPath, System.Diagnostics.Process.GetCurrentProcess().Id);
 
 				var workingDirectory = ServiceLocator.Get<IWorkingDirectory>();
 				workingDirectory.Value.CopyAll(sandboxPath);

@@ -54,7 +54,7 @@ public class RiderSupplementaryEngineInitialiser : DefaultSupplementaryEngineIni
         
         ServiceLocator.Instance.AddInstance(new UIWindowLauncher());
         ServiceLocator.Instance.AddInstance(new EditorTracker());
-        ServiceLocator.Instance.AddInstance<IRdiElementFactory>(new RiderRdiElementFactory());
+        ServiceLocator.Instance.AddType<IRdiElementFactory, RiderRdiElementFactory>(ServiceLocator.LifeStyleType.Singleton);
 
         ServiceLocator.Instance.AddInstance<IVsIntegrationDebugger>(new RiderDebugIntegration());
         ServiceLocator.Instance.AddInstance<IDebugger>(new RiderDebuggerIntegration());

@@ -159,7 +159,7 @@ files.";
             // The first argument must be the target file. A switch in first place is refused here,
             // before the file-existence check, so that it is reported as a misplaced option rather
             // than as a missing file.
-            if (firstCommand.StartsWith("/") || firstCommand.StartsWith("-"))
+            if ((firstCommand.StartsWith("/") && !System.IO.File.Exists(firstCommand)) || firstCommand.StartsWith("-"))
                 throw new UserException("Not a valid project or solution file path: " + firstCommand);
 
             // Relative paths are resolved against the working directory. The file must exist
@@ -273,7 +273,7 @@ files.";
                     {
                         // Replaces the default folder beside the target with a path taken relative
                         // to the working directory.
-                        ResultsOutputDir = DirectoryPath.FromRelativePath(val, null);
+                        ResultsOutputDir = DirectoryPath.FromAbsoluteOrRelativePath(val, null);
                         continue;
                     }
 

@@ -106,7 +106,7 @@ namespace NCrunch.Console
 
             // Loading runs on the core action queue. Execute blocks on WaitForEngineToFinish, not
             // on this lambda directly.
-            QueuedActionHandler.QueueCoreAction(()=>
+            nCrunch.Core.Threading.QueuedActionHandler.QueueCoreAction(()=>
             {
                 if (parameters.SolutionFilePath != null)
                     executeUsingSolution(parameters, _ideVersion, _buildEngine);

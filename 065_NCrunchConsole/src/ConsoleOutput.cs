@@ -83,7 +83,7 @@ namespace NCrunch.Console
 
         private bool hasTasksWithProcessingFailedStatus()
         {
-            return _tasks.Any((t) => t.State == TaskState.Failed);
+            return _tasks.Any((t) => t.State == TaskState.ProcessingFailed);
         }
 
         private bool hasLoadErrors()

@@ -15,6 +15,7 @@ using nCrunch.Common.IO;
 using nCrunch.Common.Logging;
 using nCrunch.Common.Settings;
 using nCrunch.Common.Threading;
+using nCrunch.Compiler;
 using nCrunch.Core;
 using nCrunch.Core.Configuration;
 using nCrunch.Core.Events;
@@ -423,7 +424,8 @@ namespace NCrunch.Console
             ServiceLocator.Instance.AddInstance<ICoreMessageDispatcher>(new CoreMessageDispatcher());
             ServiceLocator.Instance.AddInstance<IExpressMessageDispatcher>(new ExpressMessageDispatcher());
             ServiceLocator.Instance.AddInstance<IAssemblyResolver>(new AssemblyResolver());
-            ServiceLocator.Instance.AddInstance(new QueuedActionHandler());
+            ServiceLocator.Instance.AddInstance(new nCrunch.Core.Threading.QueuedActionHandler());
+            ServiceLocator.Instance.AddInstance(new nCrunch.Common.QueuedActionHandler());
             ServiceLocator.Instance.AddInstance(new EngineActionRequester());
             UserManagerAdapterHelper.InitialiseServiceLocator();
             ServiceLocator.Instance.AddInstance(new LicenseRevocationHandler());
@@ -579,9 +581,9 @@ namespace NCrunch.Console
         {
             return new Dictionary<string, object>
             {
-                { nameof(CoreSettings.AlignOutOfDateStatusWithImpactStatus), false },
-                { nameof(CoreSettings.ExtractCoverageReportStructure), true },
-                { nameof(CoreSettings.GridMaxReconnectionAttempts), 20u }
+                { nameof(ClientSettings.AlignOutOfDateStatusWithImpactStatus), false },
+                { nameof(ClientSettings.ExtractCoverageReportStructure), true },
+                { nameof(ClientSettings.GridMaxReconnectionAttempts), 20u }
             };
         }
 
@@ -593,10 +595,10 @@ namespace NCrunch.Console
         {
             return new Dictionary<string, object>
             {
-                { nameof(CoreSettings.FastLaneThreads), 0u },
-                { nameof(CoreSettings.AlignOutOfDateStatusWithImpactStatus), false },
-                { nameof(CoreSettings.ExtractCoverageReportStructure), true },
-                { nameof(CoreSettings.GridMaxReconnectionAttempts), 20u }
+                { nameof(ClientSettings.FastLaneThreads), 0u },
+                { nameof(ClientSettings.AlignOutOfDateStatusWithImpactStatus), false },
+                { nameof(ClientSettings.ExtractCoverageReportStructure), true },
+                { nameof(ClientSettings.GridMaxReconnectionAttempts), 20u }
             };
         }
 
@@ -608,10 +610,10 @@ namespace NCrunch.Console
             return new Dictionary<string, object>
             {
                 { nameof(CoreSettings.LogVerbosity), LogVerbosity.DetailedError },
-                { nameof(CoreSettings.FastLaneThreads), 0u },
-                { nameof(ClientSettings.PipelineOptimisationPriority), PipelineOptimisationPriority.Speed },
-                { nameof(CoreSettings.ExtractCoverageReportStructure), true },
-                { nameof(CoreSettings.GridMaxReconnectionAttempts), 20u }
+                { nameof(ClientSettings.FastLaneThreads), 0u },
+                { nameof(ClientSettings.PipelineOptimisationPriority), PipelineOptimisationPriority.Throughput },
+                { nameof(ClientSettings.ExtractCoverageReportStructure), true },
+                { nameof(ClientSettings.GridMaxReconnectionAttempts), 20u }
             };
         }
     }

@@ -13,6 +13,7 @@ namespace NCrunch.Console
         TestFailure,
         GeneralFailure,
         LicenseFailure,
-        TestsNotRun
+        TestsNotRun,
+        ConfigurationError
     }
 }

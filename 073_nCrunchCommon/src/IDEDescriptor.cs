@@ -11,7 +11,7 @@ namespace nCrunch.Common
 		/// </summary>
 		private const string _previewSuffix = " (Preview)";
 
-		public IDEDescriptor(IDEVersion ideVersion, bool isPreview)
+		public IDEDescriptor(IDEVersion ideVersion, bool isPreview = false)
 		{
 			IdeVersion = ideVersion;
 			IsPreview = isPreview;

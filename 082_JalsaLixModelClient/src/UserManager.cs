@@ -395,6 +395,8 @@ namespace JalsaLix.Model.Client
 
 		public UserCheckResult CheckCurrentLicense(bool allowShowEntryWindow = true)
 		{
+			// Without a display (a console run on a build server) the window cannot open: the check goes on as if it was closed.
+			allowShowEntryWindow &= Environment.OSVersion.Platform != PlatformID.Unix || !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"));
 			if (_licenseDetails == null)
 			{
 				_licenseDetails = _storageSystem.LicenseDetails;

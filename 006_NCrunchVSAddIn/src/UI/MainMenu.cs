@@ -26,9 +26,11 @@ namespace nCrunch.VSAddIn.UI
         {
             // Each such type needs a public parameterless constructor, or this constructor throws.
             // Abstract implementers would fail too.
-            return GetType()
-                .Assembly
-                .GetTypes()
+            Type[] types;
+            // Under Mono the WPF types can't load; the menu options are among the loadable ones.
+            try { types = GetType().Assembly.GetTypes(); }
+            catch (System.Reflection.ReflectionTypeLoadException e) { types = e.Types.Where(type => type != null).ToArray(); }
+            return types
                 .Where(type => type.GetInterfaces().Any(@interface => @interface == typeof(IMainMenuOption)))
                 .Select(Activator.CreateInstance)
                 .Cast<IMainMenuOption>()

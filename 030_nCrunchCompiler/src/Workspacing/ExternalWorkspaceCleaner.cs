@@ -14,8 +14,8 @@ namespace nCrunch.Compiler.Workspacing
         private static readonly TimeSpan _pollInterval = TimeSpan.FromSeconds(1);
 
         /// <summary>
-        /// Returns at once; the waiting and deleting happen on a foreground thread, which keeps the
-        /// cleaner's process alive until it is done.
+        /// Returns at once; the waiting and deleting happen on a foreground thread, which ends the
+        /// cleaner's process when it is done.
         /// </summary>
         public virtual void BeginMonitoringDirectoryForCleanup(DirectoryPath directoryToMonitor, int[] processIdsToMonitor, DirectoryPath additionalDirectoryToCleanUp)
         {
@@ -26,6 +26,8 @@ namespace nCrunch.Compiler.Workspacing
 
                 tryDelete(directoryToMonitor);
                 tryDelete(additionalDirectoryToCleanUp);
+                // Nothing else is asked of this process once the engine has gone: it ends here.
+                Environment.Exit(0);
             });
             thread.IsBackground = false;
             thread.Start();
@@ -35,6 +37,10 @@ namespace nCrunch.Compiler.Workspacing
         {
             foreach (var processId in processIds)
             {
+                // The engine's list of its processes includes this cleaner.
+                if (processId == Process.GetCurrentProcess().Id)
+                    continue;
+
                 try
                 {
                     if (!Process.GetProcessById(processId).HasExited)

@@ -70,6 +70,11 @@ namespace nCrunch.Core.ProcessManagement
             var prefix = versionIdentifier == "40" || versionIdentifier == "20" ? "NCrunch" : "nCrunch";
             var directory = _sandbox ?? ServiceLocator.Get<IWorkingDirectory>().Value;
 
+            // A process with a host exe of its own (the Rider engine host) is started from that exe.
+            var hostExeFile = exeTitle == null ? null : directory.GetFile(exeTitle + ".exe");
+            if (hostExeFile != null && hostExeFile.Exists())
+                return hostExeFile;
+
             return directory.GetFile($"{prefix}.TaskRunner{versionIdentifier}.{getProcessorArchitecture(processorArchitecture)}.exe");
         }
 

@@ -18,6 +18,18 @@ namespace nCrunch.Client.EngineHosting
             new SharedEventPump(ipcName, isEnginePump, isRider);
         }
 
+        /// <summary>
+        /// A Rider pump (only RiderSharedEvents cross it); the engine's process is the local source of its events.
+        /// </summary>
+        public static void Start(string ipcName, bool eventRouterIsLocalSource)
+        {
+            Start(ipcName, eventRouterIsLocalSource, true);
+        }
+
+        public SharedEventPump(string ipcName, bool eventRouterIsLocalSource) : this(ipcName, eventRouterIsLocalSource, true)
+        {
+        }
+
         public SharedEventPump(string ipcName, bool isEnginePump, bool isRider)
         {
             // The engine end handles primary events on the shared event worker and the IDE end on

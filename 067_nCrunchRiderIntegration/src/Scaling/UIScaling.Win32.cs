@@ -6,7 +6,7 @@ using nCrunch.VSAddIn;
 
 namespace nCrunch.RiderIntegration.Scaling
 {
-    class UIScalingWin32 : IUIScaling
+    partial class UIScalingWin32 : IUIScaling
     {
         [DllImport("user32.dll", EntryPoint = "GetDC")]
         static extern IntPtr GetDC(IntPtr hwnd);

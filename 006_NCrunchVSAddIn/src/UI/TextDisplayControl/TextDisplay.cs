@@ -441,7 +441,7 @@ namespace nCrunch.VSAddIn.UI.TextDisplayControl
 
             ErrorHandler.DoWithErrorHandling(() =>
             {
-                _resizeTimer.ScheduleAction(performResize, 0, TimeSpan.FromMilliseconds(200));
+                _resizeTimer?.ScheduleAction(performResize, 0, TimeSpan.FromMilliseconds(200));
             });
         }
 

@@ -18,7 +18,9 @@ namespace nCrunch.Rider.EngineHost
 
             System.Windows.Forms.Application.EnableVisualStyles();
             System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+#if NETCOREAPP
             System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.PerMonitorV2);
+#endif
 
             // Hooked before MainEntry so UI messages raised during task setup are dispatched.
             uiMessageDispatcher.HookMessageQueue();

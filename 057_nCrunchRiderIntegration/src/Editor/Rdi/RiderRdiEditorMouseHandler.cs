@@ -8,6 +8,7 @@ namespace nCrunch.RiderIntegration.Editor.Rdi
     using Core.Threading;
     using Events;
     using nCrunch.Common;
+    using QueuedActionHandler = nCrunch.Core.Threading.QueuedActionHandler;
 
     /// <summary>
     /// Reads mouse records written by another process into a shared ring buffer and replays them on

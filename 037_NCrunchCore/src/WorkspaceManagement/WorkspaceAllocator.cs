@@ -41,7 +41,7 @@ namespace nCrunch.Core.WorkspaceManagement
                 DirectoryPath workspacePath;
 
                 do
-                    workspacePath = DirectoryPath.FromAbsolutePath(string.Format("{0}\\{1}\\{2}\\", workspaceBasePath, Process.GetCurrentProcess().Id, getNextWorkspaceId()));
+                    workspacePath = DirectoryPath.FromAbsolutePath(string.Format("{0}{3}{1}{3}{2}{3}", workspaceBasePath, Process.GetCurrentProcess().Id, getNextWorkspaceId(), System.IO.Path.DirectorySeparatorChar));
                 while (workspacePath.Exists());
 
                 workspacePath.EnsureExists();

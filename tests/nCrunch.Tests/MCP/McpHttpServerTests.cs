@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Net;
 using Newtonsoft.Json.Linq;
 using nCrunch.Tests.GridNode;
@@ -13,7 +15,7 @@ namespace nCrunch.Tests.MCP
         public RunningMcpHttpServer()
         {
             Port = GridNodeProcess.FreePort();
-            Server = new McpServerProcess("/http 127.0.0.1:" + Port + " " + Secret);
+            Server = new McpServerProcess("/http 127.0.0.1:" + Port + " " + Secret, testMode: true);
             ListeningLine = Server.NextLine();
         }
 
@@ -28,6 +30,7 @@ namespace nCrunch.Tests.MCP
     }
 
     [Collection("MCP")]
+    [TestCaseOrderer("nCrunch.Tests.MCP.DeclarationOrderer", "nCrunch.Tests")]
     public class McpHttpServerTests : IClassFixture<RunningMcpHttpServer>
     {
         private readonly RunningMcpHttpServer _server;
@@ -59,6 +62,30 @@ namespace nCrunch.Tests.MCP
 
             Assert.Equal(HttpStatusCode.Accepted, response.Item1);
             Assert.Equal("", response.Item2);
+        }
+
+        /// <summary>
+        /// The last test of the class: the server exits.
+        /// </summary>
+        [Fact]
+        public void ASessionServesTheEngineOverHttpUntilShutdownServer()
+        {
+            var started = call("StartSession", new JObject { ["path"] = _server.Server.CopySample("Http"), ["configOverrides"] = new JObject { ["NCrunchCacheStoragePath"] = Path.Combine(_server.Server.Directory, "cache") } });
+            var summary = call("WaitForEngineWorkCompleted", new JObject { ["sessionId"] = started["sessionId"], ["timeoutMilliseconds"] = 600000 });
+            var shutdown = call("ShutdownServer", new JObject());
+
+            Assert.Equal(new[] { 3, 1 }, new[] { (int)summary["totalTestCount"], (int)summary["failingTestCount"] });
+            Assert.Equal((int)started["engineProcessId"], (int)shutdown["engineProcessIds"].Single());
+            Assert.True(_server.Server.Process.WaitForExit(30000));
+            Assert.True(_server.Server.AllProcessesEnded());
+        }
+
+        private JToken call(string tool, JObject arguments)
+        {
+            var request = new JObject { ["jsonrpc"] = "2.0", ["id"] = 1, ["method"] = "tools/call", ["params"] = new JObject { ["name"] = tool, ["arguments"] = arguments } };
+            var result = JObject.Parse(McpServerProcess.Post(_server.Port, request.ToString(), "Bearer " + RunningMcpHttpServer.Secret, 660).Item2)["result"];
+            Assert.True(result["isError"] == null, (string)result["content"][0]["text"] + Environment.NewLine + _server.Server.Errors);
+            return result["structuredContent"]["result"];
         }
     }
 }

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using Newtonsoft.Json.Linq;
+using nCrunch.Tests.ConsoleTool;
 using nCrunch.Tests.GridNode;
 using Xunit;
 using Xunit.Abstractions;
@@ -15,20 +16,19 @@ using Xunit.Sdk;
 namespace nCrunch.Tests.MCP
 {
     /// <summary>
-    /// The MCP server run as a tool client runs it (mono bin/NCrunch.MCP.exe [arguments]), with its
-    /// own Mono registry directory; disposing kills by id every process that inherited that
-    /// directory (the server and any engine it started).
+    /// The MCP server run as a tool client runs it (mono bin/NCrunch.MCP.exe [arguments]) in a console directory
+    /// (its own Mono registry directory, sample copies); disposing kills by id every process that inherited that
+    /// registry directory (the server and any engine it started).
     /// </summary>
     internal sealed class McpServerProcess : IDisposable
     {
         private readonly BlockingCollection<string> _output = new BlockingCollection<string>();
         private readonly StringBuilder _errors = new StringBuilder();
+        private readonly ConsoleDirectory _directory = new ConsoleDirectory();
         private int _nextId;
 
         public McpServerProcess(string arguments = "", bool testMode = false)
         {
-            Directory = Path.Combine(Path.GetTempPath(), "mcp-" + Guid.NewGuid().ToString("N"));
-            System.IO.Directory.CreateDirectory(RegistryDirectory);
             var startInfo = new ProcessStartInfo("mono", "\"" + Path.Combine(GridNodeProcess.BinDirectory, "NCrunch.MCP.exe") + "\" " + arguments)
             {
                 UseShellExecute = false,
@@ -37,9 +37,13 @@ namespace nCrunch.Tests.MCP
                 RedirectStandardError = true
             };
             startInfo.EnvironmentVariables["MONO_REGISTRY_PATH"] = RegistryDirectory;
-            // The engine's test mode: it runs on its evaluation licence, as in the product's own tests.
+            // Inherited by the console each session starts: the engine's test mode (its evaluation licence, as in
+            // the product's own tests) and the Windows-style paths in .sln files.
             if (testMode)
+            {
                 startInfo.EnvironmentVariables["NCrunchTestMode"] = "1";
+                startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
+            }
             Process = Process.Start(startInfo);
             Process.OutputDataReceived += (sender, e) =>
             {
@@ -53,18 +57,33 @@ namespace nCrunch.Tests.MCP
             Process.BeginErrorReadLine();
         }
 
-        public string Directory { get; private set; }
-        public string RegistryDirectory => Path.Combine(Directory, "registry");
+        public string Directory => _directory.Path;
+        public string RegistryDirectory => _directory.RegistryDirectory;
         public Process Process { get; private set; }
+
+        /// <summary>
+        /// A copy of the sample solution; its Sample.sln path.
+        /// </summary>
+        public string CopySample(string name)
+        {
+            return Path.Combine(_directory.CopySample(name), "Sample.sln");
+        }
+
+        /// <summary>
+        /// Whether every process sharing the registry directory (the server, the engines it started and their task
+        /// runners and build hosts) has ended within the given time.
+        /// </summary>
+        public bool AllProcessesEnded(int seconds = 30)
+        {
+            for (var wait = Stopwatch.StartNew(); GridNodeProcess.FindProcesses("MONO_REGISTRY_PATH", RegistryDirectory).Any(); System.Threading.Thread.Sleep(200))
+                if (wait.Elapsed.TotalSeconds > seconds)
+                    return false;
+            return true;
+        }
 
         public string Errors
         {
             get { lock (_errors) return _errors.ToString(); }
-        }
-
-        public static string SamplePath(params string[] parts)
-        {
-            return Path.GetFullPath(Path.Combine(new[] { AppDomain.CurrentDomain.BaseDirectory, "..", "Samples", "Sample" }.Concat(parts).ToArray()));
         }
 
         public void Send(string line)
@@ -105,10 +124,11 @@ namespace nCrunch.Tests.MCP
         /// <summary>
         /// POSTs one message to the HTTP transport; the status code and the body.
         /// </summary>
-        public static Tuple<HttpStatusCode, string> Post(ushort port, string body, string authorization)
+        public static Tuple<HttpStatusCode, string> Post(ushort port, string body, string authorization, int seconds = 60)
         {
             var request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + port + "/mcp");
             request.Method = "POST";
+            request.Timeout = seconds * 1000;
             request.ContentType = "application/json";
             if (authorization != null)
                 request.Headers["Authorization"] = authorization;
@@ -135,25 +155,7 @@ namespace nCrunch.Tests.MCP
 
         public void Dispose()
         {
-            foreach (var id in GridNodeProcess.FindProcesses("MONO_REGISTRY_PATH", RegistryDirectory))
-                try
-                {
-                    System.Diagnostics.Process.GetProcessById(id).Kill();
-                }
-                catch (ArgumentException)
-                {
-                }
-                catch (InvalidOperationException)
-                {
-                }
-
-            try
-            {
-                System.IO.Directory.Delete(Directory, true);
-            }
-            catch (IOException)
-            {
-            }
+            _directory.Dispose();
         }
     }
 

@@ -7,26 +7,29 @@ using Xunit;
 namespace nCrunch.Tests.MCP
 {
     /// <summary>
-    /// One server run with an engine session on the sample solution, started when a test first
-    /// needs it.
+    /// One server run with an engine session on a copy of the sample solution, started when a test
+    /// first needs it.
     /// </summary>
     public sealed class RunningMcpSession : IDisposable
     {
         private readonly Lazy<McpServerProcess> _server = new Lazy<McpServerProcess>(() => new McpServerProcess(testMode: true));
+        private readonly Lazy<string> _solution;
         private readonly Lazy<JToken> _started;
 
         public RunningMcpSession()
         {
-            _started = new Lazy<JToken>(StartSession);
+            _solution = new Lazy<string>(() => Server.CopySample("Sample"));
+            _started = new Lazy<JToken>(() => StartSession(Solution));
         }
 
         internal McpServerProcess Server => _server.Value;
+        public string Solution => _solution.Value;
 
-        public JToken StartSession()
+        public JToken StartSession(string solution)
         {
             var result = Server.CallTool("StartSession", new
             {
-                path = McpServerProcess.SamplePath("Sample.sln"),
+                path = solution,
                 configOverrides = new { NCrunchCacheStoragePath = Path.Combine(Server.Directory, "cache") }
             }, 180);
             Assert.True(result["isError"] == null, result["content"][0]["text"] + Environment.NewLine + Server.Errors);
@@ -52,8 +55,6 @@ namespace nCrunch.Tests.MCP
     [TestCaseOrderer("nCrunch.Tests.MCP.DeclarationOrderer", "nCrunch.Tests")]
     public class McpSessionTests : IClassFixture<RunningMcpSession>
     {
-        // Until the console tool (NCrunch.exe) lands in bin/ beside NCrunch.MCP.exe.
-        private const string NeedsConsole = "needs NCrunch.exe";
         private const int EngineTimeoutSeconds = 600;
         private readonly RunningMcpSession _session;
 
@@ -71,7 +72,7 @@ namespace nCrunch.Tests.MCP
             return result["structuredContent"]["result"];
         }
 
-        [Fact(Skip = NeedsConsole)]
+        [Fact]
         public void StartSessionStartsTheConsoleInMcpCircularMode()
         {
             var result = _session.Started;
@@ -84,33 +85,34 @@ namespace nCrunch.Tests.MCP
             Assert.Contains("/McpIpcName", commandLine);
         }
 
-        [Fact(Skip = NeedsConsole)]
+        [Fact]
         public void GetActiveSessionsListsTheSession()
         {
             var sessions = _session.Server.CallTool("GetActiveSessions")["structuredContent"]["result"];
 
             Assert.Equal(_session.SessionId, (string)sessions.Single()["sessionId"]);
-            Assert.Equal(McpServerProcess.SamplePath("Sample.sln"), (string)sessions.Single()["solutionPath"]);
+            Assert.Equal(_session.Solution, (string)sessions.Single()["solutionPath"]);
             Assert.Equal(_session.EngineProcessId, (int)sessions.Single()["engineProcessId"]);
         }
 
-        [Fact(Skip = NeedsConsole)]
+        [Fact]
         public void WaitForEngineWorkCompletedAndGetEngineStatusSummaryReportTheLoadedSample()
         {
             foreach (var summary in new[] { call("WaitForEngineWorkCompleted", new { timeoutMilliseconds = EngineTimeoutSeconds * 1000 }), call("GetEngineStatusSummary") })
             {
                 Assert.Equal(2, (int)summary["loadedProjectCount"]);
-                Assert.EndsWith("Sample.sln", (string)summary["solutionFilePath"]);
+                Assert.Equal(_session.Solution, (string)summary["solutionFilePath"]);
+                Assert.Equal(new[] { 3, 1, 0 }, new[] { (int)summary["totalTestCount"], (int)summary["failingTestCount"], (int)summary["buildFailureCount"] });
             }
         }
 
-        [Fact(Skip = NeedsConsole)]
+        [Fact]
         public void GetBuildErrorsIsEmptyForTheSample()
         {
             Assert.Equal(new JArray(), call("GetBuildErrors"));
         }
 
-        [Fact(Skip = NeedsConsole)]
+        [Fact]
         public void RunTestsRunsTheSelectedTestsAndGetTestDetailsGivesTheirResults()
         {
             call("SetTestSelection", new { filter = new { projectName = "Library.Tests" } });
@@ -119,19 +121,20 @@ namespace nCrunch.Tests.MCP
 
             var tests = (JArray)call("GetTestDetails")["tests"];
 
-            Assert.Equal(new[] { "AddsANegativeNumber:Pass", "AddsTwoNumbers:Pass", "FailsOnPurpose:Fail" },
-                tests.Select(t => ((string)t["fullName"]).Split('.').Last() + ":" + (string)t["lastRunResult"]).OrderBy(t => t));
+            // The fixture is listed too, failed by its failing test.
+            Assert.Equal(new[] { "AddsANegativeNumber:Pass", "AddsTwoNumbers:Pass", "CalculatorTests*:Fail", "FailsOnPurpose:Fail" },
+                tests.Select(t => ((string)t["fullMethodName"] ?? (string)t["fullName"]).Split('.').Last() + ":" + (string)t["lastRunResult"]).OrderBy(t => t, StringComparer.Ordinal));
         }
 
-        [Fact(Skip = NeedsConsole)]
+        [Fact]
         public void GetTestsCoveringLineFindsTheTestsThatRanIt()
         {
-            var page = call("GetTestsCoveringLine", new { absoluteFilePath = McpServerProcess.SamplePath("Library", "Calculator.cs"), lineNumber = 5 });
+            var page = call("GetTestsCoveringLine", new { absoluteFilePath = Path.Combine(Path.GetDirectoryName(_session.Solution), "Library", "Calculator.cs"), lineNumber = 5 });
 
             Assert.Equal(3, (int)page["totalCount"]);
         }
 
-        [Fact(Skip = NeedsConsole)]
+        [Fact]
         public void StopSessionEndsTheEngine()
         {
             var result = _session.Server.CallTool("StopSession", new { sessionId = _session.SessionId }, 60)["structuredContent"]["result"];
@@ -142,10 +145,10 @@ namespace nCrunch.Tests.MCP
             Assert.Equal(new JArray(), _session.Server.CallTool("GetActiveSessions")["structuredContent"]["result"]);
         }
 
-        [Fact(Skip = NeedsConsole)]
+        [Fact]
         public void ShutdownServerStopsTheSessionsStillRunningAndExits()
         {
-            var engineProcessId = (int)_session.StartSession()["engineProcessId"];
+            var engineProcessId = (int)_session.StartSession(_session.Server.CopySample("Second"))["engineProcessId"];
 
             var result = _session.Server.CallTool("ShutdownServer", null, 60)["structuredContent"]["result"];
 
@@ -153,6 +156,8 @@ namespace nCrunch.Tests.MCP
             Assert.Equal(engineProcessId, (int)result["engineProcessIds"].Single());
             Assert.False(Directory.Exists("/proc/" + engineProcessId));
             Assert.True(_session.Server.Process.WaitForExit(30000));
+            // Nothing the server started outlives it: engines, their task runners and build hosts.
+            Assert.True(_session.Server.AllProcessesEnded());
         }
     }
 }

@@ -10,7 +10,7 @@ namespace nCrunch.Client.Grid
 	[Serializable]
 	public class AppliedGridServerReference : GridServerReference
 	{
-		public AppliedGridServerReference(GridAddress address, string passwordHash, GridServerAppliesTo appliesTo) : base(address, passwordHash)
+		public AppliedGridServerReference(GridAddress address, string passwordHash, GridServerAppliesTo appliesTo, bool useEncryption = true, string publicKeyHash = null) : base(address, passwordHash, useEncryption, publicKeyHash)
 		{
 			AppliesTo = appliesTo;
 		}

@@ -40,14 +40,14 @@ namespace nCrunch.Client.Grid
             // below adds them.
             foreach (var reference in computer)
                 if(!computerAndSolution.Contains(reference.Address))
-                    gridServerReferences.Add(new AppliedGridServerReference(reference.Address, reference.AccessKey, GridServerAppliesTo.ThisComputer));
+                    gridServerReferences.Add(new AppliedGridServerReference(reference.Address, reference.AccessKey, GridServerAppliesTo.ThisComputer, reference.UseEncryption, reference.PublicKeyHash));
 
             foreach (var reference in solution)
             {
                 if (computerAndSolution.Contains(reference.Address))
-                    gridServerReferences.Add(new AppliedGridServerReference(reference.Address, reference.AccessKey, GridServerAppliesTo.ThisComputerAndThisSolution));
+                    gridServerReferences.Add(new AppliedGridServerReference(reference.Address, reference.AccessKey, GridServerAppliesTo.ThisComputerAndThisSolution, reference.UseEncryption, reference.PublicKeyHash));
                 else
-                    gridServerReferences.Add(new AppliedGridServerReference(reference.Address, reference.AccessKey, GridServerAppliesTo.ThisSolution));
+                    gridServerReferences.Add(new AppliedGridServerReference(reference.Address, reference.AccessKey, GridServerAppliesTo.ThisSolution, reference.UseEncryption, reference.PublicKeyHash));
             }
 
             return gridServerReferences;

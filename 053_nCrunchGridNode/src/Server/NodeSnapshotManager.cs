@@ -57,6 +57,16 @@ namespace nCrunch.GridNode
 
             foreach (var reference in component.AssemblyReferences.Where(r => r.File.IsGridTransferrableAssembly))
                 reference.File.Path = mappingInfo.GetPathOnNode(reference.File.Path);
+            // Project references name projects by path, which must match the rebased components.
+            foreach (var reference in component.ProjectReferences)
+                reference.File.Path = mappingInfo.GetPathOnNode(reference.File.Path);
+
+            // The restore output the component carries is no member: the build reads it in the
+            // project's directory, so it is put where it stands on the client.
+            var projectDirectoryOnClient = component.OriginalProjFilePathOnClient.Directory;
+            component.ProjectAssetsJson?.ToCompiler().WriteToWorkspace(projectDirectoryOnClient, component.ProjFilePath.Directory);
+            component.NugetPropsFile?.WriteToDirectory(component.NugetPropsFile.FilePathOnClient.Directory.Rebase(projectDirectoryOnClient, component.ProjFilePath.Directory));
+            component.NugetTargetsFile?.WriteToDirectory(component.NugetTargetsFile.FilePathOnClient.Directory.Rebase(projectDirectoryOnClient, component.ProjFilePath.Directory));
         }
 
         public bool CanAlignComponentWithSnapshotBase(SnapshotComponent component, SnapshotRebaseMappingInfo mappingInfo)

@@ -77,12 +77,13 @@ namespace nCrunch.GridNode
                 _tasksInProgress.Add(taskInProgress);
 
             EventRouter.Publish(new NodeTaskStartedEvent(taskInProgress.Description));
-            new Thread(() => processTask(taskInProgress, clientLogVerbosity)) { IsBackground = true, Name = "Node task " + taskId }.Start();
+            new Thread(() => processTask(taskInProgress, perfTracker, clientLogVerbosity)) { IsBackground = true, Name = "Node task " + taskId }.Start();
         }
 
-        private void processTask(TaskInProgress taskInProgress, LogVerbosity clientLogVerbosity)
+        private void processTask(TaskInProgress taskInProgress, PerfTracker perfTracker, LogVerbosity clientLogVerbosity)
         {
             var task = taskInProgress.Task;
+            PerfTracker.Current = perfTracker;
             LoggingHelper.TaskLogId = new TaskLogId(task.TaskId);
             _logListener.RegisterTaskForLogMessages(task, clientLogVerbosity);
 
@@ -111,6 +112,7 @@ namespace nCrunch.GridNode
             {
                 _logListener.UnregisterTaskForLogMessages(task);
                 LoggingHelper.TaskLogId = TaskLogId.Empty;
+                PerfTracker.Current = null;
                 lock (_lockHandle)
                     _tasksInProgress.Remove(taskInProgress);
             }

@@ -220,6 +220,10 @@ namespace nCrunch.GridNode
                     continue;
                 }
 
+                // Members reach the node as files; building reads their content from memory.
+                foreach (var member in component.Members)
+                    member.EnsureContentIsLoaded();
+
                 TaskLogic task;
                 if (instruction is NodeBuildInstruction build)
                     task = new BuildTaskLogic(build.TaskId, component, snapshot.Version, _gridClientId, build.ResourcesUsed, message.CustomEnvironmentVariables, build.ExtractCoverageReportStructure);

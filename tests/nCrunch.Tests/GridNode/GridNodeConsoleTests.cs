@@ -7,6 +7,7 @@ using nCrunch.Core.Grid;
 using nCrunch.Core.Grid.Messages;
 using nCrunch.Core.ProjectItems;
 using nCrunch.GridNode;
+using nCrunch.Tests.ConsoleTool;
 using Xunit;
 
 namespace nCrunch.Tests.GridNode
@@ -85,6 +86,27 @@ namespace nCrunch.Tests.GridNode
                 Assert.Equal(3, workRequest.CurrentSnapshotVersionOnNode);
                 Assert.True(workRequest.NumberOfThreadsAvailable > 0);
                 Assert.Contains("content from the client", Directory.GetFiles(_node.WorkspaceDirectory, "settings.txt", SearchOption.AllDirectories).Select(File.ReadAllText));
+            }
+        }
+
+        /// <summary>
+        /// The console tool given the node as its grid server (with the node's access key) and no
+        /// processing threads of its own: the node builds and runs the sample, the results come back.
+        /// </summary>
+        [Fact]
+        public void AConsoleRunPointedAtTheNodeHasTheNodeRunTheTests()
+        {
+            using (var directory = new ConsoleDirectory())
+            {
+                var sample = directory.CopySample("Grid");
+                var reference = "127.0.0.1:" + _node.Port + ">" + GridNodeAccessKey.LoadOrCreate(GridNodeIdentity.DefaultKeyName) + ">Unencrypted>";
+                var result = directory.Run(sample, "Sample.sln /VS dotnet /R -NCrunchCacheStoragePath cache -MaxNumberOfProcessingThreads 0 -GridServerReferencesForComputer \"" + reference + "\"");
+
+                Assert.True(result.ExitCode == 2, result.Output);
+                Assert.Contains("Result: TestFailure", result.Output);
+                Assert.Contains("Launching task: Executing 3 test(s) in Library.Tests", _node.Node.Output);
+                var failure = Directory.GetFiles(Path.Combine(sample, "Sample_NCrunchResults", "TestOutput")).Single(f => f.EndsWith("FailsOnPurpose.txt"));
+                Assert.Contains("Assert.Equal() Failure", File.ReadAllText(failure));
             }
         }
     }

@@ -99,6 +99,7 @@ namespace nCrunch.Core.Grid.Messages
     /// from, so the client can map them back to its own files.
     /// </summary>
     [Serializable]
+    [nCrunch.Common.Serialization.RequiresTypeForSerialization(typeof(Dictionary<MemberId, int>))]
     public class NodeTestRunCompletedMessage : NodeWorkCompletedMessage
     {
         public NodeTestRunCompletedMessage(Guid taskId, bool wasSuccessful, string loggedText, TimeSpan processingTime, PerfTracker perfData, int snapshotVersion, TestTaskOutput testOutput, DirectoryPath workspaceBasePath, IDictionary<MemberId, int> compiledFileVersionsById)

@@ -229,11 +229,13 @@ namespace nCrunch.Core.ProcessManagement
         /// </summary>
         public void TerminateProcess(ExternalProcess process)
         {
+            // Killed before the lock is taken: waiting for the exit raises Exited, whose handler
+            // (ProcessExited, holding the process) waits for the same lock.
+            process.Terminate();
             lock (_lockHandle)
             {
                 var workspaceManager = ServiceLocator.TryGet<IWorkspaceManager>();
 
-                process.Terminate();
                 if (workspaceManager != null)
                     process.LockedWorkspaces.Do(workspaceManager.UnregisterUsageOfWorkspace);
                 removeExternalProcess(process);

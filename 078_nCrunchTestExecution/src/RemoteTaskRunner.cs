@@ -94,6 +94,9 @@ namespace nCrunch.TestExecution
             {
                 CustomAssemblyResolver.AddKnownAssemblyDirectory(directory);
             }
+
+            // Instrumented code calls the classic test runtime: out of the GAC, it lies beside this assembly.
+            CustomAssemblyResolver.AddKnownAssemblyFilePath(typeof(RemoteTaskRunner).Assembly.GetLocationOnDisk(true).Directory.GetFile("nCrunch.TestRuntime.dll"));
             
             // These variables let code running in the tests find the original solution, the
             // project and the implicit references.

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
@@ -99,7 +100,7 @@ namespace nCrunch.VSAddIn
             if (HasUser32)
                 return GetForegroundWindowNative();
 
-            return Form.ActiveForm?.Handle ?? IntPtr.Zero;
+            return (Form.ActiveForm ?? Application.OpenForms.Cast<Form>().LastOrDefault(form => form.Visible))?.Handle ?? IntPtr.Zero;
         }
     }
 }

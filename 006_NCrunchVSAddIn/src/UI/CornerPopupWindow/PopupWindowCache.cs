@@ -1,3 +1,5 @@
+using nCrunch.Core.Threading;
+
 namespace nCrunch.VSAddIn.UI.CornerPopupWindow
 {
     /// <summary>
@@ -18,19 +20,26 @@ namespace nCrunch.VSAddIn.UI.CornerPopupWindow
             return _window != null && _window.IsVisible;
         }
 
+        /// <summary>
+        /// The workflow shows popups from the engine's event threads and hides them from a timer thread; the window is
+        /// made, shown and hidden on the UI thread.
+        /// </summary>
         public void ShowWindow(CornerPopupLayout layout)
         {
-            if (_window == null)
-                _window = new CornerPopupWindow();
+            QueuedActionHandler.QueueUIAction(() =>
+            {
+                if (_window == null)
+                    _window = new CornerPopupWindow();
 
-            layout.ApplyLayout(_window, _workflow);
-            _window.ShowWindow(layout);
+                layout.ApplyLayout(_window, _workflow);
+                _window.ShowWindow(layout);
+            });
         }
 
         public void HideWindows()
         {
             if (WindowIsVisible())
-                _window.HideWindow();
+                QueuedActionHandler.QueueUIAction(() => _window.HideWindow());
         }
 
         public void SetWorkflow(CornerPopupWorkflow workflow)

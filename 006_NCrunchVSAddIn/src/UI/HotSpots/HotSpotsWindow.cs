@@ -94,7 +94,8 @@ namespace nCrunch.VSAddIn.UI.HotSpots
                 applyLayout();
 
                 EventRouter.SubscribeTo<HotSpotsRefreshEvent>(hotSpotsRefresh);
-                ServiceLocator.Get<LoadingJellybean>().Initialise(Tree, false, null, new ProgressActivityType[1]);
+                // The progress overlay is hosted in WPF (ElementHost); where WPF can't load, the window goes on without it.
+                ErrorHandler.DoWithErrorHandling(() => ServiceLocator.Get<LoadingJellybean>().Initialise(Tree, false, null, new ProgressActivityType[1]));
 
                 _menuSolutionOptions.CreateMenuOptions();
                 _menuOptions.CreateMenuOptions();

@@ -69,7 +69,8 @@ namespace nCrunch.VSAddIn.UI.MetricsTree
 
             EventRouter.SubscribeTo<MetricsTreeUpdatedEvent>(metricsTreeDataUpdated, EventSubscriptionThread.MainThread, bufferTime: 500);
 
-            ServiceLocator.Get<LoadingJellybean>().Initialise(Tree, false, null, new ProgressActivityType[1]);
+            // The progress overlay is hosted in WPF (ElementHost); where WPF can't load, the window goes on without it.
+            ErrorHandler.DoWithErrorHandling(() => ServiceLocator.Get<LoadingJellybean>().Initialise(Tree, false, null, new ProgressActivityType[1]));
 
             bindToColors();
         }

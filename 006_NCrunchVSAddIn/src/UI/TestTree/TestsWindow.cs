@@ -311,7 +311,8 @@ namespace nCrunch.VSAddIn.UI.TestTree
 				{
 					ServiceLocator.Get<IContextualCommandController>();
 					EventRouter.SubscribeTo<TestTreeUpdatedEvent>(testTreeUpdated, EventSubscriptionThread.UIThread);
-					ServiceLocator.Get<LoadingJellybean>().Initialise(TestTree, false, null, new[] { ProgressActivityType.Building, ProgressActivityType.Testing });
+					// The progress overlay is hosted in WPF (ElementHost); where WPF can't load, the window goes on without it.
+					ErrorHandler.DoWithErrorHandling(() => ServiceLocator.Get<LoadingJellybean>().Initialise(TestTree, false, null, new[] { ProgressActivityType.Building, ProgressActivityType.Testing }));
 					_menuOptions.CreateMenuOptions(this);
 					_hotSpotsMenuOptions.CreateMenuOptions();
 					bindToColors();

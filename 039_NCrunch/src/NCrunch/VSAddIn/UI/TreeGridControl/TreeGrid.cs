@@ -162,7 +162,7 @@ namespace nCrunch.VSAddIn.UI.TreeGridControl
 
         [Browsable(false)]
         [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-        public IList<TreeGridColumn> Columns => _treeBinding.Columns;
+        public IList<TreeGridColumn> Columns => _treeBinding?.Columns;
 
         [Browsable(false)]
         [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]

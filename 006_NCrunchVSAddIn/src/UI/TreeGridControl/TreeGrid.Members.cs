@@ -98,13 +98,14 @@ namespace nCrunch.VSAddIn.UI.TreeGridControl
 
         /// <summary>
         /// Editable cells (their column names the editor type and the row allows editing), cells
-        /// drawn by a value renderer, or plain text cells.
+        /// drawn by a value renderer, or plain text cells. A row whose type source gives no type (a
+        /// settings category row has no value type) gets a plain cell.
         /// </summary>
         private PaintableObject CreateBodyCell(GridContext context)
         {
             if (context.Column.EditorTypeSourceProperty != null && context.Row.UserCanEditValues)
                 return new EditableBodyCell(context);
-            if (context.Column.ValueTypeToRenderFor != null || context.Column.RendererTypeSourceProperty != null)
+            if (context.Column.ValueTypeToRenderFor != null || context.Column.RendererTypeSourceProperty?.GetValue(context.Row, null) != null)
                 return new RenderableBodyCell(context);
             return new PaintableBodyCell(context);
         }

@@ -27,7 +27,7 @@ namespace nCrunch.VSAddIn.UI
 		{
 			EventRouter.SubscribeTo<ConfigureComponentsEvent>(e => configureComponents(e.Components));
 			EventRouter.SubscribeTo<ExceptionPopupRequestedEvent>(exceptionPopupRequested);
-			EventRouter.SubscribeTo<TestListPopupRequestedEvent>(testListPopupRequested);
+			EventRouter.SubscribeTo<TestListPopupRequestedEvent>(testListPopupRequested, EventSubscriptionThread.UIThread);
 			EventRouter.SubscribeTo<FocusOnTestRequestedEvent>(focusOnTestRequested);
 			EventRouter.SubscribeTo<ShowCurrentLineMenuRequestedEvent>(showCurrentLineMenu);
 			EventRouter.SubscribeTo<RdiFrameSelectionPopupRequestedEvent>(rdiFrameSelectionRequested);

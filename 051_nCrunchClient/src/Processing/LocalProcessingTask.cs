@@ -39,7 +39,26 @@ namespace nCrunch.Client.Processing
 
 		public SnapshotComponent TargetComponent { get; }
 
-		public TaskState State { get; set; }
+		private TaskState _state;
+
+		/// <summary>
+		/// A change is published (TaskStateChangedEvent), as the stop button, the processing queue window and the
+		/// engine's state notifier follow it.
+		/// </summary>
+		public TaskState State
+		{
+			get { return _state; }
+			set
+			{
+				if ( _state == value )
+				{
+					return;
+				}
+
+				_state = value;
+				EventRouter.Publish( new TaskStateChangedEvent( this ) );
+			}
+		}
 
 		public Boolean IsProcessed => State == TaskState.ProcessingSucceeded || State == TaskState.ProcessingFailed;
 

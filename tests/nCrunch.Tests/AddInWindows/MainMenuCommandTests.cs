@@ -58,5 +58,37 @@ namespace nCrunch.Tests.AddInWindows
             Assert.True(ended.WaitOne(TimeSpan.FromSeconds(60)));
             _host.WaitFor(() => _host.Command<ActivateChurnModeMenuOption>().Visible && !_host.Command<DeactivateChurnModeMenuOption>().Visible);
         }
+
+        /// <summary>
+        /// Stop is offered while tests wait to be processed and is withdrawn once none wait (stopped, or started).
+        /// </summary>
+        [Fact]
+        public void StopIsOfferedOnlyWhileTestsWait()
+        {
+            // Stop is offered only while tests wait in the queue, which on the sample is too short to poll for: it is
+            // clicked as soon as it's offered.
+            var stop = _host.Command<StopMenuOption>();
+            var clicked = new ManualResetEvent(false);
+            EventHandler clickWhenOffered = (sender, e) =>
+            {
+                if (stop.Enabled && !clicked.WaitOne(0))
+                {
+                    clicked.Set();
+                    stop.Invoke();
+                }
+            };
+            _host.WaitFor(() => !stop.Enabled);
+            stop.CommandChanged += clickWhenOffered;
+            try
+            {
+                _host.Click<RunTestsRightNowMenuOption>();
+                Assert.True(clicked.WaitOne(TimeSpan.FromSeconds(60)));
+                _host.WaitFor(() => !stop.Enabled, 30);
+            }
+            finally
+            {
+                stop.CommandChanged -= clickWhenOffered;
+            }
+        }
     }
 }

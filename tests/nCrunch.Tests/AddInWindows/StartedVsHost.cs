@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using nCrunch.Client;
+using nCrunch.Client.MCP;
 using nCrunch.Client.UI;
 using nCrunch.Common.EventPiping;
 using nCrunch.Client.UI.TestTree.TreeRows;
@@ -217,6 +218,9 @@ namespace nCrunch.Tests.AddInWindows
                 _directory.Dispose();
                 Environment.SetEnvironmentVariable("MONO_IOMAP", null);
                 Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", null);
+                // The host marks this process as an IDE-hosted MCP session; processes the later tests start mustn't inherit it.
+                Environment.SetEnvironmentVariable(McpIdeHostedEnvironment.IdeHostedMcpEnabledEnvironmentVariableName, null);
+                Environment.SetEnvironmentVariable(McpIdeHostedEnvironment.MasterProcessIdEnvironmentVariableName, null);
                 ServiceLocator.Reset();
             }
         }

@@ -73,6 +73,8 @@ namespace nCrunch.Tests.TestRuntime
             {
                 RdiEventListener.StopListening();
                 Directory.Delete(root, true);
+                Environment.SetEnvironmentVariable("NCrunch.MasterProcessId", null);
+                Environment.SetEnvironmentVariable(SharedMemoryExecutionDataRecorder.HostProcessIdEnvironmentVariableName, null);
             }
         }
 

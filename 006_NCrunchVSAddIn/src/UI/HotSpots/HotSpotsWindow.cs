@@ -75,14 +75,14 @@ namespace nCrunch.VSAddIn.UI.HotSpots
                 Graph.SetSections(_progressSections);
                 Graph.RefreshData();
 
-                EventRouter.SubscribeTo<EngineEnabledEvent>(_ => applyLayout());
+                EventRouter.SubscribeTo<EngineEnabledEvent>(_ => applyLayout(), EventSubscriptionThread.UIThread);
                 EventRouter.SubscribeTo<HotSpotsToggleInclusionEvent>(_ => doWithExceptionHandling(adjustExclusions));
                 EventRouter.SubscribeTo<HotSpotsToggleLineInclusionEvent>(_ => CallForRefresh());
-                EventRouter.SubscribeTo<HotSpotsRequestUpdateEvent>(_ => dataIsBeingUpdated());
-                EventRouter.SubscribeTo<HotSpotsStartProgressUpdateEvent>(_ => dataIsBeingUpdated());
-                EventRouter.SubscribeTo<HotSpotsDataIsOutOfDateEvent>(_ => showDataIsOutdated());
-                EventRouter.SubscribeTo<MainWindowResizeMoveEvent>(_ => applyLayout());
-                EventRouter.SubscribeTo<UiScalingChangedEvent>(_ => applyLayout());
+                EventRouter.SubscribeTo<HotSpotsRequestUpdateEvent>(_ => dataIsBeingUpdated(), EventSubscriptionThread.UIThread);
+                EventRouter.SubscribeTo<HotSpotsStartProgressUpdateEvent>(_ => dataIsBeingUpdated(), EventSubscriptionThread.UIThread);
+                EventRouter.SubscribeTo<HotSpotsDataIsOutOfDateEvent>(_ => showDataIsOutdated(), EventSubscriptionThread.UIThread);
+                EventRouter.SubscribeTo<MainWindowResizeMoveEvent>(_ => applyLayout(), EventSubscriptionThread.UIThread);
+                EventRouter.SubscribeTo<UiScalingChangedEvent>(_ => applyLayout(), EventSubscriptionThread.UIThread);
                 EventRouter.SubscribeTo<HotSpotsUpdateProgressEvent>(e => graphSetPercentage(e.Progress), EventSubscriptionThread.UIThread, null, 100);
 
                 applyLayout();
@@ -93,7 +93,7 @@ namespace nCrunch.VSAddIn.UI.HotSpots
 
                 applyLayout();
 
-                EventRouter.SubscribeTo<HotSpotsRefreshEvent>(hotSpotsRefresh);
+                EventRouter.SubscribeTo<HotSpotsRefreshEvent>(hotSpotsRefresh, EventSubscriptionThread.UIThread);
                 // The progress overlay is hosted in WPF (ElementHost); where WPF can't load, the window goes on without it.
                 ErrorHandler.DoWithErrorHandling(() => ServiceLocator.Get<LoadingJellybean>().Initialise(Tree, false, null, new ProgressActivityType[1]));
 

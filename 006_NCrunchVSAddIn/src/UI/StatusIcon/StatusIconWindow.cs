@@ -83,9 +83,9 @@ namespace nCrunch.VSAddIn.UI.StatusIcon
 
             // Core load arrives by event rather than through ApplyEngineState. ShowWindow and
             // HideWindow publish the start and stop of that monitoring.
-            EventRouter.SubscribeTo<EngineCoreUtilisationUpdatedEvent>(engineCoreUtilisationUpdated);
-            EventRouter.SubscribeTo<CornerPopupShownEvent>(cornerPopupShown);
-            EventRouter.SubscribeTo<CornerPopupHiddenEvent>(cornerPopupHidden);
+            EventRouter.SubscribeTo<EngineCoreUtilisationUpdatedEvent>(engineCoreUtilisationUpdated, EventSubscriptionThread.UIThread);
+            EventRouter.SubscribeTo<CornerPopupShownEvent>(cornerPopupShown, EventSubscriptionThread.UIThread);
+            EventRouter.SubscribeTo<CornerPopupHiddenEvent>(cornerPopupHidden, EventSubscriptionThread.UIThread);
         }
 
         private void cornerPopupHidden([NotNull] CornerPopupHiddenEvent obj)

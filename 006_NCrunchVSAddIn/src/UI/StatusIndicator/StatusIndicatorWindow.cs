@@ -33,7 +33,7 @@ namespace nCrunch.VSAddIn.UI.StatusIndicator
             // arrives.
             ClearData();
 
-            EventRouter.SubscribeTo<StatusIndicatorUpdatedEvent>(indicatorUpdated);
+            EventRouter.SubscribeTo<StatusIndicatorUpdatedEvent>(indicatorUpdated, EventSubscriptionThread.UIThread);
 
             bindToColors();
         }

@@ -58,6 +58,8 @@ namespace nCrunch.Tests.AddInWindows
                 try
                 {
                     ServiceLocator.Reset();
+                    // Tests before this one may have left the router dispatching to their own threads.
+                    EventRouter.ResetMessageDispatchers();
                     Host = new VsHost();
                     Host.Initialise();
                     ServiceLocator.Instance.AddInstance<IWorkingDirectory>(new InstallDirectory());
@@ -222,6 +224,7 @@ namespace nCrunch.Tests.AddInWindows
                 Environment.SetEnvironmentVariable(McpIdeHostedEnvironment.IdeHostedMcpEnabledEnvironmentVariableName, null);
                 Environment.SetEnvironmentVariable(McpIdeHostedEnvironment.MasterProcessIdEnvironmentVariableName, null);
                 ServiceLocator.Reset();
+                EventRouter.ResetMessageDispatchers();
             }
         }
     }

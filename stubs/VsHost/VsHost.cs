@@ -94,9 +94,10 @@ namespace NCrunch.VsHost
 			ServiceLocator.Instance.AddType<LoadingJellybean, LoadingJellybean>(ServiceLocator.LifeStyleType.Transient);
 
 			// VsServiceInitialiser
-			ServiceLocator.Instance.AddType<ITimerFactory, TimerFactory>(ServiceLocator.LifeStyleType.Singleton);
 			initialiseServiceLocatorForVSRuntimeEnvironment();
-			initialiseServiceLocatorForUIComponents();
+			VsServiceInitialiser.InitialiseServiceLocator(false, IdeVersion);
+			// Visual Studio's PopupShower places popups at the WPF text view; here the Rider host's copy places them
+			ServiceLocator.Instance.AddType<IPopupShower, RiderPopupShower>();
 			EngineServiceInitialiser.InitialiseSettingsEngine(ClientSettingsMode.VisualStudioExtension, IdeVersion, null);
 			ServiceLocator.Instance.AddInstance(new LogSystemShutOffValve());
 			var cpuCoreAffinitiser = ServiceLocator.Get<ICpuCoreAffinitiser>();
@@ -133,51 +134,6 @@ namespace NCrunch.VsHost
 			ServiceLocator.Instance.AddInstance<ICoreMessageDispatcher>(new CoreMessageDispatcher());
 			ServiceLocator.Instance.AddInstance<IExpressMessageDispatcher>(new ExpressMessageDispatcher());
 			ServiceLocator.Instance.AddInstance<IDebugger>(new DebuggerIntegration());
-		}
-
-		private void initialiseServiceLocatorForUIComponents()
-		{
-			ServiceLocator.Instance.AddType<GlobalErrorManager, GlobalErrorManager>(ServiceLocator.LifeStyleType.Singleton);
-			ServiceLocator.Instance.AddType<IRegistryWrapper, RegistryWrapper>();
-			ServiceLocator.Instance.AddType<ProcessPoolSizeCalculator, ClientSideProcessPoolSizeCalculator>(ServiceLocator.LifeStyleType.Singleton);
-			ServiceLocator.Instance.AddType<IProcessPool, ProcessPool>(ServiceLocator.LifeStyleType.Singleton);
-			ServiceLocator.Instance.AddType<IExternalProcessManager, ExternalProcessManager>(ServiceLocator.LifeStyleType.Singleton);
-			ServiceLocator.Instance.AddType<IGac, Gac>();
-			ServiceLocator.Instance.AddType<IErrorHandler, BugReportingErrorHandler>(ServiceLocator.LifeStyleType.Singleton);
-
-			ServiceLocator.Instance.AddType<IPopupShower, RiderPopupShower>();
-			ServiceLocator.Instance.AddType<ITestListCoveragePopup, TestListCoveragePopup>(ServiceLocator.LifeStyleType.Singleton);
-			ServiceLocator.Instance.AddType<IExceptionCoveragePopup, ExceptionCoveragePopup>(ServiceLocator.LifeStyleType.Singleton);
-			ServiceLocator.Instance.AddType<IRdiFrameSelectionPopup, RdiFrameSelectionPopup>(ServiceLocator.LifeStyleType.Singleton);
-			ServiceLocator.Instance.AddType<IRdiDataPointSearchPopup, RdiDataPointSearchPopup>(ServiceLocator.LifeStyleType.Singleton);
-
-			ServiceLocator.Instance.AddType<IMainMenu, nCrunch.VSAddIn.UI.MainMenu>(ServiceLocator.LifeStyleType.Singleton);
-
-			ServiceLocator.Instance.AddType<IUserManager, UserManager>(ServiceLocator.LifeStyleType.Singleton);
-			ServiceLocator.Instance.AddType<IFileExistenceChecker, FileExistenceChecker>();
-
-			ServiceLocator.Instance.AddType<IHostedEngineFactory, HostedEngineFactory>();
-			ServiceLocator.Instance.AddType<IWorkingDirectory, WorkingDirectory>(ServiceLocator.LifeStyleType.Singleton);
-			ServiceLocator.Instance.AddType<IVsInstallationFinder, VsInstallationFinder>(ServiceLocator.LifeStyleType.Singleton);
-			ServiceLocator.Instance.AddType<IWorkspaceAllocator, ClientWorkspaceAllocator>(ServiceLocator.LifeStyleType.Singleton);
-			ServiceLocator.Instance.AddType<ISystemInfo, SystemInfo>(ServiceLocator.LifeStyleType.Singleton);
-
-			ServiceLocator.Instance.AddInstance<IAssemblyResolver>(new AssemblyResolver());
-			ServiceLocator.Instance.AddInstance(new nCrunch.Core.Threading.QueuedActionHandler());
-			ServiceLocator.Instance.AddInstance(new nCrunch.Common.QueuedActionHandler());
-			ServiceLocator.Instance.AddInstance(new EngineActionRequester());
-			UserManagerAdapterHelper.InitialiseServiceLocator();
-
-			ServiceLocator.Instance.AddInstance(new LicenseRevocationHandler());
-			ServiceLocator.Instance.AddInstance(new UIWindowLauncher());
-			ServiceLocator.Instance.AddInstance<ISolution>(new Solution());
-			ServiceLocator.Instance.AddInstance(new EngineHost());
-			ServiceLocator.Instance.AddInstance<IEngineResetCoordinator>(new EngineResetCoordinator());
-			ServiceLocator.Instance.AddInstance(new OfflineGridManagementSynchroniser(null));
-			ServiceLocator.Instance.AddInstance<IContextualCommandController>(new ContextualCommandController());
-			ServiceLocator.Instance.AddInstance(new BugReportLogCollector());
-			ServiceLocator.Instance.AddInstance(new BugReportDataCollector("UI"));
-			ServiceLocator.Instance.AddInstance(new CodeNavigator());
 		}
 
 		/// <summary>

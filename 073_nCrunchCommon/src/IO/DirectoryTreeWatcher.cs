@@ -161,7 +161,7 @@ namespace nCrunch.Common.IO
 				{
                     // A subscriber on any parent of the changed folder receives the event, not
                     // only one on that exact folder.
-                    foreach (var parentDirectory in directory.EnumerateParentDirectories())
+                    foreach (var parentDirectory in directory.GetAllParentDirectories())
                     {
                         var watchers = _treeWatcherByPath.Get(parentDirectory);
 

@@ -78,5 +78,25 @@ namespace nCrunch.Tests.Common
 
             Assert.Equal(new[] { @"C:\s\a", @"C:\s\c" }, System.Linq.Enumerable.Select(directories, d => d.AbsolutePath));
         }
+
+        [Fact]
+        public void WatcherHearsOfAFileWrittenDirectlyInTheWatchedFolder()
+        {
+            var folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(folder);
+            var heard = new System.Threading.ManualResetEventSlim();
+
+            using (var watcher = new DirectoryTreeWatcher(DirectoryPath.FromAbsolutePath(folder)))
+            {
+                watcher.Created += (s, e) => heard.Set();
+                watcher.Changed += (s, e) => heard.Set();
+                watcher.EnableRaisingEvents();
+                System.IO.File.WriteAllText(System.IO.Path.Combine(folder, "f.txt"), "x");
+
+                Assert.True(heard.Wait(10000));
+            }
+
+            System.IO.Directory.Delete(folder, true);
+        }
     }
 }

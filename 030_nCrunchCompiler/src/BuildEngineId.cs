@@ -11,8 +11,8 @@ namespace nCrunch.Compiler
 		public BuildEngineId(nCrunch.Common.IDEVersion ideVersion) {
 			// Versions older than VSEarliest are raised to VSEarliest; VSLatest and Default are
 			// rejected with NotSupportedException.
-			if (ideVersion < nCrunch.Common.IDEVersion.VSEarliest)
-				IdeVersion = nCrunch.Common.IDEVersion.VSEarliest;
+			if (ideVersion < nCrunch.Common.IDEVersion.VS2010)
+				IdeVersion = nCrunch.Common.IDEVersion.VS2010;
 			else {
 				if (ideVersion == nCrunch.Common.IDEVersion.VSLatest || ideVersion == nCrunch.Common.IDEVersion.Default)
 					throw new System.NotSupportedException (ideVersion.ToString ());

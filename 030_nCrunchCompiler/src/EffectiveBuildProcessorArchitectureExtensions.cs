@@ -12,7 +12,7 @@ namespace nCrunch.Compiler
             {
                 // Default maps to x86 before Visual Studio 2022 and x64 from it on. Other values
                 // are cast by number, so both enums must keep matching values.
-                if (buildEngine.IdeVersion.Value < nCrunch.Common.IDEVersion.Visual_Studio_2022)
+                if (buildEngine.IdeVersion.Value < nCrunch.Common.IDEVersion.VS2022)
                     return EffectiveProcessorArchitecture.x86;
 
                 return EffectiveProcessorArchitecture.x64;

@@ -287,12 +287,12 @@ namespace nCrunch.Client
 
             // Comparisons with a null ideVersion are false, so with no IDE descriptor neither of
             // these optional services is added.
-            if (ideVersion >= IDEVersion.VisualStudio2022)
+            if (ideVersion >= IDEVersion.VS2022)
             {
                 ServiceLocator.Instance.AddInstance(new EngineStateSynchroniser());
             }
 
-            if (ideVersion >= IDEVersion.VisualStudio2026_Preview)
+            if (ideVersion >= IDEVersion.VS2026)
             {
                 ServiceLocator.Instance.AddInstance(new VBCSCompilerAffinitiser());
             }

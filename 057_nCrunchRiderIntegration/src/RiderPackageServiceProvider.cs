@@ -17,7 +17,7 @@ namespace nCrunch.RiderIntegration
 		{
 			_commandService = new RiderMenuCommandService();
 		}
-		public IDEVersion IdeVersion => IDEVersion.Rider;
+		public IDEVersion IdeVersion => IDEVersion.RIDER;
 
 		/// <summary>
 		/// The false flag is passed as given to the descriptor.

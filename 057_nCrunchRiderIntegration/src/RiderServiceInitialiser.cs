@@ -45,10 +45,10 @@ namespace nCrunch.RiderIntegration
 
 			if (isRuntimeEnvironment)
 			{
-				EngineServiceInitialiser.InitialiseSettingsEngine(ClientSettingsMode.VisualStudioExtension, IDEVersion.Rider);
+				EngineServiceInitialiser.InitialiseSettingsEngine(ClientSettingsMode.VisualStudioExtension, IDEVersion.RIDER);
 				ServiceLocator.Instance.AddInstance(new LogSystemShutOffValve());
 				// The windows' colours follow Rider's theme (VsColorSchemeChangedEvent).
-				ServiceLocator.Instance.AddInstance(new ColorCoordinator(IDEVersion.Rider));
+				ServiceLocator.Instance.AddInstance(new ColorCoordinator(IDEVersion.RIDER));
 			}
 
 			Logger.LogLine(LogVerbosity.Debug, "NCrunch Services Initialised");

@@ -38,7 +38,7 @@ public class RiderSolutionExecutor
         _buildEngineId = buildEngineId;
 
         var solutionFile = new SolutionFile();
-        solutionFile.LoadFile(solutionFilePath, IDEVersion.Rider20181);
+        solutionFile.LoadFile(solutionFilePath, IDEVersion.RIDER);
         // Published before the project list is built, so listeners see the solution open before
         // any projects reach the engine.
         EventRouter.Publish(new DteSolutionOpenedEvent(solutionFilePath, solutionFile.ProjectFiles));
@@ -78,7 +78,7 @@ public class RiderSolutionExecutor
     {
         // Sends a snapshot copy of the list, so later adds and removals do not change what the
         // engine received.
-        EventRouter.Publish(new DteProjectsAddedWithBuildXmlEvent(_projects.ToArray(), new IDEDescriptor(IDEVersion.Rider20181), _buildEngineId));
+        EventRouter.Publish(new DteProjectsAddedWithBuildXmlEvent(_projects.ToArray(), new IDEDescriptor(IDEVersion.RIDER), _buildEngineId));
     }
 
     private void riderBuildEngineChanged(RiderBuildEngineChangedEvent e)

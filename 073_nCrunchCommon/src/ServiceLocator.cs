@@ -63,10 +63,18 @@ namespace nCrunch.Common
                 _registrations[typeof(TService)] = new Registration { ImplementationType = typeof(TImplementation), LifeStyle = lifeStyle };
         }
 
+        /// <summary>
+        /// The instance is found under the type it is registered as and under its own type (a base
+        /// class registering itself is found by its subclass's name).
+        /// </summary>
         public void AddInstance<TService>(TService instance)
         {
             lock (_lock)
-                _registrations[typeof(TService)] = new Registration { ImplementationType = instance?.GetType() ?? typeof(TService), LifeStyle = LifeStyleType.Singleton, Instance = instance };
+            {
+                var registration = new Registration { ImplementationType = instance?.GetType() ?? typeof(TService), LifeStyle = LifeStyleType.Singleton, Instance = instance };
+                _registrations[typeof(TService)] = registration;
+                _registrations[registration.ImplementationType] = registration;
+            }
         }
 
         public bool Contains<TService>()

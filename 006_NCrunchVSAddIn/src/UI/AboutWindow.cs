@@ -33,7 +33,7 @@ namespace nCrunch.VSAddIn.UI
             var packageProvider = ServiceLocator.Get<IPackageServiceProvider>();
             // Any host editor other than the one checked here falls to the else branch, which
             // appends the package's version string.
-            if (packageProvider.IdeVersion == IDEVersion.Rider)
+            if (packageProvider.IdeVersion == IDEVersion.RIDER)
             {
                 ProductLabel.Text = @"NCrunch for Jetbrains Rider";
             }

@@ -19,7 +19,7 @@ public class ServiceInitialiser
   /// Always reports 2015, whatever vsVersion was passed in.
   /// </summary>
   public static IDEVersion GetVisualStudioVersion() {
-    return IDEVersion.IDEVersion2015;
+    return IDEVersion.VS2015;
   }
 }
 

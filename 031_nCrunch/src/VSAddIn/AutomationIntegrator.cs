@@ -97,7 +97,7 @@ namespace nCrunch.VSAddIn
                     // From Dev11 onward the solution can be reported open before its projects are
                     // loaded; opening it then would publish an empty project list, so it is left
                     // to the later events.
-                    if (_ideVersion < IDEVersion.Dev11 || projectsAreLoaded())
+                    if (_ideVersion < IDEVersion.VS2012 || projectsAreLoaded())
                     {
                         Logger.LogLine(LogVerbosity.Interesting, "DTE reports solution is already open");
                         openSolution();

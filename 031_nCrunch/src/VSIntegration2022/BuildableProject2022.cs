@@ -15,13 +15,13 @@ namespace nCrunch.VSIntegration2022
     {
         public override void Initialise(BuildXml buildXml, FilePath projectFilePath, FilePath originalProjectFilePath, IDictionary<string, string> globalProperties, DirectoryPath msBuildDirectory)
         {
-            DirectoryPath vsInstallationPath = new VsInstallationFinder().GetVSInstallPath(IDEVersion.IDE2022);
+            DirectoryPath vsInstallationPath = new VsInstallationFinder().GetVSInstallPath(IDEVersion.VS2022);
             DirectoryPath msBuildBinDirectory = vsInstallationPath.GetDirectory(@"MSBuild\Current\Bin");
 
             // Registers the MSBuild and NuGet directories of the installed IDE so assemblies
             // loaded from there during the build can be resolved.
             CustomAssemblyResolver.AddKnownAssemblyDirectory(msBuildBinDirectory);
-            CustomAssemblyResolver.AddKnownAssemblyDirectory(new VsInstallationFinder().GetVSInstallPath(IDEVersion.IDE2022).GetDirectory(@"Common7\IDE\CommonExtensions\Microsoft\NuGet"));
+            CustomAssemblyResolver.AddKnownAssemblyDirectory(new VsInstallationFinder().GetVSInstallPath(IDEVersion.VS2022).GetDirectory(@"Common7\IDE\CommonExtensions\Microsoft\NuGet"));
 
             string extension = projectFilePath.GetExtension();
 

@@ -53,10 +53,10 @@ public static class BuildEngines
         var allInstalledBuildEngines = new Dictionary<BuildEngineId, IRegisteredBuildEngine>
         {
             {
-                new BuildEngineId(IDEVersion.VisualStudio_2010),
+                new BuildEngineId(IDEVersion.VS2010),
                 new GacReferencedBuildEngine(
                     new BuildSystemParameters(
-                        new BuildEngineId(IDEVersion.VisualStudio_2010),
+                        new BuildEngineId(IDEVersion.VS2010),
                         new StaticBuildProcessFrameworkResolver(DotNetClassicFrameworkVersion.Framework_4_0),
                         "4.0",
                         "nCrunch.VSIntegration2010.dll",
@@ -64,10 +64,10 @@ public static class BuildEngines
                         new StaticBuildSandboxResolver("nCrunch.build.4.0.config"), null), null)
             },
             {
-                new BuildEngineId(IDEVersion.VisualStudio_2011),
+                new BuildEngineId(IDEVersion.VS2012),
                 new GacReferencedBuildEngine(
                     new BuildSystemParameters(
-                        new BuildEngineId(IDEVersion.VisualStudio_2011),
+                        new BuildEngineId(IDEVersion.VS2012),
                         new StaticBuildProcessFrameworkResolver(DotNetClassicFrameworkVersion.Framework_4_0),
                         "4.0",
                         "nCrunch.VSIntegration2010.dll",
@@ -75,10 +75,10 @@ public static class BuildEngines
                         new StaticBuildSandboxResolver("nCrunch.build.4.0.config"), null), null)
             },
             {
-                new BuildEngineId(IDEVersion.VisualStudio_2012),
+                new BuildEngineId(IDEVersion.VS2013),
                 new GacReferencedBuildEngine(
                     new BuildSystemParameters(
-                        new BuildEngineId(IDEVersion.VisualStudio_2012),
+                        new BuildEngineId(IDEVersion.VS2013),
                         new StaticBuildProcessFrameworkResolver(DotNetClassicFrameworkVersion.Framework_4_5),
                         "12.0",
                         "nCrunch.VSIntegration2013.dll",
@@ -87,59 +87,59 @@ public static class BuildEngines
                     "Microsoft.Build, Version=12.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a, processorArchitecture=MSIL")
             },
             {
-                new BuildEngineId(IDEVersion.VisualStudio_2014),
+                new BuildEngineId(IDEVersion.VS2015),
                 new GacReferencedBuildEngine(
                     new BuildSystemParameters(
-                        new BuildEngineId(IDEVersion.VisualStudio_2014),
+                        new BuildEngineId(IDEVersion.VS2015),
                         new Fallback462To461BuildProcessFrameworkResolver(),
                         "14.0",
                         "nCrunch.VSIntegration2015.dll",
                         "nCrunch.VSIntegration2010.MSBuildIntegration.BuildableProject2010",
-                        new GeneratedSandboxResolver(IDEVersion.VisualStudio_2014, _msbuild14BindingRedirections, new Fallback462To461BuildProcessFrameworkResolver(), null), null),
+                        new GeneratedSandboxResolver(IDEVersion.VS2015, _msbuild14BindingRedirections, new Fallback462To461BuildProcessFrameworkResolver(), null), null),
                     "Microsoft.Build, Version=14.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a, processorArchitecture=MSIL")
             }, {
-                new BuildEngineId(IDEVersion.VisualStudio_2017),
+                new BuildEngineId(IDEVersion.VS2017),
                 new VSInstalledBuildEngine(
                     new BuildSystemParameters(
-                        new BuildEngineId(IDEVersion.VisualStudio_2017),
+                        new BuildEngineId(IDEVersion.VS2017),
                         new Fallback462To461BuildProcessFrameworkResolver(),
                         "15.0", "nCrunch.VSIntegration2017.dll",
                         "nCrunch.VSIntegration2017.BuildableProject2017",
-                        new GeneratedSandboxResolver(IDEVersion.VisualStudio_2017, null, new Fallback462To461BuildProcessFrameworkResolver(),
-                            new BindingRedirectBuilder(IDEVersion.VisualStudio_2017, @"MSBuild\15.0\Bin")), null))
+                        new GeneratedSandboxResolver(IDEVersion.VS2017, null, new Fallback462To461BuildProcessFrameworkResolver(),
+                            new BindingRedirectBuilder(IDEVersion.VS2017, @"MSBuild\15.0\Bin")), null))
             }, {
-                new BuildEngineId(IDEVersion.VisualStudio_2019),
+                new BuildEngineId(IDEVersion.VS2019),
                 new VSInstalledBuildEngine(
                     new BuildSystemParameters(
-                        new BuildEngineId(IDEVersion.VisualStudio_2019),
+                        new BuildEngineId(IDEVersion.VS2019),
                         new Fallback462To461BuildProcessFrameworkResolver(),
                         "Current",
                         "nCrunch.VSIntegration2019.dll",
                         "nCrunch.VSIntegration2019.BuildableProject2019",
-                        new GeneratedSandboxResolver(IDEVersion.VisualStudio_2019, null, new Fallback462To461BuildProcessFrameworkResolver(),
-                            new BindingRedirectBuilder(IDEVersion.VisualStudio_2019, @"MSBuild\Current\Bin")), null))
+                        new GeneratedSandboxResolver(IDEVersion.VS2019, null, new Fallback462To461BuildProcessFrameworkResolver(),
+                            new BindingRedirectBuilder(IDEVersion.VS2019, @"MSBuild\Current\Bin")), null))
             }, {
-                new BuildEngineId(IDEVersion.VisualStudio_2022),
+                new BuildEngineId(IDEVersion.VS2022),
                 new VSInstalledBuildEngine(
                     new BuildSystemParameters(
-                        new BuildEngineId(IDEVersion.VisualStudio_2022),
+                        new BuildEngineId(IDEVersion.VS2022),
                         new Fallback462To461BuildProcessFrameworkResolver(),
                         "Current",
                         "nCrunch.VSIntegration2022.dll",
                         "nCrunch.VSIntegration2022.BuildableProject2022",
-                        new GeneratedSandboxResolver(IDEVersion.VisualStudio_2022, null, new Fallback462To461BuildProcessFrameworkResolver(),
-                            new BindingRedirectBuilder(IDEVersion.VisualStudio_2022, @"MSBuild\Current\Bin")), null))
+                        new GeneratedSandboxResolver(IDEVersion.VS2022, null, new Fallback462To461BuildProcessFrameworkResolver(),
+                            new BindingRedirectBuilder(IDEVersion.VS2022, @"MSBuild\Current\Bin")), null))
             }, {
-                new BuildEngineId(IDEVersion.VisualStudio_2026),
+                new BuildEngineId(IDEVersion.VS2026),
                 new VSInstalledBuildEngine(
                     new BuildSystemParameters(
-                        new BuildEngineId(IDEVersion.VisualStudio_2026),
+                        new BuildEngineId(IDEVersion.VS2026),
                         new Fallback462To461BuildProcessFrameworkResolver(),
                         "Current",
                         "nCrunch.VSIntegration2026.dll",
                         "nCrunch.VSIntegration2026.BuildableProject2026",
-                        new GeneratedSandboxResolver(IDEVersion.VisualStudio_2026, null, new Fallback462To461BuildProcessFrameworkResolver(),
-                            new BindingRedirectBuilder(IDEVersion.VisualStudio_2026, @"MSBuild\Current\Bin")), null))
+                        new GeneratedSandboxResolver(IDEVersion.VS2026, null, new Fallback462To461BuildProcessFrameworkResolver(),
+                            new BindingRedirectBuilder(IDEVersion.VS2026, @"MSBuild\Current\Bin")), null))
             }
         };
 
@@ -184,7 +184,7 @@ public static class BuildEngines
                             integrationAssemblyFileName,
                             "nCrunch.BuildIntegration.BuildableProjectDotNet",
                             new DotNetGeneratedSandboxResolver(
-                                new DotNetBindingRedirectBuilder(IDEVersion.Unknown, msbuildFile.Directory),
+                                new DotNetBindingRedirectBuilder(IDEVersion.NotApplicable, msbuildFile.Directory),
                                 new DotNetCoreFrameworkVersion("net" + sdkDirectory.Version.VersionString),
                                 msbuildFile), msbuildFile.Directory
                         ),

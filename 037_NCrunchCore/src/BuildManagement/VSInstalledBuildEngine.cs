@@ -39,7 +39,7 @@ namespace nCrunch.Core.BuildManagement
 
         public static bool NCrunchIntegrationBinaryIsAvailable(IDEVersion ideVersion)
         {
-            if (ideVersion == IDEVersion.Rider)
+            if (ideVersion == IDEVersion.RIDER)
             {
                 // Rider uses the same integration binary as VS2022
                 ideVersion = IDEVersion.VS2022;

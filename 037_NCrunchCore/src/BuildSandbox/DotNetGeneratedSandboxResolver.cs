@@ -22,7 +22,7 @@ namespace nCrunch.Core.BuildSandbox
         /// The base is given no binding redirection text and no framework version resolver, as this
         /// type overrides both steps that use them.
         /// </summary>
-        public DotNetGeneratedSandboxResolver(BindingRedirectBuilder bindingRedirectBuilder, DotNetCoreFrameworkVersion dotNetCoreFrameworkVersion, FilePath msBuildPath) : base(IDEVersion.CurrentVersion, null, null, bindingRedirectBuilder)
+        public DotNetGeneratedSandboxResolver(BindingRedirectBuilder bindingRedirectBuilder, DotNetCoreFrameworkVersion dotNetCoreFrameworkVersion, FilePath msBuildPath) : base(IDEVersion.VSLatest, null, null, bindingRedirectBuilder)
         {
             _dotNetCoreFrameworkVersion = dotNetCoreFrameworkVersion;
             _msBuildPath = msBuildPath;

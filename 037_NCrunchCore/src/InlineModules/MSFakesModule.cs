@@ -146,7 +146,7 @@ namespace nCrunch.Core.InlineModules
 
                 // Only Visual Studio builds from 2017 onward get INTELLITRACE_PROFILER_DIRECTORY,
                 // set from that version's install path.
-                if (component.BuildEngineId.IsVsBuildSystem == true && component.BuildEngineId.IdeVersion >= IDEVersion.Visual_Studio_2017) {
+                if (component.BuildEngineId.IsVsBuildSystem == true && component.BuildEngineId.IdeVersion >= IDEVersion.VS2017) {
                     processLoadParameters.WithEnvironmentVariable("INTELLITRACE_PROFILER_DIRECTORY", ServiceLocator.Get<IVsInstallationFinder>().GetVSInstallPath(component.BuildEngineId.IdeVersion.Value) + "\\Common7\\IDE\\CommonExtensions\\Microsoft\\IntelliTrace");
                 }
             }
@@ -159,15 +159,15 @@ namespace nCrunch.Core.InlineModules
             {
                 switch (component.IdeDescriptor.InferVsToolsetInEnvironment())
                 {
-                    case IDEVersion.Visual_Studio_2012:
+                    case IDEVersion.VS2012:
                         return "{B19F184A-CC62-4137-9A6F-AF0F91730165}";
-                    case IDEVersion.Visual_Studio_2013:
+                    case IDEVersion.VS2013:
                         return "{44250666-1751-4368-A29C-31CAF4CCF3F5}";
-                    case IDEVersion.Visual_Studio_2015:
+                    case IDEVersion.VS2015:
                         return "{9999995d-2cbb-4893-be09-fce80abc7564}";
-                    case IDEVersion.Visual_Studio_2017:
-                    case IDEVersion.Visual_Studio_2019:
-                    case IDEVersion.Visual_Studio_2022:
+                    case IDEVersion.VS2017:
+                    case IDEVersion.VS2019:
+                    case IDEVersion.VS2022:
                         return "{9317AE81-BCD8-47B7-AAA1-A28062E41C71}";
                     default:
                         return null;

@@ -229,13 +229,11 @@ namespace nCrunch.Core.ProcessManagement
         /// </summary>
         public void TerminateProcess(ExternalProcess process)
         {
-            // Killed before the lock is taken: waiting for the exit raises Exited, whose handler
-            // (ProcessExited, holding the process) waits for the same lock.
-            process.Terminate();
             lock (_lockHandle)
             {
                 var workspaceManager = ServiceLocator.TryGet<IWorkspaceManager>();
 
+                process.Terminate();
                 if (workspaceManager != null)
                     process.LockedWorkspaces.Do(workspaceManager.UnregisterUsageOfWorkspace);
                 removeExternalProcess(process);
@@ -498,16 +496,22 @@ namespace nCrunch.Core.ProcessManagement
         private void ProcessExited(object sender, EventArgs e)
         {
             var process = (Process)sender;
-            Logger.LogLine($"Process with id {process.Id} has exited");
+            var processId = process.Id;
+            Logger.LogLine($"Process with id {processId} has exited");
 
-            lock (_lockHandle)
+            // Exited is raised holding the Process's lock, which a thread terminating processes under
+            // _lockHandle waits for in WaitForExit: the lock is taken on another thread.
+            ThreadPool.QueueUserWorkItem(_ =>
             {
-                if (_externalProcessesByProcessId.ContainsKey(process.Id))
+                lock (_lockHandle)
                 {
-                    var externalProcess = _externalProcessesByProcessId[process.Id];
-                    removeExternalProcess(externalProcess);
+                    if (_externalProcessesByProcessId.ContainsKey(processId))
+                    {
+                        var externalProcess = _externalProcessesByProcessId[processId];
+                        removeExternalProcess(externalProcess);
+                    }
                 }
-            }
+            });
         }
 
         private FilePath getPotentialErrorFile(DirectoryPath workingDirectory)

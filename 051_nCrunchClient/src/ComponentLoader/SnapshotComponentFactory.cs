@@ -47,7 +47,7 @@ namespace nCrunch.Client.ComponentLoader
             }
 
             var unsupportedTargetFrameworks = new List<string>();
-            if (ideDescriptor.IdeVersion >= IDEVersion.IDE2017_3)
+            if (ideDescriptor.IdeVersion >= IDEVersion.VS2017)
             {
                 targetFrameworks = resolveComplexTargetFrameworks(projectFilePath, solutionFilePath, buildEngineId, parsedBuildXml, unsupportedTargetFrameworks, ideDescriptor);
             }

@@ -105,7 +105,7 @@ namespace nCrunch.Client.EngineHosting
 
         protected virtual IEventPreserializer CreateEventPump(string ipcName)
         {
-            return new SharedEventPump(ipcName, true, IdeDescriptor.HasValue && IdeDescriptor.Value.IdeVersion == IDEVersion.Rider);
+            return new SharedEventPump(ipcName, true, IdeDescriptor.HasValue && IdeDescriptor.Value.IdeVersion == IDEVersion.RIDER);
         }
 
         private bool _hostingIpcConnectionIsClosed;

@@ -59,7 +59,7 @@ namespace nCrunch.Client.UI
 
             // IDE colours are never used on Visual Studio 2012, even when UseIDEColors is set; the
             // configured colours apply there.
-            if (colorSettings.UseIDEColors && _vsVersion != IDEVersion.VisualStudio2012)
+            if (colorSettings.UseIDEColors && _vsVersion != IDEVersion.VS2012)
             {
                 newForegroundColor = _vsForegroundColor;
                 newBackgroundColor = _vsBackgroundColor;

@@ -44,8 +44,7 @@ namespace nCrunch.Tests.AddInWindows
             _host.Screenshot(window, "about-window");
             _host.OnUI(() =>
             {
-                Assert.StartsWith("NCrunch for Visual Studio", StartedVsHost.Find<Label>(window, "ProductLabel").Text);
-                Assert.EndsWith("2022", StartedVsHost.Find<Label>(window, "ProductLabel").Text);
+                Assert.Equal("NCrunch for Visual Studio 2022", StartedVsHost.Find<Label>(window, "ProductLabel").Text);
                 window.Close();
             });
         }

@@ -32,7 +32,7 @@ namespace nCrunch.Tests.AddInWindows
         {
             { typeof(MetricsWindowMenuOption), typeof(MetricsTreeWindow), "Tree" },
             { typeof(HotSpotsWindowMenuOption), typeof(HotSpotsWindow), "SolutionGrid" },
-            { typeof(ProcessingQueueWindowMenuOption), typeof(ProcessingQueueWindow), null },
+            { typeof(ProcessingQueueWindowMenuOption), typeof(ProcessingQueueWindow), "Tree" },
             { typeof(StatusIndicatorWindowMenuOption), typeof(StatusIndicatorWindow), null },
             { typeof(GridManagementWindowMenuOption), typeof(DistributedProcessingWindow), null },
             { typeof(RdiStorageInspectorWindowMenuOption), typeof(RdiStorageInspectorWindow), null }
@@ -49,6 +49,9 @@ namespace nCrunch.Tests.AddInWindows
             _host.Screenshot(window.FindForm(), windowType.Name);
             if (treeWithSolutionData != null)
                 _host.WaitFor(() => StartedVsHost.Find<TreeGrid>(window, treeWithSolutionData).Rows?.ExpandedRows.Any() == true);
+            // Hot Spots' exclude button follows the selected row (nothing is excluded in the sample).
+            if (window is HotSpotsWindow)
+                _host.OnUI(() => Assert.False(nCrunch.Common.ServiceLocator.Get<nCrunch.VSAddIn.UI.MenuOptions.HotSpotsWindow.ExcludeItemMenuOption>().IsChecked));
         }
     }
 }

@@ -121,7 +121,8 @@ namespace nCrunch.VSAddIn.UI.ProcessingQueue
             // Queue updates are subscribed here instead of in the constructor, alongside the
             // tree's first binding.
             EventRouter.SubscribeTo<ProcessingQueueUpdatedEvent>(processingQueueGridUpdated, EventSubscriptionThread.Main);
-            ServiceLocator.Get<LoadingJellybean>().Initialise(Tree, false, null, new ProgressActivityType[1]);
+            // The progress overlay is hosted in WPF (ElementHost); where WPF can't load, the window goes on without it.
+            ErrorHandler.DoWithErrorHandling(() => ServiceLocator.Get<LoadingJellybean>().Initialise(Tree, false, null, new ProgressActivityType[1]));
 
             UiScaling.SuppressHostSizeTranslation(this, () =>
             {

@@ -92,8 +92,12 @@ namespace nCrunch.VSAddIn.UI.Rdi
 
             SearchTree.Cursor = SearchTree.VerticalScollBar.Cursor = Cursors.Arrow;
             
-            _jellybean = ServiceLocator.Get<LoadingJellybean>();
-            _jellybean.Initialise(SearchTree, false, null, ProgressActivityType.GetPostBuildRDIData);
+            // The progress overlay is hosted in WPF (ElementHost); where WPF can't load, the window goes on without it.
+            ErrorHandler.DoWithErrorHandling(() =>
+            {
+                _jellybean = ServiceLocator.Get<LoadingJellybean>();
+                _jellybean.Initialise(SearchTree, false, null, ProgressActivityType.GetPostBuildRDIData);
+            });
 
             Resize += RdiDataPointSearchWindow_Resize;
         }

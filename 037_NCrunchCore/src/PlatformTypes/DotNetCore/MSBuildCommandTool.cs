@@ -36,7 +36,7 @@ namespace nCrunch.Core.PlatformTypes.DotNetCore
                 // Before Visual Studio 2019 MSBuild lives in a folder named after the version
                 // number, for example MSBuild\15.0\Bin; from 2019 on it is always
                 // MSBuild\Current\Bin.
-                if (buildEngine.IdeVersion.Value < IDEVersion.VisualStudio2019)
+                if (buildEngine.IdeVersion.Value < IDEVersion.VS2019)
                     _msbuildPath = vsInstallationPath.GetFile(@"MSBuild\" + (int) buildEngine.IdeVersion.Value + ".0" + @"\Bin\msbuild.exe");
                 else
                     _msbuildPath = vsInstallationPath.GetFile(@"MSBuild\Current\Bin\msbuild.exe");

@@ -47,7 +47,7 @@ public class CPUConfig : ExternalWizardPage
         InitializeComponent();
         WizardNext += CPUConfig_WizardNext;
         // The default header text names Visual Studio, so it is replaced only for Rider.
-        if (ServiceLocator.Get<IPackageServiceProvider>().IdeVersion == IDEVersion.Rider)
+        if (ServiceLocator.Get<IPackageServiceProvider>().IdeVersion == IDEVersion.RIDER)
             this.IdeHeader.Text = "JetBrains Rider";
     }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using nCrunch.Common.Logging;
 
 namespace nCrunch.Common
 {

@@ -90,7 +90,7 @@ namespace nCrunch.Core
 
 		public void Save()
 		{
-			_Path.WriteContent( _Doc.ToString(), encoding: null, fileMustExist: false);
+			_Path.WriteContent( _Doc.ToString(), encoding: null);
 		}
 
         /// <summary>

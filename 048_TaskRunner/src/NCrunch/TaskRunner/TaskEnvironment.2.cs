@@ -18,7 +18,7 @@ namespace nCrunch.TaskRunner
     {
         public static ManualResetEvent ExitFlag = new ManualResetEvent( false );
         
-        private OwnerProcessWatcher m_OwnerProcessWatcher;
+        private NCrunch.TaskRunner.OwnerProcessWatcher m_OwnerProcessWatcher;
         private string m_MasterChannelName;
         private Assembly m_TaskAssembly;
         private string m_TaskComponentFullName;
@@ -39,7 +39,7 @@ namespace nCrunch.TaskRunner
                 AppDomain.CurrentDomain.UnhandledException += UnhandledExceptionHandler;
 
                 if (ownerProcessId >= 0)
-                    m_OwnerProcessWatcher = new OwnerProcessWatcher(ownerProcessId);
+                    m_OwnerProcessWatcher = new NCrunch.TaskRunner.OwnerProcessWatcher(ownerProcessId);
 
                 Console.WriteLine("Loading plugin " + taskAssemblyPath);
                 

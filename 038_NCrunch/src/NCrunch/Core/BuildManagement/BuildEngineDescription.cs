@@ -9,14 +9,14 @@ namespace nCrunch.Core.BuildManagement
     /// </summary>
     public class BuildEngineDescription
     {
-        private VisualStudioVersion _visualStudioVersion;
+        private nCrunch.TestExecution.VisualStudioVersion _visualStudioVersion;
         private string _msBuildVersionString;
         private string _assemblyFileName;
         private string _buildableProjectFullTypeName;
         private string _referenceAssemblyRequiredInGac;
 
         public BuildEngineDescription(
-            VisualStudioVersion visualStudioVersion,
+            nCrunch.TestExecution.VisualStudioVersion visualStudioVersion,
             string msBuildVersionString,
             string assemblyFileName,
             string buildableProjectFullTypeName,
@@ -29,7 +29,7 @@ namespace nCrunch.Core.BuildManagement
             ReferenceAssemblyRequiredInGac = referenceAssemblyRequiredInGac;
         }
 
-        public VisualStudioVersion VisualStudioVersion
+        public nCrunch.TestExecution.VisualStudioVersion VisualStudioVersion
         {
             get { return _visualStudioVersion; }
             private set { _visualStudioVersion = value; }

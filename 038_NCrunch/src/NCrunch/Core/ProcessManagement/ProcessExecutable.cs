@@ -42,9 +42,9 @@ namespace nCrunch.Core.ProcessManagement
             // The core library reports major version 2 only on the 2.0 runtime, which also serves
             // 3.5; any other major is treated as 4.0.
             if(typeof(int).Assembly.GetName().Version.Major != 2)
-                return FrameworkVersion.Net40;
+                return FrameworkVersion.Framework4_0;
             
-            return FrameworkVersion.Net35;
+            return FrameworkVersion.Framework3_5;
         }
 
         public abstract string Arguments { get; }

@@ -79,7 +79,7 @@ namespace nCrunch.Core.Settings
                 // entries, one of them empty.
                 value = setting.ValueType == typeof(string[])
                     ? settingValue.Split(';')
-                    : setting.TryParseSettingValue(settingValue);
+                    : setting.TryParseSettingValue(settingValue, "Command-line argument");
 
                 if (value == null)
                     throw new UserException("\"" + settingId + "\" is not a recognized nCrunch setting");

@@ -2,6 +2,7 @@
 
 using System;
 using nCrunch.Common;
+using nCrunch.Common.Settings;
 
 #endregion
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using nCrunch.Common;
+using nCrunch.Common.Settings;
 
 namespace nCrunch.Core.Settings
 {

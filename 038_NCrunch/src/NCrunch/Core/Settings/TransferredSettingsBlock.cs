@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using nCrunch.Common;
 using nCrunch.Common.Containers;
+using nCrunch.Common.Settings;
 
 namespace nCrunch.Core.Settings
 {

@@ -38,7 +38,7 @@ namespace nCrunch.Core.RuntimeDataInspection.Storage
             if (_storage == null || _storage.Length == 0)
                 return null;
             else
-                return new RdiSplitSnapshot(_storage.Select(storage => storage.GetRdiSnapshotForClientSnapshot(clientSnapshotPersistentId, usageIdentifier)).ToArray());
+                return new RdiSplitSnapshot(_storage.Select(storage => storage.GetStorageForSnapshot(clientSnapshotPersistentId, usageIdentifier)).ToArray());
         }
 
         /// <summary>

@@ -1,6 +1,5 @@
 using nCrunch.Common.EventPiping;
 using nCrunch.Common.Logging;
-using nCrunch.Common.RemoteCalls;
 
 namespace nCrunch.Client
 {

@@ -1,5 +1,6 @@
 using nCrunch.Common.EventPiping;
 using nCrunch.Common.Logging;
+using nCrunch.Common;
 
 namespace nCrunch.Client
 {

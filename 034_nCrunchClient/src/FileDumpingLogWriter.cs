@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using nCrunch.Common.IO;
 using nCrunch.Common.Logging;
+using nCrunch.Common;
 
 namespace nCrunch.Client
 {

@@ -1,6 +1,5 @@
 #if NCRUNCH1491_OR_GREATER
 using nCrunch.Common.EventPiping;
-using nCrunch.Common.EventPiping.PrimaryLane;
 using nCrunch.Common.Serialization;
 
 namespace nCrunch.Client.EngineHosting

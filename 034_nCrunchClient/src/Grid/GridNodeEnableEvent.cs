@@ -1,5 +1,6 @@
 using nCrunch.Common;
 using nCrunch.Core.Grid;
+using nCrunch.Common.EventPiping;
 
 namespace nCrunch.Client.Grid
 {

@@ -14,7 +14,7 @@ namespace nCrunch.Client.Initialisation
 		public TrackedInitialisationTask(string name)
 		{
 			taskId = Guid.NewGuid();
-			EventRouter.Publish(new InitialisationTaskStartedEvent(taskId, name));
+			EventRouter.Publish(new InitialisationTaskStartedEvent(taskId, name, null));
 		}
 
 		/// <summary>
@@ -22,12 +22,12 @@ namespace nCrunch.Client.Initialisation
 		/// </summary>
 		public void Update(string updatedName)
 		{
-			EventRouter.Publish(new InitialisationTaskStartedEvent(taskId, updatedName));
+			EventRouter.Publish(new InitialisationTaskStartedEvent(taskId, updatedName, null));
 		}
 
 		public void Dispose()
 		{
-			EventRouter.Publish(new InitialisationTaskCompletedEvent(taskId));
+			EventRouter.Publish(new InitialisationTaskCompletedEvent(taskId, null));
 		}
 	}
 }

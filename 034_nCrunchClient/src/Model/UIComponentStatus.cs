@@ -1,5 +1,4 @@
 using nCrunch.Common.IO;
-using nCrunch.Common.Units;
 
 namespace nCrunch.Client.Model
 {

@@ -66,7 +66,7 @@ namespace nCrunch.Client.Model.CodeCoverage
 
         public void RemoveFromCoveringExceptionsWhere(Func<TestName, bool> func)
         {
-            _coveringExceptions.RemoveWhere(t => func(t.Test));
+            _coveringExceptions.RemoveWhere(t => func(t.TestName));
         }
 
         /// <summary>
@@ -76,7 +76,7 @@ namespace nCrunch.Client.Model.CodeCoverage
         public void RemoveWhere(Func<TestName, bool> func)
         {
             _coveringTests.RemoveWhere(t => func(t.Test.TestName));
-            _coveringExceptions.RemoveWhere(t => func(t.Test.TestName));
+            _coveringExceptions.RemoveWhere(t => func(t.TestName));
         }
     }
 }

@@ -9,20 +9,20 @@ namespace nCrunch.Client.Model.Persistence
     /// </summary>
     internal class ParsedExceptionTestSource
     {
-        private readonly TestId _testId;
-        private readonly Dictionary<int, TestId> _testIdsInStream;
+        private readonly TestName _testId;
+        private readonly Dictionary<int, TestName> _testIdsInStream;
 
-        public ParsedExceptionTestSource(TestId testId)
+        public ParsedExceptionTestSource(TestName testId)
         {
             _testId = testId;
         }
 
-        public ParsedExceptionTestSource(Dictionary<int, TestId> testIdsInStream)
+        public ParsedExceptionTestSource(Dictionary<int, TestName> testIdsInStream)
         {
             _testIdsInStream = testIdsInStream;
         }
 
-        public TestId GetTestId(int testNumericalIndex)
+        public TestName GetTestId(int testNumericalIndex)
         {
             // A fixed test id takes priority, so the index is ignored when the entries were
             // written without an index map.

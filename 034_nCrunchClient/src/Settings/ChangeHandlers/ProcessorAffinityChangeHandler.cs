@@ -4,6 +4,8 @@ using nCrunch.Common;
 using nCrunch.Core.Events;
 using nCrunch.Core.Settings;
 using nCrunch.Core.Threading;
+using nCrunch.Common.Settings;
+using nCrunch.Common.Threading;
 
 namespace nCrunch.Client.Settings.ChangeHandlers
 {
@@ -15,7 +17,7 @@ namespace nCrunch.Client.Settings.ChangeHandlers
     {
         public void OnSettingValueChanged(FilePath applicableComponentProjectFilePath, object oldValue, object newValue)
         {
-            ServiceLocator.Get<IThreadAffinitiser>().ApplyProcessorAffinityToAllThreads();
+            ServiceLocator.Get<ICpuCoreAffinitiser>().ApplyProcessorAffinityToAllThreads();
             EventRouter.Publish(new SystemResetRequiredEvent());
         }
     }

@@ -1,5 +1,6 @@
 using nCrunch.Common.EventPiping;
 using nCrunch.Core.Settings;
+using nCrunch.Common.Settings;
 
 namespace nCrunch.Client.Settings.ChangeHandlers
 {

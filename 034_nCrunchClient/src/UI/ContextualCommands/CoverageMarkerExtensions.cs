@@ -2,6 +2,7 @@ using System.Drawing;
 using System.Linq;
 using nCrunch.Client.Model;
 using nCrunch.Client.Model.CodeCoverage;
+using nCrunch.Client.Model.CodeCoverage.UI;
 
 namespace nCrunch.Client.UI.ContextualCommands
 {

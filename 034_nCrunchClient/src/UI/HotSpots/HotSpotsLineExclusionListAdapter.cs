@@ -9,6 +9,7 @@ using nCrunch.Common.EventPiping;
 using nCrunch.Common.Settings;
 using nCrunch.Common.Containers;
 using nCrunch.Core.Settings;
+using nCrunch.TestExecution;
 
 namespace nCrunch.Client.UI.HotSpots
 {
@@ -24,7 +25,7 @@ namespace nCrunch.Client.UI.HotSpots
         public HotSpotsLineExclusionListAdapter()
         {
             // Reloads the mapping whenever the line exclusion setting changes.
-            EventRouter.SubscribeTo<SettingValueChangedEvent>(HandleLineExclusionSettingChange, EventSubscriptionThread.Default, ServiceLocator.Get<ClientSettings>().HotSpotsLineExclusionList.Id);
+            EventRouter.SubscribeTo<SettingValueChangedEvent>(HandleLineExclusionSettingChange, EventSubscriptionThread.CoreThread, ServiceLocator.Get<ClientSettings>().HotSpotsLineExclusionList.Id);
         }
 
         private void HandleLineExclusionSettingChange()
@@ -47,7 +48,7 @@ namespace nCrunch.Client.UI.HotSpots
                 // Entries are split on '-', so a component or member id containing '-' misaligns
                 // the three parts.
                 var deconstructed = exclusion.Split('-');
-                var component = components.SingleOrDefault(x => x.Id == deconstructed[0]);
+                var component = components.SingleOrDefault(x => x.UniqueName.ToString() == deconstructed[0]);
 
                 // Entries whose component or member has disappeared are dropped and trigger a
                 // store to prune them.
@@ -57,7 +58,7 @@ namespace nCrunch.Client.UI.HotSpots
                     continue;
                 }
 
-                var codeMember = component.CodeMembers.SingleOrDefault(x => x.Id == deconstructed[1]);
+                var codeMember = component.CodeMembers.SingleOrDefault(x => x.Id == new MemberId(deconstructed[1]));
                 if (codeMember == null)
                 {
                     shouldStore = true;
@@ -100,7 +101,7 @@ namespace nCrunch.Client.UI.HotSpots
            // rebuilds this list.
            _mappedLineExclusions.Where(x => x.Dirty).Do(x => x.Dirty = false);
 
-            _identifiers = new HotSpotsLineExclusions(_mappedLineExclusions.Select(x => string.Format("{0}-{1}-{2}", x.Component.Id, x.CodeMember.Id, x.LineNumber)).ToArray());
+            _identifiers = new HotSpotsLineExclusions(_mappedLineExclusions.Select(x => string.Format("{0}-{1}-{2}", x.Component.UniqueName, x.CodeMember.Id, x.LineNumber)).ToArray());
             bool shareWithTeam = ServiceLocator.Get<ClientSettings>().ShareHotspotComponentsExcludedByNCrunch.Get();
             ServiceLocator.Get<IClientSettingsBlock>().SetSettingValue(new TargetedSetting(ServiceLocator.Get<ClientSettings>().HotSpotsLineExclusionList, new SnapshotSettingsTarget(shareWithTeam)), _identifiers);
             ServiceLocator.Get<IClientSettingsBlock>().SetSettingValue(new TargetedSetting(ServiceLocator.Get<ClientSettings>().HotSpotsLineExclusionList, new SnapshotSettingsTarget(!shareWithTeam)), null);

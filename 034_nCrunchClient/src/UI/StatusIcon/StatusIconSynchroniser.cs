@@ -15,6 +15,7 @@ using nCrunch.Core;
 using nCrunch.Core.Grid;
 using nCrunch.Core.Settings;
 using nCrunch.Core.Events;
+using nCrunch.Client.UI.EngineState;
 
 namespace nCrunch.Client.UI.StatusIcon
 {
@@ -193,7 +194,7 @@ namespace nCrunch.Client.UI.StatusIcon
 				return;
 
 			var processingQueue = ServiceLocator.Get<IProcessingQueue>();
-			var taskCounts = new StatusTaskCounts(processingQueue);
+			var taskCounts = new EngineState.StatusTaskCounts(processingQueue);
 			var testCounts = new StatusTestCounts(ServiceLocator.Get<IModelDataStore>());
 
 			var tasksInProgress = processingQueue.GetTasksInProgress().ToList();
@@ -302,7 +303,7 @@ namespace nCrunch.Client.UI.StatusIcon
 		{
 			// Published without forcing, with one build-coloured spinner and zero grid figures,
 			// because grid and queue state is not yet meaningful while initialising.
-			SubmitSummary(new EngineStateSummary("0", "Loading", new StatusTestCounts(ServiceLocator.Get<IModelDataStore>()), new StatusTaskCounts(ServiceLocator.Get<IProcessingQueue>()), GetNormalTextColor(), GetInnerCircleColor(),GetInitialisingCircleColor(),new []{GetBuildTaskSpinnerColor()}, 0,0,0,0,0) ,false);
+			SubmitSummary(new EngineStateSummary("0", "Loading", new StatusTestCounts(ServiceLocator.Get<IModelDataStore>()), new EngineState.StatusTaskCounts(ServiceLocator.Get<IProcessingQueue>()), GetNormalTextColor(), GetInnerCircleColor(),GetInitialisingCircleColor(),new []{GetBuildTaskSpinnerColor()}, 0,0,0,0,0) ,false);
 		}
 
 		private void OnEngineDisabled(SystemDisabledEvent e)

@@ -40,7 +40,7 @@ namespace nCrunch.Client.Model.CodeCoverage.UI
             // The view spans from the first line up to the highest end line among the members, so
             // every member's lines fit in the arrays. Max and First throw if the sequence is
             // empty.
-            numberOfMergedLines = mergedMembers.Max( m => m.EndLine );
+            numberOfMergedLines = mergedMembers.Max( m => coverageDatabase.GetLineCoverageForCodeMember( m ).Length );
             // All merged members are taken to share the file of the first one.
             filePath = mergedMembers.First().FilePath;
 
@@ -126,7 +126,7 @@ namespace nCrunch.Client.Model.CodeCoverage.UI
         /// Built lazily on first access and cached, so tests recorded in the database afterwards
         /// are not picked up.
         /// </summary>
-        public HashSet<ModelTest> CoveringTests { get { return coveringTests ?? ( coveringTests = new HashSet<ModelTest>( mergedMembers.SelectMany( coverageDatabase.GetTestsCoveringCodeMember ) ) ); } }
+        public IEnumerable<ModelTest> CoveringTests { get { return coveringTests ?? ( coveringTests = new HashSet<ModelTest>( mergedMembers.SelectMany( coverageDatabase.GetTestsCoveringCodeMember ) ) ); } }
         public int LineCount { get { return numberOfMergedLines; } }
 
         public IEnumerable<IVisibleLineCoveragePoint> GetLineCoveragePoints( int lineIndex )
@@ -178,6 +178,6 @@ namespace nCrunch.Client.Model.CodeCoverage.UI
         /// <summary>
         /// Cached from CoveringTests, so it reflects the same snapshot.
         /// </summary>
-        public HashSet<TestName> CoveringTestNames => coveringTestNames ?? ( coveringTestNames = CoveringTests.Select( t => t.Name ).ToHashSet() );
+        public HashSet<TestName> CoveringTestNames => coveringTestNames ?? ( coveringTestNames = CoveringTests.Select( t => t.TestName ).ToHashSet() );
     }
 }

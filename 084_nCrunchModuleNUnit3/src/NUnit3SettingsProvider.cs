@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using nCrunch.Common.ModuleManagement;
+using nCrunch.Common.Settings;
 using nCrunch.Core.Settings;
 
 namespace nCrunch.Module.NUnit3
@@ -15,7 +16,7 @@ namespace nCrunch.Module.NUnit3
             // ComponentReloadingChangeHandler rather than applying in place.
             return new ISetting[]
             {
-                new ComponentSetting<bool>("NUnit3Enabled", "NUnit v3+ Enabled", "NUnit3", new ComponentReloadingChangeHandler(), SettingKind.Module, true, "Set to TRUE if NCrunch is to detect and execute NUnit v3+ tests")
+                new ComponentSetting<bool>("NUnit3Enabled", "NUnit v3+ Enabled", "NUnit3", new ComponentReloadingChangeHandler(), SettingKind.Engine | SettingKind.Shared, SettingKind.Agent, true, "Set to TRUE if NCrunch is to detect and execute NUnit v3+ tests")
             };
         }
     }

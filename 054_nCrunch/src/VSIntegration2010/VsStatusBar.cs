@@ -6,6 +6,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using nCrunch.Common;
+using nCrunch.VSAddIn.WpfUI;
 
 namespace nCrunch.VSIntegration2010
 {

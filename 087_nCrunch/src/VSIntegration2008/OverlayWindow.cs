@@ -44,7 +44,7 @@ namespace nCrunch.VSIntegration2008
             }
             catch (Exception ex)
             {
-                nCrunch.Common.ServiceLocator.Get<nCrunch.Common.IErrorHandler>().LogException(ex, nCrunch.Common.ErrorCategory.Unknown);
+                nCrunch.Common.ServiceLocator.Get<nCrunch.Common.IErrorHandler>().LogException(ex);
             }
         }
     }

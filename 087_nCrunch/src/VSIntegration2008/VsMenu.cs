@@ -210,7 +210,7 @@ namespace nCrunch.VSIntegration2008
             // Ratio of the editor window's scaling to the system DPI converts the menu's pixel
             // size into screen coordinates for the WPF status icon.
             double vsScalingFactor = ServiceLocator.Get<IUIScaling>().GetScalingFactor(ServiceLocator.Get<IAutomationIntegrator>().GetMainWindowHandle());
-            double screenInSystemDpiScaling = ServiceLocator.Get<IUIScaling>().GetSystemDpi();
+            double screenInSystemDpiScaling = ServiceLocator.Get<IUIScaling>().GetSystemDPI();
             double scalingRatio = vsScalingFactor/screenInSystemDpiScaling;
 
             // Set before showing; PopupMenuClosed resets it when the menu goes away.

@@ -4,6 +4,8 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Media;
 using nCrunch.Common;
+using nCrunch.Common.Containers;
+using nCrunch.VSAddIn.WpfUI;
 using nCrunch.Core;
 
 namespace nCrunch.VSIntegration2010.StatusIcon

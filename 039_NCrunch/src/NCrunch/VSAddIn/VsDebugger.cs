@@ -40,7 +40,7 @@ namespace nCrunch.VSAddIn
             }
             catch
             {
-                ServiceLocator.Get<IErrorHandler>().LogError("Unable to attach the debugger to the process", ErrorCategory.VsDebugAttachFailure);
+                ServiceLocator.Get<IErrorHandler>().LogError("Unable to attach the debugger to the process");
             }
 
             // Always published, even after a failure, so anything waiting on this process id is

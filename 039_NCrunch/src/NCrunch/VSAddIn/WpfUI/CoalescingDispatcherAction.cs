@@ -1,6 +1,6 @@
 using System;
 using System.Windows.Threading;
-using nCrunch.Common.Extensions;
+using nCrunch.Common;
 
 namespace nCrunch.VSAddIn.WpfUI
 {

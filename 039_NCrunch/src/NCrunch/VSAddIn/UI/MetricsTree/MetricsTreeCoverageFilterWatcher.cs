@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using nCrunch.Common;
+using nCrunch.Common.EventPiping;
 using nCrunch.Core.Events;
 
 namespace nCrunch.VSAddIn.UI.MetricsTree

@@ -1,7 +1,8 @@
 using System.Collections.Generic;
 using nCrunch.Common;
+using nCrunch.Common.EventPiping;
 using nCrunch.VSAddIn.UI.TreeGridControl;
-using NCrunch.VSAddIn.UI.ProcessingQueue;
+using nCrunch.Client.UI.ProcessingQueue;
 
 namespace nCrunch.VSAddIn.UI.ProcessingQueue
 {

@@ -1,6 +1,7 @@
 using System;
 using nCrunch.Client.Processing;
 using nCrunch.Common;
+using nCrunch.Common.EventPiping;
 
 namespace nCrunch.VSAddIn.UI.ProcessingQueue
 {

@@ -1,4 +1,5 @@
 using nCrunch.Common;
+using nCrunch.Common.EventPiping;
 
 namespace nCrunch.VSAddIn.UI.ProcessingQueue
 {

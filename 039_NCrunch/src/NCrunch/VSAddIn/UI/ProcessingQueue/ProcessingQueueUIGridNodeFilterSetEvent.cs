@@ -1,5 +1,6 @@
 using nCrunch.Core.Grid;
 using nCrunch.Common;
+using nCrunch.Common.EventPiping;
 
 namespace nCrunch.VSAddIn.UI.ProcessingQueue
 {

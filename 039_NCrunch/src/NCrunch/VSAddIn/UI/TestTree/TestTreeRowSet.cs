@@ -8,19 +8,19 @@ namespace nCrunch.VSAddIn.UI.TestTree
     /// </summary>
     public class TestTreeRowSet
     {
-        private readonly IDictionary<string, NCrunch.VSAddIn.UI.TestTree.TreeNodes.TestTreeRow> existingRowsById;
+        private readonly IDictionary<string, nCrunch.Client.UI.TestTree.TreeRows.TestTreeRow> existingRowsById;
         private readonly nCrunch.VSAddIn.UI.TreeGridControl.ExpandedRowCollection previousExpandedRows;
 
-        public TestTreeRowSet(IDictionary<string, NCrunch.VSAddIn.UI.TestTree.TreeNodes.TestTreeRow> existingRowsById, nCrunch.VSAddIn.UI.TreeGridControl.ExpandedRowCollection previousExpandedRows)
+        public TestTreeRowSet(IDictionary<string, nCrunch.Client.UI.TestTree.TreeRows.TestTreeRow> existingRowsById, nCrunch.VSAddIn.UI.TreeGridControl.ExpandedRowCollection previousExpandedRows)
         {
             this.previousExpandedRows = previousExpandedRows;
             this.existingRowsById = existingRowsById;
         }
 
-        public IDictionary<string, NCrunch.VSAddIn.UI.TestTree.TreeNodes.TestTreeRow> ExistingRowsById => existingRowsById;
+        public IDictionary<string, nCrunch.Client.UI.TestTree.TreeRows.TestTreeRow> ExistingRowsById => existingRowsById;
         public nCrunch.VSAddIn.UI.TreeGridControl.ExpandedRowCollection PreviousExpandedRows => previousExpandedRows;
 
-        public void AddRow(NCrunch.VSAddIn.UI.TestTree.TreeNodes.TestTreeRow row)
+        public void AddRow(nCrunch.Client.UI.TestTree.TreeRows.TestTreeRow row)
         {
             // The row is attached to its parent here, so a parent must be added before its
             // children.

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using nCrunch.Common;
+using nCrunch.Client.UI.TreeGridControl;
+using nCrunch.Common.Containers;
 
 namespace nCrunch.VSAddIn.UI.TreeGridControl
 {

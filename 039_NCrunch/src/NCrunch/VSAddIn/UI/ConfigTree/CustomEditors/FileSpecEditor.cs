@@ -14,12 +14,12 @@ namespace nCrunch.VSAddIn.UI.ConfigTree.CustomEditors
             var dialog = GetDialog();
             // The cast throws if the grid hands over anything but a FileSpecValue; the dialog
             // starts from the current patterns.
-            dialog.FileSpecValue = (FileSpecValue) value;
+            dialog.FileSpecs = ((FileSpecValue) value)?.FileSpecs;
 
             // On cancel or close the original value is returned unchanged, so the grid sees no
             // edit.
             if ( editorService.ShowDialog( dialog ) == DialogResult.OK )
-                value = dialog.FileSpecValue;
+                value = new FileSpecValue( dialog.FileSpecs );
 
             return value;
         }

@@ -1,3 +1,4 @@
+using nCrunch.Compiler.Cil.FileStructure;
 using nCrunch.Compiler.Cil.Utility;
 
 namespace nCrunch.Compiler.Cil
@@ -18,7 +19,7 @@ namespace nCrunch.Compiler.Cil
             CilRelativeVirtualAddress metadataAddress = address.ReadRelativeVirtualAddress(); // at offset 8
             // The stored value is relative to the image base. It has to be mapped through the
             // section headers before it can be read.
-            MetadataAddress = metadataAddress.ConvertToCilAddress(peHeaders);
+            MetadataAddress = metadataAddress.TryConvertToCilAddress(peHeaders).Value;
         }
 
         /// <summary>

@@ -1,4 +1,4 @@
-using _Mono.Cecil;
+using Mono.Cecil;
 using nCrunch.TestRuntime;
 
 namespace nCrunch.Compiler.OldStaticManipulation

@@ -1,4 +1,4 @@
-using _Mono.Cecil;
+using Mono.Cecil;
 
 namespace nCrunch.Compiler.StaticManipulation
 {

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using nCrunch.Common.Containers;
+using nCrunch.Compiler.OldStaticManipulation.Symbols;
 
 namespace nCrunch.Compiler.StaticManipulation.Symbols
 {

@@ -1,4 +1,5 @@
-using _Mono.Cecil;
+using Mono.Cecil;
+using nCrunch.Compiler.OldStaticManipulation.Symbols;
 
 namespace nCrunch.Compiler.StaticManipulation.Symbols
 {

@@ -1,3 +1,5 @@
+using nCrunch.Compiler.OldStaticManipulation.Symbols;
+
 namespace nCrunch.Compiler.StaticManipulation.Symbols.DataStreams
 {
 	/// <summary>

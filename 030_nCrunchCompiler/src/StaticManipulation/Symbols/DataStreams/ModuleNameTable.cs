@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using nCrunch.Compiler.OldStaticManipulation.Symbols;
 
 namespace nCrunch.Compiler.StaticManipulation.Symbols.DataStreams
 {

@@ -1,4 +1,5 @@
-using _Mono.Cecil.Cil;
+using Mono.Cecil.Cil;
+using nCrunch.Compiler.OldStaticManipulation.Symbols;
 
 namespace nCrunch.Compiler.StaticManipulation.Symbols.DataStreams
 {

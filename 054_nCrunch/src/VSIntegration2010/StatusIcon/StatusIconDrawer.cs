@@ -4,8 +4,6 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Media;
 using nCrunch.Common;
-using nCrunch.Common.Containers;
-using nCrunch.VSAddIn.WpfUI;
 using nCrunch.Core;
 
 namespace nCrunch.VSIntegration2010.StatusIcon

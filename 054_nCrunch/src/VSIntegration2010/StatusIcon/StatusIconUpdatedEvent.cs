@@ -1,5 +1,4 @@
 using nCrunch.Common;
-using nCrunch.Common.EventPiping;
 
 namespace nCrunch.VSIntegration2010.StatusIcon
 {

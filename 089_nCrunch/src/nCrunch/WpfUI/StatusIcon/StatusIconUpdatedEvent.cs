@@ -1,5 +1,4 @@
 using nCrunch.Common;
-using nCrunch.Common.EventPiping;
 
 namespace nCrunch.WpfUI.StatusIcon
 {

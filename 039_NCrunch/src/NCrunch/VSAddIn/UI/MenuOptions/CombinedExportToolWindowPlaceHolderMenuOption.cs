@@ -7,7 +7,7 @@ namespace nCrunch.VSAddIn.UI.MenuOptions
     /// Creates the "Export" split button that the combined export options look up by tooltip text;
     /// it does nothing when clicked itself.
     /// </summary>
-    public class CombinedExportToolWindowPlaceHolderMenuOption : ToolWindowMenuOptionBase
+    public class CombinedExportToolWindowPlaceHolderMenuOption : ToolWindowMenuOption
     {
         public override void ToolWindowMenuCreated()
         {

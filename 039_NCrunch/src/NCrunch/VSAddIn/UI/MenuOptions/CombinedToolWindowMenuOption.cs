@@ -7,7 +7,7 @@ namespace nCrunch.VSAddIn.UI.MenuOptions
     /// Base for options shown as items inside a shared split button instead of as their own toolbar
     /// button.
     /// </summary>
-    public abstract class CombinedToolWindowMenuOption : ToolWindowMenuOptionBase
+    public abstract class CombinedToolWindowMenuOption : ToolWindowMenuOption
     {
         protected ToolStripSplitButton _splitButton;
 

@@ -9,7 +9,7 @@ namespace nCrunch.VSAddIn.UI.MenuOptions
     /// Toolbar button that opens the popup for choosing which tool window buttons are visible; it
     /// cannot itself be hidden.
     /// </summary>
-    public class CustomizeToolStripMenuOption : ToolWindowMenuOptionBase
+    public class CustomizeToolStripMenuOption : ToolWindowMenuOption
     {
         public CustomizeToolStripMenuOption()
         {
@@ -38,7 +38,7 @@ namespace nCrunch.VSAddIn.UI.MenuOptions
 
         protected override void OptionSelected(object sender, EventArgs e)
         {
-            ShowVisiblePopupAtButtonLocation();
+            ShowVisibilePopupAtButtonLocation();
         }
     }
 }

@@ -11,14 +11,14 @@ namespace nCrunch.Client.TestPipeline
     /// </summary>
     public static int CreateHash(params object[] objs)
     {
-      int num = FNVHasher.OffsetBasis;
+      int hash = FNVHasher.OffsetBasis;
       for (int index = 0; index < objs.Length; index++)
       {
         object obj = objs[index];
         if (obj != null)
-          num = (num ^ obj.GetHashCode()) * FNVHasher.Prime;
+          hash = (hash ^ obj.GetHashCode()) * FNVHasher.Prime;
       }
-      return num;
+      return hash;
     }
   }
 }

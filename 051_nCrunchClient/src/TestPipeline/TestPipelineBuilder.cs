@@ -34,7 +34,7 @@ public class TestPipelineBuilder
     /// </summary>
     public Guid[] QueueTestsForExecutionReturningTaskIds(SnapshotComponent? component, IList<ModelTest> testsToExecute, bool useDebugger, GridNodeId? nodeToExecuteOn, bool executeWithHighPriority, ITaskGenerationModifier priorityCalculator, PerfTracker perfTracker)
     {
-        var list = new List<LocalProcessingTask>();
+        var tasks = new List<LocalProcessingTask>();
         // Explicit tests are only kept for high-priority requests; passive runs drop them.
         if (!executeWithHighPriority)
         {
@@ -57,18 +57,18 @@ public class TestPipelineBuilder
         // queued twice at different priorities.
         RemoveTestsFromQueue(testPipelineGroups, considerGridNode: true, nodeToExecuteOn);
         // Groups that fit into an already queued task for the same component are removed from the
-        // list here, so only the remainder gets new tasks.
+        // tasks here, so only the remainder gets new tasks.
         tryAddTestsToExistingTasks(testPipelineGroups, component, perfTracker);
         if (testPipelineGroups.Count == 0)
         {
             return Empty<Guid>.Array;
         }
 
-        foreach (var item in testPipelineGroups)
+        foreach (var group in testPipelineGroups)
         {
-            foreach (var item2 in item.Tests)
+            foreach (var test in group.Tests)
             {
-                Logger.LogLine(LogVerbosity.Trace, "Queuing test for execution: " + item2.TestName?.ToString() + " from component " + item2.ModelComponent?.DteName);
+                Logger.LogLine(LogVerbosity.Trace, "Queuing test for execution: " + test.TestName?.ToString() + " from component " + test.ModelComponent?.DteName);
             }
         }
 
@@ -76,9 +76,9 @@ public class TestPipelineBuilder
         // requeue the previous call's tests.
         configureBrackets();
         sortTestsIntoBrackets(testPipelineGroups);
-        list.AddRange(getTasksToQueue(component, priorityCalculator.GetNewProcessTag()));
-        _queue.QueueTasks(list);
-        return (from t in list
+        tasks.AddRange(getTasksToQueue(component, priorityCalculator.GetNewProcessTag()));
+        _queue.QueueTasks(tasks);
+        return (from t in tasks
             select t.TaskId).ToArray();
     }
 
@@ -124,33 +124,33 @@ public class TestPipelineBuilder
     /// </summary>
     private void removeTestsThatCannotRun(IList<ModelTest> testsToExecute)
     {
-        int num = 0;
-        while (num < testsToExecute.Count)
+        int index = 0;
+        while (index < testsToExecute.Count)
         {
-            ModelTest modelTest = testsToExecute[num];
+            ModelTest modelTest = testsToExecute[index];
             if (modelTest.SnapshotComponent.LoadErrors.Count > 0 || modelTest.DiscoveryData.TestFrameworkName == null)
             {
-                testsToExecute.RemoveAt(num);
+                testsToExecute.RemoveAt(index);
             }
             else
             {
-                num++;
+                index++;
             }
         }
     }
 
     private static void removeExplicitTests(IList<ModelTest> testsToExecute)
     {
-        int num = 0;
-        while (num < testsToExecute.Count)
+        int index = 0;
+        while (index < testsToExecute.Count)
         {
-            if (testsToExecute[num].DiscoveryData.IsExplicit)
+            if (testsToExecute[index].DiscoveryData.IsExplicit)
             {
-                testsToExecute.RemoveAt(num);
+                testsToExecute.RemoveAt(index);
             }
             else
             {
-                num++;
+                index++;
             }
         }
     }
@@ -186,10 +186,10 @@ public class TestPipelineBuilder
 
     public void RemoveTestsFromQueue(IList<TestPipelineGroup> testsToRemove, bool considerGridNode, GridNodeId? gridNodeId)
     {
-        HashSet<ModelTest> testsToRemove2 = (from g in testsToRemove
+        HashSet<ModelTest> tests = (from g in testsToRemove
             from t in g.Tests
             select t).ToHashSet();
-        RemoveTestsFromQueue(testsToRemove2, considerGridNode, gridNodeId, removeFromProcessedTasks: true);
+        RemoveTestsFromQueue(tests, considerGridNode, gridNodeId, removeFromProcessedTasks: true);
     }
 
     /// <summary>
@@ -200,7 +200,7 @@ public class TestPipelineBuilder
     {
         using (_queue.PerformBatchUpdateOfTasks())
         {
-            foreach (LocalTestExecutionTask item2 in _queue.Tasks.OfType<LocalTestExecutionTask>().Where(delegate(LocalTestExecutionTask x)
+            foreach (LocalTestExecutionTask task in _queue.Tasks.OfType<LocalTestExecutionTask>().Where(delegate(LocalTestExecutionTask x)
             {
                 if (!x.IsBeingProcessed)
                 {
@@ -211,22 +211,22 @@ public class TestPipelineBuilder
             }))
             {
                 int i = 0;
-                while (i < item2.TestGroupsToExecute.Count)
+                while (i < task.TestGroupsToExecute.Count)
                 {
-                    TestPipelineGroup testPipelineGroup = item2.TestGroupsToExecute[i];
+                    TestPipelineGroup testPipelineGroup = task.TestGroupsToExecute[i];
                     int j = 0;
-                    bool flag = false;
+                    bool groupDetached = false;
                     while (j < testPipelineGroup.Tests.Count)
                     {
                         if (testsToRemove.Contains(testPipelineGroup.Tests[j]))
                         {
                             testPipelineGroup.Tests.RemoveAt(j);
-                            if (!flag)
+                            if (!groupDetached)
                             {
                                 // The group is detached from its task on the first match; what
                                 // survives is re-added below with recalculated data.
-                                item2.RemoveTestGroup(testPipelineGroup);
-                                flag = true;
+                                task.RemoveTestGroup(testPipelineGroup);
+                                groupDetached = true;
                             }
                         }
                         else
@@ -235,7 +235,7 @@ public class TestPipelineBuilder
                         }
                     }
 
-                    if (flag)
+                    if (groupDetached)
                     {
                         if (testPipelineGroup.Tests.Count == 0)
                         {
@@ -245,7 +245,7 @@ public class TestPipelineBuilder
                         }
 
                         testPipelineGroup.RecalculateAllDerivedData();
-                        item2.TryAddTests(testPipelineGroup, force: true);
+                        task.TryAddTests(testPipelineGroup, force: true);
                     }
 
                     i++;
@@ -263,51 +263,51 @@ public class TestPipelineBuilder
     /// </summary>
     private ListDictionary<TestName, ModelTest> groupTestsByAtomicity(IEnumerable<ModelTest> testsToExecute)
     {
-        ListDictionary<TestName, ModelTest> listDictionary = new ListDictionary<TestName, ModelTest>();
+        ListDictionary<TestName, ModelTest> testsByGroupKey = new ListDictionary<TestName, ModelTest>();
         foreach (var item in testsToExecute)
         {
             if (item.DiscoveryData.FixtureIsAtomic || item.HasSlowFixtureSetup)
             {
-                listDictionary.Add(item.TestName.TestFixtureName, item);
+                testsByGroupKey.Add(item.TestName.TestFixtureName, item);
             }
             else
             {
-                listDictionary.Add(item.TestName, item);
+                testsByGroupKey.Add(item.TestName, item);
             }
         }
 
-        return listDictionary;
+        return testsByGroupKey;
     }
 
     private List<TestPipelineGroup> getTestsToPipeline(IList<ModelTest> testsToExecute, bool useDebugger, bool executeWithHighPriority, GridNodeId? nodeToExecuteOn, ITaskGenerationModifier priorityCalculator, PerfTracker perfTracker)
     {
-        ListDictionary<TestName, ModelTest> listDictionary = groupTestsByAtomicity(testsToExecute);
+        ListDictionary<TestName, ModelTest> testsByGroupKey = groupTestsByAtomicity(testsToExecute);
         Dictionary<TestName, int> existingQueuedTestPriorities = getExistingQueuedTestPriorities(nodeToExecuteOn);
-        List<TestPipelineGroup> list = new List<TestPipelineGroup>();
-        foreach (var (_, source) in listDictionary)
+        List<TestPipelineGroup> groups = new List<TestPipelineGroup>();
+        foreach (var (_, tests) in testsByGroupKey)
         {
-            TestPipelineGroup testPipelineGroup = new TestPipelineGroup(source, useDebugger, executeWithHighPriority, nodeToExecuteOn, priorityCalculator, perfTracker);
-            bool flag = true;
+            TestPipelineGroup testPipelineGroup = new TestPipelineGroup(tests, useDebugger, executeWithHighPriority, nodeToExecuteOn, priorityCalculator, perfTracker);
+            bool keepGroup = true;
             for (int i = 0; i < testPipelineGroup.Tests.Count; i++)
             {
                 // One matching test already queued at equal or higher priority drops the whole
                 // group, keeping fixture groups intact.
                 if (existingQueuedTestPriorities.TryGetValue(testPipelineGroup.Tests[i].TestName, out var value) && value >= testPipelineGroup.Priority)
                 {
-                    flag = false;
+                    keepGroup = false;
                     break;
                 }
             }
 
-            if (flag)
+            if (keepGroup)
             {
                 // Derived data is only calculated for groups that will be kept.
                 testPipelineGroup.CalculateComplexDerivedData();
-                list.Add(testPipelineGroup);
+                groups.Add(testPipelineGroup);
             }
         }
 
-        return list;
+        return groups;
     }
 
     /// <summary>

@@ -36,10 +36,10 @@ namespace nCrunch.Common
 
 		public static Hash Deserialize(BinaryReader reader, BinarySerializer serializer)
 		{
-			var num = reader.ReadInt16();
+			var length = reader.ReadInt16();
 			// A zero length reads back as null, so an empty digest cannot round-trip; MD5 digests
 			// are always 16 bytes.
-			return num == 0 ? null : new Hash(reader, num);
+			return length == 0 ? null : new Hash(reader, length);
 		}
 
 		public void Serialize(BinaryWriter writer, BinarySerializer serializer)

@@ -13,10 +13,10 @@ namespace nCrunch.VSAddIn.UI.TreeGridControl.Interactive.Renderers
 			if (_value != null)
 			{
 				Color color = Color.FromArgb(((LightweightColor)_value).ToArgb());
-				int num = _context.Scale(4);
+				int inset = _context.Scale(4);
 				// The swatch is inset by 4 scaled pixels on every side, so it is 8 smaller in each
 				// dimension than the cell.
-				Rectangle rectangle = new Rectangle(_context.Dimensions.Left + num, _context.Dimensions.Top + num, _context.Dimensions.Width - num * 2, _context.Dimensions.Height - num * 2);
+				Rectangle rectangle = new Rectangle(_context.Dimensions.Left + inset, _context.Dimensions.Top + inset, _context.Dimensions.Width - inset * 2, _context.Dimensions.Height - inset * 2);
 				graphics.FillRectangle(new SolidBrush(color), rectangle);
 				graphics.DrawRectangle(palette.ForegroundPen, rectangle);
 			}

@@ -69,26 +69,26 @@ namespace nCrunch.VSAddIn.UI.TreeGridControl.Interactive.Renderers
 					ToolTip = _relativeTimeSpan.CurrentDuration.ToString() + " ms";
 				}
 			}
-			int num = _context.Scale(4);
+			int inset = _context.Scale(4);
 			// The bar is drawn only when the text fits and more than 10 scaled pixels remain after
 			// the offset. Otherwise only the text is shown.
 			if (!_text.IsTruncated && _context.Dimensions.Width - _offSetLength > _context.Scale(10))
 			{
-				_text.Text.Draw(graphics, _brush, palette.Font, _context.Dimensions.Left, _context.Dimensions.Top + num, palette.Background);
+				_text.Text.Draw(graphics, _brush, palette.Font, _context.Dimensions.Left, _context.Dimensions.Top + inset, palette.Background);
 				// The bar height leaves 3 insets of padding. For example, a 24 px cell with a 4 px
 				// inset gives a 12 px bar, centred vertically.
-				int num2 = _context.Dimensions.Height - num * 3;
-				Rectangle rec = new Rectangle(_context.Dimensions.Left + num + _offSetLength, _context.Dimensions.Top + (_context.Dimensions.Height - num2) / 2, _context.Dimensions.Width - num * 2 - _offSetLength, num2);
+				int barHeight = _context.Dimensions.Height - inset * 3;
+				Rectangle rec = new Rectangle(_context.Dimensions.Left + inset + _offSetLength, _context.Dimensions.Top + (_context.Dimensions.Height - barHeight) / 2, _context.Dimensions.Width - inset * 2 - _offSetLength, barHeight);
 				Rectangle rect = new Rectangle(_context.Dimensions.Left + _offSetLength, _context.Dimensions.Top, _context.Dimensions.Width - _offSetLength, _context.Dimensions.Height);
-				int num3 = (int)((float)rec.Width * _relativeTimeSpan.Percentage);
+				int barWidth = (int)((float)rec.Width * _relativeTimeSpan.Percentage);
 				// A zero-length bar is drawn 1 px wide, so a value is still visible.
-				Rectangle rect2 = new Rectangle(rec.X, rec.Y, (num3 == 0) ? 1 : num3, rec.Height);
+				Rectangle rect2 = new Rectangle(rec.X, rec.Y, (barWidth == 0) ? 1 : barWidth, rec.Height);
 				LinearGradientBrush brush = new LinearGradientBrush(rect, _startColor, _endColor, LinearGradientMode.Horizontal);
 				graphics.FillRectangle(brush, rect2);
 			}
 			else
 			{
-				_text.Text.Draw(graphics, _brush, palette.Font, _context.Dimensions.Left, _context.Dimensions.Top + num, palette.Background);
+				_text.Text.Draw(graphics, _brush, palette.Font, _context.Dimensions.Left, _context.Dimensions.Top + inset, palette.Background);
 			}
 		}
 	}

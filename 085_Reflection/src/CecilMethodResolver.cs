@@ -2,8 +2,8 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using nCrunch.Reflection;
 using nCrunch.Reflection.Cecil;
-using _Mono.Cecil;
-using _Mono.Cecil.Cil;
+using Mono.Cecil;
+using Mono.Cecil.Cil;
 
 internal sealed partial class CecilMethodResolver
 {

@@ -1,6 +1,6 @@
 using System.Linq;
-using _Mono.Cecil;
-using _Mono.Cecil.Cil;
+using Mono.Cecil;
+using Mono.Cecil.Cil;
 using nCrunch.Common;
 using nCrunch.Common.IO;
 using nCrunch.Reflection;

@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using _Mono.Cecil;
+using Mono.Cecil;
 using JetBrains.Annotations;
 using nCrunch.Common.Containers;
 

@@ -10,7 +10,7 @@ using nCrunch.Compiler.OldStaticManipulation.Symbols;
 using nCrunch.TestExecution;
 using nCrunch.TestExecution.Frameworks;
 using nCrunch.TestExecution.Reflection;
-using _Mono.Cecil;
+using Mono.Cecil;
 
 namespace nCrunch.Compiler.OldStaticManipulation
 {

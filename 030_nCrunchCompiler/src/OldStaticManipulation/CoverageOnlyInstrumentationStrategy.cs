@@ -1,5 +1,5 @@
-using _Mono.Cecil;
-using _Mono.Cecil.Cil;
+using Mono.Cecil;
+using Mono.Cecil.Cil;
 
 namespace nCrunch.Compiler.OldStaticManipulation
 {

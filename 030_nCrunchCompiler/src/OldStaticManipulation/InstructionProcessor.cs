@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using nCrunch.Common.Containers;
-using _Mono.Cecil.Cil;
+using Mono.Cecil.Cil;
 
 namespace nCrunch.Compiler.OldStaticManipulation
 {

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using _Mono.Cecil;
-using _Mono.Cecil.Cil;
-using _Mono.Collections.Generic;
+using Mono.Cecil;
+using Mono.Cecil.Cil;
+using Mono.Collections.Generic;
 using nCrunch.Common;
 using nCrunch.TestExecution;
 using nCrunch.TestExecution.Reflection;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
-using _Mono.Cecil;
-using _Mono.Cecil.Cil;
+using Mono.Cecil;
+using Mono.Cecil.Cil;
 
 namespace nCrunch.Compiler.OldStaticManipulation
 {

@@ -1,6 +1,6 @@
 using System.Linq;
-using _Mono.Cecil;
-using _Mono.Cecil.Metadata;
+using Mono.Cecil;
+using Mono.Cecil.Metadata;
 using nCrunch.Common;
 using nCrunch.Compiler.CecilReflection;
 using nCrunch.TestRuntime;

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
-using _Mono.Cecil;
-using _Mono.Cecil.Cil;
+using Mono.Cecil;
+using Mono.Cecil.Cil;
 using nCrunch.Reflection;
 
 namespace nCrunch.Compiler.StaticManipulation

@@ -131,9 +131,9 @@ namespace nCrunch.Module.MSTest.Integration
                 {
                     // Only one level is expanded; an element that is itself an array stays as a
                     // single value.
-                    if (constructorParameters[paramIndex] is global::_Mono.Cecil.CustomAttributeArgument[])
+                    if (constructorParameters[paramIndex] is global::Mono.Cecil.CustomAttributeArgument[])
                     {
-                        foreach (var p in (global::_Mono.Cecil.CustomAttributeArgument[])constructorParameters[paramIndex])
+                        foreach (var p in (global::Mono.Cecil.CustomAttributeArgument[])constructorParameters[paramIndex])
                             resolvedParameters.Add(p.Value);
                     }
                 }

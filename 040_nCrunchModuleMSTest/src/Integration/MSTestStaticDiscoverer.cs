@@ -6,7 +6,7 @@ using nCrunch.Common.TestName;
 using nCrunch.Compiler.CecilReflection;
 using nCrunch.TestExecution;
 using nCrunch.TestExecution.Reflection;
-using _Mono.Cecil;
+using Mono.Cecil;
 
 namespace nCrunch.Module.MSTest.Integration
 {

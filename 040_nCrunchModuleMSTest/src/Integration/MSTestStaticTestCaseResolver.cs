@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using _Mono.Cecil;
+using Mono.Cecil;
 using nCrunch.Common.Containers;
 using nCrunch.Compiler.CecilReflection;
 using nCrunch.TestExecution.Reflection;

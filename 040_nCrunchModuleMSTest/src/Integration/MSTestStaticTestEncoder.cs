@@ -1,5 +1,5 @@
 using System;
-using _Mono.Cecil;
+using Mono.Cecil;
 using nCrunch.Compiler.CecilReflection;
 
 namespace nCrunch.Module.MSTest.Integration

@@ -24,7 +24,7 @@ namespace nCrunch.Module.MSpec.Discovery
             _classMethodData = classMethodData;
         }
 
-        private void storeLineReferenceUsingSequencePoint(ReflectedType type, ulong classMethodId, _Mono.Cecil.Cil.SequencePoint sequencePoint, ulong hash, TransientClassMethodIdentifier methodIdentifier)
+        private void storeLineReferenceUsingSequencePoint(ReflectedType type, ulong classMethodId, Mono.Cecil.Cil.SequencePoint sequencePoint, ulong hash, TransientClassMethodIdentifier methodIdentifier)
         {
             MemberId codeFileIdentifier;
             // A spec with no sequence point, or whose document is not a known code file, gets no

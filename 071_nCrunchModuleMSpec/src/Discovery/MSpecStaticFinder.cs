@@ -4,7 +4,7 @@ using nCrunch.Common;
 using nCrunch.Compiler.CecilReflection;
 using nCrunch.TestExecution.Frameworks;
 using nCrunch.TestExecution.Reflection;
-using _Mono.Cecil;
+using Mono.Cecil;
 
 namespace nCrunch.Module.MSpec.Discovery
 {

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using _Mono.Cecil.Cil;
+using Mono.Cecil.Cil;
 using nCrunch.Common;
 using nCrunch.Compiler.CecilReflection;
 using nCrunch.TestExecution;

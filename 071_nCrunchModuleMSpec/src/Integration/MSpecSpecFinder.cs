@@ -53,9 +53,9 @@ namespace nCrunch.Module.MSpec.Integration
 			{
 				// A params string array arrives from Cecil as an argument array; a single string
 				// argument arrives as a plain value.
-				if (param.Value is global::_Mono.Cecil.CustomAttributeArgument[])
+				if (param.Value is global::Mono.Cecil.CustomAttributeArgument[])
 				{
-					retVal.AddRange(((global::_Mono.Cecil.CustomAttributeArgument[])param.Value).Select(c => (string)c.Value));
+					retVal.AddRange(((global::Mono.Cecil.CustomAttributeArgument[])param.Value).Select(c => (string)c.Value));
 				}
 				else
 				{

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using _Mono.Cecil;
-using _Mono.Cecil.Cil;
+using Mono.Cecil;
+using Mono.Cecil.Cil;
 
 namespace nCrunch.Compiler.OldStaticManipulation.Symbols;
 

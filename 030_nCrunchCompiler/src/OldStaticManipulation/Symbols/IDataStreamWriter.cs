@@ -1,5 +1,5 @@
 using System;
-using _Mono.Cecil.Mono.Cecil.Cil;
+using Mono.Cecil.Mono.Cecil.Cil;
 
 namespace nCrunch.Compiler.OldStaticManipulation.Symbols
 {

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
-using _Mono.Cecil.Cil;
-using _Mono.Cecil.Mono.Cecil.Cil;
+using Mono.Cecil.Cil;
+using Mono.Cecil.Mono.Cecil.Cil;
 using nCrunch.Common.Containers;
 
 namespace nCrunch.Compiler.OldStaticManipulation.Symbols

@@ -6,9 +6,9 @@ using System.Reflection;
 using nCrunch.Common;
 using nCrunch.Common.IO;
 using nCrunch.Common.Logging;
-using _Mono.Cecil;
-using _Mono.Cecil.Cil;
-using MethodAttributes = _Mono.Cecil.MethodAttributes;
+using Mono.Cecil;
+using Mono.Cecil.Cil;
+using MethodAttributes = Mono.Cecil.MethodAttributes;
 
 namespace nCrunch.Reflection
 {

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using _Mono.Cecil;
+using Mono.Cecil;
 using nCrunch.Reflection.Cecil;
 
 namespace nCrunch.Reflection

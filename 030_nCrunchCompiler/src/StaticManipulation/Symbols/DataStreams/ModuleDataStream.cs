@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Diagnostics.SymbolStore;
 using System.Linq;
-using _Mono.Cecil.Cil;
+using Mono.Cecil.Cil;
 
 namespace nCrunch.Compiler.StaticManipulation.Symbols.DataStreams
 {

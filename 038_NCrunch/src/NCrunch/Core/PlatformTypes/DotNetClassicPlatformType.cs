@@ -154,7 +154,7 @@ namespace nCrunch.Core.PlatformTypes
 			return component.LoadOutput.MSBuildProcessorArchitecture;
 		}
 
-		public IInstrumentationImportMethodSet GetInstrumentationMethodsForFramework( CustomCecilAssemblyResolver resolver, _Mono.Cecil.AssemblyDefinition assembly )
+		public IInstrumentationImportMethodSet GetInstrumentationMethodsForFramework( CustomCecilAssemblyResolver resolver, Mono.Cecil.AssemblyDefinition assembly )
 		{
 			return new DynamicInstrumentationImportMethodSet( assembly.MainModule );
 		}

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using _Mono.Cecil;
+using Mono.Cecil;
 using Newtonsoft.Json.Linq;
 using nCrunch.Common;
 using nCrunch.Common.Containers;

@@ -1,6 +1,6 @@
 using System;
-using _Mono.Cecil;
-using _Mono.Cecil.Cil;
+using Mono.Cecil;
+using Mono.Cecil.Cil;
 using nCrunch.Common;
 
 namespace nCrunch.Reflection.Cecil

@@ -4,11 +4,11 @@ using System.IO;
 using nCrunch.Common.Containers;
 using nCrunch.Common.IO;
 using nCrunch.Common.Logging;
-using _Mono.Cecil;
-using _Mono.Cecil.Cil;
-using _Mono.Cecil.Mono.Cecil.Cil;
+using Mono.Cecil;
+using Mono.Cecil.Cil;
+using Mono.Cecil.Mono.Cecil.Cil;
 using nCrunch.Common;
-using _Mono.Cecil.Pdb;
+using Mono.Cecil.Pdb;
 
 namespace nCrunch.Reflection.Cecil
 {

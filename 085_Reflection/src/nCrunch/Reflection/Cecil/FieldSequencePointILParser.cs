@@ -1,7 +1,7 @@
 using System.Linq;
-using _Mono.Cecil;
-using _Mono.Cecil.Cil;
-using OpCodes = _Mono.Cecil.Cil.OpCodes;
+using Mono.Cecil;
+using Mono.Cecil.Cil;
+using OpCodes = Mono.Cecil.Cil.OpCodes;
 
 namespace nCrunch.Reflection.Cecil
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
-using _Mono.Cecil;
-using _Mono.Cecil.Cil;
+using Mono.Cecil;
+using Mono.Cecil.Cil;
 using nCrunch.Common;
 using nCrunch.Common.Containers;
 using nCrunch.Common.IO;

@@ -9,7 +9,7 @@ namespace NCrunch.VSAddIn.UI.TestTree
     /// RichTextBox that marks text as links by sending character-format messages straight to the
     /// control.
     /// </summary>
-    public class RichTextBoxEx1 : RichTextBox
+    public class RichTextBoxEx : RichTextBox
     {
         private const int LF_FACESIZE = 32;
         private const int EM_GETCHARFORMAT = 1082;

@@ -24,7 +24,7 @@ namespace nCrunch.Compiler
             configFilePath.Directory.EnsureExists();
             try
             {
-                configFilePath.WriteContent(configFileContent, (Encoding)null, false);
+                configFilePath.WriteContent(configFileContent, null, false);
             }
             catch (IOException)
             {

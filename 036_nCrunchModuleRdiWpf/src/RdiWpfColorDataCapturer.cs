@@ -22,7 +22,7 @@ namespace nCrunch.Module.Rdi.Wpf
             if (allocation.AllocationFailed)
                 return allocation.Record;
 
-            var data = (byte*)allocation.DataWritePosition;
+            var data = allocation.DataWritePosition;
 
             *data++ = color.A;
             *data++ = color.R;

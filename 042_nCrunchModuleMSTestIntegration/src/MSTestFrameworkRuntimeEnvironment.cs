@@ -41,7 +41,7 @@ namespace nCrunch.Module.MSTest.Integration
 
 			_runtimeWorkspacePath = testEnvironmentConfig.RuntimeWorkspacePath;
 			// Without a solution directory, the test assembly's folder is used instead.
-			_solutionDirectory = testEnvironmentConfig.SolutionDirectory ?? ((DiskPath)testEnvironmentConfig.TestAssemblyFilePath).Directory;
+			_solutionDirectory = testEnvironmentConfig.SolutionDirectory ?? testEnvironmentConfig.TestAssemblyFilePath.Directory;
 			_names = MSTestNames.GetNamesUsingReferencedAssemblies(testEnvironmentConfig.AssembliesInDomain);
 			_testAssemblyPath = testEnvironmentConfig.TestAssemblyFilePath;
 			_defaultTimeout = testEnvironmentConfig.DefaultTimeout;

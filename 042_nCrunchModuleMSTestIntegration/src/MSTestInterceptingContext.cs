@@ -49,7 +49,7 @@ namespace nCrunch.Module.MSTest.Integration
 		/// </summary>
 		public void CreateStandardContext(DirectoryPath testWorkingDirectory, string testRootDirectory, IDEVersion ideVersion, HashSet<TestName> fixtureIdsUsingDeploymentItems)
 		{
-			TestRuntimeDirectory = ((DiskPath) testWorkingDirectory).AbsolutePath;
+			TestRuntimeDirectory = testWorkingDirectory.AbsolutePath;
 			_context = new MSTestContext();
 			_context.TestName = "Unknown";
 			_context.FullyQualifiedTestClassName = "Unknown";

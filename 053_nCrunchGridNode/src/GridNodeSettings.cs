@@ -49,7 +49,7 @@ namespace nCrunch.GridNode
         /// <summary>
         /// Defaults to TCP port 41141. Being a ushort, the value can only be 0 to 65535.
         /// </summary>
-        public NonComponentSetting<ushort> ListeningPort = new NonComponentSetting<ushort>("ListeningPort", "Listening Port", "General", null, SettingKind.NonComponent, SettingKind.NonComponent, (ushort)41141,
+        public NonComponentSetting<ushort> ListeningPort = new NonComponentSetting<ushort>("ListeningPort", "Listening Port", "General", null, SettingKind.NonComponent, SettingKind.NonComponent, 41141,
                                                                                            @"Specifies the TCP port on which this node should listen for incoming connections.");
 
         public NonComponentSetting<DirectoryPath> WorkspaceNetworkSharePath = new NonComponentSetting<DirectoryPath>("WorkspaceNetworkSharePath", "Workspace base path over network share", "General", null, SettingKind.NonComponent, SettingKind.NonComponent, null,

@@ -59,6 +59,6 @@ public class XUnit3TestFramework : TestFramework
         new[]
         {
             new DynamicProxyInfo(referencedAssemblies.First(a => a.HasSameExtensionlessFileName("xunit.v3.common")),
-                "Xunit.Sdk", "IMessageSink", new ModuleTypeReference(((IExecutionPlatformType) platformType).GetRuntimeAssemblyPath(typeof(XunitMessageSink).Assembly.GetLocationOnDisk()), typeof(XunitMessageSink).FullName), FrameworkName, ((IExecutionPlatformType) platformType).PlatformType)
+                "Xunit.Sdk", "IMessageSink", new ModuleTypeReference(platformType.GetRuntimeAssemblyPath(typeof(XunitMessageSink).Assembly.GetLocationOnDisk()), typeof(XunitMessageSink).FullName), FrameworkName, platformType.PlatformType)
         };
 }

@@ -97,7 +97,7 @@ namespace nCrunch.Module.Rdi.Wpf
 			if (allocation.AllocationFailed)
 				return allocation.Record;
 
-			byte* writePosition = (byte*)allocation.DataWritePosition;
+			byte* writePosition = allocation.DataWritePosition;
 
 			{
 				sbyte* stateByte = (sbyte*)writePosition;
@@ -141,7 +141,7 @@ namespace nCrunch.Module.Rdi.Wpf
 			if (exceptionAllocation.AllocationFailed)
 				return exceptionAllocation.Record;
 
-			byte* writePosition = (byte*)exceptionAllocation.DataWritePosition;
+			byte* writePosition = exceptionAllocation.DataWritePosition;
 			{
 				sbyte* stateByte = (sbyte*)writePosition;
 				ushort* messageCharacterCount = (ushort*)(writePosition + 1);

@@ -55,9 +55,9 @@ namespace nCrunch.Module.MSpec
 							new DynamicProxyInfo(
 								referencedAssemblies.First(a => a.HasSameExtensionlessFileName("Machine.Specifications")), 
 								"Machine.Specifications.Runner", "ISpecificationRunListener", 
-								new ModuleTypeReference(((IExecutionPlatformType)platformType).GetRuntimeAssemblyPath(typeof(MSpecListener).Assembly.GetLocationOnDisk(true)),
+								new ModuleTypeReference(platformType.GetRuntimeAssemblyPath(typeof(MSpecListener).Assembly.GetLocationOnDisk(true)),
 														typeof(MSpecListener).FullName),
-								_frameworkName, ((IExecutionPlatformType)platformType).PlatformType)
+								_frameworkName, platformType.PlatformType)
 						};
 		}
 	}

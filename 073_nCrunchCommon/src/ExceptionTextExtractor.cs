@@ -26,7 +26,7 @@ namespace nCrunch.Common
 		/// </summary>
 		public static string Join<T>(System.Collections.Generic.IEnumerable<T> values, string seperator)
 		{
-			return string.Join(seperator, values.Where(v => (object)v != null).Select(v => v.ToString()).ToArray());
+			return string.Join(seperator, values.Where(v => v != null).Select(v => v.ToString()).ToArray());
 		}
 	}
 }

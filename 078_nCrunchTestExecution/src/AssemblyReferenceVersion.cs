@@ -120,7 +120,7 @@ namespace nCrunch.TestExecution
 				return false;
 			}
 
-			if ((object) this == (object) other)
+			if (this == (object) other)
 			{
 				return true;
 			}

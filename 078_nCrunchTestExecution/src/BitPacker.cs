@@ -206,7 +206,7 @@ namespace nCrunch.TestExecution
 			int result = 0;
 			for (; shift < 32; shift += 8)
 			{
-				result |= ((int) UnpackByte()) << shift;
+				result |= UnpackByte() << shift;
 			}
 
 			return result;

@@ -84,7 +84,7 @@ namespace nCrunch.TestExecution
                 (eObj._lineNumber == _lineNumber) &&
                 (eObj._message == _message) &&
                 (eObj._testName == _testName) &&
-                ((DiskPath)eObj._codeMemberFilePath == (DiskPath)_codeMemberFilePath) &&
+                (eObj._codeMemberFilePath == _codeMemberFilePath) &&
                 (eObj._classMemberName == _classMemberName) &&
                 (eObj._availableLevel == _availableLevel));
         }
@@ -95,7 +95,7 @@ namespace nCrunch.TestExecution
             {
                 // Message must be non-null here, otherwise hashing throws.
                 _hashCode =
-                    (((((object)_testName).GetHashCode() ^
+                    (((_testName.GetHashCode() ^
                         _level.GetHashCode()) ^
                         _availableLevel.GetHashCode()) ^
                         _lineNumber.GetHashCode()) ^
@@ -103,8 +103,8 @@ namespace nCrunch.TestExecution
                         _classMemberName.GetHashCode();
 
                 // The file path is optional; entries without one hash only the other fields.
-                if ((DiskPath)_codeMemberFilePath != null)
-                    _hashCode ^= ((object)_codeMemberFilePath).GetHashCode();
+                if (_codeMemberFilePath != null)
+                    _hashCode ^= _codeMemberFilePath.GetHashCode();
             }
 
             return _hashCode.Value;

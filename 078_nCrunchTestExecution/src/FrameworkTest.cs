@@ -67,7 +67,7 @@ namespace nCrunch.TestExecution
             if (TestFrameworkName != null)
                 result ^= TestFrameworkName.GetHashCode();
             if (TestName != null)
-                result ^= ((object)TestName).GetHashCode();
+                result ^= TestName.GetHashCode();
 
             return result;
         }

@@ -54,7 +54,7 @@ namespace nCrunch.TestExecution
         public override void Deserialize(DeserializationContext context)
         {
             base.Deserialize(context);
-            SupportedFrameworkType = (PlatformType) context.Serializer.DeserializeKnownType<PlatformType>(context, false);
+            SupportedFrameworkType = context.Serializer.DeserializeKnownType<PlatformType>(context, false);
             DiscoveryMode = (TestDiscoveryMode) context.Reader.ReadByte();
         }
 

@@ -50,7 +50,7 @@ namespace nCrunch.TestExecution
         public override void Deserialize(DeserializationContext context)
         {
             base.Deserialize(context);
-            SupportedPlatformType = (PlatformType) context.Serializer.DeserializeKnownType<PlatformType>(context, false);
+            SupportedPlatformType = context.Serializer.DeserializeKnownType<PlatformType>(context, false);
         }
 
         public override void Serialize(SerializationContext context)

@@ -32,7 +32,7 @@ namespace nCrunch.TestRuntime.RuntimeDataInspection
         {
             if (IsNull)
                 return 0;
-            return (ulong) (ContainerFileNumber - 1) * (ulong) dataFileSize + IndexInFile;
+            return (ContainerFileNumber - 1) * (ulong) dataFileSize + IndexInFile;
         }
 
         public static int GetRecordBitSizeWithoutCompression(RdiFieldLimits fieldLimits)

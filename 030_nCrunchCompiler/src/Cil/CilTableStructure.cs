@@ -371,11 +371,11 @@ namespace nCrunch.Compiler.Cil
                 dumpOperation.DeclareDataRange(MetadataHeapAddress + 0x18 + sizeOffset*4, 4, "Row count for " + ((CilTableId)i) + " table (" + tableInfo.NumberOfRows + ")");
                 dumpOperation.DeclareDataRange(tableInfo.TableAddress.Offset, tableInfo.NumberOfRows * tableInfo.SizePerRowInBytes, ((CilTableId)i) + " table");
 
-                for (long row = 0; row < (long) tableInfo.NumberOfRows; row++)
+                for (long row = 0; row < tableInfo.NumberOfRows; row++)
                 {
                     // The arithmetic is done in long so that row offsets stay wide until the final
                     // cast to uint.
-                    dumpOperation.DeclareDataRange((uint)((long)tableInfo.TableAddress.Offset + row * (long)tableInfo.SizePerRowInBytes), tableInfo.SizePerRowInBytes, "Row " + (row + 1));
+                    dumpOperation.DeclareDataRange((uint)(tableInfo.TableAddress.Offset + row * tableInfo.SizePerRowInBytes), tableInfo.SizePerRowInBytes, "Row " + (row + 1));
                 }
                 
                 sizeOffset++;

@@ -91,7 +91,7 @@ namespace nCrunch.Compiler.StaticManipulation
                 hashCustomAttributes(ref hash, method, context);
                 // The processor architecture is included, so rebuilding for a different platform
                 // changes every hash.
-                hash.AddToHash((ushort) method.Module.PeHeaders.ProcessorArchitecture);
+                hash.AddToHash(method.Module.PeHeaders.ProcessorArchitecture);
 
                 foreach (CilTypeSignature parameterType in signature.Parameters)
                 {

@@ -46,12 +46,12 @@ namespace nCrunch.Core.BuildManagement
             AdjustedDirectAssemblyReferences = adjustReferencedAssembliesForTestFrameworkAlignment(
                 DirectAssemblyReferences,
                 allApplicableTestFrameworkAssemblyReferences,
-                ((IExecutionPlatformType)snapshotComponent.PlatformType).PlatformType);
+                snapshotComponent.PlatformType.PlatformType);
 
             AdjustedDirectAndIndirectAssemblyReferences = adjustReferencedAssembliesForTestFrameworkAlignment(
                 referencedAssemblies,
                 allApplicableTestFrameworkAssemblyReferences,
-                ((IExecutionPlatformType)snapshotComponent.PlatformType).PlatformType);
+                snapshotComponent.PlatformType.PlatformType);
 
             ImplicitlyReferencedProjectFilePaths = getImplicitlyReferencedFilePaths(referencedComponents, b => b.ProjFilePath);
 
@@ -73,7 +73,7 @@ namespace nCrunch.Core.BuildManagement
             FilePath analyzerReference,
             bool isNotDeclaredAsProjectReference)
         {
-            if (analyzerReference != null && !references.Any(f => (DiskPath)f.Path == analyzerReference && f.IsAnalyzerReference))
+            if (analyzerReference != null && !references.Any(f => f.Path == analyzerReference && f.IsAnalyzerReference))
             {
                 references.Add(new AssemblyReferenceFile
                                {

@@ -24,20 +24,20 @@ namespace nCrunch.Core.ComponentLoader
         public ComponentLoadTimeManipulator(SnapshotComponent component)
         {
             _component = component;
-            _projectDiskDrive = ((DiskPath) _component.ProjFilePath).Root;
+            _projectDiskDrive = _component.ProjFilePath.Root;
             _existingMembers = new Dictionary<FilePath, SnapshotComponentMember>();
 
             // Stays null when the component has no BuildXml, and AddComponentMember then throws on
             // the lookup.
             _inMemoryImportFilePaths = _component.BuildXml?.InMemoryBuildImports.Select(i => i.ImportFilePath).ToHashSet();
-            _projectDirectory = ((DiskPath) _component.ProjFilePath).Directory;
+            _projectDirectory = _component.ProjFilePath.Directory;
         }
 
         public FilePath[] GetFilePathsRelativeToProjectDirectory(string[] paths)
         {
             // Paths are trimmed first, and any entry that cannot be converted to a disk path is
             // dropped.
-            return paths.Select(f => convertToFilePath(f.Trim())).Where(f => (DiskPath)f != null).ToArray();
+            return paths.Select(f => convertToFilePath(f.Trim())).Where(f => f != null).ToArray();
         }
 
         public FilePath GetFilePathRelativeToProjectDirectory(string path)
@@ -64,7 +64,7 @@ namespace nCrunch.Core.ComponentLoader
             if ( _inMemoryImportFilePaths.Contains(member.FilePath) )
                 return;
 
-            if ( ((DiskPath) member.FilePath).Root != _projectDiskDrive )
+            if ( member.FilePath.Root != _projectDiskDrive )
                 return;
 
             if (!_existingMembers.ContainsKey(member.FilePath))
@@ -97,7 +97,7 @@ namespace nCrunch.Core.ComponentLoader
         {
             try
             {
-                Path.GetFullPath(((DiskPath)path).AbsolutePath);
+                Path.GetFullPath(path.AbsolutePath);
             }
             catch ( PathTooLongException )
             {

@@ -43,7 +43,7 @@ namespace nCrunch.Core.ProcessManagement
             EventRouter.SubscribeTo<SystemDisabledEvent>(systemDisabled);
             // A change to the pooled test runner limit terminates and empties every pool, so the
             // new size applies from scratch.
-            EventRouter.SubscribeTo<SettingValueChangedEvent>(e => clear(), default(EventSubscriptionThread), ((Setting<UInt32>) ServiceLocator.Get<CoreSettings>().MaxTestRunnerProcessesToPool).Id);
+            EventRouter.SubscribeTo<SettingValueChangedEvent>(e => clear(), default(EventSubscriptionThread), ServiceLocator.Get<CoreSettings>().MaxTestRunnerProcessesToPool.Id);
         }
 
         /// <summary>

@@ -14,7 +14,7 @@ namespace nCrunch.Client.ComponentLoader
         /// </summary>
         public static List<string> ResolveMSBuildThisFileProperties(IList<string> expressions, FilePath projectFile)
         {
-            var projectFilePath = ((DiskPath) projectFile).AbsolutePath;
+            var projectFilePath = projectFile.AbsolutePath;
             var filename = Path.GetFileNameWithoutExtension(projectFilePath);
             var folder = Path.GetDirectoryName(projectFilePath)!;
             var extension = Path.GetExtension(projectFilePath);

@@ -99,7 +99,7 @@ namespace nCrunch.Client.ComponentLoader
 
             // Settings are read under the framework-less name, because the framework to use is not
             // yet known at this point.
-            var componentLocalName = new ComponentUniqueName(projectFilePath, solutionFilePath.Directory, (string)null);
+            var componentLocalName = new ComponentUniqueName(projectFilePath, solutionFilePath.Directory, null);
             ServiceLocator.Get<IClientSettingsBlock>().EnsureComponentConfigIsLoaded(componentLocalName, projectFilePath, null);
             var componentTaskSettings = ServiceLocator.Get<SettingsEngine>().GetComponentTaskSettings(componentLocalName);
 

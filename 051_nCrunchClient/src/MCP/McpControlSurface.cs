@@ -648,7 +648,7 @@ namespace nCrunch.Client.MCP
                     {
                         messages.AddRange(component.SnapshotComponent.LoadErrors
                             .Where(e => !string.IsNullOrEmpty(e.ErrorMessage))
-                            .Select(e => createProjectLoadErrorMessage(e.ErrorMessage, ((DiskPath)component.SnapshotComponent.OriginalProjFilePathOnClient).AbsolutePath)));
+                            .Select(e => createProjectLoadErrorMessage(e.ErrorMessage, component.SnapshotComponent.OriginalProjFilePathOnClient.AbsolutePath)));
                     }
 
                     // The filter excludes projects whose build output is not considered useful,
@@ -657,7 +657,7 @@ namespace nCrunch.Client.MCP
                     {
                         messages.AddRange(
                             component.SnapshotComponent.PrimaryBuildOutput.BuildErrors.Select(
-                                e => new McpBuildMessage(e) { ProjectFilePath = ((DiskPath)component.SnapshotComponent.OriginalProjFilePathOnClient).AbsolutePath }));
+                                e => new McpBuildMessage(e) { ProjectFilePath = component.SnapshotComponent.OriginalProjFilePathOnClient.AbsolutePath }));
 
                         // An analysis failure is reported as an extra message, and only when build
                         // messages are already considered useful for this project.
@@ -666,7 +666,7 @@ namespace nCrunch.Client.MCP
                             messages.Add(new McpBuildMessage
                             {
                                 MessageText = component.SnapshotComponent.PrimaryAnalysisOutput.FailureMessage,
-                                ProjectFilePath = ((DiskPath)component.SnapshotComponent.OriginalProjFilePathOnClient).AbsolutePath,
+                                ProjectFilePath = component.SnapshotComponent.OriginalProjFilePathOnClient.AbsolutePath,
                                 Note = "This is an analysis failure that occurred while NCrunch was attempting to discover tests in this project"
                             });
                         }
@@ -1354,7 +1354,7 @@ namespace nCrunch.Client.MCP
 
             if (contentMember != null)
             {
-                ((SnapshotComponentMember) contentMember.ContentMember).EnsureContentIsLoaded();
+                contentMember.ContentMember.EnsureContentIsLoaded();
                 content = contentMember.ContentMember.Content;
                 return true;
             }
@@ -1388,9 +1388,9 @@ namespace nCrunch.Client.MCP
             return new McpFileLine
             {
                 LineNumber = lineIndex + 1,
-                AverageExecutionTimeMilliseconds = (long) marker.Fields.AverageExecutionTimeInMilliseconds,
-                MaxExecutionTimeMilliseconds = (long) marker.Fields.MaxExecutionTimeInMilliseconds,
-                TotalExecutionTimeMilliseconds = (long) marker.Fields.TotalExecutionTimeInMilliseconds,
+                AverageExecutionTimeMilliseconds = marker.Fields.AverageExecutionTimeInMilliseconds,
+                MaxExecutionTimeMilliseconds = marker.Fields.MaxExecutionTimeInMilliseconds,
+                TotalExecutionTimeMilliseconds = marker.Fields.TotalExecutionTimeInMilliseconds,
                 ExceptionCount = marker.CoveringExceptions.Length,
                 CoveringTestCount = marker.TestCount + marker.EnteringTests.Length,
                 IsCode = true,
@@ -1673,7 +1673,7 @@ namespace nCrunch.Client.MCP
             if (component != null)
             {
                 node.ProjectName = component.DteName;
-                node.AbsolutePath = ((DiskPath) component.SnapshotComponent.ProjFilePath).AbsolutePath;
+                node.AbsolutePath = component.SnapshotComponent.ProjFilePath.AbsolutePath;
             }
 
             return node;
@@ -1687,8 +1687,8 @@ namespace nCrunch.Client.MCP
             if (codeMember != null)
             {
                 node.ProjectName = codeMember.Component.DteName;
-                node.AbsolutePath = ((DiskPath) codeMember.FilePath).AbsolutePath;
-                node.RelativePath = ((DiskPath) codeMember.FilePath).MakeRelativeTo(((DiskPath) codeMember.Component.SnapshotComponent.ProjFilePath).Directory);
+                node.AbsolutePath = codeMember.FilePath.AbsolutePath;
+                node.RelativePath = codeMember.FilePath.MakeRelativeTo(codeMember.Component.SnapshotComponent.ProjFilePath.Directory);
             }
 
             return node;
@@ -1745,7 +1745,7 @@ namespace nCrunch.Client.MCP
             var linePerformanceRow = new McpLinePerformanceLine
             {
                 ProjectName = modelComponent.DteName,
-                FilePath = ((DiskPath) codeMember.FilePath).AbsolutePath,
+                FilePath = codeMember.FilePath.AbsolutePath,
                 LineNumber = lineIndex + 1,
                 LineText = sourceLines.Length > lineIndex ? sourceLines[lineIndex].Trim() : ""
             };

@@ -280,7 +280,7 @@ namespace nCrunch.Client.MCP
                     if(response.Values == null) throw new UserException(response.WarningMessage ?? "No RDI values were returned.");
                     // De-duplication is requested from the provider and applied again after
                     // formatting, because distinct raw values can format to the same text.
-                    var values = response.Values.IsDeduplicated ? (object[])response.Values.DeduplicatedValues : response.Values.Values.Select(v => (object)v.Value).ToArray();
+                    var values = response.Values.IsDeduplicated ? response.Values.DeduplicatedValues : response.Values.Values.Select(v => v.Value).ToArray();
                     var formatted = values.Select(McpRdiFrameMapper.FormatValue);
                     if(deduplicate) formatted = formatted.Distinct(StringComparer.Ordinal);
                     // At most 10000 formatted values are kept; later pages can never reach past

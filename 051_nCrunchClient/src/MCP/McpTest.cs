@@ -149,7 +149,7 @@ public class McpTest
 	{
 		// Rounds to the nearest millisecond; for example, 2.5 ms becomes 2 because Convert uses
 		// banker's rounding.
-		return timeSpan.HasValue ? Convert.ToInt64(timeSpan.Value.TotalMilliseconds) : (long?)null;
+		return timeSpan.HasValue ? Convert.ToInt64(timeSpan.Value.TotalMilliseconds) : null;
 	}
 }
 

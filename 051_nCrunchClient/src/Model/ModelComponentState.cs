@@ -302,7 +302,7 @@ namespace nCrunch.Client.Model
         private void writeBuildMessageToOutput(ILinkedOutputText text, ProjectBuildMessage buildMessage, string prefix, FilePath projectFilePath)
         {
             // A message with no file is printed plain, with no note and no link.
-            if ((DiskPath) buildMessage.FilePath == null)
+            if (buildMessage.FilePath == null)
             {
                 text.AppendText(prefix + buildMessage.MessageText).AppendLineEnding();
                 return;
@@ -315,25 +315,25 @@ namespace nCrunch.Client.Model
             // the message's own project directory. navigatePath then re-roots that relative path
             // under the client's project directory, so the link opens the client copy.
             var projectFileContainer = buildMessage.FilePath.IsContainedInDirectory(ServiceLocator.Get<IWorkspaceAllocator>().GetWorkspaceBasePath())
-                                           ? ((DiskPath) buildMessage.ProjectFilePath).Directory
-                                           : ((DiskPath) projectFilePath).Directory;
+                                           ? buildMessage.ProjectFilePath.Directory
+                                           : projectFilePath.Directory;
 
             string relativeDisplayPath = null;
             FilePath navigatePath = null;
 
             // A relative path needs a shared root. On a different drive the text falls back to the
             // absolute path with no link.
-            if (((DiskPath) projectFileContainer).Root == buildMessage.FilePath.Root)
+            if (projectFileContainer.Root == buildMessage.FilePath.Root)
             {
-                relativeDisplayPath = ((DiskPath) buildMessage.FilePath).MakeRelativeTo(projectFileContainer);
-                navigatePath = ((DiskPath) projectFilePath).Directory.GetFile(relativeDisplayPath, false);
+                relativeDisplayPath = buildMessage.FilePath.MakeRelativeTo(projectFileContainer);
+                navigatePath = projectFilePath.Directory.GetFile(relativeDisplayPath, false);
             }
 
             text.AppendText(prefix);
 
             if (relativeDisplayPath.IsEmptyOrNull())
             {
-                if ((DiskPath) buildMessage.FilePath == null)
+                if (buildMessage.FilePath == null)
                     text.AppendText(buildMessage.MessageText).AppendLineEnding();
                 else
                     text.AppendText(buildMessage.FilePath + ": " + buildMessage.MessageText).AppendLineEnding();

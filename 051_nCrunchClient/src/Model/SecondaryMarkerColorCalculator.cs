@@ -54,7 +54,7 @@ namespace nCrunch.Client.Model
 			// exactly. Example: 250 ms with sensitivity 1000 gives a ratio of 0.25, and red going
 			// from 0 to 200 becomes 50. A sensitivity of 0 gives infinity or NaN, and only the
 			// infinity is capped.
-			double perfomanceRatio = Math.Min((double)executionTime / (double)sensitivity, 1.0);
+			double perfomanceRatio = Math.Min(executionTime / (double)sensitivity, 1.0);
 			return Convert.ToByte(primary + (secondary - primary) * perfomanceRatio);
 		}
 	}

@@ -25,7 +25,7 @@ namespace nCrunch.Client.Model
 			StorageFilePath = existingStorageFilePath;
 			// The file is opened read-only and left open until Dispose or Clear, and other readers
 			// are still allowed.
-			_stream = new FileStream(((DiskPath)StorageFilePath).AbsolutePath, FileMode.OpenOrCreate, FileAccess.Read, FileShare.Read);
+			_stream = new FileStream(StorageFilePath.AbsolutePath, FileMode.OpenOrCreate, FileAccess.Read, FileShare.Read);
 			_text = null;
 			_hash = hash;
 		}
@@ -123,7 +123,7 @@ namespace nCrunch.Client.Model
 		{
 			// The stream stays open after writing; readTextFromStorageFile seeks it back to 0 to
 			// read the text again.
-			_stream = new FileStream(((DiskPath)StorageFilePath).AbsolutePath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
+			_stream = new FileStream(StorageFilePath.AbsolutePath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
 			byte[] bytes = Encoding.Unicode.GetBytes(text);
 			_stream.Write(bytes, 0, bytes.Length);
 		}
@@ -134,7 +134,7 @@ namespace nCrunch.Client.Model
 			{
 				// The file may be deleted while a StoredText is still around, so a placeholder
 				// message is returned instead of throwing.
-				if (!((DiskPath)StorageFilePath).Exists())
+				if (!StorageFilePath.Exists())
 					return "Text data for this test has been cleared and should refresh momentarily.  If you continue to see this message, try re-running the test.";
 
 				return Encoding.Unicode.GetString(StorageFilePath.ReadContentAsBinary(false));
@@ -163,7 +163,7 @@ namespace nCrunch.Client.Model
 			{
 				// The hash is computed from the file only on first use, and only when no hash was
 				// given.
-				if (_hash == null && (DiskPath)StorageFilePath != null)
+				if (_hash == null && StorageFilePath != null)
 				{
 					_hash = new Hash(StorageFilePath);
 				}
@@ -178,7 +178,7 @@ namespace nCrunch.Client.Model
 			_text = String.Empty;
 			_hash = null;
 			Dispose();
-			if ((DiskPath)StorageFilePath != null)
+			if (StorageFilePath != null)
 			{
 				try
 				{

@@ -23,7 +23,7 @@ namespace nCrunch.Client.Processing
 			var other = obj as GridNodeLane;
 
 			// The cast to GridNodeLane makes this comparison use the overloaded == operator below.
-			if ( other == ( GridNodeLane )null )
+			if ( other == null )
 			{
 				return false;
 			}

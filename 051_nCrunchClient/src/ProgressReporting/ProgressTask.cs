@@ -123,7 +123,7 @@ namespace nCrunch.Client.ProgressReporting
                     case ProgressTaskReportingStyle.Percentage:
                         // Zero max gives NaN, whose cast to int is unspecified, so the percentage
                         // is meaningless then.
-                        return " (" + (int)(((double)_currentProgress / (double)_maxProgress) * 100) + "%)";
+                        return " (" + (int)((_currentProgress / (double)_maxProgress) * 100) + "%)";
 
                     case ProgressTaskReportingStyle.Static:
                         return string.Empty;

@@ -346,7 +346,7 @@ namespace nCrunch.Client.Reports
         /// 3 of 8 gives 37.5, which is written as 37.
         /// </summary>
         private static int calculateCoverage(int visitedSequencePoints, int numSequencePoints) => 
-            System.Math.Max(0, System.Math.Min(100, (int)((float)visitedSequencePoints / (float)numSequencePoints * 100)));
+            System.Math.Max(0, System.Math.Min(100, (int)(visitedSequencePoints / (float)numSequencePoints * 100)));
 
         /// <summary>
         /// Arguments arrive as strings already formatted by the caller. Branch, complexity and crap

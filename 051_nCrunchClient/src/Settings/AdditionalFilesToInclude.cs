@@ -15,7 +15,7 @@ namespace nCrunch.Client.Settings
 		}
 
 		public AdditionalFilesToInclude(string[] value)
-			: base(((IEnumerable)value).Cast<object>().ToArray())
+			: base(value.Cast<object>().ToArray())
 		{
 		}
 	}

@@ -16,7 +16,7 @@ namespace nCrunch.Client.Settings
 		}
 
 		public AdditionalFilesToIncludeForGridProcessing(string[] value)
-			: base(((IEnumerable)value).Cast<object>().ToArray())
+			: base(value.Cast<object>().ToArray())
 		{
 		}
 	}

@@ -136,7 +136,7 @@ namespace nCrunch.Client.Settings
         /// </summary>
         public static SplitterDistance FromHeightAndDistance(int height, int distance)
         {
-            return FromPercentage(((float)distance / (float)height) * 100.0f);
+            return FromPercentage((distance / (float)height) * 100.0f);
         }
 
         /// <summary>

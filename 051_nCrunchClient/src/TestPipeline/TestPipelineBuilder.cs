@@ -375,7 +375,7 @@ public class TestPipelineBuilder
         foreach (IBracket bracket in brackets)
         {
             List<TestPipelineGroup> testGroups = (from x in bracket.TestGroups
-                orderby x.TaskGroupingHash, Math.Round((decimal)x.Priority / 90m, 0), x.FixtureHash
+                orderby x.TaskGroupingHash, Math.Round(x.Priority / 90m, 0), x.FixtureHash
                 select x).ToList();
             PipelinedTestSet pipelinedTestSet = new PipelinedTestSet(bracket, testsCanRunWithThemselves);
             for (int i = 0; i < testGroups.Count; i++)

@@ -186,7 +186,7 @@ namespace nCrunch.Client.TestPipeline
                     e.UseDebugger,
                     e.NodeToExecuteOn, 
                     !e.ExecutePassively,
-                    new DefaultTaskGenerationModifier(e.RunInNewProcess ? Guid.NewGuid() : (Guid?)null),
+                    new DefaultTaskGenerationModifier(e.RunInNewProcess ? Guid.NewGuid() : null),
                     perfTracker);
                 
                 // An empty result publishes nothing, so listeners never get an empty queued event.
@@ -221,7 +221,7 @@ namespace nCrunch.Client.TestPipeline
 
             // Tests already being processed are removed as well, since their run no longer matches
             // the settings.
-            _pipelineBuilder.RemoveTestsFromQueue(testsToRemove, considerGridNode: false, (GridNodeId) null, removeFromProcessedTasks: true);
+            _pipelineBuilder.RemoveTestsFromQueue(testsToRemove, considerGridNode: false, null, removeFromProcessedTasks: true);
             queueTestsForPassiveExecution(_modelDataStore.AllTests, CurrentDate.UtcNow);
         }
 

@@ -60,7 +60,7 @@ namespace nCrunch.Module.MSpec.Integration
                 var runOptionsType = ExecutionPlatform.GetAssembly(_type).GetType("Machine.Specifications.Runner.RunOptions");
                 // Passes null for the run options argument; the parameter types are given
                 // explicitly so overload matching picks the two-argument form.
-                return new ReflectedContext(invokeMethod("FindContexts", new[] { typeof(Type), runOptionsType }, type, (object) null));
+                return new ReflectedContext(invokeMethod("FindContexts", new[] { typeof(Type), runOptionsType }, type, null));
             }
 
             return new ReflectedContext(invokeMethod("FindContexts", new[] { typeof(Type) }, type));

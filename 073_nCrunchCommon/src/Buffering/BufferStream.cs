@@ -218,7 +218,7 @@ namespace nCrunch.Common.Buffering
 		{
 			fixed (byte* pByte = _chunks[_currentChunk])
 			{
-				byte* buffer = (byte*)(pByte + _positionInChunk);
+				byte* buffer = pByte + _positionInChunk;
 
 				// Sizes 1, 2, 4 and 8 are copied with a single typed move, which is the common
 				// case for primitive values.
@@ -345,7 +345,7 @@ namespace nCrunch.Common.Buffering
 		{
 			fixed (byte* pByte = _chunks[_currentChunk])
 			{
-				byte* buffer = (byte*)(pByte + _positionInChunk);
+				byte* buffer = pByte + _positionInChunk;
 
 				switch (count - 1)
 				{

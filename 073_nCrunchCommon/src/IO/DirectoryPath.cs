@@ -79,7 +79,7 @@ namespace nCrunch.Common.IO
         /// </summary>
         public static DirectoryPath FromRelativePath(string relativeDirectoryPath, DirectoryPath relativeTo = null)
         {
-            if ((DiskPath)relativeTo == null)
+            if (relativeTo == null)
                 relativeTo = Current;
 
             return new DirectoryPath(CombineAndNormalise(relativeTo.AbsolutePath, relativeDirectoryPath));

@@ -74,7 +74,7 @@ namespace nCrunch.Common.IO
 	            // with none returns null.
 	            while (pathToWatch != null)
 	            {
-                    var watcher = (FileSystemWatcher)_fileWatchersByPath.TryGet(pathToWatch);
+                    var watcher = _fileWatchersByPath.TryGet(pathToWatch);
                     
                     if (watcher != null)
 	                {
@@ -143,7 +143,7 @@ namespace nCrunch.Common.IO
 
 	    private static void removeAnyFileWatcherAtPath(DirectoryPath watchedPath)
 	    {
-            var watcher = (FileSystemWatcher)_fileWatchersByPath.TryGet(watchedPath);
+            var watcher = _fileWatchersByPath.TryGet(watchedPath);
 	        
             if (watcher != null)
 	        {

@@ -69,7 +69,7 @@ namespace nCrunch.Common.IO
         {
             // The cast to DiskPath makes this a null test of the reference itself, not a call to
             // any == operator that DirectoryPath may define.
-            if ((DiskPath)relativeTo == null)
+            if (relativeTo == null)
                 relativeTo = DirectoryPath.Current;
 
             try
@@ -150,7 +150,7 @@ namespace nCrunch.Common.IO
 
         public override bool Exists()
         {
-            var attributes = new DiskPathAttributeData((DiskPath)this);
+            var attributes = new DiskPathAttributeData(this);
             return attributes.FileExists;
         }
 

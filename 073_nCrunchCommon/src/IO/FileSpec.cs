@@ -30,7 +30,7 @@ namespace nCrunch.Common.IO
 
         public bool IsMatching(FilePath filePath)
         {
-            if ((DiskPath)filePath == null)
+            if (filePath == null)
                 return false;
 
             var matchesWholePath = _pattern.IndexOf('\\') >= 0 || _pattern.IndexOf('/') >= 0;

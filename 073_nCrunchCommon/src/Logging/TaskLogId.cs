@@ -25,8 +25,8 @@ namespace nCrunch.Common.Logging
                 var bytes = taskId.ToByteArray();
 
                 // Bytes 0 to 7 of the Guid, little-endian, become A; bytes 8 to 15 become B.
-                A = (long)bytes[7] << 56 | (long)bytes[6] << 48 | (long)bytes[5] << 40 | (long)bytes[4] << 32 | (long)bytes[3] << 24 | (long)bytes[2] << 16 | (long)bytes[1] << 8 | (long)bytes[0];
-                B = (long)bytes[15] << 56 | (long)bytes[14] << 48 | (long)bytes[13] << 40 | (long)bytes[12] << 32 | (long)bytes[11] << 24 | (long)bytes[10] << 16 | (long)bytes[9] << 8 | (long)bytes[8];
+                A = (long)bytes[7] << 56 | (long)bytes[6] << 48 | (long)bytes[5] << 40 | (long)bytes[4] << 32 | (long)bytes[3] << 24 | (long)bytes[2] << 16 | (long)bytes[1] << 8 | bytes[0];
+                B = (long)bytes[15] << 56 | (long)bytes[14] << 48 | (long)bytes[13] << 40 | (long)bytes[12] << 32 | (long)bytes[11] << 24 | (long)bytes[10] << 16 | (long)bytes[9] << 8 | bytes[8];
             }
         }
 

@@ -16,6 +16,6 @@ public class DeserializationContext
         DeserializationParameters = new object[] {this};
         // Ids for dynamic types are assigned per context and are consistent only with a writer
         // context that adds the same types in the same order.
-        DynamicallyConstructedSecondaryContract = new SerializationContract((ushort)32767);
+        DynamicallyConstructedSecondaryContract = new SerializationContract(32767);
     }
 }

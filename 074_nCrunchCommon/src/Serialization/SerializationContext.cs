@@ -20,6 +20,6 @@ public class SerializationContext
         SerializationParameters = new object[] { this };
         // Each serialization gets its own dynamic contract, so inline type declarations never
         // outlive one context.
-        DynamicallyConstructedSecondaryContract = new SerializationContract((ushort)32767);
+        DynamicallyConstructedSecondaryContract = new SerializationContract(32767);
     }
 }

@@ -17,7 +17,7 @@ namespace nCrunch.TestExecution.Reflection
 
         public override MethodSignature GetMemberIdentifier()
         {
-            return new MethodSignature(Name, (string[])null);
+            return new MethodSignature(Name, null);
         }
 
         public TestName GetTestName(ReflectedType contextType, TestName.Factory testNameFactory)

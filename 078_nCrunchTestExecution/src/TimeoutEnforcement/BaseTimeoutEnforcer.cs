@@ -31,7 +31,7 @@ namespace nCrunch.TestExecution.TimeoutEnforcement
             stopTimer();
             if (currentlyExecutingTest.Timeout != null && ShouldEnforce(currentlyExecutingTest.Timeout))
             {
-                int interval = (int)currentlyExecutingTest.Timeout.Value;
+                int interval = currentlyExecutingTest.Timeout.Value;
 
                 // The adjustment is added only when it cannot overflow int; otherwise the raw
                 // timeout is used unchanged.

@@ -60,7 +60,7 @@ namespace nCrunch.TestRuntime.DotNetCore.RuntimeDataInspection
 		}
 
 		public unsafe RdiSession(string sessionId, string logDirectory)
-			:this(sessionId, null, logDirectory, null, new RdiStorageState(), RdiWriterPosition.Default, (IRdiTypeHandlingStrategyProvider)null)
+			:this(sessionId, null, logDirectory, null, new RdiStorageState(), RdiWriterPosition.Default, null)
 		{
 		}
 
@@ -164,7 +164,7 @@ namespace nCrunch.TestRuntime.DotNetCore.RuntimeDataInspection
 
 			string enableRdi;
 			settingOverrides.TryGetValue(nameof(RdiRuntimeConfig.EnableRdi), out enableRdi);
-			config.EnableRdi.SetValueForTest(enableRdi == null ? (bool?)null : bool.Parse(enableRdi));
+			config.EnableRdi.SetValueForTest(enableRdi == null ? null : bool.Parse(enableRdi));
 
 			applyScopeSettingsToScopeTable(file, config.ScopeDataLimit, config.EnableRdi, componentMappingId, elementCount);
 		}

@@ -80,7 +80,7 @@ namespace nCrunch.TestRuntime.DotNetCore.RuntimeDataInspection
 		public unsafe void CommitRecord(AllocatedRecord record)
 		{
 			var fullRecordSize = RdiStructureSizes.GetFullPackagedRecordSize(record.Size);
-			var flagPosition = (byte*)record.PositionInMemory + record.Size;
+			var flagPosition = record.PositionInMemory + record.Size;
 
 			// Trailer: sizes under 255 take one byte; larger sizes write an int then a 255 marker
 			// byte, five bytes in all.

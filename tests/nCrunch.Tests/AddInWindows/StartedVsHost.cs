@@ -122,7 +122,7 @@ namespace nCrunch.Tests.AddInWindows
         public void Click<TOption>() where TOption : IMainMenuOption
         {
             var command = Command<TOption>();
-            Host.MainWindow.BeginInvoke((Action) (() => command.Invoke()));
+            Host.MainWindow.BeginInvoke(() => command.Invoke());
         }
 
         /// <summary>

@@ -27,7 +27,7 @@ namespace nCrunch.Tests.Compiler
             public object HandleMethodCall(string methodName, object[] args)
             {
                 Calls.Add(methodName + "(" + string.Join(",", args) + ")");
-                return methodName == "Count" ? (object)(args.Length + 41) : methodName == "Greet" ? "hello " + args[0] : null;
+                return methodName == "Count" ? args.Length + 41 : methodName == "Greet" ? "hello " + args[0] : null;
             }
         }
 

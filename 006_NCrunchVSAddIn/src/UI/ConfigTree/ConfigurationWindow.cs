@@ -216,7 +216,7 @@ namespace nCrunch.VSAddIn.UI.ConfigTree
             doWithExceptionHandling(() =>
             {
                 // The mode is always stored against the global target, not the selected scopes.
-                ServiceLocator.Get<IClientSettingsBlock>().SetSettingValue(new TargetedSetting((ISetting)ServiceLocator.Get<ClientSettings>().UseSimplifiedSettingsWhereAvailable, new GlobalSettingsTarget()), UseSimplifiedSettingsCheckBox.Checked);
+                ServiceLocator.Get<IClientSettingsBlock>().SetSettingValue(new TargetedSetting(ServiceLocator.Get<ClientSettings>().UseSimplifiedSettingsWhereAvailable, new GlobalSettingsTarget()), UseSimplifiedSettingsCheckBox.Checked);
 
                 EventRouter.Publish(new SimpleSettingsModeChangedEvent(UseSimplifiedSettingsCheckBox.Checked));
             });

@@ -374,7 +374,7 @@ namespace nCrunch.VSAddIn.UI.ProcessingQueue
 
         private IList<object> GetSelectedContextualObjects()
         {
-            return Tree.GetSelection().Select(r => (object)((QueueTaskRow)r).GetContextualObject()).ToList();
+            return Tree.GetSelection().Select(r => ((QueueTaskRow)r).GetContextualObject()).ToList();
         }
 
         private void ProcessingQueueTree_SelectionChanged(object sender, EventArgs e)

@@ -273,7 +273,7 @@ namespace nCrunch.VSAddIn.UI.Rdi
                 // rows are numbered by position only.
                 SearchTree.Columns.First(c => c.Property.Name == "LogSequence").IsVisible = false;
 
-                foreach (var value in (object[]) e.Values.DeduplicatedValues)
+                foreach (var value in e.Values.DeduplicatedValues)
                     _searchRows.Add(new RdiDataPointSearchRow((index++).ToString(), value.ToStringWithNullTolerance()));
             }
             else
@@ -310,7 +310,7 @@ namespace nCrunch.VSAddIn.UI.Rdi
             double height = Scale(100);
             double width = 200;
 
-            foreach (RdiCustomDataTypePayload value in values.IsDeduplicated ? (object[])values.DeduplicatedValues : values.Values.Select(v => v.Value))
+            foreach (RdiCustomDataTypePayload value in values.IsDeduplicated ? values.DeduplicatedValues : values.Values.Select(v => v.Value))
             {
                 // The dictionary indexer throws KeyNotFoundException if no registered handler has
                 // this id.

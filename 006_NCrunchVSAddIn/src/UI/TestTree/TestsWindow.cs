@@ -388,7 +388,7 @@ namespace nCrunch.VSAddIn.UI.TestTree
 			return _rows.AllRows
 				.Where(n => n is TestRow)
 				.Cast<TestRow>()
-				.Select(n => ((SimplifiedTest)((TestTreeRow)n).GetContextualObject()).TestName).ToList();
+				.Select(n => ((SimplifiedTest)n.GetContextualObject()).TestName).ToList();
 		}
 
 		private void bindToColors()

@@ -103,7 +103,7 @@ namespace nCrunch.VSAddIn.UI.TextDisplayControl
 
             // The decimal ratio keeps the fractional share, so rounding does not pile up across
             // rows.
-            var linesPerHeightUnit = (decimal)_hyperlinksByLineIndex.Length / (decimal)mapHeight;
+            var linesPerHeightUnit = _hyperlinksByLineIndex.Length / (decimal)mapHeight;
 
             for (var i = 0; i < mapHeight; i++)
             {

@@ -31,7 +31,7 @@ namespace NCrunch.GridNode.Configuration.Wizard
             Controls.Add(new Label
             {
                 AutoSize = true,
-                Font = new Font("Microsoft Sans Serif", 15.75f, FontStyle.Regular, GraphicsUnit.Point, (byte)0),
+                Font = new Font("Microsoft Sans Serif", 15.75f, FontStyle.Regular, GraphicsUnit.Point, 0),
                 Location = new Point(21, 12),
                 Text = title
             });

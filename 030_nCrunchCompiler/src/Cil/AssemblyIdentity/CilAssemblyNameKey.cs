@@ -13,7 +13,7 @@ namespace nCrunch.Compiler.Cil.AssemblyIdentity
         private static readonly byte[] _correctFactoryTokenWithSizePrefix = new byte[]
             {
                 0x08,
-                (byte)183, (byte)122, (byte)92, (byte)86, (byte)25, (byte)52, (byte)224, (byte)137,
+                183, 122, 92, (byte)86, (byte)25, (byte)52, (byte)224, (byte)137,
             };
         /// <summary>
         /// A one-byte zero buffer reads as a zero-length token.

@@ -133,7 +133,7 @@ namespace nCrunch.Compiler.Cil.Manipulation
             if ((value & ~0x3F) == (signMask & ~0x3F))
             {
                 // The value is rotated left so the sign bit ends up in bit 0.
-                byte writeVal = (byte)((value & unchecked((int)0x3F)) << 1 | (signMask & 0x01));
+                byte writeVal = (byte)((value & 0x3F) << 1 | (signMask & 0x01));
                 ensureBufferCanFitExtraBytes(1);
                 Buffer[Position++] = writeVal;
                 return;
@@ -141,7 +141,7 @@ namespace nCrunch.Compiler.Cil.Manipulation
 
             if ((value & ~0x1FFF) == (signMask & ~0x1FFF))
             {
-                short writeValShort = (short)(((value & unchecked((int)0x0001FFF)) << 1) | (signMask & 0x01) | 0x8000);
+                short writeValShort = (short)(((value & 0x0001FFF) << 1) | (signMask & 0x01) | 0x8000);
                 ensureBufferCanFitExtraBytes(2);
                 Buffer[Position++] = (byte)(writeValShort >> 8);
                 Buffer[Position++] = (byte)writeValShort;

@@ -148,7 +148,7 @@ namespace nCrunch.Compiler.Cil.Manipulation
             // Lengths are recomputed from the mapped start and end offsets, because inserted code
             // can change them. A filter offset is mapped only for filter clauses; otherwise it is
             // passed through unchanged.
-            AddExceptionHandler(new CilAdjustedExceptionHandler(handler.Flags, newHandlerStart, _bufferSet.LocalCopiedInstructionMap.GetTargetInstructionOffsetFromSourceInstructionOffset(sourceLastTryInstruction) - newHandlerStart, newHandlerEnd, newLastCatchInstructionOffset - newHandlerEnd, handler.Flags == CilExceptionHandlerType.FilterClause ? _bufferSet.LocalCopiedInstructionMap.GetTargetInstructionOffsetFromSourceInstructionOffset(handler.FilterOffset) : (uint) handler.FilterOffset));
+            AddExceptionHandler(new CilAdjustedExceptionHandler(handler.Flags, newHandlerStart, _bufferSet.LocalCopiedInstructionMap.GetTargetInstructionOffsetFromSourceInstructionOffset(sourceLastTryInstruction) - newHandlerStart, newHandlerEnd, newLastCatchInstructionOffset - newHandlerEnd, handler.Flags == CilExceptionHandlerType.FilterClause ? _bufferSet.LocalCopiedInstructionMap.GetTargetInstructionOffsetFromSourceInstructionOffset(handler.FilterOffset) : handler.FilterOffset));
         }
 
         public void AddExceptionHandler(CilAdjustedExceptionHandler handler)

@@ -52,7 +52,7 @@ namespace nCrunch.Compiler.Cil.MappedSemantics
 			get
 			{
 				var methodSemanticsRecord = _module.MethodSemanticsTable.GetAddMethodForEvent(_tableRowIndex);
-				return methodSemanticsRecord.HasValue ? _module.MethodDefTable.GetRowByIndex(methodSemanticsRecord.Value) : (CilMethodDefinition?)null;
+				return methodSemanticsRecord.HasValue ? _module.MethodDefTable.GetRowByIndex(methodSemanticsRecord.Value) : null;
 			}
 		}
 
@@ -61,7 +61,7 @@ namespace nCrunch.Compiler.Cil.MappedSemantics
 			get
 			{
 				var methodSemanticsRecord = _module.MethodSemanticsTable.GetRemoveMethodForEvent(_tableRowIndex);
-				return methodSemanticsRecord.HasValue ? _module.MethodDefTable.GetRowByIndex(methodSemanticsRecord.Value) : (CilMethodDefinition?)null;
+				return methodSemanticsRecord.HasValue ? _module.MethodDefTable.GetRowByIndex(methodSemanticsRecord.Value) : null;
 			}
 		}
 

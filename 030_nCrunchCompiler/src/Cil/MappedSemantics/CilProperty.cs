@@ -52,7 +52,7 @@ namespace nCrunch.Compiler.Cil.MappedSemantics
 			get
 			{
 				var methodSemanticsRecord = _module.MethodSemanticsTable.GetGetMethodForProperty(_tableRowIndex);
-				return methodSemanticsRecord.HasValue ? _module.MethodDefTable.GetRowByIndex(methodSemanticsRecord.Value) : (CilMethodDefinition?)null;
+				return methodSemanticsRecord.HasValue ? _module.MethodDefTable.GetRowByIndex(methodSemanticsRecord.Value) : null;
 			}
 		}
 
@@ -61,7 +61,7 @@ namespace nCrunch.Compiler.Cil.MappedSemantics
 			get
 			{
 				var methodSemanticsRecord = _module.MethodSemanticsTable.GetSetMethodForProperty(_tableRowIndex);
-				return methodSemanticsRecord.HasValue ? _module.MethodDefTable.GetRowByIndex(methodSemanticsRecord.Value) : (CilMethodDefinition?)null;
+				return methodSemanticsRecord.HasValue ? _module.MethodDefTable.GetRowByIndex(methodSemanticsRecord.Value) : null;
 			}
 		}
 

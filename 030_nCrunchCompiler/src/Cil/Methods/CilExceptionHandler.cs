@@ -36,7 +36,7 @@ namespace nCrunch.Compiler.Cil.Methods
 
         public uint TryLength
         {
-            get { return (uint) (IsFat ? (Address + 8).ReadUInt32() : (Address + 4).ReadByte()); }
+            get { return IsFat ? (Address + 8).ReadUInt32() : (Address + 4).ReadByte(); }
         }
 
         public uint TryEnd
@@ -46,12 +46,12 @@ namespace nCrunch.Compiler.Cil.Methods
 
         public uint HandlerOffset
         {
-            get { return (uint) (IsFat ? (Address + 12).ReadUInt32() : (Address + 5).ReadUInt16()); }
+            get { return IsFat ? (Address + 12).ReadUInt32() : (Address + 5).ReadUInt16(); }
         }
 
         public uint HandlerLength
         {
-            get { return (uint) (IsFat ? (Address + 16).ReadUInt32() : (Address + 7).ReadByte()); }
+            get { return IsFat ? (Address + 16).ReadUInt32() : (Address + 7).ReadByte(); }
         }
 
         public uint HandlerEnd

@@ -37,13 +37,13 @@ namespace nCrunch.Compiler.Cil.Methods
         IEnumerator<CilTypeSignature> IEnumerable<CilTypeSignature>.GetEnumerator()
         {
             CilStructBoxingNotAllowedException.EnforceBoxingRestriction();
-            return (IEnumerator<CilTypeSignature>)GetEnumerator();
+            return GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
         {
             CilStructBoxingNotAllowedException.EnforceBoxingRestriction();
-            return (IEnumerator)GetEnumerator();
+            return GetEnumerator();
         }
     }
 }

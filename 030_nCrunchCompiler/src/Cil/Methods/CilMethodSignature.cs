@@ -49,7 +49,7 @@ namespace nCrunch.Compiler.Cil.Methods
 				var returnTypeAddress = self.getReturnTypeAddress();
 
 				//Copy the bytes preceding the return type as they are
-				blobBuffer.Copy(self.Address.RawData, self.Address.Offset, (uint)(returnTypeAddress.Offset - self.Address.Offset));
+				blobBuffer.Copy(self.Address.RawData, self.Address.Offset, returnTypeAddress.Offset - self.Address.Offset);
 
 				// Return and parameter types are rewritten rather than copied, because their type
 				// tokens must be remapped for the target assembly.
@@ -176,7 +176,7 @@ namespace nCrunch.Compiler.Cil.Methods
 				for(; parameterCount > 0; parameterCount--)
 					cursor.Advance(new CilTypeSignature(cursor, _module).SizeInBytes);
 
-				return (uint)(cursor.Offset - Address.Offset);
+				return cursor.Offset - Address.Offset;
 			}
 		}
 

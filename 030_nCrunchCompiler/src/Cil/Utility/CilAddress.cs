@@ -71,7 +71,7 @@ namespace nCrunch.Compiler.Cil.Utility
          UInt32 highBytes = (UInt32)(RawData[Offset + 4] | (RawData[Offset + 5] << 8) | (RawData[Offset + 6] << 16) | (RawData[Offset + 7] << 24));
          UInt32 lowBytes = (UInt32)(RawData[Offset] | (RawData[Offset + 1] << 8) | (RawData[Offset + 2] << 16) | (RawData[Offset + 3] << 24));
 
-         return (UInt64)lowBytes | ((UInt64)highBytes << 32);
+         return lowBytes | ((UInt64)highBytes << 32);
       }
 
       public void WriteByte(byte b)
@@ -218,7 +218,7 @@ namespace nCrunch.Compiler.Cil.Utility
          UInt32 highBytes = (UInt32)(RawData[Offset + 4] | (RawData[Offset + 5] << 8) | (RawData[Offset + 6] << 16) | (RawData[Offset + 7] << 24));
          UInt32 lowBytes = (UInt32)(RawData[Offset] | (RawData[Offset + 1] << 8) | (RawData[Offset + 2] << 16) | (RawData[Offset + 3] << 24));
 
-         return (Int64)lowBytes | ((Int64)highBytes << 32);
+         return lowBytes | ((Int64)highBytes << 32);
       }
 
       /// <summary>
@@ -244,7 +244,7 @@ namespace nCrunch.Compiler.Cil.Utility
 
       public Int32 ReadInt32()
       {
-         return (Int32)RawData[Offset] | (RawData[Offset + 1] << 8) | (RawData[Offset + 2] << 16) | (RawData[Offset + 3] << 24);
+         return RawData[Offset] | (RawData[Offset + 1] << 8) | (RawData[Offset + 2] << 16) | (RawData[Offset + 3] << 24);
       }
 
       public Int32 ReadInt32AndAdvance()
@@ -321,7 +321,7 @@ namespace nCrunch.Compiler.Cil.Utility
          if ((firstByte & 0x80) == 0)
          {
             Offset++;
-            var value = (Int32)firstByte >> 1;
+            var value = firstByte >> 1;
 
             if ((firstByte & 1) != 0)
             {
@@ -334,7 +334,7 @@ namespace nCrunch.Compiler.Cil.Utility
 
          if ((firstByte & 0x40) == 0)
          {
-            Int32 twoByteValue = (Int32)(firstByte & ~0x80) << 8 | RawData[Offset + 1];
+            Int32 twoByteValue = (firstByte & ~0x80) << 8 | RawData[Offset + 1];
             Offset += 2;
 
             var value = twoByteValue >> 1;
@@ -342,13 +342,13 @@ namespace nCrunch.Compiler.Cil.Utility
             if ((twoByteValue & 1) != 0)
             {
                // Sets bits 13 and up, sign-extending a 14-bit payload.
-               return value | unchecked((int)0xFFFFF << 13);
+               return value | unchecked(0xFFFFF << 13);
             }
 
             return value;
          }
 
-         Int32 fourByteValue = (Int32)(firstByte & ~0xc0) << 24 | RawData[Offset + 1] << 16 | (RawData[Offset + 2]) << 8 | RawData[Offset + 3];
+         Int32 fourByteValue = (firstByte & ~0xc0) << 24 | RawData[Offset + 1] << 16 | (RawData[Offset + 2]) << 8 | RawData[Offset + 3];
          Offset += 4;
 
          var result = fourByteValue >> 1;
@@ -374,13 +374,13 @@ namespace nCrunch.Compiler.Cil.Utility
 
          if ((firstByte & 0x40) == 0)
          {
-            Int32 twoByteValue = (Int32)(firstByte & ~0x80) << 8 | RawData[Offset + 1];
+            Int32 twoByteValue = (firstByte & ~0x80) << 8 | RawData[Offset + 1];
             Offset += 2;
 
             return (UInt32)twoByteValue;
          }
 
-         Int32 fourByteValue = (Int32)(firstByte & ~0xc0) << 24 | RawData[Offset + 1] << 16 | (RawData[Offset + 2]) << 8 | RawData[Offset + 3];
+         Int32 fourByteValue = (firstByte & ~0xc0) << 24 | RawData[Offset + 1] << 16 | (RawData[Offset + 2]) << 8 | RawData[Offset + 3];
          Offset += 4;
 
          return (UInt32)fourByteValue;

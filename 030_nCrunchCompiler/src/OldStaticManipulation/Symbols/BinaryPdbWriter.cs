@@ -60,7 +60,7 @@ public class BinaryPdbWriter : BinaryWriter
     /// </summary>
     public void AlignPositionWithNextPage()
     {
-        var alignmentBytes = (long)512 - (pdbStream.Position % 512);
+        var alignmentBytes = 512 - (pdbStream.Position % 512);
         if (alignmentBytes == 512)
             return;
 

@@ -222,7 +222,7 @@ namespace nCrunch.Compiler.StaticManipulation.InstrumentationConcerns
                 {
                     // Short branch operands are signed bytes, so they are sign-extended before
                     // being compared against zero.
-                    var offsetByte = opCode.OperandType == OperandType.ShortInlineBrTarget ? (int)(sbyte)instruction.GetOperandAsByte() : instruction.GetOperandAsInt();
+                    var offsetByte = opCode.OperandType == OperandType.ShortInlineBrTarget ? (sbyte)instruction.GetOperandAsByte() : instruction.GetOperandAsInt();
 
                     // Only backward branches, which are loops, open an indexed scope. Forward
                     // branches add nothing here.
@@ -252,9 +252,9 @@ namespace nCrunch.Compiler.StaticManipulation.InstrumentationConcerns
                                 var nextInstructionOffsetByte = 0;
 
                                 if (targetNextInstructionOpCode.OperandType == OperandType.ShortInlineBrTarget)
-                                    nextInstructionOffsetByte = (int)(sbyte)targetNextInstructionEntity.GetOperandAsByte();
+                                    nextInstructionOffsetByte = (sbyte)targetNextInstructionEntity.GetOperandAsByte();
                                 else if (targetNextInstructionOpCode.OperandType == OperandType.InlineBrTarget)
-                                    nextInstructionOffsetByte = (int)targetNextInstructionEntity.GetOperandAsInt();
+                                    nextInstructionOffsetByte = targetNextInstructionEntity.GetOperandAsInt();
 
                                 if (nextInstructionOffsetByte > 0)
                                 {
@@ -262,7 +262,7 @@ namespace nCrunch.Compiler.StaticManipulation.InstrumentationConcerns
                                     // plus its displacement. For example, a 2-byte branch at
                                     // offset 10 with a displacement of +40 ends the collapsed
                                     // scope at 52.
-                                    collapsedJumpEndInstruction = (uint)targetNextInstruction + targetNextInstructionEntity.SizeInBytes + (uint)nextInstructionOffsetByte;
+                                    collapsedJumpEndInstruction = targetNextInstruction + targetNextInstructionEntity.SizeInBytes + (uint)nextInstructionOffsetByte;
                                 }
                             }
                         }
@@ -328,10 +328,10 @@ namespace nCrunch.Compiler.StaticManipulation.InstrumentationConcerns
 
                 instructionScope.IsMarkedScope = _context.IsMarkedSourceLine;
                 instructionScope.Scope = new RdiScope(instructionScope.TransientId, scopeDurableId, outerScope.TransientId, outerScope.DurableId.InternalId);
-                _context.InstructionScopeIndex.ScopesByInternalId[(int)instructionScope.InternalId] = instructionScope;
+                _context.InstructionScopeIndex.ScopesByInternalId[instructionScope.InternalId] = instructionScope;
 
                 _scopeLowestCoverageMarkerIndex.Push(_context.CoverageMarkerIndex);
-                _currentScopeInternalId.Push((int)instructionScope.InternalId);
+                _currentScopeInternalId.Push(instructionScope.InternalId);
 
                 // Only the first scope pushed, the outer scope, emits the frame entry call. Inner
                 // scopes emit theirs at their entry offset.

@@ -49,7 +49,7 @@ namespace nCrunch.Compiler.StaticManipulation.InstrumentationConcerns
             _methodReturnOffset = 0;
             // In reference-type instance constructors the try may only start after the base or
             // this constructor call. For those it stays null until that call has been seen.
-            _tryStartSourceOffset = context.ImplementedOnValueType || !context.IsInstanceConstructor ? (uint?)0 : null;
+            _tryStartSourceOffset = context.ImplementedOnValueType || !context.IsInstanceConstructor ? 0 : null;
             _returnValueVariable = null;
 
             // The leading nop keeps target offset 0 valid as a try start, even when other concerns

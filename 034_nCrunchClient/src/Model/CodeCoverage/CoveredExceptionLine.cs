@@ -50,7 +50,7 @@ namespace nCrunch.Client.Model.CodeCoverage
         {
             // Assumes the code member is a SnapshotComponentMember; any other type throws an
             // InvalidCastException here.
-            var latestVersion = ((SnapshotComponentMember)ModelCodeMember.CodeMember).Version;
+            var latestVersion = ModelCodeMember.CodeMember.Version;
 
             if (_codeMemberVersion < latestVersion)
             {

@@ -13,7 +13,7 @@ namespace nCrunch.Client.Model.Persistence
 			var content = solutionFilename.ReadContentAsString();
 			// Relative project paths in the solution are resolved against the directory holding
 			// the solution file.
-			var projects = LoadProjectFiles(((DiskPath)solutionFilename).Directory, content);
+			var projects = LoadProjectFiles(solutionFilename.Directory, content);
 			
 			// The solution's name is its file path without the extension.
 			return new LoadedSolution(solutionFilename.RemoveExtension(), projects);
@@ -29,7 +29,7 @@ namespace nCrunch.Client.Model.Persistence
 				var projectPath = FilePath.FromAbsoluteOrRelativePath(match.Value, solutionRoot);
 				// XDocument.Load throws on a missing or malformed project file, so one bad project
 				// aborts the whole solution load.
-				var buildFileContent = XDocument.Load(((DiskPath)projectPath).AbsolutePath);
+				var buildFileContent = XDocument.Load(projectPath.AbsolutePath);
 				
 				projects.Add(new LoadedProject(projectPath, new BuildXml(buildFileContent.ToString())));
 			}

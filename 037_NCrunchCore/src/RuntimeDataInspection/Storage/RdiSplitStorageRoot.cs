@@ -36,7 +36,7 @@ namespace nCrunch.Core.RuntimeDataInspection.Storage
 
                 // Only roots locked by this process are touched, and snapshots in use are skipped.
                 foreach (StoredRdiSnapshot snapshot in rootStorage.GetSnapshots().ToArray())
-                    if ((DiskPath)snapshot.StoragePath == (DiskPath)storagePath && !snapshot.IsInUse)
+                    if (snapshot.StoragePath == storagePath && !snapshot.IsInUse)
                         rootStorage.PruneSnapshot(snapshot);
             }
         }

@@ -15,7 +15,7 @@ namespace nCrunch.Core.RuntimeDataInspection.Storage
         public StoredRdiSnapshotMetadata(string computerName, FilePath clientSolutionFilePath, DateTime lastUsedUtc, long sizeInBytes)
         {
             ComputerName = computerName;
-            ClientSolutionFilePath = ((DiskPath)clientSolutionFilePath).AbsolutePath;
+            ClientSolutionFilePath = clientSolutionFilePath.AbsolutePath;
             LastUsedUtc = lastUsedUtc;
             SizeInBytes = sizeInBytes;
         }

@@ -20,7 +20,7 @@ namespace nCrunch.Core
             {
                 // Only the directory holding this assembly is searched; if the file is absent,
                 // registration is silently skipped.
-                FilePath file = (FilePath) typeof (DotNET451AssemblyLoader).Assembly.GetLocationOnDisk(true).Directory.GetFile(@"nCrunch451.exe", false);
+                FilePath file = typeof (DotNET451AssemblyLoader).Assembly.GetLocationOnDisk(true).Directory.GetFile(@"nCrunch451.exe", false);
                 if (!file.Exists())
                     return;
                 

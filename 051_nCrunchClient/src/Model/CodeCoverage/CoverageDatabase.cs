@@ -309,22 +309,22 @@ namespace nCrunch.Client.Model.CodeCoverage
 
 		public void MapLinesInDatabase(ModelCodeMember codeMember, DocumentLineMap lineMap)
 		{
-			Logger.LogLine("Mapping coverage database lines for " + codeMember + " from size " + ((DocumentDiffMap)lineMap).FromSize + " to size " + ((DocumentDiffMap)lineMap).ToSize);
+			Logger.LogLine("Mapping coverage database lines for " + codeMember + " from size " + lineMap.FromSize + " to size " + lineMap.ToSize);
 
-			((DocumentDiffMap)lineMap).CheckConsistency();
+			lineMap.CheckConsistency();
 
 			foreach (var index in _indexes)
 				index.MapLines(codeMember, lineMap);
 
 			var currentMethodIds = _classMethodIdsByCodeMember[codeMember];
-			var mapped = new ulong?[((DocumentDiffMap)lineMap).ToSize];
+			var mapped = new ulong?[lineMap.ToSize];
 
 			// On a size mismatch the member is first resized to the map's FromSize, which
 			// recursively maps the indexes; the loop below still uses the original array.
-			if (currentMethodIds.Length != ((DocumentDiffMap)lineMap).FromSize)
+			if (currentMethodIds.Length != lineMap.FromSize)
 			{
-				ServiceLocator.Get<IErrorHandler>().LogError("Cannot map build source line data (length " + currentMethodIds.Length + ") because the map is the wrong size (" + ((DocumentDiffMap)lineMap).FromSize + ")");
-				resizeMemberData(codeMember, ((DocumentDiffMap)lineMap).FromSize);
+				ServiceLocator.Get<IErrorHandler>().LogError("Cannot map build source line data (length " + currentMethodIds.Length + ") because the map is the wrong size (" + lineMap.FromSize + ")");
+				resizeMemberData(codeMember, lineMap.FromSize);
 			}
 
 			for (var lineIndex = 0; lineIndex < currentMethodIds.Length; lineIndex++)

@@ -69,7 +69,7 @@ namespace nCrunch.Client.Model.ImpactDetection
                 }
             }
 
-            return highestSnapshotVersion >= 0 ? highestSnapshotVersion : (int?)null;
+            return highestSnapshotVersion >= 0 ? highestSnapshotVersion : null;
         }
 
         /// <summary>

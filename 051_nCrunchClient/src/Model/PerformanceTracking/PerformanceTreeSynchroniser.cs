@@ -31,7 +31,7 @@ namespace nCrunch.Client.Model.PerformanceTracking
 			EventRouter.SubscribeTo<TestPerfDataRequestedEvent>(testPerfDataRequested);
 			EventRouter.SubscribeTo<PerformanceTreeSortOrderChangedEvent>(sortOrderChanged);
 			// Only changes to the execution steps sort setting trigger a rebuild.
-			EventRouter.SubscribeTo<SettingValueChangedEvent>(_=>updateUI(), default(EventSubscriptionThread), ((Setting<TreeGridDataSortOrder>)ServiceLocator.Get<ClientSettings>().TestsWindowExecutionStepsTreeSortOrder).Id);
+			EventRouter.SubscribeTo<SettingValueChangedEvent>(_=>updateUI(), default(EventSubscriptionThread), ServiceLocator.Get<ClientSettings>().TestsWindowExecutionStepsTreeSortOrder.Id);
 		}
 
 		private void sortOrderChanged(PerformanceTreeSortOrderChangedEvent e)

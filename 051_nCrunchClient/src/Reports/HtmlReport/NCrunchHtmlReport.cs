@@ -57,7 +57,7 @@ namespace nCrunch.Client.Reports.HtmlReport
                 .Replace("#RESULTS", getTestResultReportSection(dataStore))
                 .Replace("#COVERAGE", getCoverageResultReportSection(dataStore, snapshot, includeTestProjects))
                 .Replace("#HOTSPOTS", getHotSpotsReportSection())
-                .Replace("#SOLUTIONFILE", ((DiskPath) snapshot.SolutionFilePath).AbsolutePath)
+                .Replace("#SOLUTIONFILE", snapshot.SolutionFilePath.AbsolutePath)
                 .Replace("#DATESTAMP", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"))
                 .Replace("#TESTCOUNT", getTestCount(dataStore));
 
@@ -222,7 +222,7 @@ namespace nCrunch.Client.Reports.HtmlReport
                 buildResultText.AppendLine("    <span class='executionTime'>(" + (component.PrimaryBuildOutput == null ? "not run" : component.PrimaryBuildOutput.BuildTime.ToString()) + ")</span>");
                 buildResultText.AppendLine("  </div>");
                 buildResultText.AppendLine("  <div class='resultSummary'>");
-                buildResultText.AppendLine("    <div class='field'><span class='fieldName'>Path:</span><span class='fieldValue'>" + ((DiskPath) component.ProjFilePath).AbsolutePath + "</span></div>");
+                buildResultText.AppendLine("    <div class='field'><span class='fieldName'>Path:</span><span class='fieldValue'>" + component.ProjFilePath.AbsolutePath + "</span></div>");
                 buildResultText.AppendLine("    <div class='field'><span class='fieldName'>Result:</span><span class='fieldValue'>" + getBuildResultDescription(component) + "</span></div>");
 
                 var linkedOutputText = new LinkedOutputText();

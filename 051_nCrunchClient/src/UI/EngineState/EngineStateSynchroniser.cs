@@ -190,7 +190,7 @@ namespace nCrunch.Client.UI.EngineState
             var localFastLaneCapacity = (int) ClientSettings.FastLaneThreads.Get();
             // Sums TaskThreads over every task of every node, e.g. two nodes running 2 and 3
             // threads give 5.
-            var remoteFastLaneTasksInProgress = (int) _gridNodeTasksInProgressForOtherClients.SelectMany(d => d.Value).Sum(t => t.Value.TaskThreads);
+            var remoteFastLaneTasksInProgress = _gridNodeTasksInProgressForOtherClients.SelectMany(d => d.Value).Sum(t => t.Value.TaskThreads);
 
             // The states are checked in a fixed priority: IDE build pause, then build failures,
             // then failing tests, then queued tests, then idle. Each branch publishes and returns,

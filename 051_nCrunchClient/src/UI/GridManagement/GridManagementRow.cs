@@ -197,7 +197,7 @@ namespace nCrunch.Client.UI.GridManagement
         [InvisibleByDefault]
         public int? Port
         {
-            get { return Address == null ? (int?)null : Address.Port; }
+            get { return Address == null ? null : Address.Port; }
         }
 
         [DisplayAsString(350, 7)]

@@ -40,8 +40,8 @@ namespace nCrunch.Client.UI.GridManagement
             EventRouter.SubscribeTo<GridNodeAddedEvent>(e => RefreshData(), priority: 250);
             // Refreshes when the disabled list changes, which is how an IsEnabled edit reaches the
             // view.
-            EventRouter.SubscribeTo<SettingValueChangedEvent>(e => RefreshData(), default(EventSubscriptionThread), ((Setting<GridAddress[]>)ServiceLocator.Get<ClientSettings>().DisabledNodes).Id);
-            EventRouter.SubscribeTo<SettingValueChangedEvent>(e => RefreshData(), default(EventSubscriptionThread), ((Setting<TreeGridDataSortOrder>)ServiceLocator.Get<ClientSettings>().DistributedProcessingSortOrder).Id);
+            EventRouter.SubscribeTo<SettingValueChangedEvent>(e => RefreshData(), default(EventSubscriptionThread), ServiceLocator.Get<ClientSettings>().DisabledNodes.Id);
+            EventRouter.SubscribeTo<SettingValueChangedEvent>(e => RefreshData(), default(EventSubscriptionThread), ServiceLocator.Get<ClientSettings>().DistributedProcessingSortOrder.Id);
             EventRouter.SubscribeTo<GridNodeRemovedEvent>(nodeRemoved);
             EventRouter.SubscribeTo<GridManagementNodeSelectedEvent>(nodeSelected);
             EventRouter.SubscribeTo<GridNodeErrorsReadEvent>(nodeErrorsRead);

@@ -290,7 +290,7 @@ namespace nCrunch.Client.UI.ProcessingQueue
                 Priority = task.Priority,
                 InclusivelyUsedResources = getVisibleUsedResources(task.ResourcesUsed.InclusivelyUsedResources),
                 ExclusivelyUsedResources = getVisibleUsedResources(task.ResourcesUsed.ExclusivelyUsedResources),
-                RequiredCapabilities = ((StringArraySettingType)task.RequiredCapabilities).Values.JoinAsStrings(", ")
+                RequiredCapabilities = task.RequiredCapabilities.Values.JoinAsStrings(", ")
             };
 
             // Row id is the task id text, so AddOrReplaceRow replaces the existing row for an
@@ -449,7 +449,7 @@ namespace nCrunch.Client.UI.ProcessingQueue
                 ProcessingTime = processingTime,
                 Target = test.FriendlyDisplayName,
                 PrimaryImageIndex = mapTestImageStatus(simplifiedTest.Status),
-                RequiredCapabilities = ((StringArraySettingType)test.DiscoveryData.RequiredCapabilities).Values.JoinAsStrings(", "),
+                RequiredCapabilities = test.DiscoveryData.RequiredCapabilities.Values.JoinAsStrings(", "),
                 Parent = parent,
                 DuplicatedDimension = test.TestName.DuplicatedDimension
             };

@@ -56,9 +56,9 @@ namespace nCrunch.Client.UI.TestTree
 
             // Changes to these settings alter how rows are sorted or what is shown, so each one
             // forces a full rebuild instead of an incremental update.
-            EventRouter.SubscribeTo<SettingValueChangedEvent>( e => { RefreshData(); }, default(EventSubscriptionThread), ((Setting<bool>)ServiceLocator.Get<ClientSettings>().LogToOutputWindow).Id);
-            EventRouter.SubscribeTo<SettingValueChangedEvent>( e => { RefreshData(); }, default(EventSubscriptionThread), ((Setting<TreeGridDataSortOrder>)ServiceLocator.Get<ClientSettings>().TestsWindowTreeSortOrder).Id);
-            EventRouter.SubscribeTo<SettingValueChangedEvent>( e => { RefreshData(); }, default(EventSubscriptionThread), ((Setting<LogVerbosity>)ServiceLocator.Get<CoreSettings>().LogVerbosity).Id);
+            EventRouter.SubscribeTo<SettingValueChangedEvent>( e => { RefreshData(); }, default(EventSubscriptionThread), ServiceLocator.Get<ClientSettings>().LogToOutputWindow.Id);
+            EventRouter.SubscribeTo<SettingValueChangedEvent>( e => { RefreshData(); }, default(EventSubscriptionThread), ServiceLocator.Get<ClientSettings>().TestsWindowTreeSortOrder.Id);
+            EventRouter.SubscribeTo<SettingValueChangedEvent>( e => { RefreshData(); }, default(EventSubscriptionThread), ServiceLocator.Get<CoreSettings>().LogVerbosity.Id);
 
 
             // Without UI state, no saved filters are restored and the default grouping is used.

@@ -26,7 +26,7 @@ namespace nCrunch.Client.UI.TreeGridControl
             get
             {
                 if(OverallDuration != 0)
-                    return ((double)CurrentDuration)/((double)OverallDuration);
+                    return CurrentDuration/(double)OverallDuration;
                 return 0;
             }
         }

@@ -22,9 +22,9 @@ namespace nCrunch.BuildIntegration
             CustomAssemblyResolver.RedirectToAlreadyLoadedAssemblies = false;
             var extension = projectFilePath.GetExtension();
             if (extension.CompareCaseInsensitive("csproj"))
-                globalProperties["LanguageTargets"] = ((DiskPath)msBuildDirectory.GetFile("Microsoft.CSharp.targets", false)).AbsolutePath;
+                globalProperties["LanguageTargets"] = msBuildDirectory.GetFile("Microsoft.CSharp.targets", false).AbsolutePath;
             else if (extension.CompareCaseInsensitive("vbproj"))
-                globalProperties["LanguageTargets"] = ((DiskPath)msBuildDirectory.GetFile("Microsoft.VisualBasic.targets", false)).AbsolutePath;
+                globalProperties["LanguageTargets"] = msBuildDirectory.GetFile("Microsoft.VisualBasic.targets", false).AbsolutePath;
             base.Initialise(buildXml, projectFilePath, originalProjectFilePath, globalProperties, msBuildDirectory);
         }
     }

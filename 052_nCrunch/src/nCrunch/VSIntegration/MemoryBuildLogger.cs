@@ -64,7 +64,7 @@ namespace nCrunch.VSIntegration
 
             eventFilePath = eventFilePath.Replace(@"/", @"\");
 
-            return FilePath.FromAbsoluteOrRelativePath(eventFilePath, ((DiskPath)_projectFilePath).Directory);
+            return FilePath.FromAbsoluteOrRelativePath(eventFilePath, _projectFilePath.Directory);
         }
 
         protected virtual void eventSource_MessageRaised(object sender, BuildMessageEventArgs e)

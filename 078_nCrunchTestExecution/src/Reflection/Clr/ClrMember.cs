@@ -76,7 +76,7 @@ namespace nCrunch.TestExecution.Reflection.Clr
 				{
 					if (attribute.IsAttributeOfType(attributeTypeName))
 					{
-						result.AddRange(getValueFunc(new ClrAttribute(assembly, (Attribute)attribute)));
+						result.AddRange(getValueFunc(new ClrAttribute(assembly, attribute)));
 					}
 				}
 			}

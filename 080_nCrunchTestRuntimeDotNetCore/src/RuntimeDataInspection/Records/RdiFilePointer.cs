@@ -44,7 +44,7 @@ namespace nCrunch.TestRuntime.DotNetCore.RuntimeDataInspection.Records
         {
             if (IsNull)
                 return 0;
-            return (ulong) (ContainerFileNumber - 1) * (ulong) dataFileSize + IndexInFile;
+            return (ContainerFileNumber - 1) * (ulong) dataFileSize + IndexInFile;
         }
 
         public static int GetRecordBitSizeWithoutCompression(RdiFieldLimits fieldLimits)

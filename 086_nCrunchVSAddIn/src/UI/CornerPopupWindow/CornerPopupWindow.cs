@@ -147,7 +147,7 @@ namespace nCrunch.VSAddIn.UI.CornerPopupWindow
         /// <summary>
         /// Truncates toward zero, so 1 unit at 1.25 scale becomes 1 pixel.
         /// </summary>
-        private int ToPixels(int input) => (int)((double)input * ScalingFactor);
+        private int ToPixels(int input) => (int)(input * ScalingFactor);
 
         public double ScalingFactor => UiScaling.GetScalingFactor(MainWindowHandle);
 

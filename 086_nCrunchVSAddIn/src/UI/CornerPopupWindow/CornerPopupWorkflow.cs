@@ -236,7 +236,7 @@ namespace nCrunch.VSAddIn.UI.CornerPopupWindow
             
             // Publishing a null filter reaches this class's own handler, which hides and reopens
             // whatever remains.
-            EventRouter.Publish(new CoverageFilterChangedEvent((TestName[]) null));
+            EventRouter.Publish(new CoverageFilterChangedEvent(null));
             // Queued so reopening runs after the current UI work, with all state already cleared.
             QueuedActionHandler.QueueUIAction(OpenPopUps);
         }

@@ -24,10 +24,10 @@ namespace nCrunch.VSAddIn.UI.MenuOptions.MainMenu
 
     public ActivateChurnModeMenuOption()
     {
-      EventRouter.SubscribeTo<EngineEnabledEvent>((Action<EngineEnabledEvent>) engineEnabled, EventSubscriptionThread.VSMain);
-      EventRouter.SubscribeTo<EngineDisabledEvent>((Action<EngineDisabledEvent>) engineDisabled, EventSubscriptionThread.VSMain);
-      EventRouter.SubscribeTo<ChurnModeActivatedEvent>((Action<ChurnModeActivatedEvent>) churnModeActivated, EventSubscriptionThread.VSMain);
-      EventRouter.SubscribeTo<ChurnModeDeactivatedEvent>((Action<ChurnModeDeactivatedEvent>) churnModeDeactivated, EventSubscriptionThread.VSMain);
+      EventRouter.SubscribeTo<EngineEnabledEvent>(engineEnabled, EventSubscriptionThread.VSMain);
+      EventRouter.SubscribeTo<EngineDisabledEvent>(engineDisabled, EventSubscriptionThread.VSMain);
+      EventRouter.SubscribeTo<ChurnModeActivatedEvent>(churnModeActivated, EventSubscriptionThread.VSMain);
+      EventRouter.SubscribeTo<ChurnModeDeactivatedEvent>(churnModeDeactivated, EventSubscriptionThread.VSMain);
     }
 
     private void churnModeDeactivated(ChurnModeDeactivatedEvent obj)
@@ -83,7 +83,7 @@ namespace nCrunch.VSAddIn.UI.MenuOptions.MainMenu
     public void OnOptionSelected(object sender, EventArgs e)
     {
       // Publishes with an empty test list.
-      EventRouter.Publish((RoutedEvent) new ChurnModeActivatedEvent(Array.Empty<TestName>()));
+      EventRouter.Publish(new ChurnModeActivatedEvent(Array.Empty<TestName>()));
     }
 
     public void OnMainMenuCreated()

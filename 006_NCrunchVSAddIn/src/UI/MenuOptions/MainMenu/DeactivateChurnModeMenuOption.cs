@@ -23,10 +23,10 @@ namespace nCrunch.VSAddIn.UI.MenuOptions.MainMenu
 
     public DeactivateChurnModeMenuOption()
     {
-      EventRouter.SubscribeTo<EngineEnabledEvent>((Action<EngineEnabledEvent>) engineEnabled, EventSubscriptionThread.VSMain);
-      EventRouter.SubscribeTo<EngineDisabledEvent>((Action<EngineDisabledEvent>) engineDisabled, EventSubscriptionThread.VSMain);
-      EventRouter.SubscribeTo<ChurnModeActivatedEvent>((Action<ChurnModeActivatedEvent>) churnModeActivated, EventSubscriptionThread.VSMain);
-      EventRouter.SubscribeTo<ChurnModeDeactivatedEvent>((Action<ChurnModeDeactivatedEvent>) churnModeDeactivated, EventSubscriptionThread.VSMain);
+      EventRouter.SubscribeTo<EngineEnabledEvent>(engineEnabled, EventSubscriptionThread.VSMain);
+      EventRouter.SubscribeTo<EngineDisabledEvent>(engineDisabled, EventSubscriptionThread.VSMain);
+      EventRouter.SubscribeTo<ChurnModeActivatedEvent>(churnModeActivated, EventSubscriptionThread.VSMain);
+      EventRouter.SubscribeTo<ChurnModeDeactivatedEvent>(churnModeDeactivated, EventSubscriptionThread.VSMain);
     }
 
     private void churnModeDeactivated(ChurnModeDeactivatedEvent obj)
@@ -78,7 +78,7 @@ namespace nCrunch.VSAddIn.UI.MenuOptions.MainMenu
     public void OnOptionSelected(object sender, EventArgs e)
     {
       // Published with true as its argument.
-      EventRouter.Publish((RoutedEvent) new ChurnModeDeactivatedEvent(true));
+      EventRouter.Publish(new ChurnModeDeactivatedEvent(true));
     }
 
     public void OnMainMenuCreated()

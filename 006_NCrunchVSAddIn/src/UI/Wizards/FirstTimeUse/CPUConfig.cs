@@ -56,8 +56,8 @@ public class CPUConfig : ExternalWizardPage
         nCrunch.Core.Settings.CPUCoreAssignment ideCoreDescriptor = this.getIdeCoreDescriptor();
         // Both settings are global. NCrunch receives the inverse of the IDE assignment rather than
         // a separately chosen count.
-        ServiceLocator.Get<IClientSettingsBlock>().SetSettingValue(new TargetedSetting((ISetting) ServiceLocator.Get<ClientSettings>().CPUCoresAssignedToIde, (SettingsTarget) new GlobalSettingsTarget()), (object) ideCoreDescriptor);
-        ServiceLocator.Get<IClientSettingsBlock>().SetSettingValue(new TargetedSetting((ISetting) ServiceLocator.Get<ClientSettings>().CPUCoresAssignedToNCrunch, (SettingsTarget) new GlobalSettingsTarget()), (object) ideCoreDescriptor.Invert());
+        ServiceLocator.Get<IClientSettingsBlock>().SetSettingValue(new TargetedSetting(ServiceLocator.Get<ClientSettings>().CPUCoresAssignedToIde, new GlobalSettingsTarget()), ideCoreDescriptor);
+        ServiceLocator.Get<IClientSettingsBlock>().SetSettingValue(new TargetedSetting(ServiceLocator.Get<ClientSettings>().CPUCoresAssignedToNCrunch, new GlobalSettingsTarget()), ideCoreDescriptor.Invert());
         // Re-applies affinity straight away so running threads follow the new split.
         ServiceLocator.Get<ICpuCoreAffinitiser>().ApplyProcessorAffinityToAllThreads();
     }
@@ -90,8 +90,8 @@ public class CPUConfig : ExternalWizardPage
         int numberOfCoresAssigned1 = ideCoreDescriptor.Invert().NumberOfCoresAssigned;
         int numberOfCoresAssigned2 = ideCoreDescriptor.NumberOfCoresAssigned;
         // Adds the plural "s" only for counts above one.
-        this.NCrunchCPUCores.Text = $"{numberOfCoresAssigned1} CPU Core{(numberOfCoresAssigned1 > 1 ? (object) "s" : (object) string.Empty)}";
-        this.VSCPUCores.Text = $"{numberOfCoresAssigned2} CPU Core{(numberOfCoresAssigned2 > 1 ? (object) "s" : (object) string.Empty)}";
+        this.NCrunchCPUCores.Text = $"{numberOfCoresAssigned1} CPU Core{(numberOfCoresAssigned1 > 1 ? "s" : (object) string.Empty)}";
+        this.VSCPUCores.Text = $"{numberOfCoresAssigned2} CPU Core{(numberOfCoresAssigned2 > 1 ? "s" : (object) string.Empty)}";
     }
 
     private void GlobalConfigLink_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)

@@ -15,14 +15,14 @@ internal class FirstTimeUseWizard : WizardSheet
     public FirstTimeUseWizard()
     {
         this.InitializeComponent();
-        this.Pages.Add((WizardPage) new FirstTimeSolutionUse.Start());
+        this.Pages.Add(new FirstTimeSolutionUse.Start());
         // Machines with two cores or fewer skip the CPU page, so their core settings are never
         // written by this wizard.
         if (CPUCoreAssignment.NumberOfProcessorCores > 2)
-            this.Pages.Add((WizardPage) new CPUConfig());
-        this.Pages.Add((WizardPage) new MaxBackgroundThreadsConfig());
+            this.Pages.Add(new CPUConfig());
+        this.Pages.Add(new MaxBackgroundThreadsConfig());
         // (A MemoryUtilisationConfig page was added here; that page stands in no part.)
-        this.Pages.Add((WizardPage) new Finish());
+        this.Pages.Add(new Finish());
         this.FormClosed += new FormClosedEventHandler(this.FirstTimeUseWizard_FormClosed);
     }
 

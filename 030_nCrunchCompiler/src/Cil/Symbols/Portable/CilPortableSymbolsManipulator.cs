@@ -336,8 +336,8 @@ public class CilPortableSymbolsManipulator : ICilSymbolsManipulator
         uint metadataHeapFileOffset = _symbolsModule.MetadataRoot.MetadataHeapAddress.Offset;
         // The old metadata header is removed and the rebuilt one inserted at the same file offset,
         // because its size can differ.
-        _rangeMapBuilder.AddRange(new CilRemoveDataRange(metadataHeapFileOffset, (uint)_symbolsModule.TableStructure.GetMetadataHeapHeaderSize()));
-        _rangeMapBuilder.AddRange(new CilInsertDataRange(metadataHeapFileOffset, targetMetadataHeapAddress.RawData, (uint)targetTableStructure.GetMetadataHeapHeaderSize()));
+        _rangeMapBuilder.AddRange(new CilRemoveDataRange(metadataHeapFileOffset, _symbolsModule.TableStructure.GetMetadataHeapHeaderSize()));
+        _rangeMapBuilder.AddRange(new CilInsertDataRange(metadataHeapFileOffset, targetMetadataHeapAddress.RawData, targetTableStructure.GetMetadataHeapHeaderSize()));
     }
 
     private CilAddress getTargetTableAddress(CilTableId tableId, CilTableStructure targetTableStructure, CilManipulatedFileContent outputFileContent)

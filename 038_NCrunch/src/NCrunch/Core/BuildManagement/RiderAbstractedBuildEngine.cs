@@ -31,7 +31,7 @@ namespace nCrunch.Core.BuildManagement
 
                 // The executable's parent folder name is parsed as an SDK version, so that folder
                 // must be named like "6.0.100".
-                var folderName = ((DiskPath)ExePath).Directory.GetName();
+                var folderName = ExePath.Directory.GetName();
                 return DotNetSdkVersion.Parse(folderName, ExePath.ToString());
             }
         }

@@ -39,7 +39,7 @@ namespace nCrunch.VSAddIn.WpfUI
                 if (_operation != null)
                     return;
 
-                _operation = _dispatcher.BeginInvoke(DispatcherPriority.Background, (Action) execute);
+                _operation = _dispatcher.BeginInvoke(DispatcherPriority.Background, execute);
                 _operation.Aborted += operationAborted;
 
                 // BeginInvoke can return an operation that is already aborted, in which case the

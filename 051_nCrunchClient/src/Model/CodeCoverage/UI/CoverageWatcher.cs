@@ -135,7 +135,7 @@ namespace nCrunch.Client.Model.CodeCoverage.UI
 
             EventRouter.Publish(new RdiScopeToolTipInfoProvidedEvent(e.DocumentFilePath, e.LineIndex, e.ScopeId,
                 new RdiScopeToolTipInfo(
-                    coverageDetails.PrimaryTest?.Test != null ? new SimplifiedTest(coverageDetails.PrimaryTest.Test) : (SimplifiedTest?)null,
+                    coverageDetails.PrimaryTest?.Test != null ? new SimplifiedTest(coverageDetails.PrimaryTest.Test) : null,
                     coverageDetails.PrimaryTest.Source,
                     coverageDetails.AllCoveringTests.Count,
                     e.ScopeId

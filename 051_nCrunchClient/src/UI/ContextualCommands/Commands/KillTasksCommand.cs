@@ -68,7 +68,7 @@ namespace nCrunch.Client.UI.ContextualCommands.Commands
         {
             // Tasks may be provides as TaskIds (guid)
             var targetObjects = contextualObjects
-                .Select(o => o is UITask t ? (object)t.TaskId : o)
+                .Select(o => o is UITask t ? t.TaskId : o)
                 .ToArray();
 
             EngineActionRequester.QueueCodeWithinEngine(() =>

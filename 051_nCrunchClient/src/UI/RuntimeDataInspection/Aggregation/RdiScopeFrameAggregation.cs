@@ -306,7 +306,7 @@ namespace nCrunch.Client.UI.RuntimeDataInspection.Aggregation
 		{
 			// Summing as long avoids uint overflow. A total of zero covers both no tests and tests
 			// reporting no frames.
-			if (_tests.Where(t => t.FrameCount.HasValue).Sum(t => (long) t.FrameCount.Value) == 0)
+			if (_tests.Where(t => t.FrameCount.HasValue).Sum(t => t.FrameCount.Value) == 0)
 			{
 				_frameRequestError = "No data was available for the covering tests.  RDI Collection may be disabled or the tests may need to be re-run.";
 				return;
@@ -432,7 +432,7 @@ namespace nCrunch.Client.UI.RuntimeDataInspection.Aggregation
 			// index is then replaced with its mapped value below.
 			_resolvedFrame.FilteredFlatScopeFrameIndex = _resolvedFrame.UnfilteredFlatScopeFrameIndex = _aggregationScopeFrameIndex;
 			// Summing as long avoids overflow across tests before narrowing to uint.
-			_resolvedFrame.TotalFilteredFlatFrameCountForScope = (uint) _tests.Where(t => t.FrameCount.HasValue).Sum(t => (long) t.FrameCount.Value);
+			_resolvedFrame.TotalFilteredFlatFrameCountForScope = (uint) _tests.Where(t => t.FrameCount.HasValue).Sum(t => t.FrameCount.Value);
 
 			_resolvedFrame.UnfilteredFlatScopeFrameIndex = convertAggregationFrameIndexToUnfilteredFrameIndex(_aggregationScopeFrameIndex, _resolvedFrame.Frame.UnfilteredScopeFrameIndex);
 

@@ -37,7 +37,7 @@ namespace nCrunch.Client.UI.TestTree.GroupingStrategies
 
                 // Add the new category (or no category)
                 if (test.DiscoveryData.Categories.Length == 0)
-                    newOrUpdatedRows.Add((TestTreeRow)addTestWithCategory(test, DataStore.GetTest(test.TestName.TestFixtureName), null, _noCategory, rowSet, potentiallyChangedParents));
+                    newOrUpdatedRows.Add(addTestWithCategory(test, DataStore.GetTest(test.TestName.TestFixtureName), null, _noCategory, rowSet, potentiallyChangedParents));
                 else
                 {
                     // Every row below the category level carries the category in its id, so the
@@ -49,7 +49,7 @@ namespace nCrunch.Client.UI.TestTree.GroupingStrategies
                         // The real category is passed for the row ids, and the same string is
                         // passed as the display name. In the no-category case the id part is null,
                         // while the display name is the placeholder text.
-                        newOrUpdatedRows.Add((TestTreeRow)addTestWithCategory(test, DataStore.GetTest(test.TestName.TestFixtureName), category, category, rowSet, potentiallyChangedParents));
+                        newOrUpdatedRows.Add(addTestWithCategory(test, DataStore.GetTest(test.TestName.TestFixtureName), category, category, rowSet, potentiallyChangedParents));
                     }
                 }
             }

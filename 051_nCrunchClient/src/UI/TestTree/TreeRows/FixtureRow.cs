@@ -41,7 +41,7 @@ namespace nCrunch.Client.UI.TestTree.TreeRows
             ShortenedName = _test.TestName.ShortFixtureTypeNameWithParameters;
             // Fixture time is its own time plus that of its tests. It stays null until the fixture
             // has execution output.
-            _totalExecutionTime = _test.ExecutionOutput != null ? (TimeSpan?) getTotalExecutionTime(_test) : null;
+            _totalExecutionTime = _test.ExecutionOutput != null ? getTotalExecutionTime(_test) : null;
             FullTestName = _test.TestName.FixtureNameWithParameters;
 
             if (_test.ModelComponent.VisibleTargetFramework != null)

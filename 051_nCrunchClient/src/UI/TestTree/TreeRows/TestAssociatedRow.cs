@@ -40,11 +40,11 @@ namespace nCrunch.Client.UI.TestTree.TreeRows
 
         public override void Refresh()
         {
-            _lastExecutionTime = _test.ExecutionOutput != null ? (TimeSpan?) _test.ExecutionOutput.ExecutionTime : null;
-            _expectedExecutionTime = _test.ExecutionOutput != null ? (TimeSpan?) _test.ExecutionOutput.ExpectedNextExecutionTime : null;
+            _lastExecutionTime = _test.ExecutionOutput != null ? _test.ExecutionOutput.ExecutionTime : null;
+            _expectedExecutionTime = _test.ExecutionOutput != null ? _test.ExecutionOutput.ExpectedNextExecutionTime : null;
             _cumulativeBuildTime = null;
             // _lastRun stays null until the test has run.
-            _lastRun = !_test.HasRun ? (DateTime?) null : _test.ExecutionOutput.LastRun;
+            _lastRun = !_test.HasRun ? null : _test.ExecutionOutput.LastRun;
             _simplifiedTest = new SimplifiedTest(_test);
             _traceOutput = new VisualTestTraceOutput(_test);
             

@@ -28,12 +28,12 @@ namespace nCrunch.Client.UI.TestTree.TreeRows
 
             // Both names get the same text, either long or short.
             Name = ShortenedName = _forceLongDisplayName ? _test.LongDisplayName : _test.ShortDisplayName;
-            _totalExecutionTime = _test.ExecutionOutput != null ? (TimeSpan?) _test.ExecutionOutput.ExecutionTime : null;
+            _totalExecutionTime = _test.ExecutionOutput != null ? _test.ExecutionOutput.ExecutionTime : null;
             // Each list is joined with ", ". An empty list gives an empty string, not null.
             ExclusivelyUsedResources = string.Join(", ", _test.DiscoveryData.ExclusivelyUsesResources);
             InclusivelyUsedResources = string.Join(", ", _test.DiscoveryData.InclusivelyUsesResources);
             // The cast assumes RequiredCapabilities holds a StringArraySettingType.
-            RequiredCapabilities = string.Join(", ", ((StringArraySettingType)_test.DiscoveryData.RequiredCapabilities).Values);
+            RequiredCapabilities = string.Join(", ", _test.DiscoveryData.RequiredCapabilities.Values);
             DuplicatedDimension = _test.TestName.DuplicatedDimension;
             FullTestName = _test.TestName.FullTestName;
             TestFramework = _test.DiscoveryData.TestFrameworkName;

@@ -57,7 +57,7 @@ namespace nCrunch.VSIntegration2010.MSBuildIntegration
                 _projectFilePath.WriteContent(System.Text.Encoding.UTF8.GetBytesWithPreamble(buildXml.Xml), false);
 
             _projectCollection = new ProjectCollection();
-            _project = new Project(((DiskPath)_projectFilePath).AbsolutePath, globalProperties, null, _projectCollection, ProjectLoadSettings.IgnoreMissingImports);
+            _project = new Project(_projectFilePath.AbsolutePath, globalProperties, null, _projectCollection, ProjectLoadSettings.IgnoreMissingImports);
             // The loaded Project is still held in _project. Only the collection's tracking of
             // loaded projects is cleared.
             _projectCollection.UnloadAllProjects();
@@ -70,7 +70,7 @@ namespace nCrunch.VSIntegration2010.MSBuildIntegration
 
         public void Save(FilePath projectFilePath)
         {
-            _project.Save(((DiskPath) projectFilePath).AbsolutePath);
+            _project.Save(projectFilePath.AbsolutePath);
         }
 
         /// <summary>
@@ -109,16 +109,16 @@ namespace nCrunch.VSIntegration2010.MSBuildIntegration
 
             // This assumes a three-character drive root. For example, "C:\Work\Proj" becomes
             // "Work\Proj".
-            var dirNoRoot = ((DiskPath)((DiskPath) projectFilePath).Directory).AbsolutePath.Substring(3);
+            var dirNoRoot = projectFilePath.Directory.AbsolutePath.Substring(3);
             var extension = "." + projectFilePath.GetExtension();
 
-            globalProperties["MSBuildProjectDirectory"] = ((DiskPath) ((DiskPath) projectFilePath).Directory).AbsolutePath;
+            globalProperties["MSBuildProjectDirectory"] = projectFilePath.Directory.AbsolutePath;
             globalProperties["MSBuildProjectDirectoryNoRoot"] = dirNoRoot;
             globalProperties["MSBuildProjectExtension"] = extension;
             globalProperties["MSBuildProjectFile"] = projectFilePath.GetFileName();
-            globalProperties["MSBuildProjectFullPath"] = ((DiskPath) projectFilePath).AbsolutePath;
+            globalProperties["MSBuildProjectFullPath"] = projectFilePath.AbsolutePath;
             globalProperties["MSBuildProjectName"] = projectFilePath.GetExtensionlessFileName();
-            globalProperties["MSBuildStartupDirectory"] = ((DiskPath) ((DiskPath) projectFilePath).Directory).AbsolutePath;
+            globalProperties["MSBuildStartupDirectory"] = projectFilePath.Directory.AbsolutePath;
         }
 
         private void setGlobalProperty(string propertyName, string propertyValue)
@@ -185,7 +185,7 @@ namespace nCrunch.VSIntegration2010.MSBuildIntegration
             if (existingNodeValue.Length > 1 &&
                 existingNodeValue[1] != ':' &&
                 (existingNodeValue[0] == '.' || existingNodeValue[0] == '\\'))
-                node.Value = ((DiskPath)sdkReferencePath).AbsolutePath;
+                node.Value = sdkReferencePath.AbsolutePath;
         }
 
         private ProjectMetadataElement getHintPathNodeFromProjectItem(ProjectItem item)
@@ -205,14 +205,14 @@ namespace nCrunch.VSIntegration2010.MSBuildIntegration
             {
                 // A reference can be added as both an Analyzer item and a Reference item.
                 if (reference.IsAnalyzerReference)
-                    _project.AddItem("Analyzer", ((DiskPath)reference.Path).AbsolutePath);
+                    _project.AddItem("Analyzer", reference.Path.AbsolutePath);
 
                 if (!reference.IsNotDeclaredAsProjectReference)
                 {
                     if (reference.Properties.Count > 0)
-                        _project.AddItem("Reference", ((DiskPath) reference.Path).AbsolutePath, reference.Properties);
+                        _project.AddItem("Reference", reference.Path.AbsolutePath, reference.Properties);
                     else
-                        _project.AddItem("Reference", ((DiskPath)reference.Path).AbsolutePath);
+                        _project.AddItem("Reference", reference.Path.AbsolutePath);
                 }
             }
         }
@@ -226,7 +226,7 @@ namespace nCrunch.VSIntegration2010.MSBuildIntegration
         {
             // The project is saved first so the file on disk matches the in-memory edits before
             // the target runs.
-            _project.Save(((DiskPath) projectFilePath).AbsolutePath);
+            _project.Save(projectFilePath.AbsolutePath);
 
             // This replaces _logger, so GetBuildMessages afterwards returns messages from this run
             // only.

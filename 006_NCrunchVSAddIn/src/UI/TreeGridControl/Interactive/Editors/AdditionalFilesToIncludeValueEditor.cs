@@ -60,12 +60,12 @@ namespace nCrunch.VSAddIn.UI.TreeGridControl.Interactive.Editors
 			ISolution iSolution = ServiceLocator.Get<ISolution>();
 			if (snapshotSettingsTarget != null || settingsTreeRow.SettingsTargets.OfType<ComponentSettingsTarget>().Count() > 1)
 			{
-				return ((DiskPath)iSolution.SolutionFilePath).Directory;
+				return iSolution.SolutionFilePath.Directory;
 			}
 			// First throws if there is no component target, and also if no project matches the
 			// name.
 			ComponentSettingsTarget componentSettingsTarget = settingsTreeRow.SettingsTargets.OfType<ComponentSettingsTarget>().First();
-			return ((DiskPath)iSolution.GetProjectByUniqueName(componentSettingsTarget.ApplicableComponent).First().FilePath).Directory;
+			return iSolution.GetProjectByUniqueName(componentSettingsTarget.ApplicableComponent).First().FilePath.Directory;
 		}
 
 		public override void AlignWithContext(IList<PaintableObject> childObjects, GridContext newContext)

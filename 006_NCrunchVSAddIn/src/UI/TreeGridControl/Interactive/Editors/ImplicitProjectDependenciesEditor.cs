@@ -39,7 +39,7 @@ namespace nCrunch.VSAddIn.UI.TreeGridControl.Interactive.Editors
 			{
 				// The result type follows the control's value type, so a copied value stays copied
 				// and everything else becomes implicit.
-				context.TreeGrid.UpdateCellValue(context.Row, (!(projectDependenciesControl.Value is CopiedProjectDependenciesValue)) ? ((object)new ImplicitProjectDependencies(projectDependenciesControl.Value.ValueContent)) : ((object)new CopiedProjectDependencies(projectDependenciesControl.Value.ValueContent)));
+				context.TreeGrid.UpdateCellValue(context.Row, (!(projectDependenciesControl.Value is CopiedProjectDependenciesValue)) ? new ImplicitProjectDependencies(projectDependenciesControl.Value.ValueContent) : ((object)new CopiedProjectDependencies(projectDependenciesControl.Value.ValueContent)));
 			}
 		}
 

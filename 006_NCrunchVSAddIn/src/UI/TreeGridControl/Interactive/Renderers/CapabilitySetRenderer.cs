@@ -17,12 +17,12 @@ namespace nCrunch.VSAddIn.UI.TreeGridControl.Interactive.Renderers
 		{
 			// A null value is painted as an empty set, so the cell shows no text.
 			CapabilitySet capabilitySet = ((CapabilitySet)_value) ?? new CapabilitySet();
-			string text = ((StringArraySettingType)capabilitySet).Values.JoinAsStrings(",");
+			string text = capabilitySet.Values.JoinAsStrings(",");
 			// Over 30 characters the list becomes a count, for example "[3 Items]". A single entry
 			// longer than 30 shows as "[1 Item]".
 			if (text.Length > 30)
 			{
-				text = "[" + ((StringArraySettingType)capabilitySet).Values.Length + StringExtensions.PluraliseWhere(" Item", ((StringArraySettingType)capabilitySet).Values.Length > 1) + "]";
+				text = "[" + capabilitySet.Values.Length + StringExtensions.PluraliseWhere(" Item", capabilitySet.Values.Length > 1) + "]";
 			}
 			_text = new ConstrainedText(graphics, new FormattedText(text), _context.Dimensions.Width, palette.Font);
 			if (_text.IsTruncated)
@@ -31,7 +31,7 @@ namespace nCrunch.VSAddIn.UI.TreeGridControl.Interactive.Renderers
 			}
 			// The text sits 4 scaled pixels below the top of the cell.
 			int val = _context.Scale(4);
-			graphics.DrawString(_text.Text.ToString(), _context.Palette.Font, _context.Palette.ForegroundBrush, _context.Dimensions.Left, (float)(_context.Dimensions.Top + val));
+			graphics.DrawString(_text.Text.ToString(), _context.Palette.Font, _context.Palette.ForegroundBrush, _context.Dimensions.Left, _context.Dimensions.Top + val);
 		}
 	}
 }

@@ -80,7 +80,7 @@ namespace nCrunch.VSAddIn.UI.TreeGridControl.Interactive.Renderers
 				int barHeight = _context.Dimensions.Height - inset * 3;
 				Rectangle rec = new Rectangle(_context.Dimensions.Left + inset + _offSetLength, _context.Dimensions.Top + (_context.Dimensions.Height - barHeight) / 2, _context.Dimensions.Width - inset * 2 - _offSetLength, barHeight);
 				Rectangle rect = new Rectangle(_context.Dimensions.Left + _offSetLength, _context.Dimensions.Top, _context.Dimensions.Width - _offSetLength, _context.Dimensions.Height);
-				int barWidth = (int)((float)rec.Width * _relativeTimeSpan.Percentage);
+				int barWidth = (int)(rec.Width * _relativeTimeSpan.Percentage);
 				// A zero-length bar is drawn 1 px wide, so a value is still visible.
 				Rectangle rect2 = new Rectangle(rec.X, rec.Y, (barWidth == 0) ? 1 : barWidth, rec.Height);
 				LinearGradientBrush brush = new LinearGradientBrush(rect, _startColor, _endColor, LinearGradientMode.Horizontal);

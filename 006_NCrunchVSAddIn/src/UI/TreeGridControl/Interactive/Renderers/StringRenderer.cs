@@ -52,7 +52,7 @@ namespace nCrunch.VSAddIn.UI.TreeGridControl.Interactive.Renderers
 			int val = _context.Scale(4);
 			if (_value != null)
 			{
-				graphics.DrawString(_text.Text.ToString(), _context.Palette.Font, _context.Palette.ForegroundBrush, _context.Dimensions.Left, (float)(_context.Dimensions.Top + val));
+				graphics.DrawString(_text.Text.ToString(), _context.Palette.Font, _context.Palette.ForegroundBrush, _context.Dimensions.Left, _context.Dimensions.Top + val);
 			}
 		}
 	}

@@ -149,7 +149,7 @@ namespace nCrunch.VSAddIn.Shared.WpfUI.Rdi
             if (longestLine == null || longestLine.Extent.Length == 0)
                 return 9.2f;
 
-            return longestLine.Width/(double) longestLine.Extent.Length;
+            return longestLine.Width/longestLine.Extent.Length;
         }
 
         private double findMostNormalLineHeight()

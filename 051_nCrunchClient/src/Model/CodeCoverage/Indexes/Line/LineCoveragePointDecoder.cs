@@ -76,7 +76,7 @@ namespace nCrunch.Client.Model.CodeCoverage.Indexes.Line
 
             _currentLineIndex = locationInSourceDocument - _currentRange.FileStart;
 
-            var currentVersion = ((SnapshotComponentMember) _currentCodeMember.CodeMember).Version;
+            var currentVersion = _currentCodeMember.CodeMember.Version;
             // A line compiled against an older version is translated forward; a line that no
             // longer exists comes back negative and is skipped by Next.
             if (_currentCompiledCodeMemberVersion < currentVersion)

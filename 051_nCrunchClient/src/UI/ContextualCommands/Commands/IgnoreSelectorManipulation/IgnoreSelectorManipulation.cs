@@ -230,7 +230,7 @@ namespace nCrunch.Client.UI.ContextualCommands.Commands.IgnoreSelectorManipulati
 		{
 			// Matches by CompareTo rather than Equals, so every stored selector must implement
 			// IComparable.
-			return getApplicableSelectorSet(component).FirstOrDefault(s => ((IComparable) s).CompareTo(comparableSelector) == 0);
+			return getApplicableSelectorSet(component).FirstOrDefault(s => s.CompareTo(comparableSelector) == 0);
 		}
 
 		private HashSet<ITestSelector> getApplicableSelectorSet(ModelComponent component)

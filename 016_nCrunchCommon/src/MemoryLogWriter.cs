@@ -18,8 +18,7 @@ namespace nCrunch.Common {
       public string LoggedText {
          get {
             lock (loggingLock) {
-               var result = logWriter.ToString();
-               return result;
+               return logWriter.ToString();
             }
          }
       }

@@ -36,8 +36,7 @@ namespace nCrunch.Common.Serialization
             if (!reader.ReadBoolean())
                 return default(T);
 
-            T result = (T)_binaryFormatter.Deserialize(reader.BaseStream);
-            return result;
+            return (T)_binaryFormatter.Deserialize(reader.BaseStream);
         }
 
         public void SerializeList<T>(IList<T> list, BinaryWriter writer)

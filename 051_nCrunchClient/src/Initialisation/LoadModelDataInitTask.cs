@@ -56,8 +56,7 @@ namespace nCrunch.Client.Initialisation
 			// time, which is why 12 bytes are skipped before deserialising.
 			_task.SetAllProgress(0, 100, 1);
 
-			var group = new InitQueueTaskGroup(_task);
-			return group;
+			return new InitQueueTaskGroup(_task);
 		}
 
 		public override void Run()

@@ -27,8 +27,7 @@ namespace nCrunch.Client.UI.TreeGridControl {
 
         public static IOrderedEnumerable<TreeGridRow> NoChildSortRows(List<TreeGridRow> rows, IList<DataSortDirective> sortDirectives)
         {
-            var result = DataSortDirective.OrderByMany(rows, sortDirectives);
-            return result;
+            return DataSortDirective.OrderByMany(rows, sortDirectives);
         }
 
         /// <summary>

@@ -126,8 +126,7 @@ namespace nCrunch.TestRuntime.DotNetCore.RuntimeDataInspection
             // Steps back to the start of the previous record and leaves the position there, so the
             // next backward read finds that record's own trailing size byte.
             _currentFilePosition -= recordSize;
-            var result = readBufferedRecordFromCurrentPosition();
-            return result;
+            return readBufferedRecordFromCurrentPosition();
         }
 
         public IBufferedRdiLogRecord PeekCurrentRecord()

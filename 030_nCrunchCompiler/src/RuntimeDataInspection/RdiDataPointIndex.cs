@@ -57,8 +57,8 @@ namespace nCrunch.Compiler.RuntimeDataInspection
             context.Writer.Write(_elementPositionsByCoverageMarkerIndex.Length);
             if (_elementPositionsByCoverageMarkerIndex.Length > 0)
             {
-                fixed (IndexedRdiElementPointer* __eptr = &_elementPositionsByCoverageMarkerIndex[0])
-                    context.Writer.Write((byte*)__eptr, _elementPositionsByCoverageMarkerIndex.Length * Marshal.SizeOf(typeof(IndexedRdiElementPointer)));
+                fixed (IndexedRdiElementPointer* positionsPointer = &_elementPositionsByCoverageMarkerIndex[0])
+                    context.Writer.Write((byte*)positionsPointer, _elementPositionsByCoverageMarkerIndex.Length * Marshal.SizeOf(typeof(IndexedRdiElementPointer)));
             }
 
             context.Writer.Write(_elementPositionsByTransientId.Length);
@@ -68,8 +68,8 @@ namespace nCrunch.Compiler.RuntimeDataInspection
             // Deserialize sizes the array from the count.
             if (_elements.Length > 0)
             {
-                fixed (IndexedRdiDataPoint* __eptr = &_elements[0])
-                    context.Writer.Write((byte*)__eptr, arrayCount * Marshal.SizeOf(typeof(IndexedRdiDataPoint)));
+                fixed (IndexedRdiDataPoint* elementsPointer = &_elements[0])
+                    context.Writer.Write((byte*)elementsPointer, arrayCount * Marshal.SizeOf(typeof(IndexedRdiDataPoint)));
             }
         }
 
@@ -81,8 +81,8 @@ namespace nCrunch.Compiler.RuntimeDataInspection
             _elementPositionsByCoverageMarkerIndex = new IndexedRdiElementPointer[context.Reader.ReadInt32()];
             if (_elementPositionsByCoverageMarkerIndex.Length > 0)
             {
-                fixed (IndexedRdiElementPointer* __eptr = &_elementPositionsByCoverageMarkerIndex[0])
-                    context.Reader.ReadBytes((byte*)__eptr, _elementPositionsByCoverageMarkerIndex.Length * Marshal.SizeOf(typeof(IndexedRdiElementPointer)));
+                fixed (IndexedRdiElementPointer* positionsPointer = &_elementPositionsByCoverageMarkerIndex[0])
+                    context.Reader.ReadBytes((byte*)positionsPointer, _elementPositionsByCoverageMarkerIndex.Length * Marshal.SizeOf(typeof(IndexedRdiElementPointer)));
             }
 
             // The transient id table keeps its full length, which can exceed the element count.
@@ -91,8 +91,8 @@ namespace nCrunch.Compiler.RuntimeDataInspection
             _elements = new IndexedRdiDataPoint[arrayCount];
             if (_elements.Length > 0)
             {
-                fixed (IndexedRdiDataPoint* __eptr = &_elements[0])
-                    context.Reader.ReadBytes((byte*)__eptr, _elements.Length * Marshal.SizeOf(typeof(IndexedRdiDataPoint)));
+                fixed (IndexedRdiDataPoint* elementsPointer = &_elements[0])
+                    context.Reader.ReadBytes((byte*)elementsPointer, _elements.Length * Marshal.SizeOf(typeof(IndexedRdiDataPoint)));
             }
 
             // Restores the next free slot so that later AddElement calls append after the loaded
@@ -200,8 +200,8 @@ namespace nCrunch.Compiler.RuntimeDataInspection
         {
             // Hashes only the used slots, including slot 0, so two indexes with equal contents
             // give equal hashes whatever their capacity.
-            fixed (IndexedRdiDataPoint* __arrayPtr = &_elements[0])
-                hash.HashMemory((byte*) __arrayPtr, StoredCount * Marshal.SizeOf(typeof(IndexedRdiDataPoint)));
+            fixed (IndexedRdiDataPoint* elementsPointer = &_elements[0])
+                hash.HashMemory((byte*) elementsPointer, StoredCount * Marshal.SizeOf(typeof(IndexedRdiDataPoint)));
         }
     }
 }

@@ -114,30 +114,30 @@ public class TestPipelineGroup
             select t.DiscoveryData.IsolationTag into t
             where !t.IsEmptyOrNull()
             select t).JoinAsStrings(",");
-        FNV64 fNV = new FNV64(2166136261ul);
-        fNV.AddToHash(modelTest.TestName.FixtureNameWithParameters);
-        FixtureHash = fNV.Value;
+        FNV64 fixtureHasher = new FNV64(2166136261ul);
+        fixtureHasher.AddToHash(modelTest.TestName.FixtureNameWithParameters);
+        FixtureHash = fixtureHasher.Value;
         TestFrameworkName = modelTest.DiscoveryData.TestFrameworkName;
         RiskContribution = Tests.Count((ModelTest t) => t.IsImpactedByActual);
         ThreadCount = modelTest.DiscoveryData.ThreadCount;
-        HashSet<string> hashSet = new HashSet<string>();
+        HashSet<string> capabilities = new HashSet<string>();
         foreach (var test in Tests)
         {
-            hashSet.AddRange(test.DiscoveryData.RequiredCapabilities.Values);
+            capabilities.AddRange(test.DiscoveryData.RequiredCapabilities.Values);
         }
-        RequiredCapabilities = new CapabilitySet(hashSet.ToArray());
+        RequiredCapabilities = new CapabilitySet(capabilities.ToArray());
 
         if (ServiceLocator.Get<ClientSettings>().AllowParallelTestExecution.Get<bool>())
         {
-            HashSet<string> hashSet2 = new HashSet<string>();
-            HashSet<string> hashSet3 = new HashSet<string>();
+            HashSet<string> exclusiveResources = new HashSet<string>();
+            HashSet<string> inclusiveResources = new HashSet<string>();
             foreach (ModelTest test in Tests)
             {
-                hashSet2.AddRange(test.DiscoveryData.ExclusivelyUsesResources);
-                hashSet3.AddRange(test.DiscoveryData.InclusivelyUsesResources);
+                exclusiveResources.AddRange(test.DiscoveryData.ExclusivelyUsesResources);
+                inclusiveResources.AddRange(test.DiscoveryData.InclusivelyUsesResources);
             }
 
-            ResourcesUsed = new ResourceUsageStamp(hashSet2.ToArray(), hashSet3.ToArray());
+            ResourcesUsed = new ResourceUsageStamp(exclusiveResources.ToArray(), inclusiveResources.ToArray());
         }
         else
         {

@@ -89,9 +89,9 @@ namespace nCrunch.TaskRunner.Ipc
                 {
                     exceptionString = ex.ToString();
                 }
-                catch (Exception ex2)
+                catch (Exception toStringException)
                 {                    
-                    exceptionString = ex2.ToString();
+                    exceptionString = toStringException.ToString();
                 }
 
                 lock (_messageSerializer)

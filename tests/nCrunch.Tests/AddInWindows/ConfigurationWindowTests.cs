@@ -36,6 +36,8 @@ namespace nCrunch.Tests.AddInWindows
             _host.Click<ComponentConfigWindowMenuOption>();
             ConfigurationWindow window = null;
             _host.WaitFor(() => (window = StandInWindowFrame.Find<ConfigurationWindow>()) != null && window.FindForm().Visible);
+            // Simplified mode (the default, kept in the user's global settings) hides the whole-number settings.
+            _host.OnUI(() => StartedVsHost.Find<CheckBox>(window, "UseSimplifiedSettingsCheckBox").Checked = false);
             var settingsTree = StartedVsHost.Find<TreeGrid>(window, "SettingsTree");
             EditableBodyCell cell = null;
             _host.WaitFor(() => (cell = ((IList<PaintableObject>) typeof(TreeGrid).GetField("_paintableObjects", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(settingsTree))
@@ -67,6 +69,7 @@ namespace nCrunch.Tests.AddInWindows
             _host.WaitFor(() => newValue.Equals(ServiceLocator.Get<SettingsEngine>().GetSettingValue(setting, project)), 10);
             // The global settings file is the user's own: the value is taken back out of it.
             ServiceLocator.Get<IClientSettingsBlock>().SetSettingValue(new TargetedSetting(setting, row.SettingsTargets[0]), null);
+            ServiceLocator.Get<IClientSettingsBlock>().SetSettingValue(new TargetedSetting(ServiceLocator.Get<ClientSettings>().UseSimplifiedSettingsWhereAvailable, new GlobalSettingsTarget()), null);
             _host.OnUI(() => window.FindForm().Hide());
         }
     }

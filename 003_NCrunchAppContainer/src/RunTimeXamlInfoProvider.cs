@@ -87,7 +87,7 @@ namespace NCrunch.AppContainer
             {
                 // The base type is built first, recursing up the hierarchy until the first system
                 // type ends the chain.
-                return new RunTimeXamlUserType(this, typeFullName, resolvedType, GetXamlTypeByFullName(resolvedType.BaseType.AssemblyQualifiedName));
+                return new RunTimeXamlUserType(this, typeFullName, resolvedType, resolvedType.BaseType == null ? null : GetXamlTypeByFullName(resolvedType.BaseType.AssemblyQualifiedName));
             }
         }
 

@@ -58,7 +58,7 @@ namespace NCrunch.AppContainer
 
         public bool IsReadOnly
         {
-            get { return propertyInfo.CanRead && !propertyInfo.CanWrite; }
+            get { return propertyInfo != null && propertyInfo.CanRead && !propertyInfo.CanWrite; }
         }
 
         public object GetValue(object instance)

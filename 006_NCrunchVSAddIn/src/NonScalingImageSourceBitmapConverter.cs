@@ -46,9 +46,9 @@ public class NonScalingImageSourceBitmapConverter
         var width = (int)Math.Ceiling(canvas.ActualWidth * SystemDpi / 96d);
         var height = (int)Math.Ceiling(canvas.ActualHeight * SystemDpi / 96d);
         // The band from yPosition to endYPosition, in pixels. For example, 10 to 60 at 120 DPI
-        // starts at row ceil(12.5) = 13 and is ceil(62.5) = 63 rows high.
-        var croppedHeight = (int)Math.Ceiling((endYPosition - yPosition) * SystemDpi / 96d);
-        var croppedYPosition = (int)Math.Ceiling(yPosition * SystemDpi / 96d);
+        // starts at row floor(12.5) = 12 and ends before row ceil(75) = 75, so is 63 rows high.
+        var croppedHeight = (int)Math.Ceiling(endYPosition * SystemDpi / 96d) - (int)Math.Floor(yPosition * SystemDpi / 96d);
+        var croppedYPosition = (int)Math.Floor(yPosition * SystemDpi / 96d);
 
         // If endYPosition is at or before yPosition, the band height is zero or less and an empty
         // array is returned.

@@ -92,7 +92,8 @@ namespace nCrunch.VSAddIn.Synchronisation
                 if (!lastChangedTimeForProject.HasValue)
                     return;
 
-                _projectFilesUnderWatchWithLastChangedTime[projectFilePath] = lastChangedTimeForProject.Value;
+                lock (_projectFilesLockHandle)
+                    _projectFilesUnderWatchWithLastChangedTime[projectFilePath] = lastChangedTimeForProject.Value;
             }
             catch
             {
@@ -214,8 +215,14 @@ namespace nCrunch.VSAddIn.Synchronisation
 
             XmlProxy.GetBuildXmlForProjectASync(projectFilePath, (projFilePath, xml) =>
             {
-                // When the XML comes back null, the path stays in the pending set, so later
-                // changes to that project do not request XML again.
+                // When the XML comes back null, the path is taken out of the pending set, so later
+                // changes to that project can request XML again.
+                if (xml == null)
+                {
+                    lock (_projectFilesWithPendingXmlRequests)
+                        _projectFilesWithPendingXmlRequests.Remove(projFilePath);
+                }
+
                 if (xml != null)
                 {
                     QueuedActionHandler.QueueCoreAction(() =>

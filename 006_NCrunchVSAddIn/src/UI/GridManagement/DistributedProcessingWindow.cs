@@ -254,7 +254,11 @@ namespace nCrunch.VSAddIn.UI.GridManagement
 		{
 			ActivitiesTree.EnsureBindingExists(typeof(NodeActivityRow));
 
-			ActivitiesTree.Columns.Do(c => c.GetCustomTextFormat += GetActivityTreeCellFormat);
+			ActivitiesTree.Columns.Do(c =>
+			{
+				c.GetCustomTextFormat -= GetActivityTreeCellFormat;
+				c.GetCustomTextFormat += GetActivityTreeCellFormat;
+			});
 			ActivitiesTree.BindToRows(e.ExpandedActivityRows, typeof(NodeActivityRow));
 			ErrorsTree.BindToRows(e.ExpandedErrorRows, typeof(NodeErrorRow));
 

@@ -284,7 +284,8 @@ namespace nCrunch.VSAddIn.UI.HotSpots
 
         private static void excludeLineChildren(HotSpotsTreeRow row, List<string> exclusions)
         {
-            exclusions.Add(row.Id);
+            if (!exclusions.Contains(row.Id))
+                exclusions.Add(row.Id);
             row.ChildRows.Do(r => excludeLineChildren((HotSpotsTreeRow)r, exclusions));
         }
 

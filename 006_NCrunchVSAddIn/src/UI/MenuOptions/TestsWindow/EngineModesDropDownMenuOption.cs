@@ -197,7 +197,7 @@ namespace nCrunch.VSAddIn.UI.MenuOptions.TestsWindow
             {
                 // The clicked item is matched by its display text. The separator and the customise
                 // entry match no mode, so nothing is published for them. If names repeat, the last
-                // match wins.
+                // match wins. Items tagged with an EngineModeId publish from their own click handler.
                 var engineModeName = e.ClickedItem.Text;
                 EngineModeId? engineMode = null;
                 foreach (var eMode in _engineModes)
@@ -207,7 +207,7 @@ namespace nCrunch.VSAddIn.UI.MenuOptions.TestsWindow
                         engineMode = eMode.Id;
                     }
                 }
-                if (engineMode.HasValue)
+                if (engineMode.HasValue && e.ClickedItem.Tag is not EngineModeId)
                 {
                     EventRouter.Publish(new EngineModeSwitchedInUIEvent(engineMode));
                 }

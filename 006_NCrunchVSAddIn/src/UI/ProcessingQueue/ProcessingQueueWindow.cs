@@ -196,7 +196,21 @@ namespace nCrunch.VSAddIn.UI.ProcessingQueue
         {
             ErrorHandler.DoWithErrorHandling(() =>
             {
-                // Updates that arrive while the window is closed are dropped, not queued.
+                // A change set is applied to the collection kept from an earlier full update.
+                // An event without one replaces that collection entirely.
+                if (e.ChangeSet != null)
+                {
+                    if (_rows == null)
+                        return;
+                    _rows.ApplyChangeSet(e.ChangeSet);
+                }
+                else
+                {
+                    _rows = e.Rows;
+                }
+
+                // The collection is kept current while the window is closed, but the tree is only
+                // rebound while it is open.
                 if (!IsOpen)
                     return;
 
@@ -207,14 +221,6 @@ namespace nCrunch.VSAddIn.UI.ProcessingQueue
 
                 try
                 {
-                    // A change set is applied to the collection kept from an earlier full update.
-                    // An event without one replaces that collection entirely.
-                    if (e.ChangeSet != null)
-                        _rows.ApplyChangeSet(e.ChangeSet);
-                    else
-                    {
-                        _rows = e.Rows;
-                    }
                     Tree.BindToRows(_rows, typeof(QueueTaskRow));
                 }
                 finally
@@ -501,6 +507,8 @@ namespace nCrunch.VSAddIn.UI.ProcessingQueue
         public override void OnOpen()
         {
             base.OnOpen();
+            if (_rows != null)
+                ErrorHandler.DoWithErrorHandling(() => Tree.BindToRows(_rows, typeof(QueueTaskRow)));
             applyLayout();
         }
 

@@ -170,15 +170,18 @@ namespace nCrunch.VSAddIn.UI.RuntimeDataInspection
             ErrorHandler.DoWithErrorHandling(() =>
             {
                 // Selected rows that are in use or not eligible are skipped without notice.
+                var focusedAmongSelected = false;
                 foreach (var selectedRow in StorageTree.SelectedRows)
                 {
                     var selected = (RdiStorageInspectionRow)selectedRow;
+                    if (ReferenceEquals(selected, StorageTree.FocusedRow))
+                        focusedAmongSelected = true;
                     if (selected.IsInUse == RdiStorageInspectionRowInUseStatus.UnusedAndEligibleForDelete)
                         EventRouter.Publish(new RdiStorageDeleteRequestedEvent(_gridAddress, selected.Path));
                 }
-                // The focused row gets its own request whether or not it is also among the
+                // The focused row gets its own request only when it is not also among the
                 // selected rows.
-                if (StorageTree.FocusedRow != null && ((RdiStorageInspectionRow)StorageTree.FocusedRow).IsInUse == RdiStorageInspectionRowInUseStatus.UnusedAndEligibleForDelete)
+                if (!focusedAmongSelected && StorageTree.FocusedRow != null && ((RdiStorageInspectionRow)StorageTree.FocusedRow).IsInUse == RdiStorageInspectionRowInUseStatus.UnusedAndEligibleForDelete)
                     EventRouter.Publish(new RdiStorageDeleteRequestedEvent(_gridAddress, ((RdiStorageInspectionRow)StorageTree.FocusedRow).Path));
             });
         }

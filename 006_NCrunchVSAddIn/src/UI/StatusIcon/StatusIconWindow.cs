@@ -298,6 +298,7 @@ namespace nCrunch.VSAddIn.UI.StatusIcon
             rightPanel.Visible = false;
 
             bottomPanel.Height -= leftPanelHeight;
+            Panel.Height -= leftPanelHeight;
             Height -= leftPanelHeight;
         }
 

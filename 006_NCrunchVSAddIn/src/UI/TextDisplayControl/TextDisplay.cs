@@ -366,8 +366,8 @@ namespace nCrunch.VSAddIn.UI.TextDisplayControl
 
             var scalingFactor = getScalingFactor();
 
-            // Height is multiplied by the scaling factor twice.
-            _scrollBar.Height = (int) (Height * scalingFactor * scalingFactor);
+            // Height is already in device pixels, so it is used as it is.
+            _scrollBar.Height = Height;
 
             var scrollBarDefaultWidth = SystemInformation.VerticalScrollBarWidth;
             _scrollBar.Width = (int) (scrollBarDefaultWidth * scalingFactor);
@@ -593,7 +593,7 @@ namespace nCrunch.VSAddIn.UI.TextDisplayControl
                             // visible page.
                             var targetLine = linesVisible / 3;
 
-                            _scrollBar.Value = linkLine - targetLine;
+                            _scrollBar.Value = Math.Max(linkLine - targetLine, 0);
                         }
                         return;
                     }

@@ -79,9 +79,14 @@ namespace nCrunch.VSAddIn.UI.TextDisplayControl
             // measurement returns one region per chunk.
             _stringFormat = new StringFormat(StringFormatFlags.MeasureTrailingSpaces);
 
-            _stringFormat.SetMeasurableCharacterRanges(ranges.ToArray());
+            var regions = new List<Region>();
+            for (int r = 0; r < ranges.Count; r += 32)
+            {
+                _stringFormat.SetMeasurableCharacterRanges(ranges.Skip(r).Take(32).ToArray());
+                regions.AddRange(graphics.MeasureCharacterRanges(actualString, palette.PrimaryFont, new RectangleF(0, top, float.MaxValue, lineHeight), _stringFormat));
+            }
 
-            return graphics.MeasureCharacterRanges(actualString, palette.PrimaryFont, new RectangleF(0, top, float.MaxValue, lineHeight), _stringFormat);
+            return regions.ToArray();
         }
 
         public void DrawSelection(Graphics graphics, TextDisplayPalette palette, float top, float lineHeight)

@@ -37,10 +37,10 @@ namespace nCrunch.VSAddIn.UI.TreeGridControl.Columns
 
 		public void AutoSizeToFitData(TreeGridRowCollection expandedRows, bool isFirst, TreeGrid treeGrid, Palette palette)
 		{
-			// Max over an empty sequence throws, so at least one expanded row is required.
-			var dataTextureWidth = expandedRows.ExpandedRows.Max(
+			// With no expanded rows the data width is zero.
+			var dataTextureWidth = expandedRows.ExpandedRows.Select(
 				r => GetValue(r).Measure(treeGrid.Graphics, palette.Font)
-			);
+			).DefaultIfEmpty().Max();
 
 			if (isFirst && expandedRows.ExpandedRows.Count > 0)
 			{

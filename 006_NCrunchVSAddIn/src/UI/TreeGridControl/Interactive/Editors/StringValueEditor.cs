@@ -139,9 +139,10 @@ namespace nCrunch.VSAddIn.UI.TreeGridControl.Interactive.Editors
 			// The confirm button sits directly left of the cancel button at the cell's right edge.
 			var confirmEditButtonLeft = _context.Dimensions.Right - _context.Scale(_editOKImage.Width) - cancelButtonWidth;
 			_confirmEditButton = new PaintableImage(_editOKImage, _context.RespecifyDimensions(new Rectangle(confirmEditButtonLeft, buttonTop, 0, 0)));
-			// A fresh confirm button is always subscribed, even if the editor's disabled flag is
-			// set; OnEditConfirmed rechecks validity for that reason.
-			_confirmEditButton.OnClick += OnEditConfirmed;
+			// A fresh confirm button is subscribed only while the editor's disabled flag is clear,
+			// so enableEditConfirmButton can attach the handler later without doubling it.
+			if (!_editConfirmationDisabled)
+				_confirmEditButton.OnClick += OnEditConfirmed;
 			_confirmEditButton.ToolTip = "Save changes";
 			childObjects.Add(_confirmEditButton);
 			alignControlDimensions(_context.Dimensions);
@@ -168,8 +169,7 @@ namespace nCrunch.VSAddIn.UI.TreeGridControl.Interactive.Editors
 
 		private void OnEditConfirmed(PaintableImage buttonImage)
 		{
-			// Validity is checked again because the confirm button's handler can be attached while
-			// the flag says disabled.
+			// Validity is checked again before the value is written.
 			if (_editConfirmationDisabled || !_typeConverter.IsValid(_textBox.Text))
 			{
 				System.Media.SystemSounds.Beep.Play();

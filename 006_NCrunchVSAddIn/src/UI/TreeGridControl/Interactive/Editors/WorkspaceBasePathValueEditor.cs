@@ -46,7 +46,16 @@ namespace nCrunch.VSAddIn.UI.TreeGridControl.Interactive.Editors
 			{
 				// Counts files in every subdirectory, so a tree of empty folders is accepted
 				// without warning; a deep tree makes this scan slow.
-				if (Directory.GetFiles(path.AbsolutePath, "*.*", SearchOption.AllDirectories).Length == 0)
+				bool isEmpty;
+				try
+				{
+					isEmpty = Directory.GetFiles(path.AbsolutePath, "*.*", SearchOption.AllDirectories).Length == 0;
+				}
+				catch (UnauthorizedAccessException)
+				{
+					isEmpty = false;
+				}
+				if (isEmpty)
 					return true;
 
 				if (getUserWarningResult())

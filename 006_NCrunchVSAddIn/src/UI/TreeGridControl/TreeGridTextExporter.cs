@@ -69,12 +69,12 @@ namespace nCrunch.VSAddIn.UI.TreeGridControl
         }
 
         /// <summary>
-        /// A row counts as visible when it has no parent or its direct parent is expanded;
-        /// ancestors above the parent are not checked.
+        /// A row counts as visible when it has no parent, or its parent is expanded and is itself
+        /// visible.
         /// </summary>
         private static bool nodeIsVisible(TreeGridRow node)
         {
-            return node.Parent == null || node.Parent.IsExpanded;
+            return node.Parent == null || (node.Parent.IsExpanded && nodeIsVisible(node.Parent));
         }
 
         /// <summary>

@@ -63,7 +63,7 @@ namespace nCrunch.VSAddIn.WpfUI.CoverageMarkers
         public CoverageMarkerStyle Style => this._style;
 
         /// <summary>
-        /// The height scale is not compared, so specifications differing only in scale share a
+        /// The height scale is compared, so specifications differing only in scale do not share a
         /// cached drawing.
         /// </summary>
         public override bool Equals(object obj)
@@ -83,7 +83,8 @@ namespace nCrunch.VSAddIn.WpfUI.CoverageMarkers
                 other.OpenBracketColor == this.OpenBracketColor &&
                 other.CloseBracketColor == this.CloseBracketColor &&
                 this.IsScopeStart == other.IsScopeStart &&
-                this.IsScopeEnd == other.IsScopeEnd;
+                this.IsScopeEnd == other.IsScopeEnd &&
+                this._boundaryHeightScale == other._boundaryHeightScale;
         }
 
         public bool Equals(MarkerDrawingSpecification other)

@@ -211,7 +211,7 @@ namespace nCrunch.VSAddIn.WpfUI.Rdi
         {
             Measure(new Size(double.MaxValue, double.MaxValue));
             // LineIndex is the smaller of the two line indexes.
-            var originLineIsVisible = _renderingSystem.LineIndexIsVisible(LineIndex);
+            var originLineIsVisible = _renderingSystem.LineIndexIsVisible(OriginLineIndex);
             var destinationLineIsVisible = _renderingSystem.LineIndexIsVisible(DestinationLineIndex);
 
             if ((!originLineIsVisible && !destinationLineIsVisible) || OriginLineIndex < 0 || DestinationLineIndex < 0)

@@ -73,7 +73,7 @@ namespace nCrunch.VSAddIn.WpfUI.Rdi
 				OnPositionChanged = OnPopupPositionChanged
 			};
 
-			Orientation = Orientation.Horizontal;
+			Orientation = Orientation.Vertical;
 			HorizontalAlignment = HorizontalAlignment.Left;
 		}
 
@@ -154,7 +154,7 @@ namespace nCrunch.VSAddIn.WpfUI.Rdi
 
 			Children.Add(_valueBorder);
 
-			// Children sit side by side, yet the height is set to the sum of both, keeping
+			// Children are stacked vertically, so the height is set to the sum of both, keeping
 			// DesiredSize known before Show places the popup above its line.
 			Measure(new Size(
 				Math.Max(_valueBorder.DesiredSize.Width, toolBarBorder.DesiredSize.Width),
@@ -391,6 +391,7 @@ namespace nCrunch.VSAddIn.WpfUI.Rdi
 			}
 
 			// Unpinning closes the popup at once rather than returning it to the marker.
+			updateConnectingLine();
 			Hide();
 		}
 

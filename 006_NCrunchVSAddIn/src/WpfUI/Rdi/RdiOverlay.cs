@@ -358,8 +358,9 @@ namespace nCrunch.VSAddIn.WpfUI.Rdi
 			PresentableFrame.MapLineIndexes(lineMap, columnMapIndex);
 
 			// Elements are processed one line at a time so that each line's column map is fetched
-			// once. Connections are included here and also remapped again in the loop below.
+			// once. Connections are excluded here and remapped in the loop below.
 			foreach (var group in GetAllRenderablesInOverlay()
+				.Where(r => !(r is RdiControlFlowConnection))
 				.GroupBy(r => r.LineIndex)
 				.OrderBy(l => l.Key))
 			{

@@ -342,11 +342,11 @@ namespace nCrunch.VSAddIn.WpfUI.Rdi
         {
             var locationOnScreen = new Point(0d, 0d);
             var parentWindowHandle = IntPtr.Zero;
-			var viewportLocation = new Point(0d, 0d);
+			var viewportLocation = _editorWindow.GetViewportLocation(owner);
             locationOnScreen = GetLocationOnScreen(owner);
             parentWindowHandle = GetParentWindowHandle(owner);
-            // At this point viewportLocation is still (0, 0), so this first test compares the
-            // whole visible height against 100.
+            // This first test compares the space below the owner's viewport location against
+            // 100.
             var remainingBottomSpace = _editorWindow.VisibleViewportHeight - viewportLocation.Y;
             if (remainingBottomSpace < 100)
             {

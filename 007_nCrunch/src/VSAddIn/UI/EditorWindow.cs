@@ -90,7 +90,8 @@ namespace nCrunch.VSAddIn.UI
 	    {
             EventRouter.UnsubscribeFrom<DteDocumentRenamedEvent>(dteDocumentRenamed, _documentFilePath);
 	        
-	        _editorDocument.Close();
+	        if (_isActive)
+	            _editorDocument.Close();
 
 	        var originalDocumentFilePath = _documentFilePath;
 
@@ -102,10 +103,13 @@ namespace nCrunch.VSAddIn.UI
             EventRouter.SubscribeTo<DteDocumentRenamedEvent>(dteDocumentRenamed, documentFilePath: _documentFilePath);
             ServiceLocator.Get<IEditorWindowManager>().RenameOpenDocument(originalDocumentFilePath, _documentFilePath);
 
-            _editorDocument.Open();
-            // Pushes the whole buffer text again so the engine sees the content under the new
-            // path.
-            _editorDocument.DocumentChanged(false, GetWindowBufferContent());
+            if (_isActive)
+            {
+                _editorDocument.Open();
+                // Pushes the whole buffer text again so the engine sees the content under the new
+                // path.
+                _editorDocument.DocumentChanged(false, GetWindowBufferContent());
+            }
 	    }
 
         public void Activate()

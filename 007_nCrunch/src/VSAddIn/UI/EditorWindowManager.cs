@@ -119,7 +119,7 @@ namespace nCrunch.VSAddIn.UI
 			{
                 // Only a change of the document moniker is treated as a rename. Other attribute
                 // changes are ignored.
-                if (grfAttribs == (uint)__VSRDTATTRIB.RDTA_MkDocument)
+                if ((grfAttribs & (uint)__VSRDTATTRIB.RDTA_MkDocument) != 0)
                 {
 					var window = _windowsByDocCookie.TryGet(docCookie);
                     if (window == null)

@@ -37,6 +37,8 @@ namespace nCrunch.VSAddIn.WpfUI
         private int _codeLensChecksPerformed = 0;
 
 		private RdiEditorWindow _rdiEditorWindow;
+		private Grid _leftSelectionMargin;
+		private EventHandler _layoutTransformChangedHandler;
 
 		public IWpfTextView WpfTextView { get; private set; }
 		public WpfCoverageBar CoverageBar { get; private set; }
@@ -88,6 +90,10 @@ namespace nCrunch.VSAddIn.WpfUI
 			unsubscribeFromEvents();
 
 			_rdiEditorWindow?.Close();
+
+			if (_leftSelectionMargin != null && _layoutTransformChangedHandler != null)
+				DependencyPropertyDescriptor.FromProperty(FrameworkElement.LayoutTransformProperty, typeof(Grid))
+					.RemoveValueChanged(_leftSelectionMargin, _layoutTransformChangedHandler);
 		}
 
 		private void subscribeToEvents()
@@ -209,8 +215,10 @@ namespace nCrunch.VSAddIn.WpfUI
 
             // The bar copies the selection margin's LayoutTransform, so when the editor is zoomed
             // the markers scale with the text lines.
+            _leftSelectionMargin = leftSelectionMargin;
+            _layoutTransformChangedHandler = (e, i) => applyScaleTransformToCoverageBar(leftSelectionMargin);
             DependencyPropertyDescriptor.FromProperty(FrameworkElement.LayoutTransformProperty, typeof(Grid))
-				.AddValueChanged(leftSelectionMargin, (e, i) => applyScaleTransformToCoverageBar(leftSelectionMargin));
+				.AddValueChanged(leftSelectionMargin, _layoutTransformChangedHandler);
 
 			applyScaleTransformToCoverageBar(leftSelectionMargin);
 		}

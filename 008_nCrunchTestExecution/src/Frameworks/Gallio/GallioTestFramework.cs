@@ -42,7 +42,7 @@ namespace nCrunch.TestExecution.Frameworks.Gallio
             {
                 var assemblies = AppDomain.CurrentDomain.GetAssemblies();
                 // Once the wrapper exists, this check never runs again.
-                if(assemblies.Where(assembly => assembly.ManifestModule.GetType().Namespace != "Microsoft.VisualStudio.HostingProcess.Utilities.Sync").Any(x => Path.GetFileNameWithoutExtension(x.Location)== nameof(Gallio)))
+                if(assemblies.Where(assembly => !assembly.IsDynamic && assembly.ManifestModule.GetType().Namespace != "Microsoft.VisualStudio.HostingProcess.Utilities.Sync").Any(x => Path.GetFileNameWithoutExtension(x.Location)== nameof(Gallio)))
                 {
                     throw new Exception("nCrunch is incompatible with Gallio 3.0 in NCrunch v2.0.");
                 }

@@ -129,7 +129,7 @@ namespace nCrunch.TestExecution.Frameworks.NUnit
 
 		private bool IsRowTest(Test test)
 		{
-			return test.Parent.TestType == "TestFixture" || test.Parent.TestType == "ParameterizedTest";
+			return test.Parent.TestType == "ParameterizedTest";
 		}
 
 		/// <summary>

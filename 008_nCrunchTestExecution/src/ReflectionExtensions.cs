@@ -50,9 +50,9 @@ namespace nCrunch.TestExecution
             if (!testName.TestNameWithParameters.Contains("."))
                 return type.Methods.FirstOrDefault(x => x.ParameterCount == 0 && x.Name == testName.TestNameWithoutParameters);
 
-            var parts = testName.TestNameWithoutParameters.Split(':');
+            var parts = testName.TestNameWithoutParameters.Split('.');
             var nestedType = parts.First();
-            // Without ':' both parts are the whole name.
+            // Without '.' both parts are the whole name.
             var localFunction = parts.Last();
 
             // The first type in the inheritance chain whose short name matches decides the result,

@@ -19,7 +19,7 @@ namespace nCrunch.Common
         public void Deserialize(DeserializationContext context)
         {
             _uniqueName = context.Serializer.DeserializeKnownType<string>(context, true, false);
-            // A null name leaves the hash at zero, and Equals would then throw on this instance.
+            // A null name leaves the hash at zero.
             if (_uniqueName != null)
                 _hashCode = _uniqueName.ToLower().GetHashCode();
         }
@@ -81,7 +81,7 @@ namespace nCrunch.Common
             if (other._hashCode != _hashCode)
                 return false;
 
-            return _uniqueName.Equals(other._uniqueName, StringComparison.CurrentCultureIgnoreCase);
+            return string.Equals(_uniqueName, other._uniqueName, StringComparison.CurrentCultureIgnoreCase);
         }
 
         public static bool operator ==(ComponentUniqueName objectA, ComponentUniqueName objectB)

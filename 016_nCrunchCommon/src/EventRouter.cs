@@ -92,16 +92,22 @@ namespace nCrunch.Common.EventPiping
 
         private void SubscribeToAllImpl(Action<RoutedEvent> eventHandler, EventSubscriptionThread thread)
         {
-            globalSubscribers.Add(new Subscriber
+            lock (sync)
             {
-                EventHandler = eventHandler,
-                Thread = thread
-            });
+                globalSubscribers.Add(new Subscriber
+                {
+                    EventHandler = eventHandler,
+                    Thread = thread
+                });
+            }
         }
 
         private void UnsubscribeFromAllImpl(Action<RoutedEvent> eventHandler)
         {
-            globalSubscribers.RemoveAll(subscriber => subscriber.EventHandler == eventHandler);
+            lock (sync)
+            {
+                globalSubscribers.RemoveAll(subscriber => subscriber.EventHandler == eventHandler);
+            }
         }
 
         private void SubscribeToImpl<T>(Action<T> eventHandler, EventSubscriptionThread thread, object key, int bufferTime, int priority) where T : RoutedEvent

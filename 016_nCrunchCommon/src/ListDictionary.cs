@@ -20,24 +20,33 @@ namespace nCrunch.Common
 
         public void Add(TKey key, TValue value)
         {
-            if (!dictionary.TryGetValue(key, out var list))
+            lock (dictionary)
             {
-                list = new List<TValue>();
-                dictionary[key] = list;
-            }
+                if (!dictionary.TryGetValue(key, out var list))
+                {
+                    list = new List<TValue>();
+                    dictionary[key] = list;
+                }
 
-            list.Add(value);
+                list.Add(value);
+            }
         }
 
         public void Remove(TKey key, TValue value)
         {
-            if (dictionary.TryGetValue(key, out var list))
-                list.Remove(value);
+            lock (dictionary)
+            {
+                if (dictionary.TryGetValue(key, out var list))
+                    list.Remove(value);
+            }
         }
 
         public void Clear()
         {
-            dictionary.Clear();
+            lock (dictionary)
+            {
+                dictionary.Clear();
+            }
         }
 
         public IEnumerator<KeyValuePair<TKey, IList<TValue>>> GetEnumerator()

@@ -43,8 +43,11 @@ namespace nCrunch.Common {
          var switchCompletedEvent = new ManualResetEvent(false);
 
          QueueUIAction(delegate {
-            action();
-            switchCompletedEvent.Set();
+            try {
+               action();
+            } finally {
+               switchCompletedEvent.Set();
+            }
          });
 
          do {
@@ -63,8 +66,11 @@ namespace nCrunch.Common {
          var switchCompletedEvent = new ManualResetEvent(false);
 
          QueueCoreAction(delegate {
-            action();
-            switchCompletedEvent.Set();
+            try {
+               action();
+            } finally {
+               switchCompletedEvent.Set();
+            }
          });
 
          switchCompletedEvent.WaitOne();

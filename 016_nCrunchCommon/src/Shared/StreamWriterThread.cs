@@ -30,7 +30,7 @@ namespace nCrunch.Common.Shared
 		{
 			try
 			{
-				while (!_exitFlag)
+				while (!_exitFlag || hasQueuedMessages())
 				{
 					// The event is auto-reset: one wake drains everything queued so far, so
 					// several Sets before a wait still lose no message.
@@ -52,6 +52,14 @@ namespace nCrunch.Common.Shared
 			{
 				Console.WriteLine(ex);
             }
+		}
+
+		private bool hasQueuedMessages()
+		{
+			lock (_messagesInQueue)
+			{
+				return _messagesInQueue.Count > 0;
+			}
 		}
 
 		public void WriteMessage(byte[] message)

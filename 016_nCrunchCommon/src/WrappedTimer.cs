@@ -57,20 +57,21 @@ namespace nCrunch.Common
 
 		private void stopTimer()
 		{
-			if (_timer == null)
+			var timer = _timer;
+			if (timer == null)
 			{
 				return;
 			}
 
 			// Re-checked under the lock so two concurrent stops dispose the timer only once.
-			lock (_timer)
+			lock (timer)
 			{
-				if (_timer == null)
+				if (_timer != timer)
 				{
 					return;
 				}
 
-				_timer.Dispose();
+				timer.Dispose();
 				_timer = null;
 			}
 		}

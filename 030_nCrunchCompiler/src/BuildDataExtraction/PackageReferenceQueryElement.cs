@@ -29,7 +29,7 @@ namespace nCrunch.Compiler.BuildDataExtraction
 							    <nCrunchPackageReference Include='@(GlobalPackageReference)' />
 						      </ItemGroup>
 							<Target Name='nCrunchPackageReferenceTarget'>
-							    <Message Importance='High' Text=nCrunchPackageReferenceStart:%(nCrunchPackageReference.Identity);Version@%(nCrunchPackageReference.Version)nCrunchPackageReferenceEnd />
+							    <Message Importance='High' Text='nCrunchPackageReferenceStart:%(nCrunchPackageReference.Identity)|%(nCrunchPackageReference.Version)' />
 							</Target>
 		                    <Target Name='Build'>
   				                <CallTarget Targets='nCrunchPackageReferenceTarget' ContinueOnError='false' />

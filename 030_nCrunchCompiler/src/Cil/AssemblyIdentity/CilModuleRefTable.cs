@@ -37,15 +37,18 @@ namespace nCrunch.Compiler.Cil.AssemblyIdentity
                 uint index = 1;
                 foreach (var fileName in this)
                 {
-                    // Each module reference is loaded from the module's working directory, which
-                    // may touch the disk.
-                    var referencedAssembly = CilAssembly.Load(Module.WorkingDirectory.GetFile(fileName.ToString(), false), Module.Context);
-                    moduleMetadataByTableRowIndex[index] = referencedAssembly.Module;
+                    // Each module reference that names a metadata-bearing File row is loaded from
+                    // the module's working directory, which may touch the disk. Other rows stay null.
+                    if (isMetadataFile(fileName))
+                    {
+                        var referencedAssembly = CilAssembly.Load(Module.WorkingDirectory.GetFile(fileName.ToString(), false), Module.Context);
+                        moduleMetadataByTableRowIndex[index] = referencedAssembly.Module;
 
-                    // The same loaded module is stored under its File table row, so the second
-                    // pass does not load it twice.
-                    var tableIndex = Module.FileTable.GetFileTableIndexForFileName(fileName);
-                    moduleMetadataByFileTableRowIndex[tableIndex] = referencedAssembly.Module;
+                        // The same loaded module is stored under its File table row, so the second
+                        // pass does not load it twice.
+                        var tableIndex = Module.FileTable.GetFileTableIndexForFileName(fileName);
+                        moduleMetadataByFileTableRowIndex[tableIndex] = referencedAssembly.Module;
+                    }
 
                     index++;
                 }
@@ -71,6 +74,17 @@ namespace nCrunch.Compiler.Cil.AssemblyIdentity
                 _moduleMetadataByTableRowIndex = moduleMetadataByTableRowIndex;
                 _moduleMetadataByFileTableRowIndex = moduleMetadataByFileTableRowIndex;
             }
+        }
+
+        private bool isMetadataFile(CilNullTerminatedString fileName)
+        {
+            var name = fileName.ToString();
+            foreach (var file in Module.FileTable)
+            {
+                if (file.Flags == CilFileAttributes.ContainsMetaData && file.Name.ToString() == name)
+                    return true;
+            }
+            return false;
         }
 
         public CilModule GetModuleByModuleRefTableRowIndex(uint tableRowIndex)

@@ -10,11 +10,11 @@ namespace nCrunch.Compiler.Cil.CodedIndexes
             CodedIndex = codedIndex;
         }
 
-        public CilMethodDefOrRefCodedIndex(CilMemberRefParentType parentType, uint tableIndex)
+        public CilMethodDefOrRefCodedIndex(CilMethodDefOrRefType parentType, uint tableIndex)
         {
-            // Only bit 0 is kept for the tag when reading back. The tag passed here is a
-            // member-ref parent value, so anything above 1 overlaps the row bits.
-            CodedIndex = (uint)parentType | (tableIndex <<= 1);
+            // Only bit 0 is kept for the tag when reading back, which holds every method-def-or-ref
+            // tag clear of the row bits.
+            CodedIndex = (uint)parentType | (tableIndex << 1);
         }
 
 

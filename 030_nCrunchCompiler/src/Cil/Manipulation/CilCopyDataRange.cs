@@ -47,7 +47,7 @@ namespace nCrunch.Compiler.Cil.Manipulation
 
 		public int CompareTo(object obj)
 		{
-			return CompareTo((CilDataRange) obj);
+			return base.CompareTo((CilDataRange) obj);
 		}
 	}
 }

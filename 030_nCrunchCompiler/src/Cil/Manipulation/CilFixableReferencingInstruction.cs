@@ -71,8 +71,8 @@ namespace nCrunch.Compiler.Cil.Manipulation
 
 			if (targetInstruction.OpCode.OperandType == OperandType.ShortInlineBrTarget)
 			{
-				// A short branch holds only -128 to 127; only the forward limit is checked here.
-				if (newBranchDelta > sbyte.MaxValue)
+				// A short branch holds only -128 to 127; both limits are checked here.
+				if (newBranchDelta > sbyte.MaxValue || newBranchDelta < sbyte.MinValue)
 					throw new CilManipulationException("Instruction branch target has moved out of range (" + newBranchDelta + ")");
 
 				(targetInstruction.Address + 1).WriteByte((byte) newBranchDelta);

@@ -106,10 +106,10 @@ namespace nCrunch.Compiler.Cil.Manipulation
 
             foreach (var range in _ranges)
             {
-                // Bytes before the first change are copied with a delta of zero.
+                // Bytes before the first source-consuming change are copied with the delta accumulated so far.
                 if (currentSourcePosition == 0 && range.SourceStartOffset > 0)
                 {
-                    finalRanges.Add(new CilCopyDataRange(0, range.SourceStartOffset, _sourceFileContent));
+                    finalRanges.Add(new CilCopyDataRange(0, range.SourceStartOffset, _sourceFileContent) {MappingDelta = currentDelta});
                     currentSourcePosition = range.SourceStartOffset;
                 }
 

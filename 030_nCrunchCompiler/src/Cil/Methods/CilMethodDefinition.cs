@@ -276,7 +276,7 @@ namespace nCrunch.Compiler.Cil.Methods
         /// <summary>
         /// The result is computed once per row and cached. Recursive calls go through this
         /// property, so a method that recurses back to itself before its state is stored is
-        /// calculated again.
+        /// treated as having possible side effects.
         /// </summary>
         public bool HasPossibleSideEffects
         {
@@ -285,6 +285,7 @@ namespace nCrunch.Compiler.Cil.Methods
                 var knownState = Module.MethodDefTable.MethodSideEffectStateByTableRowIndex[TableRowIndex];
                 if (knownState == MethodSideEffectState.Unknown)
                 {
+                    Module.MethodDefTable.MethodSideEffectStateByTableRowIndex[TableRowIndex] = MethodSideEffectState.HasPossibleSideEffects;
                     knownState = calculateIfMethodHasPotentialSideEffects() ? MethodSideEffectState.HasPossibleSideEffects : MethodSideEffectState.NoSideEffects;
                     Module.MethodDefTable.MethodSideEffectStateByTableRowIndex[TableRowIndex] = knownState;
                 }
@@ -331,7 +332,7 @@ namespace nCrunch.Compiler.Cil.Methods
                     // Only a constrained callvirt on an enum type is judged free of side effects.
                     // Every other callvirt counts.
                     if (callvirtConstraintType.Value.IsEnum())
-                        return false;
+                        break;
 
                     return true;
                 case Code.Call:

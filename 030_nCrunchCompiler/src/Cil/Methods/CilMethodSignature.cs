@@ -142,13 +142,9 @@ namespace nCrunch.Compiler.Cil.Methods
 		{
 			get
 			{
-				var cursor = Address;
-				cursor.Advance(1); //Skip calling convention
+				var cursor = getReturnTypeAddress();
 
-				if (IsGeneric)
-					cursor.AdvanceOverCompressedUInt32(); //Skip generic parameter count
-
-				var parameterCount = cursor.ReadCompressedUInt32AndAdvance();  //Parameter count
+				var parameterCount = ParameterCount;  //Zero for field signatures
 
 				cursor.Advance(new CilTypeSignature(cursor, _module).SizeInBytes); //Skip the return type
 

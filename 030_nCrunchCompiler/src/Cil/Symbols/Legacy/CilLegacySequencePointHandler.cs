@@ -26,7 +26,7 @@ namespace nCrunch.Compiler.Cil.Symbols.Legacy
         public Dictionary<ulong, string> GetAllDocuments()
         {
             return _dataSource.DocumentsById.ToDictionary(cilLegacyPdbDocument => cilLegacyPdbDocument.Key,
-                cilLegacyPdbDocument => cilLegacyPdbDocument.Value.FilePath.AbsolutePath);
+                cilLegacyPdbDocument => ReadDocumentName(cilLegacyPdbDocument.Key));
         }
 
         public ulong[] GetDocumentIds()

@@ -38,8 +38,14 @@ namespace nCrunch.Compiler.Cil.Types
 				_forwardedTypeById = forwardedTypesById;
 			}
 
+			var forwardedTypeById = _forwardedTypeById;
 			ExportedTypeReference exportedTypeReference;
-			if (_forwardedTypeById.TryGetValue(typeId, out exportedTypeReference))
+			bool found;
+			lock (forwardedTypeById)
+			{
+				found = forwardedTypeById.TryGetValue(typeId, out exportedTypeReference);
+			}
+			if (found)
 			{
 				if (!exportedTypeReference.TypeDef.HasValue)
 				{
@@ -65,9 +71,9 @@ namespace nCrunch.Compiler.Cil.Types
 					}
 					// Writes are serialised; the resolved reference is cached so later lookups
 					// skip the hop to the other assembly.
-					lock (_forwardedTypeById)
+					lock (forwardedTypeById)
 					{
-						_forwardedTypeById[typeId] = exportedTypeReference = new ExportedTypeReference{ExportedType = exportedTypeReference.ExportedType, TypeDef = remoteTypeDef};
+						forwardedTypeById[typeId] = exportedTypeReference = new ExportedTypeReference{ExportedType = exportedTypeReference.ExportedType, TypeDef = remoteTypeDef};
 					}
 				}
 				return exportedTypeReference.TypeDef.Value;

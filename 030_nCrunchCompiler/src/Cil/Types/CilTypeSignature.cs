@@ -474,11 +474,12 @@ namespace nCrunch.Compiler.Cil.Types
                     case ElementType.ByRef:
                     case ElementType.Array:
                     case ElementType.SzArray:
-                    case ElementType.CModReqD:
-                    case ElementType.CModOpt:
                     case ElementType.Sentinel:
                     case ElementType.Pinned:
                         return new CilTypeSignature(cursor, Module).ContainsGenericArguments;
+                    case ElementType.CModReqD:
+                    case ElementType.CModOpt:
+                        return ModifiedType.ContainsGenericArguments;
                     case ElementType.GenericInst:
                         {
                             cursor.Advance(1);

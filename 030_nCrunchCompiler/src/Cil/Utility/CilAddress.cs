@@ -222,12 +222,11 @@ namespace nCrunch.Compiler.Cil.Utility
       }
 
       /// <summary>
-      /// Skips the first byte and shifts the next three up by eight, so the result keeps its low
-      /// byte at zero.
+      /// Reads the low three bytes of a little-endian metadata token, leaving out the table byte.
       /// </summary>
       public UInt32 ReadTableIndex()
       {
-         return (uint)(RawData[Offset + 1] << 8 | RawData[Offset + 2] << 16 | RawData[Offset + 3] << 24);
+         return (uint)(RawData[Offset] | RawData[Offset + 1] << 8 | RawData[Offset + 2] << 16);
       }
 
       public UInt16 ReadUInt16()

@@ -114,8 +114,14 @@ namespace nCrunch.Compiler.Cil.Utility
          // PublicKeyToken. For example, "Lib, Version=1.0, Culture=neutral, PublicKeyToken=null"
          // gives "Lib".
          int assemblyNameCloseIndex = assemblyFullName.GetPreviousIndexOf(_comma, assemblyFullName.LengthInBytes - 1);
-         assemblyNameCloseIndex = assemblyFullName.GetPreviousIndexOf(_comma, (uint)(assemblyNameCloseIndex - 1));
-         assemblyNameCloseIndex = assemblyFullName.GetPreviousIndexOf(_comma, (uint)(assemblyNameCloseIndex - 1));
+         assemblyNameCloseIndex = assemblyNameCloseIndex > 0 ? assemblyFullName.GetPreviousIndexOf(_comma, (uint)(assemblyNameCloseIndex - 1)) : -1;
+         assemblyNameCloseIndex = assemblyNameCloseIndex > 0 ? assemblyFullName.GetPreviousIndexOf(_comma, (uint)(assemblyNameCloseIndex - 1)) : -1;
+
+         if (assemblyNameCloseIndex < 0)
+         {
+            int firstCommaIndex = assemblyFullName.GetNextIndexOf(_comma, 0);
+            return firstCommaIndex < 0 ? assemblyFullName : assemblyFullName.Substring(0, (uint)firstCommaIndex);
+         }
 
          return assemblyFullName.Substring(0, (uint)assemblyNameCloseIndex);
       }

@@ -64,9 +64,8 @@ namespace nCrunch.Compiler.DnxIntegration
                         continue;
                     }
 
-                    // The reference points at a file named after the library in the referenced
-                    // project's directory, not at that project's project.json.
-                    projectReferenceFile = projectReferenceFile.Directory.GetFile(library.Name + ".cs");
+                    // The reference points at the referenced project's project.json.
+                    projectReferenceFile = projectReferenceFile.Directory.GetFile("project.json");
                     ReferencedProjectJsonFiles.Add(new AssemblyReferenceFile()
                     {
                         Path = projectReferenceFile,

@@ -85,6 +85,7 @@ namespace nCrunch.Compiler.DnxIntegration
             DirectoryPath nCrunchDirectory = DirectoryPath.FromAbsolutePath(destinationInstallDirectory.AbsolutePath + ".nCrunchPatching");
 
             sourceDirectory.CopyAll(nCrunchDirectory);
+            PatchRuntimeAssembly(GetRuntimeAssemblyPath(nCrunchDirectory));
             nCrunchDirectory.Move(destinationInstallDirectory);
         }
 

@@ -61,7 +61,7 @@ namespace nCrunch.Compiler.DnxIntegration
                     continue;
                 }
 
-                PatchLoadVariableMethod(loadVariablesMethodDefinition, sourceType, instruction);
+                PatchLoadVariableMethod(loadVariablesMethodDefinition, customEnvironmentVariablesResolver, instruction);
             }
         }
 

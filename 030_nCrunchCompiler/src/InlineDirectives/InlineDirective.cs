@@ -1,3 +1,4 @@
+using System;
 using nCrunch.Common;
 
 namespace nCrunch.Compiler.InlineDirectives
@@ -6,6 +7,7 @@ namespace nCrunch.Compiler.InlineDirectives
     /// Base for directives read from comments; per-line parsing runs only when the member text
     /// contains the tag, so members without it keep a null table and return defaults.
     /// </summary>
+    [Serializable]
     public abstract class InlineDirective
     {
         private readonly string _commentTagline;

@@ -132,17 +132,17 @@ namespace nCrunch.Compiler.NewStaticManipulation
                 {
                     foreach (var capability in capabilities)
                     {
-                        // This adds to the list returned by the required-capability attribute. As
-                        // a result, each later capability in this loop is appended to the earlier
-                        // ones, and the same list object is passed to every addTest call in the
-                        // loop.
-                        requiredCapabilityAttribute.GetCapabilities().Add(capability);
+                        // A copy of the list returned by the required-capability attribute is made
+                        // for each capability, so each entry requires only its own capability in
+                        // addition to the test's required capabilities.
+                        var capabilitiesWithTestCapability = new List<string>(requiredCapabilityAttribute.GetCapabilities());
+                        capabilitiesWithTestCapability.Add(capability);
 
                         foreach (var dimension in dimensions)
                         {
                             var testName = testNameFactory.CreateTestName(test.TestName.FixtureNameWithParameters, test.TestName.TestNameWithParameters, capability, dimension);
 
-                            addTest(test, testName, requiredCapabilityAttribute.GetCapabilities(), member.MethodContainingEntryPoint, duplicateByDimensionsAttribute.Dimensions);
+                            addTest(test, testName, capabilitiesWithTestCapability, member.MethodContainingEntryPoint, duplicateByDimensionsAttribute.Dimensions);
                         }
                     }
                 }
@@ -152,10 +152,9 @@ namespace nCrunch.Compiler.NewStaticManipulation
                     {
                         var testName = testNameFactory.CreateTestName(test.TestName.FixtureNameWithParameters, test.TestName.TestNameWithParameters, capability, null);
 
-                        // This list is not cleared between iterations of this loop, so successive
-                        // capabilities accumulate in it. It is reset only per test, through
-                        // ResetForTest.
-                        var capabilitiesWithTestCapability = requiredCapabilityAttribute.GetCapabilities();
+                        // A fresh copy is made on each iteration of this loop, so successive
+                        // capabilities do not accumulate in it.
+                        var capabilitiesWithTestCapability = new List<string>(requiredCapabilityAttribute.GetCapabilities());
                         capabilitiesWithTestCapability.Add(capability);
 
                         addTest(test, testName, capabilitiesWithTestCapability, member.MethodContainingEntryPoint, duplicateByDimensionsAttribute.Dimensions);

@@ -119,8 +119,8 @@ namespace nCrunch.Compiler.NewStaticManipulation.InstrumentationConcerns
                         if (!operandMethod.IsInstanceConstructor)
                             return false;
 
-                        // This compares a MethodDef row index with the type's TypeDef row index.
-                        if (operandMethod.TableRowIndex == _context.Type.TableRowIndex)
+                        // This compares the constructor's declaring TypeDef row index with the type's TypeDef row index.
+                        if (operandMethod.ResolveDeclaringType().TableRowIndex == _context.Type.TableRowIndex)
                             return true;
 
                         var baseType = _context.Type.BaseTypeIndex;

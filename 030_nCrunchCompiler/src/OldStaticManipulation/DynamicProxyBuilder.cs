@@ -58,9 +58,9 @@ namespace nCrunch.Compiler.OldStaticManipulation
             var proxiedTypeDefinition = CreateCopyOfProxiedType(dynamicProxyDefinition, typeToProxy);
             var callHandlerTypeDefintion = callHandlerAssemblyDefinition.MainModule.GetType(info.CallHandlerType.TypeName);
 
-            // Generic methods, constructors and methods without a body (such as abstract or
-            // interface members) are not copied into the proxy.
-            foreach (var method in typeToProxy.Methods.Where(m => m.Body != null && !m.HasGenericParameters && !m.IsConstructor))
+            // Generic methods, constructors and methods without a body (such as abstract
+            // members) are not copied into the proxy; interface members are always copied.
+            foreach (var method in typeToProxy.Methods.Where(m => (m.Body != null || typeToProxy.IsInterface) && !m.HasGenericParameters && !m.IsConstructor))
                 CreateCopyOfMethodThatCallsTypeProxy(method, proxiedTypeDefinition, dynamicProxyDefinition, callHandlerTypeDefintion, typeToProxy.IsInterface);
 
             var dynamicProxyAssemblyFile = GetDynamicProxyStorageDirectory().GetFile(dynamicProxyDefinition.Name.Name + ".dll");
@@ -185,10 +185,13 @@ namespace nCrunch.Compiler.OldStaticManipulation
         /// </summary>
         private static void CreateCallToCallHandlerUsingDynamicInvoke(MethodDefinition methodDefinition, AssemblyDefinition dynamicProxyDefinition, MethodDefinition newMethod, ILProcessor newMethodIL)
         {
-            if (newMethod.ReturnType.IsValueType)
+            if (newMethod.ReturnType.IsValueType && newMethod.ReturnType.FullName != "System.Void")
             {
-                newMethod.Body.Instructions.Add(newMethodIL.Create(OpCodes.Ldloca));
+                var defaultValue = new VariableDefinition(newMethod.ReturnType);
+                newMethod.Body.Variables.Add(defaultValue);
+                newMethod.Body.Instructions.Add(newMethodIL.Create(OpCodes.Ldloca, defaultValue));
                 newMethod.Body.Instructions.Add(newMethodIL.Create(OpCodes.Initobj, newMethod.ReturnType));
+                newMethod.Body.Instructions.Add(newMethodIL.Create(OpCodes.Ldloc, defaultValue));
             }
             else
             {

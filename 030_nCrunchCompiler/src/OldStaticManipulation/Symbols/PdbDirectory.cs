@@ -67,7 +67,7 @@ namespace nCrunch.Compiler.OldStaticManipulation.Symbols
         {
             // Pads to at least 512 bytes, which assumes pages of 512 bytes.
             var padTo = System.Math.Max(512, (PdbPageMath.BytesToPages(totalPageCount)*512));
-            var position = totalPageCount + 4;
+            var position = totalPageCount*4;
             while (position < padTo)
             {
                 writer.Write(0);

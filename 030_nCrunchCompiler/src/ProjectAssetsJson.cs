@@ -303,9 +303,9 @@ namespace nCrunch.Compiler
         {
             foreach (string oldNugetDirectory in _nugetPackageDirectories)
             {
-                // Backslashes become forward slashes before matching, so a folder listed as
-                // C:\pkgs\ only matches content written as C:/pkgs/.
-                string oldNugetStringFormattedForJson = oldNugetDirectory.Replace(@"\", @"/");
+                // Backslashes are doubled before matching, as they appear escaped in the
+                // serialized content.
+                string oldNugetStringFormattedForJson = oldNugetDirectory.Replace(@"\", @"\\");
                 string newNugetStringFormattedForJson = newNugetPackageDirectory.AbsolutePath.Replace(@"\", "/");
                 // A plain text replace, so the old folder string is swapped wherever it appears in
                 // the content, not only under "packageFolders".

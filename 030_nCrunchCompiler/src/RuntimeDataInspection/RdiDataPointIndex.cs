@@ -132,7 +132,7 @@ namespace nCrunch.Compiler.RuntimeDataInspection
             if (_elements.Length <= _nextElementIndex)
             {
                 System.Array.Resize(ref _elements, _elements.Length * 2);
-                System.Array.Resize(ref _elementPositionsByTransientId, _elements.Length);
+                System.Array.Resize(ref _elementPositionsByTransientId, System.Math.Max(_elementPositionsByTransientId.Length, _elements.Length));
             }
 
             // Transient ids are not tied to insertion order, so a large id can grow the table

@@ -67,6 +67,7 @@ namespace nCrunch.Compiler.RuntimeDataInspection
 		{
 			// The + 1 lets transient ids run from 1 to expectedElementCount.
 			_elementPositionsByTransientId = new Int32[expectedElementCount + 1];
+			_elements = new IndexedRdiElement[expectedElementCount + 1];
 
 			_elementPositionsByCoverageMarkerIndex = new IndexedRdiElementPointer[totalLinesOfCode];
 

@@ -63,6 +63,7 @@ namespace nCrunch.Compiler.StaticManipulation
         {
             _testNameFactory = new TestName.Factory(testComponentUniqueName);
             _discoveredTests = new Dictionary<TestName, DiscoveredTest>();
+            _fixtureTest = null;
             var cilAssembly = ((WrappedCilAssembly)assembly).UnderlyingAssembly;
 
             // The typed fields are assigned inside the list so each attribute is both read through
@@ -167,19 +168,19 @@ namespace nCrunch.Compiler.StaticManipulation
                 List<string> splitByDimensions = _duplicateByDimensions.Dimensions;
 
                 // With both capabilities and dimensions, one test is made per pair. For example, 2
-                // capabilities and 3 dimensions give 6 tests. Each capability is added to the
-                // shared required list before its inner loop, so later pairs also carry the
-                // earlier capabilities.
+                // capabilities and 3 dimensions give 6 tests. Each pair requires the shared
+                // capabilities plus its own capability only.
                 if (requiredCapabilities.Count > 0 && splitByDimensions.Count > 0)
                 {
                     foreach (string requiredCapability in requiredCapabilities)
                     {
-                        _requiredCapabilityCrunchAttribute.GetCapabilities().Add(requiredCapability);
+                        List<string> capabilities = new List<string>(_requiredCapabilityCrunchAttribute.GetCapabilities());
+                        capabilities.Add(requiredCapability);
 
                         foreach (string dimension in splitByDimensions)
                         {
                             TestName testName = _testNameFactory.CreateTestName(frameworkTest.TestName.FixtureNameWithParameters, frameworkTest.TestName.TestNameWithParameters, requiredCapability, dimension);
-                            createDiscoveredTest(frameworkTest, testName, _requiredCapabilityCrunchAttribute.GetCapabilities(), applicableMember.MethodContainingEntryPoint, _duplicateByDimensions.Dimensions);
+                            createDiscoveredTest(frameworkTest, testName, capabilities, applicableMember.MethodContainingEntryPoint, _duplicateByDimensions.Dimensions);
                         }
                     }
                 }
@@ -190,7 +191,7 @@ namespace nCrunch.Compiler.StaticManipulation
                         // With capabilities only, one test is made per capability, and its name is
                         // qualified by that capability.
                         TestName testName = _testNameFactory.CreateTestName(frameworkTest.TestName.FixtureNameWithParameters, frameworkTest.TestName.TestNameWithParameters, requiredCapability, null);
-                        List<string> allCapabilities = _requiredCapabilityCrunchAttribute.GetCapabilities();
+                        List<string> allCapabilities = new List<string>(_requiredCapabilityCrunchAttribute.GetCapabilities());
                         allCapabilities.Add(requiredCapability);
                         createDiscoveredTest(frameworkTest, testName, allCapabilities, applicableMember.MethodContainingEntryPoint, _duplicateByDimensions.Dimensions);
                     }
@@ -288,7 +289,7 @@ namespace nCrunch.Compiler.StaticManipulation
 
         /// <summary>
         /// Copies the current attribute state into a new child test entry. The arrays are copied,
-        /// but the same lists are passed in on every call.
+        /// but the lists passed in may be shared between calls.
         /// </summary>
         void createDiscoveredTest(FrameworkTest test, TestName testName, List<string> requiredCapabilities,
                                   TransientClassMethodIdentifier methodContainingEntryPoint, List<string> splitByDimensions)

@@ -42,10 +42,15 @@ namespace nCrunch.Compiler.StaticManipulation
 				return true;
 			}
 
-			// Once a tail prefix is in the group, every later instruction is absorbed, so no new
+			// Once a tail prefix is in the group, instructions up to its call are absorbed, so no new
 			// group starts between the prefix and its call.
 			if (_isTailGroup)
+			{
+				_instructions.Add(instruction);
+				if (instruction.OpCode.FlowControl == FlowControl.Call)
+					_isTailGroup = false;
 				return true;
+			}
 
 			// Instructions with no sequence point, or a hidden one, stay in the current group.
 			if (!instructionNeedsNewGroup(instruction))

@@ -139,9 +139,9 @@ namespace nCrunch.Compiler.StaticManipulation.InstrumentationConcerns
         }
 
         /// <summary>
-        /// The control-flow start call pushes seven arguments, which is more than the four declared
+        /// The control-flow start call pushes seven arguments, so seven are declared
         /// here.
         /// </summary>
-        public ushort MinimumStackSizeNeeded => 4;
+        public ushort MinimumStackSizeNeeded => 7;
     }
 }

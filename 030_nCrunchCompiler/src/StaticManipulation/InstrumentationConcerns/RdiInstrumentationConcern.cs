@@ -177,10 +177,13 @@ namespace nCrunch.Compiler.StaticManipulation.InstrumentationConcerns
 
         private bool rdiInstrumentationIsDisabledForThisMethodViaInlineDirective()
         {
-            // Methods whose first sequence point is irrelevant, or that have no directives, are
-            // treated as disabled.
-            if (_context.FirstSequencePoint.IsIrrelevant || _context.CurrentDirectives == null)
+            // Methods whose first sequence point is irrelevant are treated as disabled. Methods
+            // with no directives have nothing turning instrumentation off.
+            if (_context.FirstSequencePoint.IsIrrelevant)
                 return true;
+
+            if (_context.CurrentDirectives == null)
+                return false;
 
             // Sequence point lines are 1-based, while directive lines are 0-based.
             var firstMarkerDirectives = (int)_context.FirstSequencePoint.StartLine - 1;

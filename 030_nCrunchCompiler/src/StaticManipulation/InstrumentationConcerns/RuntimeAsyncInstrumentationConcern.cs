@@ -303,7 +303,8 @@ public class RuntimeAsyncInstrumentationConcern : IInstrumentationConcern
     }
 
     /// <summary>
-    /// The largest need among the sub-concerns, since they never stack their pushes together.
+    /// The largest need among the sub-concerns and this concern's own pushes, since they never
+    /// stack their pushes together.
     /// </summary>
     public ushort MinimumStackSizeNeeded
     {
@@ -318,6 +319,10 @@ public class RuntimeAsyncInstrumentationConcern : IInstrumentationConcern
                 if (concernMinimumStackSize > minimumStackSize)
                     minimumStackSize = concernMinimumStackSize;
             }
+
+            // Resume logging pushes the three frame identity values plus the pause position.
+            if (_trackContinuation && minimumStackSize < 4)
+                minimumStackSize = 4;
 
             return minimumStackSize;
         }

@@ -155,7 +155,7 @@ namespace nCrunch.Compiler.StaticManipulation.InstrumentationConcerns
                         return false;
 
                     // A match here means a this(...) chained constructor call.
-                    if (method.TableRowIndex == _context.Type.TableRowIndex)
+                    if (method.ResolveDeclaringType().TableRowIndex == _context.Type.TableRowIndex)
                         return true;
 
                     var baseTypeIndex = _context.Type.BaseTypeIndex;

@@ -629,10 +629,10 @@ namespace nCrunch.VSIntegration2022
                 try
                 {
                     var monitor = MonitorFromWindow( hwnd, MONITOR_DEFAULTTONEAREST );
-                    // This returns 96.0, which is a DPI value, while the success path returns a
-                    // ratio such as 1.5 for 144 DPI.
+                    // This returns the unscaled ratio 1.0, in the same form as the success path,
+                    // which returns a ratio such as 1.5 for 144 DPI.
                     if ( monitor == IntPtr.Zero )
-                        return 96.0;
+                        return 1.0;
 
                     GetDpiForMonitor( monitor, MDT_EFFECTIVE_DPI, out var dpiX, out var dpiY );
 

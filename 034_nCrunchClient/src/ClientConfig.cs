@@ -161,10 +161,11 @@ namespace nCrunch.Client
             {
                 _testFilter = value;
 
-                // A null value returns before ToBinary is called, so TestFilterData is left as it
-                // was.
+                // A null value returns before ToBinary is called, and TestFilterData is cleared
+                // to null.
                 if (value == null)
                 {
+                    TestFilterData = null;
                     _testFilter = null;
                     return;
                 }

@@ -132,6 +132,12 @@ namespace nCrunch.Client.Grid
             _socketOpen = false;
             IsConnecting = false;
             // A null Description makes IsActive false until the next node description arrives.
+            if ( Description != null )
+            {
+                EventRouter.UnsubscribeFrom<RdiGridTestStorageCleanupRequestedEvent>( testStorageCleanupRequested, Description.Id );
+                EventRouter.UnsubscribeFrom<RdiStorageInspectionRefreshRequestedEvent>( rdiStorageInspectionRefreshRequested, Address );
+                EventRouter.UnsubscribeFrom<RdiStorageDeleteRequestedEvent>( rdiStorageDeleteRequestedEvent, Address );
+            }
             Description = null;
             LastDisconnected = CurrentDate.UtcNow;
         }

@@ -73,9 +73,12 @@ namespace nCrunch.Client.Grid
             }
             else if (reference.AppliesTo == GridServerAppliesTo.ThisSolution)
             {
-                var solutionServers = ServiceLocator.Get<ClientSettings>().GridServerReferencesForSolution.Get().ToList();
-                solutionServers.Add(reference);
-                setGridServerReferencesForSolution(solutionServers.ToArray());
+                if(_solutionOpen)
+                {
+                    var solutionServers = ServiceLocator.Get<ClientSettings>().GridServerReferencesForSolution.Get().ToList();
+                    solutionServers.Add(reference);
+                    setGridServerReferencesForSolution(solutionServers.ToArray());
+                }
             }
             else
             {

@@ -261,16 +261,16 @@ namespace nCrunch.Client.Model.CodeCoverage
         {
             if (tests.Any(t => t.IsOutOfDate == false))
             {
-                if (IsAnyPassing(tests))
+                if (tests.Any(t => t.IsOutOfDate == false && !t.IsPassing))
                     return _colorFailingCoverage;
-                return _colorFailingCoverage.Fade();
+                return _colorPassingCoverage;
             }
 
             if (tests.Any(t => t.IsOutOfDate == true))
             {
-                if (tests.Any(t => t.IsPassing))
-                    return _colorPassingCoverage.Fade();
-                return _colorPassingCoverage;
+                if (tests.Any(t => t.IsOutOfDate == true && !t.IsPassing))
+                    return _colorFailingCoverage.Fade();
+                return _colorPassingCoverage.Fade();
             }
 
             return _colorNoCoverage;

@@ -18,7 +18,7 @@ namespace nCrunch.Client.Model
     /// calls report to the current ModelDataUpdate on this thread, if any; with no open update
     /// nothing is reported.
     /// </summary>
-    public class ModelDataStore : IModelDataStore
+    public partial class ModelDataStore : IModelDataStore
     {
         private readonly IDictionary<TestName, ModelTest> _modelTestById = new Dictionary<TestName, ModelTest>();
         private readonly IDictionary<TestName, HashSet<ModelTest>> _testIdsByFixtureId = new Dictionary<TestName, HashSet<ModelTest>>();

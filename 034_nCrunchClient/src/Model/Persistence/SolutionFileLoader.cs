@@ -21,7 +21,7 @@ namespace nCrunch.Client.Model.Persistence
 
 		private IList<LoadedProject> LoadProjectFiles(DirectoryPath solutionRoot, string content)
 		{
-			var r = new Regex(@"(?<=Project\()(.|\n)*");
+			var r = new Regex(@"(?<=Project\(""[^""]*""\)\s*=\s*""[^""]*""\s*,\s*"")[^""]*");
 
 			var projects = new List<LoadedProject>();
 			foreach (Match match in r.Matches(content))

@@ -378,7 +378,7 @@ namespace nCrunch.Client.Model.UI
 
 		public FormattedText WithBold()
 		{
-			var formattedText2 = textWithFormatCodes + "\tb";
+			var formattedText2 = textWithFormatCodes + "\0b\0";
 
 			return new FormattedText(formattedText2, unformattedText);
 		}

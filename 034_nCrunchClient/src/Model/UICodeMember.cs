@@ -40,6 +40,7 @@ namespace nCrunch.Client.Model
 			{
 				if (_coveringTests == null)
 				{
+					EnsureCoverageResultsAreMappedToCodeMemberVersionNumber();
 					_coveringTests = new HashSet<TestName>();
 
 					if (CodeCoverage != null)
@@ -125,7 +126,7 @@ namespace nCrunch.Client.Model
 		public void TryAddEnteringTestToCodeCoverage(TestName testName, int lineIndex)
 		{
 			// Out-of-range lines and lines with no result are ignored rather than created.
-			if (lineIndex < 0 || lineIndex >= CodeCoverage.Length)
+			if (CodeCoverage == null || lineIndex < 0 || lineIndex >= CodeCoverage.Length)
 				return;
 
 			var result = CodeCoverage[lineIndex];
@@ -138,7 +139,7 @@ namespace nCrunch.Client.Model
 
 		public void TryAddTestToCodeCoverage(TestName testName, CoveredLine coveredLine, bool addFast)
 		{
-			if (coveredLine.LineIndex < 0 || coveredLine.LineIndex >= CodeCoverage.Length)
+			if (CodeCoverage == null || coveredLine.LineIndex < 0 || coveredLine.LineIndex >= CodeCoverage.Length)
 				return;
 
 			var result = CodeCoverage[coveredLine.LineIndex];
@@ -153,7 +154,7 @@ namespace nCrunch.Client.Model
 
 		public void TryAddExceptionToCodeCoverage(TestName testName, int lineIndex, ExceptionStackEntry stackEntry)
 		{
-			if (lineIndex < 0 || lineIndex >= CodeCoverage.Length)
+			if (CodeCoverage == null || lineIndex < 0 || lineIndex >= CodeCoverage.Length)
 				return;
 
 			var result = CodeCoverage[lineIndex];
@@ -167,7 +168,7 @@ namespace nCrunch.Client.Model
 
 		public void RemoveTestFromTestCoverage(TestName testName, int lineIndex)
 		{
-			if (lineIndex < 0 || lineIndex >= CodeCoverage.Length)
+			if (CodeCoverage == null || lineIndex < 0 || lineIndex >= CodeCoverage.Length)
 				return;
 
 			var result = CodeCoverage[lineIndex];
@@ -180,7 +181,7 @@ namespace nCrunch.Client.Model
 
 		public void RemoveEnteringTestFromCoverage(TestName testName, int lineIndex)
 		{
-			if (lineIndex < 0 || lineIndex >= CodeCoverage.Length)
+			if (CodeCoverage == null || lineIndex < 0 || lineIndex >= CodeCoverage.Length)
 				return;
 
 			var result = CodeCoverage[lineIndex];
@@ -193,7 +194,7 @@ namespace nCrunch.Client.Model
 
 		public void RemoveTestFromExceptionCoverage(TestName testName, int lineIndex)
 		{
-			if (lineIndex < 0 || lineIndex >= CodeCoverage.Length)
+			if (CodeCoverage == null || lineIndex < 0 || lineIndex >= CodeCoverage.Length)
 				return;
 
 			var result = CodeCoverage[lineIndex];

@@ -145,9 +145,9 @@ namespace nCrunch.Client.Model
 		private void writeDistributedBuildFailures(ILinkedOutputText text, SnapshotComponent component)
 		{
 			text.AppendText("Build Result Difference Summary").AppendLineEnding().AppendLineEnding().AppendText("Nodes marked Errors: ");
-			writeDistributedBuildResults(text, isSuccess);
-			text.AppendLineEnding().AppendText("Nodes marked Success: ");
 			writeDistributedBuildResults(text, isFailure);
+			text.AppendLineEnding().AppendText("Nodes marked Success: ");
+			writeDistributedBuildResults(text, isSuccess);
 			text.AppendLineEnding().AppendLineEnding().AppendText("Build errors/warnings from the different nodes are produced below").AppendLineEnding().AppendLineEnding();
 
 			foreach (var output in buildOutputByNodeId)
@@ -171,7 +171,7 @@ namespace nCrunch.Client.Model
 
 			if (hasWarnings(buildOutput))
 			{
-				writeBuildWarnings(text, component.ProjFilePath);
+				writeBuildWarnings(text, buildOutput, component.ProjFilePath);
 			}
 
 			if (hasMissingFiles(buildOutput))
@@ -229,7 +229,8 @@ namespace nCrunch.Client.Model
 				component.LoadErrors.Do((e) => text.AppendLine(e.Message));
 			}
 
-			writeBuildErrors(text, primaryBuildOutput, component.ProjFilePath);
+			if (primaryBuildOutput != null)
+				writeBuildErrors(text, primaryBuildOutput, component.ProjFilePath);
 
 			if (isAnalysisFailure())
 			{
@@ -292,15 +293,15 @@ namespace nCrunch.Client.Model
 				.AppendText(": " + message.ErrorText).AppendLineEnding();
 		}
 
-		private void writeBuildWarnings(ILinkedOutputText text, FilePath projectFile)
+		private void writeBuildWarnings(ILinkedOutputText text, BuildOutput output, FilePath projectFile)
 		{
 			// Nothing is written, not even the blank lines, when there are no warnings.
-			if (primaryBuildOutput.BuildWarnings.Count == 0)
+			if (output.BuildWarnings.Count == 0)
 				return;
 
 			text.AppendLineEnding().AppendLineEnding();
 
-			foreach (var warning in primaryBuildOutput.BuildWarnings)
+			foreach (var warning in output.BuildWarnings)
 			{
 				writeMessage(text, warning, "Warning: ", projectFile);
 			}

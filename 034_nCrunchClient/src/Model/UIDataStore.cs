@@ -150,13 +150,12 @@ namespace nCrunch.Client.Model
             {
                 DistinctLinkedList<TestName> fixtureMembers;
                 // A name that matches a fixture key expands to the fixture's member tests. If
-                // includeFixtures is set, the fixture's own member list is added first, so those
-                // tests can appear twice.
+                // includeFixtures is set, the fixture test itself is added first.
                 if (fixtureHashtable.TryGetValue(itemTestName, out fixtureMembers))
                 {
                     var fixtureTests = new List<UITest>();
-                    if (includeFixtures)
-                        fixtureTests.AddRange(GetAllTestsForFixture(itemTestName));
+                    if (includeFixtures && GetTest(itemTestName) != null)
+                        fixtureTests.Add(GetTest(itemTestName));
                     foreach (var fixtureMember in fixtureMembers.AsEnumerable())
                     {
                         var uiTest = GetTest(fixtureMember);

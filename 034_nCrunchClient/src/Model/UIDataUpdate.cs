@@ -18,7 +18,10 @@ namespace nCrunch.Client.Model
         {
             dataStoreLock = dataStore.AcquireLock();
             if (instance != null)
+            {
+                dataStoreLock.Dispose();
                 throw new ApplicationException("Unexpected recursion in UI data update");
+            }
             instance = this;
         }
 

@@ -142,15 +142,15 @@ namespace nCrunch.Client.Settings
 
 			if (engineMode.Name == n.og(-14468811)
 				&& engineMode.OverriddenSettingValuesBySettingId.Count == 1
-				&& engineMode.OverriddenSettingValuesBySettingId.TryGet(ServiceLocator.Get<ClientSettings>().TestsToExecuteAutomatically.Id).ToString() == n.og(-14481600))
+				&& engineMode.OverriddenSettingValuesBySettingId.TryGet(ServiceLocator.Get<ClientSettings>().TestsToExecuteAutomatically.Id)?.ToString() == n.og(-14481600))
 				return true;
 
 			if (engineMode.Name == n.og(-14468650)
-				&& engineMode.OverriddenSettingValuesBySettingId.TryGet(ServiceLocator.Get<ClientSettings>().TestsToExecuteAutomatically.Id).ToString() == n.og(-14468112))
+				&& engineMode.OverriddenSettingValuesBySettingId.TryGet(ServiceLocator.Get<ClientSettings>().TestsToExecuteAutomatically.Id)?.ToString() == n.og(-14468112))
 				return true;
 
 			if (engineMode.Name == n.og(-14468706)
-				&& engineMode.OverriddenSettingValuesBySettingId.TryGet(ServiceLocator.Get<ClientSettings>().TestsToExecuteAutomatically.Id).ToString() == n.og(-14468223))
+				&& engineMode.OverriddenSettingValuesBySettingId.TryGet(ServiceLocator.Get<ClientSettings>().TestsToExecuteAutomatically.Id)?.ToString() == n.og(-14468223))
 				return true;
 
 			return false;

@@ -44,6 +44,7 @@ namespace nCrunch.Client.UI.ContextualCommands.Commands
             if (contextualObjects.OfType<CoverageMarker>().Count() != 1) return false;
             if (contextualObjects.OfType<Point>().Count() != 1) return false;
             if (contextualObjects.OfType<IntPtr>().Count() != 1) return false;
+            if (contextualObjects.OfType<SelectedDocumentLine>().Count() != 1) return false;
 
             return true;
         }

@@ -35,6 +35,8 @@ namespace nCrunch.Client.UI.ContextualCommands
             {
                 ThrowIfNull(itemDescription);
                 ThrowIfNull(command);
+                m_ItemDescription = itemDescription;
+                m_Command = command;
             }
         }
 

@@ -224,15 +224,19 @@ namespace nCrunch.Client.UI.RuntimeDataInspection
 
         private void firstHandleScopeFrameCount(RdiAggregatedTest aggregatedTest, uint count)
         {
-            scopeFrameCountResults[aggregatedTest] = count;
+            lock (handleSynchroniser)
+                scopeFrameCountResults[aggregatedTest] = count;
 
             firstHandleAggregatedRequestResult();
         }
 
         private void firstGenerateError(RdiAggregatedTest aggregatedTest, string errorMessage)
         {
-            scopeFrameCountResults[aggregatedTest] = 0;
-            scopeFrameCountErrors[aggregatedTest] = errorMessage;
+            lock (handleSynchroniser)
+            {
+                scopeFrameCountResults[aggregatedTest] = 0;
+                scopeFrameCountErrors[aggregatedTest] = errorMessage;
+            }
 
             firstHandleAggregatedRequestResult();
         }

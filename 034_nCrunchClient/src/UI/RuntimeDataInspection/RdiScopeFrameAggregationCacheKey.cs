@@ -36,7 +36,7 @@ public class RdiScopeFrameAggregationCacheKey
 
         for (var i = 0; i < tests.Length; i++)
         {
-            hashCode ^= tests[i].TestName.GetHashCode();
+            hashCode ^= tests[i].TestName?.GetHashCode() ?? 0;
         }
             
         for (var i = 0; i < filters.Length; i++)

@@ -85,9 +85,9 @@ namespace nCrunch.Client.UI.EngineState
         public string GetStatusString()
         {
             // Returns null when both counts are zero. With 2 current and 1 recent failure the
-            // parts are joined as "2 ... currently failing, 1 ... currently failing".
+            // parts are joined as "2 ... currently failing, 1 ... recently failing".
             var currentlyFailing = CountOfTestsCurrentlyFailing > 0 ? CountOfTestsCurrentlyFailing + " " + StringHelper.GetSeperatingVerb(CountOfTestsCurrentlyFailing > 1) + " currently failing" : null;
-            var recentlyFailing = CountOfTestsRecentlyFailing > 0 ? CountOfTestsRecentlyFailing + " " + StringHelper.GetPastTenseSeperatingVerb(CountOfTestsRecentlyFailing > 1) + " currently failing" : null;
+            var recentlyFailing = CountOfTestsRecentlyFailing > 0 ? CountOfTestsRecentlyFailing + " " + StringHelper.GetPastTenseSeperatingVerb(CountOfTestsRecentlyFailing > 1) + " recently failing" : null;
 
             if (currentlyFailing == null)
                 return recentlyFailing;

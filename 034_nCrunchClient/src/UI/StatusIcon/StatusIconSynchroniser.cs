@@ -389,10 +389,13 @@ namespace nCrunch.Client.UI.StatusIcon
 				{
 					_lastSpecification = specification;
 
-					// The delayed publish sends this exact summary even if newer ones were
-					// submitted meanwhile, so a later immediate publish can be followed by this
-					// older one when the timer fires.
-					_timerFactory.InvokeTimedAction(TimeSpan.FromMilliseconds(500), () => EventRouter.Publish(new StatusIconUpdatedEvent(specification)));
+					// The delayed publish sends this summary only if no newer one was submitted
+					// meanwhile, so an older summary never follows a later publish.
+					_timerFactory.InvokeTimedAction(TimeSpan.FromMilliseconds(500), () =>
+					{
+						if (ReferenceEquals(_lastSpecification, specification))
+							EventRouter.Publish(new StatusIconUpdatedEvent(specification));
+					});
 
 					return;
 				}

@@ -53,6 +53,8 @@ namespace nCrunch.Core.BuildManagement
 		private BuildSystem getDotnetBuildSystem(BuildEngineId requestedBuildEngineId)
 		{
 			var buildEngine = _loadedBuildEngines.TryGet(requestedBuildEngineId);
+			if (buildEngine is UnavailableBuildEngine)
+				buildEngine = null;
 			if (buildEngine == null)
 			{
 				var requestedSdkVersion = new DotNetCoreSdkVersion(requestedBuildEngineId.GetDotNetBuildVersion());
@@ -105,7 +107,7 @@ namespace nCrunch.Core.BuildManagement
 			var requestedIdeVersionIndex = sortedVersions.IndexOf((int)requestedIdeVersion);
 
 			//Look for build engines with higher versions
-			for(var i = requestedIdeVersionIndex; i < sortedVersions.Count; i++)
+			for(var i = Math.Max(requestedIdeVersionIndex, 0); i < sortedVersions.Count; i++)
 				searchVersions.Add((IDEVersion)sortedVersions[i]);
 
 			// Look for build engines with lower versions

@@ -178,7 +178,7 @@ namespace nCrunch.Core.BuildManagement
             // first.
             foreach (var assembliesUsedByBuildLeftOut in assembliesUsedByBuild.Where(a => a.IsUnderSystemPath() || isFromNugetPackage(a, nugetPackageDirectories)))
             {
-                if (!adjustedReferencesHash.Contains(assembliesUsedByBuildLeftOut))
+                if (adjustedReferencesHash.Add(assembliesUsedByBuildLeftOut))
                 {
                     adjustedReferences.Insert(0, assembliesUsedByBuildLeftOut);
                 }

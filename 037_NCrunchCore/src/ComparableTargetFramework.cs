@@ -155,7 +155,7 @@ public class ComparableTargetFramework : IComparable
             if (MajorVersion < 4 || (MajorVersion == 4 && MinorVersion < 6) || (MajorVersion == 4 && MinorVersion == 6 && Revision == 0))
                 return new ComparableTargetFramework("netstandard1.1");
 
-            if (MajorVersion == 4 && MinorVersion <= 7)
+            if (MajorVersion == 4 && MinorVersion <= 8)
                 return new ComparableTargetFramework("netstandard2.0");
 
             if (MajorVersion >= 5)

@@ -27,9 +27,8 @@ namespace nCrunch.Core.ComponentLoader
             _projectDiskDrive = _component.ProjFilePath.Root;
             _existingMembers = new Dictionary<FilePath, SnapshotComponentMember>();
 
-            // Stays null when the component has no BuildXml, and AddComponentMember then throws on
-            // the lookup.
-            _inMemoryImportFilePaths = _component.BuildXml?.InMemoryBuildImports.Select(i => i.ImportFilePath).ToHashSet();
+            // Empty when the component has no BuildXml.
+            _inMemoryImportFilePaths = _component.BuildXml?.InMemoryBuildImports.Select(i => i.ImportFilePath).ToHashSet() ?? new HashSet<FilePath>();
             _projectDirectory = _component.ProjFilePath.Directory;
         }
 

@@ -34,14 +34,13 @@ namespace nCrunch.Core.Configuration.IgnoredTestSelectors
 
         protected bool Equals(RegexTestSelector other)
         {
-            // Regex does not override Equals, so two selectors with the same pattern text compare
-            // unequal unless they share one Regex instance.
-            return Equals(_regex, other._regex);
+            // Regex does not override Equals, so selectors are compared by their pattern text.
+            return Equals(_regex?.ToString(), other._regex?.ToString());
         }
 
         public override int GetHashCode()
         {
-            return  (_regex != null ? _regex.GetHashCode() : 0) ^ GetType().GetHashCode();
+            return  (_regex != null ? _regex.ToString().GetHashCode() : 0) ^ GetType().GetHashCode();
         }
 
         public static bool operator ==(RegexTestSelector left, RegexTestSelector right)

@@ -37,7 +37,9 @@ namespace nCrunch.Core.Hashing
 
         private void fileChanged(object sender, FileSystemEventArgs e)
         {
-            // Runs on the watcher's thread; for renames the reported path is the new name only.
+            // Runs on the watcher's thread; for renames both the old and the new name are reported.
+            if (e is RenamedEventArgs renamed)
+                _fileChangedHandler(FilePath.FromAbsolutePath(renamed.OldFullPath));
             _fileChangedHandler(FilePath.FromAbsolutePath(e.FullPath));
         }
 

@@ -97,12 +97,15 @@ namespace nCrunch.Core.Hashing
 
                 foreach (var file in _pathToWatch.GetAllFiles())
                 {
-                    if (!_cachedHashesByFilePath.ContainsKey(file))
+                    lock (_cachedHashesByFilePath)
                     {
-                        // A placeholder with no hash, marked out of date, so the first request for
-                        // this file computes its hash.
-                        _cachedHashesByFilePath[file] = new CachedHash(null, 0, 0) {IsOutOfDate = true};
-                        dataHasChanged = true;
+                        if (!_cachedHashesByFilePath.ContainsKey(file))
+                        {
+                            // A placeholder with no hash, marked out of date, so the first request for
+                            // this file computes its hash.
+                            _cachedHashesByFilePath[file] = new CachedHash(null, 0, 0) {IsOutOfDate = true};
+                            dataHasChanged = true;
+                        }
                     }
                 }
             }
@@ -247,6 +250,10 @@ namespace nCrunch.Core.Hashing
 
             lock (_cachedHashesByFilePath)
             {
+                var existingHash = _cachedHashesByFilePath.TryGet(file);
+                if (_pathToWatch != null && existingHash != null && existingHash.IsOutOfDate)
+                    cachedHash.IsOutOfDate = true;
+
                 _cachedHashesByFilePath[file] = cachedHash;
 
                 // Only one save is scheduled at a time, so a burst of new hashes leads to a single

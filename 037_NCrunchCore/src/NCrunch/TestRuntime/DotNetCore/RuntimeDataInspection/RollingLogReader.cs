@@ -63,9 +63,9 @@ namespace nCrunch.TestRuntime.DotNetCore.RuntimeDataInspection
 
         public void Seek(RdiFilePointer newPosition)
         {
-            // File data is reloaded only when the file number changes; seeking within the same
-            // file just moves the offset.
-            if (_currentFileNumber != (int)newPosition.ContainerFileNumber)
+            // File data is loaded when none is held yet or the file number changes; seeking
+            // within the same file just moves the offset.
+            if (_currentFileData == null || _currentFileNumber != (int)newPosition.ContainerFileNumber)
             {
                 _currentFileNumber = (int)newPosition.ContainerFileNumber;
                 tryMoveToFile(0);

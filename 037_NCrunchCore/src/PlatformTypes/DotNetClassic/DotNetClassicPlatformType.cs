@@ -49,10 +49,10 @@ namespace nCrunch.Core.PlatformTypes.DotNetClassic
 
             foreach ( var nugetPackagesDir in component.LoadOutput.NugetPackageDirectories )
             {
-                // The first package directory that does not contain the reference ends the search,
-                // so later package directories are never consulted for it.
+                // Package directories that do not contain the reference are skipped, so later
+                // package directories are still consulted for it.
                 if ( !reference.IsContainedInDirectory( nugetPackagesDir ) )
-                    return reference;
+                    continue;
 
                 // Expects a layout of <packagesDir>\<name>\<version>\..., so the first two path
                 // segments give the package name and version; a shorter path would throw here.

@@ -200,10 +200,9 @@ namespace nCrunch.Core.PlatformTypes.DotNetCore
         private List<DepsFile> getUserProjectDepsFiles(SnapshotComponent component, BuildOutput buildOutput)
         {
             var userProjectDepsFile = getDepsFile(buildOutput.CompiledAssemblyFilePath);
-            var result = new List<DepsFile>
-            {
-                new DepsFile(component.LoadOutput.AssemblyNameInBuildXml, userProjectDepsFile.ReadContentAsString(Encoding.UTF8)),
-            };
+            var result = new List<DepsFile>();
+            if (userProjectDepsFile.Exists())
+                result.Add(new DepsFile(component.LoadOutput.AssemblyNameInBuildXml, userProjectDepsFile.ReadContentAsString(Encoding.UTF8)));
 
             result.AddRange(_depsFilesContent);
             return result;

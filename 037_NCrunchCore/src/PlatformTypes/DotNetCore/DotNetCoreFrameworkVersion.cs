@@ -59,12 +59,13 @@ namespace nCrunch.Core.PlatformTypes.DotNetCore
         }
 
         /// <summary>
-        /// Takes the first three characters, so "3.1.0" gives ".NETCoreApp3.1"; a two-digit major
-        /// like "10.0" would yield "10.".
+        /// Takes the major and minor parts, so "3.1.0" gives ".NETCoreApp3.1"; a two-digit major
+        /// like "10.0" yields ".NETCoreApp10.0".
         /// </summary>
         public string GetNuspecVersionString()
         {
-            return ".NETCoreApp" + _versionString.Substring(0, 3);
+            var parts = _versionString.Split('.');
+            return ".NETCoreApp" + parts[0] + "." + parts[1];
         }
     }
 }

@@ -40,6 +40,9 @@ namespace nCrunch.Core.PlatformTypes.DotNetCore
                     _msbuildPath = vsInstallationPath.GetFile(@"MSBuild\" + (int) buildEngine.IdeVersion.Value + ".0" + @"\Bin\msbuild.exe");
                 else
                     _msbuildPath = vsInstallationPath.GetFile(@"MSBuild\Current\Bin\msbuild.exe");
+
+                if (!_msbuildPath.Exists())
+                    return;
             }
             else
             {

@@ -29,8 +29,8 @@ namespace nCrunch.Core.PlatformTypes.DotNetCore
             // assembly defining the IPC target type.
             var defaultLocationPath = ServiceLocator.Get<IWorkingDirectory>().Value.GetFile(ipcTargetType.Assembly.GetLocationOnDisk(throwIfNotExists: true).GetFileName());
 
-            // Assemblies already named for .Net6 are used as they are.
-            if (defaultLocationPath.GetExtensionlessFileName().EndsWith(".Net6"))
+            // Assemblies already named for .Net6, other than the task runner, are used as they are.
+            if (defaultLocationPath.GetExtensionlessFileName().EndsWith(".Net6") && !defaultLocationPath.GetExtensionlessFileName().Contains("Crunch.TaskRunner"))
                 return defaultLocationPath;
 
             // If this DLL contains some runtime aligned partial types (like nCrunch.TaskRunner.Net6)

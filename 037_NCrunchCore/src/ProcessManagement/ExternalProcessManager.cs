@@ -435,7 +435,8 @@ namespace nCrunch.Core.ProcessManagement
                     }
                 }
 
-                removeExternalProcess(externalProcess);
+                lock (_lockHandle)
+                    removeExternalProcess(externalProcess);
 
                 ServiceLocator.Get<IErrorHandler>().LogError(ex + "\r\n" + processOutputText);
 
@@ -556,8 +557,8 @@ namespace nCrunch.Core.ProcessManagement
 
             _externalProcessesById.Remove(externalProcess.ExternalProcessId);
 
-            if (externalProcess.LaunchedProcess != null && _externalProcessesByProcessId.ContainsKey(externalProcess.LaunchedProcess.Id))
-                _externalProcessesByProcessId.Remove(externalProcess.LaunchedProcess.Id);
+            foreach (var processId in _externalProcessesByProcessId.Where(p => p.Value == externalProcess).Select(p => p.Key).ToList())
+                _externalProcessesByProcessId.Remove(processId);
         }
 
         public IList<ExternalProcess> GetProcessesWithTag(string tag)

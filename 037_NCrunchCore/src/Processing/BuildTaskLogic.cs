@@ -115,7 +115,7 @@ namespace nCrunch.Core.Processing
             {
                 // The old workspace is released only when a new output replaces the component's
                 // current one.
-                if (_oldComponentWorkspace != null)
+                if (_oldComponentWorkspace != null && _clonedComponent.LocalBuildOutput != null && _clonedComponent.LocalBuildOutput.Workspace != _oldComponentWorkspace)
                     _resourceMonitor.UnregisterUsageOfWorkspace(_oldComponentWorkspace);
 
                 if (_clonedComponent.LocalBuildOutput != null)

@@ -98,9 +98,9 @@ namespace nCrunch.Core.ProjectItems
         
         public override string ToString()
         {
-            // Throws if Properties is null, which can happen when the file was built through the
+            // Shows no properties if Properties is null, which can happen when the file was built through the
             // constructors.
-            return File.Path + ": Indirect=" + File.IsIndirectReference + " Version=" + Version + " SpecifiedTargetFrameworks=" + File.SpecifiedTargetFrameworks + " Properties=" + File.Properties.Select(p => p.Key + " = " + p.Value).JoinAsStrings(", ");
+            return File.Path + ": Indirect=" + File.IsIndirectReference + " Version=" + Version + " SpecifiedTargetFrameworks=" + File.SpecifiedTargetFrameworks + " Properties=" + (File.Properties == null ? "" : File.Properties.Select(p => p.Key + " = " + p.Value).JoinAsStrings(", "));
         }
     }
 }

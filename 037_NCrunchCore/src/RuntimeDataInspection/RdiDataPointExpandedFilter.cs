@@ -87,7 +87,7 @@ namespace nCrunch.Core.RuntimeDataInspection
                 // ignoring case; "Abc" equals "abc" but does not contain "b" as "B".
                 if (FilterType == RdiDataPointFilterType.Contains)
                 {
-                    if (valueString.Contains(filterString))
+                    if (filterString != null && valueString.Contains(filterString))
                         return true;
                 }
                 else

@@ -422,9 +422,9 @@ namespace nCrunch.Core.RuntimeDataInspection
                 return new ResolvedScopeFrame(warningFrame, lastScope.Member, request.ScopeFrameIndex.Index, request.ScopeFrameIndex.Index, totalOuterFrames);
             }
             
-            // Null is returned when no requested scope has any outer frames in the log.
+            // A not-found frame is returned when no requested scope has any outer frames in the log.
             if (frame == null)
-                return null;
+                return new ResolvedScopeFrame("The requested frame was not found in the log");
 
             return new ResolvedScopeFrame(frame, selectedRequestedScope.Member, request.ScopeFrameIndex.Index, request.ScopeFrameIndex.Index, totalOuterFrames);
         }

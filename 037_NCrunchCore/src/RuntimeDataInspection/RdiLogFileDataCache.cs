@@ -26,7 +26,9 @@ namespace nCrunch.Core.RuntimeDataInspection
             if (firstFile.Exists())
             {
                 var firstFileSize = firstFile.GetSize();
-                if (firstFileSize >= _totalCacheSize)
+                if (firstFileSize == 0)
+                    _logFileDataCache = new LightweightCache<int, byte[]>(50);
+                else if (firstFileSize >= _totalCacheSize)
                     _logFileDataCache = new LightweightCache<int, byte[]>(1);
                 else
                     _logFileDataCache = new LightweightCache<int, byte[]>(_totalCacheSize / (uint)firstFileSize);

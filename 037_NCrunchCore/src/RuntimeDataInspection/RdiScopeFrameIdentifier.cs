@@ -28,7 +28,9 @@ namespace nCrunch.Core.RuntimeDataInspection
 
 		public override bool Equals(object obj)
 		{
-			// Throws if obj is null or not this type, rather than returning false.
+			// Returns false if obj is null or not this type.
+			if (!(obj is RdiScopeFrameIdentifier))
+				return false;
 			var x = (RdiScopeFrameIdentifier) obj;
 			return Equals(x);
 		}

@@ -285,8 +285,11 @@ namespace nCrunch.Core.RuntimeDataInspection
 			var recordAsScopeBoundary = currentRecord as BufferedRdiScopeRecord;
 			if (recordAsScopeBoundary != null && recordAsScopeBoundary.IsScopeExit)
 			{
-				exitScopeFrame();
-				_reader.TryMoveToPrevious();
+				if (_frameStack.Peek() != recordAsScopeBoundary.ScopeFrameIdentifier)
+				{
+					exitScopeFrame();
+					_reader.TryMoveToPrevious();
+				}
 				return;
 			}
 
@@ -473,11 +476,17 @@ namespace nCrunch.Core.RuntimeDataInspection
 				
 				// An implicit entry already moves the reader back, so an implicit exit is not
 				// checked for the same record.
-				if (!checkForImplicitInnerScopeEntry(currentRecord))
-					checkForImplicitInnerScopeExit(currentRecord);
+				if (checkForImplicitInnerScopeEntry(currentRecord))
+					continue;
+
+				var frameDepth = _frameStack.Count;
+				checkForImplicitInnerScopeExit(currentRecord);
 
 				if (_extractionTargetWalkComplete)
 					break;
+
+				if (_frameStack.Count != frameDepth)
+					continue;
 
 				if (currentRecord is BufferedRdiScopeRecord scopeEntry)
 					handleScopeRecord(scopeEntry);

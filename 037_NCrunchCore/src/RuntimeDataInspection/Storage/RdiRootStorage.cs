@@ -341,7 +341,8 @@ namespace nCrunch.Core.RuntimeDataInspection.Storage
                         if (snapshot != null)
                         {
                             snapshot.SizeInBytes -= existingSize;
-                            _storageState.IncrementTotalBytesInUse(-existingSize);
+                            if (!isRollingLogFile(path))
+                                _storageState.IncrementTotalBytesInUse(-existingSize);
                         }
 
                         _fileSizesByPath.Remove(path);
@@ -410,14 +411,20 @@ namespace nCrunch.Core.RuntimeDataInspection.Storage
 
         public StoredRdiSnapshot[] GetSnapshots()
         {
-            return _storageByClientSnapshotPersistentId.Values.ToArray();
+            lock (_lockHandle)
+                return _storageByClientSnapshotPersistentId.Values.ToArray();
         }
 
         public StoredRdiSnapshot[] LoadAllSnapshotsFromDisk()
         {
             List<StoredRdiSnapshot> snapshots = new List<StoredRdiSnapshot>();
             foreach (DirectoryPath storageDirectory in _rootPath.GetDirectories())
-                ErrorHandler.DoWithErrorHandling(() => snapshots.Add(StoredRdiSnapshot.Load(this, storageDirectory, _writeMetadataFiles, _lockController)));
+                ErrorHandler.DoWithErrorHandling(() =>
+                {
+                    StoredRdiSnapshot snapshot = StoredRdiSnapshot.Load(this, storageDirectory, _writeMetadataFiles, _lockController);
+                    if (snapshot != null)
+                        snapshots.Add(snapshot);
+                });
 
             return snapshots.ToArray();
         }

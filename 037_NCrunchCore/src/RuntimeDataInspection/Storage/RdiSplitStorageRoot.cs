@@ -11,7 +11,7 @@ namespace nCrunch.Core.RuntimeDataInspection.Storage
         private RdiRootStorage[] _storage;
 
         /// <summary>
-        /// Null settings leave _storage null; only GetRdiSnapshotForClientSnapshot checks for that.
+        /// Null settings leave _storage null; GetPrimaryStorageRoot does not check for that.
         /// </summary>
         public RdiSplitStorageRoot(RdiStorageSettings storageSettings, bool watchFiles = true)
         {
@@ -29,6 +29,9 @@ namespace nCrunch.Core.RuntimeDataInspection.Storage
 
         public void DeleteSnapshot(DirectoryPath storagePath)
         {
+            if (_storage == null)
+                return;
+
             foreach (RdiRootStorage rootStorage in Storage)
             {
                 if (!rootStorage.LockIsOwnedByThisProcess)
@@ -53,6 +56,9 @@ namespace nCrunch.Core.RuntimeDataInspection.Storage
 
         public void StopUsingSnapshot(RdiSplitSnapshot splitSnapshot)
         {
+            if (_storage == null)
+                return;
+
             foreach (RdiRootStorage rootStorage in _storage)
             {
                 foreach (StoredRdiSnapshot snapshot in splitSnapshot.Snapshots)
@@ -71,6 +77,9 @@ namespace nCrunch.Core.RuntimeDataInspection.Storage
 
         public void Dispose()
         {
+            if (_storage == null)
+                return;
+
             foreach (RdiRootStorage rootStorage in _storage)
                 rootStorage.Dispose();
         }

@@ -47,7 +47,7 @@ namespace nCrunch.Core.RuntimeDataInspection.Storage
 
             // Mutex names cannot contain backslashes, so they are replaced to derive a name from
             // the root path.
-            using (var mutex = new Mutex(true, _storageRootPath.AbsolutePath.Replace(@"\", "_")))
+            using (var mutex = new Mutex(false, _storageRootPath.AbsolutePath.Replace(@"\", "_")))
                 if (safeWait(mutex))
                 {
                     try

@@ -43,5 +43,10 @@ namespace nCrunch.Core.Settings
                 return false;
             return Equals((WorkspaceBasePath) obj);
         }
+
+        public override int GetHashCode()
+        {
+            return ToString().GetHashCode();
+        }
     }
 }

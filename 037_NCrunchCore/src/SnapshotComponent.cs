@@ -493,6 +493,7 @@ public class SnapshotComponent : ICloneable, ISelfSerializable
 		}
 
 		clone.AssemblyReferences.AddRange(AssemblyReferences);
+		clone.ProjectReferences.AddRange(ProjectReferences);
 		clone.SnapshotComponentDependencies = SnapshotComponentDependencies.ToArray();
 		clone.LoadErrors.AddRange(LoadErrors);
 		clone.SDKReferenceFiles.AddRange(SDKReferenceFiles);

@@ -106,7 +106,10 @@ namespace nCrunch.Core.WorkspaceManagement
             // A failed build has its folder deleted and its counter removed, but the workspace is
             // still returned so the caller can see the errors.
             if (newWorkspace.Errors.Any())
-                cleanUpWorkspace(newWorkspace);
+            {
+                lock (_lockHandle)
+                    cleanUpWorkspace(newWorkspace);
+            }
 
             return newWorkspace;
         }
@@ -249,7 +252,7 @@ namespace nCrunch.Core.WorkspaceManagement
         }
 
         /// <summary>
-        /// Callers hold _lockHandle, except in GetWorkspaceForComponent after a failed build.
+        /// Callers hold _lockHandle.
         /// Deletion failures are swallowed, so the deleted event is published even if the folder
         /// remains.
         /// </summary>

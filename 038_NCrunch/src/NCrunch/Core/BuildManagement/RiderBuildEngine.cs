@@ -31,8 +31,9 @@ namespace nCrunch.Core.BuildManagement
         private void _OnRiderBuildEngineUpdated(RiderBuildEngineChanged riderBuildEngineChanged)
         {
             // A system reset is requested so that everything built with the old engine is rebuilt;
-            // any dotnet engine already cached in _riderDotnetBuildEngine is kept.
+            // any dotnet engine already cached in _riderDotnetBuildEngine is discarded.
             _riderAbstractedBuildEngine = riderBuildEngineChanged.BuildEngine;
+            _riderDotnetBuildEngine = null;
             EventRouter.Publish(new SystemResetRequiredEvent());
         }
 

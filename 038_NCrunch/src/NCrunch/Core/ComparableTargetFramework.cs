@@ -118,9 +118,9 @@ namespace nCrunch.Core
             if (revisionCompare != 0)
                 return revisionCompare;
 
-            // Any OS difference counts as less than, whichever side is compared first.
+            // An OS difference is ordered by the OS text, so both sides agree on the order.
             if (OS != other.OS)
-                return -1;
+                return string.CompareOrdinal(OS, other.OS);
 
             return 0;
         }

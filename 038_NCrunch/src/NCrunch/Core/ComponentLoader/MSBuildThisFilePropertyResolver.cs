@@ -23,11 +23,11 @@ namespace nCrunch.Core.ComponentLoader
                 // Each replacement runs on the output of the one before, so path text inserted by
                 // an earlier step is also scanned for the later placeholders. Reordering these
                 // calls can change the results.
-                results.Add(expression.Replace("MSBuildThisFileFullPath", Path.GetFileName(projectFilePath), StringComparison.CurrentCultureIgnoreCase)
+                results.Add(expression.Replace("MSBuildThisFileFullPath", projectFilePath, StringComparison.CurrentCultureIgnoreCase)
                                       .Replace("MSBuildThisFileDirectory", directoryPath + @"\", StringComparison.CurrentCultureIgnoreCase)
-                                      .Replace("MSBuildThisFileDrive", directoryPath.Substring(3) + @"\", StringComparison.CurrentCultureIgnoreCase)
+                                      .Replace("MSBuildThisFileDrive", directoryPath.Substring(0, 2) + @"\", StringComparison.CurrentCultureIgnoreCase)
                                       .Replace("MSBuildThisFileExtension", extension, StringComparison.CurrentCultureIgnoreCase)
-                                      .Replace("MSBuildThisFileName", projectFilePath, StringComparison.CurrentCultureIgnoreCase)
+                                      .Replace("MSBuildThisFileName", baseName, StringComparison.CurrentCultureIgnoreCase)
                                       .Replace("MSBuildThisFileRootName", baseName, StringComparison.CurrentCultureIgnoreCase));
             }
 

@@ -26,10 +26,8 @@ namespace nCrunch.Core.Events
         public SnapshotComponent[] Components
         {
             get {
-                var snapshot = ServiceLocator.Get<ISnapshot>();
-                // The filter runs on every read, against whatever snapshot the service locator
-                // returns at that moment, so repeated reads can differ.
-                return components.Where(x => x.SnapshotItem != snapshot).ToArray();
+                // Every read returns the same array as held, so repeated reads agree.
+                return components;
             }
         }
 

@@ -70,12 +70,16 @@ namespace nCrunch.Core
 			);
 
 			if ( document.ContainsCaseInsensitive( "<Applications" ) )
-				document = document.Replace ( "<Applications", @"<Applications>" + newAppNode, StringComparison.CurrentCultureIgnoreCase );
+				document = document.Replace ( "<Applications>", @"<Applications>" + newAppNode, StringComparison.CurrentCultureIgnoreCase );
 			else
 				document = document.Replace ( "</Package>", @"<Applications>" + newAppNode + "</Applications>" + "</Package>", StringComparison.CurrentCultureIgnoreCase );
 
 			// reload document
 			_Doc = XDocument.Parse ( document );
+
+			XElement identity = _Doc.Root.Elements().First( e => e.Name.LocalName == "Identity" );
+			_NameAttribute = identity.Attributes().First( x => x.Name.LocalName == "Name" );
+			_PublisherDisplayNameAttribute = identity.Attributes().First( x => x.Name.LocalName == "Publisher" );
 		}
 
 		public void SetIdentityName( string newIdentity )

@@ -89,10 +89,9 @@ namespace nCrunch.Core.PlatformTypes
 
 			foreach( DirectoryPath directory in component.LoadOutput.NugetPackageDirectories )
 			{
-				// Only the first package directory is ever examined: a reference outside it is
-				// returned unchanged.
+				// Package directories that do not contain the reference are skipped.
 				if( !reference.IsContainedInDirectory(directory) )
-					return reference;
+					continue;
 
 				// The path below the package directory is taken as name then version; a reference
 				// with fewer than two segments throws here.

@@ -48,7 +48,7 @@ namespace nCrunch.Core.ProcessManagement
                     hostName = "TestExecutionHost_netfx35_";
                     break;
                 case FrameworkVersion.Net40:
-                    hostName = "TestExecutionHost_mono26_";
+                    hostName = "TestExecutionHost_netfx40_";
                     break;
                 case FrameworkVersion.SilverLight40:
                     hostName = "TestExecutionHost_silverlight_";

@@ -400,7 +400,7 @@ namespace nCrunch.Core.RuntimeDataInspection
             }
 
             if (requestedFrame == null)
-                return null;
+                return new ResolvedScopeFrame("The requested frame was not found in the log");
 
             return new ResolvedScopeFrame(requestedFrame, gottenScope.Member, request.ScopeFrameIndex.Index, request.ScopeFrameIndex.Index, outerFrameCount);
         }

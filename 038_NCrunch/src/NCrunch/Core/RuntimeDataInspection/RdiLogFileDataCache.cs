@@ -27,7 +27,9 @@ namespace nCrunch.Core.RuntimeDataInspection
       if (logFile.Exists())
       {
         var fileSize = logFile.GetSize();
-        if (fileSize >= _totalCacheSize)
+        if (fileSize == 0)
+          _logFileDataCache = new LightweightCache<int, byte[]>(50);
+        else if (fileSize >= _totalCacheSize)
           _logFileDataCache = new LightweightCache<int, byte[]>(1);
         else
           _logFileDataCache = new LightweightCache<int, byte[]>(_totalCacheSize / (uint) fileSize);

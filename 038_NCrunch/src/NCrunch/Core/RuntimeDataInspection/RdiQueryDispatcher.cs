@@ -50,13 +50,19 @@ namespace nCrunch.Core.RuntimeDataInspection
 
     private void executeQuery(Action query)
     {
-      // If the query throws, it is never removed from the executing list, and its slot stays
-      // taken.
-      query();
-      lock (_lockHandle)
-        _executingQueries.Remove(query);
+      // The query is removed from the executing list whether or not it throws, so its slot is
+      // always freed.
+      try
+      {
+        query();
+      }
+      finally
+      {
+        lock (_lockHandle)
+          _executingQueries.Remove(query);
 
-      checkForQueriesToLaunch();
+        checkForQueriesToLaunch();
+      }
     }
   }
 }

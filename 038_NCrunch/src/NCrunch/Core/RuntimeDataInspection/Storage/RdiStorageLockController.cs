@@ -56,7 +56,7 @@ namespace nCrunch.Core.RuntimeDataInspection.Storage
             // The mutex name is derived from the root path with backslashes replaced, so every
             // process using the same root contends for the same machine-wide mutex while reading
             // and writing the lock file.
-            using (var mutex = new Mutex(true, _storageRootPath.AbsolutePath.Replace(@"\","_")))
+            using (var mutex = new Mutex(false, _storageRootPath.AbsolutePath.Replace(@"\","_")))
             {
                 if (!safeWait(mutex))
                     return;

@@ -50,10 +50,13 @@ namespace nCrunch.Core.RuntimeDataInspection.Storage
 
             lock (_metadataFileLockHandle)
             {
-                // If the metadata cannot be loaded it is null here, and the following reads throw;
+                // If the metadata cannot be loaded it is null here and construction fails;
                 // Load checks that the file exists first.
                 metadata = StoredRdiSnapshotMetadata.TryLoadFrom(storagePath.GetFile(MetadataFileName));
             }
+
+            if (metadata == null)
+                throw new InvalidOperationException("Unable to load snapshot metadata from " + storagePath);
 
             ClientSolutionFilePath = FilePath.FromAbsolutePath(metadata.ClientSolutionFilePath);
             ComputerName = metadata.ComputerName;
@@ -81,7 +84,14 @@ namespace nCrunch.Core.RuntimeDataInspection.Storage
             if (!metadataFile.Exists())
                 return null;
 
-            return new StoredRdiSnapshot(rootStorage, guid, storagePath, writeMetadataFile, lockController);
+            try
+            {
+                return new StoredRdiSnapshot(rootStorage, guid, storagePath, writeMetadataFile, lockController);
+            }
+            catch (InvalidOperationException)
+            {
+                return null;
+            }
         }
 
         /// <summary>

@@ -85,7 +85,7 @@ namespace nCrunch.Core.Settings
                 {
                     // Any other type must expose a public static Parse taking one string;
                     // otherwise the setting type is rejected.
-                    var method = customType.GetMethod("Parse", BindingFlags.Static | BindingFlags.Public);
+                    var method = customType.GetMethod("Parse", BindingFlags.Static | BindingFlags.Public, null, new[] {typeof (string)}, null);
                     if (method != null)
                         result = method.Invoke(null, new object[] {value});
                     else

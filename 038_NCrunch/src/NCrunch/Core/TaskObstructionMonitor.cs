@@ -76,8 +76,10 @@ namespace nCrunch.Core
             // Each tick rechecks the build; while it continues the gate stays closed.
             if (hostingEnvironment.IsIDEBuildInProgress == false)
             {
-                lock (waitTimer)
+                lock (threadLock)
                 {
+                    if (waitTimer == null || hostingEnvironment.IsIDEBuildInProgress)
+                        return;
                     waitTimer.Stop();
                     // Clearing the timer lets the next build start a new one.
                     waitTimer = null;

@@ -11,8 +11,8 @@ namespace nCrunch.Core.Threading
         }
 
         /// <summary>
-        /// Field offsets mirror the native layout Windows fills in, so the union members at 24 must
-        /// keep sharing storage and AllocationTag must stay at 28.
+        /// Field offsets mirror the native layout Windows fills in, so the union members at 20 must
+        /// keep sharing storage and AllocationTag must stay at 24.
         /// </summary>
         [StructLayout(LayoutKind.Explicit)]
         public struct SYSTEM_CPU_SET_INFORMATION
@@ -22,11 +22,12 @@ namespace nCrunch.Core.Threading
             {
                 public struct FlagsStruct
                 {
-                    public byte Parked;
-                    public byte Allocated;
-                    public byte AllocatedToTargetProcess;
-                    public byte RealTime;
-                    public byte ReservedFlags;
+                    private byte bits;
+                    public byte Parked { get { return (byte)(bits & 1); } set { bits = (byte)((bits & ~1) | (value & 1)); } }
+                    public byte Allocated { get { return (byte)((bits >> 1) & 1); } set { bits = (byte)((bits & ~2) | ((value & 1) << 1)); } }
+                    public byte AllocatedToTargetProcess { get { return (byte)((bits >> 2) & 1); } set { bits = (byte)((bits & ~4) | ((value & 1) << 2)); } }
+                    public byte RealTime { get { return (byte)((bits >> 3) & 1); } set { bits = (byte)((bits & ~8) | ((value & 1) << 3)); } }
+                    public byte ReservedFlags { get { return (byte)(bits >> 4); } set { bits = (byte)((bits & 0x0F) | ((value & 0x0F) << 4)); } }
                 }
 
                 [FieldOffset(0)] public uint Id;
@@ -38,7 +39,7 @@ namespace nCrunch.Core.Threading
                 [FieldOffset(10)] public byte EfficiencyClass;
                 /// <summary>
                 /// AllFlags and Flags overlay byte 11, so AllFlags reads the flag bits as one byte
-                /// while Flags exposes them through named fields.
+                /// while Flags exposes them through named members.
                 /// </summary>
                 [FieldOffset(11)] public byte AllFlags;
                 [FieldOffset(11)] public FlagsStruct Flags;
@@ -50,9 +51,9 @@ namespace nCrunch.Core.Threading
             /// The nested set record starts at byte 8, right after Size and Type.
             /// </summary>
             [FieldOffset(8)] public CPU_SET CpuSet;
-            [FieldOffset(24)] public uint Reserved;
-            [FieldOffset(24)] public byte SchedulingClass;
-            [FieldOffset(28)] public ulong AllocationTag;
+            [FieldOffset(20)] public uint Reserved;
+            [FieldOffset(20)] public byte SchedulingClass;
+            [FieldOffset(24)] public ulong AllocationTag;
         }
     }
 }

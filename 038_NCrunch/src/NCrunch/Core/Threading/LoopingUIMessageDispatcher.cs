@@ -44,9 +44,16 @@ namespace nCrunch.Core.Threading
                             msg.Delegate.Method.DeclaringType.Name,
                             msg.Delegate.Method.Name);
 
-                    // An exception from a subscriber is not caught here, so it ends the loop
-                    // thread.
-                    msg.Dispatch();
+                    // An exception from a subscriber is caught and logged here, so the loop
+                    // thread keeps running.
+                    try
+                    {
+                        msg.Dispatch();
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.LogLine("Exception while dispatching event {0}: {1}", msg.RoutedEvent, ex);
+                    }
                 }
             }
         }

@@ -63,9 +63,9 @@ namespace nCrunch.TestRuntime.RuntimeDataInspection
 
         public void Seek(RdiFilePointer newPosition)
         {
-            // File data is reloaded only when the file number changes; a position in the same file
-            // just moves the offset.
-            if (_currentFileNumber != (int)newPosition.ContainerFileNumber)
+            // File data is reloaded only when the file number changes or nothing is loaded yet; a
+            // position in the same file just moves the offset.
+            if (_currentFileNumber != (int)newPosition.ContainerFileNumber || _currentFileData == null)
             {
                 _currentFileNumber = (int)newPosition.ContainerFileNumber;
                 tryMoveToFile(0);

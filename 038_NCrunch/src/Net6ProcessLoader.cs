@@ -27,6 +27,6 @@ public class Net6ProcessLoader : DotNetCoreProcessLoader
             execAssemblyFilename.GetExtensionlessFileName().Replace(string.Concat(".", "TaskRunner"), string.Empty) + ".v3.Net6." + _targetFrameworkVersion.GetTaskRunnerVersionIdentifier() + "_" + getProcessorArchitecture(parameters).ToString() + ".TaskRunner" :
             execAssemblyFilename.GetExtensionlessFileName().Replace(string.Concat(".", "TaskRunner"), string.Empty) + ".TaskRunner";
 
-        return execAssemblyFilename.Directory.GetFile(taskRunnerAssemblyName);
+        return execAssemblyFilename.Directory.GetFile(taskRunnerAssemblyName + System.IO.Path.GetExtension(execAssemblyFilename.GetFileName()));
     }
 }

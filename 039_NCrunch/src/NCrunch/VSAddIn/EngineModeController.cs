@@ -160,8 +160,9 @@ namespace nCrunch.VSAddIn
         public IDictionary<string, string> GetUserSettings()
         {
             var settings = new Dictionary<string, string>();
-            // CurrentMode is null whenever the mode list is empty, and this line then throws.
-            settings.Add("Current Mode", CurrentMode.Name);
+            // CurrentMode is null whenever the mode list is empty, and no mode is saved then.
+            if (CurrentMode != null)
+                settings.Add("Current Mode", CurrentMode.Name);
             return settings;
         }
 
@@ -181,9 +182,9 @@ namespace nCrunch.VSAddIn
 
         public bool IsDefaultEngineModeSelected()
         {
-            // Only names are compared, so a custom mode named like a built-in mode counts as
-            // default.
-            return DefaultEngineModes().Any(y => y.Name == CurrentMode.Name);
+            // No selected mode counts as default. Only names are compared, so a custom mode named
+            // like a built-in mode counts as default.
+            return CurrentMode == null || DefaultEngineModes().Any(y => y.Name == CurrentMode.Name);
         }
 
         private void SetEngineModeFromUI(EngineModeSwitchedInUIEvent msg)

@@ -379,7 +379,7 @@ namespace nCrunch.VSAddIn.Synchronisation
 		{
 			// Components are indexed by the assembly name in their build XML, ignoring case, so a
 			// single name can match several projects.
-			var componentLookupByName = snapshot.SnapshotComponents.ToLookup(c => c.LoadOutput.AssemblyNameInBuildXml, c => c, StringComparer.CurrentCultureIgnoreCase);
+			var componentLookupByName = snapshot.SnapshotComponents.Where(c => c.LoadOutput != null).ToLookup(c => c.LoadOutput.AssemblyNameInBuildXml, c => c, StringComparer.CurrentCultureIgnoreCase);
 
 			bool addedProjectReference = false;
 
@@ -673,9 +673,11 @@ namespace nCrunch.VSAddIn.Synchronisation
 			if (snapshot.Config.InferProjectReferencesUsingAssemblyNames)
 				RemoveDuplicateInferredReferences();
 
-			// The old component is withdrawn from the grid only after its replacement has been
-			// added. Resolution of both is queued to run later rather than done inline.
+			// The old component is withdrawn from the grid before its replacement is added.
+			// Resolution of both is queued to run later rather than done inline.
 			OnSnapshotComponentRemoved(oldSnapshotComponent);
+			if (newSnapshotComponent != null)
+				OnSnapshotComponentAdded(newSnapshotComponent);
 
 			QueuedActionHandler.QueueCoreAction(delegate { ResolveAssemblyReferences(new SnapshotComponent[] { oldSnapshotComponent, newSnapshotComponent }); });
 		}

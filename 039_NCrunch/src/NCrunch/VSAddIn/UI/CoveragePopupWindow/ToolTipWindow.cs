@@ -53,11 +53,11 @@ namespace nCrunch.VSAddIn.UI.CoveragePopupWindow
       _left = (int) (Cursor.Position.X + 20*scale); 
       Left = _left;
 
-      // Offset 20 right and 15 down, scaled. If the bottom passes the working-area height less a
+      // Offset 20 right and 15 down, scaled. If the bottom passes the working-area bottom less a
       // 20 margin, the window is pulled up.
       var top = Cursor.Position.Y + 15*scale;
       var bottom = top + Height;
-      var screenHeight = Screen.GetWorkingArea(Cursor.Position).Height - 20*scale;
+      var screenHeight = Screen.GetWorkingArea(Cursor.Position).Bottom - 20*scale;
       if (bottom > screenHeight)
         top = screenHeight - Height;
 

@@ -16,7 +16,7 @@ namespace nCrunch.VSAddIn.UI
         private readonly ITextTrackingPointFactory _trackingPointFactory;
         private CoverageMarkerSet _markers = new CoverageMarkerSet();
         private EditorWindowLineTracker _lineTracker;
-        private bool _isOpen;
+        private volatile bool _isOpen;
 
         public EditorDocument(IEditorWindow hostWindow, ITextTrackingPointFactory trackingPointFactory)
         {
@@ -42,11 +42,11 @@ namespace nCrunch.VSAddIn.UI
         {
             EventRouter.UnsubscribeFrom<CodeCoverageUpdatedEvent>(ApplyCoverageUpdate, _hostWindow.DocumentFilePath);
             EventRouter.UnsubscribeFrom<LineMapRegisteredEvent>(ApplyLineMapUpdate, _hostWindow.DocumentFilePath);
+            _isOpen = false;
 
             // Replaced rather than kept, so a reopened document does not show stale markers.
             _markers = new CoverageMarkerSet();
             _lineTracker = null;
-            _isOpen = false;
 
             EventRouter.Publish(new DteEditorWindowClosedEvent(_hostWindow.DocumentFilePath));
             EventRouter.Publish(new DteProjectItemInvalidatedEvent(_hostWindow.DocumentFilePath));

@@ -79,16 +79,20 @@ namespace nCrunch.VSAddIn.UI
             // The subscription is keyed by the file path, so it must be removed under the old path
             // before the frame reports the new one, then re-added under the new path.
             EventRouter.UnsubscribeFrom<DteDocumentRenamedEvent>(handleDocumentRenamedEvent, _documentFilePath);
-            // The document is closed before the path changes and reopened afterwards, so it is
-            // registered under the new path and then re-analysed.
-            document.Close();
+            // When the system is enabled, the document is closed before the path changes and reopened
+            // afterwards, so it is registered under the new path and then re-analysed.
+            if (systemEnabled)
+                document.Close();
             var oldPath = _documentFilePath;
             frame.Refresh();
             _documentFilePath = frame.DocumentFilePath;
             EventRouter.SubscribeTo<DteDocumentRenamedEvent>(handleDocumentRenamedEvent, EventSubscriptionThread.UI, _documentFilePath);
             ServiceLocator.Get<IEditorWindowManager>().RenameOpenDocument(oldPath, _documentFilePath);
-            document.Open();
-            document.DocumentChanged(false);
+            if (systemEnabled)
+            {
+                document.Open();
+                document.DocumentChanged(false);
+            }
         }
 
         public void Activate()

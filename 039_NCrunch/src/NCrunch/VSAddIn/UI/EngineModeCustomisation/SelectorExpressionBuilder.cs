@@ -272,6 +272,7 @@ namespace NCrunch.VSAddIn.UI.EngineModeCustomisation
                 comboBox.Items.Add("Remove This Condition");
 
             var availableTypes = (from x in typeof (nCrunch.Client.Model.TestSelectorExpressions.Nodes).GetNestedTypes()
+                                  where typeof (SelectorNode).IsAssignableFrom(x)
                                   select ConvertNodeTypeToConditionName(x))
                                   .OrderBy(DoNothingFunctionToWorkAroundReSharperBug);
 

@@ -206,7 +206,7 @@ namespace nCrunch.VSAddIn.UI.GridManagement
             ActivitiesTree.EnsureBindingExists(typeof(NodeActivityRow));
             // ActivitiesTree columns draw through GetActivityTreeCellFormat on each node-state
             // update.
-            ActivitiesTree.Columns.Do(c => c.GetCustomTextFormat += GetActivityTreeCellFormat);
+            ActivitiesTree.Columns.Do(c => { c.GetCustomTextFormat -= GetActivityTreeCellFormat; c.GetCustomTextFormat += GetActivityTreeCellFormat; });
             ActivitiesTree.BindToRows(e.ExpandedActivityRows, typeof(NodeActivityRow));
             ErrorsTree.BindToRows(e.ExpandedErrorRows, typeof(NodeErrorRow));
 
@@ -429,7 +429,7 @@ namespace nCrunch.VSAddIn.UI.GridManagement
         private void checkForRdiStorageRefresh(bool forceRefresh)
         {
             if (TabControl.SelectedTab == RdiStorageTab)
-                StorageInspectionControl.Initialise(((GridManagementRow)Tree.FocusedRow).Address ?? GridAddress.Local, this, forceRefresh);
+                StorageInspectionControl.Initialise((Tree.FocusedRow == null ? null : ((GridManagementRow)Tree.FocusedRow).Address) ?? GridAddress.Local, this, forceRefresh);
         }
 
         private void checkForErrorStatusClearing()

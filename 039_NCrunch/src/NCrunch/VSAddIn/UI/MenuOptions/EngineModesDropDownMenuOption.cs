@@ -33,10 +33,10 @@ namespace nCrunch.VSAddIn.UI.MenuOptions
 
         public override void ToolWindowMenuCreated()
         {
-            // Both events reload the modes from settings, but they do not rebuild the dropdown
-            // items.
-            EventRouter.SubscribeTo<EngineModeSwitchedInUIEvent>(RestoreEngineMode, EventSubscriptionThread.InlineAnyThread);
-            EventRouter.SubscribeTo<EngineModesChangedEvent>(RestoreEngineMode, EventSubscriptionThread.InlineAnyThread);
+            // Both events reload the modes from settings and rebuild the dropdown items, so they
+            // run on the UI thread.
+            EventRouter.SubscribeTo<EngineModeSwitchedInUIEvent>(RestoreEngineMode, EventSubscriptionThread.UIThread);
+            EventRouter.SubscribeTo<EngineModesChangedEvent>(RestoreEngineMode, EventSubscriptionThread.UIThread);
 
             _engineModesDropDown = new ToolStripSplitButton(_menuOptions.GetToolMenuImage(GetOptionImageIndex())) { Width = _menuOptions.ToolWindowOptionSize, ToolTipText = "Select engine mode"};
             _engineModesDropDown.DropDownItemClicked += RestoreEngineMode;
@@ -114,12 +114,20 @@ CurrentMode: {settings?.CurrentMode}");
 
         void RestoreEngineMode(EngineModeSwitchedInUIEvent d)
         {
-            ErrorHandler.DoWithErrorHandling(() => RestoreEngineMode());
+            ErrorHandler.DoWithErrorHandling(() =>
+            {
+                RestoreEngineMode();
+                UpdateEngineModes();
+            });
         }
 
         void RestoreEngineMode(EngineModesChangedEvent d)
         {
-            ErrorHandler.DoWithErrorHandling(() => RestoreEngineMode());
+            ErrorHandler.DoWithErrorHandling(() =>
+            {
+                RestoreEngineMode();
+                UpdateEngineModes();
+            });
         }
 
         void DropDownMenu(object d, EventArgs e)

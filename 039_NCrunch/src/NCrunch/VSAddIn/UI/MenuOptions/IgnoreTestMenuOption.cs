@@ -35,10 +35,10 @@ namespace nCrunch.VSAddIn.UI.MenuOptions
 
             _toolMenuItem.Enabled = true;
 
-            // Counts run over every selected row, not just test rows. Example: 3 ignored and 1
-            // ignored only by inheritance gives 3 > 1, so checked, and clicking will unignore.
+            // Counts run over every selected row, not just test rows. Example: 1 ignored and 3 not
+            // ignored gives 1 < 3, so unchecked, and clicking will ignore.
             var checkedNodes = nodes.Count(n => n.IsIgnored);
-            var uncheckedNodes = nodes.Count(n => n.IsIgnoredOnlyDueToInheritance);
+            var uncheckedNodes = nodes.Count(n => !n.IsIgnored);
 
             IsChecked = checkedNodes > uncheckedNodes;
         }

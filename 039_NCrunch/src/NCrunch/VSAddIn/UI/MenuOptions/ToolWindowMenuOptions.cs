@@ -52,10 +52,9 @@ namespace nCrunch.VSAddIn.UI.MenuOptions
 		}
 
 		/// <summary>
-		/// The cast comes before the multiply, so a 1.5 scaling factor becomes 1 and gives 21
-		/// pixels, not 31.
+		/// The multiply comes before the cast, so a 1.5 scaling factor gives 31 pixels.
 		/// </summary>
-		public int ToolWindowOptionSize => (int)_scaling.GetScalingFactor(Window.GetControl()) * 21;
+		public int ToolWindowOptionSize => (int)(_scaling.GetScalingFactor(Window.GetControl()) * 21);
 			
 
 		public LightweightColor BackColor => ServiceLocator.Get<ColorCoordinator>().CurrentBackgroundColor;

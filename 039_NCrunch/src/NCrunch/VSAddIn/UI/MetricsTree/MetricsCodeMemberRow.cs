@@ -46,27 +46,27 @@ namespace nCrunch.VSAddIn.UI.MetricsTree
 
 		public override int CodeLines
 		{
-			get { return _metrics.CodeLines; }
+			get { return _metrics != null ? _metrics.CodeLines : 0; }
 		}
 
 		public override int CompiledLines
 		{
-			get { return _metrics.CompiledLines; }
+			get { return _metrics != null ? _metrics.CompiledLines : 0; }
 		}
 
 		public override int CoveredLines
 		{
-			get { return _metrics.CoveredLines; }
+			get { return _metrics != null ? _metrics.CoveredLines : 0; }
 		}
 
 		public override int UncoveredLines
 		{
-			get { return _metrics.UncoveredLines; }
+			get { return _metrics != null ? _metrics.UncoveredLines : 0; }
 		}
 
 		public override decimal? CodeCoveragePercentage
 		{
-			get { return _metrics.CodeCoveragePercentage; }
+			get { return _metrics != null ? _metrics.CodeCoveragePercentage : null; }
 		}
 	}
 }

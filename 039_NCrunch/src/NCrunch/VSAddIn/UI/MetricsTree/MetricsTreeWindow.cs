@@ -156,6 +156,8 @@ namespace nCrunch.VSAddIn.UI.MetricsTree
 
                 foreach (var column in Tree.Columns)
                 {
+                    column.GetCustomTextFormat -= GetCodeCoverageTextColor;
+                    column.GetCustomTextFormat -= GetRowTextColor;
                     // This title must match the coverage column's title exactly, or that column
                     // gets the plain row format instead of the coverage colours.
                     if (column.Title == "Code Coverage %")

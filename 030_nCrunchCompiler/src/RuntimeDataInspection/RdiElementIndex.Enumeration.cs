@@ -33,7 +33,7 @@ namespace nCrunch.Compiler.RuntimeDataInspection
 
             // Elements for one marker are stored next to each other, so the scan stops at the
             // first element with a different marker.
-            for (int i = firstElementIndexPosition; i < _elements.Length; ++i)
+            for (int i = firstElementIndexPosition; i <= Count; ++i)
             {
                 IndexedRdiElement element = _elements[i];
 

@@ -541,8 +541,8 @@ namespace NCrunch.Client.SelectorExpressions
 
         /// <summary>
         /// Names starting with "or" pass through unchanged; others become Pascal case, e.g. "has
-        /// category" gives "HasCategory". Only a type whose NodeName attribute matches is found,
-        /// and First throws when none does.
+        /// category" gives "HasCategory". A type whose NodeName attribute or type name matches is
+        /// found, and First throws when none does.
         /// </summary>
         public static Type ConvertConditionNameToNodeType(String name)
         {
@@ -573,7 +573,8 @@ namespace NCrunch.Client.SelectorExpressions
             
             return
                 typeof(Nodes).GetNestedTypes().First(
-                    t => t.GetCustomAttributes(true).OfType<NodeNameAttribute>().Any(a => a.NodeName == matchableName));
+                    t => t.GetCustomAttributes(true).OfType<NodeNameAttribute>().Any(a => a.NodeName == matchableName)
+                         || t.Name == matchableName);
         }
     }
 }

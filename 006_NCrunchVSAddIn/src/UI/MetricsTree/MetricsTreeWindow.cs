@@ -172,6 +172,8 @@ namespace nCrunch.VSAddIn.UI.MetricsTree
 
                         foreach (var column in Tree.Columns)
                         {
+                            column.GetCustomTextFormat -= GetCodeCoverageTextColor;
+                            column.GetCustomTextFormat -= GetRowTextColor;
                             // Only the column titled exactly "Code Coverage %" gets the bold,
                             // level-coloured text. Every other column only dims excluded rows.
                             if (column.Title == "Code Coverage %")

@@ -19,7 +19,7 @@ namespace nCrunch.Client
 		public UpdatedEditorContent UpdatedEditorContent { get; set; }
 		private readonly IEditorDocument _hostWindow;
 		private EditorWindowLineTracker _lineTracker;
-		private bool _isOpen;
+		private volatile bool _isOpen;
 		private CoverageMarkerSet _markerSet = new CoverageMarkerSet();
 		private readonly IEditorWindowLineTrackerFactory _editorWindowLineTrackerFactory;
 
@@ -50,13 +50,12 @@ namespace nCrunch.Client
 		{
 			EventRouter.UnsubscribeFrom<CodeCoverageUpdatedEvent>(codeCoverageUpdated, _hostWindow.DocumentFilePath);
 			EventRouter.UnsubscribeFrom<SynchronisationEvents.LineMapRegisteredEvent>(lineMapRegistered, _hostWindow.DocumentFilePath);
+			_isOpen = false;
 
 			// Close drops markers and the tracker so a reopened document starts from the new
 			// buffer rather than stale line positions.
 			_markerSet = new CoverageMarkerSet();
 			_lineTracker = null;
-
-			_isOpen = false;
 
 			EventRouter.Publish(new DteEditorWindowClosedEvent(_hostWindow.DocumentFilePath));
 			EventRouter.Publish(new SynchronisationEvents.DteProjectItemInvalidatedEvent(_hostWindow.DocumentFilePath));

@@ -79,7 +79,7 @@ namespace nCrunch.VSAddIn.UI.CoveragePopupWindow
 
             double top = Cursor.Position.Y + 15*scalingFactor;
             var bottom = top + Height;
-            var allowedHeight = Screen.GetWorkingArea(Cursor.Position).Height - 20*scalingFactor;
+            var allowedHeight = Screen.GetWorkingArea(Cursor.Position).Bottom - 20*scalingFactor;
 
             // If the tooltip would go past 20 scaled pixels above the bottom of the working area,
             // it is moved up so its bottom sits at that limit.

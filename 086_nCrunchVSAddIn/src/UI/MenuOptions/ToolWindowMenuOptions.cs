@@ -47,10 +47,9 @@ namespace nCrunch.VSAddIn.UI.MenuOptions
 
         protected IToolWindowWithMenuOptions Window => _window;
         /// <summary>
-        /// The scaling factor is cast to int before multiplying, so a factor of 1.5 gives 21 rather
-        /// than 31.
+        /// The multiply comes before the cast, so a factor of 1.5 gives 31.
         /// </summary>
-        public int ToolWindowOptionSize => (int)_UiScaling.GetScalingFactor(Window.GetControl()) * 21;
+        public int ToolWindowOptionSize => (int)(_UiScaling.GetScalingFactor(Window.GetControl()) * 21);
 
         public LightweightColor BackColor => ServiceLocator.Get<ColorCoordinator>().CurrentBackgroundColor;
 

@@ -15,12 +15,15 @@ namespace nCrunch.Common.EventPiping
         /// </summary>
         public static void SubscribeToAll(Action<RoutedEvent> eventHandler, EventSubscriptionThread thread, bool logDispatchMessages)
         {
-            instance.globalSubscribers.Add(new Subscriber
+            lock (instance.sync)
             {
-                EventHandler = eventHandler,
-                Thread = thread,
-                LogDispatchMessages = logDispatchMessages
-            });
+                instance.globalSubscribers.Add(new Subscriber
+                {
+                    EventHandler = eventHandler,
+                    Thread = thread,
+                    LogDispatchMessages = logDispatchMessages
+                });
+            }
         }
 
         private IMessageDispatcher getMessageDispatcherForOtherThread(EventSubscriptionThread eventSubscriptionThread)

@@ -19,6 +19,12 @@ namespace nCrunch.Tests.Common
             Assert.Equal(@"D:\Other\O.csproj", new ComponentUniqueName(FilePath.FromAbsolutePath(@"D:\Other\O.csproj"), solutionDirectory).ToString());
         }
 
+        [Fact]
+        public void DefaultComponentUniqueNamesAreEqual()
+        {
+            Assert.True(default(ComponentUniqueName) == new ComponentUniqueName());
+        }
+
         [Theory]
         [InlineData("Ns.Fixture", "Test", "Ns.Fixture.Test", "Ns", "Fixture")]
         [InlineData("Ns.Fixture(\"a.b\")", "Test(1.5)", "Ns.Fixture(\"a.b\").Test(1.5)", "Ns", "Fixture(\"a.b\")")]

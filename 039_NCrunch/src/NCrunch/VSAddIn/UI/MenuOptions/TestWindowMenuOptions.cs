@@ -41,9 +41,9 @@ namespace nCrunch.VSAddIn.UI.MenuOptions
         {
             get
             {
-                // The scaling factor is cast to int before the multiply, so factors 1.0 and 1.5
-                // both give 21 pixels and 2.0 gives 42.
-                return (int)_scalingService.GetScalingFactor(_testsWindow) * 21;
+                // The multiply comes before the cast, so factors 1.0, 1.5 and 2.0 give 21, 31 and
+                // 42 pixels.
+                return (int)(_scalingService.GetScalingFactor(_testsWindow) * 21);
             }
         }
 

@@ -385,35 +385,35 @@ namespace nCrunch.Client.Model.UI
 
 		public FormattedText WithNormal()
 		{
-			var formattedText2 = textWithFormatCodes + "\tn";
+			var formattedText2 = textWithFormatCodes + "\0n\0";
 
 			return new FormattedText(formattedText2, unformattedText);
 		}
 
 		public FormattedText WithSize(float ptSize)
 		{
-			var formattedText2 = textWithFormatCodes + "\ts" + ptSize + "\t";
+			var formattedText2 = textWithFormatCodes + "\0s" + ptSize + "\0";
 
 			return new FormattedText(formattedText2, unformattedText);
 		}
 
 		public FormattedText WithFont(string fontName)
 		{
-			var formattedText2 = textWithFormatCodes + "\tf" + fontName + "\t";
+			var formattedText2 = textWithFormatCodes + "\0f" + fontName + "\0";
 
 			return new FormattedText(formattedText2, unformattedText);
 		}
 
 		public FormattedText WithColor(LightweightColor color)
 		{
-			var formattedText2 = textWithFormatCodes + "\tc" + color.ToArgb() + "\t";
+			var formattedText2 = textWithFormatCodes + "\0c" + color.ToArgb() + "\0";
 
 			return new FormattedText(formattedText2, unformattedText);
 		}
 
 		public FormattedText WithFade(int percentageToFade)
 		{
-			var formattedText2 = textWithFormatCodes + "\ta" + percentageToFade + "\t";
+			var formattedText2 = textWithFormatCodes + "\0a" + percentageToFade + "\0";
 
 			return new FormattedText(formattedText2, unformattedText);
 		}

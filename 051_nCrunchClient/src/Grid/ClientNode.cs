@@ -115,6 +115,12 @@ namespace nCrunch.Client.Grid
 			IsConnecting = false;
 			// Clearing Description marks the node inactive. The next NodeDescriptionMessage sets
 			// it again and adds new storage subscriptions.
+			if (Description != null)
+			{
+				EventRouter.UnsubscribeFrom<RdiGridTestStorageCleanupRequestedEvent>(testStorageCleanupRequested, Description.Id);
+				EventRouter.UnsubscribeFrom<RdiStorageInspectionRefreshRequestedEvent>(rdiStorageInspectionRefreshRequested, Address);
+				EventRouter.UnsubscribeFrom<RdiStorageDeleteRequestedEvent>(rdiStorageDeleteRequestedEvent, Address);
+			}
 			Description = null;
 			LastDisconnected = CurrentDate.UtcNow;
 		}

@@ -228,10 +228,8 @@ namespace nCrunch.Client.Model
                     .AppendText($"NCrunch: v{component.LoadOutput.DotNetCoreSdkVersion} of the Dotnet SDK is being used by the NCrunch client, but this server is using v{buildOutput.DotNetCoreSdkVersion}, which is the closest matching version found installed.  This may cause issues with the build system.  Consider installing v{component.LoadOutput.DotNetCoreSdkVersion} of the Dotnet SDK on this machine.")
                     .AppendLineEnding();
 
-            // Checks warnings on the given output but writes the primary output's warnings. In the
-            // aggregate report every node section prints the primary warnings.
             if (hasWarnings(buildOutput))
-                writeBuildWarningsToOutputText(text, component.ProjFilePath);
+                writeBuildWarningsToOutputText(text, buildOutput, component.ProjFilePath);
 
             if (hasMissingFiles(buildOutput))
             {
@@ -346,16 +344,16 @@ namespace nCrunch.Client.Model
                     ).AppendText(": " + buildMessage.MessageText).AppendLineEnding();
         }
 
-        private void writeBuildWarningsToOutputText(ILinkedOutputText text, FilePath projectFilePath)
+        private void writeBuildWarningsToOutputText(ILinkedOutputText text, BuildOutput buildOutput, FilePath projectFilePath)
         {
-            // The primary output must be non-null here. Callers only reach this through
-            // hasWarnings on a non-null output.
-            if (_primaryBuildOutput.BuildWarnings.Count == 0)
+            // The output must be non-null here. Callers only reach this through hasWarnings on a
+            // non-null output.
+            if (buildOutput.BuildWarnings.Count == 0)
                 return;
 
             text.AppendLineEnding().AppendLineEnding();
 
-            foreach (var buildMessage in _primaryBuildOutput.BuildWarnings)
+            foreach (var buildMessage in buildOutput.BuildWarnings)
                 writeBuildMessageToOutput(text, buildMessage, "WARNING - ", projectFilePath);
         }
 

@@ -137,13 +137,13 @@ public class LegacyV2SnapshotSettingsImporter : LegacyV2SettingsImporter
         if (engineMode.Id.Name == "Run all tests automatically" && engineMode.OverriddenSettingValuesBySettingId.Count == 0)
             return true;
 
-        if (engineMode.Id.Name == "Run all tests manually" && engineMode.OverriddenSettingValuesBySettingId.Count == 1 && engineMode.OverriddenSettingValuesBySettingId.TryGet(ServiceLocator.Get<ClientSettings>().TestsToExecuteAutomatically.Id).ToString() == "False")
+        if (engineMode.Id.Name == "Run all tests manually" && engineMode.OverriddenSettingValuesBySettingId.Count == 1 && engineMode.OverriddenSettingValuesBySettingId.TryGet(ServiceLocator.Get<ClientSettings>().TestsToExecuteAutomatically.Id)?.ToString() == "False")
             return true;
 
-        if (engineMode.Id.Name == "Run impacted tests automatically, others manually" && engineMode.OverriddenSettingValuesBySettingId.TryGet(ServiceLocator.Get<ClientSettings>().TestsToExecuteAutomatically.Id).ToString() == "IsImpacted")
+        if (engineMode.Id.Name == "Run impacted tests automatically, others manually" && engineMode.OverriddenSettingValuesBySettingId.TryGet(ServiceLocator.Get<ClientSettings>().TestsToExecuteAutomatically.Id)?.ToString() == "IsImpacted")
             return true;
 
-        if (engineMode.Id.Name == "Run pinned tests automatically, others manually" && engineMode.OverriddenSettingValuesBySettingId.TryGet(ServiceLocator.Get<ClientSettings>().TestsToExecuteAutomatically.Id).ToString() == "IsPinned")
+        if (engineMode.Id.Name == "Run pinned tests automatically, others manually" && engineMode.OverriddenSettingValuesBySettingId.TryGet(ServiceLocator.Get<ClientSettings>().TestsToExecuteAutomatically.Id)?.ToString() == "IsPinned")
             return true;
 
         return false;

@@ -71,7 +71,15 @@ namespace nCrunch.Client.SelectorExpressions
         {
             _rootNode = rootNode;
             _lines.Clear();
+            var oldControls = Controls.Cast<Control>().ToArray();
             Controls.Clear();
+            // Disposal is deferred when possible, because the rebuild can run inside an event
+            // handler of one of the controls being removed.
+            if (IsHandleCreated)
+                BeginInvoke((Action)(() => { foreach (var oldControl in oldControls) oldControl.Dispose(); }));
+            else
+                foreach (var oldControl in oldControls)
+                    oldControl.Dispose();
 
             if (rootNode == null)
                 return;

@@ -157,18 +157,17 @@ namespace nCrunch.Core
 
             if (PlatformName == "net")
             {
-                // net4.6.0 and below map to netstandard1.1; net4.6.1 up to 4.7.x map to
+                // net4.6.0 and below map to netstandard1.1; net4.6.1 up to 4.8.x map to
                 // netstandard2.0.
                 if (MajorVersion < 4 || (MajorVersion == 4 && MinorVersion < 6) || (MajorVersion == 4 && MinorVersion == 6 && Revision == 0))
                     return new ComparableTargetFramework("netstandard1.1");
-                if (MajorVersion == 4 && MinorVersion <= 7)
+                if (MajorVersion == 4 && MinorVersion <= 8)
                     return new ComparableTargetFramework("netstandard2.0");
                 if (MajorVersion >= 5)
                     return new ComparableTargetFramework("netstandard2.1");
             }
 
-            // Other platforms and versions not covered above, such as net4.8 or netcoreapp5, give
-            // null.
+            // Other platforms and versions not covered above, such as netcoreapp5, give null.
             return null;
         }
 

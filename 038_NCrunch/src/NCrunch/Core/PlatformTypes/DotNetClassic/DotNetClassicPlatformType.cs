@@ -74,10 +74,10 @@ namespace nCrunch.Core.PlatformTypes.DotNetClassic
 
             foreach (var nugetPackagesDir in component.LoadOutput.NugetPackageDirectories)
             {
-                // Returns as soon as the reference is outside the first package directory, so
-                // later package directories are never checked.
+                // Package directories that do not contain the reference are skipped, so later
+                // package directories are still checked.
                 if (!reference.IsContainedInDirectory(nugetPackagesDir))
-                    return reference;
+                    continue;
 
                 // Expects a path of the form <packages dir>\<package>\<version>\..., so parts[0]
                 // is the package id and parts[1] its version.

@@ -123,8 +123,9 @@ namespace nCrunch.Core.PlatformTypes
 			FilePath depsFilePath = ReferenceBuildOutput(buildOutput.CompiledAssemblyFilePath);
 			List<DepsFile> list = new List<DepsFile>();
 			// The built component goes first, giving its own manifest the highest priority in the
-			// merge.
-			list.Add(new DepsFile(component.LoadOutput.AssemblyNameInBuildXml, depsFilePath.ReadContentAsString()));
+			// merge. A build that produced no .deps.json adds none.
+			if (depsFilePath.Exists())
+				list.Add(new DepsFile(component.LoadOutput.AssemblyNameInBuildXml, depsFilePath.ReadContentAsString()));
 			// Relies on PrepareForProcessing having run first; if it has not, _allDepsFiles is
 			// null and AddRange throws.
 			list.AddRange(_allDepsFiles);

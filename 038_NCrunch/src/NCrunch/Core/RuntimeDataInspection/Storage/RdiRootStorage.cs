@@ -352,7 +352,8 @@ namespace nCrunch.Core.RuntimeDataInspection.Storage
                         if (snapshot != null)
                         {
                             snapshot.SizeInBytes -= fileSize;
-                            _storageState.IncrementTotalBytesInUse(-fileSize);
+                            if (!isRollingLogFile(file))
+                                _storageState.IncrementTotalBytesInUse(-fileSize);
                         }
 
                         _fileSizesByPath.Remove(file);
@@ -426,7 +427,8 @@ namespace nCrunch.Core.RuntimeDataInspection.Storage
 
         public StoredRdiSnapshot[] GetSnapshots()
         {
-            return _storageByClientSnapshotPersistentId.Values.ToArray();
+            lock (_lockHandle)
+                return _storageByClientSnapshotPersistentId.Values.ToArray();
         }
 
         public StoredRdiSnapshot[] LoadAllSnapshotsFromDisk()
@@ -436,7 +438,12 @@ namespace nCrunch.Core.RuntimeDataInspection.Storage
             foreach (var storageDirectory in _rootPath.GetDirectories())
             {
                 // Directories that fail to load are left out of the result.
-                ErrorHandler.DoWithErrorHandling(() => snapshots.Add(StoredRdiSnapshot.Load(this, storageDirectory, _writeMetadataFiles, _lockController)));
+                ErrorHandler.DoWithErrorHandling(() =>
+                {
+                    var snapshot = StoredRdiSnapshot.Load(this, storageDirectory, _writeMetadataFiles, _lockController);
+                    if (snapshot != null)
+                        snapshots.Add(snapshot);
+                });
             }
 
             return snapshots.ToArray();

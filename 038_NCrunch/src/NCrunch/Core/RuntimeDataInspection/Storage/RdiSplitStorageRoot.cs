@@ -9,8 +9,8 @@ namespace nCrunch.Core.RuntimeDataInspection.Storage
     {
         public RdiSplitStorageRoot(RdiStorageSettings storageSettings, bool watchFiles = true)
         {
-            // With null settings the storage array stays null, so the members that loop over it
-            // will throw.
+            // With null settings the storage array stays null, and the members that loop over it
+            // do nothing.
             if (storageSettings == null)
                 return;
 
@@ -26,6 +26,9 @@ namespace nCrunch.Core.RuntimeDataInspection.Storage
 
         public void DeleteSnapshot(DirectoryPath storagePath)
         {
+            if (_storage == null)
+                return;
+
             foreach (var root in Storage)
             {
                 // Snapshots are deleted only in roots whose lock this process holds, and only when
@@ -58,6 +61,9 @@ namespace nCrunch.Core.RuntimeDataInspection.Storage
 
         public void StopUsingSnapshot(RdiSplitSnapshot splitSnapshot)
         {
+            if (_storage == null)
+                return;
+
             foreach (var root in _storage)
             {
                 foreach (var snapshot in splitSnapshot.Snapshots)
@@ -77,6 +83,9 @@ namespace nCrunch.Core.RuntimeDataInspection.Storage
 
         public void Dispose()
         {
+            if (_storage == null)
+                return;
+
             foreach (var rootStorage in _storage)
                 rootStorage.Dispose();
         }

@@ -38,5 +38,10 @@ namespace nCrunch.Core.Settings
             if (obj.GetType() != GetType()) return false;
             return Equals((WorkspaceBasePath)obj);
         }
+
+        public override int GetHashCode()
+        {
+            return ToString().GetHashCode();
+        }
     }
 }

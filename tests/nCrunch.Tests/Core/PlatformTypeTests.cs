@@ -1,4 +1,6 @@
+using nCrunch.Common.IO;
 using nCrunch.Compiler;
+using nCrunch.Core;
 using nCrunch.Core.PlatformTypes.DotNetClassic;
 using Xunit;
 
@@ -19,6 +21,20 @@ namespace nCrunch.Tests.Core
         public void AClassicProjectComparesByItsFrameworkMoniker(DotNetClassicFrameworkVersion frameworkVersion, string comparable)
         {
             Assert.Equal(comparable, new DotNetClassicPlatformType { FrameworkVersion = frameworkVersion }.GetComparableTargetFramework().ToString());
+        }
+
+        /// <summary>
+        /// A .NET Framework 4.8 project referencing a project built for netstandard2.0 and netstandard2.1 takes the
+        /// netstandard2.0 build, the highest it can consume.
+        /// </summary>
+        [Fact]
+        public void AFramework48ProjectTakesTheNetstandardBuildItCanConsume()
+        {
+            var library = FilePath.FromAbsolutePath("/src/Library/Library.csproj");
+            var netstandard20 = new SnapshotComponent { ProjFilePath = library, TargetFramework = "netstandard2.0" };
+            var netstandard21 = new SnapshotComponent { ProjFilePath = library, TargetFramework = "netstandard2.1" };
+
+            Assert.Same(netstandard20, ComponentDependencyResolver.GetBestMatch(new SnapshotComponent { TargetFramework = "net48" }, netstandard21, netstandard20));
         }
     }
 }

@@ -112,10 +112,9 @@ public class ComparableTargetFramework : IComparable
         if (revisionComparison != 0)
             return revisionComparison;
 
-        // Different OS suffixes always report "less than" whichever side is compared, so the
-        // ordering is not symmetric for those names.
+        // Different OS suffixes are ordered by the OS text, so both sides agree on the order.
         if (OS != otherComparableTargetFramework.OS)
-            return -1;
+            return string.CompareOrdinal(OS, otherComparableTargetFramework.OS);
 
         return 0;
     }

@@ -37,8 +37,8 @@ namespace nCrunch.Core.RuntimeDataInspection.Storage
         }
 
         /// <summary>
-        /// Loading constructor; it assumes the metadata file is readable, since a null result from
-        /// TryLoadFrom would throw on the field reads below.
+        /// Loading constructor; it throws when the metadata file cannot be read, and Load then
+        /// returns null.
         /// </summary>
         private StoredRdiSnapshot(RdiRootStorage rootStorage, Guid clientPersistentSnapshotId, DirectoryPath storagePath, bool writeMetadataFile, RdiStorageLockController lockController)
         {
@@ -51,6 +51,9 @@ namespace nCrunch.Core.RuntimeDataInspection.Storage
             StoredRdiSnapshotMetadata metadata;
             lock (_metadataFileLockHandle)
                 metadata = StoredRdiSnapshotMetadata.TryLoadFrom(storagePath.GetFile(MetadataFileName));
+
+            if (metadata == null)
+                throw new InvalidOperationException("Unable to load snapshot metadata from " + storagePath);
 
             ClientSolutionFilePath = FilePath.FromAbsolutePath(metadata.ClientSolutionFilePath);
             ComputerName = metadata.ComputerName;
@@ -81,7 +84,14 @@ namespace nCrunch.Core.RuntimeDataInspection.Storage
             if (!metadataFile.Exists())
                 return null;
 
-            return new StoredRdiSnapshot(rootStorage, dirName, storagePath, writeMetadataFile, lockController);
+            try
+            {
+                return new StoredRdiSnapshot(rootStorage, dirName, storagePath, writeMetadataFile, lockController);
+            }
+            catch (InvalidOperationException)
+            {
+                return null;
+            }
         }
 
         /// <summary>

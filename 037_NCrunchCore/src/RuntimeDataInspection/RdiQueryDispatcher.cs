@@ -52,16 +52,21 @@ namespace nCrunch.Core.RuntimeDataInspection
 
         private void executeQuery(Action query)
         {
-            // If the query throws, it stays counted as running and its slot is never freed.
-            // Queries are expected to handle their own exceptions.
-            query();
-
-            lock(_lockHandle)
+            // The query is removed from the executing list whether or not it throws, so its slot
+            // is always freed.
+            try
             {
-                _executingQueries.Remove(query);
+                query();
             }
+            finally
+            {
+                lock(_lockHandle)
+                {
+                    _executingQueries.Remove(query);
+                }
 
-            checkForQueriesToLaunch();
+                checkForQueriesToLaunch();
+            }
         }
     }
 }

@@ -39,7 +39,16 @@ namespace nCrunch.Core.Threading
                     {
                         Logger.LogLine("Event {0} is being processed on UI thread with subscriber: {1}.{2}", msg.RoutedEvent, msg.Delegate.Method.DeclaringType.Name, msg.Delegate.Method.Name);
                     }
-                    msg.Dispatch();
+                    // An exception from a subscriber is caught and logged here, so the loop
+                    // thread keeps running.
+                    try
+                    {
+                        msg.Dispatch();
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.LogLine("Exception while dispatching event {0}: {1}", msg.RoutedEvent, ex);
+                    }
                 }
             }
         }

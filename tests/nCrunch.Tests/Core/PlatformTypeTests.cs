@@ -1,3 +1,4 @@
+using System.Linq;
 using nCrunch.Common.IO;
 using nCrunch.Compiler;
 using nCrunch.Core;
@@ -35,6 +36,15 @@ namespace nCrunch.Tests.Core
             var netstandard21 = new SnapshotComponent { ProjFilePath = library, TargetFramework = "netstandard2.1" };
 
             Assert.Same(netstandard20, ComponentDependencyResolver.GetBestMatch(new SnapshotComponent { TargetFramework = "net48" }, netstandard21, netstandard20));
+        }
+
+        [Fact]
+        public void FrameworksDifferingOnlyByOSSortTheSameWhateverTheirOrder()
+        {
+            var android = new ComparableTargetFramework("net6.0-android");
+            var windows = new ComparableTargetFramework("net6.0-windows");
+
+            Assert.Same(new[] { android, windows }.OrderBy(f => f).First(), new[] { windows, android }.OrderBy(f => f).First());
         }
     }
 }

@@ -94,5 +94,15 @@ namespace nCrunch.Tests.VSAddIn
                 "\"Test\",\"7\""
             }, lines);
         }
+
+        [Fact]
+        public void AutoSizingTheColumnsOfAnEmptyGridFitsEachToItsTitle()
+        {
+            var grid = newGrid();
+
+            grid.AutoSizeColumns();
+
+            Assert.All(grid.Columns.Where(c => c.IsVisible), c => Assert.Equal(grid.Graphics.MeasureString(c.Title, grid.Palette.Font).ToSize().Width, c.RelativeWidth));
+        }
     }
 }

@@ -104,5 +104,20 @@ namespace nCrunch.Tests.VSAddIn
 
             Assert.All(grid.Columns.Where(c => c.IsVisible), c => Assert.Equal(grid.Graphics.MeasureString(c.Title, grid.Palette.Font).ToSize().Width, c.RelativeWidth));
         }
+
+        [Fact]
+        public void TextExportLeavesOutRowsUnderACollapsedRowEvenWhenTheirOwnParentIsExpanded()
+        {
+            var build = new TaskRow("build", "Build", 5, "Lib");
+            var compile = new TaskRow("compile", "Compile", 3, "Lib") { IsExpanded = true };
+            compile.AddChild(new TaskRow("link", "Link", 1, "Lib"));
+            build.AddChild(compile);
+
+            var text = newGrid(build).ExportContentsToString();
+
+            Assert.Contains("Build", text);
+            Assert.DoesNotContain("Compile", text);
+            Assert.DoesNotContain("Link", text);
+        }
     }
 }

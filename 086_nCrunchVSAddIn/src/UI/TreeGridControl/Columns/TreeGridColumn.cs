@@ -231,8 +231,8 @@ namespace nCrunch.VSAddIn.UI.TreeGridControl.Columns
 		/// </summary>
 		public void AutoSizeToFitData(TreeGridRowCollection expandedRows, bool isFirst, TreeGrid treeGrid, Palette palette)
 		{
-			// Max throws on an empty sequence, so at least one expanded row is required.
-			int val = expandedRows.ExpandedRows.Max((TreeGridRow x) => ((PaintableObject)new PaintableBodyCell(new GridContext(treeGrid, new Rectangle(0, 0, Width, treeGrid.LineHeight), x, this, treeGrid.Palette))).MinimumContentWidth);
+			// With no expanded rows the data width is zero.
+			int val = expandedRows.ExpandedRows.Select((TreeGridRow x) => ((PaintableObject)new PaintableBodyCell(new GridContext(treeGrid, new Rectangle(0, 0, Width, treeGrid.LineHeight), x, this, treeGrid.Palette))).MinimumContentWidth).DefaultIfEmpty().Max();
 			if (isFirst && expandedRows.ExpandedRows.Count > 0)
 			{
 				// Only the first column carries tree indentation and expanders, measured from the

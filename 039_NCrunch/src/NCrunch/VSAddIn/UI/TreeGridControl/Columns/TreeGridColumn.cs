@@ -51,8 +51,8 @@ namespace nCrunch.VSAddIn.UI.TreeGridControl.Columns
         /// </summary>
         public void AutoSizeToFitData(TreeGridRowCollection expandedRows, bool isFirst, TreeGrid treeGrid, Palette palette)
         {
-            // Max throws on an empty row list, so at least one expanded row is needed.
-            int newColumnWidth = expandedRows.ExpandedRows.Max(r => GetValue(r).Measure(treeGrid.Graphics, palette.Font));
+            // With no expanded rows the data width is zero.
+            int newColumnWidth = expandedRows.ExpandedRows.Select(r => GetValue(r).Measure(treeGrid.Graphics, palette.Font)).DefaultIfEmpty().Max();
 
             if (isFirst && expandedRows.ExpandedRows.Count > 0)
                 newColumnWidth += new PaintableFirstBodyCell(new GridContext(treeGrid, new Rectangle(0, 0, Width, treeGrid.LineHeight), expandedRows.ExpandedRows[0], this, treeGrid.Palette), 0, 5, true).TextNesting;

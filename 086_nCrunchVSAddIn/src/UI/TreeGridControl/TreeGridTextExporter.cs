@@ -66,7 +66,7 @@ namespace nCrunch.VSAddIn.UI.TreeGridControl
 
 		private static bool IsRowExpanded( nCrunch.Client.UI.TreeGridControl.TreeGridRow x )
 		{
-			return x.Parent == null || x.Parent.IsExpanded;
+			return x.Parent == null || (x.Parent.IsExpanded && IsRowExpanded( x.Parent ));
 		}
 
 		/// <summary>

@@ -45,11 +45,11 @@ namespace nCrunch.VSAddIn
             // * 144 / 96 = 150.75, so 151.
             int width = (int) Math.Ceiling(canvas.ActualWidth * SystemDpi / 96);
             int height = (int) Math.Ceiling(canvas.ActualHeight * SystemDpi / 96);
-            // E.g. yPosition 10 and endYPosition 30 at 120 DPI give targetHeight ceil(25) = 25 and
-            // yOffset ceil(12.5) = 13. The crop rectangle has to fit inside the rendered bitmap,
-            // so the band must lie within the canvas height.
-            int targetHeight = (int) Math.Ceiling(((endYPosition - yPosition) * SystemDpi) / 96);
-            int yOffset = (int) Math.Ceiling((yPosition * SystemDpi) / 96);
+            // E.g. yPosition 10 and endYPosition 30 at 120 DPI give yOffset floor(12.5) = 12 and
+            // targetHeight ceil(37.5) - 12 = 26. The crop rectangle has to fit inside the rendered
+            // bitmap, so the band must lie within the canvas height.
+            int targetHeight = (int) Math.Ceiling((endYPosition * SystemDpi) / 96) - (int) Math.Floor((yPosition * SystemDpi) / 96);
+            int yOffset = (int) Math.Floor((yPosition * SystemDpi) / 96);
 
             if ((width > 0) && (targetHeight > 0))
             {

@@ -88,7 +88,8 @@ namespace nCrunch.VSAddIn.Synchronisation
                 changed = BuildProjectWatcher().GetTimeLastChangedForProject(projectFilePath);
                 if (changed == null)
                     return;
-                _lastChangedDates[projectFilePath] = (DateTime)changed;
+                lock (_lastChangedLock)
+                    _lastChangedDates[projectFilePath] = (DateTime)changed;
             }
             catch
             {

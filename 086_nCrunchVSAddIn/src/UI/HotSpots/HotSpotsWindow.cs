@@ -322,9 +322,9 @@ public class HotSpotsWindow : HotSpotsWindowBase, IToolWindowWithMenuOptions, IH
 
     private void DeepInsertChildExclusions(HotSpotsTreeRow currentRow, List<string> exclusions)
     {
-        // Ids are added without checking for duplicates, so excluding a row whose id is already in
-        // the list adds that id a second time.
-        exclusions.Add(currentRow.Id);
+        // An id already in the list is not added a second time.
+        if (!exclusions.Contains(currentRow.Id))
+            exclusions.Add(currentRow.Id);
         currentRow.ChildRows.Do(cr => DeepInsertChildExclusions((HotSpotsTreeRow)cr, exclusions));
     }
 

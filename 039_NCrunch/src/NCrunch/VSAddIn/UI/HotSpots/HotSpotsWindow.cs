@@ -336,7 +336,8 @@ namespace nCrunch.VSAddIn.UI.HotSpots
 
         private void excludeLineChildren(HotSpotsTreeRow row, System.Collections.Generic.List<string> exclusions)
         {
-            exclusions.Add(row.Id);
+            if (!exclusions.Contains(row.Id))
+                exclusions.Add(row.Id);
             row.ChildRows.Do(r => excludeLineChildren((HotSpotsTreeRow)r, exclusions));
         }
 

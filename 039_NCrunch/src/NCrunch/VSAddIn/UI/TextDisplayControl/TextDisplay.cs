@@ -323,9 +323,9 @@ namespace nCrunch.VSAddIn.UI.TextDisplayControl
 			}
 
 			var scaleFactor = getScalingFactor();
-			// The height is multiplied by the scaling factor twice, and the left edge is also
-			// scaled, so these positions follow that factor rather than the raw client size.
-			_scrollBar.Height = (int)(Height * scaleFactor * scaleFactor);
+			// The height is already in device pixels and is used as it is; the left edge is
+			// scaled, so it follows that factor rather than the raw client size.
+			_scrollBar.Height = Height;
 
 			var verticalScrollBarWidth = SystemInformation.VerticalScrollBarWidth;
 			_scrollBar.Width = (int)(verticalScrollBarWidth * scaleFactor);
@@ -539,7 +539,7 @@ namespace nCrunch.VSAddIn.UI.TextDisplayControl
 							// Puts the link about a third of a screen below the top rather than on
 							// the first row.
 							var linesPerScreen = (Height / LineHeight) / 3;
-							_scrollBar.Value = nearestHyperlinkLineIndex - linesPerScreen;
+							_scrollBar.Value = Math.Max(nearestHyperlinkLineIndex - linesPerScreen, 0);
 						}
 						return;
 					}

@@ -251,7 +251,7 @@ namespace nCrunch.VSAddIn.WpfUI.Rdi
             Measure(new Size(double.MaxValue, double.MaxValue));
 
             // LineIndex is the upper of the two lines, not necessarily the origin line.
-            bool originIsVisible = _renderingSystem.LineIndexIsVisible(LineIndex);
+            bool originIsVisible = _renderingSystem.LineIndexIsVisible(OriginLineIndex);
             bool destinationIsVisible = _renderingSystem.LineIndexIsVisible(DestinationLineIndex);
 
             if ((!originIsVisible && !destinationIsVisible) || OriginLineIndex < 0 || DestinationLineIndex < 0)

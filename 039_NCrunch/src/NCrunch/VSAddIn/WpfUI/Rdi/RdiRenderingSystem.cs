@@ -302,7 +302,7 @@ namespace nCrunch.VSAddIn.WpfUI.Rdi
         {
             var screenLocation = new Point(0, 0);
             var parentWindowHandle = IntPtr.Zero;
-            var viewportLocation = new Point(0, 0);
+            var viewportLocation = _editorWindow.GetViewportLocation(owner);
             screenLocation = GetLocationOnScreen(owner);
             parentWindowHandle = GetParentWindowHandle(owner);
 

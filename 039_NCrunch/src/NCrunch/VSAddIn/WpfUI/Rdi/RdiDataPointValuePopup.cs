@@ -343,7 +343,10 @@ namespace nCrunch.VSAddIn.WpfUI.Rdi
                 updateConnectingLine();
             }
             else
+            {
+                updateConnectingLine();
                 Hide();
+            }
         }
 
         protected override void OnMouseMove(System.Windows.Input.MouseEventArgs e)

@@ -161,9 +161,10 @@ namespace nCrunch.VSAddIn.UI.TreeGridControl.Interactive.Editors
 			int okButtonLeft = _context.Dimensions.Right - okButtonWidth - cancelButtonWidth;
 
             _okButton = new PaintableImage(_editOKImage, _context.RespecifyDimensions(new Rectangle(okButtonLeft, top, 0, 0)));
-		    // A fresh button always gets the handler, even if the text is currently invalid, so
-		    // acceptance re-checks validity itself.
-		    _okButton.OnClick += HandleAcceptButtonPress;
+		    // A fresh button gets the handler only while the text is valid, so MakeValid can attach
+		    // it later without doubling it.
+		    if (!_isInvalid)
+		        _okButton.OnClick += HandleAcceptButtonPress;
 		    _okButton.ToolTip = "Accept value (enter)";
             childObjects.Add(_okButton);
 

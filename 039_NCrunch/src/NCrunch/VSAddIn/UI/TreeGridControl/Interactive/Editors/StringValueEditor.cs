@@ -248,7 +248,8 @@ namespace nCrunch.VSAddIn.UI.TreeGridControl.Interactive.Editors
             // width apart.
             int cancelButtonLeft = _context.Dimensions.Right - _context.Scale(_editOKImage.Width) - imageWidth;
             _confirmEditButton = new PaintableImage(_editOKImage, _context.RespecifyDimensions(new Rectangle(cancelButtonLeft, imageTop, 0, 0)));
-            _confirmEditButton.OnClick += OnEditConfirmed;
+            if (!_editConfirmationDisabled)
+                _confirmEditButton.OnClick += OnEditConfirmed;
             _confirmEditButton.ToolTip = "Save changes";
             childObjects.Add(_confirmEditButton);
 

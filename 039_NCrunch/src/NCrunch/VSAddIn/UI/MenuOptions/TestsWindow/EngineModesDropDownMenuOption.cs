@@ -161,7 +161,7 @@ namespace nCrunch.VSAddIn.UI.MenuOptions.TestsWindow
 		}
 
 		/// <summary>
-		/// Also fires for items that itemOnClick handles, so a mode click can publish twice. If
+		/// Also fires for items that itemOnClick handles; those publish from itemOnClick only. If
 		/// names repeat, the last matching mode wins.
 		/// </summary>
 		private void engineModesDropDownOnDropDownItemClicked(object sender, ToolStripItemClickedEventArgs e)
@@ -175,7 +175,7 @@ namespace nCrunch.VSAddIn.UI.MenuOptions.TestsWindow
 						if (em.Id.Name.Equals(text))
 							engineMode = em.Id;
 					}
-					if (engineMode != null)
+					if (engineMode != null && !(e.ClickedItem.Tag is EngineModeId))
 						EventRouter.Publish(new EngineModeSwitchedInUIEvent(engineMode, true));
 				});
 		}

@@ -148,9 +148,13 @@ public partial class DistributedProcessingWindow : DistributedProcessingWindowBa
     private void Event_GridManagement_GridManagementNodeStateUpdate(GridManagementNodeStateUpdateEvent e)
     {
         treeGridActivity.EnsureBindingExists(typeof (NodeActivityRow));
-        // This attaches the handler again on every state update. Each column's handler list grows
-        // by one for each event received.
-        treeGridActivity.Columns.Do(n => n.GetCustomTextFormat += GetCustomTextFormatForActivityRow);
+        // The handler is detached before it is attached, so each column holds it once however many
+        // state updates arrive.
+        treeGridActivity.Columns.Do(n =>
+        {
+            n.GetCustomTextFormat -= GetCustomTextFormatForActivityRow;
+            n.GetCustomTextFormat += GetCustomTextFormatForActivityRow;
+        });
         treeGridActivity.BindToRows(e.ExpandedActivityRows, typeof (NodeActivityRow));
         treeGridErrorNodeTree.BindToRows(e.ExpandedErrorRows, typeof (NodeErrorRow));
         UpdateDetailTab((GridManagementRow) treeGridConnectedNodes.FocusedRow);

@@ -75,8 +75,13 @@ namespace nCrunch.VSAddIn.UI.TextDisplayControl
 			}
 			// Kept in a field because DrawText draws with the format of the last measurement.
 			_stringFormat = new StringFormat(StringFormatFlags.MeasureTrailingSpaces);
-			_stringFormat.SetMeasurableCharacterRanges(charRanges.ToArray());
-			return graphics.MeasureCharacterRanges(text, palette.PrimaryFont, new RectangleF(0, top, float.MaxValue, lineHeight), _stringFormat);
+			List<Region> regions = new List<Region>();
+			for (int r = 0; r < charRanges.Count; r += 32)
+			{
+				_stringFormat.SetMeasurableCharacterRanges(charRanges.Skip(r).Take(32).ToArray());
+				regions.AddRange(graphics.MeasureCharacterRanges(text, palette.PrimaryFont, new RectangleF(0, top, float.MaxValue, lineHeight), _stringFormat));
+			}
+			return regions.ToArray();
 		}
 
 		public void DrawSelection(Graphics graphics, TextDisplayPalette palette, float top, float lineHeight)

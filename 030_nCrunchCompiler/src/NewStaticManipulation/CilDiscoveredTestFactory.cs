@@ -36,6 +36,7 @@ namespace nCrunch.Compiler.NewStaticManipulation
         {
             testNameFactory = new TestName.Factory(testComponentUniqueName);
             discoveredTests = new Dictionary<TestName, DiscoveredTest>();
+            lastFixtureTest = null;
 
             // Assumes the assembly came from the CIL reflection wrapper; any other implementation
             // fails this cast.

@@ -241,5 +241,19 @@ public static class Sample
                 return hashGenerator.HashMethod(findMethod(assembly, "Hashed", "M"), new HashGenerationContext {CodeFilePathHashesInWorkspace = new HashSet<ulong>()});
             }
         }
+
+        [Theory]
+        [InlineData("static string Describe(int n) { return n == 0 ? \"leaf\" : Describe(n - 1); }\npublic override string ToString() { return Describe(Depth); }")]
+        [InlineData("public override string ToString() { var text = Kind.ToString(); Depth++; return text; }")]
+        public void AToStringThatRecursesOrChangesStateAfterAnEnumCallIsTakenToHaveSideEffects(string members)
+        {
+            // Runtime data inspection shows a value through its ToString only when the call has no
+            // side effects.
+            var assemblyFile = compile("SideEffects" + Guid.NewGuid().ToString("N"), "public enum Kind { Leaf, Branch }\npublic class Node { public int Depth; public Kind Kind;\n" + members + "\n}");
+            // The build hands the session its references, so the enum's base type resolves.
+            var context = new CilContext();
+            using (context.CreateSession(new[] {FilePath.FromAbsolutePath(typeof(object).Assembly.Location)}))
+                Assert.True(findMethod(CilAssembly.Load(assemblyFile, context), "Node", "ToString").HasPossibleSideEffects);
+        }
     }
 }

@@ -63,9 +63,7 @@ namespace nCrunch.VSAddIn.UI.MetricsTree
 		private static IList<TreeListNode> GetEnumeratedNodes(TreeList treeList)
 		{
 			TreeListColumn[] sortedColumns = GetSortedColumns(treeList);
-			// Collapsed parents' children are still walked, then filtered out here. Only the
-			// direct parent's Expanded flag is checked, so the grandchildren of a collapsed node
-			// still pass when their own parent is expanded.
+			// Children of collapsed parents are not walked, so only visible nodes are collected.
 			return GetExpandedChildNodes(sortedColumns, AllTopLevel(sortedColumns, treeList.Nodes)).Where(n => (n.ParentNode == null) || (n.ParentNode.Expanded)).ToList();
 		}
 
@@ -94,7 +92,7 @@ namespace nCrunch.VSAddIn.UI.MetricsTree
 			{
 				collectedNodes.Add(parentNode);
 				
-				if (!parentNode.HasChildren)
+				if (!parentNode.HasChildren || !parentNode.Expanded)
 					continue;
 
 				collectedNodes.AddRange(GetExpandedChildNodes(sortedColumns, AllTopLevel(sortedColumns, parentNode.Nodes)));
@@ -128,14 +126,15 @@ namespace nCrunch.VSAddIn.UI.MetricsTree
 					object xValue = x.GetValue(_sortedColumns[columnIndex].AbsoluteIndex);
 					object yValue = y.GetValue(_sortedColumns[columnIndex].AbsoluteIndex);
 					// Values that are not comparable only count as equal when they are the same
-					// reference; otherwise x sorts first, whichever way round the pair is given.
+					// reference; otherwise x sorts first (last when descending), whichever way round
+					// the pair is given.
 					if (xValue is IComparable)
 						compareResult = ((IComparable)xValue).CompareTo(yValue);
 					else
 						compareResult = (xValue == yValue) ? 0 : -1;
 
 					if (compareResult != 0)
-						return compareResult;
+						return (_sortedColumns[columnIndex].SortOrder == SortOrder.Descending) ? -Math.Sign(compareResult) : compareResult;
 				}
 				return 0;
 			}

@@ -149,7 +149,7 @@ namespace nCrunch.VSAddIn.UI.StatusIndicator
         }
 
         /// <summary>
-        /// Fills free slots with startable build or analysis tasks; queuedTasks is captured once,
+        /// Fills free slots with startable test tasks; queuedTasks is captured once,
         /// so tasks removed while filling still count as active.
         /// </summary>
         public void FillFrame()
@@ -158,7 +158,7 @@ namespace nCrunch.VSAddIn.UI.StatusIndicator
 
             while (!m_projectedConcurrentExecutionFrame.IsFull)
             {
-                var availableTask = m_projectedTasks.FirstOrDefault(t => !t.IsProcessed && t.IsBuildOrAnalysisTask && t.CanStartWithActiveTasks(queuedTasks));
+                var availableTask = m_projectedTasks.FirstOrDefault(t => !t.IsProcessed && !t.IsBuildOrAnalysisTask && t.CanStartWithActiveTasks(queuedTasks));
 
                 if (availableTask == null)
                     return;

@@ -23,7 +23,7 @@ namespace nCrunch.VSAddIn.UI.TestTree.TreeNodes
         /// fixture outranks any number of Passed ones. A status missing from this list makes the
         /// merge throw.
         /// </summary>
-        private static readonly UITestStatus[] _statusPriorities = new[] { UITestStatus.Inconclusive, UITestStatus.Failed, UITestStatus.Cancelled, UITestStatus.BadBuild, UITestStatus.Running, UITestStatus.None, UITestStatus.NotRun, UITestStatus.Missing, UITestStatus.Passed };
+        private static readonly UITestStatus[] _statusPriorities = new[] { UITestStatus.Failed, UITestStatus.Inconclusive, UITestStatus.Cancelled, UITestStatus.BadBuild, UITestStatus.Running, UITestStatus.None, UITestStatus.NotRun, UITestStatus.Missing, UITestStatus.Passed };
 
         public ProjectNode(UIComponent component) : base(component.SnapshotComponent, component.DteName, null, component.BuildTime)
         {

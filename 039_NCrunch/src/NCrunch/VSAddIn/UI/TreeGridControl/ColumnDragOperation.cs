@@ -43,6 +43,9 @@ namespace nCrunch.VSAddIn.UI.TreeGridControl
 
         public void Drop(TreeGrid treeGrid, int cursorViewX, int cursorViewY)
         {
+            if (treeGrid.ColumnSizers.Count == 0)
+                return;
+
             var columnSizerIndex = getClosestColumnSizerIndex(treeGrid, cursorViewX);
 
             var column = treeGrid.ColumnSizers[getClosestColumnSizerIndex(treeGrid, cursorViewX)];

@@ -54,13 +54,16 @@ namespace nCrunch.VSAddIn.UI.TreeGridControl.PaintableObjects
                     iJumpSize = Math.Max(iJumpSize/2, 1);
                     iFromValue += iJumpSize;
                 }
-                else if(!bResult && iFromValue<0 && iFromValue + iJumpSize <= 0)
+                else if(!bResult && iFromValue<=0)
                 {
                     return -1;
                 }
                 
                 else
                 {
+                    // The step is cut to reach zero at most, so no probe goes below zero or, once
+                    // a value passes, back above one already rejected.
+                    iJumpSize = Math.Min(iJumpSize, iFromValue);
                     iFromValue -= iJumpSize;
                 }
                 

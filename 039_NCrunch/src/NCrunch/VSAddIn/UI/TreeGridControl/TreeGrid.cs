@@ -1137,7 +1137,7 @@ namespace nCrunch.VSAddIn.UI.TreeGridControl
             if (freshRow == null)
                 return;
 
-            ExpandParents(row);
+            ExpandParents(freshRow);
             FocusedRow = freshRow;
             
             AlignTopRowToFocusedRow(FocusedRow);

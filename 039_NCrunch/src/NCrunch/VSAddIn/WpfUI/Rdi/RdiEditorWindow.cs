@@ -296,11 +296,11 @@ namespace nCrunch.VSAddIn.WpfUI.Rdi
 
             // An error banner can appear alongside a valid frame. Message is not an exclusive
             // result.
-            if (e.PresentableFrame.Message != null)
+            if (e.PresentableFrame != null && e.PresentableFrame.Message != null)
                 showRdiErrorMessage(e.PresentableFrame.Message);
 
-            // With no top frame there is nothing to draw, so any overlay still open is closed.
-            if (e.PresentableFrame.TopFrame == null)
+            // With no frame or no top frame there is nothing to draw, so any overlay still open is closed.
+            if (e.PresentableFrame == null || e.PresentableFrame.TopFrame == null)
             {
                 if (CurrentRdiOverlay != null)
                     CurrentRdiOverlay.CloseOverlay();

@@ -42,6 +42,8 @@ namespace nCrunch.VSAddIn.WpfUI
         private readonly bool _allowFirstUseNotification;
         CoalescingDispatcherAction _refreshAction;
         bool _disposed;
+        bool _iconRequested;
+        bool _initialUpdateTimerStarted;
 
         public StatusIconPresenter(IStatusIconRenderer host, bool allowFirstUseNotification)
         {
@@ -59,25 +61,39 @@ namespace nCrunch.VSAddIn.WpfUI
         /// </summary>
         public void UpdateIconState(StatusIconState statusIconState)
         {
+            bool requestIcon;
             lock (_timerLockHandle)
             {
                 if (_disposed)
                     return;
 
                 _iconState = statusIconState;
+                requestIcon = _icon == null && !_iconRequested;
+                if (requestIcon)
+                    _iconRequested = true;
             }
 
             // The icon is built inside the host callback, so _icon may still be null once
-            // createIcon returns; the timer starts only if it now exists.
+            // createIcon returns; the timer starts here only if it now exists, else in the callback.
             if (_icon == null)
             {
-                createIcon();
-
-                lock (_timerLockHandle)
+                if (requestIcon)
                 {
-                    if (!_disposed && _icon != null && _numberOfInitialTriesToPositionTheIcon > 0)
-                        _initialUpdateTimer.Start();
+                    try
+                    {
+                        createIcon();
+                    }
+                    catch
+                    {
+                        // A host that fails (its status bar not found yet, say) is asked again on
+                        // the next update.
+                        lock (_timerLockHandle)
+                            _iconRequested = false;
+                        throw;
+                    }
                 }
+
+                startInitialUpdateTimer();
             }
             else
                 updateIcon();
@@ -97,6 +113,18 @@ namespace nCrunch.VSAddIn.WpfUI
                 _numberOfInitialTriesToPositionTheIcon = 0;
             }
             UpdateIconState(StatusIconState.Empty);
+        }
+
+        private void startInitialUpdateTimer()
+        {
+            lock (_timerLockHandle)
+            {
+                if (!_disposed && _icon != null && !_initialUpdateTimerStarted && _numberOfInitialTriesToPositionTheIcon > 0)
+                {
+                    _initialUpdateTimerStarted = true;
+                    _initialUpdateTimer.Start();
+                }
+            }
         }
 
         /// <summary>
@@ -243,6 +271,7 @@ namespace nCrunch.VSAddIn.WpfUI
                 _icon.Dispatcher.ShutdownStarted += dispatcherShutdownStarted;
 
                 checkIfIconShouldSpin();
+                startInitialUpdateTimer();
 
                 return _icon;
             });

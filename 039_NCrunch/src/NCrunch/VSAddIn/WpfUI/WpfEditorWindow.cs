@@ -44,6 +44,8 @@ namespace nCrunch.VSAddIn.WpfUI
         private int _prevCountOfLines;
         private int _prevEndCharacter;
         private int _positionCheckCount;
+        private Grid _mediaZoomControl;
+        private EventHandler _zoomChangedHandler;
 
         public override void Initialise(VSWindowFrame frame, bool systemIsEnabled)
 		{
@@ -223,7 +225,9 @@ namespace nCrunch.VSAddIn.WpfUI
 
             var descriptor = System.ComponentModel.DependencyPropertyDescriptor.FromProperty(FrameworkElement.LayoutTransformProperty, typeof(Grid));
             // Follows later zoom changes; the call after it applies the current zoom immediately.
-            descriptor.AddValueChanged(mediaZoomControl, (sender, args) => ApplyOurMarginTransformToYours(mediaZoomControl));
+            _mediaZoomControl = mediaZoomControl;
+            _zoomChangedHandler = (sender, args) => ApplyOurMarginTransformToYours(mediaZoomControl);
+            descriptor.AddValueChanged(mediaZoomControl, _zoomChangedHandler);
 
             ApplyOurMarginTransformToYours(mediaZoomControl);
         }
@@ -401,6 +405,13 @@ namespace nCrunch.VSAddIn.WpfUI
             RefreshMarginRenderTransform();
             EventRouter.UnsubscribeFrom<UIColorsChangedEvent>(ColorsChangedEvent, null);
             EventRouter.UnsubscribeFrom<RdiScopeFrameProvidedEvent>(TrackPointValues, _documentFilePath);
+            if (_zoomChangedHandler != null)
+            {
+                System.ComponentModel.DependencyPropertyDescriptor.FromProperty(FrameworkElement.LayoutTransformProperty, typeof(Grid))
+                    .RemoveValueChanged(_mediaZoomControl, _zoomChangedHandler);
+                _zoomChangedHandler = null;
+                _mediaZoomControl = null;
+            }
         }
 
         public override void UpdateMarkers()

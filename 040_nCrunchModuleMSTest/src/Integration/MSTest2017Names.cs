@@ -7,7 +7,7 @@ namespace nCrunch.Module.MSTest.Integration
     public class MSTest2017Names : MSTestStandardNames
 	{
         public override string UnitTestAssemblyFileName => "Microsoft.VisualStudio.TestPlatform.TestFramework";
-        public override string UnitTestExtensionsAssemblyFileName => "Microsoft.VisualStudio.TestPlatform.TestFramework";
+        public override string UnitTestExtensionsAssemblyFileName => "Microsoft.VisualStudio.TestPlatform.TestFramework.Extensions";
         public override string DataTestMethod => "Microsoft.VisualStudio.TestTools.UnitTesting.DataTestMethodAttribute";
         public override string DynamicData => "Microsoft.VisualStudio.TestTools.UnitTesting.DynamicDataAttribute";
         public override string DataRow => "Microsoft.VisualStudio.TestTools.UnitTesting.DataRowAttribute";

@@ -54,6 +54,7 @@ namespace nCrunch.Module.MSTest.Integration
             _attributeIds = new MSTestAttributeIds(_names, CilTypeIdGenerator.GenerateTypeId);
             _encoder = new MSTestCilTestEncoder();
             _warnings = new List<WarningWithHintText>();
+            _iTestDataSourceReferenceIndex = null;
 
             PerfTracker.TryTrackActivity("Identify tests from CIL", delegate
             {
@@ -456,7 +457,7 @@ namespace nCrunch.Module.MSTest.Integration
         }
 
         /// <summary>
-        /// Looked up once per instance and cached; 0 means the interface is not referenced.
+        /// Looked up once per scanned assembly and cached; 0 means the interface is not referenced.
         /// </summary>
         private uint resolveITestDataSourceReferenceIndex()
         {

@@ -81,7 +81,7 @@ namespace nCrunch.Module.MSTest.Integration
 
                 Exception assemblyMethodException = null;
                 PerfTracker.TryTrackUnreliableActivity("Invoke AssemblyCleanup", () => {
-                                                                                    assemblyMethodException = assemblyCleanupMethod.InvokeStatic();
+                                                                                    assemblyMethodException = assemblyCleanupMethod.ParameterCount == 0 ? assemblyCleanupMethod.InvokeStatic() : assemblyCleanupMethod.InvokeStatic(_testContext.ContextProxy);
                                                                                 });
 
                 if (assemblyMethodException != null)
@@ -114,9 +114,9 @@ namespace nCrunch.Module.MSTest.Integration
 
                 if (matchingMethods.Any(m => !properSignature(m)))
                 {
-                    // This filter checks the initialize signature even when the cleanup signature
-                    // was passed in, so it can differ from properSignature.
-                    foreach (var errorMethod in matchingMethods.Where(m => m.ParameterCount != 1 || !isTestContextType(m.ParameterTypes.First()) || !m.IsStatic))
+                    // This filter uses the signature check that was passed in, so it matches
+                    // properSignature.
+                    foreach (var errorMethod in matchingMethods.Where(m => !properSignature(m)))
                         globalFailure = errorMethod.FullName + " has an incorrect signature." + Environment.NewLine;
                 }
 
@@ -144,10 +144,14 @@ namespace nCrunch.Module.MSTest.Integration
                    && m.IsStatic;
         }
 
+        /// <summary>
+        /// MSTest 3.8 and later also take a cleanup with a single TestContext parameter.
+        /// </summary>
         private bool hasProperCleanupSignature(ReflectedMethod m)
         {
             return m.ParameterCount == 0
-                   && m.IsStatic;
+                   && m.IsStatic
+                   || hasProperInitializeSignature(m);
         }
 
         private void forceFailureOnTests(IEnumerable<ExecutedTest> tests, string failureMessage)

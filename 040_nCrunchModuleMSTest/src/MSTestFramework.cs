@@ -57,10 +57,10 @@ namespace nCrunch.Module.MSTest
                 },
 
                 AttributeTypeIdsAffectingAllTestsInFixture = new[] {
-                                                                     CilTypeIdGenerator.GenerateTypeId("Microsoft.VisualStudio.TestTools.UnitTesting","ClassInitialize"),
-                                                                     CilTypeIdGenerator.GenerateTypeId("Microsoft.VisualStudio.TestTools.UnitTesting","ClassCleanup"),
-                                                                     CilTypeIdGenerator.GenerateTypeId("Microsoft.VisualStudio.TestTools.UnitTesting","TestInitialize"),
-                                                                     CilTypeIdGenerator.GenerateTypeId("Microsoft.VisualStudio.TestTools.UnitTesting","TestCleanup")
+                                                                     CilTypeIdGenerator.GenerateTypeId("Microsoft.VisualStudio.TestTools.UnitTesting","ClassInitializeAttribute"),
+                                                                     CilTypeIdGenerator.GenerateTypeId("Microsoft.VisualStudio.TestTools.UnitTesting","ClassCleanupAttribute"),
+                                                                     CilTypeIdGenerator.GenerateTypeId("Microsoft.VisualStudio.TestTools.UnitTesting","TestInitializeAttribute"),
+                                                                     CilTypeIdGenerator.GenerateTypeId("Microsoft.VisualStudio.TestTools.UnitTesting","TestCleanupAttribute")
                                                                    },
 
                 FrameworkName = _frameworkName,

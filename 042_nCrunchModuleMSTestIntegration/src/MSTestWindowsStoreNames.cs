@@ -37,7 +37,7 @@ namespace nCrunch.Module.MSTest.Integration
         public override string DynamicData => "NotSupportedInThisVersion";
         public override string DataRow => "NotSupportedInThisVersion";
 
-        public override string TestContextType => "Microsoft.VisualStudio.TestPlatform.UnitTestFramework.TestContext";
+        public string TestContextType => "Microsoft.VisualStudio.TestPlatform.UnitTestFramework.TestContext";
         public override string UnitTestOutcomeType => "Microsoft.VisualStudio.TestPlatform.UnitTestFramework.UnitTestOutcome";
         /// <summary>
         /// This is an assembly name, not a type name, so it has no Attribute suffix.

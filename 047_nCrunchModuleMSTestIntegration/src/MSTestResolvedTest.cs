@@ -455,7 +455,7 @@ namespace nCrunch.Module.MSTest.Integration
                        methodParameterType.IsEnum;
 
             if (parameterType == typeof(sbyte))
-                return methodParameterType == typeof(sbyte) || methodParameterType == typeof(ushort) || methodParameterType == typeof(uint) || methodParameterType == typeof(ulong) || methodParameterType == typeof(float) || methodParameterType == typeof(decimal) || methodParameterType == typeof(double) ||
+                return methodParameterType == typeof(sbyte) || methodParameterType == typeof(short) || methodParameterType == typeof(int) || methodParameterType == typeof(long) || methodParameterType == typeof(float) || methodParameterType == typeof(decimal) || methodParameterType == typeof(double) ||
                        methodParameterType.IsEnum;
 
             if (parameterType == typeof(ushort))

@@ -73,8 +73,8 @@ namespace nCrunch.Client.ComponentLoader
 
                 // Each framework gets its own clone, so changes made by the loader to one
                 // component's XML cannot leak into the next.
-                var xmlForComponent = parsedBuildXml.Clone();
-                Logger.LogLine("XML in SnapshotComponentFactory for " + targetFramework + ":\r\n" + xmlForComponent.Xml.Xml);
+                var xmlForComponent = parsedBuildXml?.Clone();
+                Logger.LogLine("XML in SnapshotComponentFactory for " + targetFramework + ":\r\n" + xmlForComponent?.Xml.Xml);
 
                 var component = componentLoader.CreateComponentFromXml(projectFilePath, xmlForComponent, solutionFilePath, additionalFilesToIncludeAtSolutionLevel, isLoadedFromFile, ideDescriptor, buildEngineId, componentLocalName, componentTaskSettings, parseException, preferredTargetFramework ?? targetFramework, targetFramework);
                 if (component == null)
@@ -114,7 +114,7 @@ namespace nCrunch.Client.ComponentLoader
 
             if (customTargetFrameworkProperty == null || customTargetFrameworkProperty.Value.IsEmptyOrNull())
             {
-                knownTargetFrameworks.AddRange(buildXml.ParseTargetFrameworks());
+                knownTargetFrameworks.AddRange(buildXml?.ParseTargetFrameworks() ?? new string[0]);
 
                 if (knownTargetFrameworks.Count == 0)
                 {

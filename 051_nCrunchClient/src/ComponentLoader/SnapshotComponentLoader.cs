@@ -453,7 +453,7 @@ namespace nCrunch.Client.ComponentLoader
         {
             // An output path on a different drive root than the project is replaced with the
             // project's "bin" folder, and is flagged as overridden.
-            if (_component.LoadOutput.ForegroundBuildOutputPath.Root != _component.ProjFilePath.Root)
+            if (_component.LoadOutput.ForegroundBuildOutputPath != null && _component.LoadOutput.ForegroundBuildOutputPath.Root != _component.ProjFilePath.Root)
             {
                 _component.LoadOutput.ForegroundBuildOutputPath = _component.ProjFilePath.Directory.GetDirectory(@"bin");
                 _component.LoadOutput.OutputDirIsOverridden = true;

@@ -36,10 +36,11 @@ namespace nCrunch.Client.EngineHosting
 
         public SharedEvent DequeueEvent()
         {
-            if (_eventQueued == null)
+            var eventQueued = _eventQueued;
+            if (eventQueued == null)
                 return null;
 
-            _eventQueued.WaitOne();
+            eventQueued.WaitOne();
 
             lock (_queue)
             {

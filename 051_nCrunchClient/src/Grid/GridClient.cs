@@ -206,6 +206,7 @@ namespace nCrunch.Client.Grid
                 // Deactivating first puts a fresh, unconnected replacement in the map; that
                 // replacement is then removed and cleaned up.
                 deactivateNode(nodeAddress);
+                client = _allGridNodesByRemoteAddress.TryGet(nodeAddress) ?? client;
                 _allGridNodesByRemoteAddress.Remove(nodeAddress);
 
                 removeNode(client);

@@ -22,6 +22,7 @@ namespace nCrunch.Client.Initialisation
 		private ManualResetEvent _queueIsClearEvent = new ManualResetEvent(true);
 		private bool _bufferProgressEvents;
 		private DateTime _initialisationStartTime;
+		private bool _initialisationStarted;
 		private volatile bool _startupCompleted;
 
 		public InitialisationQueue(bool bufferProgressEvents = true)
@@ -31,6 +32,7 @@ namespace nCrunch.Client.Initialisation
 			EventRouter.SubscribeTo<SystemDisabledEvent>(e =>
 			{
 				_reporter = null;
+				_initialisationStarted = false;
 				_startupCompleted = false;
 			});
 			_bufferProgressEvents = bufferProgressEvents;
@@ -38,18 +40,23 @@ namespace nCrunch.Client.Initialisation
 
 		public void AddTask(InitQueueTask task)
 		{
-			// The first task after an idle or disabled queue creates the reporter and marks when
-			// initialisation began.
-			if (_reporter == null)
-			{
-				Guid activityId = Guid.NewGuid();
-				_reporter = new ProgressReporter(ProgressActivityType.Critical, activityId, "Engine is initialising", _bufferProgressEvents ? 200 : 0);
-
-				_initialisationStartTime = CurrentDate.UtcNow;
-			}
-
+			// The first task after an idle or disabled queue creates the reporter; only the first
+			// after a disable marks when initialisation began, so later batches of the same load
+			// (such as referenced projects) do not move the start.
 			lock (_tasks)
 			{
+				if (_reporter == null)
+				{
+					Guid activityId = Guid.NewGuid();
+					_reporter = new ProgressReporter(ProgressActivityType.Critical, activityId, "Engine is initialising", _bufferProgressEvents ? 200 : 0);
+				}
+
+				if (!_initialisationStarted)
+				{
+					_initialisationStartTime = CurrentDate.UtcNow;
+					_initialisationStarted = true;
+				}
+
 				// Tasks of the same type share one progress group, so only the first of a type
 				// calls CreateGroup.
 				var groupWithMatchingTaskType = _tasks.FirstOrDefault(t => t.GetType() == task.GetType());
@@ -57,9 +64,9 @@ namespace nCrunch.Client.Initialisation
 				task.Group.AddTask(task);
 
 				_tasks.Add(task);
+				// Reset after the task is listed, so a waiter cannot pass while work is pending.
+				_queueIsClearEvent.Reset();
 			}
-			// Reset after the task is listed, so a waiter cannot pass while work is pending.
-			_queueIsClearEvent.Reset();
 			checkForTasksToRun();
 		}
 
@@ -137,6 +144,7 @@ namespace nCrunch.Client.Initialisation
 				_tasks.Clear();
 
 				_reporter.Complete();
+				_reporter = null;
 				_queueIsClearEvent.Set();
 			}
 		}

@@ -1089,7 +1089,7 @@ namespace nCrunch.Client.MCP
                 {
                     foreach (var component in ServiceLocator.Get<IModelDataStore>().GetAllComponents())
                     {
-                        if (component.DteName != relativeFilePath.ProjectName)
+                        if (component.DteName != relativeFilePath.ProjectName || component.SnapshotComponent == null)
                             continue;
 
                         // Resolves the relative path against each matching project's directory.

@@ -135,7 +135,7 @@ namespace nCrunch.Client.Model.CodeCoverage
             try
             {
                 MergeAndApplyCoverageResultsFromTestOutput(
-                    e.ComponentsInTestEnvironment.Select(resolveModelComponent),
+                    e.ComponentsInTestEnvironment.Select(resolveModelComponent).Where(c => c != null),
                     testsToMerge,
                     e.ExecutionMaps,
                     e.MappingDataByComponentId,

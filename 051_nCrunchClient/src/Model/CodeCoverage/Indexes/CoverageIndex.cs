@@ -379,11 +379,12 @@ namespace nCrunch.Client.Model.CodeCoverage.Indexes
             var newList = new MemberCoveragePointList<TPointType>[lineMap.ToSize];
 
             // On a size mismatch the data is first reshaped to the map's source size. That
-            // recursion replaces the stored array, but this loop still walks originalList.
+            // recursion replaces the stored array, so this loop then walks the replaced array.
             if (lineMap.FromSize != originalList.Length)
             {
                 ServiceLocator.Get<IErrorHandler>().LogError("Line map is the wrong size for code member (" + lineMap.FromSize + " should be " + originalList.Length + ") for code member " + member.Id);
                 resizeMemberData(member, lineMap.FromSize);
+                originalList = _coverageByMember[member];
             }
 
             for (var originalLine = 0; originalLine < originalList.Length; originalLine++)

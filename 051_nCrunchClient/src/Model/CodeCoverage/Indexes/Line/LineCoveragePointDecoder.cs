@@ -55,10 +55,13 @@ namespace nCrunch.Client.Model.CodeCoverage.Indexes.Line
             _currentExecutionTime = (uint) encodedLine;
 
             // Advances through the source ranges, which assumes the encoded lines are sorted by
-            // position. Running past the last range leaves the current range null.
+            // position. Running past the last range throws a CoverageMappingException.
             while (_currentRange == null || locationInSourceDocument >= _currentRange.FileEnd)
             {
-                _sourceLineRanges.MoveNext();
+                if (!_sourceLineRanges.MoveNext())
+                {
+                    throw new CoverageMappingException("Covered line lies beyond the last source line range: " + locationInSourceDocument);
+                }
                 _currentRange = _sourceLineRanges.Current;
                 _currentCodeMember = null;
             }

@@ -58,9 +58,9 @@ namespace nCrunch.Client.Model.CodeCoverage.UI
 
                 if (resultLineCoverage != null)
                 {
-                    // Iterates to LineCount rather than this member's own length, so every
-                    // member's arrays are indexed up to the longest member's length.
-                    for (var p = 0; p < LineCount; p++)
+                    // Iterates to this member's own length, so a shorter member only fills
+                    // the lines it has.
+                    for (var p = 0; p < resultLineCoverage.Length; p++)
                     {
                         var lineCoveragePoints = resultLineCoverage[p];
                         var exceptionCoveragePoints = resultExceptions[p];

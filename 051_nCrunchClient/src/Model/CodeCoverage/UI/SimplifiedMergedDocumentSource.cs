@@ -21,8 +21,8 @@ namespace nCrunch.Client.Model.CodeCoverage.UI
         {
             _coverageDatabase = coverageDatabase;
             _codeMembers = codeMembersToMerge;
-            // The merged length is the longest member's line array, so shorter members can be
-            // indexed past their end by the per-line getters below.
+            // The merged length is the longest member's line array; the per-line getters below
+            // skip a shorter member past its end.
             LineCount = codeMembersToMerge.Max(m => coverageDatabase.GetLineCoverageForCodeMember(m).Length);
             // Takes the path from the first member; an empty member sequence throws here, as does
             // Max above.
@@ -64,7 +64,8 @@ namespace nCrunch.Client.Model.CodeCoverage.UI
             IEnumerable<IVisibleLineCoveragePoint> points = null;
             foreach (var codeMember in _codeMembers)
             {
-                var coverage = _coverageDatabase.GetLineCoverageForCodeMember(codeMember)[lineIndex];
+                var lineCoverage = _coverageDatabase.GetLineCoverageForCodeMember(codeMember);
+                var coverage = lineIndex < lineCoverage.Length ? lineCoverage[lineIndex] : null;
                 if (coverage != null)
                 {
                     if (points == null)
@@ -91,7 +92,8 @@ namespace nCrunch.Client.Model.CodeCoverage.UI
 
             foreach (var codeMember in _codeMembers)
             {
-                var coverage = _coverageDatabase.GetExceptionCoverageForCodeMember(codeMember)[lineIndex];
+                var exceptionCoverage = _coverageDatabase.GetExceptionCoverageForCodeMember(codeMember);
+                var coverage = lineIndex < exceptionCoverage.Length ? exceptionCoverage[lineIndex] : null;
                 if (coverage != null)
                 {
                     foreach (var point in coverage)
@@ -111,7 +113,8 @@ namespace nCrunch.Client.Model.CodeCoverage.UI
 
             foreach (var codeMember in _codeMembers)
             {
-                var coverage = _coverageDatabase.GetEntryCoverageForCodeMember(codeMember)[lineIndex];
+                var entryCoverage = _coverageDatabase.GetEntryCoverageForCodeMember(codeMember);
+                var coverage = lineIndex < entryCoverage.Length ? entryCoverage[lineIndex] : null;
                 if (coverage != null)
                 {
                     foreach (var point in coverage)

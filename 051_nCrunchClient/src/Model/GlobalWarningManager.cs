@@ -83,9 +83,9 @@ namespace nCrunch.Client.Model
 
 		private bool loggingIsImpactingPerformance()
 		{
-			// True when output-window logging is on at any verbosity other than Verbose.
+			// True when output-window logging is on at Verbose verbosity.
 			return ServiceLocator.Get<ClientSettings>().LogToOutputWindow.Get() &&
-			       ServiceLocator.Get<CoreSettings>().LogVerbosity.Get() != LogVerbosity.Verbose;
+			       ServiceLocator.Get<CoreSettings>().LogVerbosity.Get() == LogVerbosity.Verbose;
 		}
 
 		private void checkForGitProviderPerformanceIssue(SnapshotAddedEvent e)

@@ -33,7 +33,7 @@ namespace nCrunch.Client.Model.ModelEvents
 				// so the reading side must see the same identifier to take the same branch.
 				var snapshotAddedEvent = (SnapshotAddedEvent) (object) e;
 				if (snapshotAddedEvent.ModelIdentifier != null)
-					context.Marshaller.WriteObject(snapshotAddedEvent.ModelIdentifier);
+					context.Marshaller.WriteObject(snapshotAddedEvent.Snapshot, snapshotAddedEvent.ModelIdentifier);
 				else
 					context.Marshaller.WriteObject(snapshotAddedEvent.Snapshot);
 			}

@@ -25,10 +25,10 @@ namespace nCrunch.Client.Model
             // id.
             _codeMembersInEnvironmentById = componentsInEnvironment.SelectMany(c => c.CodeMembers).ToDictionaryDiscardingDuplicates(m => m.Id, m => m);
 
-            // Unlike the member map, a duplicate compiled file id here makes ToDictionary throw.
+            // As with the member map, a duplicate compiled file id keeps only one version for that id.
             _compiledFileVersionsByIdByComponent = componentsInEnvironment
                 .SelectMany(c => c.SnapshotComponent.PrimaryBuildOutput.CompiledFiles)
-                .ToDictionary(c => c.SnapshotComponentMemberId, c => c.SnapshotComponentMemberVersion);
+                .ToDictionaryDiscardingDuplicates(c => c.SnapshotComponentMemberId, c => c.SnapshotComponentMemberVersion);
         }
 
         public TestEntryLocation GetTestLocation(SnapshotComponent component, DiscoveredTest discoveredTest)

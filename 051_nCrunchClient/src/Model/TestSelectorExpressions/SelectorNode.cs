@@ -78,7 +78,9 @@ namespace nCrunch.Client.Model.TestSelectorExpressions
                 throw new UserException("Bad parameter: " + parameter);
             parameter = parameter.Substring(1, parameter.Length - 2);
 
-            var result = (FunctionalNode)Activator.CreateInstance(resolveNodeType(nodeName));
+            var result = Activator.CreateInstance(resolveNodeType(nodeName)) as FunctionalNode;
+            if (!(result is FunctionalNodeWithIntParameter) && !(result is FunctionalNodeWithParameter))
+                throw new UserException("Node type takes no parameter: " + nodeName);
             // Integer-parameter nodes need text that int.TryParse accepts. Other nodes get the
             // text unescaped.
             if (result is FunctionalNodeWithIntParameter)

@@ -80,7 +80,7 @@ namespace nCrunch.Client.Navigation
         {
             using (var secondaryKeys = new CodeNavigationIndexUpdate())
             {
-                // Copied to an array because the container is added to inside the loop.
+                // Copied to an array so the points are taken before the container is changed.
                 foreach (var point in _navigationPoints.GetByKey((int) NavigationPointIndexes.Document, e.CodeMember.FilePath).ToArray())
                 {
                     // With no line map, positions in this file can no longer be tracked, so every
@@ -100,12 +100,13 @@ namespace nCrunch.Client.Navigation
                         var newPoint = new CodeNavigationPoint(point.PointKind, new DocumentPosition(point.Position.DocumentFilePath, newLine, point.Position.CharIndex), point.Test, point.Component);
                         secondaryKeys.RemovedPoints.Add(point);
                         secondaryKeys.AddedPoints.Add(newPoint);
-                        _navigationPoints.Add(newPoint);
                     }
                 }
-                // Old points are removed after all new ones are added, so a point moved onto a
+                // New points are added only after all old ones are removed, so a point moved onto a
                 // line another point vacates is not lost by a later removal.
                 _navigationPoints.RemoveAll(secondaryKeys.RemovedPoints.ToHashSet());
+                foreach (var newPoint in secondaryKeys.AddedPoints)
+                    _navigationPoints.Add(newPoint);
             }
         }
 

@@ -68,10 +68,10 @@ namespace nCrunch.Client.Navigation
                 if (fileComparison != 0)
                     return fileComparison;
             }
-            else
+            else if ((DocumentFilePath != null) || (other.DocumentFilePath != null))
             {
                 // A position with no file sorts before one with a file; when both lack a file, the
-                // null instance still returns -1.
+                // line and character decide.
                 if (DocumentFilePath == null)
                     return -1;
 

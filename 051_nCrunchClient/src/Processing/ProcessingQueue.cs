@@ -146,7 +146,7 @@ namespace nCrunch.Client.Processing
 		{
 			if (adjustTaskPrioritisation)
 			{
-				foreach (var task in _tasksInPriorityOrder)
+				foreach (var task in _tasksInPriorityOrder.ToArray())
 					adjustPrioritisationAroundTask(task);
 			}
 

@@ -128,7 +128,7 @@ namespace nCrunch.Client.ProgressReporting
 
         public long ReadFrom(Stream sourceStream, long bytesToRead = 0)
         {
-            return ((BufferStream)_stream).ReadFrom(sourceStream, 0);
+            return ((BufferStream)_stream).ReadFrom(sourceStream, bytesToRead);
         }
 
         public FNV64 Hash(long amountToHash)

@@ -1,6 +1,7 @@
 using nCrunch.Client.Reports.HtmlReport.DataCollector.CollectedEvents;
 using nCrunch.Client.Reports.HtmlReport.DataCollector.Model;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -23,7 +24,7 @@ namespace nCrunch.Client.Reports.HtmlReport.DataCollector
 				// Every CollectedEvent subtype in this assembly is passed as an extra type so
 				// polymorphic entries in the list serialize; a new subtype outside this assembly
 				// would fail.
-				XmlSerializer x = new XmlSerializer(typeof(EventsCollection), extraTypes().ToArray());
+				XmlSerializer x = serializer();
 				x.Serialize(sw, events);
 			}
 
@@ -32,12 +33,19 @@ namespace nCrunch.Client.Reports.HtmlReport.DataCollector
 
 		public EventsCollection Restore(string input)
 		{
-			XmlSerializer x = new XmlSerializer(typeof(EventsCollection), extraTypes().ToArray());
+			XmlSerializer x = serializer();
 			using (StringReader sr = new StringReader(input))
 			{
 				// Malformed or mismatched XML throws from Deserialize; no handling here.
 				return (EventsCollection)x.Deserialize(sr);
 			}
+		}
+
+		private static readonly ConcurrentDictionary<Type, XmlSerializer> serializers = new ConcurrentDictionary<Type, XmlSerializer>();
+
+		private XmlSerializer serializer()
+		{
+			return serializers.GetOrAdd(GetType(), t => new XmlSerializer(typeof(EventsCollection), extraTypes().ToArray()));
 		}
 
 		private IEnumerable<Type> extraTypes()

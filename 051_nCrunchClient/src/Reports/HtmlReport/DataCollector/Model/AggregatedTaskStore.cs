@@ -81,13 +81,12 @@ namespace nCrunch.Client.Reports.HtmlReport.DataCollector.Model
                         _gridNodeTasks.Add(new GridNodeDisconnectedTask(previous.GridNode, previous.CollectedOn, previous.CollectedOn));
                     }
 
-                    if (gridNodeEntry.Value.Count < 2) continue;
+                    if (gridNodeEntry.Value.Count < 2 && previous.Type == CollectedGridNodeEventType.Connected) continue;
 
-                    // Pairing starts at the second event, so the first event is never taken as the
-                    // Disconnected half of a pair. For D, C, D, C only the last pair becomes a
-                    // span.
-                    var current = gridNodeEntry.Value.ElementAt(1);
-                    for (var i = 2; i < gridNodeEntry.Value.Count; i++)
+                    // Pairing starts at the first event, so each Disconnected event followed by a
+                    // Connected event becomes a span. For D, C, D, C both pairs become spans.
+                    var current = previous;
+                    for (var i = 1; i < gridNodeEntry.Value.Count; i++)
                     {
                         var next = gridNodeEntry.Value.ElementAt(i);
 

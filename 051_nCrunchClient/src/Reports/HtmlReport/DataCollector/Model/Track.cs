@@ -129,15 +129,15 @@ namespace nCrunch.Client.Reports.HtmlReport.DataCollector.Model
 
         public void AddGridNodeTask(GridNodeDisconnectedTask gridNodeDisconnectedTask)
         {
-            // Needs at least one task in the lane; First throws when it is empty.
-            if (gridNodeDisconnectedTask.StartTime < Tasks.First().StartTime)
+            // An empty lane, or an outage before the first task, takes the outage at the front.
+            if (NoTasksPresent || gridNodeDisconnectedTask.StartTime < Tasks.First().StartTime)
             {
                 insertTaskInTrack(0, gridNodeDisconnectedTask);
                 return;
             }
 
-            // Starts at 1, so the first task is never trimmed or followed by an insert here.
-            for (var i = 1; i < Tasks.Count(); i++)
+            // Starts at 0, so the first task is checked and trimmed like the others.
+            for (var i = 0; i < Tasks.Count(); i++)
             {
                 var currentTask = Tasks[i];
                 var nextTask = i + 1 < Tasks.Count() ? Tasks[i + 1] : null;

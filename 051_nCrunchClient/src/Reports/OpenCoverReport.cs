@@ -292,15 +292,19 @@ namespace nCrunch.Client.Reports
                             }
                         }
 
-                        // When several members share a file, the flags are ORed, but only for
-                        // lines already present for that path.
+                        // When several members share a file, the flags are ORed for lines present
+                        // in both, and lines not yet present for that path are added.
                         if (dictionaryOfCoverage.ContainsKey(codeMember.FilePath.AbsolutePath))
                         {
-                            foreach (var key in dictionaryOfCoverage[codeMember.FilePath.AbsolutePath].Keys.ToList())
+                            foreach (var key in dataCoveredByTheMemberCode.Keys)
                             {
-                                if (dataCoveredByTheMemberCode.ContainsKey(key))
+                                if (dictionaryOfCoverage[codeMember.FilePath.AbsolutePath].ContainsKey(key))
                                 {
                                     dictionaryOfCoverage[codeMember.FilePath.AbsolutePath][key] = dictionaryOfCoverage[codeMember.FilePath.AbsolutePath][key] || dataCoveredByTheMemberCode[key];
+                                }
+                                else
+                                {
+                                    dictionaryOfCoverage[codeMember.FilePath.AbsolutePath].Add(key, dataCoveredByTheMemberCode[key]);
                                 }
                             }
                         }

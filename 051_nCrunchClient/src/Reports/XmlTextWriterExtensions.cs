@@ -6,7 +6,8 @@ namespace nCrunch.Client.Reports
     public static class XmlTextWriterExtensions
     {
         /// <summary>
-        /// Writes the text as one or more CDATA sections. Characters 1 to 7 are dropped, and any
+        /// Writes the text as one or more CDATA sections. Control characters other than tab, line feed
+        /// and carriage return are dropped, and any
         /// "]]&gt;" is split across two sections, because it would otherwise end the section early.
         /// </summary>
         public static void WriteCDataSafe(this XmlTextWriter writer, string rawData)
@@ -15,9 +16,9 @@ namespace nCrunch.Client.Reports
 
             foreach (var unsafeCharacter in rawData)
             {
-                // Control characters #x1-#x7 are not allowed in XML
-                if (unsafeCharacter != 1 && unsafeCharacter != 2 && unsafeCharacter != 3 && unsafeCharacter != 4 &&
-                    unsafeCharacter != 5 && unsafeCharacter != 6 && unsafeCharacter != 7)
+                // Control characters below #x20, except #x9, #xA and #xD, are not allowed in XML
+                if (unsafeCharacter >= 0x20 || unsafeCharacter == '\t' || unsafeCharacter == '\n' ||
+                    unsafeCharacter == '\r')
                 {
                     safeCharacterStringBuilder.Append(unsafeCharacter);
                 }

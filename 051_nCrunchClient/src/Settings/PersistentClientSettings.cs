@@ -64,6 +64,9 @@ namespace nCrunch.Client.Settings
                     // stable order.
                     foreach (var setting in engineMode.OverriddenSettingValuesBySettingId.OrderBy(k => k.Key))
                     {
+                        if (setting.Value == null)
+                            continue;
+
                         var settingElement = getSettingElement(getSetting(setting.Key), setting.Value);
                         if (settingElement != null)
                             engineModeSettingsElement.Add(settingElement);

@@ -121,6 +121,7 @@ namespace nCrunch.Client.Synchronisation
         private void SystemDisabled(SystemDisabledEvent e)
         {
             _treeWatcher?.Dispose();
+            _treeWatcher = null;
 
             _isEnabled = false;
             _snapshotMembersResolutionStarted = false;

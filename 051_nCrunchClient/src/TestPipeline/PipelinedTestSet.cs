@@ -135,6 +135,7 @@ namespace nCrunch.Client.TestPipeline
 			TestCount += testGroup.Tests.Count;
 				
 			_testGroups.Add(testGroup);
+			_filterMatchCache.Clear();
 			return true;
 		}
 
@@ -191,6 +192,7 @@ namespace nCrunch.Client.TestPipeline
 		public void RemoveTestGroup(TestPipelineGroup testGroup)
 		{
 			_testGroups.Remove(testGroup);
+			_filterMatchCache.Clear();
 
 			// Emptying resets totals outright rather than subtracting.
 			if (_testGroups.Count == 0)

@@ -143,7 +143,10 @@ namespace nCrunch.Client.TestPipeline
             _churnModeActive = false;
             _churnModeTargets = null;
             
-            clearAllPendingTestTasks();
+            // Only churn mode ending itself discards the queue. A deactivation the user asked for
+            // (menu, popup, MCP, Stop, a setting change) lets the queued tasks finish.
+            if (!e.DeactivatedByUser)
+                clearAllPendingTestTasks();
         }
 
         private void testsMarkedForExecution(TestsMarkedForExecutionEvent e)
@@ -201,7 +204,7 @@ namespace nCrunch.Client.TestPipeline
             {
                 // The queue is kept on deactivation, and realignment is deferred as a core action
                 // so it runs after deactivation has been handled.
-                EventRouter.Publish(new ChurnModeDeactivatedEvent(deactivatedByUser: false));
+                EventRouter.Publish(new ChurnModeDeactivatedEvent(deactivatedByUser: true));
                 QueuedActionHandler.QueueCoreAction(alignPipelineWithSettingsChanges, false, false);
             }
             else
@@ -479,7 +482,7 @@ namespace nCrunch.Client.TestPipeline
             // tasks are cleared only outside churn mode.
             if (_churnModeActive)
             {
-                EventRouter.Publish(new ChurnModeDeactivatedEvent(deactivatedByUser: false));
+                EventRouter.Publish(new ChurnModeDeactivatedEvent(deactivatedByUser: true));
                 return;
             }
             

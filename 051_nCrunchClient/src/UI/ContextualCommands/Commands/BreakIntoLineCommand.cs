@@ -45,8 +45,7 @@ namespace nCrunch.Client.UI.ContextualCommands.Commands
         public void Execute(object[] contextualObjects)
         {
             // Both Single calls assume CanExecute held and the context has exactly one selected
-            // line. If no line is present, this throws even though CanExecute never checks for
-            // one.
+            // line. CanExecute checks that exactly one line is present.
             var selectedLine = contextualObjects.OfType<SelectedDocumentLine>().Single();
             var selectedMarker = contextualObjects.OfType<CoverageMarker>().Single();
             ServiceLocator.Get<IDebugger>().SetTemporaryBreakpoint(selectedLine.DocumentFilePath, selectedLine.LineNumber);
@@ -76,6 +75,9 @@ namespace nCrunch.Client.UI.ContextualCommands.Commands
             var markers = contextualObjects.OfType<CoverageMarker>().ToArray();
 
             if (markers.Count() != 1)
+                return false;
+
+            if (contextualObjects.OfType<SelectedDocumentLine>().Count() != 1)
                 return false;
 
             var selectedMarker = markers.Single();

@@ -110,7 +110,7 @@ namespace nCrunch.Client.UI.HotSpots
                         {
                             // This narrows coverage to the chosen tests. A null set means all
                             // tests, while an empty set leaves no line with tests.
-                            linePoints = linePoints.Where(t => ShowCoverageForTheseTests.Contains(t.GetTest().TestName));
+                            linePoints = linePoints.Where(t => t?.GetTest() != null && ShowCoverageForTheseTests.Contains(t.GetTest().TestName));
                         }
 
                         // When no exclusion matches the line, FirstOrDefault gives null and

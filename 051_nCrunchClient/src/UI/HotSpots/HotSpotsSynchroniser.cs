@@ -84,7 +84,8 @@ public class HotSpotsSynchroniser : DataAwareWindowSynchroniser
 
     /// <summary>
     /// On reopening after a successful refresh, the cached rows are republished and not rebuilt.
-    /// Both collections must exist before they can be sent.
+    /// Both collections must exist before they can be sent. Changes made while the window was
+    /// closed are then announced as stale data.
     /// </summary>
     protected override void AfterWindowOpenedAction()
     {
@@ -96,6 +97,12 @@ public class HotSpotsSynchroniser : DataAwareWindowSynchroniser
         {
             if (_hotSpotsSolutionRowsGenerator.SolutionRowCollection != null && _hotSpotsRowCollection != null)
                 EventRouter.Publish(createHotSpotsRefreshEvent());
+
+            if (_dataRequiresUpdate)
+            {
+                _refreshNotificationSend = true;
+                EventRouter.Publish(new HotSpotsDataIsOutOfDateEvent());
+            }
         }
     }
 
@@ -126,12 +133,14 @@ public class HotSpotsSynchroniser : DataAwareWindowSynchroniser
     }
 
     /// <summary>
-    /// Nothing happens while the window is closed. Until the first refresh yields data, any change
+    /// While the window is closed, the data is only marked as requiring an update. Until the first refresh yields data, any change
     /// triggers a rebuild. After that, at most one stale notice is sent until the next refresh
     /// clears the flag.
     /// </summary>
     public void DataIsOutDated() {
-        if (WindowIsOpen && !_initialRefreshCompleted)
+        if (!WindowIsOpen)
+            _dataRequiresUpdate = true;
+        else if (WindowIsOpen && !_initialRefreshCompleted)
             RefreshData();
         else if (WindowIsOpen && !_refreshNotificationSend)
         {

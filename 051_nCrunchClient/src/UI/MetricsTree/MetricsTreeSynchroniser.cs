@@ -175,7 +175,7 @@ namespace nCrunch.Client.UI.MetricsTree
         /// </summary>
         private void checkForPreviouslyExpandedRows( MetricsTreeRow row )
         {
-            var oldRow = _rows.GetRowById( row.Id );
+            var oldRow = _rows?.GetRowById( row.Id );
             if ( _rowExpansionOverride.HasValue )
                 row.IsExpanded = _rowExpansionOverride.Value;
             else if ( oldRow != null )

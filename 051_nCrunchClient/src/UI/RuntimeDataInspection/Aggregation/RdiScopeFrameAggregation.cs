@@ -304,6 +304,7 @@ namespace nCrunch.Client.UI.RuntimeDataInspection.Aggregation
 
 		private void requestSelectedScopeFrame()
 		{
+			_frameRequestError = null;
 			// Summing as long avoids uint overflow. A total of zero covers both no tests and tests
 			// reporting no frames.
 			if (_tests.Where(t => t.FrameCount.HasValue).Sum(t => t.FrameCount.Value) == 0)

@@ -51,6 +51,9 @@ namespace nCrunch.Client.UI.RuntimeDataInspection
                 lineIndex < mappedLineIndex + dataPoint.SourceRowCount;
                 lineIndex++)
             {
+                if (lineIndex >= _sourceLines.Length)
+                    return dataPointLocation;
+
                 comparisonLine = _sourceLines[lineIndex];
 
                 var posInString = 0;
@@ -142,7 +145,7 @@ namespace nCrunch.Client.UI.RuntimeDataInspection
                     bestLinePosition = wordPosition;
                 }
 
-                if (comparisonLine.Substring(0, firstCharacterToSearch).Contains("}") || comparisonLine.Trim().Length == 0)
+                if (comparisonLine.Substring(0, Math.Min(firstCharacterToSearch, comparisonLine.Length)).Contains("}") || comparisonLine.Trim().Length == 0)
                     break;
 
                 firstCharacterToSearch = -1;

@@ -83,9 +83,14 @@ namespace nCrunch.Client.UI.RuntimeDataInspection
 					return;
 				}
 
-				// First throws if no structure matches the mapping id. Unlike scopeViewRequested,
-				// this path does not check the transient id first.
-				var structure = test.ExecutionOutput.RdiStructuresByComponent.Values.First(c => c != null && c.ComponentMappingId == e.FrameIdentifier.ComponentMappingId);
+				// As in scopeViewRequested, the transient id is validated first, so a stale
+				// identifier gives an error instead of an exception.
+				var structure = test.ExecutionOutput.RdiStructuresByComponent.Values.FirstOrDefault(c => c != null && c.ComponentMappingId == e.FrameIdentifier.ComponentMappingId);
+				if (structure == null || !structure.StartingScopes.IsValidTransientId(e.FrameIdentifier.ScopeTransientId))
+				{
+					_framePresenter.ProvideErrorFrame(_scopeNotFoundError, null, null, default, true);
+					return;
+				}
 				var startingScope = structure.StartingScopes.GetElementByTransientId(e.FrameIdentifier.ScopeTransientId);
 				var scopeStartLine = _dataStore.CoverageDatabase.GetStartingSourceLineOfScope(startingScope.DurableId);
 

@@ -69,6 +69,9 @@ namespace nCrunch.Client.UI.TestTree.GroupingStrategies
                 return;
             }
 
+            // Uncategorised children may sit beside categorised ones, so the null-category row is
+            // visited as well.
+            identifyPotentiallyChangedRowsForFixtureCategory(fixture, rowSet, potentiallyChangedParents, null);
             foreach (string category in relevantCategories)
                 identifyPotentiallyChangedRowsForFixtureCategory(fixture, rowSet, potentiallyChangedParents, category);
         }

@@ -58,9 +58,8 @@ namespace nCrunch.VSIntegration2010.MSBuildIntegration
 
             _projectCollection = new ProjectCollection();
             _project = new Project(_projectFilePath.AbsolutePath, globalProperties, null, _projectCollection, ProjectLoadSettings.IgnoreMissingImports);
-            // The loaded Project is still held in _project. Only the collection's tracking of
-            // loaded projects is cleared.
-            _projectCollection.UnloadAllProjects();
+            // The loaded Project is held in _project and stays loaded in the collection until
+            // Unload is called.
         }
 
         public void Unload()
@@ -275,9 +274,9 @@ namespace nCrunch.VSIntegration2010.MSBuildIntegration
 
         public string GetEvaluatedPropertyValue(string propertyName)
         {
-            // Returns the first property with this name, imported or not, or null if there is
-            // none.
-            return _project.AllEvaluatedProperties.FirstOrDefault(x => x.Name == propertyName)?.EvaluatedValue;
+            // Returns the effective value of the property with this name, imported or not, or
+            // null if there is none.
+            return _project.GetProperty(propertyName)?.EvaluatedValue;
         }
 
         public string GetXml()

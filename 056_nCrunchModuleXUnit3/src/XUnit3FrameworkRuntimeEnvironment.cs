@@ -22,10 +22,9 @@ public class XUnit3FrameworkRuntimeEnvironment : ITestFrameworkRuntimeEnvironmen
 {
     private TestEnvironmentConfig _testEnvironmentConfig;
     /// <summary>
-    /// Static, so the assembly loaded by the most recent initialisation is shared by every instance
-    /// in the process.
+    /// The test assembly loaded by this instance's initialisation.
     /// </summary>
-    private static System.Reflection.Assembly _assembly;
+    private System.Reflection.Assembly _assembly;
     private DynamicProxy _messageSinkProxy;
 
     public void InitialiseFrameworkRuntimeEnvironment(TestEnvironmentConfig testEnvironmentConfig, DynamicProxy[] dynamicProxies)

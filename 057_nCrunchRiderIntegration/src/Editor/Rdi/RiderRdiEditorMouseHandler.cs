@@ -226,9 +226,9 @@ namespace nCrunch.RiderIntegration.Editor.Rdi
 
         public bool IsElementsUnderTheCursor<T>()
         {
-            // Throws if no mouse event has yet created the simulator, unlike the members below,
-            // which return defaults.
-            return _mouseSimulator.IsElementsUnderTheCursor<T>();
+            // Returns false if no mouse event has yet created the simulator, like the members
+            // below, which return defaults.
+            return _mouseSimulator?.IsElementsUnderTheCursor<T>() ?? false;
         }
 
         public LogicalElementNode GetRootNode()

@@ -43,7 +43,7 @@ namespace nCrunch.RiderIntegration.Editor.Rdi
 
         protected readonly Canvas RootCanvas;
 
-        protected Rect? DeterminedBounds;
+        protected internal Rect? DeterminedBounds;
 
         protected virtual void updateChildren(LogicalElementNode currentNode, int level)
         {

@@ -31,12 +31,12 @@ namespace nCrunch.RiderIntegration.Editor.Rdi
 
             // Remove all children which no longer exist in the visual tree
             currentNode.Children.RemoveAll(childNode => !existingChildren.Contains(childNode.Element));
-            // AllChildren is rebuilt from scratch on each pass; it starts with this node, and
-            // newly created descendants are pushed up to every ancestor.
+            // AllChildren is rebuilt from scratch on each pass; it starts with the node itself,
+            // and every descendant, new or reused, is pushed up to every ancestor.
             currentNode.AllChildren.Clear();
-            currentNode.AllChildren.Add(this);
+            currentNode.AllChildren.Add(currentNode);
             // Clears the cached bounds so they are computed again after the tree changes.
-            DeterminedBounds = null;
+            currentNode.DeterminedBounds = null;
 
             for (var index = 0; index < childCount; index++)
             {
@@ -60,6 +60,7 @@ namespace nCrunch.RiderIntegration.Editor.Rdi
                     }
                     else
                     {
+                        currentNode.addChildToAllParents(childNode);
                         updateChildren(childNode, level + 1);
                     }
                 }

@@ -116,10 +116,14 @@ namespace nCrunch.VSIntegration
                     return;
                 }
 
-                // The callback runs on whatever thread finishes the task. If the task faults,
-                // task.Result throws inside the continuation, and nothing here observes that, so
-                // the callback is never invoked for that failure.
-                getProjectXmlAsync(unconfiguredProject, projectFilePath, callback).ContinueWith(task => callback(projectFilePath, task.Result));
+                // The callback runs on whatever thread finishes the task. If the task faults or is
+                // cancelled, the failure is logged and the callback receives null build XML.
+                getProjectXmlAsync(unconfiguredProject, projectFilePath, callback).ContinueWith(task =>
+                {
+                    if (task.IsFaulted)
+                        ServiceLocator.Get<IErrorHandler>().LogException(task.Exception);
+                    callback(projectFilePath, task.Status == TaskStatus.RanToCompletion ? task.Result : null);
+                });
             }
             catch (Exception ex)
             {
@@ -173,11 +177,14 @@ namespace nCrunch.VSIntegration
 
         private void removeCpsChangeSubscription(FilePath projectFilePath)
         {
-            var handler = _subscribedChangeByProjectFilePath.TryGet(projectFilePath);
-            if (handler != null)
+            lock (_subscribedChangeByProjectFilePath)
             {
-                handler.Unsubscribe();
-                _subscribedChangeByProjectFilePath.Remove(projectFilePath);
+                var handler = _subscribedChangeByProjectFilePath.TryGet(projectFilePath);
+                if (handler != null)
+                {
+                    handler.Unsubscribe();
+                    _subscribedChangeByProjectFilePath.Remove(projectFilePath);
+                }
             }
         }
 
@@ -185,9 +192,12 @@ namespace nCrunch.VSIntegration
         {
             // Any existing handler for this path is unsubscribed first, so repeated subscription
             // calls leave at most one ChangingProjectFile handler per project.
-            removeCpsChangeSubscription(projectFilePath);
-            var handler = new CpsProjectChangeHandler(projectFilePath, unconfiguredProject, this);
-            _subscribedChangeByProjectFilePath[projectFilePath] = handler;
+            lock (_subscribedChangeByProjectFilePath)
+            {
+                removeCpsChangeSubscription(projectFilePath);
+                var handler = new CpsProjectChangeHandler(projectFilePath, unconfiguredProject, this);
+                _subscribedChangeByProjectFilePath[projectFilePath] = handler;
+            }
         }
         
         private async Task hookupProjectChangeHandlers(FilePath projectFilePath, UnconfiguredProject unconfiguredProject)

@@ -96,12 +96,14 @@ namespace NCrunch.Console
                     }
                 }
             }
-            // The flag is cleared under the lock, so an item enqueued after the last empty fetch
-            // either starts a new worker or was already fetched. An exception in a report call
+            // The flag is cleared under the lock and a new worker is started if items remain, so an
+            // item enqueued after the last empty fetch is still written. An exception in a report call
             // ends the thread with the flag still set, and no later item is then written.
             lock (_messageQueueLock)
             {
                 _loggerIsActive = false;
+                if (_messageQueue.Count > 0)
+                    processMessages();
             }
         }
 

@@ -27,15 +27,16 @@ public class VisualElementNode : LogicalElementNode
     protected override void updateChildren(LogicalElementNode currentNode, int level)
     {
         currentNode.Level = level;
-        var existingChildren = new List<UIElement>(currentNode.Children.Select(c => c.Element));
         var count = VisualTreeHelper.GetChildrenCount(currentNode.Element);
+        var existingChildren = new List<UIElement>(Enumerable.Range(0, count)
+            .Select(i => VisualTreeHelper.GetChild(currentNode.Element, i)).OfType<UIElement>());
 
         currentNode.Children.RemoveAll(childNode => !existingChildren.Contains(childNode.Element));
 
         currentNode.AllChildren.Clear();
         // AllChildren is rebuilt from scratch on every refresh, so it lists only elements found
         // during this pass.
-        currentNode.AllChildren.Add(this);
+        currentNode.AllChildren.Add(currentNode);
         DeterminedBounds = null;
         for (var i = 0; i < count; i++)
         {
@@ -55,6 +56,7 @@ public class VisualElementNode : LogicalElementNode
                 }
                 else
                 {
+                    currentNode.addChildToAllParents(found);
                     updateChildren(found, level + 1);
                 }
             }

@@ -143,12 +143,15 @@ namespace nCrunch.Module.MSpec.Discovery
                 else if (checkFieldIsBehavior(field))
                 {
                     // Each generic argument of the behaviour field's type is treated as a
-                    // behaviour class. TryResolveClosestTypeDefinition's result is read through
-                    // Value without a HasValue check, so an argument that cannot be resolved to a
-                    // definition throws here.
+                    // behaviour class. An argument that cannot be resolved to a definition is
+                    // skipped.
                     foreach (var genericType in field.Signature.GenericSignatureTypes)
                     {
                         var genericTypeDefinition = genericType.TryResolveClosestTypeDefinition();
+                        if (!genericTypeDefinition.HasValue)
+                        {
+                            continue;
+                        }
                         locateSpecificationsInBehavior(contextType, genericTypeDefinition.Value, getSimplifiedTypeName(genericType, genericTypeDefinition), tags);
                     }
                 }

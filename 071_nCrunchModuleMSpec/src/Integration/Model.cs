@@ -84,7 +84,7 @@ namespace nCrunch.Module.MSpec.Integration
         /// runner's constructor is invoked by reflection.
         /// </summary>
         public ReflectedAssemblyRunner(InterceptingListener listener, ReflectedRunOptions runOptions) 
-                : base("Machine.Specifications.Runner.Impl.AssemblyRunner", false, new[]{listener.Target, runOptions.Target})
+                : base("Machine.Specifications.Runner.Impl.AssemblyRunner", false, new[]{listener.Target, runOptions.Default})
         {
         }
 
@@ -199,7 +199,7 @@ namespace nCrunch.Module.MSpec.Integration
                 }
                 catch
                 {
-                    System.Diagnostics.Debugger.Launch();
+                    throw;
                 }
             }
         }

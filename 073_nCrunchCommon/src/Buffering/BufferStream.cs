@@ -36,7 +36,10 @@ namespace nCrunch.Common.Buffering
 			_dataLength = streamContents.Length;
 
 			if (_chunkSize < 1)
+			{
 				_chunkSize = 1;
+				_chunks[0] = new byte[_chunkSize];
+			}
 		}
 
 		/// <summary>

@@ -46,13 +46,16 @@ namespace nCrunch.Common.Containers
         }
 
         /// <summary>
-        /// Only the chain heads are reset; heap slots and the count are not reclaimed, so the heap
-        /// keeps growing across clears.
+        /// Resets the chain heads and the heap count, and clears used heap slots so their items are
+        /// no longer referenced.
         /// </summary>
         public void Clear()
         {
             for (var n = 0; n < _heapIndex.Length; n++)
                 _heapIndex[n] = 0;
+
+            Array.Clear(_heap, 0, _heapCount);
+            _heapCount = 1;
         }
 
         public void ForEachItem(int index, Action<TItemType> action)

@@ -41,7 +41,7 @@ namespace nCrunch.Common.Containers
                 // Low moves to middle rather than middle + 1, so the range only narrows while two
                 // or more slots remain; the low == high - 1 case above ends the loop before it
                 // could repeat forever.
-                if (comparer.Compare(itemAtMiddle, rowToInsert) < 0)
+                if (comparer.Compare(itemAtMiddle, rowToInsert) <= 0)
                     low = middle;
                 else
                     high = middle;

@@ -25,10 +25,12 @@ namespace nCrunch.Common.EventPiping
             _responseReceivedEvent = new AutoResetEvent(false);
             EventRouter.Publish(requestingEvent);
 
-            if (!_responseReceivedEvent.WaitOne(timeout))
-                throw new Exception("Event response timeout");
+            bool received = _responseReceivedEvent.WaitOne(timeout);
 
             EventRouter.UnsubscribeFrom<TResponseEvent>(handleResponse);
+
+            if (!received)
+                throw new Exception("Event response timeout");
         }
 
         private void handleResponse(TResponseEvent e)

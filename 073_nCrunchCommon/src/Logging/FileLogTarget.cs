@@ -5,8 +5,8 @@ using System.Threading;
 namespace nCrunch.Common.Logging
 {
     /// <summary>
-    /// Appends to the file; nothing here flushes or closes the writer, so buffered output depends
-    /// on the writer's own flushing.
+    /// Appends to the file; the writer flushes after every write, so no buffered output is lost,
+    /// and nothing here closes it.
     /// </summary>
     public class FileLogTarget : ILogTarget, ISharedMemoryLogListener
     {
@@ -15,6 +15,7 @@ namespace nCrunch.Common.Logging
         public FileLogTarget(string fileName)
         {
             _streamWriter = File.AppendText(fileName);
+            _streamWriter.AutoFlush = true;
         }
 
         public void DataLogged(LogDataChunk chunk)

@@ -335,7 +335,12 @@ namespace nCrunch.Common.Logging
             // A snapshot is taken because unregistering changes the slots while they are being
             // enumerated.
             foreach (var listener in this.ToArray())
-                UnregisterListener(listener);
+            {
+                if (listener.TableEntry.ReaderProcessId == Process.GetCurrentProcess().Id)
+                    UnregisterListener(listener);
+                else
+                    listener.CleanupProcessWatcher();
+            }
         }
     }
 }

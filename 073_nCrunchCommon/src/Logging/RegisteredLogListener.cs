@@ -254,33 +254,34 @@ namespace nCrunch.Common.Logging
         {
             _tableEntry.HasActiveThread = true;
 
-            while (true)
+            try
             {
-                try
+                while (true)
                 {
                     try
                     {
                         readChunksUntilDisposed();
                     }
-                    finally
+                    catch (Exception ex)
                     {
-                        // This finally runs on every attempt, including ones that throw, so the
-                        // completion event is set before a retry. This lets a concurrent Stop
-                        // release the buffers.
-                        _tableEntry.HasActiveThread = false;
-                        _backgroundThreadCompletedEvent.Set();
+                        Console.WriteLine(ex.ToString());
+                        handleCriticalFailure();
+                        // A corrupt chunk, or any other exception, resets the position and starts
+                        // reading again after a short pause, unless the listener is stopping.
+                        if (_exitFlag || _disposedEvent.WaitOne(20))
+                            break;
+                        continue;
                     }
-                }
-                catch (Exception ex)
-                {
-                    Console.WriteLine(ex.ToString());
-                    handleCriticalFailure();
-                    // A corrupt chunk, or any other exception, resets the position and starts
-                    // reading again. Only a normal return ends the thread.
-                    continue;
-                }
 
-                break;
+                    break;
+                }
+            }
+            finally
+            {
+                // The completion event is set only once the thread is finished, so a concurrent
+                // Stop releases the buffers after the last read.
+                _tableEntry.HasActiveThread = false;
+                _backgroundThreadCompletedEvent.Set();
             }
         }
 

@@ -19,12 +19,18 @@ namespace nCrunch.Common.Serialization.CustomTypeSerializers
         {
             // The length is read before the rank check, which mirrors the writer.
             // Multi-dimensional arrays write their total Count first and then their own rank and
-            // dimension sizes.
+            // dimension sizes, unless the Count is zero: then nothing follows, and the array is
+            // rebuilt with every dimension sized zero.
             int size = context.Reader.ReadInt32();
             Type itemType = type.ClrType.GetElementType();
 
             if (type.ClrType.IsArray && type.ClrType.GetArrayRank() > 1)
+            {
+                if (size == 0)
+                    return Array.CreateInstance(itemType, new int[type.ClrType.GetArrayRank()]);
+
                 return readMultiDimensionalArray(context, itemType, cacheCollectionContents);
+            }
 
             if (itemType == typeof(byte))
                 return context.Reader.ReadBytes(size);
@@ -94,8 +100,6 @@ namespace nCrunch.Common.Serialization.CustomTypeSerializers
                 }
 
                 // The type checks here must keep the same order and membership as the reader's.
-                // The reader also accepts uint, but this writer falls through to per-item
-                // serialization for uint.
                 if (itemType == typeof(byte))
                 {
                     context.Writer.Write((byte[])value);
@@ -117,6 +121,12 @@ namespace nCrunch.Common.Serialization.CustomTypeSerializers
                 if (itemType == typeof(int))
                 {
                     context.Writer.Write((int[])value);
+                    return;
+                }
+
+                if (itemType == typeof(uint))
+                {
+                    context.Writer.Write((uint[])value);
                     return;
                 }
 

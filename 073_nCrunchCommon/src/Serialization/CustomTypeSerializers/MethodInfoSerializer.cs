@@ -22,10 +22,9 @@ namespace nCrunch.Common.Serialization.CustomTypeSerializers
             string methodName = context.Serializer.DeserializeKnownType<string>(context, true, false);
             Type[] parameterTypes = context.Serializer.DeserializeKnownType<Type[]>(context, false, true);
 
-            // The lookup covers instance methods, both public and non-public, and no static
-            // binding flag is passed.
+            // The lookup covers instance and static methods, both public and non-public.
             MethodInfo result = ExecutionPlatform.GetMethod(BinarySerializer.ConvertTypeStringToType(typeName), methodName,
-                BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic,
+                BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic,
                 parameterTypes);
 
             if (result == null)

@@ -12,6 +12,7 @@ namespace nCrunch.Common.Serialization
 	public class StructuredTypeName
     {
         private List<StructuredTypeName> _subTypes;
+        private string _arraySuffix;
 
         public StructuredTypeName(string fullTypeName)
         {
@@ -50,6 +51,12 @@ namespace nCrunch.Common.Serialization
                         // collected is an array suffix, and it is kept whole in the stripped name.
                         // For example, "System.Int32[], mscorlib" keeps "[]".
                         actualName.Append(fullTypeName.Substring(subTypeInstanceStart, index - subTypeInstanceStart + 1));
+                    }
+                    else if (depth == 1 && subTypeStart < subTypeInstanceStart)
+                    {
+                        // A depth-1 group without generic arguments that follows the generic
+                        // argument list is an array suffix of the generic type.
+                        _arraySuffix += fullTypeName.Substring(subTypeInstanceStart, index - subTypeInstanceStart + 1);
                     }
 
                     depth--;
@@ -158,6 +165,8 @@ namespace nCrunch.Common.Serialization
 
                 sb.Append("]");
             }
+
+            sb.Append(_arraySuffix);
 
             if (AssemblyName == null)
                 return;

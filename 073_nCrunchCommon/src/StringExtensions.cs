@@ -205,9 +205,9 @@ namespace nCrunch.Common
         public static string RepeatLines(this string str, int numberOfLines)
         {
             var stringBuilder = new StringBuilder(str.Length*numberOfLines);
-            // Starts at 1, so the result holds numberOfLines - 1 copies, each followed by a
+            // The result holds numberOfLines copies, each followed by a
             // newline.
-            for (var i = 1; i < numberOfLines; i++)
+            for (var i = 0; i < numberOfLines; i++)
                 stringBuilder.AppendLine(str);
             return stringBuilder.ToString();
         }

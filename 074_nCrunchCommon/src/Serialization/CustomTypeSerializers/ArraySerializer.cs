@@ -92,6 +92,8 @@ namespace nCrunch.Common.Serialization.CustomTypeSerializers
                     context.Writer.Write( (ulong[])value );
                 else if ( instanceType == typeof( int ) )
                     context.Writer.Write( (int[])value );
+                else if ( instanceType == typeof( uint ) )
+                    context.Writer.Write( (uint[])value );
                 else if ( instanceType == typeof( bool ) )
                     context.Writer.Write( ArrayConverter.PackBits( (bool[])value ) );
                 else if ( instanceType == typeof( char ) )

@@ -23,9 +23,9 @@ namespace nCrunch.Common.Serialization.CustomTypeSerializers
             var methodName = context.Serializer.DeserializeKnownType<string>( context, objectDeserializationReferencePossible: false );
             var parameterTypes = context.Serializer.DeserializeKnownType<Type[]>( context, false, true );
 
-            // Lookup covers public and non-public instance methods only, and parameter types pick
+            // Lookup covers public and non-public instance and static methods, and parameter types pick
             // one overload by exact signature.
-            var method = BinarySerializer.ConvertTypeStringToType( declaringTypeName ).GetMethod( methodName, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, parameterTypes, null );
+            var method = BinarySerializer.ConvertTypeStringToType( declaringTypeName ).GetMethod( methodName, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static, null, parameterTypes, null );
 
             // A method that cannot be found at this point ends deserialization with an exception
             // naming it.

@@ -34,27 +34,27 @@ namespace nCrunch.Common.Serialization
 		}
 
 		/// <summary>
-		/// Copies both maps so types added to the clone do not appear in the source; _nextId is not
-		/// copied, so the clone starts ids at zero.
+		/// Copies both maps so types added to the clone do not appear in the source; _nextId is
+		/// copied too, so the clone carries on from the source's next id.
 		/// </summary>
 		private SerializationContract(SerializationContract cloneFrom)
 		{
 			_contractTypesByClrType = new Dictionary<Type, SerializationContractType>(cloneFrom._contractTypesByClrType);
 			_contractTypesById = new Dictionary<ushort, SerializationContractType>(cloneFrom._contractTypesById);
 			_useTypeInheritanceCache = cloneFrom._useTypeInheritanceCache;
+			_nextId = cloneFrom._nextId;
 		}
 
 		/// <summary>
-		/// The useTypeInheritanceCache argument is not passed on; the chained call always uses
-		/// false.
+		/// The useTypeInheritanceCache argument is passed on to the chained call.
 		/// </summary>
 		public SerializationContract(Type typeInContract, bool isMarshalByRefType = false, bool useTypeInheritanceCache = false)
-			: this(isMarshalByRefType ? new Type[0] : new [] { typeInContract }, isMarshalByRefType ? new [] { typeInContract } : new Type[0], false)
+			: this(isMarshalByRefType ? new Type[0] : new [] { typeInContract }, isMarshalByRefType ? new [] { typeInContract } : new Type[0], useTypeInheritanceCache)
 		{
 		}
 
 		public SerializationContract(Type[] typesInContract, bool areMarshalByRefTypes = false, bool useTypeInheritanceCache = false)
-			: this(areMarshalByRefTypes ? new Type[0] : typesInContract, areMarshalByRefTypes ? typesInContract : new Type[0], false)
+			: this(areMarshalByRefTypes ? new Type[0] : typesInContract, areMarshalByRefTypes ? typesInContract : new Type[0], useTypeInheritanceCache)
 		{
 		}
 
@@ -64,8 +64,8 @@ namespace nCrunch.Common.Serialization
 		}
 
 		/// <summary>
-		/// Starts with only string in the contract, which takes the id given; later types get ids
-		/// counting up from there.
+		/// Starts with only string in the contract, which keeps id 0; types added later get ids
+		/// counting up from the id given (these ids go into the serialized data).
 		/// </summary>
 		public SerializationContract(ushort firstId)
 			: this(new Type[0], new Type[0])

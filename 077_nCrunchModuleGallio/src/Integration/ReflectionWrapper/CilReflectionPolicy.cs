@@ -165,6 +165,7 @@ namespace nCrunch.Module.Gallio.Integration.ReflectionWrapper
         {
             var fieldArguments = new Dictionary<StaticFieldWrapper, ConstantValue>();
             var wrappedAttribute = (CustomAttributeOnType)attribute.Handle;
+            var attributeType = MakeDeclaredType(wrappedAttribute.Attribute.ResolveAttributeType());
 
             foreach (var namedArgument in wrappedAttribute.Attribute.GetValue().NamedArguments)
             {
@@ -172,9 +173,9 @@ namespace nCrunch.Module.Gallio.Integration.ReflectionWrapper
                 // GetAttributePropertyArguments.
                 if (namedArgument.Kind == CilAttributeNamedArgumentKind.Field)
                 {
-                    // The field is looked up on the type stored with the attribute, among public
-                    // instance fields only.
-                    fieldArguments.Add((StaticFieldWrapper)((StaticTypeWrapper)wrappedAttribute.Type).GetField(namedArgument.Name.ToString(), BindingFlags.Public | BindingFlags.Instance), new ConstantValue(MakeTypeSignature(namedArgument.ArgumentType), namedArgument.Argument.Value));
+                    // The field is looked up on the attribute type resolved from the attribute,
+                    // among public instance fields only.
+                    fieldArguments.Add((StaticFieldWrapper)((StaticTypeWrapper)attributeType).GetField(namedArgument.Name.ToString(), BindingFlags.Public | BindingFlags.Instance), new ConstantValue(MakeTypeSignature(namedArgument.ArgumentType), namedArgument.Argument.Value));
                 }
             }
 
@@ -186,7 +187,7 @@ namespace nCrunch.Module.Gallio.Integration.ReflectionWrapper
             var propertyArguments = new Dictionary<StaticPropertyWrapper, ConstantValue>();
             var wrappedAttribute = (CustomAttributeOnType)attribute.Handle;
 
-            // Unlike the field case, the lookup type is resolved from the attribute itself, so
+            // As in the field case, the lookup type is resolved from the attribute itself, so
             // this also works for attributes stored with no owning type.
             var attributeType = MakeDeclaredType(wrappedAttribute.Attribute.ResolveAttributeType());
 

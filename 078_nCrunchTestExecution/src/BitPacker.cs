@@ -107,7 +107,10 @@ namespace nCrunch.TestExecution
 				PackByte((byte) (value >> shift));
 			}
 
-			PackBits((byte) (value >> fullByteSize), (byte) (bitsToPack - fullByteSize));
+			if (bitsToPack > fullByteSize)
+			{
+				PackBits((byte) (value >> fullByteSize), (byte) (bitsToPack - fullByteSize));
+			}
 		}
 
 		public uint UnpackIntBits(byte bitsToUnpack)

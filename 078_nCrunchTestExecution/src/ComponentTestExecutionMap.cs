@@ -166,7 +166,7 @@ namespace nCrunch.TestExecution
 
 		/// <summary>
 		/// Copies results from another map, adding unknown tests at the end. Every test in the
-		/// source must have line data, or this throws. New tests are not added to
+		/// source must have line data, or this throws. New tests are also added to
 		/// _knownTestIdPositions here.
 		/// </summary>
 		public void MergeDataFrom(ComponentTestExecutionMap componentTestExecutionMap)
@@ -181,6 +181,7 @@ namespace nCrunch.TestExecution
 				{
 					positionInMap = _knownTestIds.Count;
 					_knownTestIds.Add(testName);
+					_knownTestIdPositions[testName] = positionInMap;
 				}
 
 				if (componentTestExecutionMap._executedLinesByTest.TryGet(i) == null)

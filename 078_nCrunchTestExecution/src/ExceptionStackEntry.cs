@@ -76,10 +76,9 @@ namespace nCrunch.TestExecution
 
             var eObj = (ExceptionStackEntry)obj;
 
-            // The cached hash codes are compared too, which works only when both entries hold the
-            // same cached state or none has been computed.
+            // The cached hash codes are compared too, but only when both entries have computed one.
             return (
-                (eObj._hashCode == _hashCode) &&
+                (eObj._hashCode == null || _hashCode == null || eObj._hashCode == _hashCode) &&
                 (eObj._level == _level) &&
                 (eObj._lineNumber == _lineNumber) &&
                 (eObj._message == _message) &&
@@ -148,10 +147,9 @@ namespace nCrunch.TestExecution
             if (classMemberNameComp != 0)
                 return classMemberNameComp;
 
-            // When exactly one side has a path, 1 is returned for both orderings, so this pair is
-            // not antisymmetric.
+            // When exactly one side has a path, the entry without a path sorts first.
             if ((_codeMemberFilePath == null) != (entry._codeMemberFilePath == null))
-                return 1;
+                return _codeMemberFilePath == null ? -1 : 1;
 
             if (_codeMemberFilePath != null)
             {

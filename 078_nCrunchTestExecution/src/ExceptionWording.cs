@@ -110,7 +110,7 @@ namespace nCrunch.TestExecution
         /// </summary>
         private static string getLineFormatString(string format)
         {
-            var index = format.IndexOf(":");
+            var index = format.IndexOfAny(new[] { ':', '\uFF1A' });
             if (index < 0)
                 return ":line ";
 

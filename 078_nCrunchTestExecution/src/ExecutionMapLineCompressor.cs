@@ -38,7 +38,7 @@ namespace nCrunch.TestExecution
                 packer.PackBit(false);
 
                 // The delta here is 2 to 5, stored as 0 to 3 in two bits.
-                if ((segmentStartDelta <= 5) && (segmentEnd == 0))
+                if ((segmentStartDelta >= 2) && (segmentStartDelta <= 5) && (segmentEnd == 0))
                 {
                     // 2-bit marker + 2 bit compressed data for single lines close together
                     packer.PackBit(true);

@@ -93,7 +93,7 @@ namespace nCrunch.TestExecution.Reflection.Clr
         {
             // Drops the namespace and the dot that follows it; e.g. "A.B.C" with namespace "A.B"
             // gives "C".
-            return GetSimplifiedFullName().Substring(_clrType.Namespace.Length + 1);
+            return string.IsNullOrEmpty(_clrType.Namespace) ? GetSimplifiedFullName() : GetSimplifiedFullName().Substring(_clrType.Namespace.Length + 1);
         }
 
         public override string ShortName

@@ -18,8 +18,8 @@ namespace nCrunch.TestRuntime.DotNetCore.RuntimeDataInspection
 				return;
 			}
 
-			// Two bytes per char, where the sizing assumes no char needs more in UTF-8.
-			var maxByteCount = str.Length * 2;
+			// Sized for the worst case the UTF-8 encoder can produce for this many chars.
+			var maxByteCount = Encoding.UTF8.GetMaxByteCount(str.Length);
 
 			if (_utfConversionBuffer == null || _utfConversionBuffer.Length < maxByteCount)
 			{

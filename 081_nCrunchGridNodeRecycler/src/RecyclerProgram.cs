@@ -185,6 +185,12 @@ namespace nCrunch.GridNode.Recycler
             public RecyclingProcessWaitHandle( int processId)
             {
                 var processHandle = OpenProcess( ProcessAccessFlags.Synchronize, false, processId );
+                // No handle means the process is already gone, so the wait is signalled at once.
+                if ( processHandle == IntPtr.Zero )
+                {
+                    SafeWaitHandle = new ManualResetEvent( true ).SafeWaitHandle;
+                    return;
+                }
                 // The wait handle owns the process handle and closes it when disposed.
                 SafeWaitHandle = new SafeWaitHandle( processHandle, ownsHandle: true );
             }

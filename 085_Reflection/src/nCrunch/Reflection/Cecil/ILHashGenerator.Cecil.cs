@@ -22,6 +22,9 @@ namespace nCrunch.Reflection.Cecil
         private readonly ILogger _logger;
         private readonly string _workingDirectoryPath;
 
+        [ThreadStatic]
+        private static HashSet<MethodDefinition> _generatedMethodsBeingHashed;
+
         /// <summary>
         /// The workspace path is read once here; string operands starting with it are dropped from
         /// instruction hashing.
@@ -389,7 +392,18 @@ namespace nCrunch.Reflection.Cecil
             // hash.
             if (reference.HasGeneratedName)
             {
-                HashMethod(ref hash, reference);
+                var inProgress = _generatedMethodsBeingHashed ?? (_generatedMethodsBeingHashed = new HashSet<MethodDefinition>());
+                if (inProgress.Add(reference))
+                {
+                    try
+                    {
+                        HashMethod(ref hash, reference);
+                    }
+                    finally
+                    {
+                        inProgress.Remove(reference);
+                    }
+                }
                 return;
             }
             

@@ -280,10 +280,13 @@ namespace nCrunch.Reflection
 
         static void PrepareVoidMethodObject(MethodDefinition method, AssemblyDefinition assemblyDefinition, MethodDefinition generatedMethod, ILProcessor worker)
         {
-            if (generatedMethod.ReturnType.IsValueType)
+            if (generatedMethod.ReturnType.IsValueType && generatedMethod.ReturnType.FullName != "System.Void")
             {
-                worker.Body.Instructions.Add(worker.Create(OpCodes.Ldloca));
+                var returnLocal = new VariableDefinition(generatedMethod.ReturnType);
+                generatedMethod.Body.Variables.Add(returnLocal);
+                worker.Body.Instructions.Add(worker.Create(OpCodes.Ldloca, returnLocal));
                 worker.Body.Instructions.Add(worker.Create(OpCodes.Initobj, generatedMethod.ReturnType));
+                worker.Body.Instructions.Add(worker.Create(OpCodes.Ldloc, returnLocal));
             }
             else if (generatedMethod.ReturnType.FullName != "System.Void")
             {

@@ -273,6 +273,8 @@ namespace nCrunch.VSAddIn
                     MoveUserFileIfItExists(oldFile, FilePath.FromAbsolutePath(project.FullName));
 
                     HandleProjectRemove(oldFile);
+
+                    HandleProjectAddedToSolution(FilePath.FromAbsolutePath(project.FullName));
                 }
             );
         }
@@ -323,6 +325,9 @@ namespace nCrunch.VSAddIn
                 Logger.LogLine(".NET core project added to solution. Invoking loaded monitors.");
                 RemoteSolutionOpened();
             }
+
+            if (!ShouldSynchroniseProject(projectFilePath))
+                return;
 
             EventRouter.Publish(new DteProjectAddedEvent(projectFilePath));
 

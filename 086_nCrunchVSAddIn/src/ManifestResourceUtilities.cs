@@ -226,7 +226,8 @@ internal static class ManifestResourceUtilities
 	/// </summary>
 	internal static Bitmap LoadBitmap(Type type, string name)
 	{
-		using (Stream stream = GetManifestResourceStream(type.Module.Assembly, type, name))
+		// The stream stays open because the bitmap reads from it for its whole lifetime.
+		Stream stream = GetManifestResourceStream(type.Module.Assembly, type, name);
 		{
 			if (stream == null)
 			{

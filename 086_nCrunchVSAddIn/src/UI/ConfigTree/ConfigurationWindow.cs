@@ -608,7 +608,9 @@ namespace nCrunch.VSAddIn.UI.ConfigTree
         /// </summary>
         private void OnCbSimplified_CheckedChanged()
         {
-            ServiceLocator.Get<IClientSettingsBlock>().SetSettingValue(
+            // A disabled box is only ever set by UpdateSimplifiedChangeState, so its state is not stored.
+            if (this.cbSimplified!.Enabled)
+                ServiceLocator.Get<IClientSettingsBlock>().SetSettingValue(
                 new TargetedSetting(
                     ServiceLocator.Get<ClientSettings>().UseSimplifiedSettingsWhereAvailable, 
                     new GlobalSettingsTarget()), 

@@ -28,7 +28,7 @@ namespace nCrunch.VSAddIn.UI.ConfigTree.CustomEditors
 
             // An empty relative path means the project folder itself.
             if (selectedPath.IsEmptyOrNull())
-                return ".";
+                return @"**\*";
 
             return selectedPath + @"\**\*";
         }

@@ -40,7 +40,7 @@ namespace nCrunch.VSAddIn.UI.ConfigTree
 
         private bool showInvalidWorkspaceErrorPrompt()
         {
-            var response = MessageBox.Show("The directory you have selected does not contain any components. Are you sure you want to set this as your default workspace path?", "nCrunch configuration", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
+            var response = MessageBox.Show("The directory you have selected already contains files. Are you sure you want to set this as your default workspace path?", "nCrunch configuration", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
             return response == DialogResult.Yes;
         }
     }

@@ -191,8 +191,10 @@ namespace nCrunch.VSAddIn.UI.CornerPopupWindow
             else
                 ServiceLocator.Get<ITimerFactory>().InvokeTimedAction(TimeSpan.FromSeconds(timeInSeconds), () =>
                 {
-                    // The timer hides every window and clears lastOpenedLayout even if another
+                    // The timer hides the windows and clears lastOpenedLayout only if no other
                     // popup has been shown meanwhile.
+                    if (!ReferenceEquals(lastOpenedLayout, messageLayout))
+                        return;
                     popupWindowCache.HideWindows();
                     lastOpenedLayout = null;
                 });

@@ -82,10 +82,13 @@ namespace nCrunch.VSAddIn.UI
             _documentFilePath = frame.DocumentFilePath;
             EventRouter.SubscribeTo<DteDocumentRenamedEvent>(DocumentRenamed, EventSubscriptionThread.UIThread, _documentFilePath);
             ServiceLocator.Get<IEditorWindowManager>().RenameOpenDocument(previousFilePath, _documentFilePath);
-            document.Open();
-            // Passes false because renaming changes the path but not the text, so no line map is
-            // needed.
-            document.DocumentChanged(false);
+            if (isActive)
+            {
+                document.Open();
+                // Passes false because renaming changes the path but not the text, so no line map is
+                // needed.
+                document.DocumentChanged(false);
+            }
         }
 
         public void Activate()

@@ -70,7 +70,7 @@ namespace nCrunch.VSAddIn.UI
 
 				// The point is stored at the index it reports, which may differ from i; a null
 				// result leaves the slot empty, and the line is not tracked.
-				if (trackingPoint != null)
+				if (trackingPoint != null && trackingPoint.LineIndex >= 0 && trackingPoint.LineIndex < newMapLines.Count)
 					newMapLines[trackingPoint.LineIndex] = trackingPoint;
 			}
 		}

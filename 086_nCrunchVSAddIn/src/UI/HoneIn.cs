@@ -71,7 +71,13 @@ public class HoneIn
                     return -1;
                 }
 
-                // Rejection moves down by the current step without halving it.
+                // Rejection moves down by the current step, halving it first until the move would
+                // no longer pass below zero.
+                while (thisValue - jumpSize < 0 && jumpSize > 1)
+                {
+                    jumpSize = Math.Max(jumpSize / 2, 1);
+                }
+
                 thisValue -= jumpSize;
             }
         }

@@ -152,13 +152,13 @@ public class EngineModesDropDownMenuOption : TestsWindowMenuOption
     {
         ErrorHandler.DoWithErrorHandling(() =>
             {
+                _activeEngineMode = d.EngineModeId.GetValueOrDefault();
                 foreach (ToolStripItem dropDownItem in _splitButton.DropDownItems)
                     if (dropDownItem is ToolStripMenuItem item)
                     {
                         var id = item.Tag as EngineModeId;
                         // The customise entry has no EngineModeId tag, so it is never checked.
-                        // This uses the cached _activeEngineMode, which is refreshed only by
-                        // LoadEngineModes.
+                        // This uses _activeEngineMode, taken from the switch event above.
                         item.Checked = id != null && id.Name == _activeEngineMode.Name && id.Scope == _activeEngineMode.Scope;
                     }
             }, null

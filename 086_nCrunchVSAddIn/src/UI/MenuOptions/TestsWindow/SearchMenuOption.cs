@@ -83,6 +83,8 @@ namespace nCrunch.VSAddIn.UI.MenuOptions.TestsWindow
                     return;
 
                 _textBoxControl.Text += e.KeyChar;
+                _textBoxControl.SelectionStart = _textBoxControl.Text.Length;
+                e.Handled = true;
             });
         }
 

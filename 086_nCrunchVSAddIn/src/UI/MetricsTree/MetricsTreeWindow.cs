@@ -293,10 +293,10 @@ namespace nCrunch.VSAddIn.UI.MetricsTree
             }
 
             ToolStripItem showMetricsMenuItem;
-            // The menu offers the action opposite to the button: when the selection is already
-            // included, it offers Include. The button's checked state is read as it is when the
-            // menu opens.
-            if (includeInMetricsButton.Checked)
+            // The menu offers the action that changes the current state: when the selection is
+            // already included, it offers Exclude. The button's checked state is read as it is when
+            // the menu opens.
+            if (!includeInMetricsButton.Checked)
             {
                 showMetricsMenuItem = menu.Items.Add("Include in metrics analysis", ContextualCommandResources.IncludeInMetrics);
                 showMetricsMenuItem.Click += OnIncludeMetricsForSelectedItems;
@@ -586,7 +586,7 @@ namespace nCrunch.VSAddIn.UI.MetricsTree
 
         private void ApplyMetricsInclusionToSelection()
         {
-            SetSelectedItemMetricsInclusionStatus(includeInMetricsButton.Checked);
+            SetSelectedItemMetricsInclusionStatus(!includeInMetricsButton.Checked);
         }
 
         private void OnShowExcludedMetrics(object sender, EventArgs e)

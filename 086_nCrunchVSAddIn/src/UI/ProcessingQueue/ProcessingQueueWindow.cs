@@ -355,7 +355,12 @@ namespace nCrunch.VSAddIn.UI.ProcessingQueue
 
         private void GridNodesToolStripButton_DropDownItemClicked(object sender, ToolStripItemClickedEventArgs args)
         {
-            ErrorHandler.DoWithErrorHandling(() => ChangeFilterDisplay((GridNodeId)args.ClickedItem.Tag));
+            ErrorHandler.DoWithErrorHandling(() =>
+            {
+                var gridNodeId = (GridNodeId)args.ClickedItem.Tag;
+                SetUserSetting(ServiceLocator.Get<ClientSettings>().ProcessingQueueGridNodeFilter, gridNodeId);
+                ChangeFilterDisplay(gridNodeId);
+            });
         }
 
         /// <summary>

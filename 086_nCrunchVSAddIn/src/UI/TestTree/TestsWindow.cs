@@ -453,8 +453,11 @@ namespace nCrunch.VSAddIn.UI.TestTree
 
                     // Retries the focus request saved by ChangeFocus or FocusOnTest. If the test
                     // named is still absent from the new tree, the request stays pending for the
-                    // next tree update.
-                    AttemptFocusOnTest(lastTestToRead);
+                    // next tree update; once applied, the request is cleared.
+                    if (AttemptFocusOnTest(lastTestToRead))
+                    {
+                        lastTestToRead = null;
+                    }
                 });
         }
 
@@ -476,8 +479,13 @@ namespace nCrunch.VSAddIn.UI.TestTree
         private bool AttemptFocusOnTest(TestName testName)
         {
             // Matches on TestAssociatedRow rather than TestRow, so any row tied to the test may
-            // take focus. The first match in AllRows wins. This throws if no tree has been bound
-            // yet, because lastTestTree is null until the first TestTreeUpdatedEvent.
+            // take focus. The first match in AllRows wins. Before the first TestTreeUpdatedEvent
+            // lastTestTree is null, and no row can take focus yet.
+            if (lastTestTree == null)
+            {
+                return false;
+            }
+
             var testRow = lastTestTree.AllRows.OfType<TestAssociatedRow>().FirstOrDefault(p => p.Test.TestName == testName);
             if (testRow == null)
             {

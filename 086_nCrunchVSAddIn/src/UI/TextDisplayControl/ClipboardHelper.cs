@@ -15,7 +15,7 @@ namespace nCrunch.VSAddIn.UI.TextDisplayControl
         }
         private static void ThreadStart(object parameter)
         {
-            if (parameter == null)
+            if (string.IsNullOrEmpty(parameter as string))
             
                 return;
             Clipboard.SetText((string)parameter, TextDataFormat.UnicodeText);

@@ -559,6 +559,9 @@ namespace nCrunch.VSAddIn.UI.TextDisplayControl
 
 		private void DrawText(Graphics graphics)
 		{
+			if (_currentSplitContent == null)
+				return;
+
 			// Draw content.
 			_currentSplitContent.DrawText(graphics, _palette, Width - 5 - _hyperlinkMapWidth - _scrollBar.Width, _scrollBar.Value, LineHeight, _isFaded);
 			_currentSplitContent.DrawSelectionRanges(graphics, _palette, LineHeight, _scrollBar.Value);

@@ -56,9 +56,12 @@ namespace nCrunch.VSAddIn.UI.TreeGridControl
 		/// </summary>
 		public void Drop(TreeGrid treeGrid, int cursorViewX, int cursorViewY)
 		{
+			// As in painting, nothing happens when there are no sizers to place the column by.
+			if (treeGrid.ColumnSizers.Count == 0)
+			{
+				return;
+			}
 			int closestColumnSizerIndex = GetClosestColumnSizerIndex(treeGrid, cursorViewX);
-			// Unlike painting, there is no guard for an empty sizer list, so this indexes
-			// ColumnSizers even when it has no entries.
 			PaintableColumnSizer paintableColumnSizer = treeGrid.ColumnSizers[GetClosestColumnSizerIndex(treeGrid, cursorViewX)];
 			int num = Math.Abs(paintableColumnSizer.Context.Dimensions.Left - cursorViewX);
 			int num2;

@@ -47,7 +47,7 @@ namespace nCrunch.VSAddIn.UI.TreeGridControl.Interactive.Editors
 		}
 
 		/// <summary>
-		/// Uses the project folder when the row targets no snapshot and at most one component, and
+		/// Uses the project folder when the row targets no snapshot and exactly one component, and
 		/// otherwise uses the solution folder.
 		/// </summary>
 		private DirectoryPath GetWorkingDirctory(SettingsTreeRow row)
@@ -55,9 +55,8 @@ namespace nCrunch.VSAddIn.UI.TreeGridControl.Interactive.Editors
 			var snapshotSettingsTarget = row.SettingsTargets.OfType<SnapshotSettingsTarget>().FirstOrDefault();
 
 			var solutionService = ServiceLocator.Get<ISolution>();
-			// If there are no component targets at all, the First call below throws, since the
-			// count check also passes for zero.
-			if (snapshotSettingsTarget == null && row.SettingsTargets.OfType<ComponentSettingsTarget>().Count() <= 1)
+			// With no component targets at all, the solution folder is used.
+			if (snapshotSettingsTarget == null && row.SettingsTargets.OfType<ComponentSettingsTarget>().Count() == 1)
 			{
 				var componentSettingsTarget = row.SettingsTargets.OfType<ComponentSettingsTarget>().First();
 				return solutionService.GetProjectByUniqueName(componentSettingsTarget.ApplicableComponent).First().FilePath.Directory;

@@ -10,8 +10,8 @@ using nCrunch.Common.IO;
 namespace nCrunch.VSAddIn.UI.TreeGridControl.Interactive.Editors
 {
     /// <summary>
-    /// Picks a workspace base path folder and asks for confirmation when the chosen folder holds no
-    /// project files.
+    /// Picks a workspace base path folder and asks for confirmation when the chosen folder already
+    /// holds project files.
     /// </summary>
     public class WorkspaceBasePathValueEditor : TreeGridValueEditor
     {
@@ -58,7 +58,7 @@ namespace nCrunch.VSAddIn.UI.TreeGridControl.Interactive.Editors
 
         private bool Confirm()
         {
-            return MessageBox.Show("The requested base path contains no projects.  Using it will likely prevent projects from being discovered unless they are referenced from another project.  Do you want to use this base path anyway?", "nCrunch", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) == DialogResult.Yes;
+            return MessageBox.Show("The requested base path already contains projects.  NCrunch regularly removes files from the workspace base path, so it should never hold your data.  Do you want to use this base path anyway?", "nCrunch", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) == DialogResult.Yes;
         }
 
         public override void AlignWithContext(IList<PaintableObject> childObjects, GridContext newContext)

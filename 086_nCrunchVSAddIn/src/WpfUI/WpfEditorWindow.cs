@@ -36,6 +36,8 @@ namespace nCrunch.VSAddIn.WpfUI
         private bool _initialised;
         private WpfAdornment _wpfAdornment;
         private ColumnDefinition _gridcolumn;
+        private Grid _mainGrid;
+        private EventHandler _gridTransformChangedHandler;
 
         private double _viewportTop;
         private double _viewportBottom;
@@ -76,9 +78,9 @@ namespace nCrunch.VSAddIn.WpfUI
                 }
             }
 
-            // This is set even when no text view was found, so a later call with a text view would
-            // skip the one-time setup.
-            _initialised = true;
+            // This is set only once a text view was found, so a later call with a text view still
+            // runs the one-time setup.
+            _initialised |= TextView != null;
         }
 
         /// <summary>
@@ -250,6 +252,13 @@ namespace nCrunch.VSAddIn.WpfUI
 
             WipeMarkers();
 
+            if (_mainGrid != null)
+            {
+                DependencyPropertyDescriptor.FromProperty(
+                    FrameworkElement.LayoutTransformProperty,
+                    typeof(Grid)).RemoveValueChanged(_mainGrid, _gridTransformChangedHandler);
+            }
+
             EventRouter.UnsubscribeFrom<UIColorsChangedEvent>(OnUiColoursChanged);
             EventRouter.UnsubscribeFrom<RdiScopeFrameProvidedEvent>(
                 OnRdiScopeFrameProvided,
@@ -309,9 +318,11 @@ namespace nCrunch.VSAddIn.WpfUI
 
             // Mirrors the main grid's layout transform, such as editor zoom, onto the margin so it
             // scales along with the text.
+            _mainGrid = mainGrid;
+            _gridTransformChangedHandler = (sender, e) => OnGridTransformChanged(mainGrid);
             dependencyPropertyDescriptor.AddValueChanged(
                 mainGrid,
-                (sender, e) => OnGridTransformChanged(mainGrid));
+                _gridTransformChangedHandler);
 
             OnGridTransformChanged(mainGrid);
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Design;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using Microsoft.VisualStudio.Shell;
 using nCrunch.Client;
@@ -36,8 +37,8 @@ namespace nCrunch.VSIntegration2008
         public VsMenu()
         {
             // Both subscriptions use EventSubscriptionThread.New, so refreshMenu can run off the
-            // UI thread and alongside other handlers; the command list is not guarded against
-            // that.
+            // UI thread and alongside other handlers; refreshMenu is synchronised so only one
+            // rebuild of the command list runs at a time.
             EventRouter.SubscribeTo<EngineModeSwitchedInUIEvent>(engineModeSwitched, EventSubscriptionThread.New);
             EventRouter.SubscribeTo<EngineModesChangedEvent>(e => setEngineModes(e.EngineModes), EventSubscriptionThread.New);
         }
@@ -72,6 +73,7 @@ namespace nCrunch.VSIntegration2008
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void refreshMenu()
         {
             // Both the command set GUID and the mode list are needed to build IDs; whichever of

@@ -256,7 +256,7 @@ namespace nCrunch.WpfUI.StatusIcon
 
         private void Update(InitialisationCompletedEvent e)
         {
-            // Shows the idle icon without checking systemEnabled, even when the system is
+            // Shows the idle icon when the system is enabled, or the grey paused icon when it is
             // disabled.
             UpdateStatusIconForCurrentSystemEnabledState();
         }
@@ -279,6 +279,11 @@ namespace nCrunch.WpfUI.StatusIcon
 
         private void UpdateStatusIconForCurrentSystemEnabledState()
         {
+            if (!systemEnabled)
+            {
+                UpdateStatusIcon(new StatusIconSpecification(Pause, "nCrunch Paused", LightweightColor.Colors.Gray, LightweightColor.Colors.White, LightweightColor.Colors.Gray, new LightweightColor[0]));
+                return;
+            }
             const string iconText = "| |";
             const string mouseoverText = "Idle";
             UpdateStatusIcon(new StatusIconSpecification(iconText, mouseoverText, SpinnerNormalTextColor, SpinnerInnerCircleColor, SpinnerInitialisingCircleColor, new LightweightColor[0]));

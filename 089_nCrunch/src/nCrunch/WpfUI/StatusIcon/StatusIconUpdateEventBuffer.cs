@@ -27,7 +27,11 @@ namespace nCrunch.WpfUI.StatusIcon
                 {
                     // Hold back the simpler specification and try again in a little bit
                     bufferedSpecification = specification;
-                    timerFactory.InvokeTimedAction(new TimeSpan(0, 0, 0, 0, 500), () => SubmitBufferedSpecification(specification), false);
+                    timerFactory.InvokeTimedAction(new TimeSpan(0, 0, 0, 0, 500), () =>
+                    {
+                        if (ReferenceEquals(bufferedSpecification, specification))
+                            SubmitBufferedSpecification(specification);
+                    }, false);
                     return;
                 }
             }

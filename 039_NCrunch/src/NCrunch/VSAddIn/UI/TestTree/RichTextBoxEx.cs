@@ -117,15 +117,15 @@ namespace NCrunch.VSAddIn.UI.TestTree
             SelectionStart = position;
             // The text before \v stays visible and " HYPERLINK " plus the target follows as hidden
             // text, so the link target lives in the text itself.
-            SelectedRtf = @"{\rtf1\ansi" + text.Replace(@"\", @"\\") + @"\v HYPERLINK " + hyperlink + @"\v0}";
-            // Selection length is text + hyperlink + 1; the range to style and the later caret
+            SelectedRtf = @"{\rtf1\ansi " + text.Replace(@"\", @"\\") + @"\v HYPERLINK " + hyperlink + @"\v0}";
+            // Selection length is text + "HYPERLINK " + hyperlink; the range to style and the later caret
             // move both depend on this count.
-            Select(position, (text.Length + hyperlink.Length + 1));
+            Select(position, (text.Length + "HYPERLINK ".Length + hyperlink.Length));
 
             // Make selected text link
             SetSelectionLink(true);
             // Select end of text to "escape" from link
-            Select((position + text.Length + hyperlink.Length + 1), 0);
+            Select((position + text.Length + "HYPERLINK ".Length + hyperlink.Length), 0);
         }
 
         /// <summary>

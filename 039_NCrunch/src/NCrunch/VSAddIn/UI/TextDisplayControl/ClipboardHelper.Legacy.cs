@@ -20,7 +20,14 @@ namespace NCrunch.VSAddIn.UI.TextDisplayControl
 
         private static void _setClipboardText(object text)
         {
-            Clipboard.SetText((string) text, TextDataFormat.UnicodeText);
+            try
+            {
+                Clipboard.SetText((string) text, TextDataFormat.UnicodeText);
+            }
+            catch (System.Exception)
+            {
+                // Clipboard unavailable or no text given; nothing is copied.
+            }
         }
     }
 }

@@ -343,6 +343,7 @@ namespace NCrunch.VSAddIn.UI.TextDisplayControl
             ErrorHandler.DoWithErrorHandling(() =>
             {
                 isMouseDown = true;
+                mouseLocation = e.Location;
                 selectionStartCharacterIndex = mouseLocationToCharacterIndex(e.X, e.Y);
                 selectionEndCharacterIndex = null;
                 Invalidate();
@@ -354,7 +355,7 @@ namespace NCrunch.VSAddIn.UI.TextDisplayControl
             base.OnDoubleClick(e);
             ErrorHandler.DoWithErrorHandling(() =>
             {
-                // Uses the last drag position, since the double-click event carries no
+                // Uses the last press or drag position, since the double-click event carries no
                 // coordinates.
                 var contentIndex = mouseLocationToCharacterIndex(mouseLocation.X, mouseLocation.Y);
                 selectWord(contentIndex);
@@ -520,7 +521,7 @@ namespace NCrunch.VSAddIn.UI.TextDisplayControl
             if (selectionStartCharacterIndex != null && selectionEndCharacterIndex != null)
             {
                 icd = Content.Substring(selectionStartCharacterIndex.Value, selectionEndCharacterIndex.Value - selectionStartCharacterIndex.Value);
-                icd = icd.Replace(Environment.NewLine, string.Empty).Replace(@"\", @"\\");
+                icd = icd.Replace(Environment.NewLine, "\n").Replace("\n", Environment.NewLine);
             }
             var dataObject = new DataObject();
             dataObject.SetData(DataFormats.Text, true, icd);

@@ -407,9 +407,9 @@ namespace nCrunch.Common.Serialization
 
             var result = readInstance(context, cacheCollectionContents, type, cacheTableId);
 
-            // The check is on the serialization dictionary, but the time is recorded in the
-            // deserialization dictionary. Recording therefore needs both dictionaries to be set.
-            if (TrackedSerializationTimeByType != null)
+            // The start time is taken when the serialization dictionary is set, and the time is
+            // recorded in the deserialization dictionary. Recording therefore needs both dictionaries to be set.
+            if (TrackedSerializationTimeByType != null && TrackedDeserializationTimeByType != null)
                 trackSerializationAction(TrackedDeserializationTimeByType, type.ClrType, timeStart);
 
             return result;

@@ -224,9 +224,9 @@ namespace nCrunch.Common.Settings
                 }
             }
 
-            // Commits the last pair. An empty input still adds one entry with an empty key and an
-            // empty value.
-            dictionary.Add(parseScalarSettingValueString(keyType, key), parseScalarSettingValueString(valueType, value.ToString()));
+            // Commits the last pair. An empty input gives an empty dictionary.
+            if (allValues.Length > 0)
+                dictionary.Add(parseScalarSettingValueString(keyType, key), parseScalarSettingValueString(valueType, value.ToString()));
 
             return dictionary;
         }

@@ -323,13 +323,12 @@ namespace nCrunch.VSAddIn.UI.TextDisplayControl
 			}
 
 			var scaleFactor = getScalingFactor();
-			// The height is already in device pixels and is used as it is; the left edge is
-			// scaled, so it follows that factor rather than the raw client size.
+			// The height and left edge follow the client size; only the bar width is scaled.
 			_scrollBar.Height = Height;
 
 			var verticalScrollBarWidth = SystemInformation.VerticalScrollBarWidth;
 			_scrollBar.Width = (int)(verticalScrollBarWidth * scaleFactor);
-			_scrollBar.Left = (int)((Width - verticalScrollBarWidth) * scaleFactor);
+			_scrollBar.Left = Width - _scrollBar.Width;
 		}
 
 		protected override void OnMouseWheel(MouseEventArgs e)

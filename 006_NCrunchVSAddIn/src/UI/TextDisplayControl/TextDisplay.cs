@@ -371,7 +371,7 @@ namespace nCrunch.VSAddIn.UI.TextDisplayControl
 
             var scrollBarDefaultWidth = SystemInformation.VerticalScrollBarWidth;
             _scrollBar.Width = (int) (scrollBarDefaultWidth * scalingFactor);
-            _scrollBar.Left = (int) ((Width - scrollBarDefaultWidth) * scalingFactor);
+            _scrollBar.Left = Width - _scrollBar.Width;
         }
 
         protected override void OnMouseWheel(MouseEventArgs e)

@@ -256,8 +256,8 @@ namespace nCrunch.VSAddIn.WpfUI.Rdi
             }
 
             var top = ConvertLineIndexToCanvasVerticalOffset(renderableElement.LineIndex) + renderableElement.VerticalOffset;
-            // NaN from the offset conversion is not infinite and passes this check.
-            if (double.IsInfinity(top))
+            // NaN from the offset conversion means the line has no valid position.
+            if (double.IsNaN(top) || double.IsInfinity(top))
             {
                 element.Visibility = Visibility.Hidden;
                 return;

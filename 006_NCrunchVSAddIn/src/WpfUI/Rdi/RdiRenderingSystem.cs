@@ -296,9 +296,8 @@ namespace nCrunch.VSAddIn.WpfUI.Rdi
 
             var top = ConvertLineIndexToCanvasVerticalOffset(renderableElement.LineIndex) + renderableElement.VerticalOffset;
 
-            // NaN from the offset conversion is not caught by this check and reaches Canvas.SetTop
-            // unchanged.
-            if (double.IsInfinity(top))
+            // NaN from the offset conversion means the line has no valid position.
+            if (double.IsNaN(top) || double.IsInfinity(top))
             {
                 uiElement.Visibility = Visibility.Hidden;
                 return;

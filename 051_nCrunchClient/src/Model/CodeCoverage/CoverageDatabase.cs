@@ -313,19 +313,20 @@ namespace nCrunch.Client.Model.CodeCoverage
 
 			lineMap.CheckConsistency();
 
-			foreach (var index in _indexes)
-				index.MapLines(codeMember, lineMap);
-
 			var currentMethodIds = _classMethodIdsByCodeMember[codeMember];
 			var mapped = new ulong?[lineMap.ToSize];
 
 			// On a size mismatch the member is first resized to the map's FromSize, which
-			// recursively maps the indexes; the loop below still uses the original array.
+			// recursively maps the indexes; the loop below then uses the resized array.
 			if (currentMethodIds.Length != lineMap.FromSize)
 			{
 				ServiceLocator.Get<IErrorHandler>().LogError("Cannot map build source line data (length " + currentMethodIds.Length + ") because the map is the wrong size (" + lineMap.FromSize + ")");
 				resizeMemberData(codeMember, lineMap.FromSize);
+				currentMethodIds = _classMethodIdsByCodeMember[codeMember];
 			}
+
+			foreach (var index in _indexes)
+				index.MapLines(codeMember, lineMap);
 
 			for (var lineIndex = 0; lineIndex < currentMethodIds.Length; lineIndex++)
 			{
@@ -465,6 +466,7 @@ namespace nCrunch.Client.Model.CodeCoverage
 			foreach (var index in _indexes)
 				index.RemoveCodeMember(codeMember);
 
+			_classMethodIdsByCodeMember.Remove(codeMember);
 			_coveringTestsByCodeMember.Remove(codeMember);
 		}
 

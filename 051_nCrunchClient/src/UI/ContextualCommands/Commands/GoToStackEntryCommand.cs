@@ -50,7 +50,7 @@ namespace nCrunch.Client.UI.ContextualCommands.Commands
         {
             // Exactly one entry that has a file path is required; entries without a path, such as
             // framework frames, cannot be opened.
-            return contextualObjects.OfType<ExceptionStackEntry>().Count(e => e.CodeMemberFilePath != null) == 1;
+            return contextualObjects.Length == 1 && contextualObjects.OfType<ExceptionStackEntry>().Count(e => e.CodeMemberFilePath != null) == 1;
         }
 
         public int Precedence => 40;

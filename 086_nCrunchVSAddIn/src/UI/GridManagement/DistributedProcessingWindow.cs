@@ -243,15 +243,15 @@ public partial class DistributedProcessingWindow : DistributedProcessingWindowBa
             var selectedRows = treeGridConnectedNodes.GetSelection().Cast<GridManagementRow>().ToArray();
             // A selection counts as "active" only when more of its rows are connected than
             // disabled; ties and empty selections fall to the disabled side. For example, 2
-            // connected and 2 disabled rows give false, so Restart and Disable are offered instead
-            // of Enable.
+            // connected and 2 disabled rows give false, so Enable is offered instead of Restart
+            // and Disable.
             var activeRowsSelected = selectedRows.Count(r => r.IsConnected) > selectedRows.Count(r => r.Disabled);
             var disabledRowsSelected = !activeRowsSelected;
 
             // Enable and Disable are shown as alternatives, never together: exactly one of the two
             // flags is true here.
-            toolStripButtonEnableNode.Visible = toolStripButtonEnableNode.Enabled = activeRowsSelected;
-            toolStripButtonRestartNode.Enabled = toolStripButtonDisableNode.Visible = toolStripButtonDisableNode.Enabled = disabledRowsSelected;
+            toolStripButtonEnableNode.Visible = toolStripButtonEnableNode.Enabled = disabledRowsSelected;
+            toolStripButtonRestartNode.Enabled = toolStripButtonDisableNode.Visible = toolStripButtonDisableNode.Enabled = activeRowsSelected;
         }
     }
 

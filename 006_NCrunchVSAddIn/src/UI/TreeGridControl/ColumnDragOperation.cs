@@ -51,6 +51,9 @@ namespace nCrunch.VSAddIn.UI.TreeGridControl
 
         public void Drop(TreeGrid treeGrid, int cursorViewX, int cursorViewY)
         {
+            if (treeGrid.ColumnSizers.Count == 0)
+                return;
+
             int index = getClosestColumnSizerIndex(treeGrid, cursorViewX);
             PaintableColumnSizer closestSizer = treeGrid.ColumnSizers[getClosestColumnSizerIndex(treeGrid, cursorViewX)];
             int dropIndex;

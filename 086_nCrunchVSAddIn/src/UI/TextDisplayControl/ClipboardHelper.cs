@@ -18,7 +18,14 @@ namespace nCrunch.VSAddIn.UI.TextDisplayControl
             if (string.IsNullOrEmpty(parameter as string))
             
                 return;
-            Clipboard.SetText((string)parameter, TextDataFormat.UnicodeText);
+            try
+            {
+                Clipboard.SetText((string)parameter, TextDataFormat.UnicodeText);
+            }
+            catch (System.Runtime.InteropServices.ExternalException)
+            {
+                // Clipboard held by another application; nothing is copied.
+            }
         }
     }
 }

@@ -285,6 +285,10 @@ namespace nCrunch.VSAddIn.UI.TextDisplayControl
 			{
 				if (e.Button == MouseButtons.Left)
 				{
+					// The double-click event carries no position, so the press position is kept
+					// for it.
+					_mouseDoubleClickLocation = e.Location;
+
 					if (_isDragging)
 						return; // weird
 

@@ -215,8 +215,10 @@ namespace nCrunch.VSAddIn.UI.ConfigTree
         {
             doWithExceptionHandling(() =>
             {
-                // The mode is always stored against the global target, not the selected scopes.
-                ServiceLocator.Get<IClientSettingsBlock>().SetSettingValue(new TargetedSetting(ServiceLocator.Get<ClientSettings>().UseSimplifiedSettingsWhereAvailable, new GlobalSettingsTarget()), UseSimplifiedSettingsCheckBox.Checked);
+                // The mode is always stored against the global target, not the selected scopes; a
+                // disabled box is only ever set by updateUseSimplifiedSettings, so its state is not stored.
+                if (UseSimplifiedSettingsCheckBox.Enabled)
+                    ServiceLocator.Get<IClientSettingsBlock>().SetSettingValue(new TargetedSetting(ServiceLocator.Get<ClientSettings>().UseSimplifiedSettingsWhereAvailable, new GlobalSettingsTarget()), UseSimplifiedSettingsCheckBox.Checked);
 
                 EventRouter.Publish(new SimpleSettingsModeChangedEvent(UseSimplifiedSettingsCheckBox.Checked));
             });
@@ -269,8 +271,8 @@ namespace nCrunch.VSAddIn.UI.ConfigTree
 
             // The box is checked only when simplified mode is both allowed and enabled in the
             // client settings. Assigning Checked raises CheckedChanged only when the value
-            // differs. That handler writes the value to the global setting and publishes
-            // SimpleSettingsModeChangedEvent.
+            // differs. That handler publishes SimpleSettingsModeChangedEvent, and writes the value
+            // to the global setting only while the box is enabled.
             var useSimpleSettingsMode = _simplifiedSettingsAllowed && clientSettings;
             UseSimplifiedSettingsCheckBox.Checked = useSimpleSettingsMode;
 

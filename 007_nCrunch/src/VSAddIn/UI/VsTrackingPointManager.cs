@@ -53,7 +53,7 @@ namespace nCrunch.VSAddIn.UI
 
                 int firstContentCharIndex = getFirstCharIndexInLine(contentInLines[i]);
                 TextTrackingPoint trackedPoint = _trackingPointFactory.CreateTrackingPointForLine(i, firstContentCharIndex);
-                if (trackedPoint == null) continue;
+                if (trackedPoint == null || trackedPoint.LineIndex < 0 || trackedPoint.LineIndex >= trackingPoints.Count) continue;
                     
                 // Stored at the marker's reported line, not at i, as the editor may place it
                 // elsewhere.

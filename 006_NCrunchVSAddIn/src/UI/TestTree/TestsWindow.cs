@@ -501,7 +501,10 @@ namespace nCrunch.VSAddIn.UI.TestTree
 		private bool tryFocusOnTest(TestName test)
 		{
 			// The first row found for the test is focused, and the selection is published for
-			// other views.
+			// other views. Before the first tree update there are no rows to focus.
+			if (_rows == null)
+				return false;
+
 			var row = _rows.AllRows.OfType<TestAssociatedRow>().FirstOrDefault(r => r.Test.TestName == test);
 
 			if (row == null)

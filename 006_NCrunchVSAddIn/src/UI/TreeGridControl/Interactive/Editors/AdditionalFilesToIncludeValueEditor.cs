@@ -51,19 +51,18 @@ namespace nCrunch.VSAddIn.UI.TreeGridControl.Interactive.Editors
 		}
 
 		/// <summary>
-		/// Uses the solution directory for a snapshot target or for several components. Otherwise
-		/// it uses the directory of the single component's project.
+		/// Uses the solution directory for a snapshot target or for no or several components.
+		/// Otherwise it uses the directory of the single component's project.
 		/// </summary>
 		private DirectoryPath resolveDirectoryInContext(SettingsTreeRow settingsTreeRow)
 		{
 			SnapshotSettingsTarget snapshotSettingsTarget = settingsTreeRow.SettingsTargets.OfType<SnapshotSettingsTarget>().FirstOrDefault();
 			ISolution iSolution = ServiceLocator.Get<ISolution>();
-			if (snapshotSettingsTarget != null || settingsTreeRow.SettingsTargets.OfType<ComponentSettingsTarget>().Count() > 1)
+			if (snapshotSettingsTarget != null || settingsTreeRow.SettingsTargets.OfType<ComponentSettingsTarget>().Count() != 1)
 			{
 				return iSolution.SolutionFilePath.Directory;
 			}
-			// First throws if there is no component target, and also if no project matches the
-			// name.
+			// First throws if no project matches the name.
 			ComponentSettingsTarget componentSettingsTarget = settingsTreeRow.SettingsTargets.OfType<ComponentSettingsTarget>().First();
 			return iSolution.GetProjectByUniqueName(componentSettingsTarget.ApplicableComponent).First().FilePath.Directory;
 		}

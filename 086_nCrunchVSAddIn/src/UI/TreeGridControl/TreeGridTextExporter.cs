@@ -17,8 +17,7 @@ namespace nCrunch.VSAddIn.UI.TreeGridControl
 			var builder = new StringBuilder();
 
 
-			// Keeps roots plus rows whose direct parent is expanded; a row under a collapsed
-			// grandparent but expanded parent is still included.
+			// Keeps roots plus rows whose ancestors are all expanded.
 			var rows = TakeExpandedTree( rootRows );
 			var maxDepth = MaxDepth( rows );
 			// The first visible column is flagged so it can be written differently; column widths

@@ -47,8 +47,8 @@ namespace nCrunch.VSAddIn.WpfUI
 		{
 			base.Initialise(frame, systemIsEnabled);
 
-			// _hasBeenInitialised is set even when there is no text view. A later call that does
-			// find a text view will then skip mounting the coverage bar and subscribing to events.
+			// _hasBeenInitialised is set only once the coverage bar is mounted, so a later call that
+			// finds a text view still mounts it and subscribes to events.
 			if (TextView != null)
 			{
                 WpfTextView = (IWpfTextView)ServiceLocator.Get<IVsPackageServiceProvider>().GetWpfTextView(TextView);
@@ -66,10 +66,10 @@ namespace nCrunch.VSAddIn.WpfUI
 
 				    scheduleCheckForCodeLensViewAdjustment();
                     subscribeToEvents();
+
+					_hasBeenInitialised = true;
 				}
 			}
-
-			_hasBeenInitialised = true;
 		}
 
 

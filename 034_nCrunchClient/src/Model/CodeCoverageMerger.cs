@@ -257,7 +257,7 @@ namespace nCrunch.Client.Model
             var testsWithOutOfVersionOutput = IdentifyTestsWithOutOfVersionOutput(e);
 
             MergeAndApplyCoverageResultsFromTestOutput(
-               e.ComponentsInTestEnvironment.Select(GetComponent),
+               e.ComponentsInTestEnvironment.Select(GetComponent).Where(c => c != null),
                e.Tests,
                e.ExecutionMaps,
                e.SourceLineMapsByComponentId,

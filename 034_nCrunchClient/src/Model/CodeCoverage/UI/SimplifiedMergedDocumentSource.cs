@@ -58,9 +58,9 @@ namespace nCrunch.Client.Model.CodeCoverage.UI
 
             foreach (var m in _codeMembers)
             {
-                // Indexed by the shared line count, so a member whose array is shorter than the
-                // longest would throw here.
-                var lineCheckPoints = _coverageDatabase.GetLineCoverageForCodeMember(m)[lineIndex];
+                // A member whose array is shorter than the shared line count has nothing here.
+                var lineCoverage = _coverageDatabase.GetLineCoverageForCodeMember(m);
+                var lineCheckPoints = lineIndex < lineCoverage.Length ? lineCoverage[lineIndex] : null;
 
                 if (lineCheckPoints != null)
                 {
@@ -83,7 +83,8 @@ namespace nCrunch.Client.Model.CodeCoverage.UI
 
             foreach (var m in _codeMembers)
             {
-                var lineCheckPoints = _coverageDatabase.GetExceptionCoverageForCodeMember(m)[lineIndex];
+                var exceptionCoverage = _coverageDatabase.GetExceptionCoverageForCodeMember(m);
+                var lineCheckPoints = lineIndex < exceptionCoverage.Length ? exceptionCoverage[lineIndex] : null;
 
                 if (lineCheckPoints != null)
                     foreach (var p in lineCheckPoints)
@@ -98,7 +99,8 @@ namespace nCrunch.Client.Model.CodeCoverage.UI
 
             foreach (var m in _codeMembers)
             {
-                var lineCheckPoints = _coverageDatabase.GetEntryCoverageForCodeMember(m)[lineIndex];
+                var entryCoverage = _coverageDatabase.GetEntryCoverageForCodeMember(m);
+                var lineCheckPoints = lineIndex < entryCoverage.Length ? entryCoverage[lineIndex] : null;
 
                 if (lineCheckPoints != null)
                     foreach (var p in lineCheckPoints)

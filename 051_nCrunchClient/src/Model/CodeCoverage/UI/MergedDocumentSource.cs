@@ -67,9 +67,9 @@ namespace nCrunch.Client.Model.CodeCoverage.UI
                 if ( linePoints == null )
                     continue;
 
-                // Each member's indexes are read with the same line index as the merged arrays, so
-                // they have to be at least LineCount long.
-                for ( var i = 0; i < LineCount; i++ )
+                // Each member's indexes are read with the same line index as the merged arrays, up
+                // to the member's own length, so a shorter member only fills the lines it has.
+                for ( var i = 0; i < linePoints.Length; i++ )
                 {
                     var linePointsForLine = linePoints[i];
                     var exceptionPointsForLine = exceptionPoints[i];

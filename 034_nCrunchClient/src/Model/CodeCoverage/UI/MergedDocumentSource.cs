@@ -68,9 +68,9 @@ namespace nCrunch.Client.Model.CodeCoverage.UI
                 if (lineCoverage == null)
                     continue;
 
-                // Each member's coverage arrays are indexed over the full merged line count, not
-                // just the member's own span.
-                for (int i = 0; i < this.LineCount; i++)
+                // Each member's coverage arrays are indexed over the merged line count, but no
+                // further than the member's own length.
+                for (int i = 0; i < this.LineCount && i < lineCoverage.Length; i++)
                 {
                     var lineCoveragePointsForLine = lineCoverage[i];
                     var exceptionCoveragePointsForLine = exceptionCoverage[i];

@@ -79,6 +79,9 @@ namespace nCrunch.Client.UI.ContextualCommands.Commands
             if (coverageMarkers.Count() != 1)
                 return false;
 
+            if (contextualObjects.OfType<SelectedDocumentLine>().Count() != 1)
+                return false;
+
             var coverageMarker = coverageMarkers.Single();
             // Offered when more than one test covers the line, or when at least one does and the
             // menu comes from the cursor position.

@@ -37,7 +37,7 @@ public class VisualElementNode : LogicalElementNode
         // AllChildren is rebuilt from scratch on every refresh, so it lists only elements found
         // during this pass.
         currentNode.AllChildren.Add(currentNode);
-        DeterminedBounds = null;
+        currentNode.DeterminedBounds = null;
         for (var i = 0; i < count; i++)
         {
             var childDepObj = VisualTreeHelper.GetChild(currentNode.Element, i);

@@ -50,9 +50,8 @@ namespace nCrunch.RiderIntegration.Editor.Rdi
             currentNode.Level = level;
             currentNode.Children.Clear();
             currentNode.AllChildren.Clear();
-            // Adds the node the walk started from, not currentNode, so a nested call puts the root
-            // into each child's list; the root's own list starts with itself.
-            currentNode.AllChildren.Add(this);
+            // Each node's own list starts with itself.
+            currentNode.AllChildren.Add(currentNode);
 
             // Only the node Refresh was called on drops its cached bounds here; each child is
             // newly built and measures its own bounds on first use.

@@ -90,8 +90,14 @@ namespace nCrunch.VSIntegration
                     return;
                 }
 
-                // Runs asynchronously, so this method returns before the callback fires.
-                getProjectXmlAsync(unconfiguredProject, projectFilePath, callback).ContinueWith((task) => callback(projectFilePath, task.Result));
+                // Runs asynchronously, so this method returns before the callback fires. If the
+                // task faults or is cancelled, the failure is logged and the callback gets null.
+                getProjectXmlAsync(unconfiguredProject, projectFilePath, callback).ContinueWith((task) =>
+                {
+                    if (task.IsFaulted)
+                        ServiceLocator.Get<IErrorHandler>().LogException(task.Exception);
+                    callback(projectFilePath, task.Status == TaskStatus.RanToCompletion ? task.Result : null);
+                });
             }
             catch (Exception ex)
             {
@@ -141,22 +147,28 @@ namespace nCrunch.VSIntegration
 
         private void removeCpsChangeSubscription(FilePath projectFilePath)
         {
-            var existing = _subscribedChangeByProjectFilePath.TryGet(projectFilePath);
-            if (existing != null)
+            lock (_subscribedChangeByProjectFilePath)
             {
-                // Detaches from the event before removing the entry, so the replaced handler stops
-                // reporting changes.
-                existing.Unsubscribe();
-                _subscribedChangeByProjectFilePath.Remove(projectFilePath);
+                var existing = _subscribedChangeByProjectFilePath.TryGet(projectFilePath);
+                if (existing != null)
+                {
+                    // Detaches from the event before removing the entry, so the replaced handler
+                    // stops reporting changes.
+                    existing.Unsubscribe();
+                    _subscribedChangeByProjectFilePath.Remove(projectFilePath);
+                }
             }
         }
 
         private void addCpsChangeSubscription(FilePath projectFilePath, UnconfiguredProject unconfiguredProject)
         {
             // Prevents two handlers for the same path when a project is subscribed twice.
-            removeCpsChangeSubscription(projectFilePath);
-            var newSubscription = new CpsProjectChangeHandler(projectFilePath, unconfiguredProject, this);
-            _subscribedChangeByProjectFilePath[projectFilePath] = newSubscription;
+            lock (_subscribedChangeByProjectFilePath)
+            {
+                removeCpsChangeSubscription(projectFilePath);
+                var newSubscription = new CpsProjectChangeHandler(projectFilePath, unconfiguredProject, this);
+                _subscribedChangeByProjectFilePath[projectFilePath] = newSubscription;
+            }
         }
 
         private async Task hookupProjectChangeHandlers(FilePath projectFilePath, UnconfiguredProject unconfiguredProject)

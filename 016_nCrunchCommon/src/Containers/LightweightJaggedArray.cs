@@ -32,10 +32,13 @@ namespace nCrunch.Common.Containers
 
         public void Clear()
         {
-            // Only the chain heads are reset; store entries and the count stay, so added items
-            // keep using fresh store space after a clear.
+            // Resets the chain heads and the count, and clears the used store entries so their
+            // items are no longer referenced.
             for (int i = 0; i < _heapIndex.Length; ++i)
                 _heapIndex[i] = 0;
+
+            Array.Clear(_heap, 0, _heapCount);
+            _heapCount = 1;
         }
 
         public void ForEachItem(int index, Action<TItemType> action)

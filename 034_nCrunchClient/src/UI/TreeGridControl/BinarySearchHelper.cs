@@ -33,7 +33,7 @@ namespace nCrunch.Client.UI.TreeGridControl
 
                 // Moving bounds to index rather than index plus one is safe only because windows
                 // of size one or two return above.
-                if (comparer.Compare(rowFromList, rowToInsert) < 0)
+                if (comparer.Compare(rowFromList, rowToInsert) <= 0)
                     lowerBound = index;
                 else
                     upperBound = index;

@@ -265,7 +265,12 @@ namespace nCrunch.Common.Logging
 		{
 			// Copied first because unregistering modifies the array being enumerated.
 			foreach (var listener in this.ToArray())
-				UnregisterListener(listener);
+			{
+				if (listener.TableEntry.ReaderProcessId == Process.GetCurrentProcess().Id)
+					UnregisterListener(listener);
+				else
+					listener.CleanupProcessWatcher();
+			}
 		}
 
 		private struct LogListenerEnumerator : IEnumerator<RegisteredLogListener>

@@ -248,25 +248,28 @@ namespace nCrunch.Common.Logging
 			// While set, this entry's slot cannot be reused even after it is deactivated.
 			_tableEntry.HasActiveThread = true;
 
-			for (;;)
-				try
-				{
+			try
+			{
+				for (;;)
 					try
 					{
 						readChunksUntilDisposed();
+						break;
 					}
-					finally
+					catch (Exception ex)
 					{
-						_tableEntry.HasActiveThread = false;
-						_backgroundThreadCompletedEvent.Set();
+						Console.WriteLine(ex.ToString());
+						handleCriticalFailure();
+						// Retries after a short pause, unless the listener is stopping.
+						if (_exitFlag || _disposedEvent.WaitOne(20))
+							break;
 					}
-					break;
-				}
-				catch (Exception ex)
-				{
-					Console.WriteLine(ex.ToString());
-					handleCriticalFailure();
-				}
+			}
+			finally
+			{
+				_tableEntry.HasActiveThread = false;
+				_backgroundThreadCompletedEvent.Set();
+			}
 		}
 
 		public void CleanupProcessWatcher()

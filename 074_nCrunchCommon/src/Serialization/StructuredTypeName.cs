@@ -11,6 +11,7 @@ namespace nCrunch.Common.Serialization;
 public class StructuredTypeName
 {
 	private List<StructuredTypeName> _subTypes;
+	private string _arraySuffix;
 
 	public StructuredTypeName(String fullTypeName)
 	{
@@ -46,6 +47,12 @@ public class StructuredTypeName
 					else if (bracketDepth == 1 && _subTypes == null)
 					{
 						builder.Append(fullTypeName.Substring(typeNameEnd, i - typeNameEnd + 1));
+					}
+					else if (bracketDepth == 1 && subTypeStart < typeNameEnd)
+					{
+						// A depth-1 group after the generic argument list is an array suffix of
+						// the generic type.
+						_arraySuffix += fullTypeName.Substring(typeNameEnd, i - typeNameEnd + 1);
 					}
 
 					bracketDepth--;
@@ -154,6 +161,8 @@ public class StructuredTypeName
 
 			sb.Append("]");
 		}
+
+		sb.Append(this._arraySuffix);
 
 		// Each part is written only if the parts before it are present; a null Version also hides
 		// Culture and PublicKeyToken.

@@ -34,6 +34,7 @@ namespace nCrunch.Tests.Client
         [InlineData("IsNothingKnown")]
         [InlineData("HasCategory Fast")]
         [InlineData("ExecutesLongerThan 'soon'")]
+        [InlineData("IsPinned 'x'")]
         public void MalformedExpressionsAreRejected(string expression)
         {
             Assert.Throws<UserException>(() => SelectorNode.FromString(expression));

@@ -1,3 +1,4 @@
+using System;
 using System.Text;
 using nCrunch.Common;
 using nCrunch.Common.IO;
@@ -39,6 +40,17 @@ namespace nCrunch.Tests.Common
             Assert.Equal(new[] { "Build", "Run tests" }, copy.Children.ConvertAll(a => a.Name));
             Assert.Equal("Compile", copy.Children[0].Children[0].Name);
             Assert.Same(copy, copy.Children[0].Parent);
+        }
+
+        [Fact]
+        public void ArraysKeepTheirValuesAndRank()
+        {
+            var copy = RoundTrip(Tuple.Create(new uint[] { 1, 4000000000 }, new int[2, 0], "after"));
+
+            Assert.Equal(new uint[] { 1, 4000000000 }, copy.Item1);
+            Assert.Equal(2, copy.Item2.Rank);
+            Assert.Empty(copy.Item2);
+            Assert.Equal("after", copy.Item3);
         }
     }
 }

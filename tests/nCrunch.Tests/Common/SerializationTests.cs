@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using nCrunch.Common;
+using nCrunch.Common.Buffering;
 using nCrunch.Common.IO;
 using nCrunch.Common.PerformanceTracking;
 using nCrunch.Common.Serialization;
@@ -51,6 +52,15 @@ namespace nCrunch.Tests.Common
             Assert.Equal(2, copy.Item2.Rank);
             Assert.Empty(copy.Item2);
             Assert.Equal("after", copy.Item3);
+        }
+
+        [Fact]
+        public void StreamOverAnEmptyArrayAcceptsWrites()
+        {
+            var stream = new BufferStream(new byte[0]);
+            stream.WriteByte(1);
+
+            Assert.Equal(new byte[] { 1 }, stream.ToArray());
         }
     }
 }

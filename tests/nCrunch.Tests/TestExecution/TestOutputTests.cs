@@ -25,5 +25,15 @@ namespace nCrunch.Tests.TestExecution
 
             Assert.Equal(expected, earlier.GetTestByName(name).Result);
         }
+
+        [Fact]
+        public void LineCompressionKeepsLinesThatRepeatThePriorStart()
+        {
+            var zeroStart = new[] { 0L };
+            var repeatedStarts = new[] { 5L << 32, 5L << 32, (6L << 32) | 9 };
+
+            Assert.Equal(zeroStart, ExecutionMapLineCompressor.DecompressLines(ExecutionMapLineCompressor.CompressLines(zeroStart)));
+            Assert.Equal(repeatedStarts, ExecutionMapLineCompressor.DecompressLines(ExecutionMapLineCompressor.CompressLines(repeatedStarts)));
+        }
     }
 }

@@ -119,5 +119,17 @@ namespace nCrunch.Tests.VSAddIn
             Assert.DoesNotContain("Compile", text);
             Assert.DoesNotContain("Link", text);
         }
+
+        [Fact]
+        public void DroppingADraggedColumnOnAGridWithOneVisibleColumnLeavesTheColumnsAsTheyWere()
+        {
+            var grid = newGrid();
+            grid.SetTreeLayoutData(new TreeGridLayoutData(new List<LayoutColumn> { new LayoutColumn { Name = "Name", RelativeWidth = 1 } }));
+            var name = grid.Columns.Single(c => c.IsVisible);
+
+            new ColumnDragOperation(name).Drop(grid, 10, 5);
+
+            Assert.Equal(new[] { "Name", "Duration", "Project" }, grid.Columns.Select(c => c.Property.Name));
+        }
     }
 }

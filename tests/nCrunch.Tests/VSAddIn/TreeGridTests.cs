@@ -131,5 +131,23 @@ namespace nCrunch.Tests.VSAddIn
 
             Assert.Equal(new[] { "Name", "Duration", "Project" }, grid.Columns.Select(c => c.Property.Name));
         }
+
+        [Fact]
+        public void FocusingARowFromAnEarlierBindingExpandsAndFocusesItsCurrentInstance()
+        {
+            var oldChild = new TaskRow("compile", "Compile", 3, "Lib");
+            var oldParent = new TaskRow("build", "Build", 5, "Lib");
+            oldParent.AddChild(oldChild);
+            var grid = newGrid(oldParent);
+            var child = new TaskRow("compile", "Compile", 3, "Lib");
+            var parent = new TaskRow("build", "Build", 5, "Lib");
+            parent.AddChild(child);
+            grid.BindToRows(new TreeGridRowCollection(new List<TreeGridRow> { parent }), typeof(TaskRow));
+
+            grid.SetFocusedRow(oldChild);
+
+            Assert.True(parent.IsExpanded);
+            Assert.Same(child, grid.FocusedRow);
+        }
     }
 }

@@ -75,7 +75,7 @@ public class HoneIn
                 // no longer pass below zero.
                 while (thisValue - jumpSize < 0 && jumpSize > 1)
                 {
-                    jumpSize = Math.Max(jumpSize / 2, 1);
+                    jumpSize /= 2;
                 }
 
                 thisValue -= jumpSize;

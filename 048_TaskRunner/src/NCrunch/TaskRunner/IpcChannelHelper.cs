@@ -31,7 +31,7 @@ namespace nCrunch.TaskRunner
             }
 
             var serverSinkProvider = new BinaryServerFormatterSinkProvider();
-            serverSinkProvider.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full;
+            serverSinkProvider.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Low;
 
             var result = new IpcServerChannel(channelProperties, serverSinkProvider);
             result.IsSecured = false;

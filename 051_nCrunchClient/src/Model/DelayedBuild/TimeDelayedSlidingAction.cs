@@ -49,14 +49,14 @@ namespace nCrunch.Client.Model.DelayedBuild
                 {
                     _lastTimer.Stop();
                 }
+
+                // Bumping the version makes any timer already in flight ignore itself, even if Stop
+                // came too late to prevent its callback.
+                _scheduleVersion++;
+                var version = _scheduleVersion;
+
+                _lastTimer = _timerFactory.CreateTimer(timeToDelay, () => tryToPerformAction(version), true, true, _useTrackedTimers);
             }
-
-            // Bumping the version makes any timer already in flight ignore itself, even if Stop
-            // came too late to prevent its callback.
-            _scheduleVersion++;
-            var version = _scheduleVersion;
-
-            _lastTimer = _timerFactory.CreateTimer(timeToDelay, () => tryToPerformAction(version), true, true, _useTrackedTimers);
         }
 
         /// <summary>
@@ -65,18 +65,18 @@ namespace nCrunch.Client.Model.DelayedBuild
         /// </summary>
         private void tryToPerformAction(int version)
         {
-            if (version != _scheduleVersion)
-            {
-                return;
-            }
-
             T actionData;
             Action<T> action;
 
-            // Data is taken and cleared under the lock so a schedule arriving now starts a fresh
-            // batch.
+            // The version is checked, and the data taken and cleared, under the lock so a schedule
+            // arriving now starts a fresh batch.
             lock (_lockHandle)
             {
+                if (version != _scheduleVersion)
+                {
+                    return;
+                }
+
                 actionData = _data;
                 _data = default(T);
                 action = _action;

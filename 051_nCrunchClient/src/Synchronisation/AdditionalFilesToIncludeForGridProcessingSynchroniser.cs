@@ -46,7 +46,8 @@ namespace nCrunch.Client.Synchronisation
 
 		private void addEntryToBuffer(FileBufferEntry entry)
 		{
-			_bufferEntries.Add(entry);
+			lock (_bufferEntries)
+				_bufferEntries.Add(entry);
 
 			// Sliding delay: each new entry pushes the flush back, so a burst of changes is
 			// published once, 1.5 seconds after the last one.
@@ -56,21 +57,24 @@ namespace nCrunch.Client.Synchronisation
 		private void flushBuffer(int notused)
 		{
 			// The buffer is read and cleared on the core action queue, while the watcher handlers
-			// add to it from their own threads.
+			// add to it from their own threads, so both hold its lock.
 			QueuedActionHandler.QueueCoreAction(() =>
 			{
-				//Reverse so that newest items are first.
-				_bufferEntries.Reverse();
+				lock (_bufferEntries)
+				{
+					//Reverse so that newest items are first.
+					_bufferEntries.Reverse();
 
-				// Runs after the reverse, so the newest entry for each file is the one kept.
-				stripIrrelevantStructuralFileChanges();
+					// Runs after the reverse, so the newest entry for each file is the one kept.
+					stripIrrelevantStructuralFileChanges();
 
-				EventRouter.Publish(new AdditionalFilesToIncludeChangedEvent(
-					_bufferEntries.OfType<CreatedFileBufferEntry>().Select(f => f.ChangedFile).ToArray(),
-					_bufferEntries.OfType<DeletedFileBufferEntry>().Select(f => f.ChangedFile).ToArray(),
-					_bufferEntries.OfType<ChangedFileBufferEntry>().Select(f => f.ChangedFile).ToArray()));
+					EventRouter.Publish(new AdditionalFilesToIncludeChangedEvent(
+						_bufferEntries.OfType<CreatedFileBufferEntry>().Select(f => f.ChangedFile).ToArray(),
+						_bufferEntries.OfType<DeletedFileBufferEntry>().Select(f => f.ChangedFile).ToArray(),
+						_bufferEntries.OfType<ChangedFileBufferEntry>().Select(f => f.ChangedFile).ToArray()));
 
-				_bufferEntries.Clear();
+					_bufferEntries.Clear();
+				}
 			}, silentAction: true);
 		}
 

@@ -96,11 +96,11 @@ namespace nCrunch.Common.IO
 
                 foreach (var parentPath in _pathToWatch.EnumerateParentDirectories())
                     _treeWatcherByParentPath.Add(parentPath, this);
-            }
 
-            // Runs outside the lock because the lookup and registration take the lock themselves,
-            // so two callers can race here.
-            ensurePathIsCoveredByFileWatcher(_pathToWatch);
+                // Runs inside the lock, as in Dispose, so two callers cannot both find no watcher
+                // and each create one.
+                ensurePathIsCoveredByFileWatcher(_pathToWatch);
+            }
         }
         
 	    private static void ensurePathIsCoveredByFileWatcher(DirectoryPath path)

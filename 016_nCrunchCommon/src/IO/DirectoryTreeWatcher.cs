@@ -98,9 +98,9 @@ namespace nCrunch.Common.IO
 
 				foreach (var parentPath in _pathToWatch.EnumerateParentDirectories())
 					_treeWatcherByParentPath.Add(parentPath, this);
-			}
 
-			ensurePathIsCoveredByFileWatcher(_pathToWatch);
+				ensurePathIsCoveredByFileWatcher(_pathToWatch);
+			}
 		}
 
 		private static void ensurePathIsCoveredByFileWatcher(DirectoryPath path)
@@ -163,7 +163,7 @@ namespace nCrunch.Common.IO
 					// Handlers are raised for every tree watcher registered on the event's
 					// directory or any of its ancestors. The lock is held during handler calls, so
 					// handlers must not block on another thread that needs it.
-					foreach (var className in directory.EnumerateParentDirectories())
+					foreach (var className in directory.GetAllParentDirectories())
 					{
 						var classDirectoryTreeWatchers = _treeWatcherByPath.Get(className);
 

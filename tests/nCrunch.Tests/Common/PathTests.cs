@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using nCrunch.Common.IO;
 using Xunit;
 
@@ -97,6 +98,32 @@ namespace nCrunch.Tests.Common
             }
 
             System.IO.Directory.Delete(folder, true);
+        }
+
+        [Fact]
+        public void WatchersEnabledTogetherOnOneFolderEachHearOfANewFileOnce()
+        {
+            var folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(folder);
+            var watchers = System.Linq.Enumerable.Range(0, 8).Select(i => new DirectoryTreeWatcher(DirectoryPath.FromAbsolutePath(folder))).ToArray();
+            var heard = new int[watchers.Length];
+            for (var i = 0; i < watchers.Length; i++)
+            {
+                var index = i;
+                watchers[i].Created += (s, e) => System.Threading.Interlocked.Increment(ref heard[index]);
+            }
+
+            var start = new System.Threading.Barrier(watchers.Length);
+            var threads = watchers.Select(w => new System.Threading.Thread(() => { start.SignalAndWait(); w.EnableRaisingEvents(); })).ToArray();
+            System.Array.ForEach(threads, t => t.Start());
+            System.Array.ForEach(threads, t => t.Join());
+            System.IO.File.WriteAllText(System.IO.Path.Combine(folder, "f.txt"), "x");
+            System.Threading.SpinWait.SpinUntil(() => heard.All(n => n > 0), 10000);
+            System.Threading.Thread.Sleep(1000);
+
+            System.Array.ForEach(watchers, w => w.Dispose());
+            System.IO.Directory.Delete(folder, true);
+            Assert.Equal(System.Linq.Enumerable.Repeat(1, watchers.Length), heard);
         }
     }
 }

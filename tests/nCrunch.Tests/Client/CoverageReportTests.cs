@@ -3,10 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Xml.Linq;
 using nCrunch.Client.Model;
 using nCrunch.Client.Model.CodeCoverage;
 using nCrunch.Client.Model.CodeCoverage.Indexes.Line;
+using nCrunch.Client.Model.DelayedBuild;
 using nCrunch.Client.Model.Persistence;
 using nCrunch.Client.Reports;
 using nCrunch.Client.Reports.HtmlReport;
@@ -143,6 +145,44 @@ namespace nCrunch.Tests.Client
         {
             public PersistentModelData ModelData => null;
             public void SaveData(PersistentModelData modelData, int progressReporterBufferTime = 200) { }
+        }
+
+        [Fact]
+        public void ASlidingActionRescheduledWhileAnOlderTimerFiresRunsOnceWithTheNewData()
+        {
+            var timers = new StoppableTimers();
+            ServiceLocator.Instance.AddInstance<ITimerFactory>(timers);
+            var runs = new List<int>();
+            var slidingAction = new TimeDelayedSlidingAction<int>(false);
+            slidingAction.ScheduleAction(runs.Add, 1, TimeSpan.FromSeconds(1));
+
+            // The reschedule stops the first timer while the first timer's callback is starting.
+            var reschedule = new Thread(() => slidingAction.ScheduleAction(runs.Add, 2, TimeSpan.FromSeconds(1)));
+            reschedule.Start();
+            timers.StopReached.Wait();
+            var firstTimer = new Thread(() => timers.Callbacks[0]());
+            firstTimer.Start();
+            Thread.Sleep(200);
+            timers.StopReleased.Set();
+            reschedule.Join();
+            firstTimer.Join();
+            timers.Callbacks[1]();
+
+            Assert.Equal(new[] { 2 }, runs);
+        }
+
+        private class StoppableTimers : ITimerFactory, ITimer
+        {
+            public readonly List<Action> Callbacks = new List<Action>();
+            public readonly ManualResetEventSlim StopReached = new ManualResetEventSlim();
+            public readonly ManualResetEventSlim StopReleased = new ManualResetEventSlim();
+            public ITimer CreateTimer(TimeSpan interval, Action action, bool autoStart = true, bool autoStop = false, bool isTrackedAction = false) { Callbacks.Add(action); return this; }
+            public void InvokeTimedAction(TimeSpan timeToWait, Action action, bool isTrackedAction = false) { }
+            public int ActiveTrackedTimers => 0;
+            public void DumpTrackedTimers() { }
+            public void Start() { }
+            public void Stop() { StopReached.Set(); StopReleased.Wait(); }
+            public Action Action { get; set; }
         }
     }
 }

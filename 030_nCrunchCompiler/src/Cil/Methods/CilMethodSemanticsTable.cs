@@ -29,9 +29,9 @@ namespace nCrunch.Compiler.Cil.Methods
 		/// </summary>
 		private void ensureIndexesExist()
 		{
-			// Only the first array is checked, which works because all six are assigned together
-			// after the loop.
-			if (_propertyRowIndexesByMethodRowIndex != null)
+			// Only the last array assigned after the loop is checked, so once it is set the other
+			// five are set too.
+			if (_removeMethodRowIndexesByEventRowIndex != null)
 				return;
 
 			// Metadata row indexes are 1-based, so each array has one extra slot and index 0 stays

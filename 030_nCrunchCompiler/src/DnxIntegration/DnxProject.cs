@@ -16,10 +16,10 @@ namespace nCrunch.Compiler.DnxIntegration
 
         public DnxProject(FilePath projectJsonPath, DnxRuntime runtime, string buildConfiguration, GlobalJson globalJson, DirectoryPath solutionDir)
         {
-            // The Uri is made by reflection from its assembly, and this same object is later
-            // compared with each package file's TargetFramework, so the context and the filter
-            // share one framework value.
-            var genericUri = Activator.CreateInstance(typeof (Uri).Assembly.GetType("System.Uri"), "http://host.example/resource");
+            // The framework name (dnx451) is made by reflection from Uri's assembly, and this same
+            // object is later compared with each package file's TargetFramework, so the context and
+            // the filter share one framework value.
+            var genericUri = Activator.CreateInstance(typeof (Uri).Assembly.GetType("System.Runtime.Versioning.FrameworkName"), "DNX,Version=v4.5.1");
             var context = runtime.GetApplicationHostContext(projectJsonPath.Directory, buildConfiguration, genericUri);
             var allDnxFiles = context.GetAllFilePaths().Select(p => FilePath.FromAbsolutePath(p)).ToList();
             CodeFiles = context.GetSourceFilePaths().Select(p => FilePath.FromAbsolutePath(p)).ToList();

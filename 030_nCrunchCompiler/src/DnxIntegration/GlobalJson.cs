@@ -35,10 +35,9 @@ namespace nCrunch.Compiler.DnxIntegration
         }
 
         /// <summary>
-        /// Throws if either the "dependencies" key or the "MicrosoftNETCoreRuntime" key is missing
-        /// from the file.
+        /// Throws if either the "sdk" key or its "version" key is missing from the file.
         /// </summary>
-        public string RuntimeVersion => _globalJson["dependencies"]["MicrosoftNETCoreRuntime"].Value<string>();
+        public string RuntimeVersion => _globalJson["sdk"]["version"].Value<string>();
 
         public FilePath FilePath => _filePath;
 

@@ -24,20 +24,20 @@ namespace nCrunch.Compiler.StaticManipulation.CrunchAttributes
         private CilTypeDefinition _fixtureType;
 
         /// <summary>
-        /// The assembly flag is cleared here, so assembly extraction has to be repeated after each
-        /// test reset for it to affect type-level checks.
+        /// Only the member tag is cleared here; the assembly flag holds for every fixture after the
+        /// assembly is read.
         /// </summary>
         public override void ResetForTest(FrameworkTest test)
         {
             base.ResetForTest(test);
-            _assemblyMarkedWithIsolated = false;
             _memberIsolationTag = null;
         }
 
         public override void ResetForFixture(CilTypeDefinition fixtureType)
         {
             base.ResetForFixture(fixtureType);
-            _typeIsolationTag = null;
+            // A marked assembly tags every fixture, including one that carries no attribute.
+            _typeIsolationTag = _assemblyMarkedWithIsolated ? fixtureType.FullName + "." : null;
             _fixtureType = fixtureType;
         }
 
@@ -71,8 +71,7 @@ namespace nCrunch.Compiler.StaticManipulation.CrunchAttributes
             if (_typeIsolationTag != null)
                 return;
 
-            // Any type-level attribute triggers the tag when the assembly is marked, not just
-            // IsolatedAttribute.
+            // When the assembly is marked, the fixture reset has set the tag already.
             if (_assemblyMarkedWithIsolated || attributeTypeId == _isolatedAttributeId)
             {
                 // Example: fixture "A.B" gives tag "A.B.", a prefix shared by every test in that

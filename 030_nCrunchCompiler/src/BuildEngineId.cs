@@ -94,7 +94,7 @@ namespace nCrunch.Compiler
 		}
 
 		/// <summary>
-		/// Visual Studio engines sort after every .NET SDK engine; among themselves they sort by
+		/// Visual Studio engines sort before every .NET SDK engine; among themselves they sort by
 		/// enum value, and SDK engines by parsed SDK version.
 		/// </summary>
 		public int CompareTo (object obj) {

@@ -19,6 +19,7 @@ using nCrunch.Compiler.Cil.Types;
 using nCrunch.Compiler.InlineDirectives;
 using nCrunch.Compiler.PlatformTypes;
 using nCrunch.Compiler.StaticManipulation;
+using nCrunch.Compiler.StaticManipulation.CrunchAttributes;
 using nCrunch.Common.Threading;
 using nCrunch.TestExecution;
 using nCrunch.TestExecution.Frameworks;
@@ -254,6 +255,33 @@ public static class Sample
             var context = new CilContext();
             using (context.CreateSession(new[] {FilePath.FromAbsolutePath(typeof(object).Assembly.Location)}))
                 Assert.True(findMethod(CilAssembly.Load(assemblyFile, context), "Node", "ToString").HasPossibleSideEffects);
+        }
+
+        [Fact]
+        public void EveryFixtureOfAnAssemblyMarkedIsolatedIsIsolated()
+        {
+            var assemblyFile = compile("Isolated" + Guid.NewGuid().ToString("N"), "[assembly: NCrunch.Framework.Isolated]\nnamespace NCrunch.Framework { public class IsolatedAttribute : System.Attribute { } }\n[System.Obsolete] public class First { }\npublic class Second { }");
+            var context = new CilContext();
+            using (context.CreateSession())
+            {
+                var assembly = CilAssembly.Load(assemblyFile, context);
+                var isolated = new IsolatedCrunchAttribute();
+                foreach (var attribute in assembly.AssemblyCustomAttributes)
+                    isolated.ExtractAssemblyLevelAttributeData(assembly, attribute, attribute.GetAttributeTypeId());
+
+                // As the test factory goes through one test of each fixture (First carries an attribute,
+                // Second none): fixture reset, type data, test reset.
+                foreach (var fixture in assembly.Types)
+                {
+                    if (fixture.Name != "First" && fixture.Name != "Second")
+                        continue;
+                    isolated.ResetForFixture(fixture);
+                    foreach (var attribute in fixture.CustomAttributesWithInheritance)
+                        isolated.ExtractTypeLevelAttributeData(attribute, attribute.GetAttributeTypeId());
+                    isolated.ResetForTest(null);
+                    Assert.Equal(fixture.Name + ".", isolated.IsolationTag);
+                }
+            }
         }
     }
 }

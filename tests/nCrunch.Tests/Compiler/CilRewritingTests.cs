@@ -16,6 +16,7 @@ using nCrunch.Compiler.CapacityAllocation;
 using nCrunch.Compiler.Cil;
 using nCrunch.Compiler.Cil.Methods;
 using nCrunch.Compiler.Cil.Types;
+using nCrunch.Compiler.DnxIntegration;
 using nCrunch.Compiler.InlineDirectives;
 using nCrunch.Compiler.PlatformTypes;
 using nCrunch.Compiler.StaticManipulation;
@@ -282,6 +283,15 @@ public static class Sample
                     Assert.Equal(fixture.Name + ".", isolated.IsolationTag);
                 }
             }
+        }
+
+        [Fact]
+        public void AGlobalJsonGivesTheRuntimeVersionUnderItsSdkSection()
+        {
+            var projectDirectory = _directory.GetDirectory("src");
+            projectDirectory.EnsureExists();
+            File.WriteAllText(_directory.GetFile("global.json").AbsolutePath, "{ \"projects\": [ \"src\" ], \"sdk\": { \"version\": \"1.0.0-rc1-update1\" } }");
+            Assert.Equal("1.0.0-rc1-update1", new GlobalJson(projectDirectory).RuntimeVersion);
         }
     }
 }

@@ -210,11 +210,12 @@ namespace nCrunch.Client.Model.CodeCoverage
         private void UpdateFileCoverageForFile(MergedCodeCoverage codeCoverage, bool isVisibleInDTE)
         {
             // When there is no coverage or the engine is stopped, an empty marker set is sent to
-            // clear the editor, and the cached covering tests are dropped.
+            // clear the editor, and the cached markers and covering tests are dropped.
             if (codeCoverage.CodeCoverage == null || !_engineRunning)
             {
                 if (_cachedCoveringTests.ContainsKey(codeCoverage.FilePath))
                     _cachedCoveringTests.Remove(codeCoverage.FilePath);
+                _cachedCoverage.Remove(codeCoverage.FilePath);
 
                 EventRouter.Publish(new CodeCoverageUpdatedEvent(codeCoverage.FilePath, new CoverageMarkerSet()));
             }

@@ -125,7 +125,7 @@ namespace nCrunch.Client.Model
 
 				var message = trimLongExceptionMessages(coveringException.Message);
 
-                var text = string.Format("// throw {0}(\"{1}\");\r\n", message, finalSentence);
+                var text = string.Format("// throw (\"{0}\"); {1}\r\n", message, finalSentence);
                 // With three exceptions, extraExceptionCount is 2 and the line reads "... and 2
                 // other exceptions ...".
                 if (CoveringExceptions.Count > 1)

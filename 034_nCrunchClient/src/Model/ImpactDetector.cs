@@ -64,12 +64,14 @@ namespace nCrunch.Client.Model
         {
             // Replaces any list already held for a reused task id, dropping changes gathered
             // before the restart.
-            m_ImpactedClassMethodsPerTaskId[e.TaskId] = new List<ImpactedClassMethod>();
+            lock (m_ImpactedClassMethodsPerTaskId)
+                m_ImpactedClassMethodsPerTaskId[e.TaskId] = new List<ImpactedClassMethod>();
         }
 
         private void OnTestExecutionAborted(TestExecutionAbortedEvent e)
         {
-            m_ImpactedClassMethodsPerTaskId.Remove(e.TaskId);
+            lock (m_ImpactedClassMethodsPerTaskId)
+                m_ImpactedClassMethodsPerTaskId.Remove(e.TaskId);
         }
 
         private void OnEngineModeSwitchCompleted(EngineModeSwitchCompletedEvent e)
@@ -111,7 +113,8 @@ namespace nCrunch.Client.Model
             // all other cases the task's pending list is simply dropped.
             if (!e.TaskSucceeded || ServiceLocator.Get<IClientConfig>().ImpactDetectionMode != ImpactDetectionMode.WatchAssembly)
             {
-                m_ImpactedClassMethodsPerTaskId.Remove(e.TaskId);
+                lock (m_ImpactedClassMethodsPerTaskId)
+                    m_ImpactedClassMethodsPerTaskId.Remove(e.TaskId);
                 return;
             }
 
@@ -130,13 +133,17 @@ namespace nCrunch.Client.Model
                 CheckImpactedClassMethods(e.TaskId, test);
             }
 
-            m_ImpactedClassMethodsPerTaskId.Remove(e.TaskId);
+            lock (m_ImpactedClassMethodsPerTaskId)
+                m_ImpactedClassMethodsPerTaskId.Remove(e.TaskId);
         }
 
         private void CheckImpactedClassMethods(Guid taskId, ModelTest test)
         {
             // Throws KeyNotFoundException if no start event registered this task id.
-            var impactedMethods = m_ImpactedClassMethodsPerTaskId[taskId];
+            // Copied under the lock, as other threads add to the task's list while it runs.
+            IList<ImpactedClassMethod> impactedMethods;
+            lock (m_ImpactedClassMethodsPerTaskId)
+                impactedMethods = m_ImpactedClassMethodsPerTaskId[taskId].ToArray();
             // Tests are grouped by snapshot version so each group is flagged with the version of
             // the change that hit it. For example, two methods changed at versions 7 and 9 give
             // two publishes.
@@ -255,8 +262,9 @@ namespace nCrunch.Client.Model
             var impactedClassMethod = new ImpactedClassMethod(component, classMethodId, snapshotVersion);
             // Appends to every task currently running; with no tasks running the entry is
             // discarded.
-            foreach (var classMethod in m_ImpactedClassMethodsPerTaskId)
-                classMethod.Value.Add(impactedClassMethod);
+            lock (m_ImpactedClassMethodsPerTaskId)
+                foreach (var classMethod in m_ImpactedClassMethodsPerTaskId)
+                    classMethod.Value.Add(impactedClassMethod);
         }
 
         public void ComponentMemberUpdated(ComponentMemberUpdatedEvent routedEvent)

@@ -58,7 +58,7 @@ namespace nCrunch.Client.Model
 
                 var originalEntryLocation = test.EntryLocation;
 
-                // Only tests that have an entry location are added back to the data store.
+                // Only tests that have an entry location have it moved to the new component.
                 if (originalEntryLocation != null)
                 {
                     // The code member is matched by file path. If the new component has none for
@@ -66,9 +66,9 @@ namespace nCrunch.Client.Model
                     var newCodeMember = component.GetCodeMemberByFilePath(originalEntryLocation.ModelCodeMember.FilePath);
                     if (newCodeMember != null)
                         test.EntryLocation = new TestEntryLocation(newCodeMember, originalEntryLocation.CodeMemberVersion, originalEntryLocation.LineNumber);
-
-                    dataStore.AddTest(test);
                 }
+
+                dataStore.AddTest(test);
             }
         }
 

@@ -179,12 +179,12 @@ namespace nCrunch.Client.UI.RuntimeDataInspection
                     localScopeFrameIndex
                 ),
                 targetNode,
-                result => secondHandleScopeFrame(result.Data),
+                result => secondHandleScopeFrame(result.Data, localTest),
                 progressReporter
             );
         }
 
-        private void secondHandleScopeFrame(ResolvedScopeFrame result)
+        private void secondHandleScopeFrame(ResolvedScopeFrame result, ModelTest localTest)
         {
             var aggregationWarningMessageBuilder = new StringBuilder(result.Frame.WarningMessage);
             var invalidatedTests = new List<ModelTest>();
@@ -204,10 +204,11 @@ namespace nCrunch.Client.UI.RuntimeDataInspection
             else if (invalidatedTests.Count == 1)
                 aggregationWarningMessageBuilder.AppendLine(PluginResources.FrameCountRequestError + invalidatedTests.Single().FriendlyDisplayName?.ToString() + PluginResources.FrameCountRequestNotWorking);
 
-            if (aggregationWarningMessageBuilder.Length == 0)
-                return;
+            if (aggregationWarningMessageBuilder.Length > 0)
+                result.Frame.WarningMessage = aggregationWarningMessageBuilder.ToString();
 
-            result.Frame.WarningMessage = aggregationWarningMessageBuilder.ToString();
+            cache.StoreCachedValue(requestedAggregationScopeFrameIndex, new CachedAggregatedRdiScopeFrame(result, localTest));
+            framePresenter.ProvideScopeFrame(result, tests.Select(t => t.Test.TestName).ToArray(), selectedLine, localTest, filters);
         }
 
         private void firstHandleScopeFrameCount(RdiAggregatedTest aggregatedTest, Guid requestId, RdiQueryResult<RdiResolvedScopeFrameCount> result)

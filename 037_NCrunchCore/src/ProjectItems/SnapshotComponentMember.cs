@@ -136,11 +136,12 @@ namespace nCrunch.Core.ProjectItems
         }
 
         /// <summary>
-        /// Hash is not copied here, so clones start with a null hash unless set afterwards.
+        /// The hash is copied with the content, so a clone compares and serializes like the original.
         /// </summary>
         protected void cloneMemberFields(SnapshotComponentMember member)
         {
             member._content = _content;
+            member.Hash = Hash;
             member._filePath = _filePath;
             member.FilePathOnClient = FilePathOnClient;
             member._id = _id;

@@ -61,11 +61,15 @@ namespace nCrunch.Core.RuntimeDataInspection
                     context.Writer.Write((int)Value);
                     goto case RdiDataReferenceDataType.Undefined;
 
-                // Guid values are stored as a single uint, so Value must already hold a uint for
-                // this type.
+                // A method call's Ref holds the called frame's index, a uint like UInt32.
                 case RdiDataReferenceDataType.UInt32:
-                case RdiDataReferenceDataType.Guid:
+                case RdiDataReferenceDataType.Ref:
                     context.Writer.Write((uint)Value);
+                    goto case RdiDataReferenceDataType.Undefined;
+
+                // A Guid takes its 16 bytes.
+                case RdiDataReferenceDataType.Guid:
+                    context.Writer.Write(((System.Guid)Value).ToByteArray());
                     goto case RdiDataReferenceDataType.Undefined;
 
                 case RdiDataReferenceDataType.Int64:
@@ -107,6 +111,7 @@ namespace nCrunch.Core.RuntimeDataInspection
                     }
                     goto case RdiDataReferenceDataType.Undefined;
 
+                case RdiDataReferenceDataType.NotSet:
                 case RdiDataReferenceDataType.Undetermined:
                 case RdiDataReferenceDataType.Undefined:
                     context.Writer.WriteNullableString(ErrorMessage);
@@ -159,10 +164,14 @@ namespace nCrunch.Core.RuntimeDataInspection
                     Value = context.Reader.ReadInt32();
                     goto case RdiDataReferenceDataType.Undefined;
 
-                // Guid is read back as a uint, mirroring the write.
+                // Ref is read back as a uint, mirroring the write.
                 case RdiDataReferenceDataType.UInt32:
-                case RdiDataReferenceDataType.Guid:
+                case RdiDataReferenceDataType.Ref:
                     Value = context.Reader.ReadUInt32();
+                    goto case RdiDataReferenceDataType.Undefined;
+
+                case RdiDataReferenceDataType.Guid:
+                    Value = new System.Guid(context.Reader.ReadBytes(16));
                     goto case RdiDataReferenceDataType.Undefined;
 
                 case RdiDataReferenceDataType.Int64:
@@ -197,6 +206,7 @@ namespace nCrunch.Core.RuntimeDataInspection
                     goto case RdiDataReferenceDataType.Undefined;
 
                 // These types carry no value; Value keeps whatever it held before.
+                case RdiDataReferenceDataType.NotSet:
                 case RdiDataReferenceDataType.Undetermined:
                 case RdiDataReferenceDataType.Undefined:
                     ErrorMessage = context.Reader.ReadNullableString();

@@ -5,6 +5,8 @@ using nCrunch.Common.Buffering;
 using nCrunch.Common.IO;
 using nCrunch.Common.PerformanceTracking;
 using nCrunch.Common.Serialization;
+using nCrunch.Compiler.RuntimeDataInspection;
+using nCrunch.Core.RuntimeDataInspection;
 using Xunit;
 
 namespace nCrunch.Tests.Common
@@ -52,6 +54,14 @@ namespace nCrunch.Tests.Common
             Assert.Equal(2, copy.Item2.Rank);
             Assert.Empty(copy.Item2);
             Assert.Equal("after", copy.Item3);
+        }
+
+        [Fact]
+        public void AnRdiGuidValueKeepsAllItsBytes()
+        {
+            var guid = Guid.NewGuid();
+
+            Assert.Equal(guid, RoundTrip(new RdiDataPointValue { DataType = RdiDataReferenceDataType.Guid, Value = guid, Name = "id" }).Value);
         }
 
         [Fact]

@@ -65,6 +65,13 @@ namespace nCrunch.Tests.Common
         }
 
         [Fact]
+        public void RdiMethodCallsAndUnreachedDataPointsSurviveARoundTrip()
+        {
+            Assert.Equal(7u, RoundTrip(new RdiDataPointValue { DataType = RdiDataReferenceDataType.Ref, Value = 7u, Name = "Call()" }).Value);
+            Assert.Equal(RdiDataReferenceDataType.NotSet, RoundTrip(new RdiDataPointValue { DataType = RdiDataReferenceDataType.NotSet, Name = "x" }).DataType);
+        }
+
+        [Fact]
         public void StreamOverAnEmptyArrayAcceptsWrites()
         {
             var stream = new BufferStream(new byte[0]);

@@ -117,7 +117,7 @@ namespace nCrunch.Core.PlatformTypes
 
 					// With no matching files the cache stays as an empty list, so later calls
 					// never rescan.
-					var allRequiredPackagesDefinitionFiles = ServiceLocator.Get<IWorkingDirectory>().Value.GetAllFiles("*.nCrunch.PackageDependencies.xml");
+					var allRequiredPackagesDefinitionFiles = ServiceLocator.Get<IWorkingDirectory>().Value.GetAllFiles("*.nCrunch.PackageDependencies.json");
 
 					foreach (var packageDefinitionFile in allRequiredPackagesDefinitionFiles)
 						_requiredNugetPackages.AddRange(ReadPackageDependenciesFromJsonFile(packageDefinitionFile));

@@ -19,12 +19,14 @@ namespace nCrunch.RiderIntegration.Editor
             int offsetCounter = 0;
             int offsetLine = 0;
 
-            // Walks old lines, adding each length plus the newline width, until the running total
-            // passes the edit offset; that line index is where the edit begins. Example: lines
-            // "ab","cd" with a two-char newline give totals 4 and 8, so offset 5 maps to line 1.
+            // Walks old lines, adding each length plus the width of the line ending that follows it
+            // in the old content ("\r\n" two; "\r", "\n" or the end of the text one), until the
+            // running total passes the edit offset; that line index is where the edit begins.
+            // Example: "ab\r\ncd" gives totals 4 and 7, so offset 5 maps to line 1.
             for (int i = 0; i < riderUpdatedContent.SplitOldContent.Length; i++)
             {
-                offsetCounter += riderUpdatedContent.SplitOldContent[i].Length + Environment.NewLine.Length;
+                offsetCounter += riderUpdatedContent.SplitOldContent[i].Length;
+                offsetCounter += string.CompareOrdinal(riderUpdatedContent.OldContent, offsetCounter, "\r\n", 0, 2) == 0 ? 2 : 1;
                 if (offsetCounter > riderUpdatedContent.Offset)
                 {
                     offsetLine = i;

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Newtonsoft.Json.Linq;
+using nCrunch.Client;
 using nCrunch.Tests.GridNode;
 using Xunit;
 
@@ -74,6 +76,19 @@ namespace nCrunch.Tests.Rider
             Assert.Contains("GetTestDetails", tools);
             Assert.Equal(_rider.Solution, (string)summary["solutionFilePath"]);
             Assert.Equal(2, (int)summary["loadedProjectCount"]);
+        }
+
+        [Fact]
+        public void ALineInsertedBelowLinesEndingOtherThanThePlatformsNewlineMovesOnlyTheLinesFromItsOwn()
+        {
+            var backend = Assembly.LoadFrom(Path.Combine(GridNodeProcess.BinDirectory, "nCrunch.RiderIntegration.dll"));
+            var ending = Environment.NewLine == "\n" ? "\r\n" : "\n";
+            var edit = (UpdatedEditorContent)Activator.CreateInstance(backend.GetType("nCrunch.RiderIntegration.Editor.RiderUpdatedEditorContent"),
+                string.Join(ending, "a", "b", "c", "d"), 0, 3 * (1 + ending.Length), false, "x" + ending, "", null);
+
+            var map = ((IDocumentTrackingManager)Activator.CreateInstance(backend.GetType("nCrunch.RiderIntegration.Editor.RiderDocumentTrackingManager"))).CreateDocumentLineMap(edit);
+
+            Assert.Equal(new[] { 0, 1, 2, 4 }, Enumerable.Range(0, 4).Select(map.GetUpdatedLineForLine));
         }
     }
 }

@@ -72,7 +72,7 @@ namespace nCrunch.Compiler.StaticManipulation.CrunchAttributes
                 return;
 
             // When the assembly is marked, the fixture reset has set the tag already.
-            if (_assemblyMarkedWithIsolated || attributeTypeId == _isolatedAttributeId)
+            if (attributeTypeId == _isolatedAttributeId)
             {
                 // Example: fixture "A.B" gives tag "A.B.", a prefix shared by every test in that
                 // fixture.

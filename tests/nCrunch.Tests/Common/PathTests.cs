@@ -105,7 +105,7 @@ namespace nCrunch.Tests.Common
         {
             var folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.Guid.NewGuid().ToString("N"));
             System.IO.Directory.CreateDirectory(folder);
-            var watchers = System.Linq.Enumerable.Range(0, 8).Select(i => new DirectoryTreeWatcher(DirectoryPath.FromAbsolutePath(folder))).ToArray();
+            var watchers = Enumerable.Range(0, 8).Select(i => new DirectoryTreeWatcher(DirectoryPath.FromAbsolutePath(folder))).ToArray();
             var heard = new int[watchers.Length];
             for (var i = 0; i < watchers.Length; i++)
             {
@@ -123,7 +123,7 @@ namespace nCrunch.Tests.Common
 
             System.Array.ForEach(watchers, w => w.Dispose());
             System.IO.Directory.Delete(folder, true);
-            Assert.Equal(System.Linq.Enumerable.Repeat(1, watchers.Length), heard);
+            Assert.Equal(Enumerable.Repeat(1, watchers.Length), heard);
         }
     }
 }

@@ -257,9 +257,9 @@ namespace nCrunch.Common.Buffering
 					this.Position = this.Position + offset;
 					break;
 				case SeekOrigin.End:
-					// SeekOrigin.End subtracts offset, so a positive offset moves backwards from
-					// the end.
-					this.Position = _dataLength - offset;
+					// Offset is added to the end, as the Stream contract says, so a negative offset
+					// moves backwards from the end.
+					this.Position = _dataLength + offset;
 					break;
 			}
 		

@@ -79,5 +79,14 @@ namespace nCrunch.Tests.Common
 
             Assert.Equal(new byte[] { 1 }, stream.ToArray());
         }
+
+        [Fact]
+        public void ASeekFromTheEndWithANegativeOffsetLandsBeforeTheEnd()
+        {
+            var stream = new BufferStream(new byte[] { 1, 2, 3, 4 });
+
+            Assert.Equal(3, stream.Seek(-1, System.IO.SeekOrigin.End));
+            Assert.Equal(4, stream.ReadByte());
+        }
     }
 }

@@ -298,14 +298,19 @@ namespace nCrunch.Common.IO
 					var typedArgs = (RenamedEventArgs)pending.Value.EventArgs;
 
 					// A rename is reported for both the new and the old directory, so watchers of
-					// either tree see it. A watcher covering both is raised twice.
+					// either tree see it. A watcher covering both is raised twice, but a rename
+					// within one directory is reported only once.
+					var newDirectory = FilePath.FromPrecheckedAbsolutePath(typedArgs.FullPath).Directory;
+					var oldDirectory = FilePath.FromPrecheckedAbsolutePath(typedArgs.OldFullPath).Directory;
+
 					InvokeHandlerForAllDirectoryTreeWatchers(
-						FilePath.FromPrecheckedAbsolutePath(typedArgs.FullPath).Directory,
+						newDirectory,
 						w => w.Renamed?.Invoke(pendingSender, typedArgs));
 
-                    InvokeHandlerForAllDirectoryTreeWatchers(
-						FilePath.FromPrecheckedAbsolutePath(typedArgs.OldFullPath).Directory,
-						w => w.Renamed?.Invoke(pendingSender, typedArgs));
+					if (oldDirectory != newDirectory)
+						InvokeHandlerForAllDirectoryTreeWatchers(
+							oldDirectory,
+							w => w.Renamed?.Invoke(pendingSender, typedArgs));
 				}
 				else
 				{

@@ -331,11 +331,12 @@ namespace nCrunch.Common.IO
 
                         // A rename is also sent to subscribers of the old folder, so a move
                         // between trees reaches both; a subscriber watching both folders gets it
-                        // twice.
-                        affectedPath = FilePath.FromPrecheckedAbsolutePath(renamedEventArgs.OldFullPath).Directory;
+                        // twice. A rename within one folder is sent only once.
+                        var oldAffectedPath = FilePath.FromPrecheckedAbsolutePath(renamedEventArgs.OldFullPath).Directory;
 
-                        InvokeHandlerForAllDirectoryTreeWatchers(affectedPath,
-                            w => w.Renamed?.Invoke(sender, renamedEventArgs));
+                        if (oldAffectedPath != affectedPath)
+                            InvokeHandlerForAllDirectoryTreeWatchers(oldAffectedPath,
+                                w => w.Renamed?.Invoke(sender, renamedEventArgs));
                         break;
                 }
             }

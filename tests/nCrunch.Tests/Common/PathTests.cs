@@ -125,5 +125,28 @@ namespace nCrunch.Tests.Common
             System.IO.Directory.Delete(folder, true);
             Assert.Equal(Enumerable.Repeat(1, watchers.Length), heard);
         }
+
+        [Fact]
+        public void AWatcherHearsOfAFileRenamedWithinItsFolderOnce()
+        {
+            var folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(folder);
+            var heard = 0;
+
+            using (var watcher = new DirectoryTreeWatcher(DirectoryPath.FromAbsolutePath(folder)))
+            {
+                watcher.Renamed += (s, e) => System.Threading.Interlocked.Increment(ref heard);
+                watcher.EnableRaisingEvents();
+                // Mono's system watcher reports a rename as a delete and a create, so the rename
+                // is raised as the system watcher raises it on Windows.
+                typeof(DirectoryTreeWatcher).GetMethod("ExistingWatcherOnRenamed", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                    .Invoke(null, new object[] { null, new System.IO.RenamedEventArgs(System.IO.WatcherChangeTypes.Renamed, folder, "b.txt", "a.txt") });
+                System.Threading.SpinWait.SpinUntil(() => heard > 0, 10000);
+                System.Threading.Thread.Sleep(1000);
+            }
+
+            System.IO.Directory.Delete(folder, true);
+            Assert.Equal(1, heard);
+        }
     }
 }

@@ -140,8 +140,8 @@ namespace nCrunch.Client.Synchronisation
 
 		private void startWatching()
 		{
-			// Runs from the constructor and again whenever all projects are added. Without a prior
-			// stop, the existing watchers stay in the list and gain new ones alongside them.
+			// Runs from the constructor and again whenever all projects are added, after the
+			// existing watchers are stopped so they are not kept alongside the new ones.
 			_filesToIncludeForGridProcessing = ServiceLocator.Get<ClientSettings>().AdditionalFilesForGridProcessing.Get();
 
 			var snapshot = ServiceLocator.Get<ISnapshot>();
@@ -218,6 +218,7 @@ namespace nCrunch.Client.Synchronisation
 
 		private void allProjectsLoaded(AllProjectsAddedEvent obj)
 		{
+			stopWatching();
 			startWatching();
 		}
 

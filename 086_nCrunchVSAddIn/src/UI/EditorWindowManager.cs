@@ -145,6 +145,8 @@ namespace nCrunch.VSAddIn.UI
 		private IEditorWindow CreateEditorWindow(uint docCookie, VSWindowFrame window)
 		{
 			var editorWindow = ServiceLocator.Get<IEditorWindow>();
+			editorWindow.Initialise(window, _trackWindowContent);
+			editorWindow.OnOpen();
 			// A second first show for the same path or cookie replaces the earlier window in that
 			// dictionary.
 			_openDocumentWindows[window.DocumentFilePath] = editorWindow;

@@ -97,14 +97,26 @@ namespace nCrunch.VSAddIn.UI.MenuOptions
         {
             ErrorHandler.DoWithErrorHandling(() => 
             {
-                foreach (var menuItem in _menuOptions.Where(o => o.IsVisible == false))
-                    menuItem.MakeDisabled();
+                var popup = new ContextMenuStrip();
+                var colorCoordinator = ServiceLocator.Get<ColorCoordinator>();
+                popup.BindColors(colorCoordinator.CurrentForegroundColor, colorCoordinator.CurrentBackgroundColor);
 
-                UpdateSeparatorVisibilities();
+                // One checked item per option that may be hidden; clicking it toggles the option
+                // and stores the new visibility.
+                foreach (var option in _menuOptions.Where(o => o.AllowVisibilityChange))
+                {
+                    var menuItem = new ToolStripMenuItem(option.Name) { Checked = option.IsVisible, Image = option.Image };
+                    menuItem.Click += (s, args) => ErrorHandler.DoWithErrorHandling(() =>
+                    {
+                        option.ToggleVisibility();
+                        menuItem.Checked = option.IsVisible;
+                        UpdateSeparatorVisibilities();
+                        StoreVisibilityInSettings();
+                    });
+                    popup.Items.Add(menuItem);
+                }
 
-                // ApplySettings runs last, so options reset to their stored visibility after the
-                // disabled marking.
-                this.ApplySettings();
+                popup.Show(popupLocation.X, popupLocation.Y);
             }
            );
         }

@@ -46,9 +46,9 @@ namespace nCrunch.VSAddIn.UI.Wizards.FirstTimeSolutionUse
             if (engineMode == "Automatic")
                 liveRun.Checked = true;
             else if (engineMode == "TestImpactedOnly")
-                repeat.Checked = true;
-            else if (engineMode == "Repeat")
                 testImpactedOnly.Checked = true;
+            else if (engineMode == "Repeat")
+                repeat.Checked = true;
             else
                 automatic.Checked = true;
         }
@@ -68,9 +68,9 @@ namespace nCrunch.VSAddIn.UI.Wizards.FirstTimeSolutionUse
             else if (liveRun.Checked)
                 SetEngineMode("Automatic");
             else if (repeat.Checked)
-                SetEngineMode("TestImpactedOnly");
-            else
                 SetEngineMode("Repeat");
+            else
+                SetEngineMode("TestImpactedOnly");
         }
 
         /// <summary>

@@ -7,6 +7,7 @@ using nCrunch.Common;
 using nCrunch.Common.Settings;
 using nCrunch.Core.Settings;
 using nCrunch.VSAddIn;
+using nCrunch.VSAddIn.UI.Wizards.FirstTimeSolutionUse;
 using nCrunch.VSAddIn.UI.Wizards.Framework;
 using Xunit;
 
@@ -65,6 +66,29 @@ namespace nCrunch.Tests.AddInWindows
                 foreach (var setting in new ISetting[] { clientSettings.WizardAllowParallelTestExecution, clientSettings.WizardIgnoreTests, clientSettings.WizardEngineMode, clientSettings.WizardEnableRdi })
                     settings.SetSettingValue(new TargetedSetting(setting, new GlobalSettingsTarget()), null);
                 _host.OnUI(() => wizard.Dispose());
+            }
+        }
+
+        [Fact]
+        public void TheEngineModePageStoresTheRepeatModeForTheRepeatButton()
+        {
+            var clientSettings = ServiceLocator.Get<ClientSettings>();
+            try
+            {
+                _host.OnUI(() =>
+                {
+                    using (var page = new EngineModeConfig())
+                    {
+                        StartedVsHost.Find<RadioButton>(page, "repeat").Checked = true;
+                        typeof(WizardPage).GetMethod("RaiseWizardNext", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(page, null);
+                    }
+                });
+
+                Assert.Equal("Repeat", clientSettings.WizardEngineMode.Get<string>());
+            }
+            finally
+            {
+                ServiceLocator.Get<IClientSettingsBlock>().SetSettingValue(new TargetedSetting(clientSettings.WizardEngineMode, new GlobalSettingsTarget()), null);
             }
         }
 

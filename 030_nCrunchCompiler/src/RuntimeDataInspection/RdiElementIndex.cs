@@ -33,9 +33,8 @@ namespace nCrunch.Compiler.RuntimeDataInspection
 
 		public unsafe void Serialize(SerializationContext context)
 		{
-			// Writes Count, but Deserialize reads this value as the length of the pointer array,
-			// so the two agree only when they are equal.
 			context.Writer.Write(Count);
+			context.Writer.Write(_elementPositionsByCoverageMarkerIndex.Length);
 			fixed (IndexedRdiElementPointer* elementPositionsByCoverageMarkerIndexPtr = _elementPositionsByCoverageMarkerIndex)
 			{
 				context.Writer.Write(
@@ -43,15 +42,17 @@ namespace nCrunch.Compiler.RuntimeDataInspection
 					_elementPositionsByCoverageMarkerIndex.Length * Marshal.SizeOf(typeof(IndexedRdiElementPointer)));
 			}
 			context.Writer.Write(_elementPositionsByTransientId.Length);
-			// The element array itself is never written, so a deserialized index cannot walk its
-			// chains.
 			context.Writer.Write(_elementPositionsByTransientId);
+			// Slot 0 and the filled slots are written, not the spare capacity. The element type is
+			// generic, so its size comes from sizeof rather than Marshal.SizeOf.
+			fixed (IndexedRdiElement* elementsPtr = _elements)
+				context.Writer.Write((Byte*)elementsPtr, (Count + 1) * sizeof(IndexedRdiElement));
 		}
 
 		public unsafe void Deserialize(DeserializationContext context)
 		{
 			var count = context.Reader.ReadInt32();
-			_elementPositionsByCoverageMarkerIndex = new IndexedRdiElementPointer[count];
+			_elementPositionsByCoverageMarkerIndex = new IndexedRdiElementPointer[context.Reader.ReadInt32()];
 			fixed (IndexedRdiElementPointer* elementPositionsByCoverageMarkerIndexPtr = _elementPositionsByCoverageMarkerIndex)
 			{
 				context.Reader.ReadBytes(
@@ -59,6 +60,10 @@ namespace nCrunch.Compiler.RuntimeDataInspection
 					_elementPositionsByCoverageMarkerIndex.Length * Marshal.SizeOf(typeof(IndexedRdiElementPointer)));
 			}
 			_elementPositionsByTransientId = context.Reader.ReadIntArray(context.Reader.ReadInt32());
+			_elements = new IndexedRdiElement[count + 1];
+			fixed (IndexedRdiElement* elementsPtr = _elements)
+				context.Reader.ReadBytes((Byte*)elementsPtr, _elements.Length * sizeof(IndexedRdiElement));
+			_nextElementIndex = count + 1;
 		}
 
 		private Int32 _nextElementIndex = 1;

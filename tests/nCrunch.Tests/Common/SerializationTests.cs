@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.Serialization;
 using System.Text;
 using nCrunch.Common;
 using nCrunch.Common.Buffering;
@@ -87,6 +88,32 @@ namespace nCrunch.Tests.Common
 
             Assert.Equal(3, stream.Seek(-1, System.IO.SeekOrigin.End));
             Assert.Equal(4, stream.ReadByte());
+        }
+
+        [Fact]
+        public void AnRdiElementIndexKeepsItsElementsByMarkerAfterARoundTrip()
+        {
+            var index = new IntElementIndex(3, 3);
+            index.Add(1, 0);
+            index.Add(2, 1);
+            index.Add(3, 0);
+
+            var stream = new BufferStream();
+            index.Serialize(new SerializationContext(new BinarySerializer(), new BufferWriter(stream)));
+            // The serializer builds a self-serialized instance without running its constructor.
+            var copy = (IntElementIndex)FormatterServices.GetUninitializedObject(typeof(IntElementIndex));
+            copy.Deserialize(new DeserializationContext(new BinarySerializer(), new BufferReader(new BufferStream(stream.ToArray()))));
+
+            Assert.Equal(new[] { 1, 3 }, copy.GetElementsByCoverageMarkerIndex(0));
+        }
+
+        private class IntElementIndex : RdiElementIndex<int>
+        {
+            public IntElementIndex(int expectedElementCount, int totalLinesOfCode) : base(expectedElementCount, totalLinesOfCode, e => (uint)e)
+            {
+            }
+
+            public void Add(int element, int coverageMarkerIndex) => AddElement(element, coverageMarkerIndex);
         }
     }
 }

@@ -31,9 +31,9 @@ namespace nCrunch.Compiler.RuntimeDataInspection
             if (firstElementIndexPosition == 0)
                 yield break;
 
-            // Elements for one marker are stored next to each other, so the scan stops at the
-            // first element with a different marker.
-            for (int i = firstElementIndexPosition; i <= Count; ++i)
+            // Elements for one marker may lie between those of other markers, so the scan follows
+            // the marker's chain through each element's next position; 0 ends it.
+            for (int i = firstElementIndexPosition; i > 0; i = _elements[i].NextElementPosition)
             {
                 IndexedRdiElement element = _elements[i];
 

@@ -19,6 +19,7 @@ using nCrunch.Compiler.Cil.Types;
 using nCrunch.Compiler.DnxIntegration;
 using nCrunch.Compiler.InlineDirectives;
 using nCrunch.Compiler.PlatformTypes;
+using nCrunch.Compiler.RuntimeDataInspection;
 using nCrunch.Compiler.StaticManipulation;
 using nCrunch.Compiler.StaticManipulation.CrunchAttributes;
 using nCrunch.Common.Threading;
@@ -292,6 +293,26 @@ public static class Sample
             projectDirectory.EnsureExists();
             File.WriteAllText(_directory.GetFile("global.json").AbsolutePath, "{ \"projects\": [ \"src\" ], \"sdk\": { \"version\": \"1.0.0-rc1-update1\" } }");
             Assert.Equal("1.0.0-rc1-update1", new GlobalJson(projectDirectory).RuntimeVersion);
+        }
+
+        [Fact]
+        public void ElementsOfOneMarkerAddedBetweenThoseOfAnotherAreAllFoundForThatMarker()
+        {
+            var index = new IntElementIndex(3, 3);
+            index.Add(1, 1);
+            index.Add(2, 2);
+            index.Add(3, 1);
+
+            Assert.Equal(new[] { 1, 3 }, index.GetElementsForCoverageMarkerIndex(1));
+        }
+
+        private class IntElementIndex : RdiElementIndex<int>
+        {
+            public IntElementIndex(int expectedElementCount, int totalLinesOfCode) : base(expectedElementCount, totalLinesOfCode, e => (uint)e)
+            {
+            }
+
+            public void Add(int element, int coverageMarkerIndex) => AddElement(element, coverageMarkerIndex);
         }
     }
 }

@@ -49,7 +49,12 @@ namespace nCrunch.Compiler.Cil.Types
 			{
 				if (!exportedTypeReference.TypeDef.HasValue)
 				{
-					var implementation = exportedTypeReference.ExportedType.Implementation;
+					// A nested exported type is implemented where its outermost enclosing type is: in
+					// another file of this assembly or in a referenced assembly.
+					var outermostType = exportedTypeReference.ExportedType;
+					while (outermostType.EnclosingType.HasValue)
+						outermostType = outermostType.EnclosingType.Value;
+					var implementation = outermostType.Implementation;
 
 					CilTypeDefinition remoteTypeDef;
 
@@ -61,8 +66,8 @@ namespace nCrunch.Compiler.Cil.Types
 							remoteTypeDef = Module.ModuleRefTable.GetModuleByFileTableIndex(implementation.TableIndex).TypeDefTable.GetTypeById(typeId);
 							break;
 						case CilImplementationIndexType.AssemblyRef:
-						// A nested exported type takes its assembly from the outermost enclosing
-						// type, through AssemblyRefIndex.
+						// A nested exported type whose outermost enclosing type is in a referenced
+						// assembly takes that assembly through AssemblyRefIndex.
 						case CilImplementationIndexType.ExportedType:
 							remoteTypeDef = Module.AssemblyRefTable.GetAssemblyModuleByRowIndex(exportedTypeReference.ExportedType.AssemblyRefIndex).TypeDefTable.GetTypeById(typeId);
 							break;

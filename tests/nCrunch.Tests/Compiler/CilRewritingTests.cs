@@ -296,6 +296,28 @@ public static class Sample
         }
 
         [Fact]
+        public void ANestedTypeExportedFromAnotherFileOfTheAssemblyResolvesFromThatFile()
+        {
+            // The compiler writes Outer as exported from the module file and Inner as nested in it.
+            _directory.EnsureExists();
+            var moduleFile = _directory.GetFile("Outer.netmodule");
+            var assemblyFile = _directory.GetFile("MultiFile.dll");
+            using (var provider = new CSharpCodeProvider())
+            {
+                Assert.False(provider.CompileAssemblyFromSource(new CompilerParameters {OutputAssembly = moduleFile.AbsolutePath, CompilerOptions = "/target:module"}, "public class Outer { public class Inner { } }").Errors.HasErrors);
+                Assert.False(provider.CompileAssemblyFromSource(new CompilerParameters {OutputAssembly = assemblyFile.AbsolutePath, CompilerOptions = "/addmodule:" + moduleFile.AbsolutePath}, "public class Main { }").Errors.HasErrors);
+            }
+
+            var context = new CilContext();
+            using (context.CreateSession())
+            {
+                var assembly = CilAssembly.Load(assemblyFile, context);
+                var outer = assembly.GetTypeById(CilTypeIdGenerator.GenerateTypeId("", "Outer"));
+                Assert.Equal("Inner", assembly.GetTypeById(CilTypeIdGenerator.GenerateTypeId(outer, "", "Inner")).Name.ToString());
+            }
+        }
+
+        [Fact]
         public void ElementsOfOneMarkerAddedBetweenThoseOfAnotherAreAllFoundForThatMarker()
         {
             var index = new IntElementIndex(3, 3);

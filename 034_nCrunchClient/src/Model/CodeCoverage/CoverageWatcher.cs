@@ -94,9 +94,9 @@ namespace nCrunch.Client.Model.CodeCoverage
             if (e.NewTests.Length == 0 && e.UpdatedTests.Length == 0 && e.RemovedTests.Length == 0)
                 return;
 
-            // Only files with no cached covering tests are refreshed here, which limits the work
-            // done on each test update.
-            RefreshAllCoverage(_model.GetAllComponents(), t => !_cachedCoveringTests.ContainsKey(t.FilePath));
+            // Only files with no cached covering tests, or covered by a new, updated or removed
+            // test, are refreshed here, which limits the work done on each test update.
+            RefreshAllCoverage(_model.GetAllComponents(), t => !_cachedCoveringTests.ContainsKey(t.FilePath) || e.NewTests.Concat(e.UpdatedTests).Concat(e.RemovedTests).Any(_cachedCoveringTests[t.FilePath].Contains));
 
             if (_testsToTarget != null)
             {

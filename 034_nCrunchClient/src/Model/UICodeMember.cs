@@ -219,7 +219,8 @@ namespace nCrunch.Client.Model
 			if (obj == this)
 				return 0;
 			
-			return 1;
+			var other = obj as UICodeMember;
+			return other == null ? 1 : Id.CompareTo(other.Id);
 		}
 
 		public override string ToString()

@@ -61,9 +61,9 @@ namespace nCrunch.Client.Model
 
         public int CompareTo(object obj)
         {
-            // Orders nothing: only the same instance compares equal, every other object reports
-            // greater, so sorting gives no stable order.
-            return ReferenceEquals(obj, this) ? 0 : 1;
+            // Orders members by their Id: the same instance compares equal, and any object that
+            // is not a code member reports greater.
+            return ReferenceEquals(obj, this) ? 0 : obj is ModelCodeMember other ? Id.CompareTo(other.Id) : 1;
         }
 
         public override string ToString()

@@ -41,7 +41,7 @@ namespace nCrunch.Core.Settings
         {
             var registryWrapper = ServiceLocator.Get<IRegistryWrapper>();
             foreach (var pair in _settingValuesBySetting)
-                registryWrapper.WriteStringToLocalMachine(_registryPath, pair.Key.Id, pair.Value?.ToString());
+                registryWrapper.WriteStringToLocalMachine(_registryPath, pair.Key.Id, pair.Key.ConvertSettingValueToString(pair.Value));
         }
 
         public void Load()

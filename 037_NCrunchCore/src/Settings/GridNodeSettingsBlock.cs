@@ -37,11 +37,11 @@ namespace nCrunch.Core.Settings
         public void Save()
         {
             var registry = ServiceLocator.Get<IRegistryWrapper>();
-            // Each value is written as its string form, which Load later parses. A null value is
-            // written as null.
+            // Each value is written through its setting's string conversion, which Load later
+            // parses. A null value is written as null.
             foreach (var setting in _settingValuesBySetting)
                 registry.WriteStringToLocalMachine(_registryPath,
-                    setting.Key.Id, setting.Value == null ? null : setting.Value.ToString());
+                    setting.Key.Id, setting.Key.ConvertSettingValueToString(setting.Value));
         }
 
         public void Load()

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using nCrunch.Common;
+using nCrunch.Common.Settings;
+using nCrunch.Core.Configuration;
 using nCrunch.Core.Settings;
 using Xunit;
 
@@ -44,6 +46,27 @@ namespace nCrunch.Tests.Core
 
             _engine.InsertPrioritySettingsBlockToEngine(block(8));
             Assert.Equal(8u, setting.Get());
+        }
+
+        private class MemoryRegistry : IRegistryWrapper
+        {
+            public readonly Dictionary<string, string> Values = new Dictionary<string, string>();
+            public void WriteStringToLocalMachine(string path, string valueName, string value) => Values[valueName] = value;
+            public string ReadStringFromLocalMachine(string path, string valueName) => Values[valueName];
+            public string[] GetValueNamesFromLocalMachine(string path) => new List<string>(Values.Keys).ToArray();
+        }
+
+        [Fact]
+        public void AGridNodeBlockSavesAListSettingAsItsValues()
+        {
+            var registry = new MemoryRegistry();
+            ServiceLocator.Instance.AddInstance<IRegistryWrapper>(registry);
+            var block = new GridNodeSettingsBlock();
+            block.SetSettingValue(new NonComponentSetting<string[]>("Tags"), new[] { "fast", "gpu" });
+
+            block.Save();
+
+            Assert.Equal("fast;gpu", registry.Values["Tags"]);
         }
 
         [Theory]

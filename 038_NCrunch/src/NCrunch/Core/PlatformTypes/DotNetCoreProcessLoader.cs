@@ -31,7 +31,7 @@ namespace nCrunch.Core.PlatformTypes
 
 		public override Guid? DebugEngine
 		{
-			get { return new Guid("{3B476D35-A401-11D2-AAD4-00C04F990171}"); }
+			get { return new Guid("{2E36F1D4-B23C-435D-AB41-18E608940038}"); }
 		}
 
 		protected override string GetArguments(ProcessLoadParameters parameters, int ownerProcessId, string callbackUri, string externalProcessId)

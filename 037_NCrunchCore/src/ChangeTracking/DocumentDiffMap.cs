@@ -1,9 +1,12 @@
+using System;
+
 namespace nCrunch.Core.ChangeTracking
 {
     /// <summary>
     /// Maps each original index to its new index, with -1 meaning the item was removed. Valid
     /// entries must strictly increase.
     /// </summary>
+    [Serializable]
     public class DocumentDiffMap
     {
         private readonly int[] _map;

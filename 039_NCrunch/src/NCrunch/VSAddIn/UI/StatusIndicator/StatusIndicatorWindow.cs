@@ -94,11 +94,11 @@ namespace nCrunch.VSAddIn.UI.StatusIndicator
                 SplitContainer.Width = Width;
                 if (SplitContainer.Orientation == Orientation.Horizontal)
                 {
-                    IndicatorImage.Parent.Height = MainIndicator.Parent.Height = Height;
+                    IndicatorImage.Parent.Width = MainIndicator.Parent.Width = Width;
                 }
                 else
                 {
-                    IndicatorImage.Parent.Width = MainIndicator.Parent.Width = Width;
+                    IndicatorImage.Parent.Height = MainIndicator.Parent.Height = Height;
                 }
 
                 IndicatorImage.Width = SplitContainer.Panel2.Width;

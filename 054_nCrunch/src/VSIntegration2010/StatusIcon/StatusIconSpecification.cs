@@ -14,6 +14,16 @@ namespace nCrunch.VSIntegration2010.StatusIcon
         private LightweightColor _outerCircleColor;
 		private LightweightColor[] _spinners;
 
+		public StatusIconSpecification(string text, string defaultToolTip, LightweightColor textColor, LightweightColor innerCircleColor, LightweightColor outerCircleColor, LightweightColor[] spinnerColors)
+		{
+			GivenText(text);
+			GivenDefaultToolTip(defaultToolTip);
+			GivenTextColor(textColor);
+			GivenInnerCircleColor(innerCircleColor);
+			GivenOuterCircleColor(outerCircleColor);
+			SpinnerColors = spinnerColors;
+		}
+
 		public string Text
 		{
 			get { return _text; }

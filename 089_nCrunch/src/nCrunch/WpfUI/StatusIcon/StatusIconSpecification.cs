@@ -15,6 +15,16 @@ namespace nCrunch.WpfUI.StatusIcon
         private LightweightColor outerCircleColor;
         private LightweightColor[] spinnerColors;
 
+        public StatusIconSpecification(string text, string defaultToolTip, LightweightColor textColor, LightweightColor innerCircleColor, LightweightColor outerCircleColor, LightweightColor[] spinnerColors)
+        {
+            SetText(text);
+            SetDefaultToolTip(defaultToolTip);
+            SetTextColor(textColor);
+            SetInnerCircleColor(innerCircleColor);
+            SetOuterCircleColor(outerCircleColor);
+            SpinnerColors = spinnerColors;
+        }
+
         public string Text
         {
             get { return this.text; }

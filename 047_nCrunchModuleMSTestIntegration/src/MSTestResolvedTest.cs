@@ -118,9 +118,9 @@ namespace nCrunch.Module.MSTest.Integration
             writer.WriteNullableString(testError);
             if (testError == null)
                 _serializer.Serialize(writer, Parameters);
-            // Written only when set. DecodeAndResolve then finds the stream exhausted and leaves
-            // it null.
-            if (DataSupplier != null)
+            // Written only when set, or as null ahead of a notation so the notation stays second.
+            // With neither, DecodeAndResolve finds the stream exhausted and leaves both null.
+            if (DataSupplier != null || Notation != null)
                 _serializer.Serialize(writer, DataSupplier);
             if (Notation != null)
                 writer.Write(Notation);

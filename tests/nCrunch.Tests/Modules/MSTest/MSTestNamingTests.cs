@@ -1,5 +1,6 @@
 using nCrunch.Common;
 using nCrunch.Module.MSTest.Integration;
+using nCrunch.TestExecution.Reflection.Clr;
 using Xunit;
 
 namespace nCrunch.Tests.Modules.MSTest
@@ -35,6 +36,17 @@ namespace nCrunch.Tests.Modules.MSTest
             Assert.NotEqual(name("Ns.Fixture", 1, "a", null), name("Ns.Fixture", 2, "a", null));
             Assert.NotEqual(name("Ns.Fixture", 1), name("Ns.Fixture", 1, null));
             Assert.Equal("Adds (1, [2, 3], (null))", new MSTestResolvedTest("Adds", "Ns.Fixture", "Ns.Fixture", 1, new object[] { 1, new[] { 2, 3 }, null }).CreateDisplayName());
+        }
+
+        [Fact]
+        public void ANotationWithoutADataSupplierComesBackFromItsEncoding()
+        {
+            var encoded = new MSTestResolvedTest("Adds", "Ns.Fixture", "Ns.Fixture", 1, new object[0]) { Notation = "Cases are not reported" }.Encode(new MSTestDynamicTestEncoder());
+
+            var decoded = MSTestResolvedTest.DecodeAndResolve(new ClrAssembly(typeof(MSTestNamingTests).Assembly), encoded);
+
+            Assert.Null(decoded.DataSupplier);
+            Assert.Equal("Cases are not reported", decoded.Notation);
         }
     }
 }

@@ -9,6 +9,7 @@ using nCrunch.Common.Serialization;
 using nCrunch.Compiler.RuntimeDataInspection;
 using nCrunch.Core.RuntimeDataInspection;
 using Xunit;
+using IntElementIndex = nCrunch.Tests.Compiler.CilRewritingTests.IntElementIndex;
 
 namespace nCrunch.Tests.Common
 {
@@ -105,15 +106,6 @@ namespace nCrunch.Tests.Common
             copy.Deserialize(new DeserializationContext(new BinarySerializer(), new BufferReader(new BufferStream(stream.ToArray()))));
 
             Assert.Equal(new[] { 1, 3 }, copy.GetElementsByCoverageMarkerIndex(0));
-        }
-
-        private class IntElementIndex : RdiElementIndex<int>
-        {
-            public IntElementIndex(int expectedElementCount, int totalLinesOfCode) : base(expectedElementCount, totalLinesOfCode, e => (uint)e)
-            {
-            }
-
-            public void Add(int element, int coverageMarkerIndex) => AddElement(element, coverageMarkerIndex);
         }
     }
 }

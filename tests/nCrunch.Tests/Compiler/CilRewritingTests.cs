@@ -328,7 +328,7 @@ public static class Sample
             Assert.Equal(new[] { 1, 3 }, index.GetElementsForCoverageMarkerIndex(1));
         }
 
-        private class IntElementIndex : RdiElementIndex<int>
+        internal class IntElementIndex : RdiElementIndex<int>
         {
             public IntElementIndex(int expectedElementCount, int totalLinesOfCode) : base(expectedElementCount, totalLinesOfCode, e => (uint)e)
             {

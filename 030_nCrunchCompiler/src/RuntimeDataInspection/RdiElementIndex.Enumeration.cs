@@ -37,9 +37,6 @@ namespace nCrunch.Compiler.RuntimeDataInspection
             {
                 IndexedRdiElement element = _elements[i];
 
-                if (element.CoverageMarkerIndex != coverageMarkerIndex)
-                    yield break;
-
                 yield return element.Element;
             }
         }

@@ -15,7 +15,7 @@ namespace nCrunch.Client.Model
     /// The data presented to the UI is continually updated as tests and their related items may be renamed, moved and re-attributed. This class is the central
     /// repository of the most up to date information about code and test items.
     /// </summary>
-    public class UIDataStore : IUIDataStore
+    public partial class UIDataStore : IUIDataStore
     {
         private readonly object syncLock = new object();
         private readonly IDictionary<TestName, UITest> testHashtable = new Dictionary<TestName, UITest>();

@@ -151,7 +151,7 @@ namespace nCrunch.Core.Settings
         {
             var settingValueStringsById = new Dictionary<string, string>();
             foreach (var setting in _settingsById.Values)
-                if ((setting.Kind & SettingKind.ApplicableToTask) != 0)
+                if ((setting.Kind & SettingKind.Task) != 0)
                     settingValueStringsById[setting.Id] = setting.ConvertSettingValueToString(GetSettingValue(setting, applicableComponent));
             return new TaskSettings(settingValueStringsById);
         }

@@ -15,6 +15,12 @@ namespace nCrunch.VSAddIn.UI.ProcessingQueue
     private IList<QueueTaskRow> allTreeRows;
     private ExpandedRowCollection expandedRows;
 
+    public ProcessingQueueGridUpdatedEvent(IList<QueueTaskRow> allTreeRows, ExpandedRowCollection expandedRows)
+    {
+      AllTreeRows = allTreeRows;
+      ExpandedRows = expandedRows;
+    }
+
     /// <summary>
     /// Includes collapsed rows too; check ExpandedRows for which ones are expanded.
     /// </summary>

@@ -36,12 +36,17 @@ namespace nCrunch.Module.MSTest.Integration
         public override string DataTestMethod => "NotSupportedInThisVersion";
         public override string DynamicData => "NotSupportedInThisVersion";
         public override string DataRow => "NotSupportedInThisVersion";
+        public override string ITestDataSource => "NotSupportedInThisVersion";
+        public override string RetryBase => "NotSupportedInThisVersion";
 
         public string TestContextType => "Microsoft.VisualStudio.TestPlatform.UnitTestFramework.TestContext";
+        public override string TestContextNamespace => "Microsoft.VisualStudio.TestPlatform.UnitTestFramework";
+        public override string TestContextShortTypeName => "TestContext";
         public override string UnitTestOutcomeType => "Microsoft.VisualStudio.TestPlatform.UnitTestFramework.UnitTestOutcome";
         /// <summary>
         /// This is an assembly name, not a type name, so it has no Attribute suffix.
         /// </summary>
         public override string UnitTestAssemblyFileName => "Microsoft.VisualStudio.TestPlatform.UnitTestFramework";
+        public override string UnitTestExtensionsAssemblyFileName => "Microsoft.VisualStudio.TestPlatform.UnitTestFramework";
     }
 }

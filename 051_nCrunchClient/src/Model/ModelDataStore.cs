@@ -15,7 +15,7 @@ namespace nCrunch.Client.Model
 	/// Holds tests, components and members, with indexes by name, fixture, id and file path that
 	/// must be kept in step on every add and remove.
 	/// </summary>
-	public class ModelDataStore : IModelDataStore
+	public partial class ModelDataStore : IModelDataStore
 	{
 		public CoverageDatabase CoverageDatabase { get; set; }
 		public Guid SnapshotPersistentId { get; set; }

@@ -3,13 +3,13 @@ using System;
 namespace NCrunch.Console
 {
     /// <summary>
-    /// Ends the process at once with the configuration error code; the given result is not used.
+    /// Ends the process at once with the given result as its exit code.
     /// </summary>
     public class EmergencyProcessTerminator : IEmergencyProcessTerminator
     {
         public void SelfTerminate(ConsoleReturnResult returnResult)
         {
-            Environment.Exit((int)ConsoleReturnResult.ConfigurationError);
+            Environment.Exit((int)returnResult);
         }
     }
 }

@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Media;
 using nCrunch.Common.Containers;
+using nCrunch.Core.Configuration;
 
 namespace nCrunch.VSAddIn.WpfUI.CoverageMarkers
 {
@@ -34,9 +35,9 @@ namespace nCrunch.VSAddIn.WpfUI.CoverageMarkers
             if (cachedDrawing != null)
                 return cachedDrawing;
 
-            // Single throws if no style, or more than one style, accepts the specification, so
-            // each specification must match exactly one style.
-            var drawing = _markerStyles.Single(m => m.CanDrawStyle(specification)).GetDrawing(specification);
+            // The style is the one whose class name is a name of the specification's style value;
+            // Single throws unless exactly one style matches.
+            var drawing = _markerStyles.Single(m => (CoverageMarkerStyle) Enum.Parse(typeof(CoverageMarkerStyle), m.GetType().Name) == specification.Style).GetDrawing(specification);
             DrawImageOnDrawing(specification, drawing);
 
             // Add throws on a duplicate key; the check above keeps the key new as long as the

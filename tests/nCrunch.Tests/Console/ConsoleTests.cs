@@ -125,6 +125,14 @@ namespace nCrunch.Tests.ConsoleTool
         }
 
         [Fact]
+        public void AnUnknownEngineModeEndsTheRunAsAGeneralFailure()
+        {
+            var result = _runs.Directory.Run(_runs.Directory.CopySample("UnknownMode"), "Sample.sln /VS dotnet /E NoSuchMode -NCrunchCacheStoragePath cache");
+
+            Assert.True(result.ExitCode == 3, result.Output);
+        }
+
+        [Fact]
         public void WithoutTheCacheStoragePathTheRunStopsWithTheError()
         {
             var sample = _runs.Directory.CopySample("NoCache");
